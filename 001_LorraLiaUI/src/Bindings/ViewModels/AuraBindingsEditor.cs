@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Windows.Input;
+using DynamicData;
+using DynamicData.Binding;
+using LorraLia.Shared;
+using LorraLia.Shared.Bindings;
+using LorraLia.Shared.Model;
+using LorraLia.UI.AuraTree.Services;
+using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.Bindings.Models;
+using log4net;
+using PoeShared.Bindings;
+using PoeShared.Modularity;
+using PoeShared.Scaffolding;
+using PoeShared.UI;
+using PropertyBinder;
+using Unity;
+
+namespace LorraLia.UI.Bindings.ViewModels;
+
+internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsEditor
+{
+    private static readonly Binder<AuraBindingsEditor> Binder;
+
+    private readonly ISharedContext context;
+
+    private readonly IConfigProvider<BindingsEditorConfig> configProvider;
+    private readonly BindablePropertyRepository bindablePropertiesProvider;
+    private readonly SourceListEx<ITreeViewItemViewModel> nodes = new();
+
+    private readonly BindablePropertyGroupTreeItemViewModel coreTreeItem;
+    private readonly BindablePropertyGroupTreeItemViewModel coresTreeItem;
+    private readonly BindablePropertyGroupTreeItemViewModel triggersTreeItem;
+    private readonly BindablePropertyGroupTreeItemViewModel onEnterActionsTreeItem;
+    private readonly BindablePropertyGroupTreeItemViewModel whileActiveActionsTreeItem;
+    private readonly BindablePropertyGroupTreeItemViewModel onExitActionsTreeItem;
+    
+    private readonly IEyeTreeViewAdapter auraTree;
+    private BindablePropertyWrapperViewModel loadedBindableProperty;
+    private BindablePropertyInfo loadedPropertyInfo;
+
+    private readonly ICommand addBindingCommand;
+    private readonly ICommand removeBindingCommand;
+    private readonly ReadOnlyObservableCollection<ITreeViewItemViewModel> bindablePropertiesTree;
+    private IAuraModel value;
+    private string propertyPath;
+    private bool isOpen;
+    private bool showBindings;
+
+    public IEyeTreeViewAdapter AuraTree => auraTree;
+
+    public BindablePropertyWrapperViewModel LoadedBindableProperty => loadedBindableProperty;
+
+    public BindablePropertyInfo LoadedPropertyInfo 
+    {
+        get => loadedPropertyInfo;
+        private set => this.RaiseAndSetIfChanged(ref loadedPropertyInfo, value);
+    }
+
+    public ICommand AddBindingCommand => addBindingCommand;
+
+    public ICommand RemoveBindingCommand => removeBindingCommand;
+
+    public ReadOnlyObservableCollection<ITreeViewItemViewModel> BindablePropertiesTree => bindablePropertiesTree;
+
+    public IAuraModel Value => value;
+
+    public string PropertyPath => propertyPath;
+
+    public bool IsOpen
+    {
+        get => isOpen;
+        set => this.RaiseAndSetIfChanged(ref isOpen, value);
+    }
+
+    public bool ShowBindings => showBindings;
+
+    public BindablePropertyInfo ResolveByPath(Type sourceType, string name)
+    {
+        return bindablePropertiesProvider.GetPropertyOrDefault(sourceType, name);
+    }
+
+    /// <summary>
+    /// The editor has no settings of its own, so nothing is loaded here and an empty set is saved.
+    /// </summary>
+    protected override void LoadProperties(IAuraProperties properties)
+    {
+    }
+
+    protected override IAuraProperties SaveProperties()
+    {
+        return new EmptyAuraProperties();
+    }
+
+    /// <summary>
+    /// The argument is ignored; the link at PropertyPath on Value is removed and the editor then
+    /// closes.
+    /// </summary>
+    private void ApplyBinding(object obj)
+    {
+        Value.RemoveBinding(PropertyPath);
+
+        IsOpen = false;
+    }
+
+    /// <summary>
+    /// A null aura is allowed: the core group gets no name and no properties, and every other group
+    /// is filled from an empty list.
+    /// </summary>
+    private void RebuildNodesTree(IAuraTreeAura selectedAura)
+    {
+        coreTreeItem.Name = selectedAura?.Name;
+        coreTreeItem.Source = selectedAura;
+        {
+            var coreModel = selectedAura?.Model;
+            var properties = coreModel == null 
+                ? Array.Empty<BindablePropertyInfo>() 
+                : bindablePropertiesProvider
+                    .GetProperties(coreModel.GetType())
+                    .Where(x => x.Depth == 0)
+                    .ToArray();
+            FillMultiple(coreTreeItem, selectedAura?.Model, properties);
+        }
+
+        // The groups are filled in a fixed order (cores, triggers, then actions on start, while
+        // active and on end), matching the tree the user sees.
+        FillReadOnly(coresTreeItem, selectedAura?.Model?.Cores?.Items ?? Array.Empty<IAuraCore>());
+        FillReadOnly(triggersTreeItem, selectedAura?.Model?.Triggers?.Items ?? Array.Empty<IAuraTrigger>());
+        FillReadOnly(onEnterActionsTreeItem, selectedAura?.Model?.OnEnterActions?.Items ?? Array.Empty<IAuraAction>());
+        FillReadOnly(whileActiveActionsTreeItem, selectedAura?.Model?.WhileActiveActions?.Items ?? Array.Empty<IAuraAction>());
+        FillReadOnly(onExitActionsTreeItem, selectedAura?.Model?.OnExitActions?.Items ?? Array.Empty<IAuraAction>());
+    }
+
+    private void FillMultiple(BindablePropertyDirectoryTreeItemViewModel root, IAuraModel model, IEnumerable<BindablePropertyInfo> properties)
+    {
+        // Every existing leaf is detached first, so nodes whose property is not in the new list
+        // keep no source; nodes are kept and reused rather than removed.
+        root.Children.OfType<BindablePropertyTreeItemViewModel>().ForEach(x => x.Wrapper.Source = null);
+
+        foreach (var property in properties)
+        {
+            // Only properties of the same CLR type as the loaded property are offered, and the
+            // loaded property itself is skipped when this group's source is the aura being edited,
+            // so a property is never offered as a link to itself.
+            if (LoadedBindableProperty.BindablePropertyInfo.PropertyInfo.PropertyType != property.PropertyInfo.PropertyType ||
+                root.Source == Value && LoadedBindableProperty.BindablePropertyInfo == property)
+            {
+                continue;
+            }
+
+            // A node is matched by its BindablePropertyInfo, so a repeated rebuild reuses the same
+            // wrapper instead of adding a duplicate child.
+            var existing = root
+                .FindChildrenOfType<BindablePropertyTreeItemViewModel>()
+                .FirstOrDefault(x => x.Wrapper.BindablePropertyInfo == property)
+                ?.Wrapper;
+
+            if (existing == null)
+            {
+                existing = new BindablePropertyWrapperViewModel(this, property);
+                var node = new BindablePropertyTreeItemViewModel(existing);
+                // Setting Parent is what attaches the new node under root; no separate add to
+                // Children is made.
+                node.Parent = root;
+            }
+
+            // The source is set after the lookup or creation, so reused and new nodes both point
+            // at the current model, which may be null when no aura is selected.
+            existing.Source = model;
+        }
+    }
+
+    /// <summary>
+    /// The Unit argument is ignored; the signature lets this be used as a projection over an
+    /// observable of Unit.
+    /// </summary>
+    private IAuraTreeAura GetSelectedAura(Unit unit)
+    {
+        return AuraTree.SelectedAura;
+    }
+}
+
+internal class BindablePropertyDirectoryTreeItemViewModel : TreeViewItemViewModel, IDirectoryTreeViewItemViewModel
+{
+    private static readonly Binder<BindablePropertyDirectoryTreeItemViewModel> Binder;
+
+    public BindablePropertyDirectoryTreeItemViewModel(Type sourceType)
+    {
+        this.sourceType = sourceType;
+        // Groups always show their children, so expanding is turned off with the reason attached.
+        IsExpandable = new AnnotatedBoolean(false, "Directory items are not expandable");
+
+        Binder.Attach(this).AddTo(Anchors);
+    }
+
+    private bool hideIfEmpty;
+
+    public bool HideIfEmpty
+    {
+        [DebuggerStepThrough]
+        get => hideIfEmpty;
+        [DebuggerStepThrough]
+        set => this.RaiseAndSetIfChanged(ref hideIfEmpty, value);
+    }
+
+    private IAuraModel source;
+
+    public IAuraModel Source
+    {
+        [DebuggerStepThrough]
+        get => source;
+        [DebuggerStepThrough]
+        set => this.RaiseAndSetIfChanged(ref source, value);
+    }
+
+    private readonly Type sourceType;
+
+    public Type SourceType
+    {
+        [DebuggerStepThrough]
+        get => sourceType;
+    }
+
+    /// <summary>
+    /// Has only a private setter and is never written in the code shown.
+    /// </summary>
+    private int visibleChildrenCount;
+
+    public int VisibleChildrenCount
+    {
+        [DebuggerStepThrough]
+        get => visibleChildrenCount;
+        [DebuggerStepThrough]
+        private set => this.RaiseAndSetIfChanged(ref visibleChildrenCount, value);
+    }
+}

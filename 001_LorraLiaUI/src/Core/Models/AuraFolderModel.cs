@@ -1,0 +1,91 @@
+using System;
+using System.Reactive.Linq;
+using System.Windows;
+using LorraLia.Shared;
+using PropertyBinder;
+using PoeShared.Native;
+using PoeShared.Scaffolding;
+using LorraLia.UI.Core.Services;
+using PoeShared.Logging;
+
+namespace LorraLia.UI.Core.Models
+{
+    /// <summary>
+    /// Groups overlay items in a tree; most state here is read-only from outside and only FullPath,
+    /// IsExpanded and EffectiveEditMode raise change notifications.
+    /// </summary>
+    internal sealed class AuraFolderModel : AuraModelBase<AuraFolderProperties>, IAuraFolderModel
+    {
+        /// <summary>
+        /// One binder shared by every instance, so any bindings declared on it apply to all
+        /// folders.
+        /// </summary>
+        static readonly Binder<AuraFolderModel> Binder = new();
+
+        private readonly IEyeAuraWorkspace workspace;
+        private readonly IAuraFolderService folderService;
+
+        private string path;
+        private string fullPath;
+        private IAuraFolderModel parentFolder;
+
+        private bool isExpanded;
+        private int depth;
+        private DateTime createdAt;
+        private string name;
+        private bool isSelected;
+        private bool disableEditMode;
+        private AuraEditMode editMode;
+        private AuraEditMode effectiveEditMode;
+
+        public AuraFolderModel(AuraFolderProperties properties, IEyeAuraWorkspace workspace, IAuraFolderService folderService)
+        {
+            this.workspace = workspace;
+            this.folderService = folderService;
+            Properties = properties;
+            // Attached after Properties is set so bindings see the properties; adding to Anchors
+            // ties the subscription to this model's disposal.
+            Binder.Attach(this).AddTo(Anchors);
+        }
+
+        public string Path => path;
+
+        [AuraProperty]
+        public string FullPath
+        {
+            get => fullPath;
+            set => RaiseAndSetIfChanged(ref fullPath, value);
+        }
+
+        public IAuraFolderModel ParentFolder => parentFolder;
+
+        [AuraProperty]
+        public bool IsExpanded
+        {
+            get => isExpanded;
+            set => RaiseAndSetIfChanged(ref isExpanded, value);
+        }
+
+        public int Depth => depth;
+
+        [AuraProperty]
+        public DateTime CreatedAt => createdAt;
+
+        public string Name => name;
+
+        public bool IsSelected => isSelected;
+
+        public bool DisableEditMode => disableEditMode;
+
+        public AuraEditMode EditMode => editMode;
+
+        /// <summary>
+        /// Only this class can change it, and setting the same value raises no notification.
+        /// </summary>
+        public AuraEditMode EffectiveEditMode
+        {
+            get => effectiveEditMode;
+            private set => RaiseAndSetIfChanged(ref effectiveEditMode, value);
+        }
+    }
+}

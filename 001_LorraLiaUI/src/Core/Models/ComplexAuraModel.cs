@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using System.Threading;
+using System.Threading.Tasks;
+using DynamicData;
+using DynamicData.Binding;
+using LorraLia.Shared;
+using LorraLia.Shared.Bindings;
+using LorraLia.Shared.Model;
+using LorraLia.Shared.Services;
+using LorraLia.UI.Core.Proxies;
+using LorraLia.UI.Core.Services;
+using LorraLia.UI.Triggers.AuraIsActive;
+using PoeShared;
+using PoeShared.Logging;
+using PoeShared.Modularity;
+using PoeShared.Native;
+using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
+using PoeShared.Services;
+using PropertyBinder;
+using ReactiveUI;
+
+namespace LorraLia.UI.Core.Models
+{
+    internal sealed class ComplexAuraModel : AuraModelBase<AuraModelProperties>, IEyeAuraModel, ICanSetPath, ICanSetContext
+    {
+        static ComplexAuraModel()
+        {
+            // A null FullPath is treated as empty so Name and Path become empty strings instead of
+            // null; for "folder/sub/aura", Name is "aura" and Path is "folder/sub".
+            Binder.Bind(x => System.IO.Path.GetFileName(x.FullPath ?? string.Empty) ?? string.Empty).To(x => x.Name);
+            Binder.Bind(x => System.IO.Path.GetDirectoryName(x.FullPath ?? string.Empty) ?? string.Empty).To(x => x.Path);
+            // Keeps the overlay title in step with the name derived from FullPath.
+            Binder.Bind(x => x.Name).To(x => x.overlay.Name);
+            // True if any of the five groups still holds proxies; it feeds both IsReady and
+            // IsPaused, so an unresolved reference keeps the model paused.
+            Binder.Bind(x => x.coreProxies.HasProxies || x.triggerProxies.HasProxies || x.onEnterActionsProxies.HasProxies || x.onExitActionsProxies.HasProxies || x.whileActiveActionsProxies.HasProxies).To(x => x.HasProxies);
+            // Ready only when saved properties are applied and every proxy collection has finished
+            // loading and holds no unresolved proxies; a single pending proxy in any group keeps
+            // the model not ready.
+            Binder.Bind(x => !x.IsLoadingProperties && !x.HasProxies && !x.coreProxies.IsLoading && !x.triggerProxies.IsLoading && !x.onEnterActionsProxies.IsLoading && !x.onExitActionsProxies.IsLoading && !x.whileActiveActionsProxies.IsLoading).To(x => x.IsReady);
+            
+            // When there are no triggers and no actions at all, pausing ignores IsInitialized and
+            // trigger count; otherwise a model with zero triggers is always paused, as is one not
+            // yet initialized.
+            Binder.BindIf(x => x.triggers.Count <= 0 && x.onEnterActions.Count + x.whileActiveActions.Count + x.onExitActions.Count <= 0, x => x.sharedContextService.IsPaused || x.paused.IsBusy || x.HasProxies)
+                .Else(x => !x.IsInitialized || x.HasProxies || x.sharedContextService.IsPaused || x.paused.IsBusy || x.triggers.Count <= 0).To(x => x.IsPaused);
+            
+            // TriggersCondition is the saved setting; the composite trigger only ever receives it
+            // through this binding.
+            Binder.Bind(x => x.TriggersCondition).To(x => x.triggers.Condition);
+        }
+        
+        private static readonly Binder<ComplexAuraModel> Binder = new Binder<ComplexAuraModel>();
+        private static readonly TimeSpan ThrottlePeriod = TimeSpan.FromMilliseconds(500);
+
+        private readonly IClock clock;
+        private readonly SharedContextService sharedContextService;
+        private readonly ProxyCollection<IAuraCore> coreProxies;
+        private readonly ComplexAuraCore auracore;
+        private readonly IAuraModelFactory auraModelFactory;
+        private readonly ObservableAsPropertyHelper<bool> isInitialized;
+        private readonly SourceCache<IAuraModel, string> mutableChildrenById = new SourceCache<IAuraModel, string>(x => x.Id);
+        private readonly ComplexAuraAction onEnterActions;
+        private readonly ProxyCollection<IAuraAction> onEnterActionsProxies;
+        private readonly ComplexAuraAction onExitActions;
+        private readonly ProxyCollection<IAuraAction> onExitActionsProxies;
+        private readonly ISharedResourceLatch paused;
+        private readonly AuraOverlay overlay;
+        private readonly ProxyCollection<IAuraTrigger> triggerProxies;
+        private readonly ComplexAuraTrigger triggers;
+        private readonly ComplexAuraAction whileActiveActions;
+        private readonly ProxyCollection<IAuraAction> whileActiveActionsProxies;
+        private readonly IAuraModelController auraModelController;
+        
+        private bool isPaused;
+        private bool hasProxies;
+        private bool isActive;
+        private bool isReady;
+        private readonly IAuraBindingsEditor bindingsEditor;
+        private readonly SourceCache<KeyValuePair<string, object>, string> variables;
+        private readonly IComplexAuraCore cores;
+        private readonly IComplexAuraTrigger triggersProxy;
+        private readonly IComplexAuraAction onEnterActionsProxy;
+        private readonly IComplexAuraAction whileActiveActionsProxy;
+        private readonly IComplexAuraAction onExitActionsProxy;
+        private AuraEvaluatorConditionType triggersCondition;
+        private bool whileActiveActionsCanBeInterrupted;
+        private string name;
+        private string path;
+        private string fullPath;
+        private Rectangle? bounds;
+        private IWindowHandle attachedWindow;
+        private DateTime createdAt;
+        private DateTime modifiedAt;
+        private readonly ISharedContext sharedContext;
+        private bool isSelected;
+
+        public IAuraModelController AuraModelController => auraModelController;
+
+        public bool IsPaused
+        {
+            get => isPaused;
+            private set => RaiseAndSetIfChanged(ref isPaused, value);
+        }
+
+        public bool HasProxies
+        {
+            get => hasProxies;
+            private set => RaiseAndSetIfChanged(ref hasProxies, value);
+        }
+
+        public bool IsActive => isActive;
+
+        public bool IsReady
+        {
+            get => isReady;
+            private set => RaiseAndSetIfChanged(ref isReady, value);
+        }
+
+        public bool IsInitialized => isInitialized.Value;
+        public IAuraBindingsEditor BindingsEditor => bindingsEditor;
+        public SourceCache<KeyValuePair<string, object>, string> Variables => variables;
+        public IObservableCache<IAuraModel, string> ChildrenById => mutableChildrenById;
+        public IComplexAuraCore Cores => cores;
+        public IComplexAuraTrigger Triggers => triggersProxy;
+        public IComplexAuraAction OnEnterActions => onEnterActionsProxy;
+        public IComplexAuraAction WhileActiveActions => whileActiveActionsProxy;
+        public IComplexAuraAction OnExitActions => onExitActionsProxy;
+
+        [AuraProperty]
+        public AuraEvaluatorConditionType TriggersCondition
+        {
+            get => triggersCondition;
+            set => RaiseAndSetIfChanged(ref triggersCondition, value);
+        }
+
+        [AuraProperty]
+        public bool WhileActiveActionsCanBeInterrupted
+        {
+            get => whileActiveActionsCanBeInterrupted;
+            set => RaiseAndSetIfChanged(ref whileActiveActionsCanBeInterrupted, value);
+        }
+
+        public string Name
+        {
+            get => name;
+            private set => RaiseAndSetIfChanged(ref name, value);
+        }
+
+        public string Path
+        {
+            get => path;
+            private set => RaiseAndSetIfChanged(ref path, value);
+        }
+
+        [AuraProperty]
+        public string FullPath
+        {
+            get => fullPath;
+            set => RaiseAndSetIfChanged(ref fullPath, value);
+        }
+
+        public Rectangle? Bounds => bounds;
+
+        public IWindowHandle AttachedWindow
+        {
+            get => attachedWindow;
+            private set => RaiseAndSetIfChanged(ref attachedWindow, value);
+        }
+
+        public DateTime CreatedAt => createdAt;
+
+        public DateTime ModifiedAt
+        {
+            get => modifiedAt;
+            private set => RaiseAndSetIfChanged(ref modifiedAt, value);
+        }
+
+        public ISharedContext SharedContext => sharedContext;
+        public bool IsSelected => isSelected;
+
+        /// <summary>
+        /// Each call rents the shared latch; the model stays paused until every returned handle is
+        /// disposed.
+        /// </summary>
+        public IDisposable Pause()
+        {
+            return paused.Rent();
+        }
+
+        /// <summary>
+        /// Missing keys give null rather than throwing; the stored value is unwrapped from its
+        /// key-value pair.
+        /// </summary>
+        public object this[string key] => Variables.Lookup(key) is {HasValue: true, Value: var val} ? val.Value : default;
+
+        /// <summary>
+        /// Wraps bare properties in metadata so both overloads go through the factory with this
+        /// model as parent.
+        /// </summary>
+        public new T CreateModel<T>(IAuraProperties auraProperties) where T : IAuraModel
+        {
+            var metadata = new PoeConfigMetadata<IAuraProperties>(auraProperties);
+            return CreateModel<T>(metadata);
+        }
+
+        public new T CreateModel<T>(PoeConfigMetadata<IAuraProperties> auraProperties) where T : IAuraModel
+        {
+            return auraModelFactory.CreateModel<T>(this, auraProperties);
+        }
+
+        protected override void VisitLoad(AuraModelProperties auraProperties)
+        {
+            // Holding the pause latch for the whole load keeps IsPaused true while properties and
+            // proxies change one by one, so the model is not evaluated in a half-loaded state; it
+            // is released on return.
+            using var pause = paused.Rent();
+            FullPath = auraProperties.FullPath;
+            ModifiedAt = auraProperties.ModifiedAt;
+            WhileActiveActionsCanBeInterrupted = auraProperties.WhileActiveActionsCanBeInterrupted;
+
+            // Null property lists are applied as empty, which clears the matching group rather
+            // than leaving previous entries.
+            coreProxies.ApplyReferenceProperties(auraProperties.CoresProperties.EmptyIfNull());
+            triggerProxies.ApplyReferenceProperties(auraProperties.TriggerProperties.EmptyIfNull());
+            onEnterActionsProxies.ApplyReferenceProperties(auraProperties.OnEnterActionProperties.EmptyIfNull());
+            TriggersCondition = auraProperties.TriggersConditionType;
+            onExitActionsProxies.ApplyReferenceProperties(auraProperties.OnExitActionProperties.EmptyIfNull());
+            whileActiveActionsProxies.ApplyReferenceProperties(auraProperties.WhileActiveActionProperties.EmptyIfNull());
+        }
+
+        /// <summary>
+        /// Waits for the shared context pause off the calling thread and stores its release handle
+        /// in quotaAnchors, so disposing the anchor ends the pause. Any failure, cancellation
+        /// included, is reported as false instead of thrown.
+        /// </summary>
+        private async Task<bool> ReloadQuotas(CancellationToken cancellationToken, SingleAssignmentDisposable quotaAnchors)
+        {
+            try
+            {
+                var releaseUntilCompleted = await Task.Run(() => sharedContextService.PauseAsync(cancellationToken), cancellationToken);
+                // SingleAssignmentDisposable accepts one assignment only, so this method must
+                // succeed at most once per anchor.
+                quotaAnchors.Disposable = Disposable.Create(releaseUntilCompleted.Dispose);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,280 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using DynamicData;
+using DynamicData.Binding;
+using LorraLia.Shared;
+using LorraLia.Shared.Modularity;
+using LorraLia.Shared.Services;
+using LorraLia.UI.AuraTree.ViewModels;
+using PoeShared.Logging;
+using PoeShared.Scaffolding;
+using PropertyBinder;
+using ReactiveUI;
+
+namespace LorraLia.UI.Core.Services;
+
+internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProperties>, IAuraListStateEvaluator
+{
+    private static readonly IFluentLog Logger = typeof(AuraListStateEvaluator).PrepareLogger();
+
+    private static readonly Binder<AuraListStateEvaluator> Binder = new();
+
+    private readonly ISourceCache<IAuraEvaluator, string> evaluatorsCache;
+    private readonly AuraSharedContext sharedContext;
+    private bool isActive;
+    private AuraEvaluatorOperationMode operationMode;
+    private int count;
+    private bool hasCyclicReferences;
+
+    private readonly ReadOnlyObservableCollection<IAuraEvaluator> evaluators;
+    private readonly ReadOnlyObservableCollection<IAuraViewModel> auras;
+
+    static AuraListStateEvaluator()
+    {
+        Binder.Bind(x => x.Evaluators.Count).To(x => x.Count);
+        // HasCyclicReferences treats a null IsCyclicReference as not cyclic.
+        Binder.Bind(x => x.Evaluators.Any(m => m.IsCyclicReference == true)).To(x => x.HasCyclicReferences);
+    }
+
+    public bool IsActive
+    {
+        get => isActive;
+        private set => RaiseAndSetIfChanged(ref isActive, value);
+    }
+
+    public int Count
+    {
+        get => count;
+        private set => RaiseAndSetIfChanged(ref count, value);
+    }
+
+    public bool HasCyclicReferences
+    {
+        get => hasCyclicReferences;
+        private set => RaiseAndSetIfChanged(ref hasCyclicReferences, value);
+    }
+
+    public AuraEvaluatorOperationMode OperationMode
+    {
+        get => operationMode;
+        set => RaiseAndSetIfChanged(ref operationMode, value);
+    }
+
+    public IAuraEvaluator Add(string auraId)
+    {
+        // Keyed by aura id, so adding an id that is already present replaces the existing entry
+        // instead of creating a duplicate.
+        var entry = new Entry(this, auraId, sharedContext.AurasById);
+        evaluatorsCache.AddOrUpdate(entry);
+        return entry;
+    }
+
+    public void Remove(string auraId)
+    {
+        evaluatorsCache.RemoveKey(auraId);
+    }
+
+    public bool Contains(string auraId)
+    {
+        return evaluatorsCache.Lookup(auraId).HasValue;
+    }
+
+    public void Clear()
+    {
+        evaluatorsCache.Clear();
+    }
+
+    public ReadOnlyObservableCollection<IAuraEvaluator> Evaluators => evaluators;
+    public ReadOnlyObservableCollection<IAuraViewModel> Auras => auras;
+
+    protected override void VisitSave(AuraEvaluatorProperties rhs)
+    {
+        // Conditions whose element is not currently resolved are left out of the saved list, so a
+        // save while an element is missing drops that condition.
+        rhs.Conditions = evaluatorsCache.Items
+            .Where(x => x.Aura != null)
+            .Select(
+                x => new AuraStateDescriptor
+                {
+                    AuraId = x.Id,
+                    IsActive = x.ExpectedIsActive,
+                }).ToArray();
+        rhs.OperationMode = operationMode;
+    }
+
+    protected override void VisitLoad(AuraEvaluatorProperties rhs)
+    {
+        // Load replaces the whole list rather than merging. Descriptors failing IsValid are
+        // skipped.
+        Clear();
+        rhs.Conditions
+            .Where(x => x.IsValid)
+            .ForEach(HandleAura);
+        OperationMode = rhs.OperationMode;
+    }
+
+    /// <summary>
+    /// Sets the evaluator's IsActive to the actual result of an evaluation. The expected value is
+    /// only logged.
+    /// </summary>
+    private void HandleEvaluationChanged((bool expected, bool actual) args)
+    {
+        if (Logger.IsDebugEnabled)
+        {
+            Logger.Debug($"[{Context}][Evaluator] Evaluation changed: {args.expected} => {args.actual}");
+        }
+        IsActive = args.actual;
+        if (Logger.IsDebugEnabled)
+        {
+            Logger.Debug($"[{Context}][Evaluator] IsActive after evaluation changed: {args.expected} => {args.actual}");
+        }
+    }
+
+    private void HandleAura(AuraStateDescriptor x)
+    {
+        Add(x.AuraId).ExpectedIsActive = x.IsActive;
+    }
+
+    private sealed class Entry : DisposableReactiveObject, IAuraEvaluator
+    {
+        private static readonly Binder<Entry> Binder = new();
+
+        private readonly AuraListStateEvaluator auraListStateEvaluator;
+
+        private bool? expectedIsActive;
+        private bool? isActive;
+        private IAuraViewModel? aura;
+        private bool? isCyclicReference;
+        private IAuraViewModel[]? cyclicReferences;
+
+        static Entry()
+        {
+            // Recomputed when the element's model properties change, because trigger properties
+            // decide which ids are linked.
+            Binder
+                .Bind(x => GetCyclicReferences(x.auraListStateEvaluator.sharedContext, x.auraListStateEvaluator.Context, x.Aura))
+                .PropagateNullValues()
+                .WithDependency(x => x.Aura!.Model.Properties)
+                .To((x, cr) => x.CyclicReferences = cr);
+
+            Binder
+                .Bind(x => x.CyclicReferences != null && x.CyclicReferences.Length > 0)
+                .To((x, isCyclic) => x.IsCyclicReference = isCyclic);
+        }
+
+        public Entry(
+            AuraListStateEvaluator auraListStateEvaluator,
+            string id,
+            IObservableCache<IAuraViewModel, string> aurasCache)
+        {
+            this.auraListStateEvaluator = auraListStateEvaluator;
+
+            Id = id;
+            
+            // Watching by id means a condition can name an element that does not exist yet. Aura
+            // stays null until an element with that id appears, and it follows later replacement
+            // or removal.
+            aurasCache
+                .Watch(Id)
+                .SubscribeToUntilDisposed(HandleAuraChange, this);
+
+            // Disposal clears Aura before the subscriptions go. Disposables added later to Anchors
+            // run after this one, so IsActive is reset last.
+            Disposable.Create(() => { Aura = default; })
+                .AddTo(Anchors);
+
+            // Entry.IsActive is true only when the expected state equals the linked element's live
+            // IsActive. With no linked element the live side is null, so an expected value of null
+            // gives true and a set expected value gives false.
+            Observable.CombineLatest(
+                    this.WhenAnyValue(x => x.ExpectedIsActive),
+                    this.WhenAnyValue(x => x.Aura)
+                        .Select(x => x?.WhenAnyValue(y => y.IsActive).Select(y => (bool?)y) ?? Observable.Return<bool?>(null))
+                        .Switch(),
+                (expectedIsActive, auraIsActive) => (expectedIsActive: expectedIsActive, auraIsActive: auraIsActive))
+                .Subscribe(x => IsActive = x.expectedIsActive == x.auraIsActive)
+                .AddTo(Anchors);
+
+            Disposable.Create(() => { IsActive = default; })
+                .AddTo(Anchors);
+        }
+
+        public string Id { get; }
+
+        public IAuraViewModel? Aura
+        {
+            get => aura;
+            private set => RaiseAndSetIfChanged(ref aura, value);
+        }
+
+        public IAuraViewModel[]? CyclicReferences
+        {
+            get => cyclicReferences;
+            private set => RaiseAndSetIfChanged(ref cyclicReferences, value);
+        }
+
+        public bool? IsCyclicReference
+        {
+            get => isCyclicReference;
+            private set => RaiseAndSetIfChanged(ref isCyclicReference, value);
+        }
+
+        public bool? IsActive
+        {
+            get => isActive;
+            private set => RaiseAndSetIfChanged(ref isActive, value);
+        }
+
+        public bool? ExpectedIsActive
+        {
+            get => expectedIsActive;
+            set => RaiseAndSetIfChanged(ref expectedIsActive, value);
+        }
+
+        public override string ToString()
+        {
+            return $"Id: {Id}, {(IsActive == true ? "REQUIRED" : IsActive == false ? "!REQUIRED" : " ")} Aura: {Aura?.FullPath ?? "[EMPTY]"} Evaluated: {Aura?.IsActive} Expected: {ExpectedIsActive}";
+        }
+
+        private static IAuraViewModel[]? GetCyclicReferences(AuraSharedContext sharedContext, IAuraContext? context, IAuraViewModel? aura)
+        {
+            // Without a context, or when the element is not a tree item, no cycle check is
+            // possible, so null is returned. IsCyclicReference then becomes false.
+            if (context == null || aura is not AuraTreeItemViewModel auraItem)
+            {
+                return null;
+            }
+
+            // Walks linked element ids outward from this entry's element. A cycle exists only if
+            // the walk reaches the element that owns this evaluator (context.Id).
+            var linkedAuras = sharedContext.ykpswugdbh(GetLinkedAuraIds, new[] { auraItem });
+            if (!linkedAuras.Any(x => x.Id == context.Id))
+            {
+                return null;
+            }
+
+            return linkedAuras.OfType<IAuraViewModel>().ToArray();
+        }
+
+        private static IEnumerable<string> GetLinkedAuraIds(AuraTreeItemViewModel aura)
+        {
+            // Trigger properties may be null, or may contain null entries. Only triggers
+            // implementing IHasLinkedAuraIds contribute ids.
+            return aura.Properties.TriggerProperties
+                .EmptyIfNull()
+                .Where(x => x != null)
+                .Select(x => x.Value)
+                .OfType<IHasLinkedAuraIds>()
+                .SelectMany(x => x.LinkedAuraIds.EmptyIfNull());
+        }
+
+        private void HandleAuraChange(Change<IAuraViewModel, string> change)
+        {
+            Aura = change.Current;
+        }
+    }
+}

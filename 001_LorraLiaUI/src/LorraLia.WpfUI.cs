@@ -1,0 +1,59 @@
+namespace LorraLia.UI {
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public partial class App : PoeShared.UI.ApplicationBase {
+        /// <summary>
+        /// Collects disposables owned by the app; OnExit disposes them all at once before the base
+        /// shutdown runs.
+        /// </summary>
+        private readonly System.Reactive.Disposables.CompositeDisposable anchors = new System.Reactive.Disposables.CompositeDisposable();
+        private bool isInitialized;
+        protected override void OnExit(System.Windows.ExitEventArgs e) {
+            base.Log.Info(() => "Performing LorraLia UI app shutdown...");
+            anchors.Dispose();
+            base.Log.Info(() => "Performed LorraLia UI app shutdown...");
+            base.OnExit(e);
+            // Called after base.OnExit so the container is still resolvable and the accessor
+            // performs the final exit last.
+            Unity.UnityContainerExtensions.Resolve<PoeShared.Services.IApplicationAccessor>(base.Container).Exit();
+        }
+        private void InitializeUiConfigProvider(PoeShared.Modularity.IAppArguments appArguments) {
+            base.Log.Debug("Initializing UI config file provider");
+            PoeShared.Modularity.IPoeConfigMetadataReplacementService metadataReplacementService = Unity.UnityContainerExtensions.Resolve<PoeShared.Modularity.IPoeConfigMetadataReplacementService>(base.Container);
+            // Maps the old type name stored in config metadata onto AuraFolderProperties so
+            // previously saved folder settings still deserialize.
+            metadataReplacementService.AddMetadataReplacement(@"AuraTabsContainerConfigProvider+AuraFolderProperties, LorraLia.Data.Shared", typeof(LorraLia.Shared.AuraFolderProperties));
+            // Debug mode stores settings in separate files; otherwise the single-file provider is
+            // registered as the IConfigProvider singleton.
+            if (appArguments.IsDebugMode)
+            {
+                Unity.UnityContainerExtensions.RegisterSingleton<PoeShared.Modularity.IConfigProvider, PoeShared.Modularity.ConfigProviderFromMultipleFiles>(base.Container);
+                PoeShared.Modularity.IConfigProvider configProvider = Unity.UnityContainerExtensions.Resolve<PoeShared.Modularity.IConfigProvider>(base.Container);
+                base.Log.Debug(() => $"Using config provider {configProvider}");
+                base.Log.Debug("Checking for custom config file");
+                PoeShared.Modularity.ConfigProviderFromFile fileConfigProvider = Unity.UnityContainerExtensions.Resolve<PoeShared.Modularity.ConfigProviderFromFile>(base.Container);
+                // Reload reads the single file before its Configs count is checked; an empty
+                // result skips migration entirely.
+                fileConfigProvider.Reload();
+                if (fileConfigProvider.Configs.Count > 0)
+                {
+                    base.Log.Debug($"Custom config file found, {fileConfigProvider.Configs.Count} config(s), performing init file to separated configs migration");
+                    // Copies every config from the single file into the multi-file provider
+                    // resolved above, so both must exist before this call.
+                    Unity.UnityContainerExtensions.Resolve<PoeShared.Modularity.ConfigMigrator>(base.Container).Migrate(fileConfigProvider, configProvider);
+                    base.Log.Debug(() => "Init file migration completed");
+                }
+                else
+                {
+                    base.Log.Debug("Custom config file not defined, skipping init file migration");
+                }
+            }
+            else
+            {
+                Unity.UnityContainerExtensions.RegisterSingleton<PoeShared.Modularity.IConfigProvider, PoeShared.Modularity.ConfigProviderFromFile>(base.Container);
+                PoeShared.Modularity.IConfigProvider configProvider = Unity.UnityContainerExtensions.Resolve<PoeShared.Modularity.IConfigProvider>(base.Container);
+                base.Log.Debug(() => $"Using config provider {configProvider}");
+            }
+            base.Log.Debug("Finished initializing UI config file provider");
+        }
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Either field may stay null; nothing here assigns them.
+/// </summary>
+internal sealed class NodePair
+{
+	internal TreeNode First;
+
+	internal TreeNode Second;
+}

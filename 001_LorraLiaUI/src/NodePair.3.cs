@@ -1,0 +1,8 @@
+/// <summary>
+/// Holds two tree nodes together as one value.
+/// </summary>
+internal sealed class NodePair {
+		internal TreeNode Left;
+
+		internal TreeNode Right;
+	}

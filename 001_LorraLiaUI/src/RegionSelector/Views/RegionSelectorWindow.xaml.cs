@@ -1,0 +1,130 @@
+using System;
+using System.Windows;
+using System.Windows.Input;
+using System.Reactive.Disposables;
+using System.Reactive.Subjects;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using LorraLia.Shared.Services;
+using LorraLia.UI.RegionSelector.ViewModels;
+using PoeShared.Native;
+using PoeShared.Prism;
+using PoeShared.Scaffolding;
+using PoeShared.UI;
+using log4net;
+
+namespace LorraLia.UI.RegionSelector.Views;
+
+public partial class RegionSelectorWindow : TransparentWindow, IDisposable
+{
+    private static readonly ILog Log = LogManager.GetLogger(typeof(RegionSelectorWindow));
+
+    private readonly ISubject<string> clearCommands = new Subject<string>();
+    
+    private readonly IRegionSelectorViewModel viewModel;
+    private readonly CompositeDisposable anchors = new CompositeDisposable();
+    private RegionSelectorResult result;
+    private readonly ICloseController<RegionSelectorResult> closeController;
+
+    public RegionSelectorWindow(IFactory<IRegionSelectorViewModel, ICloseController<RegionSelectorResult>> viewModelFactory)
+    {
+        InitializeComponent();
+
+        Disposable.Create(() => Log.Debug($"Disposing selectorWindow")).AddTo(anchors);
+        // Closing the window disposes the view model and the other anchors.
+        Closed += (sender, args) =>
+        {
+            Dispose();
+        };
+        Loaded += OnLoaded;
+        // Close requests from the view model are routed through OnCloseWindow, not straight to
+        // Close.
+        closeController = new ParameterizedCloseController<Window, RegionSelectorResult>(this, OnCloseWindow);
+        viewModel = viewModelFactory.Create(CloseController).AddTo(anchors);
+
+        DataContext = viewModel;
+    }
+
+    public RegionSelectorResult Result
+    {
+        get => result;
+        private set => result = value;
+    }
+
+    public ICloseController<RegionSelectorResult> CloseController => closeController;
+
+    public void Dispose()
+    {
+        anchors?.Dispose();
+    }
+    
+    private void OnCloseWindow(RegionSelectorResult result)
+    {
+        var hwnd = new WindowInteropHelper(this).Handle;
+        var windowState = new { IsVisible, Visibility, IsActive };
+        // Closing only while the window is visible; repeated or late close requests are logged and
+        // dropped, so Result keeps the first value.
+        if (windowState.IsVisible && windowState.Visibility == Visibility.Visible)
+        {
+            Log.Debug($"Closing window {hwnd.ToHexadecimal()} visiblity: {windowState}, result: {result}");
+            Result = result;
+            Close();
+        }
+        else
+        {
+            Log.Debug($"Ignoring Close process for handle #{hwnd.ToHexadecimal()}, visiblity: {windowState}");
+        }
+    }
+
+    private void EscapePressed()
+    {
+        clearCommands.OnNext("Escape key is pressed");
+    }
+
+    private void OnPreviewKeyDown(KeyEventHandler handler) => PreviewKeyDown += handler;
+
+    private void OffPreviewKeyDown(KeyEventHandler handler) => PreviewKeyDown -= handler;
+
+    private void OnLostFocus(RoutedEventHandler handler) => LostFocus += handler;
+
+    private void OffLostFocus(RoutedEventHandler handler) => LostFocus -= handler;
+
+    private void OnDeactivated(EventHandler handler) => Deactivated += handler;
+
+    private void OffDeactivated(EventHandler handler) => Deactivated -= handler;
+
+    /// <summary>
+    /// Clear commands close with a result holding only the reason text, e.g. "Escape key is
+    /// pressed".
+    /// </summary>
+    private void OnClearCommand(string reason) => CloseController.Close(new RegionSelectorResult{Reason = reason});
+    
+    private void WhenResultChanged(RegionSelectorResult selectorResult)
+    {
+        // A null or invalid result hides the candidate rectangle.
+        if (selectorResult == null || !selectorResult.IsValid)
+        {
+            RegionCandidate.Visibility = Visibility.Collapsed;
+            return;
+        }
+
+        RegionCandidate.Visibility = Visibility.Visible;
+            
+        // Screen bounds are scaled to WPF units, then the origin is mapped into this window's
+        // coordinates to place the rectangle on the canvas.
+        var wpfWindowRect = selectorResult.Window.WindowBounds.ScaleToWpf();
+        var dpiAdjustedLocation = PointFromScreen(wpfWindowRect.Location);
+            
+        Canvas.SetLeft(RegionCandidate, dpiAdjustedLocation.X);
+        Canvas.SetTop(RegionCandidate, dpiAdjustedLocation.Y);
+        RegionCandidate.Width = wpfWindowRect.Width;
+        RegionCandidate.Height = wpfWindowRect.Height;
+    }
+
+    private void OnResultSubmited(RegionSelectorResult rectResult)
+    {
+        CloseController.Close(rectResult);
+    }
+    
+    private void WhenClearComamndReceived() => clearCommands.OnNext("Clear command is received");
+}

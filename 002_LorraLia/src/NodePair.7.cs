@@ -1,0 +1,9 @@
+/// <summary>
+/// Groups two nodes. Both fields start null until assigned.
+/// </summary>
+internal sealed class NodePair
+{
+	internal TreeNode First;
+
+	internal TreeNode Second;
+}

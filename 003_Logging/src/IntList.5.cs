@@ -1,0 +1,39 @@
+using System;
+
+internal sealed class IntList
+{
+	private int[] items;
+
+	private int count;
+
+	public int Count => count;
+
+	public int this[int index] => items[index];
+
+	public IntList()
+	{
+		items = new int[16];
+	}
+
+	public int Add(int value)
+	{
+		if (count == items.Length)
+		{
+			// Capacity doubles when full, so 16 slots grow to 32, then 64; starting at 16 keeps
+			// this never zero.
+			int[] array = new int[count * 2];
+			Array.Copy(items, 0, array, 0, count);
+			items = array;
+		}
+		items[count] = value;
+		// Returns the index the value was stored at, then counts it.
+		return count++;
+	}
+
+	public int[] ToArray()
+	{
+		int[] array = new int[count];
+		Array.Copy(items, 0, array, 0, count);
+		return array;
+	}
+}

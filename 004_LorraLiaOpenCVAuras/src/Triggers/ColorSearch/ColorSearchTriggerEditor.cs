@@ -1,0 +1,28 @@
+using System.Drawing;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Windows;
+using System.Windows.Media;
+using LorraLia.OpenCVAuras.Native;
+using LorraLia.OpenCVAuras.Scaffolding;
+using LorraLia.OpenCVAuras.Triggers.ColorSearch.Views;
+using LorraLia.OpenCVAuras.Triggers.WindowCapture;
+using Emgu.CV;
+using Emgu.CV.CvEnum;
+using Emgu.CV.Structure;
+using JetBrains.Annotations;
+using Microsoft.Win32;
+using Color = System.Drawing.Color;
+using MediaColor = System.Windows.Media.Color;
+using Point = System.Drawing.Point;
+using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
+using PoeShared.UI;
+
+namespace LorraLia.OpenCVAuras.Triggers.ColorSearch
+{
+    internal sealed class ColorSearchTriggerEditor : WindowCaptureTriggerEditor<ColorSearchTrigger, ColorSearchTriggerProperties>
+    {
+        public CommandWrapper CopySourceToTargetCommand { get; }
+    }
+}

@@ -1,0 +1,32 @@
+using LorraLia.Shared;
+using LorraLia.OpenCVAuras.Triggers.WindowCapture;
+using JetBrains.Annotations;
+
+namespace LorraLia.OpenCVAuras.Triggers.ImageSearch
+{
+    [UsedImplicitly]
+    internal class ImageSearchTrigger : ImageSearchTriggerBase<ImageSearchTriggerProperties>
+    {
+        protected override void VisitLoad(ImageSearchTriggerProperties source)
+        {
+            // Base loading runs first; the threshold is set afterwards from the same source.
+            base.VisitLoad(source);
+            if (source == null)
+            {
+                // Defaults for a new trigger: a match must score above 0.97 on the normalised
+                // correlation scale.
+                SimilarityThreshold = 0.97;
+            }
+            else
+            {
+                SimilarityThreshold = source.SimilarityThreshold;
+            }
+        }
+
+        protected override void VisitSave(ImageSearchTriggerProperties source)
+        {
+            base.VisitSave(source);
+            source.SimilarityThreshold = SimilarityThreshold;
+        }
+    }
+}

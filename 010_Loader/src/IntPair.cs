@@ -1,0 +1,5 @@
+internal struct IntPair
+{
+    public int X;
+    public int Y;
+}

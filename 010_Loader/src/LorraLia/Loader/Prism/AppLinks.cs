@@ -1,0 +1,16 @@
+namespace LorraLia.Loader.Prism
+{
+    public sealed record AppLinks
+    {
+        /// <summary>
+        /// Description shown alongside the links.
+        /// </summary>
+        public string Description { get; set; }
+
+        public string Uri { get; set; }
+
+        public string RegistrationUri { get; set; }
+
+        public string ProfileUri { get; set; }
+    }
+}

@@ -1,0 +1,31 @@
+namespace LorraLia.Loader.Prism;
+
+using LorraLia.Loader.Services;
+using LorraLia.Loader.Shared.Prism;
+using PoeShared;
+using PoeShared.Logging;
+using PoeShared.Modularity;
+using PoeShared.Scaffolding;
+using global::Prism.Ioc;
+using global::Prism.Modularity;
+using Unity;
+
+public sealed class PlusLoaderModule : DisposableReactiveObject, IDynamicModule
+{
+    private static readonly IFluentLog Log = typeof(PlusLoaderModule).PrepareLogger();
+
+    private readonly IUnityContainer container;
+
+    public PlusLoaderModule(IUnityContainer container)
+    {
+        Guard.ArgumentNotNull(container, nameof(container));
+        this.container = container;
+    }
+
+    public void RegisterTypes(IContainerRegistry containerRegistry)
+    {
+        // Registration goes through a container extension; the IfNotExists form means calling this
+        // more than once adds it only once.
+        container.AddNewExtensionIfNotExists<LoaderContainerExtension>();
+    }
+}

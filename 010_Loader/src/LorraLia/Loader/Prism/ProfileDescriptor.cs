@@ -1,0 +1,13 @@
+namespace LorraLia.Loader.Prism
+{
+    public sealed record ProfileDescriptor
+    {
+        public string Description { get; set; }
+
+        public string Uri { get; set; }
+
+        public string RegistrationUri { get; set; }
+
+        public string ProfileUri { get; set; }
+    }
+}
