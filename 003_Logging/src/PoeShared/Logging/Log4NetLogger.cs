@@ -24,6 +24,25 @@ internal sealed class Log4NetLogger : ILogSink
 
     public bool IsErrorEnabled => log.IsErrorEnabled;
 
+    public void Emit(LogData logData)
+    {
+        switch (logData.LogLevel)
+        {
+            case FluentLogLevel.Error:
+                WriteLog(logData, log.Error, log.Error);
+                break;
+            case FluentLogLevel.Warn:
+                WriteLog(logData, log.Warn, log.Warn);
+                break;
+            case FluentLogLevel.Info:
+                WriteLog(logData, log.Info, log.Info);
+                break;
+            default:
+                WriteLog(logData, log.Debug, log.Debug);
+                break;
+        }
+    }
+
     private static string FormatThreadName()
     {
         string threadName = System.Threading.Thread.CurrentThread.Name;

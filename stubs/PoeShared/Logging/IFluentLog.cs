@@ -1,0 +1,28 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): the logger that
+// every part gets from PrepareLogger.
+using System;
+
+namespace PoeShared.Logging;
+
+public interface IFluentLog
+{
+    bool IsDebugEnabled { get; }
+
+    bool IsInfoEnabled { get; }
+
+    bool IsWarnEnabled { get; }
+
+    bool IsErrorEnabled { get; }
+
+    void Debug(string message);
+
+    void Debug(Func<string> messageSupplier);
+
+    void Info(string message);
+
+    void Warn(string message, Exception exception = null);
+
+    void Error(string message, Exception exception = null);
+
+    IFluentLog WithSuffix(object suffix);
+}

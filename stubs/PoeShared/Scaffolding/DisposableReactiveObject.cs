@@ -1,0 +1,17 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): a ReactiveUI object
+// that owns the disposables added to its Anchors and disposes them with itself.
+using System;
+using System.Reactive.Disposables;
+using ReactiveUI;
+
+namespace PoeShared.Scaffolding;
+
+public abstract class DisposableReactiveObject : ReactiveObject, IDisposable
+{
+    public CompositeDisposable Anchors { get; } = new CompositeDisposable();
+
+    public virtual void Dispose()
+    {
+        Anchors.Dispose();
+    }
+}
