@@ -5,6 +5,7 @@ using log4net.Appender;
 using log4net.Config;
 using log4net.Core;
 using PoeShared.Logging;
+using PoeShared.Scaffolding;
 using Xunit;
 
 namespace LorraLia.Tests;

@@ -2,19 +2,27 @@
 // type's fluent logger, written through 003's Log4NetLogger into log4net.
 using System;
 using log4net;
+using PoeShared.Logging;
 
-namespace PoeShared.Logging;
-
-public static class LoggingExtensions
+namespace PoeShared.Scaffolding
 {
-    public static IFluentLog PrepareLogger(this Type type, string name = null)
+    public static class LoggingExtensions
     {
-        ILog log = name == null ? LogManager.GetLogger(type) : LogManager.GetLogger(type.Assembly, name);
-        return new FluentLog(new Log4NetLogger(log));
+        public static IFluentLog PrepareLogger(this Type type, string name = null)
+        {
+            ILog log = name == null ? LogManager.GetLogger(type) : LogManager.GetLogger(type.Assembly, name);
+            return new FluentLog(new Log4NetLogger(log));
+        }
     }
+}
 
-    public static Exception Demystify(this Exception exception)
+namespace PoeShared.Logging
+{
+    internal static class ExceptionExtensions
     {
-        return System.Diagnostics.ExceptionExtensions.Demystify(exception);
+        public static Exception Demystify(this Exception exception)
+        {
+            return System.Diagnostics.ExceptionExtensions.Demystify(exception);
+        }
     }
 }
