@@ -8,6 +8,9 @@ namespace Prism.Ioc
     {
         /// <summary>Registers TTo as the one shared instance for TFrom.</summary>
         void RegisterSingleton<TFrom, TTo>() where TTo : TFrom;
+
+        /// <summary>The Unity container under the registry, for the registration helpers of PoeShared.Prism.</summary>
+        IUnityContainer Container { get; }
     }
 
     /// <summary>Handed to IModule.OnInitialized; no caller reads anything from it.</summary>
@@ -23,6 +26,8 @@ namespace Prism.Ioc
         {
             this.container = container;
         }
+
+        public IUnityContainer Container => container;
 
         public void RegisterSingleton<TFrom, TTo>() where TTo : TFrom
         {
