@@ -4,12 +4,20 @@ using System.Threading.Tasks;
 using JetBrains.Annotations;
 using PoeShared.Logging;
 using LorraLia.Shared;
+using LorraLia.NetworkAuras.Services;
 
 namespace LorraLia.NetworkAuras.Actions.SendMessage;
 
 [UsedImplicitly]
 public sealed class SendMessageAction : AuraActionBase<SendMessageActionProperties>
 {
+    private readonly IMessageService messageService;
+
+    public SendMessageAction(IMessageService messageService)
+    {
+        this.messageService = messageService;
+    }
+
     public override string ActionName => "Network: Chat";
 
     public override string ActionDescription => "Sends message to a PoE chat";
@@ -38,6 +46,8 @@ public sealed class SendMessageAction : AuraActionBase<SendMessageActionProperti
                     Source.CanExecuteUntilUtc = Source.CanExecuteUntilUtc.Add(TimeSpan.FromSeconds(Source.PostponePeriodSeconds));
                     return;
                 }
+
+                await messageService.SendMessage(ChannelId, Text);
             }
             catch (Exception ex)
             {

@@ -11,11 +11,35 @@ using System.Reactive;
 using System.Reactive.Linq;
 using LorraLia.NetworkAuras.Services;
 using System;
+using ReactiveUI;
 
 namespace LorraLia.NetworkAuras.Triggers.MessageReceived
 {
     public sealed class MessageSubscriptionTrigger : AuraTriggerBase<MessageSubscriptionTriggerProperties>
     {
+        public MessageSubscriptionTrigger(IMessageService messageService)
+        {
+            // The channel is subscribed anew whenever ChannelId changes; without a channel there
+            // are no messages.
+            Messages = this.WhenAnyValue(x => x.ChannelId)
+                .Select(x => string.IsNullOrEmpty(x) ? Observable.Empty<TextMessage>() : messageService.SubscribeToChannel(x))
+                .Switch();
+            Messages
+                .Subscribe(x =>
+                {
+                    LastMessage = x;
+                    if (x.Content == ActivationText)
+                    {
+                        TriggerValue = true;
+                    }
+                    else if (x.Content == DeactivationText)
+                    {
+                        TriggerValue = false;
+                    }
+                })
+                .AddTo(Anchors);
+        }
+
         public override string TriggerName => "Network: New message";
 
         public override string TriggerDescription => "Allows to write and read messages from PoE chat in all Auras";

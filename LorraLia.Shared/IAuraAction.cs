@@ -1,0 +1,8 @@
+namespace LorraLia.Shared;
+
+public interface IAuraAction : IAuraModel
+{
+    string ActionName { get; }
+
+    void Execute();
+}

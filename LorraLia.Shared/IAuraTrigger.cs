@@ -1,0 +1,8 @@
+namespace LorraLia.Shared;
+
+public interface IAuraTrigger : IAuraModel
+{
+    string TriggerName { get; }
+
+    bool IsActive { get; }
+}

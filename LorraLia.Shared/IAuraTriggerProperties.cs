@@ -1,0 +1,5 @@
+namespace LorraLia.Shared;
+
+public interface IAuraTriggerProperties : IAuraProperties
+{
+}
