@@ -1,4 +1,3 @@
-using LorraLia.Shared.Prism;
 using LorraLia.Shared.Services;
 using LorraLia.Social.Services;
 using LorraLia.Social.ViewModels;

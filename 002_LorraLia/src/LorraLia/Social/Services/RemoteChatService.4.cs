@@ -59,6 +59,10 @@ namespace LorraLia.Social.Services
                 .Subscribe()
                 .AddTo(Anchors);
             this.loaderClient
+                .SubscribeToDiscordMessages()
+                .Subscribe(EventObserver)
+                .AddTo(Anchors);
+            this.loaderClient
                 .WhenAnyValue(x => x.State)
                 .Subscribe(x =>
                 {

@@ -14,7 +14,6 @@ using PoeShared.Logging;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
-using PoeShared.UI;
 using ReactiveUI;
 using Unity;
 
@@ -38,11 +37,39 @@ internal sealed class DiscordIntegrationViewModel : DisposableReactiveObject
         .Build();
 
     private static readonly IFluentLog Log = typeof(DiscordIntegrationViewModel).PrepareLogger();
-    private static readonly string DiscordLauncher;
-    private static readonly TimeSpan ThrottlingPeriod;
+    private static readonly string DiscordLauncher = "explorer.exe";
+    private static readonly TimeSpan ThrottlingPeriod = TimeSpan.FromMilliseconds(250);
     
     private readonly IConfigProvider<SocialDiscordConfig> config;
-    private readonly MessageFeed messageService;
+    private readonly RemoteChatService messageService;
+    private bool isPopupOpen;
+
+    public DiscordIntegrationViewModel(IConfigProvider<SocialDiscordConfig> config, RemoteChatService messageService)
+    {
+        this.config = config;
+        this.messageService = messageService;
+        OpenDiscordCommand = CommandWrapper.Create(OpenDiscord);
+
+        // Newest post first; every batch that adds posts raises the new-message flag.
+        messageService.Messages
+            .ToObservableChangeSet()
+            .Sort(SortExpressionComparer<RemoteTextMessage>.Descending(x => x.Timestamp))
+            .Bind(out var messages)
+            .Where(x => x.Adds > 0)
+            .Subscribe(_ => HandleNewMessage())
+            .AddTo(Anchors);
+        Messages = messages;
+
+        messageService.WhenAnyValue(x => x.ConnectionState, x => x.MemberCount)
+            .Throttle(ThrottlingPeriod)
+            .Subscribe(_ => WhenAnyValueChanged())
+            .AddTo(Anchors);
+
+        this.WhenAnyValue(x => x.IsPopupOpen)
+            .Where(CanHandlePopup)
+            .Subscribe(_ => HandlePopupState())
+            .AddTo(Anchors);
+    }
 
     public CommandWrapper OpenDiscordCommand { get; }
 
@@ -55,18 +82,23 @@ internal sealed class DiscordIntegrationViewModel : DisposableReactiveObject
 
     public bool HasNewMessages { get; private set; }
 
-    public bool IsPopupOpen { get; private set; }
+    public bool IsPopupOpen
+    {
+        get => isPopupOpen;
+        set => this.RaiseAndSetIfChanged(ref isPopupOpen, value);
+    }
 
     private void WhenAnyValueChanged()
     {
-        // Only ConnectionState is re-announced here; MemberCount raises its own change
-        // notification in the feed.
+        // Both are read through from the feed, so its changes are re-announced here.
         RaisePropertyChanged(nameof(ConnectionState));
+        RaisePropertyChanged(nameof(MemberCount));
     }
 
     private void HandleNewMessage()
     {
         HasNewMessages = true;
+        RaisePropertyChanged(nameof(HasNewMessages));
     }
 
     private bool CanHandlePopup(bool popupState)
@@ -80,6 +112,7 @@ internal sealed class DiscordIntegrationViewModel : DisposableReactiveObject
     {
         // Opening the popup marks every post as read.
         HasNewMessages = false;
+        RaisePropertyChanged(nameof(HasNewMessages));
     }
 
     private async void OpenDiscord()

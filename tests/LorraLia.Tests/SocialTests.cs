@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Reactive.Disposables;
+using System.Reactive.Subjects;
+using Google.Protobuf.WellKnownTypes;
+using LorraLia.Loader.Api;
+using LorraLia.Loader.Shared.Api;
+using LorraLia.Loader.Shared.Services;
+using LorraLia.Shared.Services;
+using LorraLia.Social.Prism;
+using LorraLia.Social.Services;
+using LorraLia.Social.ViewModels;
+using PoeShared.Modularity;
+using Unity;
+using Xunit;
+
+namespace LorraLia.Tests;
+
+public class SocialTests
+{
+    [Fact]
+    public void PanelListsPostsNewestFirstAndFlagsThem()
+    {
+        var client = new FakeHubClient();
+        using var viewModel = new DiscordIntegrationViewModel(new FakeConfig(), new RemoteChatService(client));
+
+        client.Updates.OnNext(new RoomUpdate { MemberCount = 7, Messages = new[] { Post(1, "older", 10), Post(2, "newer", 20) } });
+
+        Assert.Equal(new[] { "newer", "older" }, viewModel.Messages.Select(x => x.Content));
+        Assert.Equal(7, viewModel.MemberCount);
+        Assert.True(viewModel.HasNewMessages);
+        viewModel.IsPopupOpen = true;
+        Assert.False(viewModel.HasNewMessages);
+    }
+
+    [Fact]
+    public void ModuleAddsPanelToTitleBarOnInitialize()
+    {
+        var registrator = new FakeRegistrator();
+        var container = new UnityContainer();
+        container.RegisterInstance<IMainWindowBlocksRegistrator>(registrator);
+        container.RegisterInstance<ILoaderClient>(new FakeHubClient());
+        container.RegisterInstance<IConfigProvider<SocialDiscordConfig>>(new FakeConfig());
+
+        using var module = new SocialModule(container);
+        module.OnInitialized(null);
+
+        Assert.IsType<DiscordIntegrationViewModel>(Assert.Single(registrator.Items));
+    }
+
+    private static MessageDto Post(ulong id, string content, int minute) => new()
+    {
+        Id = id, Username = "user", Content = content,
+        Timestamp = Timestamp.FromDateTime(new DateTime(2024, 1, 1, 12, minute, 0, DateTimeKind.Utc)),
+    };
+
+    private sealed class FakeHubClient : ILoaderClient
+    {
+        public Subject<RoomUpdate> Updates { get; } = new();
+        public ConnectionState State => ConnectionState.Connected;
+        public event PropertyChangedEventHandler PropertyChanged;
+        public IObservable<RoomUpdate> SubscribeToDiscordMessages() => Updates;
+    }
+
+    private sealed class FakeConfig : IConfigProvider<SocialDiscordConfig>
+    {
+        public SocialDiscordConfig ActualConfig { get; } = new();
+    }
+
+    private sealed class FakeRegistrator : IMainWindowBlocksRegistrator
+    {
+        public List<object> Items { get; } = new();
+
+        public IDisposable AddTitleBarItem(object item)
+        {
+            Items.Add(item);
+            return Disposable.Create(() => Items.Remove(item));
+        }
+    }
+}
