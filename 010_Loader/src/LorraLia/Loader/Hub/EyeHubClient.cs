@@ -8,7 +8,9 @@ using PoeShared.Scaffolding;
 using Google.Protobuf.WellKnownTypes;
 using PoeShared;
 using ReactiveUI;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using PoeShared.Modularity;
 using System.Reactive.Threading.Tasks;
 
 namespace LorraLia.Loader.Hub;
@@ -22,6 +24,46 @@ internal sealed class EyeHubClient : DisposableReactiveObject, IEyeHubClient
     private Channel activeChannel;
     private LorraLiaService.LorraLiaServiceClient activeClient;
     private ChannelState state;
+
+    public EyeHubClient(IConfigProvider<PlusLoaderConfig> configProvider)
+    {
+        configProvider.ListenTo(x => x.HubConnection)
+            .Subscribe(HandleConfig)
+            .AddTo(Anchors);
+
+        this.WhenAnyValue(x => x.ActiveChannel)
+            .Select(x => x == null ? null : CreateClient(x))
+            .Subscribe(x => ActiveClient = x)
+            .AddTo(Anchors);
+
+        // The state follows the active channel; each time it turns Ready the versions are checked.
+        this.WhenAnyValue(x => x.ActiveChannel)
+            .Select(x => x == null ? Observable.Return(ChannelState.Shutdown) : ObserveState(x))
+            .Switch()
+            .Subscribe(x =>
+            {
+                State = x;
+                CheckVersion();
+            })
+            .AddTo(Anchors);
+
+        Disposable.Create(() => activeChannel?.ShutdownAsync().Wait()).AddTo(Anchors);
+    }
+
+    private static IObservable<ChannelState> ObserveState(Channel channel)
+    {
+        return Observable.Create<ChannelState>(async (observer, token) =>
+        {
+            var channelState = channel.State;
+            observer.OnNext(channelState);
+            while (channelState != ChannelState.Shutdown && !token.IsCancellationRequested)
+            {
+                await channel.TryWaitForStateChangedAsync(channelState);
+                channelState = channel.State;
+                observer.OnNext(channelState);
+            }
+        });
+    }
 
     private void CheckVersion()
     {

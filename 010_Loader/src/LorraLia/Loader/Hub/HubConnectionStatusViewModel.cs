@@ -1,4 +1,8 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
 using System.Net;
 using System.Security;
 using System.Security.Authentication;
@@ -37,6 +41,76 @@ namespace LorraLia.Loader.Hub
         private SecureString password;
         private bool loginIsOpen;
         private string lastOpenedFile;
+
+        public HubConnectionStatusViewModel(
+            IConfigProvider<PlusLoaderConfig> configProvider,
+            IHubCredentials credentialsContainer,
+            IHubConnection hubStatusApi)
+        {
+            this.configProvider = configProvider;
+            this.credentialsContainer = credentialsContainer;
+            this.hubStatusApi = hubStatusApi;
+            username = configProvider.ActualConfig.Username;
+
+            connectionState = hubStatusApi.WhenAnyValue(x => x.ConnectionState).ToProperty(this, x => x.ConnectionState).AddTo(Anchors);
+            hubAddress = hubStatusApi.WhenAnyValue(x => x.HubAddress).ToProperty(this, x => x.HubAddress).AddTo(Anchors);
+            var license = credentialsContainer.WhenAnyValue(x => x.ActiveLicense);
+            licensedUser = license.Select(x => x?.Customer?.Name).ToProperty(this, x => x.LicensedUser).AddTo(Anchors);
+            expiresOn = license.Select(x => x?.Expiration).ToProperty(this, x => x.ExpiresOn).AddTo(Anchors);
+            // Only the flags are shown; the other feature values are module keys.
+            licenseFeatures = license
+                .Select(x => x?.ProductFeatures?.GetAll().Where(y => bool.TryParse(y.Value, out var isEnabled) && isEnabled).Select(y => y.Key))
+                .Select(x => x == null ? null : string.Join(", ", x))
+                .ToProperty(this, x => x.LicenseFeatures)
+                .AddTo(Anchors);
+            licenseVersion = license.Select(x => x?.Type.ToString()).ToProperty(this, x => x.LicenseVersion).AddTo(Anchors);
+
+            loginCommand = CommandWrapper.Create(Login).AddTo(Anchors);
+            logoutCommand = CommandWrapper.Create(Logout).AddTo(Anchors);
+            loadLocalLicenseCommand = CommandWrapper.Create(LoadLocalLicense).AddTo(Anchors);
+            toggleLoginCommand = CommandWrapper.Create<bool?>(HandleLoginIsOpenChanged).AddTo(Anchors);
+            registerCommand = CommandWrapper.Create(Register).AddTo(Anchors);
+            openProfileCommand = CommandWrapper.Create(OpenProfile).AddTo(Anchors);
+        }
+
+        private static Task OpenUri(string uri)
+        {
+            return Task.Run(() => Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }));
+        }
+
+        /// <summary>
+        /// Forgets the signed-in user and the stored password, so no session is restored on the next
+        /// start.
+        /// </summary>
+        private Task Logout()
+        {
+            credentialsContainer.Credentials = null;
+            var newConfig = configProvider.ActualConfig.CloneJson();
+            newConfig.Password = null;
+            configProvider.Save(newConfig);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Reads a licence file, checks it and stores it as the local licence; a licence that fails
+        /// the checks is not stored.
+        /// </summary>
+        private Task LoadLocalLicense()
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { FileName = LastOpenedFile };
+            if (dialog.ShowDialog() != true)
+            {
+                return Task.CompletedTask;
+            }
+
+            LastOpenedFile = dialog.FileName;
+            var licenseText = File.ReadAllText(dialog.FileName);
+            credentialsContainer.LoadLicense(licenseText);
+            var newConfig = configProvider.ActualConfig.CloneJson();
+            newConfig.LocalLicense = licenseText.ToSecuredString();
+            configProvider.Save(newConfig);
+            return Task.CompletedTask;
+        }
 
         public ConnectionState ConnectionState => connectionState.Value;
         

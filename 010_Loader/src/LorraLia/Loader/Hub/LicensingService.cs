@@ -36,6 +36,62 @@ namespace LorraLia.Loader.Hub
 
         private License activeLicense;
 
+        public LicensingService(
+            IEyeHubService eyeHubService,
+            IConfigProvider<EyeSecurityConfig> securityConfigProvider,
+            IConfigProvider<PlusLoaderConfig> configProvider)
+        {
+            this.eyeHubService = eyeHubService;
+            this.securityConfigProvider = securityConfigProvider;
+
+            // The licence holder's name wins; without a licence the configured user name is shown.
+            usernameSource = this.WhenAnyValue(x => x.ActiveLicense)
+                .CombineLatest(configProvider.ListenTo(x => x.Username), (license, username) => license?.Customer?.Name ?? username)
+                .ToProperty(this, x => x.Username)
+                .AddTo(Anchors);
+
+            // Each change of the stored credentials or local licence signs in again; a newer change
+            // drops the sign-in still running.
+            Observable.CombineLatest(
+                    configProvider.ListenTo(x => x.Username),
+                    configProvider.ListenTo(x => x.Password),
+                    configProvider.ListenTo(x => x.LocalLicense),
+                    (_, _, _) => configProvider.ActualConfig)
+                .Select(config => Observable.FromAsync(() => Authenticate(config)))
+                .Switch()
+                .Subscribe()
+                .AddTo(Anchors);
+        }
+
+        /// <summary>
+        /// A stored local licence is used as it is; otherwise the stored credentials sign in to the
+        /// hub. Any failure leaves no licence in effect.
+        /// </summary>
+        private async Task Authenticate(PlusLoaderConfig config)
+        {
+            if (config.LocalLicense != null)
+            {
+                HandleLicense(TryToLoadLicense(config.LocalLicense.ToUnsecuredString(), out var localLicense) ? localLicense : null);
+                return;
+            }
+
+            if (string.IsNullOrEmpty(config.Username) || config.Password == null)
+            {
+                HandleLicense(null);
+                return;
+            }
+
+            try
+            {
+                var (license, keys) = await PerformLogin(config);
+                HandleResponse(config, license, keys);
+            }
+            catch (Exception)
+            {
+                HandleLicense(null);
+            }
+        }
+
         public IObservableCache<AssemblyEncryptionInfo, string> AssemblyKeyByName => assemblyKeyByName;
 
         public License LoadLicense(string licenseText)

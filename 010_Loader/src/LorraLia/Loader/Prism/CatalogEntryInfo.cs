@@ -14,6 +14,14 @@ namespace LorraLia.Loader.Prism
         {
         }
 
+        private CatalogEntryInfo(CatalogEntryInfo original)
+        {
+            description = original.description;
+            uri = original.uri;
+            registrationUri = original.registrationUri;
+            profileUri = original.profileUri;
+        }
+
         private Type EqualityContract => typeof(CatalogEntryInfo);
 
         public string Description

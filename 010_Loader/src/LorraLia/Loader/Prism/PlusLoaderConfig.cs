@@ -21,6 +21,11 @@ public ModuleDescriptor DataSource
     get => dataSource;
     set => dataSource = value;
 }
+/// <summary>
+/// The hub that EyeHubService and EyeHubClient talk to; it starts as the first well-known hub,
+/// with no gRPC port until one is set.
+/// </summary>
+public HubConnectionInfo HubConnection { get; set; }
 private string username;
 public string Username
 {
@@ -79,5 +84,6 @@ public int Version
     {
         // Defaults to the first well-known hub; a loaded file can replace DataSource afterwards.
         DataSource = WellKnownHubs.First();
+        HubConnection = new HubConnectionInfo { Description = DataSource.Description, Uri = DataSource.Uri };
     }
 }

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using DynamicData;
+using LorraLia.Loader.Hub;
+using Unity;
 using LorraLia.Loader.Shared.Api;
 using LorraLia.Loader.Shared.Security;
 using LorraLia.Shared.Services;
@@ -30,6 +33,30 @@ namespace LorraLia.Loader.Security
         private readonly ISet<string> loadedModuleByAssemblyName;
         private readonly IDictionary<string, FileInfo> modulePathByAssemblyName;
         private readonly IDictionary<string, FileInfo> compressedModulePathByAssemblyName;
+
+        public LicensedModuleLoader(
+            IModuleCatalog moduleCatalog,
+            IAppModuleLoader appModuleLoader,
+            ICryptoProcessor cryptoProcessor,
+            ILicensingService licensingService,
+            [Dependency("UiScheduler")] System.Reactive.Concurrency.IScheduler uiScheduler)
+        {
+            this.moduleCatalog = moduleCatalog;
+            this.appModuleLoader = appModuleLoader;
+            this.cryptoProcessor = cryptoProcessor;
+            this.uiScheduler = uiScheduler;
+            loadedModuleByAssemblyName = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            modulePathByAssemblyName = LoadEncryptedModules();
+            compressedModulePathByAssemblyName = LoadEncryptedCompressedModules();
+
+            // Each module key that the licence brings loads its module once.
+            licensingService.AssemblyKeyByName
+                .Connect()
+                .WhereReasonsAre(ChangeReason.Add)
+                .Flatten()
+                .Subscribe(x => LoadModuleIfNeeded(x.Current))
+                .AddTo(Anchors);
+        }
         
         private static IDictionary<string, FileInfo> LoadEncryptedModules()
         {

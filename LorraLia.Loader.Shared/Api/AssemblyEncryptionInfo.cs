@@ -1,0 +1,9 @@
+// The loader's own shared contract (no file of the first commit holds it), written from its callers in 010.
+namespace LorraLia.Loader.Shared.Api;
+
+public sealed record AssemblyEncryptionInfo
+{
+    public string AssemblyName { get; set; }
+
+    public string EncryptionKey { get; set; }
+}

@@ -1,0 +1,11 @@
+// The loader's own shared contract (no file of the first commit holds it), written from its callers in 010.
+namespace LorraLia.Loader.Shared.Api;
+
+public sealed record CreateShareRequest
+{
+    public string Content { get; set; }
+
+    public string Username { get; set; }
+
+    public string ClientVersion { get; set; }
+}

@@ -1,0 +1,10 @@
+// The loader's own shared contract (no file of the first commit holds it), written from its callers in 010.
+namespace LorraLia.Loader.Shared.Security;
+
+/// <summary>
+/// Decrypts a licensed module with the key its licence carries.
+/// </summary>
+public interface ICryptoProcessor
+{
+    byte[] Decrypt(string key, byte[] data);
+}

@@ -1,0 +1,17 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): runs an action on each
+// item of a sequence.
+using System;
+using System.Collections.Generic;
+
+namespace PoeShared.Scaffolding;
+
+public static class EnumerableExtensions
+{
+    public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+    {
+        foreach (var item in items)
+        {
+            action(item);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): text dumps of objects
+// for log messages, and a deep copy through JSON.
+using System.Collections;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace PoeShared.Scaffolding;
+
+public static class ObjectExtensions
+{
+    public static string Dump<T>(this T value)
+    {
+        return value == null ? "null" : JsonConvert.SerializeObject(value, Formatting.None, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+    }
+
+    public static string DumpToTextRaw<T>(this T value)
+    {
+        return Dump(value);
+    }
+
+    public static string DumpToString(this IEnumerable values)
+    {
+        return values == null ? "null" : $"[{string.Join(", ", values.Cast<object>())}]";
+    }
+
+    public static T CloneJson<T>(this T value)
+    {
+        return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value));
+    }
+}
