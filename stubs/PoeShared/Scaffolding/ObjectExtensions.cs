@@ -23,6 +23,11 @@ public static class ObjectExtensions
         return values == null ? "null" : $"[{string.Join(", ", values.Cast<object>())}]";
     }
 
+    public static string DumpToTable(this IEnumerable values, string separator = "\n")
+    {
+        return values == null ? "null" : string.Join(separator, values.Cast<object>());
+    }
+
     public static T CloneJson<T>(this T value)
     {
         return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value));

@@ -28,4 +28,8 @@ public sealed class PlusLoaderModule : DisposableReactiveObject, IDynamicModule
         // more than once adds it only once.
         container.AddNewExtensionIfNotExists<LoaderContainerExtension>();
     }
+
+    public void OnInitialized(IContainerProvider containerProvider)
+    {
+    }
 }

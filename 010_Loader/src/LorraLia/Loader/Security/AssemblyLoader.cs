@@ -43,7 +43,7 @@ internal sealed class AssemblyLoader : DisposableReactiveObject, IAssemblyKeySto
     private readonly SourceCache<AssemblyEncryptionInfo, string> assemblyKeyByName;
 
     /// <summary>
-    /// Runs on the WPF dispatcher scheduler when none is given.
+    /// Runs on ReactiveUI's main-thread scheduler (the WPF dispatcher in the app) when none is given.
     /// </summary>
     public AssemblyLoader(
         IModuleCatalog moduleCatalog,
@@ -52,7 +52,7 @@ internal sealed class AssemblyLoader : DisposableReactiveObject, IAssemblyKeySto
         moduleCatalog,
         appModuleLoader, 
         plusDecryptionTool,
-        DispatcherScheduler.Instance)
+        ReactiveUI.RxApp.MainThreadScheduler)
     {
     }
     
@@ -79,10 +79,35 @@ internal sealed class AssemblyLoader : DisposableReactiveObject, IAssemblyKeySto
         // Keyed by AssemblyName, so adding a second entry with the same name replaces the first.
         // The cache is disposed with this object.
         assemblyKeyByName = new SourceCache<AssemblyEncryptionInfo, string>(x => x.AssemblyName)
-            .AddDisposableTo(disposables);
+            .AddTo(Anchors);
     }
 
     public IObservableCache<AssemblyEncryptionInfo, string> AssemblyKeyByName => assemblyKeyByName;
+
+    /// <summary>
+    /// Keeps the keys the licence brings and loads each module file found for them on disk, from
+    /// Modules or, failing that, from LazyModules.
+    /// </summary>
+    public void LoadAssemblyKeys(IDictionary<string, string> data)
+    {
+        foreach (var (assemblyName, key) in data)
+        {
+            assemblyKeyByName.AddOrUpdate(new AssemblyEncryptionInfo { AssemblyName = assemblyName, EncryptionKey = key });
+            if (HandleClientReadyToStart(assemblyName))
+            {
+                continue;
+            }
+
+            if (encryptedFileByFileName.TryGetValue(assemblyName, out var file))
+            {
+                LoadModuleFromFile(assemblyName, file);
+            }
+            else if (encryptedFilesByFileNameLazy.TryGetValue(assemblyName, out var lazyFile))
+            {
+                LoadModuleFromFileLazy(assemblyName, lazyFile);
+            }
+        }
+    }
 
     private static IDictionary<string, FileInfo> InitializeInitiallyAvailable()
     {

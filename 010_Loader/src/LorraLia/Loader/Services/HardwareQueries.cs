@@ -1,4 +1,6 @@
+using System;
 using System.Collections;
+using System.Runtime.Intrinsics.X86;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -12,6 +14,27 @@ internal sealed partial class HardwareQueries : DisposableReactiveObject
     private readonly byte[] primaryCode;
     private readonly byte[] secondaryCode;
     private readonly uint codeLength;
+
+    /// <summary>
+    /// Reads one CPUID leaf through the runtime's X86Base intrinsic. The machine-code stub that the
+    /// fields above were meant to hold is in no file, so they stay unset; without an x86 processor
+    /// this fails.
+    /// </summary>
+    private CpuRegisters InvokeCpuid(int function)
+    {
+        if (!X86Base.IsSupported)
+        {
+            throw new PlatformNotSupportedException("CPUID needs an x86 or x64 processor");
+        }
+
+        var (eax, ebx, ecx, edx) = X86Base.CpuId(function, 0);
+        var data = new byte[16];
+        BitConverter.TryWriteBytes(data.AsSpan(0, 4), eax);
+        BitConverter.TryWriteBytes(data.AsSpan(4, 4), ebx);
+        BitConverter.TryWriteBytes(data.AsSpan(8, 4), ecx);
+        BitConverter.TryWriteBytes(data.AsSpan(12, 4), edx);
+        return new CpuRegisters(data);
+    }
 
     ~HardwareQueries()
     {

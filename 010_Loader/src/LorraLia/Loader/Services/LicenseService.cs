@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
 using LorraLia.Loader.Security;
 using LorraLia.Loader.Shared.Api;
@@ -10,12 +11,14 @@ using PoeShared.Modularity;
 using PoeShared.Scaffolding;
 using ReactiveUI;
 using Standard.Licensing;
+using Standard.Licensing.Validation;
+using LorraLia.Loader.Shared.Scaffolding;
 
 namespace LorraLia.Loader.Services;
 
 internal sealed partial class LicenseService : DisposableReactiveObject, IHubCredentials, ILoaderApi
 {
-	private static readonly PoeShared.Logging.IFluentLog Log = TypeExtensions.PrepareLogger(typeof(LicenseService), (string?)null);
+	private static readonly PoeShared.Logging.IFluentLog Log = typeof(LicenseService).PrepareLogger();
 
 	private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(30);
 
@@ -31,10 +34,40 @@ internal sealed partial class LicenseService : DisposableReactiveObject, IHubCre
 
 	private License activeLicense;
 
+	public LicenseService(
+		IHubConnection hubConnection,
+		IAssemblyKeyStore assemblyKeyStore,
+		IConfigProvider<EyeSecurityConfig> configProvider,
+		IConfigProvider<LorraLia.Loader.Prism.PlusLoaderConfig> plusConfigProvider)
+	{
+		this.hubConnection = hubConnection;
+		this.assemblyKeyStore = assemblyKeyStore;
+		this.configProvider = configProvider;
+
+		// The licence holder's name wins; without a licence the signed-in name is shown.
+		usernameHelper = this.WhenAnyValue(x => x.ActiveLicense, x => x.Credentials, (license, user) => license?.Customer?.Name ?? user?.UserName)
+			.ToProperty(this, x => x.Username)
+			.AddTo(Anchors);
+
+		// Each change of credentials signs in again; a failed sign-in is retried after RetryDelay and
+		// leaves the licence as it was.
+		this.WhenAnyValue(x => x.Credentials)
+			.Select(x => Observable.FromAsync(() => LoginAsync(x)).RetryWithDelay(RetryDelay))
+			.Switch()
+			.Subscribe(x => ApplyLicense(x.Item1, x.Item2))
+			.AddTo(Anchors);
+
+		var config = plusConfigProvider.ActualConfig;
+		if (!string.IsNullOrEmpty(config.Username) && config.Password != null)
+		{
+			Credentials = new NetworkCredential(config.Username, config.Password.ToUnsecuredString());
+		}
+	}
+
 	public NetworkCredential Credentials
 	{
 		get => credentials;
-		private set => RaiseAndSetIfChanged(ref credentials, value);
+		set => RaiseAndSetIfChanged(ref credentials, value);
 	}
 
 	public License LoadLicense(string licenseKey)
@@ -134,6 +167,26 @@ internal sealed partial class LicenseService : DisposableReactiveObject, IHubCre
 		return ((features != null && features.Any()) ? from kvp in features
 			where !string.IsNullOrEmpty(kvp.Value) && !bool.TryParse(kvp.Value, out var _)
 			select kvp : null)?.ToDictionary((KeyValuePair<string, string> kvp) => kvp.Key, (KeyValuePair<string, string> kvp) => kvp.Value) ?? new Dictionary<string, string>();
+	}
+
+	/// <summary>
+	/// Checks expiry, licence holder and signature; a licence that fails any of them is refused
+	/// with FormatException.
+	/// </summary>
+	private static void ValidateLicense(string? username, License license, string publicKey)
+	{
+		var failures = license.Validate()
+			.ExpirationDate()
+			.And()
+			.LicenseUsername(license, username)
+			.And()
+			.Signature(publicKey)
+			.AssertValidLicense()
+			.ToArray();
+		if (failures.Any())
+		{
+			throw new FormatException($"License is not valid: {failures.DumpToTextRaw()}");
+		}
 	}
 
 	private static License LoadAndValidateLicense(string? username, string? licenseKey, string publicKey)

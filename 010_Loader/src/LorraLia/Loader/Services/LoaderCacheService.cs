@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using ReactiveUI;
 using LorraLia.Loader.Api;
 using LorraLia.Loader.Services;
 using LorraLia.Loader.Shared.Api;
@@ -16,8 +17,8 @@ namespace LorraLia.Loader.Services
     /// </summary>
     internal sealed class LoaderCacheService : DisposableReactiveObject, IHubConnection
     {
-        private static readonly IFluentLog Log;
-        private static readonly string LoaderVersion;
+        private static readonly IFluentLog Log = typeof(LoaderCacheService).PrepareLogger();
+        private static readonly string LoaderVersion = typeof(LoaderCacheService).Assembly.GetName().Version?.ToString() ?? string.Empty;
         private readonly IClock clock;
         private readonly LorraLia.Loader.Shared.Services.ILoaderConnection loaderConnection;
         private readonly ILicenseService licenseService;
@@ -26,7 +27,77 @@ namespace LorraLia.Loader.Services
         private readonly LorraLia.Loader.Shared.Api.MetadataKey metadataKey;
         private static readonly Binder<LoaderCacheService> Binder;
 
-        private readonly string hubAddress;
+        private string hubAddress;
+
+        public LoaderCacheService(
+            IClock clock,
+            LorraLia.Loader.Shared.Services.ILoaderConnection loaderConnection,
+            ILicenseService licenseService,
+            IIdentifiable identity)
+        {
+            this.clock = clock;
+            this.loaderConnection = loaderConnection;
+            this.licenseService = licenseService;
+            this.identity = identity;
+
+            loaderConnection.WhenAnyValue(x => x.Address)
+                .Subscribe(x => RaiseAndSetIfChanged(ref hubAddress, x, nameof(HubAddress)))
+                .AddTo(Anchors);
+            loaderConnection.WhenAnyValue(x => x.State)
+                .Subscribe(HandleConnectionState)
+                .AddTo(Anchors);
+        }
+
+        /// <summary>
+        /// Signs in to the licensing server; the licence it answers with is the one returned.
+        /// </summary>
+        public Task<Standard.Licensing.License> ActivateLicense(string username, string password)
+        {
+            var credentials = new LorraLia.Loader.Api.UserCredentials
+            {
+                Username = username,
+                Password = password,
+                HardwareId = identity.Id,
+                ClientVersion = LoaderVersion
+            };
+            return licenseService.RequestLicense(credentials);
+        }
+
+        /// <summary>
+        /// Connects without a user: any earlier session is dropped.
+        /// </summary>
+        public Task ConnectAsync()
+        {
+            return ClearSession();
+        }
+
+        /// <summary>
+        /// The module keys come with the profile of the signed-in user.
+        /// </summary>
+        public async Task<System.Collections.Generic.IDictionary<string, string>> GetAssemblyKeys()
+        {
+            var profile = await RequestProfile();
+            return new System.Collections.Generic.Dictionary<string, string>(profile.AssemblyKeyByName);
+        }
+
+        /// <summary>
+        /// No call of the licensing server in the files uploads a file, so this one is refused.
+        /// </summary>
+        public Task<ReportUploadResponse> GetAssemblyEncryptionInfo(System.IO.FileInfo file)
+        {
+            return Task.FromException<ReportUploadResponse>(new NotSupportedException($"The licensing server takes no file uploads, file: {file.FullName}"));
+        }
+
+        private void HandleConnectionState(ConnectionState state)
+        {
+            Log.Debug(() => $"Connection state: {connectionState} => {state}");
+            RaiseAndSetIfChanged(ref connectionState, state, nameof(ConnectionState));
+            if (state != ConnectionState.Disconnected)
+            {
+                RaiseAndSetIfChanged(ref lastConnectionTimestamp, clock.UtcNow, nameof(LastConnectionTimestamp));
+            }
+            RaiseAndSetIfChanged(ref timeElapsedSinceLastConnection, clock.UtcNow - lastConnectionTimestamp, nameof(TimeElapsedSinceLastConnection));
+        }
         public string HubAddress
         {
             get => hubAddress;

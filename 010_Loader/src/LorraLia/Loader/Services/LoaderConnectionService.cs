@@ -28,13 +28,12 @@ namespace LorraLia.Loader.Services;
 internal sealed partial class LoaderConnectionService : DisposableReactiveObject, ILicenseService, ILoaderConnection, ILoaderLicensing
 {
         private static readonly Binder<LoaderConnectionService> Binder;
-        private static readonly TimeSpan RetryPeriod;
-        private static readonly TimeSpan PingInterval;
-        private static readonly TimeSpan TokenRefreshTimeout;
+        private static readonly TimeSpan RetryPeriod = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan TokenRefreshTimeout = TimeSpan.FromSeconds(30);
         private readonly IScheduler scheduler;
         private readonly IClock clock;
         private readonly ILicenseSession session;
-        private readonly ScriptBlobLoader blobLoader;
         private readonly ObservableAsPropertyHelper<License> license;
         private readonly ILoggerFactory loggerFactory;
         private readonly IConfigProvider<PlusLoaderConfig> configProvider;
@@ -47,6 +46,92 @@ internal sealed partial class LoaderConnectionService : DisposableReactiveObject
         
         
         private IFluentLog Log => log;
+
+        public LoaderConnectionService(
+            IClock clock,
+            ILicenseSession session,
+            IConfigProvider<PlusLoaderConfig> configProvider,
+            [Unity.Dependency("BackgroundScheduler")] IScheduler scheduler)
+        {
+            this.clock = clock;
+            this.session = session;
+            this.configProvider = configProvider;
+            this.scheduler = scheduler;
+            log = typeof(LoaderConnectionService).PrepareLogger();
+            loggerFactory = Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance;
+
+            license = session.WhenAnyValue(x => x.License).ToProperty(this, x => x.License).AddTo(Anchors);
+            // Disconnected without a channel, Connected with one, Authorized once a token is held.
+            state = this.WhenAnyValue(x => x.ActiveChannel)
+                .CombineLatest(session.WhenAnyValue(x => x.Token), (channel, token) => channel == null ? ConnectionState.Disconnected : token == null ? ConnectionState.Connected : ConnectionState.Authorized)
+                .ToProperty(this, x => x.State)
+                .AddTo(Anchors);
+
+            this.WhenAnyValue(x => x.ActiveChannel)
+                .Select(x => x == null ? null : CreateClient(x))
+                .Subscribe(x => RaiseAndSetIfChanged(ref activeClient, x, nameof(ActiveClient)))
+                .AddTo(Anchors);
+            configProvider.ListenTo(x => x.Locale)
+                .Subscribe(x => locale = x)
+                .AddTo(Anchors);
+            configProvider.ListenTo(x => x.DataSource)
+                .Subscribe(SetupChannel)
+                .AddTo(Anchors);
+        }
+
+        /// <summary>
+        /// Signs in with the credentials; the session keeps them with the token and licence the
+        /// server answers with.
+        /// </summary>
+        public async Task<License> RequestLicense(UserCredentials credentials)
+        {
+            var reply = await ActivateLicense(new ActivationRequest { Credentials = credentials });
+            session.SetCredentials(credentials);
+            session.SetToken(reply.Token);
+            session.SetLicense(reply.License);
+            return session.License;
+        }
+
+        private Task ResetSessionAsync()
+        {
+            session.ResetToken();
+            session.ResetLicense();
+            session.ResetCredentials();
+            return Task.CompletedTask;
+        }
+
+        private async Task<T> ExecuteUnaryAsync<T>(string operationName, Func<LoaderGrpcContract.LoaderGrpcContractClient, AsyncUnaryCall<T>> func)
+        {
+            var client = ActiveClient ?? throw new InvalidOperationException($"Licensing client is not initialized yet, address: {Address}");
+            Log.WithSuffix(operationName).Debug(() => "Sending request");
+            return await func(client).ResponseAsync;
+        }
+
+        /// <summary>
+        /// When the server refuses the token, the stored credentials sign in once more (within
+        /// TokenRefreshTimeout) and the call is repeated once.
+        /// </summary>
+        private async Task<T> ExecuteWithTokenRefreshAsync<T>(string operationName, Func<LoaderGrpcContract.LoaderGrpcContractClient, AsyncUnaryCall<T>> func)
+        {
+            try
+            {
+                return await ExecuteUnaryAsync(operationName, func);
+            }
+            catch (RpcException e) when (e.StatusCode == StatusCode.Unauthenticated && session.Credentials != null)
+            {
+                Log.WithSuffix(operationName).Warn("Token was refused, signing in again", e);
+                session.ResetToken();
+                await RequestLicense(session.Credentials).WaitAsync(TokenRefreshTimeout);
+                return await ExecuteUnaryAsync(operationName, func);
+            }
+        }
+
+        private IObservable<T> ObserveStream<T>(string streamName, Func<LoaderGrpcContract.LoaderGrpcContractClient, AsyncServerStreamingCall<T>> func)
+        {
+            return Observable.Defer(() => ActiveClient == null ? Observable.Empty<T>() : func(ActiveClient).ResponseStream.AsObservable())
+                .Do(_ => { }, e => Log.WithSuffix(streamName).Warn("Stream failed", e))
+                .RetryWithDelay(RetryPeriod);
+        }
 
         
         public License License => license.Value;

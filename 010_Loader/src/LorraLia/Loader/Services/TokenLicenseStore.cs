@@ -1,4 +1,6 @@
+using System;
 using System.IdentityModel.Tokens.Jwt;
+using System.Threading;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -17,6 +19,7 @@ internal sealed partial class TokenLicenseStore : DisposableReactiveObject, ILic
 {
     private static readonly TimeSpan TokenRefreshThreshold = TimeSpan.FromSeconds(300);
     private static readonly TimeSpan AutoRefreshInterval = TimeSpan.FromSeconds(60);
+    private const string LogSuffix = "Session";
 
     /// <summary>
     /// Recursion is allowed so a holder of the lock can re-enter it through nested calls.
@@ -63,7 +66,11 @@ internal sealed partial class TokenLicenseStore : DisposableReactiveObject, ILic
         private set => RaiseAndSetIfChanged(ref license, value);
     }
 
-    public DateTime LastAutoRefreshTimestamp => lastAutoRefreshTimestamp;
+    public DateTime LastAutoRefreshTimestamp
+    {
+        get => lastAutoRefreshTimestamp;
+        set => lastAutoRefreshTimestamp = value;
+    }
 
     [PublicAPI]
     public void ResetToken()
@@ -123,6 +130,32 @@ internal sealed partial class TokenLicenseStore : DisposableReactiveObject, ILic
         // The result is negative once the token has expired. ValidTo is in UTC, so now should be
         // UTC too.
         return Token == null ? TimeSpan.Zero : Token.ValidTo - now;
+    }
+
+    public void SetLicense(string licenseText)
+    {
+        License = ParseLicense(licenseText);
+    }
+
+    public void SetCredentials(UserCredentials credentials)
+    {
+        Credentials = credentials;
+    }
+
+    /// <summary>
+    /// A missing token must be fetched; a token is renewed once less than TokenRefreshThreshold of
+    /// it is left.
+    /// </summary>
+    private static bool CheckIfTokenShouldBeRefreshed(IFluentLog log, JwtSecurityToken? token, DateTime now)
+    {
+        if (token == null)
+        {
+            return true;
+        }
+
+        var timeLeft = token.ValidTo - now;
+        log.Debug(() => $"Token is valid until {token.ValidTo}, time left: {timeLeft}");
+        return timeLeft < TokenRefreshThreshold;
     }
 
     private static JwtSecurityToken? ParseJwt([NotNull] string jwt)

@@ -1,0 +1,12 @@
+// The loader's own shared contract (no file of the first commit holds it), written from its callers in 010.
+namespace LorraLia.Loader.Shared.Security;
+
+/// <summary>
+/// File extensions of the encrypted module files that the loader finds on disk.
+/// </summary>
+public static class RuntimeConstants
+{
+    public const string CompressedModuleExt = ".dll.enc";
+
+    public const string LazyModuleExt = ".lazy.enc";
+}

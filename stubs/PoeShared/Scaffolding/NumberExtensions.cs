@@ -1,0 +1,11 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): reads a range of bits
+// of a number.
+namespace PoeShared.Scaffolding;
+
+public static class NumberExtensions
+{
+    public static int GetBits(this int value, int offset, int count)
+    {
+        return (value >> offset) & ((1 << count) - 1);
+    }
+}
