@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Linq;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -67,6 +68,10 @@ public class SocialTests
     private sealed class FakeConfig : IConfigProvider<SocialDiscordConfig>
     {
         public SocialDiscordConfig ActualConfig { get; } = new();
+
+        public IObservable<T> ListenTo<T>(System.Linq.Expressions.Expression<Func<SocialDiscordConfig, T>> fieldToMonitor) => Observable.Return(fieldToMonitor.Compile()(ActualConfig));
+
+        public void Save(SocialDiscordConfig config) => throw new NotSupportedException();
     }
 
     private sealed class FakeRegistrator : IMainWindowBlocksRegistrator
