@@ -1,5 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): text dumps of objects
 // for log messages, and a deep copy through JSON.
+using System;
 using System.Collections;
 using System.Linq;
 using Newtonsoft.Json;
@@ -10,7 +11,14 @@ public static class ObjectExtensions
 {
     public static string Dump<T>(this T value)
     {
-        return value == null ? "null" : JsonConvert.SerializeObject(value, Formatting.None, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+        try
+        {
+            return value == null ? "null" : JsonConvert.SerializeObject(value, Formatting.None, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+        }
+        catch (Exception)
+        {
+            return value.ToString();
+        }
     }
 
     public static string DumpToTextRaw<T>(this T value)

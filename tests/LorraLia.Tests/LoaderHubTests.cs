@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq.Expressions;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Threading.Tasks;
+using EyeHub;
+using LorraLia.Loader.Hub;
+using LorraLia.Loader.Prism;
+using LorraLia.Loader.Shared.Api;
+using LorraLia.Loader.Shared.Prism;
+using LorraLia.Loader.Shared.Security;
+using LorraLia.Loader.Sharing.Services;
+using LorraLia.Shared;
+using Newtonsoft.Json;
+using PoeShared.Modularity;
+using PoeShared.Scaffolding;
+using Xunit;
+
+namespace LorraLia.Tests;
+
+public sealed class LoaderHubTests : IDisposable
+{
+    private readonly HubStandIn hub = new();
+    private readonly EyeHubClient client;
+    private readonly EyeHubService hubService;
+    private readonly LicensingService licensing;
+
+    public LoaderHubTests()
+    {
+        hub.Start();
+        var config = new TestConfigProvider<PlusLoaderConfig>(new PlusLoaderConfig
+        {
+            Username = "user",
+            Password = "secret".ToSecuredString(),
+            HubConnection = new HubConnectionInfo { Uri = hub.Uri, GrpcPort = hub.GrpcPort }
+        });
+        client = new EyeHubClient(config);
+        hubService = new EyeHubService(client, config, new TestSerializer(), new CryptoTransformProcessor());
+        licensing = new LicensingService(hubService, new TestConfigProvider<EyeSecurityConfig>(new EyeSecurityConfig()), config);
+    }
+
+    [Fact]
+    public async Task SignInIsRefusedAndTheLoaderStaysUnlicensed()
+    {
+        await WaitUntil(() => hub.RefusedSignIns > 0);
+
+        Assert.Null(licensing.ActiveLicense);
+        Assert.Equal(0, licensing.AssemblyKeyByName.Count);
+        Assert.Equal("user", licensing.Username);
+        Assert.Throws<FormatException>(() => licensing.LoadLicense("<License><Customer><Name>user</Name></Customer><Signature>x</Signature></License>"));
+    }
+
+    [Fact]
+    public async Task ShareProviderUploadsAndDownloadsAnAuraThroughTheHub()
+    {
+        var provider = new NativeShareProvider(hubService, licensing);
+
+        var uri = await provider.UploadProperties(new IAuraProperties[] { new TestAura { Id = "aura-1", Version = 3 } });
+        var auras = await provider.DownloadProperties(uri);
+
+        var aura = Assert.Single(auras);
+        Assert.Equal("aura-1", aura.Id);
+        Assert.Equal(3, aura.Version);
+    }
+
+    [Fact]
+    public async Task ChannelMessagesAreRelayedToSubscribers()
+    {
+        var received = new ConcurrentQueue<string>();
+        using var subscription = client.SubscribeToChannel(new ChannelSubscriptionRequest { ChannelId = "raid" }).Subscribe(x => received.Enqueue(x.Content));
+
+        // Sent again until the subscription has reached the hub.
+        await WaitUntil(() => client.SendMessageToChannel(new ChannelMessage { ChannelId = "raid", Username = "user", Content = "go" }).Wait(1000) && !received.IsEmpty);
+
+        Assert.All(received, x => Assert.Equal("go", x));
+    }
+
+    public void Dispose()
+    {
+        licensing.Dispose();
+        hubService.Dispose();
+        client.Dispose();
+        hub.Dispose();
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.True(condition());
+    }
+
+    private sealed class TestAura : IAuraProperties
+    {
+        public string Id { get; set; }
+
+        public int Version { get; set; }
+    }
+
+    private sealed class TestSerializer : IConfigSerializer
+    {
+        private static readonly JsonSerializerSettings Settings = new() { TypeNameHandling = TypeNameHandling.Auto };
+
+        public string Serialize(object data) => JsonConvert.SerializeObject(data, Settings);
+
+        public T Deserialize<T>(string serializedData) => JsonConvert.DeserializeObject<T>(serializedData, Settings);
+    }
+
+    private sealed class TestConfigProvider<T> : IConfigProvider<T> where T : IPoeEyeConfig
+    {
+        private readonly BehaviorSubject<T> config;
+
+        public TestConfigProvider(T config) => this.config = new BehaviorSubject<T>(config);
+
+        public T ActualConfig => config.Value;
+
+        public IObservable<TValue> ListenTo<TValue>(Expression<Func<T, TValue>> fieldToMonitor) => config.Select(fieldToMonitor.Compile()).DistinctUntilChanged();
+
+        public void Save(T newConfig) => config.OnNext(newConfig);
+    }
+}
