@@ -1,7 +1,8 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): runs an action on each
-// item of a sequence.
+// item of a sequence; reads a null sequence as an empty one.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace PoeShared.Scaffolding;
 
@@ -13,5 +14,10 @@ public static class EnumerableExtensions
         {
             action(item);
         }
+    }
+
+    public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items)
+    {
+        return items ?? Enumerable.Empty<T>();
     }
 }
