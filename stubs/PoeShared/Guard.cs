@@ -5,9 +5,9 @@ namespace PoeShared;
 
 public static class Guard
 {
-    public static void ArgumentNotNull(object value, string argumentName)
+    public static void ArgumentNotNull(object argument, string argumentName)
     {
-        if (value == null)
+        if (argument == null)
         {
             throw new ArgumentNullException(argumentName);
         }
