@@ -16,6 +16,12 @@ namespace LorraLia.OpenCVAuras.Native
         /// </summary>
         private readonly ConcurrentDictionary<CaptureKey, (CaptureInfo Info, DateTime CapturedAt)> captureCache = new();
 
+        /// <summary>Frames taken within one refresh of a 60 Hz screen are shared.</summary>
+        public CachingWindowCaptureSource()
+        {
+            ImageTimeToLive = TimeSpan.FromSeconds(1 / 60d);
+        }
+
         public TimeSpan ImageTimeToLive { get; }
 
         /// <summary>

@@ -4,7 +4,6 @@ using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 using JetBrains.Annotations;
 using PoeShared.Scaffolding;
-using PoeShared.UI;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using Emgu.CV.Util;
@@ -26,7 +25,7 @@ namespace LorraLia.OpenCVAuras.Native
             RefCount = 1;
         }
 
-        public Image<TColor, TDepth> Image { get; }
+        public Image<TColor, TDepth> Image { get; private set; }
 
         public int RefCount { get; private set; }
 
@@ -52,6 +51,24 @@ namespace LorraLia.OpenCVAuras.Native
             }
 
             return this;
+        }
+
+        /// <summary>
+        /// The previous image is disposed; a reader that took Image before the call keeps a
+        /// disposed image.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public void SetNewImage(Mat image)
+        {
+            var previous = Image;
+            Image = image.ToImage<TColor, TDepth>();
+            previous?.Dispose();
+        }
+
+        public void SetNewImage(Image<TColor, TDepth> image)
+        {
+            using var copy = image.Mat;
+            SetNewImage(copy);
         }
 
         /// <summary>

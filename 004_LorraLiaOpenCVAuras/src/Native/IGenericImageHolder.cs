@@ -3,7 +3,6 @@ using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 using JetBrains.Annotations;
 using PoeShared.Scaffolding;
-using PoeShared.UI;
 using System.Drawing;
 using Emgu.CV.Util;
 using PoeShared.Native;

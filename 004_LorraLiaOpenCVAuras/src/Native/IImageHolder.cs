@@ -3,7 +3,6 @@ using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 using JetBrains.Annotations;
 using PoeShared.Scaffolding;
-using PoeShared.UI;
 using System.Drawing;
 using Emgu.CV.Util;
 using PoeShared.Native;
@@ -19,5 +18,10 @@ namespace LorraLia.OpenCVAuras.Native
         bool TryRent();
 
         IImageHolder RentOrThrow();
+
+        /// <summary>Replaces the image with a copy of the given one.</summary>
+        void SetNewImage(Mat image);
+
+        void SetNewImage(Image<Bgr, byte> image);
     }
 }

@@ -7,9 +7,7 @@ using WindowsClipboard = System.Windows.Clipboard;
 using LorraLia.OpenCVAuras.Native;
 using LorraLia.OpenCVAuras.Scaffolding;
 using LorraLia.OpenCVAuras.ViewModeles;
-using LorraLia.Shared.Prism;
 using PoeShared.Modularity;
-using PoeShared.Prism;
 using PoeShared.Scaffolding;
 using Prism.Ioc;
 using Unity;
@@ -26,6 +24,10 @@ namespace LorraLia.OpenCVAuras.Prism
             // sources and one capture cache.
             containerRegistry.RegisterSingleton<ICaptureController, CaptureController>();
             containerRegistry.RegisterSingleton<ICachingWindowCaptureSource, CachingWindowCaptureSource>();
+
+            containerRegistry.RegisterAura<ColorSearchTrigger, ColorSearchTriggerEditor>();
+            containerRegistry.RegisterAura<ImageSearchTrigger, ImageSearchTriggerEditor>();
+            containerRegistry.RegisterAura<TextSearchTrigger, TextSearchTriggerEditor>();
         }
 
         public void OnInitialized(IContainerProvider containerProvider)

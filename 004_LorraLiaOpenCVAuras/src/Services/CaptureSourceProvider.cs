@@ -1,15 +1,10 @@
 using System.Linq;
 using LorraLia.OpenCVAuras.Native;
-using LorraLia.Shared.Hotkeys;
-using LorraLia.Shared.Scaffolding;
-using PoeShared.Prism;
 using PoeShared.Scaffolding;
-using PoeShared.UI;
 using PoeShared.UI.Hotkeys;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using DynamicData.Binding;
-using LorraLia.OnTopReplica;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
 using JetBrains.Annotations;

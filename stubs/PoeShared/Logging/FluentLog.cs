@@ -23,6 +23,15 @@ internal sealed class FluentLog : IFluentLog
 
     public bool IsErrorEnabled => sink.IsErrorEnabled;
 
+    /// <summary>Trace entries go out when debug is enabled: the sink has no trace switch of its own.</summary>
+    public void Trace(string message)
+    {
+        if (sink.IsDebugEnabled)
+        {
+            Emit(FluentLogLevel.Trace, message, null);
+        }
+    }
+
     public void Debug(string message)
     {
         if (sink.IsDebugEnabled)

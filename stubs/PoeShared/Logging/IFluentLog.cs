@@ -14,6 +14,8 @@ public interface IFluentLog
 
     bool IsErrorEnabled { get; }
 
+    void Trace(string message);
+
     void Debug(string message);
 
     void Debug(Func<string> messageSupplier);

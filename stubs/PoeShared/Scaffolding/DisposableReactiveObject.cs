@@ -7,11 +7,11 @@ using ReactiveUI;
 
 namespace PoeShared.Scaffolding;
 
-public abstract class DisposableReactiveObject : ReactiveObject, IDisposable
+public abstract class DisposableReactiveObject : ReactiveObject, IDisposableReactiveObject
 {
     public CompositeDisposable Anchors { get; } = new CompositeDisposable();
 
-    protected void RaisePropertyChanged(string propertyName)
+    public void RaisePropertyChanged(string propertyName)
     {
         IReactiveObjectExtensions.RaisePropertyChanged(this, propertyName);
     }

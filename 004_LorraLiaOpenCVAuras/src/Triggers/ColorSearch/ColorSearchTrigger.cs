@@ -13,13 +13,27 @@ using LorraLia.OpenCVAuras.Scaffolding;
 using JetBrains.Annotations;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
-using PoeShared.UI;
+using LorraLia.OpenCVAuras.Services;
+using LorraLia.Shared.Services;
+using ReactiveUI;
 
 namespace LorraLia.OpenCVAuras.Triggers.ColorSearch
 {
     [UsedImplicitly]
     internal sealed class ColorSearchTrigger : WindowCaptureTriggerBase<ColorSearchTriggerProperties>
     {
+        public ColorSearchTrigger(
+            IWindowSelectorService windowSelector,
+            ICaptureSourceProvider captureSourceProvider,
+            ICachingWindowCaptureSource windowCapture)
+            : base(windowSelector, captureSourceProvider, windowCapture)
+        {
+            // The trigger is on while the region's colour is at least as similar as the threshold.
+            this.WhenAnyValue(x => x.ColorSimilarity, x => x.ColorSimilarityThreshold)
+                .Subscribe(x => TriggerValue = x.Item1 >= x.Item2)
+                .AddTo(Anchors);
+        }
+
         public override string TriggerName { get; } = "Image Color";
 
         public override string TriggerDescription { get; } =

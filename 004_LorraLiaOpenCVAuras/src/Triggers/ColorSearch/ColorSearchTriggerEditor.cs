@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using LorraLia.OpenCVAuras.Native;
 using LorraLia.OpenCVAuras.Scaffolding;
-using LorraLia.OpenCVAuras.Triggers.ColorSearch.Views;
 using LorraLia.OpenCVAuras.Triggers.WindowCapture;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
@@ -17,11 +16,10 @@ using MediaColor = System.Windows.Media.Color;
 using Point = System.Drawing.Point;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
-using PoeShared.UI;
 
 namespace LorraLia.OpenCVAuras.Triggers.ColorSearch
 {
-    internal sealed class ColorSearchTriggerEditor : WindowCaptureTriggerEditor<ColorSearchTrigger, ColorSearchTriggerProperties>
+    internal sealed class ColorSearchTriggerEditor : WindowCaptureTriggerEditorBase<ColorSearchTrigger, ColorSearchTriggerProperties>
     {
         public CommandWrapper CopySourceToTargetCommand { get; }
     }

@@ -1,12 +1,23 @@
 using LorraLia.Shared;
 using LorraLia.OpenCVAuras.Triggers.WindowCapture;
 using JetBrains.Annotations;
+using LorraLia.OpenCVAuras.Native;
+using LorraLia.OpenCVAuras.Services;
+using LorraLia.Shared.Services;
 
 namespace LorraLia.OpenCVAuras.Triggers.ImageSearch
 {
     [UsedImplicitly]
     internal class ImageSearchTrigger : ImageSearchTriggerBase<ImageSearchTriggerProperties>
     {
+        public ImageSearchTrigger(
+            IWindowSelectorService windowSelector,
+            ICaptureSourceProvider captureSourceProvider,
+            ICachingWindowCaptureSource windowCapture)
+            : base(windowSelector, captureSourceProvider, windowCapture)
+        {
+        }
+
         protected override void VisitLoad(ImageSearchTriggerProperties source)
         {
             // Base loading runs first; the threshold is set afterwards from the same source.

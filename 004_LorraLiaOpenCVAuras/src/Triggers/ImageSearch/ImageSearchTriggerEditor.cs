@@ -10,8 +10,6 @@ using LorraLia.OpenCVAuras.Services;
 using LorraLia.OpenCVAuras.Native;
 using Microsoft.Win32;
 using PoeShared.Native;
-using PoeShared.Prism;
-using PoeShared.UI;
 using LorraLia.OpenCVAuras.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.UI.Hotkeys;

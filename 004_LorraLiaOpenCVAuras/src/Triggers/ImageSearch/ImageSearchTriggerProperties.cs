@@ -3,8 +3,6 @@ using LorraLia.OpenCVAuras.Triggers.WindowCapture;
 using LorraLia.Shared;
 using Newtonsoft.Json;
 using PoeShared.Modularity;
-using PoeShared.Services;
-using PoeShared.UI;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Drawing.Size;
 using PoeShared.Logging;

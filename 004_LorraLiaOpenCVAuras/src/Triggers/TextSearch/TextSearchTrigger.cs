@@ -7,20 +7,57 @@ using LorraLia.Shared;
 using JetBrains.Annotations;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
-using PoeShared.UI;
+using LorraLia.OpenCVAuras.Native;
+using LorraLia.Shared.Services;
+using ReactiveUI;
 using System;
 using System.Drawing;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Text.RegularExpressions;
 using DynamicData.Kernel;
-using PoeShared.Services;
 
 namespace LorraLia.OpenCVAuras.Triggers.TextSearch
 {
     [UsedImplicitly]
     internal sealed class TextSearchTrigger : WindowCaptureTriggerBase<TextSearchTriggerProperties>
     {
+        public TextSearchTrigger(
+            IWindowSelectorService windowSelector,
+            ICaptureSourceProvider captureSourceProvider,
+            ICachingWindowCaptureSource windowCapture,
+            IRecognitionEngineProvider recognitionEngineProvider)
+            : base(windowSelector, captureSourceProvider, windowCapture)
+        {
+            KnownLanguages = recognitionEngineProvider.KnownEngines.Select(x => x.Language).ToArray();
+            this.WhenAnyValue(x => x.Language)
+                .Subscribe(x => RecognitionEngine = recognitionEngineProvider.TryResolveByLanguage(x, out var engine) ? engine : null)
+                .AddTo(Anchors);
+
+            // A pattern that is not a valid expression leaves no regex and is reported in
+            // RecognitionError.
+            this.WhenAnyValue(x => x.TargetText, x => x.IgnoreCase)
+                .Subscribe(x =>
+                {
+                    try
+                    {
+                        TargetTextRegex = new Regex(x.Item1 ?? string.Empty, x.Item2 ? RegexOptions.IgnoreCase : RegexOptions.None);
+                        RecognitionError = null;
+                    }
+                    catch (ArgumentException e)
+                    {
+                        TargetTextRegex = null;
+                        RecognitionError = e;
+                    }
+                })
+                .AddTo(Anchors);
+
+            // The trigger is on while the recognized text matches the pattern.
+            this.WhenAnyValue(x => x.SourceText, x => x.TargetTextRegex)
+                .Subscribe(x => TriggerValue = x.Item1 != null && x.Item2 != null && x.Item2.IsMatch(x.Item1))
+                .AddTo(Anchors);
+        }
+
         public override string TriggerName { get; } = "Screen Text";
 
         public override string TriggerDescription { get; } = "Watches for a text pattern inside the specified region";
@@ -40,7 +77,7 @@ namespace LorraLia.OpenCVAuras.Triggers.TextSearch
         [AuraProperty]
         public string? TargetText { get; set; }
 
-        public Regex? TargetTextRegex { get; }
+        public Regex? TargetTextRegex { get; private set; }
 
         [AuraProperty]
         public bool IgnoreCase { get; set; }

@@ -1,13 +1,13 @@
 using System;
+using System.Diagnostics;
+using System.Drawing;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using DynamicData.Kernel;
-using LorraLia.OnTopReplica;
 using LorraLia.Shared;
-using LorraLia.Shared.Hotkeys;
 using LorraLia.Shared.Services;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
@@ -16,11 +16,10 @@ using LorraLia.OpenCVAuras.Services;
 using PoeShared.Modularity;
 using PoeShared.Native;
 using PoeShared.Scaffolding;
-using PoeShared.Services;
-using PoeShared.UI;
 using LorraLia.OpenCVAuras.Native;
 using LorraLia.OpenCVAuras.Scaffolding;
 using PoeShared.UI.Hotkeys;
+using ReactiveUI;
 
 namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
 {
@@ -33,6 +32,38 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
         protected static readonly Bgr TentativeColor = new(31, 255, 155);
         protected static readonly Bgr TextColor = new(33, 33, 33);
         protected static readonly int LineThickness = 1;
+
+        private readonly Stopwatch frameTimer = Stopwatch.StartNew();
+
+        protected WindowCaptureTriggerBase(
+            IWindowSelectorService windowSelector,
+            ICaptureSourceProvider captureSourceProvider,
+            ICachingWindowCaptureSource windowCapture)
+        {
+            WindowSelector = windowSelector;
+            WindowRegion = new ThumbnailRegion();
+            KnownCaptureSource = captureSourceProvider.SourceName;
+            WindowImage = new ImageHolder(null).AddTo(Anchors);
+            TechnicalImage = new ImageHolder(null).AddTo(Anchors);
+
+            this.WhenAnyValue(x => x.TargetWindow)
+                .Subscribe(x => windowSelector.TargetWindow = x)
+                .AddTo(Anchors);
+            windowSelector.WhenAnyValue(x => x.ActiveWindow)
+                .Subscribe(x => AttachedWindow = x)
+                .AddTo(Anchors);
+
+            // While a window is attached, a frame is taken every 1/TargetFramesPerSecond seconds
+            // (back to back when no rate is set); a frame waits for the one before to finish.
+            this.WhenAnyValue(x => x.AttachedWindow, x => x.SelectedCaptureSource, x => x.TargetFramesPerSecond)
+                .Select(x => x.Item1 == null
+                    ? Observable.Empty<long>()
+                    : Observable.Interval(x.Item3 > 0 ? TimeSpan.FromSeconds(1 / x.Item3) : TimeSpan.Zero, TaskPoolScheduler.Default)
+                        .Do(_ => CaptureFrame(x.Item1, captureSourceProvider.ResolveByName(x.Item2), windowCapture)))
+                .Switch()
+                .Subscribe()
+                .AddTo(Anchors);
+        }
 
         public IWindowSelectorService WindowSelector { get; }
 
@@ -54,7 +85,7 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
             Title = new StringMatch()
         };
 
-        public IWindowHandle AttachedWindow { get; }
+        public IWindowHandle AttachedWindow { get; private set; }
 
         public bool AllowWindowSelection { get; set; }
 
@@ -80,6 +111,45 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
         public TimeSpan FrameTime { get; private set; }
 
         protected virtual Image<Bgr, byte>? ProcessWindowImage(Image<Bgr, byte> source) => source;
+
+        /// <summary>
+        /// Captures the region (the whole client area when none is set) through the shared frame
+        /// cache and processes it; a failure is kept in Error and the next frame tries again.
+        /// </summary>
+        private void CaptureFrame(IWindowHandle window, IWindowCaptureSource captureSource, ICachingWindowCaptureSource windowCapture)
+        {
+            try
+            {
+                var region = WindowRegion.GetScaledDownRegion();
+                if (region.IsEmpty)
+                {
+                    region = new Rectangle(Point.Empty, NativeMethods.GetClientRect(window.Handle).Size);
+                }
+
+                var sw = Stopwatch.StartNew();
+                using var frame = windowCapture.Capture(captureSource, window.Handle, region);
+                var captureTime = sw.Elapsed;
+                ProcessWindowImage(frame.Image);
+                AverageCaptureTime = Average(AverageCaptureTime, captureTime);
+                AverageProcessingTime = Average(AverageProcessingTime, sw.Elapsed - captureTime);
+                Error = null;
+            }
+            catch (Exception e)
+            {
+                Log.Warn($"Failed to capture window {window.Handle}", e);
+                Error = e;
+            }
+
+            FrameTime = frameTimer.Elapsed;
+            frameTimer.Restart();
+            FramesPerSecond = 1 / FrameTime.TotalSeconds;
+        }
+
+        /// <summary>A moving average in which each new value weighs a tenth.</summary>
+        private static TimeSpan Average(TimeSpan average, TimeSpan value)
+        {
+            return average == TimeSpan.Zero ? value : TimeSpan.FromTicks((average.Ticks * 9 + value.Ticks) / 10);
+        }
 
         protected override void VisitLoad(TAuraProperties source)
         {

@@ -1,0 +1,8 @@
+using LorraLia.OpenCVAuras.Triggers.WindowCapture;
+
+namespace LorraLia.OpenCVAuras.Triggers.TextSearch
+{
+    internal sealed class TextSearchTriggerEditor : WindowCaptureTriggerEditorBase<TextSearchTrigger, TextSearchTriggerProperties>
+    {
+    }
+}

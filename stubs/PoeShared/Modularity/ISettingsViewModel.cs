@@ -1,0 +1,14 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): a page of the settings
+// window that loads and saves one config record.
+using System.Threading.Tasks;
+
+namespace PoeShared.Modularity;
+
+public interface ISettingsViewModel<TConfig>
+{
+    string ModuleName { get; }
+
+    Task Load(TConfig config);
+
+    TConfig Save();
+}

@@ -1,0 +1,10 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): a window of the
+// desktop, as the window list gives it.
+using System;
+
+namespace PoeShared.Native;
+
+public interface IWindowHandle
+{
+    IntPtr Handle { get; }
+}
