@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using LorraLia.OpenCVAuras.Native;
 using LorraLia.OpenCVAuras.Scaffolding;
+using LorraLia.OpenCVAuras.Services;
 using LorraLia.OpenCVAuras.Triggers.WindowCapture;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
@@ -21,6 +22,11 @@ namespace LorraLia.OpenCVAuras.Triggers.ColorSearch
 {
     internal sealed class ColorSearchTriggerEditor : WindowCaptureTriggerEditorBase<ColorSearchTrigger, ColorSearchTriggerProperties>
     {
+        public ColorSearchTriggerEditor(ICaptureController captureController) : base(captureController)
+        {
+            CopySourceToTargetCommand = CommandWrapper.Create(() => Source.TargetColor = Source.SourceColor ?? Source.TargetColor);
+        }
+
         public CommandWrapper CopySourceToTargetCommand { get; }
     }
 }

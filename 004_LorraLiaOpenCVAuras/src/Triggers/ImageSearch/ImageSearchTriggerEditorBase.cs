@@ -1,4 +1,9 @@
+using System;
 using System.Windows;
+using Emgu.CV;
+using LorraLia.OpenCVAuras.Services;
+using PoeShared.Scaffolding;
+using ReactiveUI;
 using System.Windows.Media.Imaging;
 using Emgu.CV.Structure;
 using LorraLia.OpenCVAuras.Triggers.WindowCapture;
@@ -12,8 +17,28 @@ namespace LorraLia.OpenCVAuras.Triggers.ImageSearch
         : WindowCaptureTriggerEditorBase<ImageSearchTriggerBase<TAuraProperties>, TAuraProperties>
         where TAuraProperties : ImageSearchTriggerProperties, new()
     {
-        public BitmapSource ImageFilePreview { get; }
+        protected ImageSearchTriggerEditorBase(ICaptureController captureController) : base(captureController)
+        {
+            this.WhenAnyValue(x => x.Source.ImageFile)
+                .Subscribe(x =>
+                {
+                    ImageFilePreview = ToPreview(x?.Image);
+                    ImageFileMaskPreview = ToPreview(x?.Mask);
+                })
+                .AddTo(Anchors);
+        }
+
+        public BitmapSource ImageFilePreview { get; private set; }
         
-        public BitmapSource ImageFileMaskPreview { get; }
+        public BitmapSource ImageFileMaskPreview { get; private set; }
+
+        private BitmapSource ToPreview(Image<Bgr, byte> image)
+        {
+            using (image)
+            {
+                using var bitmap = image?.ToBitmap();
+                return ToBitmapSourceSafe(bitmap);
+            }
+        }
     }
 }

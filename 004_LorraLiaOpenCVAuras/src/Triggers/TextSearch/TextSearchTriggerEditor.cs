@@ -1,8 +1,12 @@
+using LorraLia.OpenCVAuras.Services;
 using LorraLia.OpenCVAuras.Triggers.WindowCapture;
 
 namespace LorraLia.OpenCVAuras.Triggers.TextSearch
 {
     internal sealed class TextSearchTriggerEditor : WindowCaptureTriggerEditorBase<TextSearchTrigger, TextSearchTriggerProperties>
     {
+        public TextSearchTriggerEditor(ICaptureController captureController) : base(captureController)
+        {
+        }
     }
 }

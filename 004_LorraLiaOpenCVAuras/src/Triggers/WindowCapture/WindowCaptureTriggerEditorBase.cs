@@ -11,6 +11,8 @@ using LorraLia.OpenCVAuras.Services;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
 using PoeShared.Native;
+using PoeShared.Scaffolding;
+using ReactiveUI;
 using PoeShared.Scaffolding.WPF;
 using LorraLia.OpenCVAuras.Native;
 using LorraLia.OpenCVAuras.Scaffolding;
@@ -28,6 +30,29 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
         where TAuraModel : WindowCaptureTriggerBase<TAuraProperties>
         where TAuraProperties : WindowCaptureTriggerProperties, new()
     {
+        /// <summary>
+        /// The preview is refreshed TargetFramesPerSecond times a second while the editor is
+        /// visible and not paused; the freeze-preview request pauses or resumes it.
+        /// WindowRegionSelectionAdorner and ToggleRegionSelectionCommand stay unset: the selection
+        /// overlay is 001's, and no part of this build implements it.
+        /// </summary>
+        protected WindowCaptureTriggerEditorBase(ICaptureController captureController)
+        {
+            ResetRegionCommand = CommandWrapper.Create(() => Source.WindowRegion.Reset());
+            SavePreviewToFileCommand = CommandWrapper.Create(SavePreviewToFile);
+
+            captureController.FreezePreviewRequest
+                .Subscribe(_ => PausePreview = !PausePreview)
+                .AddTo(Anchors);
+            this.WhenAnyValue(x => x.IsEditorVisible, x => x.PausePreview, x => x.TargetFramesPerSecond)
+                .Select(x => x.Item1 && !x.Item2 && x.Item3 > 0
+                    ? Observable.Interval(TimeSpan.FromSeconds(1 / x.Item3))
+                    : Observable.Empty<long>())
+                .Switch()
+                .Subscribe(_ => RefreshPreview())
+                .AddTo(Anchors);
+        }
+
         public ISelectionAdornerViewModel WindowRegionSelectionAdorner { get; }
 
         public CommandWrapper ToggleRegionSelectionCommand { get; }
@@ -36,9 +61,9 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
 
         public CommandWrapper SavePreviewToFileCommand { get; }
 
-        public System.Windows.Media.Imaging.BitmapSource WindowImageSource { get; }
+        public System.Windows.Media.Imaging.BitmapSource WindowImageSource { get; private set; }
         
-        public System.Windows.Media.Imaging.BitmapSource TechnicalImageSource { get; }
+        public System.Windows.Media.Imaging.BitmapSource TechnicalImageSource { get; private set; }
 
         public double TargetFramesPerSecond { get; set; }
         
@@ -75,6 +100,26 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
             {
                 holder.Dispose();
             }
+        }
+
+        private void RefreshPreview()
+        {
+            using var windowImage = ToBitmapSafe(Source?.WindowImage as IGenericImageHolder<Emgu.CV.Structure.Bgr, byte>);
+            WindowImageSource = ToBitmapSourceSafe(windowImage);
+            using var technicalImage = HideTechnicalImage ? null : ToBitmapSafe(Source?.TechnicalImage as IGenericImageHolder<Emgu.CV.Structure.Bgr, byte>);
+            TechnicalImageSource = ToBitmapSourceSafe(technicalImage);
+        }
+
+        private void SavePreviewToFile()
+        {
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "PNG image|*.png", FileName = "preview.png" };
+            if (dialog.ShowDialog() != true)
+            {
+                return;
+            }
+
+            using var bitmap = ToBitmapSafe(Source.WindowImage as IGenericImageHolder<Emgu.CV.Structure.Bgr, byte>);
+            bitmap?.Save(dialog.FileName, System.Drawing.Imaging.ImageFormat.Png);
         }
 
         /// <summary>
