@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using LorraLia.OpenCVAuras.Native;
 using LorraLia.OpenCVAuras.Scaffolding;
-using LorraLia.OpenCVAuras.Triggers.ColorSearch.Views;
+using LorraLia.OpenCVAuras.Services;
 using LorraLia.OpenCVAuras.Triggers.WindowCapture;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
@@ -17,12 +17,16 @@ using MediaColor = System.Windows.Media.Color;
 using Point = System.Drawing.Point;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
-using PoeShared.UI;
 
 namespace LorraLia.OpenCVAuras.Triggers.ColorSearch
 {
-    internal sealed class ColorSearchTriggerEditor : WindowCaptureTriggerEditor<ColorSearchTrigger, ColorSearchTriggerProperties>
+    internal sealed class ColorSearchTriggerEditor : WindowCaptureTriggerEditorBase<ColorSearchTrigger, ColorSearchTriggerProperties>
     {
+        public ColorSearchTriggerEditor(ICaptureController captureController) : base(captureController)
+        {
+            CopySourceToTargetCommand = CommandWrapper.Create(() => Source.TargetColor = Source.SourceColor ?? Source.TargetColor);
+        }
+
         public CommandWrapper CopySourceToTargetCommand { get; }
     }
 }
