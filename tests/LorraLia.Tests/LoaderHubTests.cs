@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq.Expressions;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -11,6 +10,9 @@ using LorraLia.Loader.Shared.Api;
 using LorraLia.Loader.Shared.Prism;
 using LorraLia.Loader.Shared.Security;
 using LorraLia.Loader.Sharing.Services;
+using LorraLia.NetworkAuras.Actions.SendMessage;
+using LorraLia.NetworkAuras.Services;
+using LorraLia.NetworkAuras.Triggers.MessageReceived;
 using LorraLia.Shared;
 using Newtonsoft.Json;
 using PoeShared.Modularity;
@@ -65,15 +67,26 @@ public sealed class LoaderHubTests : IDisposable
     }
 
     [Fact]
-    public async Task ChannelMessagesAreRelayedToSubscribers()
+    public async Task ActionOfOneAuraTurnsTheMessageTriggerOfAnotherThroughTheRelay()
     {
-        var received = new ConcurrentQueue<string>();
-        using var subscription = client.SubscribeToChannel(new ChannelSubscriptionRequest { ChannelId = "raid" }).Subscribe(x => received.Enqueue(x.Content));
+        var service = new MessageService(client);
+        using var trigger = new MessageSubscriptionTrigger(service)
+        {
+            Properties = new MessageSubscriptionTriggerProperties { ChannelId = "raid", ActivationText = "go", DeactivationText = "stop" }
+        };
+        var aura = new ComplexAuraTrigger();
+        aura.Edit(x => x.Add(trigger));
+        void Send(string channelId, string text) => new SendMessageAction(service)
+        {
+            Properties = new SendMessageActionProperties { ChannelId = channelId, Text = text }
+        }.Execute();
 
         // Sent again until the subscription has reached the hub.
-        await WaitUntil(() => client.SendMessageToChannel(new ChannelMessage { ChannelId = "raid", Username = "user", Content = "go" }).Wait(1000) && !received.IsEmpty);
-
-        Assert.All(received, x => Assert.Equal("go", x));
+        await WaitUntil(() => { Send("raid", "go"); return aura.IsActive; });
+        Send("other", "stop");
+        await Task.Delay(500);
+        Assert.True(aura.IsActive);
+        await WaitUntil(() => { Send("raid", "stop"); return !aura.IsActive; });
     }
 
     public void Dispose()
