@@ -1,4 +1,7 @@
+using LorraLia.Shared.Services;
+using LorraLia.UI.Prism.Modularity;
 using PoeShared;
+using PoeShared.Services;
 using Prism.Ioc;
 using Prism.Modularity;
 using Unity;
@@ -20,6 +23,12 @@ internal sealed partial class MainModule : IModule
     }
 
     public void RegisterTypes(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.RegisterSingleton<ISevenZipWrapper, SevenZipWrapper>();
+        containerRegistry.RegisterSingleton<IAppModuleLoader, PrismModuleLoader>();
+    }
+
+    public void OnInitialized(IContainerProvider containerProvider)
     {
     }
 }

@@ -1,11 +1,15 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): builds log entries,
 // with the suffixes added by WithSuffix, and emits them to a sink when its level is enabled.
 using System;
+using App.Metrics;
 
 namespace PoeShared.Logging;
 
 internal sealed class FluentLog : IFluentLog
 {
+    // One in-memory metrics root for every logger; nothing reports it.
+    private static readonly Lazy<IMetricsRoot> MetricsRoot = new(() => new MetricsBuilder().Build());
+
     private readonly ILogSink sink;
     private readonly string suffix;
 
@@ -46,6 +50,16 @@ internal sealed class FluentLog : IFluentLog
             Emit(FluentLogLevel.Info, message, null);
         }
     }
+
+    public void Info(Func<string> messageSupplier)
+    {
+        if (sink.IsInfoEnabled)
+        {
+            Emit(FluentLogLevel.Info, messageSupplier(), null);
+        }
+    }
+
+    public IMetrics Metrics => MetricsRoot.Value;
 
     public void Warn(string message, Exception exception = null)
     {

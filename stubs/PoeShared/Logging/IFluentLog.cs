@@ -1,6 +1,7 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): the logger that
 // every part gets from PrepareLogger.
 using System;
+using App.Metrics;
 
 namespace PoeShared.Logging;
 
@@ -20,9 +21,14 @@ public interface IFluentLog
 
     void Info(string message);
 
+    void Info(Func<string> messageSupplier);
+
     void Warn(string message, Exception exception = null);
 
     void Error(string message, Exception exception = null);
 
     IFluentLog WithSuffix(object suffix);
+
+    /// <summary>The program's metrics (gauges of start-up times and the like).</summary>
+    IMetrics Metrics { get; }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): the program's start
 // arguments and folders.
+using System.Collections.Generic;
+
 namespace PoeShared.Modularity;
 
 public interface IAppArguments
@@ -7,4 +9,9 @@ public interface IAppArguments
     string AppDataDirectory { get; }
 
     bool IsDebugMode { get; }
+
+    /// <summary>When set, discovered plugin modules load only if PrismModules names them.</summary>
+    bool IsLazyMode { get; }
+
+    IReadOnlyList<string> PrismModules { get; }
 }

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using LorraLia.Shared.Controls;
 using log4net;
 using PoeShared.UI;
 

@@ -1,0 +1,22 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): the WPF application
+// base that App.xaml names. It creates the Unity container that the application registers into
+// and hands to its bootstrapper, and the application's logger.
+using System.Windows;
+using PoeShared.Logging;
+using PoeShared.Scaffolding;
+using Unity;
+
+namespace PoeShared.UI;
+
+public abstract class ApplicationBase : Application
+{
+    protected ApplicationBase()
+    {
+        Log = GetType().PrepareLogger();
+        Container = new UnityContainer();
+    }
+
+    public IUnityContainer Container { get; }
+
+    protected IFluentLog Log { get; }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): marks a settings
+// object that a config provider stores.
+namespace PoeShared.Modularity;
+
+public interface IPoeEyeConfig
+{
+}

@@ -1,0 +1,24 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): a JSON type binder
+// that reads a replaced type name as its replacement and any other name as usual.
+using System;
+using System.Collections.Concurrent;
+using Newtonsoft.Json.Serialization;
+
+namespace PoeShared.Modularity;
+
+public sealed class PoeConfigMetadataReplacementService : DefaultSerializationBinder, IPoeConfigMetadataReplacementService
+{
+    private readonly ConcurrentDictionary<string, Type> replacements = new();
+
+    public void AddMetadataReplacement(string sourceTypeName, Type targetType)
+    {
+        replacements[sourceTypeName] = targetType;
+    }
+
+    public override Type BindToType(string assemblyName, string typeName)
+    {
+        return replacements.TryGetValue($"{typeName}, {assemblyName}", out var targetType)
+            ? targetType
+            : base.BindToType(assemblyName, typeName);
+    }
+}
