@@ -7,6 +7,27 @@ namespace LorraLia.UI {
         /// </summary>
         private readonly System.Reactive.Disposables.CompositeDisposable anchors = new System.Reactive.Disposables.CompositeDisposable();
         private bool isInitialized;
+        /// <summary>
+        /// Fills the container with what the shell and the modules resolve, then runs the
+        /// bootstrapper, which shows the main window and initializes the modules.
+        /// </summary>
+        protected override void OnStartup(System.Windows.StartupEventArgs e) {
+            base.OnStartup(e);
+            PoeShared.Modularity.AppArguments appArguments = new PoeShared.Modularity.AppArguments("LorraLia", e.Args);
+            PoeShared.Modularity.SchedulerProvider schedulerProvider = new PoeShared.Modularity.SchedulerProvider();
+            Unity.UnityContainerExtensions.RegisterInstance<PoeShared.Modularity.IAppArguments>(base.Container, appArguments);
+            Unity.UnityContainerExtensions.RegisterInstance<PoeShared.Modularity.ISchedulerProvider>(base.Container, schedulerProvider);
+            Unity.UnityContainerExtensions.RegisterInstance<System.Reactive.Concurrency.IScheduler>(base.Container, "UiScheduler", new System.Reactive.Concurrency.DispatcherScheduler(base.Dispatcher));
+            Unity.UnityContainerExtensions.RegisterInstance<System.Reactive.Concurrency.IScheduler>(base.Container, "BackgroundScheduler", schedulerProvider.GetOrAdd("BackgroundScheduler"));
+            Unity.UnityContainerExtensions.RegisterSingleton<PoeShared.Services.IApplicationAccessor, PoeShared.Services.ApplicationAccessor>(base.Container);
+            Unity.UnityContainerExtensions.RegisterSingleton<PoeShared.Modularity.IPoeConfigMetadataReplacementService, PoeShared.Modularity.PoeConfigMetadataReplacementService>(base.Container);
+            Unity.ExtensionExtensions.AddNewExtension<LorraLia.UI.Prism.SchedulerProviderExtension>(base.Container);
+            InitializeUiConfigProvider(appArguments);
+            LorraLia.UI.Prism.AppBootstrapper bootstrapper = new LorraLia.UI.Prism.AppBootstrapper(base.Container);
+            anchors.Add(bootstrapper);
+            bootstrapper.Run();
+            isInitialized = true;
+        }
         protected override void OnExit(System.Windows.ExitEventArgs e) {
             base.Log.Info(() => "Performing LorraLia UI app shutdown...");
             anchors.Dispose();

@@ -6,12 +6,10 @@ using System.Reactive.Linq;
 using System.Runtime.Versioning;
 using System.Windows;
 using LorraLia.UI.MainWindow.Views;
-using LorraLia.UI.ProcessSelector.ViewModels;
 using LorraLia.UI.Prism.Modularity;
-using LorraLia.UI.Settings;
 using LorraLia.UI.SplashWindow.Services;
 using LorraLia.UI.SplashWindow.Views;
-using LorraLia.UI.Themes;
+using LorraLia.Shared.Services;
 using LorraLia.WinRT.Prism;
 using PoeShared;
 using PoeShared.Logging;
@@ -111,6 +109,71 @@ namespace LorraLia.UI.Prism
         }
 
         /// <summary>
+        /// Shows the main window; once it has rendered, closes the splash and detaches the
+        /// start-up handlers.
+        /// </summary>
+        protected override void InitializeShell()
+        {
+            var context = new ShellStartupContext
+            {
+                startupStopwatch = Stopwatch.StartNew(),
+                window = (Window)Shell,
+                subscriptions = new CompositeDisposable(),
+                splashPresenter = Container.Resolve<SplashWindowHost>()
+            };
+            context.subscriptions.AddTo(anchors);
+
+            RoutedEventHandler onLoaded = (_, _) => context.RecordReadyTime();
+            context.AddLoadedHandler(onLoaded);
+            Disposable.Create(() => context.RemoveLoadedHandler(onLoaded)).AddTo(context.subscriptions);
+            EventHandler onContentRendered = (_, _) =>
+            {
+                context.CloseSplashAndRecordTime();
+                context.RecordMetricsAndDispose();
+            };
+            context.AddContentRenderedHandler(onContentRendered);
+            Disposable.Create(() => context.RemoveContentRenderedHandler(onContentRendered)).AddTo(context.subscriptions);
+
+            // MainWindowViewModel is not in the build yet (no constructor; it needs most of 001):
+            // once it is, it becomes context.window.DataContext here.
+            Log.Info(@"Showing MainWindow");
+            Application.Current.MainWindow = context.window;
+            context.window.Show();
+        }
+
+        /// <summary>
+        /// Initializes the catalog's modules (updater and loader, then the main module), then starts
+        /// the loader that finds the plugin modules on disk, which depend on all of them.
+        /// </summary>
+        protected override void InitializeModules()
+        {
+            var subscription = new ModuleManagerSubscription { moduleManager = Container.Resolve<IModuleManager>() };
+            EventHandler<LoadModuleCompletedEventArgs> onLoadModuleCompleted = (_, args) =>
+            {
+                if (args.Error != null)
+                {
+                    Log.Warn($"Module {args.ModuleInfo.ModuleName} failed to initialize", args.Error);
+                }
+                else
+                {
+                    Log.Info($"Module {args.ModuleInfo.ModuleName} initialized");
+                }
+            };
+            subscription.AddLoadModuleCompletedHandler(onLoadModuleCompleted);
+            Disposable.Create(() => subscription.RemoveLoadModuleCompletedHandler(onLoadModuleCompleted)).AddTo(anchors);
+
+            base.InitializeModules();
+
+            subscription.moduleCatalog = (PrismModuleLoader)Container.Resolve<IAppModuleLoader>();
+            subscription.moduleCatalog.AddTo(anchors);
+        }
+
+        public void Dispose()
+        {
+            anchors.Dispose();
+        }
+
+        /// <summary>
         /// Carries the state shared by the splash and main-window startup handlers, so each handler
         /// can reach the same stopwatch, window and subscriptions.
         /// </summary>
@@ -138,7 +201,7 @@ namespace LorraLia.UI.Prism
                         {
                             {
                                 {
-                                    splash.amhxwxgjgo();
+                                    splash.Dispose();
                                 }
                             }
                         }
