@@ -1,5 +1,5 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): marks a settings
-// object that a config provider stores.
+// record that a config provider stores.
 namespace PoeShared.Modularity;
 
 public interface IPoeEyeConfig

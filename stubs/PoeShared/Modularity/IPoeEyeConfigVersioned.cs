@@ -1,5 +1,5 @@
-// Stand-in for the maker's PoeShared library (not served by any registry): a settings object that
-// carries the version of its stored shape.
+// Stand-in for the maker's PoeShared library (not served by any registry): a settings record that
+// carries the schema version it was written with.
 namespace PoeShared.Modularity;
 
 public interface IPoeEyeConfigVersioned : IPoeEyeConfig
