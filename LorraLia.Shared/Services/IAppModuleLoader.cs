@@ -1,16 +1,12 @@
+// The product's own shared contract (no file of the first commit holds it): the module catalog's
+// loader of module assemblies from bytes, as 010's module loaders call it.
 using System.IO;
 
 namespace LorraLia.Shared.Services;
 
-/// <summary>
-/// Finds the plugin modules on disk and loads modules handed over as assembly bytes.
-/// </summary>
 public interface IAppModuleLoader
 {
-    DirectoryInfo ModulesDirectory { get; }
+    void LoadModulesFromBytes(byte[] data, FileInfo fileInfo);
 
-    DirectoryInfo AppDomainDirectory { get; }
-
-    /// <summary>Loads the assembly in <paramref name="dllFileData"/> and starts the modules it declares.</summary>
-    void LoadModulesFromBytes(byte[] dllFileData, FileInfo parentFile);
+    DirectoryInfo UnzipCompressedModule(string assemblyName, byte[] data);
 }

@@ -90,6 +90,25 @@ namespace LorraLia.UI.Prism.Modularity
         }
 
         /// <summary>
+        /// Unpacks a module archive handed over as bytes into Modules\&lt;assemblyName&gt;, as
+        /// UnpackModules does with the archives found there.
+        /// </summary>
+        public DirectoryInfo UnzipCompressedModule(string assemblyName, byte[] data)
+        {
+            ModulesDirectory.Create();
+            var archive = new FileInfo(Path.Combine(ModulesDirectory.FullName, assemblyName + SevenZipExtension));
+            File.WriteAllBytes(archive.FullName, data);
+            var moduleDirectory = GetModuleDirectory(assemblyName);
+            if (moduleDirectory.Exists)
+            {
+                moduleDirectory.Delete(true);
+            }
+
+            ExtractArchive(sevenZipWrapper, assemblyName, archive, moduleDirectory);
+            return moduleDirectory;
+        }
+
+        /// <summary>
         /// Unpacks the archive into its folder, then deletes the archive.
         /// </summary>
         private static void ExtractArchive(ISevenZipWrapper sevenZipWrapper, string moduleName, FileInfo archive, DirectoryInfo extractionFolder)
