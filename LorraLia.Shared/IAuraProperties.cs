@@ -1,7 +1,8 @@
-// The product's own shared contract (no file of the first commit holds it): the saved properties
-// of an aura, as the share providers of 010 upload and download them.
 namespace LorraLia.Shared;
 
+/// <summary>
+/// Saved settings of an aura, folder, trigger or action.
+/// </summary>
 public interface IAuraProperties
 {
     string Id { get; }
