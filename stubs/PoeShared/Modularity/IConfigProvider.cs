@@ -1,15 +1,17 @@
-// Stand-in for the maker's PoeShared library (not served by any registry): holds the current
-// settings record of one type, saves a new one and reports changes.
-using System;
-using System.Linq.Expressions;
+// Stand-in for the maker's PoeShared library (not served by any registry): the store of the
+// program's settings objects, one per type.
+using System.Collections.Generic;
 
 namespace PoeShared.Modularity;
 
-public interface IConfigProvider<TConfig> where TConfig : IPoeEyeConfig
+public interface IConfigProvider
 {
-    TConfig ActualConfig { get; }
+    /// <summary>The stored settings, keyed by the full name of their type.</summary>
+    IReadOnlyDictionary<string, IPoeEyeConfig> Configs { get; }
 
-    IObservable<T> ListenTo<T>(Expression<Func<TConfig, T>> fieldToMonitor);
+    /// <summary>Reads the stored settings again, dropping what is held in memory.</summary>
+    void Reload();
 
-    void Save(TConfig config);
+    /// <summary>Replaces the stored settings of the config's type and writes them out.</summary>
+    void Save(IPoeEyeConfig config);
 }
