@@ -57,6 +57,7 @@ namespace LorraLia.UI.Prism
                 // AllowsTransparency must be set before the window is first shown; WPF throws if
                 // it changes afterwards.
                 window.AllowsTransparency = true;
+                Container.RegisterInstance<IWindowViewController>(new WindowViewController(window));
 
                 return window;
             }
@@ -119,7 +120,8 @@ namespace LorraLia.UI.Prism
                 startupStopwatch = Stopwatch.StartNew(),
                 window = (Window)Shell,
                 subscriptions = new CompositeDisposable(),
-                splashPresenter = Container.Resolve<SplashWindowHost>()
+                splashPresenter = Container.Resolve<SplashWindowHost>(),
+                winRtBridge = Container.Resolve<IWinRtBridge>()
             };
             context.subscriptions.AddTo(anchors);
 

@@ -23,8 +23,8 @@ namespace LorraLia.WinRT.Prism;
 
 
 /// <summary>
-/// Requires Windows 10 build 16299 or later; callers must check the platform before constructing or
-/// touching this type.
+/// Requires Windows 10 build 16299 or later; on an older system IsSupported is false and no queue
+/// is made.
 /// </summary>
 [SupportedOSPlatform("Windows10.0.16299.0")]
 internal sealed class DispatcherQueueHost : DisposableReactiveObject, IWinRtBridge
@@ -50,6 +50,21 @@ internal sealed class DispatcherQueueHost : DisposableReactiveObject, IWinRtBrid
     }
 
     public bool IsSupported => isSupported;
+
+    public DispatcherQueueHost(
+        [Unity.Dependency("UiScheduler")] IScheduler uiScheduler,
+        [Unity.Dependency("BackgroundScheduler")] IScheduler bgScheduler)
+    {
+        isSupported = OperatingSystem.IsWindowsVersionAtLeast(10, 0, 16299);
+        supportsGraphicsCapture = isSupported && GraphicsCaptureSession.IsSupported();
+        if (!isSupported)
+        {
+            return;
+        }
+
+        uiScheduler.Schedule(() => FindActiveCompositor()).AddTo(Anchors);
+        bgScheduler.Schedule(DateTimeOffset.Now, InitializeBackgroundController).AddTo(Anchors);
+    }
 
     /// <summary>
     /// Must run on the UI thread, because the dispatcher queue it creates is bound to whichever

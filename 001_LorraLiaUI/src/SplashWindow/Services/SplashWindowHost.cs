@@ -17,6 +17,8 @@ namespace LorraLia.UI.SplashWindow.Services
     {
         private static readonly IFluentLog Log = typeof(SplashWindowHost).PrepareLogger();
         private readonly IWindowViewController controller;
+        private readonly IFactory<WindowViewController, Window> viewFactory;
+        private readonly IFactory<SplashWindowViewModel, IWindowViewController> viewModelFactory;
         
         private Window window;
         private Dispatcher dispatcher;
@@ -28,6 +30,8 @@ namespace LorraLia.UI.SplashWindow.Services
             IWindowViewController controller)
         {
             this.controller = controller;
+            this.viewFactory = viewFactory;
+            this.viewModelFactory = viewModelFactory;
 
             Log.Debug(() => $"Splash window, initial state: {GetWindowState()}");
 
@@ -88,6 +92,20 @@ namespace LorraLia.UI.SplashWindow.Services
             {
                 Log.Debug("Quit");
             }
+        }
+
+        /// <summary>
+        /// Runs on the view thread: makes the splash view with its controller and view model, and
+        /// shows it.
+        /// </summary>
+        private SplashWindowViewModel InitializeViewModel()
+        {
+            window = new Views.SplashWindow();
+            var windowController = viewFactory.Create(window).AddTo(Anchors);
+            var result = viewModelFactory.Create(windowController).AddTo(Anchors);
+            window.DataContext = result;
+            window.Show();
+            return result;
         }
 
         private string GetWindowState()

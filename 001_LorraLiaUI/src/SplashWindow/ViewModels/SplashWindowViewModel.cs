@@ -30,6 +30,20 @@ internal sealed class SplashWindowViewModel : DisposableReactiveObject
     private WindowState windowState;
     private readonly Size minSize;
 
+    /// <summary>
+    /// The splash takes the main window's last saved place, size and state.
+    /// </summary>
+    public SplashWindowViewModel(IConfigProvider<LorraLiaMainWindowConfig> configProvider)
+    {
+        this.configProvider = configProvider;
+        var config = configProvider.ActualConfig;
+        width = config.MainWindowBounds.Width;
+        height = config.MainWindowBounds.Height;
+        left = config.MainWindowBounds.Left;
+        top = config.MainWindowBounds.Top;
+        windowState = config.WindowState;
+    }
+
     public string Status
     {
         get => status;
