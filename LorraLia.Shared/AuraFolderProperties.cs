@@ -3,7 +3,7 @@ using System;
 namespace LorraLia.Shared;
 
 /// <summary>
-/// Saved settings of a folder of the aura tree.
+/// Saved settings of a folder of the aura tree; Name and Path are the two halves of FullPath.
 /// </summary>
 public sealed record AuraFolderProperties : AuraPropertiesBase
 {
@@ -12,4 +12,10 @@ public sealed record AuraFolderProperties : AuraPropertiesBase
     public DateTime CreatedAt { get; set; }
 
     public override int Version { get; set; } = 1;
+
+    public string Name => System.IO.Path.GetFileName(FullPath ?? string.Empty);
+
+    public string Path => System.IO.Path.GetDirectoryName(FullPath ?? string.Empty);
+
+    public bool IsValid => !string.IsNullOrEmpty(Id);
 }

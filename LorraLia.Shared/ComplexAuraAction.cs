@@ -15,6 +15,7 @@ public sealed class ComplexAuraAction : DisposableReactiveObject, IComplexAuraAc
     public ComplexAuraAction()
     {
         actions.AddTo(Anchors);
+        actions.CountChanged.Subscribe(_ => RaisePropertyChanged(nameof(Count))).AddTo(Anchors);
     }
 
     public int Count => actions.Count;

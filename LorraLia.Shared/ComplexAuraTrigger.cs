@@ -23,6 +23,7 @@ public sealed class ComplexAuraTrigger : DisposableReactiveObject, IComplexAuraT
     public ComplexAuraTrigger()
     {
         triggers.AddTo(Anchors);
+        triggers.CountChanged.Subscribe(_ => RaisePropertyChanged(nameof(Count))).AddTo(Anchors);
         triggers.Connect()
             .AutoRefresh(x => x.IsActive)
             .ToCollection()

@@ -1,7 +1,9 @@
+using LorraLia.Shared.Model;
+
 namespace LorraLia.Shared;
 
 /// <summary>
-/// An aura as its parts see it: its path, its triggers and action groups, and the factory of
+/// An aura as its parts see it: its path, its cores, triggers and action groups, and the factory of
 /// its parts.
 /// </summary>
 public interface IAuraContext : IAuraModel
@@ -9,6 +11,8 @@ public interface IAuraContext : IAuraModel
     string Path { get; }
 
     string FullPath { get; }
+
+    IComplexAuraCore Cores { get; }
 
     IComplexAuraTrigger Triggers { get; }
 

@@ -1,12 +1,18 @@
 namespace LorraLia.Shared;
 
-public interface IAuraFolderModel : IAuraModel<AuraFolderProperties>
+public interface IAuraFolderModel : IAuraModel<AuraFolderProperties>, IAuraItemModel
 {
     string Name { get; }
 
     string Path { get; }
 
-    string FullPath { get; }
+    new string FullPath { get; }
+
+    int Depth { get; }
+
+    bool IsSelected { get; set; }
+
+    bool IsLocked { get; }
 
     AuraEditMode EditMode { get; }
 

@@ -120,7 +120,7 @@ internal sealed partial class AuraImporter : DisposableReactiveObjectWithLogger,
         return conflict != null;
     }
 
-    public async Task<AuraTreeSnapshot> ResolveConflicts(AuraTreeSnapshot data,
+    public async Task<AuraTreeSnapshot> ResolveImportConflicts(AuraTreeSnapshot data,
         IObservableCache<IAuraTreeAura, string> tabListById,
         IObservableCache<IAuraFolderModel, string> foldersById,
         ConflictResolution defaultSolution)
@@ -308,12 +308,19 @@ internal sealed partial class AuraImporter : DisposableReactiveObjectWithLogger,
 
         // The clone keeps the other snapshot data and replaces only the four collections this
         // method built.
-        var conflictsResolutionResult = data.Clone();
-        conflictsResolutionResult.Auras = newAuras;
-        conflictsResolutionResult.Folders = newFolders;
-        conflictsResolutionResult.AurasToRemove = aurasToRemove;
-        conflictsResolutionResult.FoldersToRemove = foldersToRemove;
-        return conflictsResolutionResult;
+        return data with { Auras = newAuras, Folders = newFolders, AurasToRemove = aurasToRemove, FoldersToRemove = foldersToRemove };
+    }
+
+    private static string GetConflictDescription(ImportConflict conflict)
+    {
+        return conflict switch
+        {
+            ExistingAuraConflict x => $"Aura {x.Aura.FullPath} clashes {x.ConflictType} with aura {x.ExistingAura.FullPath}",
+            ExistingFolderConflict x => $"Aura {x.Aura.FullPath} clashes {x.ConflictType} with folder {x.ExistingFolder.FullPath}",
+            FolderExistingAuraConflict x => $"Folder {x.Folder.FullPath} clashes {x.ConflictType} with aura {x.ExistingAura.FullPath}",
+            FolderExistingFolderConflict x => $"Folder {x.Folder.FullPath} clashes {x.ConflictType} with folder {x.ExistingFolder.FullPath}",
+            _ => conflict.ToString()
+        };
     }
 
     internal static ImportConflictType GetAuraConflictType(IAuraItemModel model, AuraModelProperties info)

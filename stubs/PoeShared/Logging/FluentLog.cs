@@ -70,6 +70,14 @@ internal sealed class FluentLog : IFluentLog
 
     public IMetrics Metrics => MetricsRoot.Value;
 
+    public void Warn(Func<string> messageSupplier)
+    {
+        if (sink.IsWarnEnabled)
+        {
+            Emit(FluentLogLevel.Warn, messageSupplier(), null);
+        }
+    }
+
     public void Warn(string message, Exception exception = null)
     {
         if (sink.IsWarnEnabled)

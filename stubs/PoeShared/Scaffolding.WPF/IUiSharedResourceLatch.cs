@@ -1,7 +1,9 @@
-// Stand-in for the maker's PoeShared library (not served by any registry): only the type, which
-// PrismModuleLoader names in a field that nothing reads.
+// Stand-in for the maker's PoeShared library (not served by any registry): the application's
+// pause and busy latch, shared by the UI.
+using System.ComponentModel;
+
 namespace PoeShared.Scaffolding.WPF;
 
-public interface IUiSharedResourceLatch
+public interface IUiSharedResourceLatch : IPauseController, IBusyController, INotifyPropertyChanged
 {
 }

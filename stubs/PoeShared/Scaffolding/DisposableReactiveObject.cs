@@ -18,7 +18,7 @@ public abstract class DisposableReactiveObject : ReactiveObject, IDisposableReac
         Anchors.Dispose();
     }
 
-    public void RaisePropertyChanged(string propertyName)
+    public void RaisePropertyChanged([CallerMemberName] string propertyName = null)
     {
         IReactiveObjectExtensions.RaisePropertyChanged(this, propertyName);
     }

@@ -1,5 +1,5 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): runs an action on each
-// item of a sequence; reads a null sequence as an empty one.
+// item of a sequence; reads a null sequence as an empty one; joins, tests and indexes sequences.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,5 +19,27 @@ public static class EnumerableExtensions
     public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items)
     {
         return items ?? Enumerable.Empty<T>();
+    }
+
+    public static bool IsEmpty<T>(this IEnumerable<T> items)
+    {
+        return !items.Any();
+    }
+
+    public static string JoinStrings<T>(this IEnumerable<T> items, string separator)
+    {
+        return string.Join(separator, items);
+    }
+
+    /// <summary>A dictionary of the items in which a later item replaces an earlier one with the same key.</summary>
+    public static Dictionary<TKey, TValue> ToDictionaryWithReplacement<T, TKey, TValue>(this IEnumerable<T> items, Func<T, TKey> keySelector, Func<T, TValue> valueSelector)
+    {
+        var result = new Dictionary<TKey, TValue>();
+        foreach (var item in items)
+        {
+            result[keySelector(item)] = valueSelector(item);
+        }
+
+        return result;
     }
 }

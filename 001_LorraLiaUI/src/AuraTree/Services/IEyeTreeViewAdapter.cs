@@ -5,7 +5,6 @@ using DynamicData;
 using DynamicData.Binding;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using PropertyTools;
 using ReactiveUI;
 using PoeShared.Scaffolding;
 using PoeShared.UI;

@@ -1,9 +1,7 @@
-using Prism.Mvvm;
 using DynamicData;
 using LorraLia.Shared;
 using LorraLia.Shared.Model;
 using LorraLia.UI.Core.Models;
-using PoeShared.Bindings;
 using PoeShared.Native;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;

@@ -11,8 +11,8 @@ using PoeShared.Logging;
 namespace LorraLia.UI.Core.Models
 {
     /// <summary>
-    /// Groups overlay items in a tree; most state here is read-only from outside and only FullPath,
-    /// IsExpanded and EffectiveEditMode raise change notifications.
+    /// Groups overlay items in a tree; most state here is read-only from outside, and Name, Path and
+    /// Depth follow FullPath.
     /// </summary>
     internal sealed class AuraFolderModel : AuraModelBase<AuraFolderProperties>, IAuraFolderModel
     {
@@ -21,6 +21,14 @@ namespace LorraLia.UI.Core.Models
         /// folders.
         /// </summary>
         static readonly Binder<AuraFolderModel> Binder = new();
+
+        static AuraFolderModel()
+        {
+            // Name, Path and Depth follow FullPath; "a/b/c" gives Name "c", Path "a/b" and Depth 3.
+            Binder.Bind(x => System.IO.Path.GetFileName(x.FullPath ?? string.Empty)).To((x, v) => x.RaiseAndSetIfChanged(ref x.name, v, nameof(Name)));
+            Binder.Bind(x => System.IO.Path.GetDirectoryName(x.FullPath ?? string.Empty) ?? string.Empty).To((x, v) => x.RaiseAndSetIfChanged(ref x.path, v, nameof(Path)));
+            Binder.Bind(x => PathUtils.GetDepth(x.FullPath)).To((x, v) => x.RaiseAndSetIfChanged(ref x.depth, v, nameof(Depth)));
+        }
 
         private readonly IEyeAuraWorkspace workspace;
         private readonly IAuraFolderService folderService;
@@ -73,11 +81,32 @@ namespace LorraLia.UI.Core.Models
 
         public string Name => name;
 
-        public bool IsSelected => isSelected;
+        public bool IsSelected
+        {
+            get => isSelected;
+            set => RaiseAndSetIfChanged(ref isSelected, value);
+        }
+
+        /// <summary>
+        /// A folder is locked when its own or its effective edit mode is anything but the default.
+        /// </summary>
+        public bool IsLocked => EffectiveEditMode != default || EditMode != default;
 
         public bool DisableEditMode => disableEditMode;
 
         public AuraEditMode EditMode => editMode;
+
+        protected override void VisitLoad(AuraFolderProperties source)
+        {
+            FullPath = source?.FullPath;
+            createdAt = source?.CreatedAt ?? default;
+        }
+
+        protected override void VisitSave(AuraFolderProperties source)
+        {
+            source.FullPath = FullPath;
+            source.CreatedAt = CreatedAt;
+        }
 
         /// <summary>
         /// Only this class can change it, and setting the same value raises no notification.

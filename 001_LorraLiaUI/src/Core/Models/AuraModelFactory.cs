@@ -6,6 +6,7 @@ using System.Reactive.Linq;
 using DynamicData.Binding;
 using LorraLia.Shared;
 using LorraLia.Shared.Model;
+using LorraLia.UI.Core.Services;
 using PoeShared.Logging;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
@@ -21,6 +22,15 @@ internal sealed partial class AuraModelFactory : DisposableReactiveObject,
     private readonly IAuraRepository auraRepository;
     private readonly IFluentLog log;
     private readonly IObservable<Unit> reloadModelsSink;
+
+    public AuraModelFactory(IConfigSerializer configSerializer, IUniqueIdGenerator idGenerator, IAuraRepository auraRepository)
+    {
+        this.configSerializer = configSerializer;
+        this.idGenerator = idGenerator;
+        this.auraRepository = auraRepository;
+        log = GetType().PrepareLogger();
+        reloadModelsSink = Observable.Never<Unit>();
+    }
 
     private IFluentLog Log => log;
 
@@ -77,6 +87,47 @@ internal sealed partial class AuraModelFactory : DisposableReactiveObject,
         }
 
         return properties;
+    }
+
+    public IEnumerable<PoeConfigMetadata<IAuraProperties>> ResolveConfigs(IEnumerable<IAuraProperties> baseProperties) => ToConfigMetadata(baseProperties);
+
+    public IAuraProperties CreateProperties(IEyeAuraModel model, PoeConfigMetadata<IAuraProperties> propertiesTypeMetadata) => ResolveProperties(model, propertiesTypeMetadata);
+
+    public bool IsSupported(IAuraProperties properties) => CanResolveModelType(properties);
+
+    public TAura CreateTypedModel<TAura>(IEyeAuraModel eyeAuraModel, PoeConfigMetadata<IAuraProperties> propertiesTypeMetadata) where TAura : IAuraModel => CreateModel<TAura>(eyeAuraModel, propertiesTypeMetadata);
+
+    public TAura CreateModelFromProperties<TAura>(IEyeAuraModel eyeAuraModel, IAuraProperties properties) where TAura : IAuraModel => CreateModel<TAura>(eyeAuraModel, properties);
+
+    public TAura CreateModelFromMetadata<TAura>(IEyeAuraModel eyeAuraModel, PoeConfigMetadata<IAuraProperties> propertiesTypeMetadata) where TAura : IAuraModel => CreateModel<TAura>(eyeAuraModel, propertiesTypeMetadata);
+
+    /// <summary>
+    /// The settings the metadata holds; settings whose type could not be read (their module is not
+    /// loaded) are kept as a proxy of the metadata.
+    /// </summary>
+    private static IAuraProperties ResolveProperties(IEyeAuraModel owner, PoeConfigMetadata<IAuraProperties> metadata)
+    {
+        return metadata.Value ?? new ProxyAuraProperties(metadata);
+    }
+
+    private static TModel CreateModelCore<TModel>(AuraModelFactory factory, IEyeAuraModel owner, IAuraProperties properties) where TModel : IAuraModel
+    {
+        if (string.IsNullOrEmpty(owner.Id))
+        {
+            throw new ArgumentException($"Aura {owner} does not have an Id assigned");
+        }
+
+        var constructedProperties = properties is ICanSetId ? EnsureUniqueId(factory, factory.Log.WithSuffix(owner), owner, properties) : properties;
+        return factory.auraRepository.CreateModel<TModel>(constructedProperties);
+    }
+
+    /// <summary>
+    /// Part ids are kept under the owner's id, so an empty id, or one without the owner's id as
+    /// its prefix, clashes and is replaced.
+    /// </summary>
+    private static Lazy<bool> HasDuplicateId(IFluentLog log, IEyeAuraModel owner, string id)
+    {
+        return new Lazy<bool>(() => string.IsNullOrEmpty(id) || !id.StartsWith(owner.Id));
     }
 
     private static readonly TimeSpan ThrottlingTimeout = TimeSpan.FromSeconds(value: 1);

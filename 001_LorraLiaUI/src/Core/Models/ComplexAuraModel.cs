@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reactive.Concurrency;
 using System.Drawing;
 using System.IO;
 using System.Reactive.Disposables;
@@ -61,7 +63,7 @@ namespace LorraLia.UI.Core.Models
         private static readonly TimeSpan ThrottlePeriod = TimeSpan.FromMilliseconds(500);
 
         private readonly IClock clock;
-        private readonly SharedContextService sharedContextService;
+        private readonly IEyeAuraWorkspace sharedContextService;
         private readonly ProxyCollection<IAuraCore> coreProxies;
         private readonly ComplexAuraCore auracore;
         private readonly IAuraModelFactory auraModelFactory;
@@ -102,6 +104,63 @@ namespace LorraLia.UI.Core.Models
         private readonly ISharedContext sharedContext;
         private bool isSelected;
 
+        public ComplexAuraModel(
+            IAuraModelController auraModelController,
+            IClock clock,
+            IEyeAuraWorkspace sharedContext,
+            IAuraModelFactory auraModelFactory,
+            IAuraBindingsEditor bindingsEditor)
+        {
+            this.auraModelController = auraModelController;
+            this.clock = clock;
+            this.sharedContext = sharedContext;
+            sharedContextService = sharedContext;
+            this.auraModelFactory = auraModelFactory;
+            this.bindingsEditor = bindingsEditor;
+
+            paused = new SharedResourceLatch().AddTo(Anchors);
+            variables = new SourceCache<KeyValuePair<string, object>, string>(x => x.Key).AddTo(Anchors);
+            auracore = new ComplexAuraCore().AddTo(Anchors);
+            triggers = new ComplexAuraTrigger().AddTo(Anchors);
+            onEnterActions = new ComplexAuraAction().AddTo(Anchors);
+            whileActiveActions = new ComplexAuraAction().AddTo(Anchors);
+            onExitActions = new ComplexAuraAction().AddTo(Anchors);
+            cores = auracore;
+            triggersProxy = triggers;
+            onEnterActionsProxy = onEnterActions;
+            whileActiveActionsProxy = whileActiveActions;
+            onExitActionsProxy = onExitActions;
+            coreProxies = new ProxyCollection<IAuraCore>(auracore, CreateModel<IAuraCore>).AddTo(Anchors);
+            triggerProxies = new ProxyCollection<IAuraTrigger>(triggers, CreateModel<IAuraTrigger>).AddTo(Anchors);
+            onEnterActionsProxies = new ProxyCollection<IAuraAction>(onEnterActions, CreateModel<IAuraAction>).AddTo(Anchors);
+            whileActiveActionsProxies = new ProxyCollection<IAuraAction>(whileActiveActions, CreateModel<IAuraAction>).AddTo(Anchors);
+            onExitActionsProxies = new ProxyCollection<IAuraAction>(onExitActions, CreateModel<IAuraAction>).AddTo(Anchors);
+            new[]
+                {
+                    auracore.Connect().Transform(x => (IAuraModel) x), triggers.Connect().Transform(x => (IAuraModel) x),
+                    onEnterActions.Connect().Transform(x => (IAuraModel) x), whileActiveActions.Connect().Transform(x => (IAuraModel) x),
+                    onExitActions.Connect().Transform(x => (IAuraModel) x)
+                }
+                .Or()
+                .AddKey(x => x.Id)
+                .PopulateInto(mutableChildrenById)
+                .AddTo(Anchors);
+            overlay = new AuraActivityTracker(clock).AddTo(Anchors);
+            // Initialized once it is first ready: its settings are applied and every part is loaded.
+            isInitialized = this.WhenAnyValue(x => x.IsReady).Where(x => x).Take(1).ToProperty(this, x => x.IsInitialized, scheduler: Scheduler.Immediate).AddTo(Anchors);
+            Binder.Attach(this).AddTo(Anchors);
+
+            // The aura is active while its triggers hold; its activity tracker then runs the
+            // OnEnter actions once, the WhileActive actions periodically and, when the aura turns
+            // inactive, the OnExit actions.
+            triggers.WhenAnyValue(x => x.IsActive).Subscribe(x => IsActive = x).AddTo(Anchors);
+            this.WhenAnyValue(x => x.IsPaused).Subscribe(x => overlay.IsPaused = x).AddTo(Anchors);
+            this.WhenAnyValue(x => x.IsActive).Subscribe(x => overlay.IsActive = x).AddTo(Anchors);
+            overlay.WhenActivated.Subscribe(ExecuteOnEnterActions).AddTo(Anchors);
+            overlay.WhileActive.Subscribe(ExecuteWhileActiveActions).AddTo(Anchors);
+            overlay.WhenDeactivated.Subscribe(ExecuteOnExitActions).AddTo(Anchors);
+        }
+
         public IAuraModelController AuraModelController => auraModelController;
 
         public bool IsPaused
@@ -116,7 +175,11 @@ namespace LorraLia.UI.Core.Models
             private set => RaiseAndSetIfChanged(ref hasProxies, value);
         }
 
-        public bool IsActive => isActive;
+        public bool IsActive
+        {
+            get => isActive;
+            private set => RaiseAndSetIfChanged(ref isActive, value);
+        }
 
         public bool IsReady
         {
@@ -213,7 +276,7 @@ namespace LorraLia.UI.Core.Models
 
         public new T CreateModel<T>(PoeConfigMetadata<IAuraProperties> auraProperties) where T : IAuraModel
         {
-            return auraModelFactory.CreateModel<T>(this, auraProperties);
+            return auraModelFactory.CreateModelFromMetadata<T>(this, auraProperties);
         }
 
         protected override void VisitLoad(AuraModelProperties auraProperties)
@@ -236,16 +299,144 @@ namespace LorraLia.UI.Core.Models
             whileActiveActionsProxies.ApplyReferenceProperties(auraProperties.WhileActiveActionProperties.EmptyIfNull());
         }
 
+        protected override void VisitSave(AuraModelProperties properties)
+        {
+            properties.FullPath = FullPath;
+            properties.CreatedAt = CreatedAt;
+            properties.ModifiedAt = ModifiedAt;
+            properties.TriggersConditionType = TriggersCondition;
+            // Parts with null or empty properties are left out of the saved configuration.
+            properties.CoresProperties = Cores.Items.Select(x => x.Properties).Where(x => IsSerializable(Log, x)).Select(ToMetadata).ToArray();
+            properties.TriggerProperties = Triggers.Items.Select(x => x.Properties).Where(x => IsSerializable(Log, x)).Select(ToMetadata).ToArray();
+                
+            properties.OnEnterActionProperties = OnEnterActions.Items.Select(x => x.Properties).Where(x => IsSerializable(Log, x)).Select(ToMetadata).ToArray();
+            properties.WhileActiveActionProperties = WhileActiveActions.Items.Select(x => x.Properties).Where(x => IsSerializable(Log, x)).Select(ToMetadata).ToArray();
+            properties.OnExitActionProperties = OnExitActions.Items.Select(x => x.Properties).Where(x => IsSerializable(Log, x)).Select(ToMetadata).ToArray();
+            properties.WhileActiveActionsCanBeInterrupted = WhileActiveActionsCanBeInterrupted;
+        }
+
         /// <summary>
-        /// Waits for the shared context pause off the calling thread and stores its release handle
-        /// in quotaAnchors, so disposing the anchor ends the pause. Any failure, cancellation
-        /// included, is reported as false instead of thrown.
+        /// The guards run in a fixed order: an empty list returns without logging, then the
+        /// activity check, then the pause check. A pause of the activity state or of this aura
+        /// skips the actions.
+        /// </summary>
+        private void ExecuteOnEnterActions(AuraActivityTracker.IActivityState state)
+        {
+            if (!OnEnterActions.Items.Any())
+            {
+                return;
+            }
+
+            if (!isActive)
+            {
+                Log.Debug($"Aura is not active, skipping OnEnter actions, state: {state}");
+                return;
+            }
+
+            if (state.IsPaused || IsPaused)
+            {
+                Log.Debug($"Aura is paused (context paused: {sharedContextService.IsPaused}), skipping OnEnter actions, state: {state}");
+                return;
+            }
+
+            Log.Debug($"Executing OnEnter actions: {OnEnterActions.Items.Select(x => x.ToString()).DumpToString()}, triggers: {Triggers.Items.Select(x => x.ToString()).DumpToString()}");
+            onEnterActions.Execute();
+        }
+
+        /// <summary>
+        /// Exit actions run only after the aura has become inactive, which is the opposite of the
+        /// enter and while-active checks.
+        /// </summary>
+        private void ExecuteOnExitActions(AuraActivityTracker.IActivityState state)
+        {
+            if (!OnExitActions.Items.Any())
+            {
+                return;
+            }
+
+            if (isActive)
+            {
+                Log.Debug($"Aura is still active, skipping OnExit actions, state: {state}");
+                return;
+            }
+
+            if (state.IsPaused || IsPaused)
+            {
+                Log.Debug($"Aura is paused (context paused: {sharedContextService.IsPaused}), skipping OnExit actions, state: {state}");
+                return;
+            }
+
+            Log.Debug($"Executing OnExit actions: {OnExitActions.Items.Select(x => x.ToString()).DumpToString()}, triggers: {Triggers.Items.Select(x => x.ToString()).DumpToString()}");
+            onExitActions.Execute();
+        }
+
+        private void ExecuteWhileActiveActions(AuraActivityTracker.IActivityState state)
+        {
+            if (!WhileActiveActions.Items.Any())
+            {
+                return;
+            }
+
+            if (!isActive)
+            {
+                Log.Debug($"Aura is not active, skipping WhileActive actions, state: {state}");
+                return;
+            }
+
+            if (state.IsPaused || IsPaused)
+            {
+                Log.Debug($"Aura is paused (context paused: {sharedContextService.IsPaused}), skipping WhileActive actions, state: {state}");
+                return;
+            }
+
+            Log.Debug($"Executing WhileActive actions: {WhileActiveActions.Items.Select(x => x.ToString()).DumpToString()}, triggers: {Triggers.Items.Select(x => x.ToString()).DumpToString()}");
+            whileActiveActions.Execute();
+        }
+
+        /// <summary>
+        /// Wrapped properties return their stored metadata as is. Any other properties get fresh
+        /// metadata.
+        /// </summary>
+        private static PoeConfigMetadata<IAuraProperties> ToMetadata(IAuraProperties properties)
+        {
+            if (properties is AuraPropertiesWithMetadata sd)
+            {
+                return sd.Metadata;
+            }
+                
+            return new PoeConfigMetadata<IAuraProperties>(properties);
+        }
+
+        /// <summary>
+        /// Treats null and EmptyAuraProperties as having nothing to save or load. Only the empty
+        /// case is logged.
+        /// </summary>
+        private static bool IsSerializable(IFluentLog logger, IAuraProperties properties)
+        {
+            if (properties == null)
+            {
+                return false;
+            }
+
+            if (properties is EmptyAuraProperties)
+            {
+                logger.Warn($"Skipping {nameof(EmptyAuraProperties)}");
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Takes one of the workspace's operation slots off the calling thread and stores its
+        /// release handle in quotaAnchors, so disposing the anchor gives the slot back. Any failure,
+        /// cancellation included, is reported as false instead of thrown.
         /// </summary>
         private async Task<bool> ReloadQuotas(CancellationToken cancellationToken, SingleAssignmentDisposable quotaAnchors)
         {
             try
             {
-                var releaseUntilCompleted = await Task.Run(() => sharedContextService.PauseAsync(cancellationToken), cancellationToken);
+                var releaseUntilCompleted = await Task.Run(() => sharedContextService.BeginOperationAsync(cancellationToken), cancellationToken);
                 // SingleAssignmentDisposable accepts one assignment only, so this method must
                 // succeed at most once per anchor.
                 quotaAnchors.Disposable = Disposable.Create(releaseUntilCompleted.Dispose);

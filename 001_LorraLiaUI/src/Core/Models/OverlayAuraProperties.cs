@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System.Text;
 using PoeShared;
 using PoeShared.Modularity;
-using PropertyTools.DataAnnotations;
 
 namespace LorraLia.UI.Core.Models;
 

@@ -11,6 +11,12 @@ namespace LorraLia.UI.Core.Models;
 public sealed record ProxyAuraProperties : AuraPropertiesBase
 {
     private readonly PoeConfigMetadata<IAuraProperties> metadata;
+
+    public ProxyAuraProperties(PoeConfigMetadata<IAuraProperties> metadata)
+    {
+        this.metadata = metadata;
+    }
+
     public PoeConfigMetadata<IAuraProperties> Metadata => metadata;
     public string ModuleName => Metadata.AssemblyName;
     public override int Version

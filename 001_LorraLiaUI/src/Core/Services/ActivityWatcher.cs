@@ -26,17 +26,29 @@ namespace LorraLia.UI.Core.Services
 
         private IFluentLog Log => log;
 
-        public bool IsActive => isActive;
+        public bool IsActive
+        {
+            get => isActive;
+            set => RaiseAndSetIfChanged(ref isActive, value);
+        }
 
-        public bool IsPaused => isPaused;
+        public bool IsPaused
+        {
+            get => isPaused;
+            set => RaiseAndSetIfChanged(ref isPaused, value);
+        }
 
         public TimeSpan WhileActivePeriod
         {
             get => whileActivePeriod;
-            set { this.SetAndRaiseIfChanged(ref whileActivePeriod, value); }
+            set { RaiseAndSetIfChanged(ref whileActivePeriod, value); }
         }
 
-        public string Name => name;
+        public string Name
+        {
+            get => name;
+            set => RaiseAndSetIfChanged(ref name, value);
+        }
 
         public IObservable<IActivitySnapshot> WhenActivated => whenActivated;
         public IObservable<IActivitySnapshot> WhileActive => whileActive;
@@ -92,7 +104,7 @@ namespace LorraLia.UI.Core.Services
                     Log.Debug(() => $@"Job period is set to MaxValue, no periodic tasks will be executed");
                     // Blocks until isActiveSubject emits false. Because it is a ReplaySubject, an
                     // already-replayed false ends the wait at once.
-                    isActiveSubject.Do(aqvllwwiiw).Where(x => !x).Take(1).Wait();
+                    isActiveSubject.Do(_ => LogDeactivationRequest()).Where(x => !x).Take(1).Wait();
                     Log.Debug(() => $@"Deactivation signal received");
                 }
 

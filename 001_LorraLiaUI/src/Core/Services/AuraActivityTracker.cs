@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -11,6 +12,7 @@ using log4net;
 using PoeShared;
 using PoeShared.Logging;
 using PoeShared.Scaffolding;
+using ReactiveUI;
 
 namespace LorraLia.UI.Core.Services;
 
@@ -43,7 +45,32 @@ internal sealed class AuraActivityTracker: DisposableReactiveObject, AuraOverlay
     private string name;
     private IFluentLog Log { get; }
 
-    public bool IsActive => isActive;
+    public AuraActivityTracker(IClock clock)
+    {
+        this.clock = clock;
+        Log = typeof(AuraActivityTracker).PrepareLogger();
+        whileActiveCts.AddTo(Anchors);
+        // A running ping cycle ends when the tracker goes away.
+        Disposable.Create(() => isActive = false).AddTo(Anchors);
+        Disposable.Create(triggerCts.Cancel).AddTo(Anchors);
+        Disposable.Create(LogShutdown).AddTo(Anchors);
+        // Each activation runs one ping cycle on the tracker's own thread, from WhenActivated to
+        // WhenDeactivated; the next activation waits until that cycle has ended.
+        var scheduler = new EventLoopScheduler().AddTo(Anchors);
+        this.WhenAnyValue(x => x.IsActive)
+            .Where(x => x)
+            .Select(x => (x, IsPaused))
+            .ObserveOn(scheduler)
+            .Subscribe(OnStateChanged)
+            .AddTo(Anchors);
+        this.WhenAnyValue(x => x.IsPaused).Subscribe(whilePaused).AddTo(Anchors);
+    }
+
+    public bool IsActive
+    {
+        get => isActive;
+        set => RaiseAndSetIfChanged(ref isActive, value);
+    }
 
     public bool IsPaused
     {
@@ -63,7 +90,11 @@ internal sealed class AuraActivityTracker: DisposableReactiveObject, AuraOverlay
 
     public TimeSpan WhileActivePeriod => whileActivePeriod;
 
-    public string Name => name;
+    public string Name
+    {
+        get => name;
+        set => RaiseAndSetIfChanged(ref name, value);
+    }
 
     public IObservable<IActivityState> WhenActivated => whenActivated;
 

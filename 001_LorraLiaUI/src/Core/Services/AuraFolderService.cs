@@ -9,7 +9,6 @@ using System.Reactive.Subjects;
 using DynamicData;
 using DynamicData.Kernel;
 using LorraLia.Shared;
-using LorraLia.UI.Core.Converters;
 using Humanizer;
 using PoeShared;
 using PoeShared.Logging;
@@ -34,6 +33,24 @@ internal sealed partial class AuraFolderService : DisposableReactiveObject, IAur
     private readonly IObservableCache<Node<IAuraItemModel, string>, string> auraTree;
     private readonly IObservableCache<IAuraFolderModel, string> foldersById;
     private readonly IObservableCache<IAuraFolderModel, string> foldersByPath;
+
+    public AuraFolderService(IClock clock, IFactory<IAuraFolderModel, AuraFolderProperties> folderFactory, IUniqueIdGenerator idGenerator)
+    {
+        this.clock = clock;
+        this.folderFactory = folderFactory;
+        this.idGenerator = idGenerator;
+        foldersUpdateLock = new NamedLock("FoldersUpdate");
+        folderSource = new SourceCache<IAuraFolderModel, string>(x => x.Id).AddTo(Anchors);
+        // A removed folder is disposed, and so is every folder left when the service goes away.
+        folderSource.Connect().DisposeMany().Subscribe().AddTo(Anchors);
+        foldersById = folderSource.AsObservableCache().AddTo(Anchors);
+        foldersByPath = folderSource.Connect().ChangeKey(x => x.FullPath).AsObservableCache().AddTo(Anchors);
+        // The tree of the folders; each folder's parent is the folder at its Path.
+        auraTree = folderSource.Connect().Transform(x => (IAuraItemModel) x).ChangeKey(x => x.FullPath)
+            .TransformToTree(x => Path.GetDirectoryName(x.FullPath))
+            .AsObservableCache()
+            .AddTo(Anchors);
+    }
 
     public IObservableCache<IAuraViewModel, string> AurasById => aurasById;
 
@@ -241,6 +258,23 @@ internal sealed partial class AuraFolderService : DisposableReactiveObject, IAur
         Log.Info(() => $"New folder instance: {result}");
         folderSource.AddOrUpdate(result);
         return result;
+    }
+
+    /// <summary>
+    /// Adds the folders, with any missing parents, and returns them in the order given.
+    /// </summary>
+    public IAuraFolderModel[] FindFolders(FolderImportOptions options)
+    {
+        return options.Folders.Select(x => AddFolderOrGetExistingOrNull(x, options.IgnorePermissionChecks)).ToArray();
+    }
+
+    /// <summary>
+    /// Removes the folder and every folder below it.
+    /// </summary>
+    private void RemoveFolderRecursively(IAuraFolderModel folder)
+    {
+        using var usageScope = foldersUpdateLock.Enter();
+        folderSource.Remove(folderSource.Items.Where(x => PathUtils.IsDirOrSubDir(folder.FullPath, x.FullPath)).ToArray());
     }
 
     /// <summary>

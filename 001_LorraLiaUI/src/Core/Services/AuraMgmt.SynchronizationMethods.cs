@@ -46,11 +46,11 @@ internal sealed partial class AuraSyncService
 
         var tabs = GetTabsByPath(folder.FullPath);
         log.Debug(() => $"[ResolveFolderDeletion] Removing tabs of folder {folder}");
-        await RemoveTabs(tabs);
+        await CloseTabsAsync(tabs);
 
         // The folder is dropped only after its tabs are closed, so each tab removal can still fall
         // back to selecting this folder.
-        tabSelectionTracker.RemoveFolder(folder.FullPath);
+        tabSelectionTracker.DeleteFolder(folder.FullPath);
         log.Debug(() => $"[ResolveFolderDeletion] Removed folder {folder}");
     }
 

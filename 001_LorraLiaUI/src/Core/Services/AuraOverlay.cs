@@ -3,17 +3,18 @@ using System;
 namespace LorraLia.UI.Core.Services;
 
 /// <summary>
-/// Read-side view of a trigger's activity, with pause as the only writable state.
+/// A view of an aura's activity: the aura sets whether it is active or paused, and the tracker
+/// publishes its activation, while-active and deactivation states.
 /// </summary>
 internal interface AuraOverlay
 {
-    bool IsActive { get; }
+    bool IsActive { get; set; }
 
     bool IsPaused { get; set; }
 
     TimeSpan WhileActivePeriod { get; }
 
-    string Name { get; }
+    string Name { get; set; }
 
     IObservable<AuraActivityTracker.IActivityState> WhenActivated { get; }
     

@@ -10,13 +10,9 @@ using System.Threading.Tasks;
 using DynamicData;
 using DynamicData.Binding;
 using LorraLia.Shared;
-using LorraLia.UI.AuraEditor.ViewModels;
-using LorraLia.UI.AuraListEvaluator;
 using LorraLia.UI.AuraTree.ViewModels;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.ImportExport;
-using LorraLia.UI.OverlayEditor.ViewModels;
-using LorraLia.UI.Shared.Services;
 using PoeShared;
 using PoeShared.Logging;
 using PoeShared.Modularity;
@@ -58,7 +54,7 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
         // clashes with the incoming data.
         foreach (var auraId in parameters.Data.AurasToRemove)
         {
-            await RemoveAura(auraId);
+            await ProcessAuraByIdAsync(auraId);
         }
 
         foreach (var folderId in parameters.Data.FoldersToRemove)
@@ -70,7 +66,7 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
 
         // Conflicts are checked against both existing auras and existing folders, using the state
         // left after the removals above.
-        var importEntities = importExporter.FindConflicts(tabsByPathSource.Items, FolderList.Items, parameters.Data.Auras, parameters.Data.Folders).ToArray();
+        var importEntities = importExporter.BuildExportItems(tabsByPathSource.Items, FolderList.Items, parameters.Data.Auras, parameters.Data.Folders).ToArray();
 
         AuraTreeSnapshot data;
         if (importEntities.Any())
@@ -85,7 +81,7 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
             else
             {
                 log.Debug($"Resolving {importEntities.Length} imported entities conflicts via {parameters.ConflictResolutionStrategy}");
-                data = await importExporter.ResolveConflictsAsync(parameters.Data, tabsByPathSource, FoldersById, parameters.ConflictResolutionStrategy);
+                data = await importExporter.ResolveImportConflicts(parameters.Data, tabsByPathSource, FoldersById, parameters.ConflictResolutionStrategy);
             }
         }
         else
@@ -97,8 +93,8 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
         // later rejected.
         if (data.Folders.Any())
         {
-            log.Info(() => $"Starting import of {data.Folders.Length} folders");
-            tabSelectionTracker.ImportFolders(new FolderImportOptions(data.Folders) {IgnorePermissionChecks = parameters.IgnorePermissionChecks});
+            log.Info(() => $"Starting import of {data.Folders.Count} folders");
+            tabSelectionTracker.FindFolders(new FolderImportOptions(data.Folders) {IgnorePermissionChecks = parameters.IgnorePermissionChecks});
         }
 
         // An import holding only folders or removals ends here.

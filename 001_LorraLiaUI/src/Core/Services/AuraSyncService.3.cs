@@ -36,10 +36,10 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
 
     private async Task<IAuraFolderModel> GetAuraFolderAsync(AuraFolderProperties folderProperties)
     {
-        return tabSelectionTracker.sbstwoivuk(folderProperties);
+        return tabSelectionTracker.CreateFolder(folderProperties);
     }
 
-    private async Task<IReadOnlyList<IAuraFolderModel>> FindFoldersAsync(ImportOptions parameters)
+    public async Task<IReadOnlyList<IAuraFolderModel>> FindFoldersAsync(ImportOptions parameters)
     {
         await RemoveFoldersAsync(parameters);
         // Folders with no match are skipped, so the result may hold fewer entries than requested.
@@ -48,6 +48,6 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
 
     private async Task<IAuraFolderModel> GetAuraFolderByPathAsync(string path)
     {
-        return tabSelectionTracker.sbstwoivul(path);
+        return tabSelectionTracker.GetFolderByPath(path);
     }
 }

@@ -30,7 +30,7 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
             if (arg is IAuraTreeAuraNode || arg is IAuraTreeAura)
             {
                 log.Info(() => $"[DUMP] Got dump arguments: {arg.GetType()} '{arg}'");
-                snapshot = new AuraTreeSnapshot(treeBuilder.BuildConfig(treeBuilder.CollectItems(arg)));
+                snapshot = new AuraTreeSnapshot(treeBuilder.Deserialize(arg));
             }
             else
             {
@@ -45,8 +45,8 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
                 // The count covers aura nodes found by FindChildrenOfType, so it drives both the
                 // log and the confirmation threshold, not the snapshot contents.
                 var auraCount = folder.FindChildrenOfType<IAuraTreeAuraNode>().Count();
-                log.Debug(() => $"[DUMP] Folder {folder.FullPath} contains {auraCount} auras");
-                snapshot = new AuraTreeSnapshot(treeBuilder.BuildConfig(treeBuilder.CollectItems(arg)));
+                log.Debug(() => $"[DUMP] Folder {folder.Folder.FullPath} contains {auraCount} auras");
+                snapshot = new AuraTreeSnapshot(treeBuilder.Deserialize(arg));
 
                 // Only folders whose aura count exceeds retryLimit prompt the user; single auras
                 // and smaller folders copy without asking.
@@ -55,7 +55,7 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
                     log.Info("[DUMP] Folder is large, asking for confirmation");
                     var confirmed = await messageBox.ShowConfirmation(
                         "Copy folder",
-                        $"Folder {folder.FullPath} contains {"aura".ToQuantity(auraCount, ShowQuantityAs.Numeric)}, do you want to copy it?");
+                        $"Folder {folder.Folder.FullPath} contains {"aura".ToQuantity(auraCount, ShowQuantityAs.Numeric)}, do you want to copy it?");
                     if (!confirmed)
                     {
                         log.Info("[DUMP] Copy cancelled by user");
@@ -80,6 +80,6 @@ internal sealed partial class AuraSyncService : CloseableReactiveObject, IEyeAur
         // New ids are assigned in place on the snapshot passed in, so the caller's snapshot is
         // changed too.
         AssignNewIds(properties.Auras);
-        return await importExporter.ResolveConflictAsync(properties, tabsByPathSource, FoldersById, defaultResolution);
+        return await importExporter.ResolveImportConflicts(properties, tabsByPathSource, FoldersById, defaultResolution);
     }
 }

@@ -41,14 +41,14 @@ namespace LorraLia.UI.Core.Services
                     break;
                 case IAuraTreeFolderNode folderNode:
                     // A folder under sync is never closed tab by tab here: the user confirms once
-                    // and the whole folder is handed to hjxnwelhhk, and declining leaves
+                    // and the whole folder is handed to ResolveFolderDeletion, and declining leaves
                     // everything open.
                     if (syncService.SyncByFolder.TryGetValue(folderNode.Folder, out var syncState))
                     {
                         benchmark.Step($"{LocalizedStrings.hufltysusq(20118)}{folderNode.Folder}{LocalizedStrings.hufltysusq(20110)}{syncState}");
                         if (await messageBox.ShowConfirmation(LocalizedStrings.hufltysusq(20097), LocalizedStrings.hufltysusq(20148)))
                         {
-                            await hjxnwelhhk(folderNode.Folder);
+                            await ResolveFolderDeletion(folderNode.Folder);
                         }
                     }
                     else
@@ -59,7 +59,7 @@ namespace LorraLia.UI.Core.Services
                         // confirmation keeps both the tabs and the folder.
                         if (await CloseTabsAsync(tabs))
                         {
-                            await hjxnwelhhk(folderNode.Folder);
+                            await ResolveFolderDeletion(folderNode.Folder);
                         }
                     }
                     break;
@@ -75,14 +75,14 @@ namespace LorraLia.UI.Core.Services
             var context = new AuraLookupContext { Name = auraId };
             // A missing id throws from the lookup context instead of yielding null.
             var aura = tabsByPathSource.Lookup(context.Name).ValueOrThrow(context.CreateNotFoundException);
-            await hjxnwelhhl(aura);
+            await RemoveTab(aura);
         }
 
         private async Task<bool> CloseTabsAsync(IAuraTreeAura[] tabs)
         {
             var context = new TabsClosingContext { Owner = this, Auras = tabs };
             // An empty set counts as success, so an empty unsynced folder still reaches
-            // hjxnwelhhk.
+            // ResolveFolderDeletion.
             if (context.Auras.Length == 0)
             {
                 return true;

@@ -20,7 +20,7 @@ internal sealed partial class AuraSyncService
         foreach (var tab in tabs)
         {
             // Tabs close one at a time in list order; an empty list only logs.
-            await hjxnwelhhl(tab);
+            await RemoveTab(tab);
         }
     }
 

@@ -27,7 +27,7 @@ namespace LorraLia.UI.Core.Services
         private static readonly int batchSize;
         private readonly ConcurrencyLimiter concurrencyLimiter;
         private readonly IAuraImportExporter importExporter;
-        private readonly LorraLia.UI.Sync.AuraSyncService syncService;
+        private readonly LorraLia.UI.Sync.IAuraSyncService syncService;
         private readonly IAuraTreeConfigSerializer treeBuilder;
         private readonly IFactory<IOverlayAuraTabViewModel, OverlayAuraProperties> overlayTabFactory;
         private readonly IAuraCatalog tabSelectionTracker;

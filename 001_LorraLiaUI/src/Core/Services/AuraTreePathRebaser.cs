@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using LorraLia.Shared;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Prism.Modularity;
 using Humanizer;
@@ -27,6 +28,18 @@ internal sealed partial class AuraTreePathRebaser
         RebasePathsWithLog(Log, sourcePath, targetPath, config);
     }
 
+    /// <summary>
+    /// Gives the new id to every folder and aura of the tree that holds the old one.
+    /// </summary>
+    private static void RebasePathsWithLog(IFluentLog log, string sourceId, string targetId, AuraTreeConfig config)
+    {
+        foreach (var item in config.AllItems.OfType<AuraPropertiesBase>().Where(x => x.Id == sourceId))
+        {
+            log.Debug(() => $"Changing id of {item}: {sourceId} -> {targetId}");
+            item.Id = targetId;
+        }
+    }
+
     private static void RebasePaths(IFluentLog log, string sourcePath, string targetPath, AuraTreeConfig config)
     {
         // Same source and target means nothing would change, so return before any logging or path
@@ -50,7 +63,7 @@ internal sealed partial class AuraTreePathRebaser
                     continue;
                 }
 
-                log.Debug(() => $"Processing folder: {folder} p: {folder.GetParentDirectory()}");
+                log.Debug(() => $"Processing folder: {folder} p: {folder.Path}");
                 // Removes the old prefix and any leading slash, e.g. "A/B/C" under source "A/B"
                 // leaves "C", so Path.Combine joins it under the target instead of treating it as
                 // rooted.

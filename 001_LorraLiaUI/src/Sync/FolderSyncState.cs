@@ -1,0 +1,9 @@
+namespace LorraLia.UI.Sync
+{
+    /// <summary>
+    /// The sync of one folder with its source, as the workspace and the folder editor see it.
+    /// </summary>
+    internal interface FolderSyncState
+    {
+    }
+}

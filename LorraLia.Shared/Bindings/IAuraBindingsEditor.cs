@@ -1,0 +1,8 @@
+namespace LorraLia.Shared.Bindings;
+
+/// <summary>
+/// The editor of an aura's property bindings.
+/// </summary>
+public interface IAuraBindingsEditor
+{
+}

@@ -1,0 +1,8 @@
+namespace LorraLia.Shared;
+
+/// <summary>
+/// An item whose edit mode follows its folders.
+/// </summary>
+public interface IHasEffectiveEditMode
+{
+}

@@ -1,0 +1,13 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): the application's
+// message boxes, as the workspace and the importer ask them.
+using System.Threading.Tasks;
+using PoeShared.Dialogs.ViewModels;
+
+namespace PoeShared.Dialogs.Services;
+
+public interface IMessageBoxService
+{
+    Task<bool> ShowConfirmation(string title, string content);
+
+    Task<(MessageBoxElement DialogResult, string InputContent)> ShowMessageBox(string title, string content, string inputContent, bool isInputEnabled, params MessageBoxElement[] buttons);
+}

@@ -1,0 +1,10 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): one button of a message
+// box, with the value that choosing it answers.
+namespace PoeShared.Dialogs.ViewModels;
+
+public sealed record MessageBoxElement
+{
+    public string Caption { get; init; }
+
+    public object Value { get; init; }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the maker's PoeShared library (not served by any registry): a node of a tree view
+// that holds other nodes, like a directory.
+namespace PoeShared.UI;
+
+public interface IDirectoryTreeViewItemViewModel : ITreeViewItemViewModel
+{
+}
