@@ -142,6 +142,7 @@ namespace LorraLia.UI.Core.Models
                     onExitActions.Connect().Transform(x => (IAuraModel) x)
                 }
                 .Or()
+                .Filter(x => !string.IsNullOrEmpty(x.Id))
                 .AddKey(x => x.Id)
                 .PopulateInto(mutableChildrenById)
                 .AddTo(Anchors);

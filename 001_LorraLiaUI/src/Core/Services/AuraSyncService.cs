@@ -304,6 +304,35 @@ namespace LorraLia.UI.Core.Services
             private readonly Thread workerThread;
             private int pendingReleases;
             private int maximumCount;
+
+            public ConcurrencyLimiter()
+            {
+                semaphore = new SemaphoreSlim(0);
+                cancellationSource = new CancellationTokenSource();
+                workerThread = new Thread(AbsorbPendingReleases) { IsBackground = true, Name = nameof(ConcurrencyLimiter) };
+                workerThread.Start();
+                System.Reactive.Disposables.Disposable.Create(CancelAndPulse).AddTo(Anchors);
+            }
+
+            /// <summary>
+            /// Takes back, as they are released, the slots that a shrinking capacity left over,
+            /// until the limiter is disposed.
+            /// </summary>
+            private void AbsorbPendingReleases()
+            {
+                lock (semaphore)
+                {
+                    while (!cancellationSource.IsCancellationRequested)
+                    {
+                        while (pendingReleases > 0 && semaphore.Wait(0))
+                        {
+                            pendingReleases--;
+                        }
+
+                        Monitor.Wait(semaphore, TimeSpan.FromMilliseconds(100));
+                    }
+                }
+            }
             public int CurrentCount
             {
                 get
