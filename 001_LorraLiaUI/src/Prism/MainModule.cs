@@ -1,6 +1,12 @@
+using LorraLia.Shared;
 using LorraLia.Shared.Services;
+using LorraLia.UI.Core.Models;
+using LorraLia.UI.Core.Services;
+using LorraLia.UI.ImportExport;
 using LorraLia.UI.Prism.Modularity;
 using PoeShared;
+using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
 using Prism.Ioc;
 using Prism.Modularity;
@@ -26,6 +32,16 @@ internal sealed partial class MainModule : IModule
     {
         containerRegistry.RegisterSingleton<ISevenZipWrapper, SevenZipWrapper>();
         containerRegistry.RegisterSingleton<IAppModuleLoader, PrismModuleLoader>();
+        // The workspace of auras and folders, and the aura model.
+        containerRegistry.Container.RegisterSingleton<AuraSyncService>(typeof(IEyeAuraWorkspace), typeof(ISharedContext));
+        containerRegistry.Container.RegisterSingleton<AuraFolderService>(typeof(IAuraCatalog), typeof(IAuraFolderService));
+        containerRegistry.RegisterSingleton<IAuraImportExporter, AuraImporter>();
+        containerRegistry.RegisterSingleton<IAuraTreeConfigSerializer, AuraTreeConfigSerializer>();
+        containerRegistry.RegisterSingleton<IUniqueIdGenerator, UniqueIdGenerator>();
+        containerRegistry.RegisterSingleton<IAuraModelFactory, AuraModelFactory>();
+        containerRegistry.RegisterSingleton<IUiSharedResourceLatch, UiSharedResourceLatch>();
+        containerRegistry.Container.RegisterType<IEyeAuraModel, ComplexAuraModel>();
+        containerRegistry.Container.RegisterType<IAuraFolderModel, AuraFolderModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
