@@ -70,6 +70,18 @@ namespace LorraLia.UI.Core.Services
         }
     }
 
+    /// <summary>
+    /// Gives the new id to every folder and aura of the tree that holds the old one.
+    /// </summary>
+    private static void RebaseAuraTreePathsQuietly(IFluentLog log, string oldId, string newId, AuraTreeConfig tree)
+    {
+        foreach (var item in tree.AllItems.OfType<LorraLia.Shared.AuraPropertiesBase>().Where(x => x.Id == oldId))
+        {
+            log.Debug(() => $"Changing id of {item}: {oldId} -> {newId}");
+            item.Id = newId;
+        }
+    }
+
     static readonly IFluentLog Log = typeof(AuraTreePathUpdater).PrepareLogger();
 }
 }
