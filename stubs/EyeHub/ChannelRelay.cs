@@ -1,7 +1,9 @@
 // Stand-in for the hub's gRPC service (LorraLiaService): relays each message sent to a channel to
-// that channel's subscribers. It keeps no history and has no Discord feed.
+// that channel's subscribers, keeping no history. Its Discord feed holds only the posts given to
+// PostToFeed; each update carries them all, with the number of feed readers as member count.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Google.Protobuf.WellKnownTypes;
@@ -14,15 +16,50 @@ namespace EyeHub;
 public sealed class ChannelRelay : LorraLiaService.LorraLiaServiceBase
 {
     private readonly ConcurrentDictionary<Channel<TextMessage>, string> subscribers = new();
+    private readonly ConcurrentDictionary<Channel<MessagesUpdate>, bool> feedReaders = new();
+    private readonly List<TextMessage> posts = new();
 
     public override Task<Empty> CheckVersion(VersionRequest request, ServerCallContext context)
     {
         return Task.FromResult(new Empty());
     }
 
+    public void PostToFeed(string username, string content)
+    {
+        lock (posts)
+        {
+            posts.Add(new TextMessage { Id = (ulong) posts.Count + 1, Username = username, Content = content, Timestamp = Timestamp.FromDateTime(DateTime.UtcNow) });
+            foreach (var reader in feedReaders.Keys)
+            {
+                reader.Writer.TryWrite(FeedUpdate());
+            }
+        }
+    }
+
+    private MessagesUpdate FeedUpdate() => new() { Messages = { posts }, MemberCount = feedReaders.Count };
+
     public override async Task GetMessages(Empty request, IServerStreamWriter<MessagesUpdate> responseStream, ServerCallContext context)
     {
-        await Task.Delay(System.Threading.Timeout.Infinite, context.CancellationToken).ContinueWith(_ => { });
+        var queue = System.Threading.Channels.Channel.CreateUnbounded<MessagesUpdate>();
+        lock (posts)
+        {
+            feedReaders[queue] = true;
+            queue.Writer.TryWrite(FeedUpdate());
+        }
+        try
+        {
+            await foreach (var update in queue.Reader.ReadAllAsync(context.CancellationToken))
+            {
+                await responseStream.WriteAsync(update);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        finally
+        {
+            feedReaders.TryRemove(queue, out _);
+        }
     }
 
     public override async Task SubscribeToChannel(ChannelSubscriptionRequest request, IServerStreamWriter<TextMessage> responseStream, ServerCallContext context)

@@ -27,12 +27,14 @@ public sealed class HubStandIn : IDisposable
         listener.Prefixes.Add($"http://127.0.0.1:{RestPort}/");
         server = new Server
         {
-            Services = { LorraLiaService.BindService(new ChannelRelay()), LoaderGrpcContract.BindService(new LicensingRefusal()) },
+            Services = { LorraLiaService.BindService(Relay), LoaderGrpcContract.BindService(new LicensingRefusal()) },
             Ports = { new ServerPort("127.0.0.1", grpcPort, ServerCredentials.Insecure) }
         };
     }
 
     public int RestPort { get; }
+
+    public ChannelRelay Relay { get; } = new();
 
     public int GrpcPort { get; private set; }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq.Expressions;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
@@ -37,7 +38,7 @@ public sealed class LoaderHubTests : IDisposable
             Password = "secret".ToSecuredString(),
             HubConnection = new HubConnectionInfo { Uri = hub.Uri, GrpcPort = hub.GrpcPort }
         });
-        client = new EyeHubClient(config);
+        client = new EyeHubClient(config, Scheduler.Immediate);
         hubService = new EyeHubService(client, config, new TestSerializer(), new CryptoTransformProcessor());
         licensing = new LicensingService(hubService, new TestConfigProvider<EyeSecurityConfig>(new EyeSecurityConfig()), config);
     }
@@ -97,7 +98,7 @@ public sealed class LoaderHubTests : IDisposable
         hub.Dispose();
     }
 
-    private static async Task WaitUntil(Func<bool> condition)
+    internal static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 100 && !condition(); i++)
         {
@@ -122,7 +123,7 @@ public sealed class LoaderHubTests : IDisposable
         public T Deserialize<T>(string serializedData) => JsonConvert.DeserializeObject<T>(serializedData, Settings);
     }
 
-    private sealed class TestConfigProvider<T> : IConfigProvider<T> where T : IPoeEyeConfig
+    internal sealed class TestConfigProvider<T> : IConfigProvider<T> where T : IPoeEyeConfig
     {
         private readonly BehaviorSubject<T> config;
 

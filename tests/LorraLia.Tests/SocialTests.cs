@@ -1,12 +1,16 @@
 using System;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
-using Google.Protobuf.WellKnownTypes;
+using System.Threading.Tasks;
+using EyeHub;
 using LorraLia.Loader.Api;
+using LorraLia.Loader.Hub;
+using LorraLia.Loader.Prism;
 using LorraLia.Loader.Shared.Api;
 using LorraLia.Loader.Shared.Services;
 using LorraLia.Shared.Services;
@@ -22,15 +26,21 @@ namespace LorraLia.Tests;
 public class SocialTests
 {
     [Fact]
-    public void PanelListsPostsNewestFirstAndFlagsThem()
+    public async Task PanelListsPostsNewestFirstAndFlagsThem()
     {
-        var client = new FakeHubClient();
-        using var viewModel = new DiscordIntegrationViewModel(new FakeConfig(), new RemoteChatService(client));
+        using var hub = new HubStandIn();
+        hub.Start();
+        hub.Relay.PostToFeed("user", "older");
+        await Task.Delay(10);
+        hub.Relay.PostToFeed("user", "newer");
+        var config = new PlusLoaderConfig { HubConnection = new HubConnectionInfo { Uri = hub.Uri, GrpcPort = hub.GrpcPort } };
+        using var client = new EyeHubClient(new LoaderHubTests.TestConfigProvider<PlusLoaderConfig>(config), Scheduler.Immediate);
+        using var feed = new RemoteChatService(client);
+        using var viewModel = new DiscordIntegrationViewModel(new FakeConfig(), feed);
 
-        client.Updates.OnNext(new RoomUpdate { MemberCount = 7, Messages = new[] { Post(1, "older", 10), Post(2, "newer", 20) } });
-
+        await LoaderHubTests.WaitUntil(() => viewModel.Messages.Count == 2);
         Assert.Equal(new[] { "newer", "older" }, viewModel.Messages.Select(x => x.Content));
-        Assert.Equal(7, viewModel.MemberCount);
+        Assert.Equal(1, viewModel.MemberCount);
         Assert.True(viewModel.HasNewMessages);
         viewModel.IsPopupOpen = true;
         Assert.False(viewModel.HasNewMessages);
@@ -50,12 +60,6 @@ public class SocialTests
 
         Assert.IsType<DiscordIntegrationViewModel>(Assert.Single(registrator.Items));
     }
-
-    private static MessageDto Post(ulong id, string content, int minute) => new()
-    {
-        Id = id, Username = "user", Content = content,
-        Timestamp = Timestamp.FromDateTime(new DateTime(2024, 1, 1, 12, minute, 0, DateTimeKind.Utc)),
-    };
 
     private sealed class FakeHubClient : ILoaderClient
     {

@@ -1,7 +1,11 @@
 using System;
+using System.Linq;
+using System.Reactive.Concurrency;
+using LorraLia.Loader.Api;
 using LorraLia.Loader.Prism;
 using LorraLia.Loader.Shared.Api;
 using LorraLia.Loader.Shared.Scaffolding;
+using LorraLia.Loader.Shared.Services;
 using Grpc.Core;
 using log4net;
 using PoeShared.Scaffolding;
@@ -12,10 +16,11 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using PoeShared.Modularity;
 using System.Reactive.Threading.Tasks;
+using Unity;
 
 namespace LorraLia.Loader.Hub;
 
-internal sealed class EyeHubClient : DisposableReactiveObject, IEyeHubClient
+internal sealed class EyeHubClient : DisposableReactiveObject, IEyeHubClient, ILoaderClient
 {
     static readonly string ClientVersion = typeof(IEyeServerApi).Assembly.GetName().Version?.ToString() ?? "Unknown";
     private static readonly ILog Log = LogManager.GetLogger(typeof(EyeHubClient));
@@ -24,9 +29,11 @@ internal sealed class EyeHubClient : DisposableReactiveObject, IEyeHubClient
     private Channel activeChannel;
     private LorraLiaService.LorraLiaServiceClient activeClient;
     private ChannelState state;
+    private readonly IScheduler uiScheduler;
 
-    public EyeHubClient(IConfigProvider<PlusLoaderConfig> configProvider)
+    public EyeHubClient(IConfigProvider<PlusLoaderConfig> configProvider, [Dependency("UiScheduler")] IScheduler uiScheduler)
     {
+        this.uiScheduler = uiScheduler;
         configProvider.ListenTo(x => x.HubConnection)
             .Subscribe(HandleConfig)
             .AddTo(Anchors);
@@ -138,6 +145,21 @@ internal sealed class EyeHubClient : DisposableReactiveObject, IEyeHubClient
                     ? Observable.Empty<MessagesUpdate>()
                     : SubscribeToStream("GetMessages", x, y => y.GetMessages(new Empty())))
             .Switch();
+    }
+
+    // The social feed (ILoaderClient) reads the Discord posts as RoomUpdates, on the UI scheduler
+    // where its list binds.
+    ConnectionState ILoaderClient.State => State == ChannelState.Ready ? ConnectionState.Connected : ConnectionState.Disconnected;
+
+    IObservable<RoomUpdate> ILoaderClient.SubscribeToDiscordMessages()
+    {
+        return SubscribeToDiscordMessages()
+            .Select(x => new RoomUpdate
+            {
+                MemberCount = x.MemberCount,
+                Messages = x.Messages.Select(y => new MessageDto { Id = y.Id, Username = y.Username, Content = y.Content, Timestamp = y.Timestamp }).ToArray()
+            })
+            .ObserveOn(uiScheduler);
     }
 
     public IObservable<TextMessage> SubscribeToChannel(ChannelSubscriptionRequest request)

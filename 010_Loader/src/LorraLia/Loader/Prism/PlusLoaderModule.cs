@@ -24,9 +24,10 @@ public sealed class PlusLoaderModule : DisposableReactiveObject, IDynamicModule
 
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
-        // Registration goes through a container extension; the IfNotExists form means calling this
+        // Registration goes through container extensions; the IfNotExists form means calling this
         // more than once adds it only once.
         container.AddNewExtensionIfNotExists<LoaderContainerExtension>();
+        container.AddNewExtensionIfNotExists<PlusLoaderRegistrations>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -37,7 +37,12 @@ namespace LorraLia.Loader.Prism
                     {
                         typeof(IEyeHubService)
                     })
-                .RegisterSingleton<IEyeHubClient, EyeHubClient>();
+                .RegisterSingleton<EyeHubClient>(
+                    new[]
+                    {
+                        typeof(IEyeHubClient),
+                        typeof(Shared.Services.ILoaderClient)
+                    });
 
             Container.AddNewExtensionIfNotExists<Shared.Prism.PlusLoaderSharedRegistrations>();
         }
