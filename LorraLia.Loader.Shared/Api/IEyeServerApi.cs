@@ -1,4 +1,5 @@
 // The loader's own shared contract (no file of the first commit holds it), written from its callers in 010.
+using System.IO;
 using System.Threading.Tasks;
 using LorraLia.Loader.Shared.Security;
 using RestEase;
@@ -6,7 +7,7 @@ using RestEase;
 namespace LorraLia.Loader.Shared.Api;
 
 /// <summary>
-/// The hub's REST API: sign-in and share storage.
+/// The hub's REST API: sign-in, share storage and crash reports.
 /// </summary>
 public interface IEyeServerApi
 {
@@ -20,4 +21,7 @@ public interface IEyeServerApi
 
     [Get("api/shares/{shareId}")]
     Task<ShareRecord> FindShare([Path] string shareId);
+
+    [Post("api/reports")]
+    Task<ReportUploadResponse> UploadReport([Body] Stream report);
 }

@@ -1,4 +1,15 @@
 // The loader's own shared contract (no file of the first commit holds it), written from its callers in 010.
 namespace LorraLia.Loader.Shared.Api;
 
-public sealed record ReportUploadResponse;
+/// <summary>
+/// The hub's answer to an uploaded crash report: Data carries the id it keeps the report under.
+/// </summary>
+public sealed record ReportUploadResponse
+{
+    public ReportRecord Data { get; set; }
+}
+
+public sealed record ReportRecord
+{
+    public string Id { get; set; }
+}

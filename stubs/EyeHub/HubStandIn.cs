@@ -1,7 +1,8 @@
-// Stand-in for the hub server: its REST API (sign-in, which always refuses, and share storage kept
-// in memory) and its gRPC services (channel relay, licensing refusal), on 127.0.0.1.
+// Stand-in for the hub server: its REST API (sign-in, which always refuses, and share and crash
+// report storage kept in memory) and its gRPC services (channel relay, licensing refusal), on 127.0.0.1.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -17,6 +18,7 @@ namespace EyeHub;
 public sealed class HubStandIn : IDisposable
 {
     private readonly ConcurrentDictionary<string, string> shares = new();
+    private readonly ConcurrentDictionary<string, string> reports = new();
     private readonly HttpListener listener = new();
     private readonly Server server;
     private int refusedSignIns;
@@ -41,6 +43,8 @@ public sealed class HubStandIn : IDisposable
     public string Uri => $"http://127.0.0.1:{RestPort}";
 
     public int RefusedSignIns => refusedSignIns;
+
+    public IReadOnlyDictionary<string, string> Reports => reports;
 
     public void Start()
     {
@@ -89,6 +93,12 @@ public sealed class HubStandIn : IDisposable
                 var id = Guid.NewGuid().ToString("N");
                 shares[id] = share?.Content;
                 await Reply(response, new ShareRecord { Id = id });
+            }
+            else if (request.HttpMethod == "POST" && path == "/api/reports")
+            {
+                var id = Guid.NewGuid().ToString("N");
+                reports[id] = body;
+                await Reply(response, new ReportUploadResponse { Data = new ReportRecord { Id = id } });
             }
             else if (request.HttpMethod == "GET" && path.StartsWith("/api/shares/") && shares.TryGetValue(path["/api/shares/".Length..], out var content))
             {

@@ -1,4 +1,6 @@
 using System;
+using System.ComponentModel;
+using System.IO;
 using System.Linq.Expressions;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
@@ -10,12 +12,15 @@ using LorraLia.Loader.Prism;
 using LorraLia.Loader.Shared.Api;
 using LorraLia.Loader.Shared.Prism;
 using LorraLia.Loader.Shared.Security;
+using LorraLia.Loader.Shared.Services;
+using LorraLia.Loader.Services;
 using LorraLia.Loader.Sharing.Services;
 using LorraLia.NetworkAuras.Actions.SendMessage;
 using LorraLia.NetworkAuras.Services;
 using LorraLia.NetworkAuras.Triggers.MessageReceived;
 using LorraLia.Shared;
 using Newtonsoft.Json;
+using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
 using Xunit;
@@ -90,6 +95,19 @@ public sealed class LoaderHubTests : IDisposable
         await WaitUntil(() => { Send("raid", "stop"); return !aura.IsActive; });
     }
 
+    [Fact]
+    public async Task CrashReportUploadReachesTheHub()
+    {
+        var report = new FileInfo(Path.GetTempFileName());
+        File.WriteAllText(report.FullName, "crash");
+        using var connection = new LoaderCacheService(new Clock(), new TestLoaderConnection { Address = hub.Uri }, null, null);
+
+        var id = await new ExceptionReportHandler(connection).UploadReportAsync(report);
+
+        Assert.Equal("crash", hub.Reports[id]);
+        report.Delete();
+    }
+
     public void Dispose()
     {
         licensing.Dispose();
@@ -112,6 +130,15 @@ public sealed class LoaderHubTests : IDisposable
         public string Id { get; set; }
 
         public int Version { get; set; }
+    }
+
+    private sealed class TestLoaderConnection : ILoaderConnection
+    {
+        public string Address { get; init; }
+
+        public ConnectionState State => ConnectionState.Disconnected;
+
+        public event PropertyChangedEventHandler PropertyChanged;
     }
 
     private sealed class TestSerializer : IConfigSerializer

@@ -27,6 +27,8 @@ public interface IFluentLog
 
     void Warn(string message, Exception exception = null);
 
+    void Warn(Func<string> messageSupplier);
+
     void Error(string message, Exception exception = null);
 
     IFluentLog WithSuffix(object suffix);

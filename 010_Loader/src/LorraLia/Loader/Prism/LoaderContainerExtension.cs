@@ -24,6 +24,7 @@ public sealed class LoaderContainerExtension : UnityContainerExtension
             .RegisterSingleton<LoaderCacheService>(typeof(IHubConnection))
             .RegisterSingleton<IIdentifiable, HardwareIdProvider>()
             .RegisterSingleton<ILicenseSession, TokenLicenseStore>()
+            .RegisterSingleton<PoeShared.UI.IExceptionReportHandler, ExceptionReportHandler>()
             .RegisterSingleton<LoaderConnectionService>(typeof(ILoaderConnection), typeof(ILicenseService), typeof(ILoaderLicensing));
         // SharedPrismModule is added after the loader services, and only if the container does not
         // have it yet.

@@ -38,7 +38,7 @@ namespace LorraLia.Loader.Services
 
 		System.Threading.Tasks.Task ConnectAsync();
 
-		System.Threading.Tasks.Task<LorraLia.Loader.Shared.Api.ReportUploadResponse> GetAssemblyEncryptionInfo(System.IO.FileInfo file);
+		System.Threading.Tasks.Task<LorraLia.Loader.Shared.Api.ReportUploadResponse> SendException(System.IO.FileInfo file);
     }
 
     internal interface IIdentifiable

@@ -20,7 +20,7 @@ internal sealed class ExceptionReportHandler : IExceptionReportHandler
 	/// <summary>
 	/// Returns the report id, or null when there is no response or the response has no data.
 	/// </summary>
-	private async Task<string?> UploadReportAsync(FileInfo exceptionReport)
+	public async Task<string?> UploadReportAsync(FileInfo exceptionReport)
 	{
 		Log.Info(() => $"Uploading file {exceptionReport.FullName}");
 		// ConfigureAwait(false) means the rest runs off the caller's context, such as the WPF UI

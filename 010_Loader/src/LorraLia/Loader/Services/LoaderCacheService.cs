@@ -81,11 +81,14 @@ namespace LorraLia.Loader.Services
         }
 
         /// <summary>
-        /// No call of the licensing server in the files uploads a file, so this one is refused.
+        /// The crash report file goes to the hub's REST API, at the scheme and authority of the hub
+        /// address.
         /// </summary>
-        public Task<ReportUploadResponse> GetAssemblyEncryptionInfo(System.IO.FileInfo file)
+        public async Task<ReportUploadResponse> SendException(System.IO.FileInfo file)
         {
-            return Task.FromException<ReportUploadResponse>(new NotSupportedException($"The licensing server takes no file uploads, file: {file.FullName}"));
+            var hubUri = new Uri(HubAddress);
+            await using var report = file.OpenRead();
+            return await RestEase.RestClient.For<IEyeServerApi>(hubUri.Scheme + "://" + hubUri.Authority).UploadReport(report);
         }
 
         private void HandleConnectionState(ConnectionState state)
