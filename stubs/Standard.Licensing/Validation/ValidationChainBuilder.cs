@@ -1,15 +1,17 @@
 // Stand-in for the Standard.Licensing library (not served by any registry): collects the checks
-// of one licence and runs them all.
+// of one licence and runs them all, through the rule validator of the licence library (007).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LorraLia.Loader.Security;
 
 namespace Standard.Licensing.Validation;
 
 internal sealed class ValidationChainBuilder : IStartValidationChain, IValidationChain
 {
     private readonly License license;
-    private readonly List<(Predicate<License> Check, IValidationFailure Failure)> checks = new();
+    // Each rule holds the licence itself, so the validator needs no context.
+    private readonly RuleValidator validator = new(null);
 
     public ValidationChainBuilder(License license)
     {
@@ -20,12 +22,15 @@ internal sealed class ValidationChainBuilder : IStartValidationChain, IValidatio
 
     public IValidationChain Add(Predicate<License> check, IValidationFailure failure)
     {
-        checks.Add((check, failure));
+        var rule = validator.BeginRule();
+        rule.Validate = _ => check(license);
+        rule.FailureResult = new ValidationFailure { Message = failure.Message, HowToResolve = failure.HowToResolve };
+        validator.Finish();
         return this;
     }
 
     public IEnumerable<IValidationFailure> Run()
     {
-        return checks.Where(x => !x.Check(license)).Select(x => x.Failure).ToArray();
+        return validator.Validate().Select(x => new GeneralValidationFailure { Message = x.Message, HowToResolve = x.HowToResolve }).ToArray();
     }
 }
