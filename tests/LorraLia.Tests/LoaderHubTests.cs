@@ -1,5 +1,8 @@
 using System;
+using System.ComponentModel;
+using System.IO;
 using System.Linq.Expressions;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
@@ -9,12 +12,15 @@ using LorraLia.Loader.Prism;
 using LorraLia.Loader.Shared.Api;
 using LorraLia.Loader.Shared.Prism;
 using LorraLia.Loader.Shared.Security;
+using LorraLia.Loader.Shared.Services;
+using LorraLia.Loader.Services;
 using LorraLia.Loader.Sharing.Services;
 using LorraLia.NetworkAuras.Actions.SendMessage;
 using LorraLia.NetworkAuras.Services;
 using LorraLia.NetworkAuras.Triggers.MessageReceived;
 using LorraLia.Shared;
 using Newtonsoft.Json;
+using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
 using Xunit;
@@ -37,7 +43,7 @@ public sealed class LoaderHubTests : IDisposable
             Password = "secret".ToSecuredString(),
             HubConnection = new HubConnectionInfo { Uri = hub.Uri, GrpcPort = hub.GrpcPort }
         });
-        client = new EyeHubClient(config);
+        client = new EyeHubClient(config, Scheduler.Immediate);
         hubService = new EyeHubService(client, config, new TestSerializer(), new CryptoTransformProcessor());
         licensing = new LicensingService(hubService, new TestConfigProvider<EyeSecurityConfig>(new EyeSecurityConfig()), config);
     }
@@ -89,6 +95,19 @@ public sealed class LoaderHubTests : IDisposable
         await WaitUntil(() => { Send("raid", "stop"); return !aura.IsActive; });
     }
 
+    [Fact]
+    public async Task CrashReportUploadReachesTheHub()
+    {
+        var report = new FileInfo(Path.GetTempFileName());
+        File.WriteAllText(report.FullName, "crash");
+        using var connection = new LoaderCacheService(new Clock(), new TestLoaderConnection { Address = hub.Uri }, null, null);
+
+        var id = await new ExceptionReportHandler(connection).UploadReportAsync(report);
+
+        Assert.Equal("crash", hub.Reports[id]);
+        report.Delete();
+    }
+
     public void Dispose()
     {
         licensing.Dispose();
@@ -97,7 +116,7 @@ public sealed class LoaderHubTests : IDisposable
         hub.Dispose();
     }
 
-    private static async Task WaitUntil(Func<bool> condition)
+    internal static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 100 && !condition(); i++)
         {
@@ -113,6 +132,15 @@ public sealed class LoaderHubTests : IDisposable
         public int Version { get; set; }
     }
 
+    private sealed class TestLoaderConnection : ILoaderConnection
+    {
+        public string Address { get; init; }
+
+        public ConnectionState State => ConnectionState.Disconnected;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+    }
+
     private sealed class TestSerializer : IConfigSerializer
     {
         private static readonly JsonSerializerSettings Settings = new() { TypeNameHandling = TypeNameHandling.Auto };
@@ -122,7 +150,7 @@ public sealed class LoaderHubTests : IDisposable
         public T Deserialize<T>(string serializedData) => JsonConvert.DeserializeObject<T>(serializedData, Settings);
     }
 
-    private sealed class TestConfigProvider<T> : IConfigProvider<T> where T : IPoeEyeConfig
+    internal sealed class TestConfigProvider<T> : IConfigProvider<T> where T : IPoeEyeConfig
     {
         private readonly BehaviorSubject<T> config;
 
