@@ -19,7 +19,6 @@ using LorraLia.NetworkAuras.Actions.SendMessage;
 using LorraLia.NetworkAuras.Services;
 using LorraLia.NetworkAuras.Triggers.MessageReceived;
 using LorraLia.Shared;
-using Newtonsoft.Json;
 using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
@@ -44,7 +43,7 @@ public sealed class LoaderHubTests : IDisposable
             HubConnection = new HubConnectionInfo { Uri = hub.Uri, GrpcPort = hub.GrpcPort }
         });
         client = new EyeHubClient(config, Scheduler.Immediate);
-        hubService = new EyeHubService(client, config, new TestSerializer(), new CryptoTransformProcessor());
+        hubService = new EyeHubService(client, config, new JsonConfigSerializer(new PoeConfigMetadataReplacementService()), new CryptoTransformProcessor());
         licensing = new LicensingService(hubService, new TestConfigProvider<EyeSecurityConfig>(new EyeSecurityConfig()), config);
     }
 
@@ -139,15 +138,6 @@ public sealed class LoaderHubTests : IDisposable
         public ConnectionState State => ConnectionState.Disconnected;
 
         public event PropertyChangedEventHandler PropertyChanged;
-    }
-
-    private sealed class TestSerializer : IConfigSerializer
-    {
-        private static readonly JsonSerializerSettings Settings = new() { TypeNameHandling = TypeNameHandling.Auto };
-
-        public string Serialize(object data) => JsonConvert.SerializeObject(data, Settings);
-
-        public T Deserialize<T>(string serializedData) => JsonConvert.DeserializeObject<T>(serializedData, Settings);
     }
 
     internal sealed class TestConfigProvider<T> : IConfigProvider<T> where T : IPoeEyeConfig

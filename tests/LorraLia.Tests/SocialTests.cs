@@ -2,17 +2,12 @@ using System;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using EyeHub;
-using LorraLia.Loader.Api;
 using LorraLia.Loader.Hub;
 using LorraLia.Loader.Prism;
-using LorraLia.Loader.Shared.Api;
-using LorraLia.Loader.Shared.Services;
 using LorraLia.Shared.Services;
 using LorraLia.Social.Prism;
 using LorraLia.Social.Services;
@@ -47,26 +42,20 @@ public class SocialTests
     }
 
     [Fact]
-    public void ModuleAddsPanelToTitleBarOnInitialize()
+    public void ModuleAddsPanelFedByTheLoaderModuleToTitleBarOnInitialize()
     {
         var registrator = new FakeRegistrator();
         var container = new UnityContainer();
         container.RegisterInstance<IMainWindowBlocksRegistrator>(registrator);
-        container.RegisterInstance<ILoaderClient>(new FakeHubClient());
+        container.RegisterInstance<IScheduler>("UiScheduler", Scheduler.Immediate);
+        container.RegisterInstance<IConfigProvider<PlusLoaderConfig>>(new LoaderHubTests.TestConfigProvider<PlusLoaderConfig>(new PlusLoaderConfig()));
+        new PlusLoaderModule(container).RegisterTypes(null);
         container.RegisterInstance<IConfigProvider<SocialDiscordConfig>>(new FakeConfig());
 
         using var module = new SocialModule(container);
         module.OnInitialized(null);
 
         Assert.IsType<DiscordIntegrationViewModel>(Assert.Single(registrator.Items));
-    }
-
-    private sealed class FakeHubClient : ILoaderClient
-    {
-        public Subject<RoomUpdate> Updates { get; } = new();
-        public ConnectionState State => ConnectionState.Connected;
-        public event PropertyChangedEventHandler PropertyChanged;
-        public IObservable<RoomUpdate> SubscribeToDiscordMessages() => Updates;
     }
 
     private sealed class FakeConfig : IConfigProvider<SocialDiscordConfig>

@@ -6,11 +6,13 @@ using LorraLia.Loader.Services;
 using LorraLia.Loader.Shared.Api;
 using LorraLia.Loader.Shared.Prism;
 using LorraLia.Loader.Shared.Services;
+using PoeShared;
 using PoeShared.Logging;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
 using Unity;
 using Unity.Extension;
+using Unity.Injection;
 using Unity.Lifetime;
 
 public sealed class LoaderContainerExtension : UnityContainerExtension
@@ -23,9 +25,11 @@ public sealed class LoaderContainerExtension : UnityContainerExtension
             .RegisterSingleton<LicenseService>(typeof(IHubCredentials), typeof(ILoaderApi))
             .RegisterSingleton<LoaderCacheService>(typeof(IHubConnection))
             .RegisterSingleton<IIdentifiable, HardwareIdProvider>()
-            .RegisterSingleton<ILicenseSession, TokenLicenseStore>()
+            .RegisterSingleton<ILicenseSession, TokenLicenseStore>(new InjectionConstructor(typeof(TokenLicenseStore).PrepareLogger()))
             .RegisterSingleton<PoeShared.UI.IExceptionReportHandler, ExceptionReportHandler>()
-            .RegisterSingleton<LoaderConnectionService>(typeof(ILoaderConnection), typeof(ILicenseService), typeof(ILoaderLicensing));
+            .RegisterSingleton<LoaderConnectionService>(typeof(ILoaderConnection), typeof(ILicenseService), typeof(ILoaderLicensing))
+            .RegisterSingleton<IClock, Clock>()
+            .RegisterSingleton<IConfigSerializer, JsonConfigSerializer>();
         // SharedPrismModule is added after the loader services, and only if the container does not
         // have it yet.
         Container.AddNewExtensionIfNotExists<SharedPrismModule>();
