@@ -86,14 +86,6 @@ internal sealed class FluentLog : IFluentLog
         }
     }
 
-    public void Warn(Func<string> messageSupplier)
-    {
-        if (sink.IsWarnEnabled)
-        {
-            Emit(FluentLogLevel.Warn, messageSupplier(), null);
-        }
-    }
-
     public void Error(string message, Exception exception = null)
     {
         if (sink.IsErrorEnabled)
