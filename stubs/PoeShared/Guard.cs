@@ -12,4 +12,22 @@ public static class Guard
             throw new ArgumentNullException(argumentName);
         }
     }
+
+    public static void ArgumentNotNullOrEmpty(string argument, string argumentName)
+    {
+        ArgumentNotNull(argument, argumentName);
+        if (argument.Length == 0)
+        {
+            throw new ArgumentException("Value must not be empty", argumentName);
+        }
+    }
+
+    public static void ArgumentMustBeOfType<T>(object argument, string argumentName)
+    {
+        ArgumentNotNull(argument, argumentName);
+        if (argument is not T)
+        {
+            throw new ArgumentException($"Value of type {argument.GetType()} is not a {typeof(T)}", argumentName);
+        }
+    }
 }
