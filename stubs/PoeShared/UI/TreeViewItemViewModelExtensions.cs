@@ -1,5 +1,6 @@
-// Stand-in for the maker's PoeShared library (not served by any registry): the nodes of a type
-// below a tree node, depth first.
+// Stand-in for the maker's PoeShared library (not served by any registry): walks over a tree of
+// nodes: the nodes of a type below a node (depth first), the root, and expanding the directories
+// above a node.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -19,6 +20,28 @@ public static class TreeViewItemViewModelExtensions
             foreach (var descendant in child.FindChildrenOfType<T>())
             {
                 yield return descendant;
+            }
+        }
+    }
+
+    public static ITreeViewItemViewModel FindRoot(this ITreeViewItemViewModel node)
+    {
+        var root = node;
+        while (root.Parent != null)
+        {
+            root = root.Parent;
+        }
+
+        return root;
+    }
+
+    public static void ExpandParentDirectories(this ITreeViewItemViewModel node)
+    {
+        for (var parent = node.Parent; parent != null; parent = parent.Parent)
+        {
+            if (parent is IDirectoryTreeViewItemViewModel directory)
+            {
+                directory.IsExpanded = true;
             }
         }
     }
