@@ -199,12 +199,12 @@ namespace LorraLia.Tests
             using var workspace = CreateWorkspace();
             await workspace.CreateAura(Aura("aura", "Aura"));
 
-            await Assert.ThrowsAsync<NotSupportedException>(() => workspace.RemoveFoldersAsync(new ImportOptions(Aura("other", "Aura"))));
+            await Assert.ThrowsAsync<NotSupportedException>(() => workspace.Import(new ImportOptions(Aura("other", "Aura"))));
 
-            await workspace.RemoveFoldersAsync(new ImportOptions(Aura("other", "Aura")) { ConflictResolutionStrategy = ConflictResolution.CopyAll });
+            await workspace.Import(new ImportOptions(Aura("other", "Aura")) { ConflictResolutionStrategy = ConflictResolution.CopyAll });
             Assert.Equal("Aura (1)", workspace.TabListById.Lookup("other").Value.FullPath);
 
-            await workspace.RemoveFoldersAsync(new ImportOptions(Aura("aura", "Renamed")) { ConflictResolutionStrategy = ConflictResolution.ReplaceAll });
+            await workspace.Import(new ImportOptions(Aura("aura", "Renamed")) { ConflictResolutionStrategy = ConflictResolution.ReplaceAll });
             Assert.Equal("Renamed", workspace.TabListById.Lookup("aura").Value.FullPath);
             Assert.Equal(2, workspace.TabListById.Count);
         }

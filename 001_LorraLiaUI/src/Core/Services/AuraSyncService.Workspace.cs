@@ -60,7 +60,7 @@ internal sealed partial class AuraSyncService
         // The licence decides how many auras may run at once; without a licence that raises it,
         // the unlicensed limit applies.
         licenseSession.WhenAnyValue(x => x.License)
-            .Select(new DelegateCache().GetLicenseLimit)
+            .Select(DelegateCache.Instance.GetLicenseLimit)
             .Subscribe(x => concurrencyLimiter.MaximumCount = x)
             .AddTo(Anchors);
 
