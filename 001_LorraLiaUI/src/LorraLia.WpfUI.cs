@@ -21,6 +21,7 @@ namespace LorraLia.UI {
             Unity.UnityContainerExtensions.RegisterInstance<System.Reactive.Concurrency.IScheduler>(base.Container, "BackgroundScheduler", schedulerProvider.GetOrAdd("BackgroundScheduler"));
             Unity.UnityContainerExtensions.RegisterSingleton<PoeShared.Services.IApplicationAccessor, PoeShared.Services.ApplicationAccessor>(base.Container);
             Unity.UnityContainerExtensions.RegisterSingleton<PoeShared.Modularity.IPoeConfigMetadataReplacementService, PoeShared.Modularity.PoeConfigMetadataReplacementService>(base.Container);
+            Unity.UnityContainerExtensions.RegisterType(base.Container, typeof(PoeShared.Prism.IFactory<>), typeof(PoeShared.Prism.Factory<>));
             Unity.UnityContainerExtensions.RegisterType(base.Container, typeof(PoeShared.Prism.IFactory<,>), typeof(PoeShared.Prism.Factory<,>));
             Unity.UnityContainerExtensions.RegisterSingleton(base.Container, typeof(PoeShared.Modularity.IConfigProvider<>), typeof(PoeShared.Modularity.GenericConfigProvider<>));
             Unity.UnityContainerExtensions.RegisterSingleton<LorraLia.WinRT.Prism.IWinRtBridge, LorraLia.WinRT.Prism.DispatcherQueueHost>(base.Container);

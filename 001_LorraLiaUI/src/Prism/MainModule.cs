@@ -3,6 +3,7 @@ using LorraLia.Shared.Services;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.ImportExport;
+using LorraLia.UI.MainWindow.Models;
 using LorraLia.UI.Prism.Modularity;
 using PoeShared;
 using PoeShared.Scaffolding;
@@ -42,6 +43,8 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IUiSharedResourceLatch, UiSharedResourceLatch>();
         containerRegistry.Container.RegisterType<IEyeAuraModel, ComplexAuraModel>();
         containerRegistry.Container.RegisterType<IAuraFolderModel, AuraFolderModel>();
+        // The main window's extension slots, which modules fill.
+        containerRegistry.Container.RegisterSingleton<MainWindowBlocksRepository>(typeof(IMainWindowBlocksRepository), typeof(IMainWindowBlocksRegistrator));
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

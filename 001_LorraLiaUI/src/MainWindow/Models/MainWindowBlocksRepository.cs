@@ -1,4 +1,6 @@
+using System;
 using System.Collections.ObjectModel;
+using System.Reactive.Disposables;
 using DynamicData;
 using LorraLia.Shared.Services;
 using PoeShared.Logging;
@@ -29,4 +31,48 @@ internal sealed class MainWindowBlocksRepository : DisposableReactiveObject,
     public ReadOnlyObservableCollection<object> TitleBarItems => titleBarItemsDto;
 
     public ReadOnlyObservableCollection<object> TreeHeaderItems => treeHeaderItemsDto;
+
+    public MainWindowBlocksRepository()
+    {
+        statusBarControls = new SourceList<object>().AddTo(Anchors);
+        titleBarItems = new SourceList<object>().AddTo(Anchors);
+        treeHeaderItems = new SourceList<object>().AddTo(Anchors);
+        statusBarControls.Connect().Bind(out statusBarItems).Subscribe().AddTo(Anchors);
+        titleBarItems.Connect().Bind(out titleBarItemsDto).Subscribe().AddTo(Anchors);
+        treeHeaderItems.Connect().Bind(out treeHeaderItemsDto).Subscribe().AddTo(Anchors);
+    }
+
+    /// <summary>
+    /// Disposing the returned handle removes the item; adding the same item twice needs two
+    /// disposals to clear both.
+    /// </summary>
+    public IDisposable AddStatusBarItem(object item)
+    {
+        PoeShared.Guard.ArgumentNotNull(item, nameof(item));
+
+        Log.Debug($"Adding item to the status bar: {item}, list: {StatusBarItems.DumpToString()}");
+
+        statusBarControls.Add(item);
+        return Disposable.Create(() =>
+        {
+            Log.Debug($"Removing item from the status bar: {item}, list: {StatusBarItems.DumpToString()}");
+            // Remove drops one matching entry, so duplicates added separately stay until their
+            // own handles are disposed.
+            statusBarControls.Remove(item);
+        });
+    }
+
+    public IDisposable AddTitleBarItem(object item)
+    {
+        PoeShared.Guard.ArgumentNotNull(item, nameof(item));
+
+        Log.Debug($"Adding item to the title bar: {item}, list: {TitleBarItems.DumpToString()}");
+
+        titleBarItems.Add(item);
+        return Disposable.Create(() =>
+        {
+            Log.Debug($"Removing item from the title bar: {item}, list: {TitleBarItems.DumpToString()}");
+            titleBarItems.Remove(item);
+        });
+    }
 }
