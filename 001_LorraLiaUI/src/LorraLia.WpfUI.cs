@@ -47,6 +47,8 @@ namespace LorraLia.UI {
             // Maps the old type name stored in config metadata onto AuraFolderProperties so
             // previously saved folder settings still deserialize.
             metadataReplacementService.AddMetadataReplacement(@"AuraTabsContainerConfigProvider+AuraFolderProperties, LorraLia.Data.Shared", typeof(LorraLia.Shared.AuraFolderProperties));
+            // A settings file that fails to load is offered its newest backup, then a reset to defaults.
+            Unity.UnityContainerExtensions.RegisterInstance<PoeShared.Modularity.IConfigProviderStrategy>(base.Container, new LorraLia.UI.Core.Services.ConfigLoadRecoveryStrategy(new PoeShared.Clock(), new PoeShared.Modularity.JsonConfigSerializer(metadataReplacementService), new PoeShared.Modularity.ConfigProviderBackupStrategy(), new PoeShared.Modularity.UseDefaultIfFailureConfigProviderStrategy()));
             // Debug mode stores settings in separate files; otherwise the single-file provider is
             // registered as the IConfigProvider singleton.
             if (appArguments.IsDebugMode)

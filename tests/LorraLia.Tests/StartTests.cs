@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reactive.Concurrency;
+using System.Reflection;
+using LorraLia.UI.Core.Services;
 using LorraLia.UI.Prism.Modularity;
 using PoeShared.Modularity;
 using PoeShared.Services;
@@ -67,6 +70,36 @@ namespace LorraLia.Tests
             metadataReplacementService.AddMetadataReplacement("OldProvider+SampleConfig, Old.Assembly", typeof(SampleConfig));
             reloaded.Reload();
             Assert.Equal(new SampleConfig { Name = "saved", Version = 2 }, Assert.Single(reloaded.Configs.Values));
+            Directory.Delete(arguments.AppDataDirectory, true);
+        }
+
+        [Fact]
+        public void ConfigThatFailsToLoadIsReplacedByTheNewestReadableBackupOrWithNoneByDefaults()
+        {
+            var arguments = new Arguments(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), false, Array.Empty<string>());
+            var metadataReplacementService = new PoeConfigMetadataReplacementService();
+            var serializer = new JsonConfigSerializer(metadataReplacementService);
+            new ConfigProviderFromFile(arguments, metadataReplacementService).Save(new SampleConfig { Name = "old backup" });
+            var configFile = new FileInfo(Path.Combine(arguments.AppDataDirectory, "config.json"));
+            var backupDirectory = Directory.CreateDirectory(Path.Combine(arguments.AppDataDirectory, "backup"));
+            File.Move(configFile.FullName, Path.Combine(backupDirectory.CreateSubdirectory("1").FullName, "config.json"));
+            File.WriteAllText(Path.Combine(backupDirectory.CreateSubdirectory("2").FullName, "config.json"), "{ broken");
+            File.WriteAllText(configFile.FullName, "{ broken");
+
+            // The newest backup does not load either, so the older readable one is offered.
+            var strategy = new ConfigLoadRecoveryStrategy(new PoeShared.Clock(), serializer, new ConfigProviderBackupStrategy(), new UseDefaultIfFailureConfigProviderStrategy());
+            var findMostRecent = typeof(ConfigLoadRecoveryStrategy).GetMethod("TryFindMostRecent", BindingFlags.Instance | BindingFlags.NonPublic);
+            var args = new object[] { backupDirectory, configFile.Name, null };
+            Assert.True((bool)findMostRecent.Invoke(strategy, args));
+            var (backupFile, backup) = ((FileInfo, ConfigProviderFromFile.PoeEyeCombinedConfig))args[2];
+            Assert.Equal(Path.Combine(backupDirectory.FullName, "1", "config.json"), backupFile.FullName);
+            Assert.Equal("old backup", ((SampleConfig)backup.Items.Single()).Name);
+
+            // With no backup to offer, the file starts again from defaults.
+            backupDirectory.Delete(true);
+            Assert.False((bool)findMostRecent.Invoke(strategy, new object[] { Directory.CreateDirectory(backupDirectory.FullName), configFile.Name, null }));
+            Assert.Empty(new ConfigProviderFromFile(arguments, metadataReplacementService, new UseDefaultIfFailureConfigProviderStrategy()).Configs);
+            Assert.Throws<Newtonsoft.Json.JsonReaderException>(() => new ConfigProviderFromFile(arguments, metadataReplacementService));
             Directory.Delete(arguments.AppDataDirectory, true);
         }
     }

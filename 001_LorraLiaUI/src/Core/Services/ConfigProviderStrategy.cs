@@ -15,6 +15,14 @@ internal sealed class ConfigProviderStrategy : IConfigProviderStrategy
     private readonly ConfigProviderBackupStrategy backupStrategy;
     private readonly UseDefaultIfFailureConfigProviderStrategy defaultIfFailureStrategy;
 
+    public ConfigProviderStrategy(IClock clock, IConfigSerializer configSerializer, ConfigProviderBackupStrategy backupStrategy, UseDefaultIfFailureConfigProviderStrategy defaultIfFailureStrategy)
+    {
+        this.clock = clock;
+        this.configSerializer = configSerializer;
+        this.backupStrategy = backupStrategy;
+        this.defaultIfFailureStrategy = defaultIfFailureStrategy;
+    }
+
     /// <summary>
     /// Intentionally empty: saving a configuration file triggers no backup, timestamp or
     /// serialization step here, though the strategy holds fields for them.
