@@ -4,8 +4,11 @@ using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.ImportExport;
 using LorraLia.UI.MainWindow.Models;
+using LorraLia.UI.MainWindow.Services;
+using LorraLia.UI.MainWindow.ViewModels;
 using LorraLia.UI.Prism.Modularity;
 using PoeShared;
+using PoeShared.Dialogs.Services;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
@@ -45,9 +48,16 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType<IAuraFolderModel, AuraFolderModel>();
         // The main window's extension slots, which modules fill.
         containerRegistry.Container.RegisterSingleton<MainWindowBlocksRepository>(typeof(IMainWindowBlocksRepository), typeof(IMainWindowBlocksRegistrator));
+        // Dialogs, one at a time.
+        containerRegistry.RegisterSingleton<IMessageBoxService, MessageBoxService>();
+        // The module status panel (debug mode) and the forced periodic exit that picks up an updated build.
+        containerRegistry.RegisterSingleton<IMainWindowViewModel, PrismModuleStatusViewModel>();
+        containerRegistry.RegisterSingleton<IRandomNumberGenerator, RandomNumberGenerator>();
+        containerRegistry.RegisterSingleton<UpdateWatcher, UpdateWatcher>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
     {
+        container.Resolve<UpdateWatcher>();
     }
 }

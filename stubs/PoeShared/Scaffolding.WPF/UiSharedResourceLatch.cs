@@ -1,6 +1,7 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): the pause and busy
 // latch of the UI, each a shared resource latch; IsPaused and IsBusy raise their changes.
 using System;
+using System.Reactive.Disposables;
 using PoeShared.Services;
 using ReactiveUI;
 
@@ -24,4 +25,6 @@ public sealed class UiSharedResourceLatch : DisposableReactiveObject, IUiSharedR
     public IDisposable Pause() => pause.Rent();
 
     public IDisposable Busy() => busy.Rent();
+
+    public IDisposable Latch() => new CompositeDisposable(pause.Rent(), busy.Rent());
 }

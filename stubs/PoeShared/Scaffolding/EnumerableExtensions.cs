@@ -1,8 +1,9 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): runs an action on each
-// item of a sequence; reads a null sequence as an empty one; joins, tests and indexes sequences.
+// item of a sequence (or awaits it, one after another); reads a null sequence as an empty one; joins, tests and indexes sequences.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace PoeShared.Scaffolding;
 
@@ -13,6 +14,14 @@ public static class EnumerableExtensions
         foreach (var item in items)
         {
             action(item);
+        }
+    }
+
+    public static async Task ForEachAsync<T>(this IEnumerable<T> items, Func<T, Task> action)
+    {
+        foreach (var item in items)
+        {
+            await action(item);
         }
     }
 

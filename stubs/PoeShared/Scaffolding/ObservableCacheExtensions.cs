@@ -1,5 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): a dictionary-style
-// lookup on a DynamicData cache.
+// lookup on a DynamicData cache; replaces a cache's items with a new set, changing only what differs.
+using System.Collections.Generic;
 using DynamicData;
 
 namespace PoeShared.Scaffolding;
@@ -11,5 +12,12 @@ public static class ObservableCacheExtensions
         var item = cache.Lookup(key);
         value = item.HasValue ? item.Value : default;
         return item.HasValue;
+    }
+
+    public static void EditDiff<TObject, TKey>(this ISourceCache<TObject, TKey> cache, IEnumerable<TObject> items)
+        where TObject : notnull
+        where TKey : notnull
+    {
+        cache.EditDiff(items, EqualityComparer<TObject>.Default);
     }
 }

@@ -15,6 +15,15 @@ internal sealed class PrismModuleStatus : IEquatable<PrismModuleStatus>
     private readonly string moduleType;
     private readonly bool isLoaded;
 
+    public PrismModuleStatus(IModuleInfo info)
+    {
+        this.info = info;
+        moduleName = info.ModuleName;
+        moduleRef = info.Ref;
+        moduleType = info.ModuleType;
+        isLoaded = info.State == ModuleState.Initialized;
+    }
+
     public IModuleInfo Info => info;
 
     public string ModuleName => moduleName;

@@ -9,6 +9,8 @@ using DynamicData.Kernel;
 using LorraLia.UI.MainWindow.Models;
 using LorraLia.UI.MainWindow.ViewModels;
 using log4net;
+using PoeShared.Dialogs.Services;
+using PoeShared.Dialogs.ViewModels;
 using PoeShared.Prism;
 using PoeShared.Scaffolding;
 using PoeShared.UI;
@@ -44,14 +46,14 @@ namespace LorraLia.UI.MainWindow.Services
             private set => RaiseAndSetIfChanged(ref messageBox, value, nameof(MessageBox));
         }
 
-        public async Task<bool> ShowOkCancel(string title, string message)
+        public async Task<bool> ShowConfirmation(string title, string message)
         {
             // The buttons offered are Yes and No, so true means the user chose Yes; any other
             // result, including No, gives false.
-            return (await ShowMessage(title, message, string.Empty, true, MessageBoxCommand.Yes, MessageBoxCommand.No)).command == MessageBoxCommand.Yes;
+            return (await ShowMessageBox(title, message, string.Empty, true, MessageBoxElement.Yes, MessageBoxElement.No)).DialogResult == MessageBoxElement.Yes;
         }
 
-        public async Task<(MessageBoxCommand command, string content)> ShowMessage(string title, string content, string contentLanguage, bool readOnly, params MessageBoxCommand[] messageBoxCommand)
+        public async Task<(MessageBoxElement DialogResult, string InputContent)> ShowMessageBox(string title, string content, string contentLanguage, bool readOnly, params MessageBoxElement[] messageBoxCommand)
         {
             Log.Debug($"[UI.MessageBox] Showing message box: {new { title, content, contentLanguage, readOnly, messageBoxCommand }}");
             // A second request while one is open throws instead of queueing, so callers must await
@@ -76,14 +78,14 @@ namespace LorraLia.UI.MainWindow.Services
                 viewModel.AvailableCommands.Clear();
                 viewModel.AvailableCommands.AddRange(messageBoxCommand);
                 MessageBox = viewModel;
-                await viewModel.Confirm();
+                await viewModel.ShowAsync();
                 // Content is returned alongside the command because an editable box lets the user
                 // change it.
                 return (viewModel.Result, viewModel.Content);
             }
             finally
             {
-                // Always cleared, even when Confirm throws, so a failed dialog does not block
+                // Always cleared, even when ShowAsync throws, so a failed dialog does not block
                 // every later call.
                 MessageBox = null;
             }

@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
-using LorraLia.UI.Core.ViewModels;
 using PoeShared;
+using PoeShared.Dialogs.ViewModels;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.UI;
@@ -24,7 +24,7 @@ namespace LorraLia.UI.MainWindow.ViewModels
         /// <summary>
         /// Command the user picked to close the box.
         /// </summary>
-        CommandViewModel Result { get; }
+        MessageBoxElement Result { get; }
         
         bool IsOpen { get; }
         
@@ -37,6 +37,6 @@ namespace LorraLia.UI.MainWindow.ViewModels
 
         CommandWrapper CopyAllCommand { get; }
 
-        ObservableCollection<CommandViewModel> AvailableCommands { get; }
+        ObservableCollection<MessageBoxElement> AvailableCommands { get; }
     }
 }

@@ -5,6 +5,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using DynamicData;
 using log4net;
+using PoeShared.Dialogs.ViewModels;
 using PoeShared.Native;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
@@ -24,12 +25,22 @@ namespace LorraLia.UI.MainWindow.ViewModels
         private string contentHint;
         private bool isOpen;
         private string title;
-        private MessageBoxOption result;
+        private MessageBoxElement result;
         private bool isReadOnly;
 
         private readonly CommandWrapper closeMessageBoxCommand;
         private readonly CommandWrapper copyAllCommand;
-        private readonly ObservableCollection<MessageBoxOption> availableCommands = new ObservableCollection<MessageBoxOption>();
+        private readonly ObservableCollection<MessageBoxElement> availableCommands = new ObservableCollection<MessageBoxElement>();
+
+        public MessageBoxViewModel()
+        {
+            closeMessageBoxCommand = CommandWrapper.Create<MessageBoxElement>(x =>
+            {
+                Result = x;
+                IsOpen = false;
+            });
+            copyAllCommand = CommandWrapper.Create(() => System.Windows.Clipboard.SetText(Content ?? string.Empty));
+        }
 
         public CommandWrapper CloseMessageBoxCommand => closeMessageBoxCommand;
 
@@ -59,7 +70,7 @@ namespace LorraLia.UI.MainWindow.ViewModels
             set => RaiseAndSetIfChanged(ref isOpen, value);
         }
 
-        public MessageBoxOption Result
+        public MessageBoxElement Result
         {
             get => result;
             private set => RaiseAndSetIfChanged(ref result, value);
@@ -71,15 +82,15 @@ namespace LorraLia.UI.MainWindow.ViewModels
             set => RaiseAndSetIfChanged(ref isReadOnly, value);
         }
 
-        public ObservableCollection<MessageBoxOption> AvailableCommands => availableCommands;
+        public ObservableCollection<MessageBoxElement> AvailableCommands => availableCommands;
         
         /// <summary>
         /// First entry of AvailableCommands, so the order passed in decides the default; null when
         /// the list is empty.
         /// </summary>
-        public MessageBoxOption DefaultCommand => AvailableCommands.FirstOrDefault();
+        public MessageBoxElement DefaultCommand => AvailableCommands.FirstOrDefault();
         
-        public async Task<MessageBoxOption> ShowAsync()
+        public async Task<MessageBoxElement> ShowAsync()
         {
             try
             {

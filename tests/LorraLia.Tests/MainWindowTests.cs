@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reactive.Concurrency;
+using System.Threading.Tasks;
+using LorraLia.UI.Core.Services;
+using LorraLia.UI.MainWindow.Services;
+using LorraLia.UI.MainWindow.ViewModels;
+using PoeShared;
+using PoeShared.Dialogs.ViewModels;
+using PoeShared.Prism;
+using PoeShared.Scaffolding.WPF;
+using PoeShared.Services;
+using PoeShared.Squirrel.Update;
+using Prism.Ioc;
+using Prism.Modularity;
+using Unity;
+using Xunit;
+
+namespace LorraLia.Tests
+{
+    public sealed class StatusModule : IModule
+    {
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+        }
+
+        public void OnInitialized(IContainerProvider containerProvider)
+        {
+        }
+    }
+
+    public sealed class MainWindowTests
+    {
+        private sealed class Factory<T>(Func<T> create) : IFactory<T>
+        {
+            public T Create() => create();
+        }
+
+        private sealed record FixedClock(DateTime Now) : IClock
+        {
+            public DateTime UtcNow => Now.ToUniversalTime();
+        }
+
+        private sealed class FixedRandom(int value) : IRandomNumberGenerator
+        {
+            public int Next(int minValue, int maxValue) => value;
+        }
+
+        private sealed class Accessor : IApplicationAccessor
+        {
+            public int Exits { get; private set; }
+
+            public void Exit() => Exits++;
+        }
+
+        [Fact]
+        public async Task MessageBoxShowsOneBoxAtATimeAndYesConfirms()
+        {
+            var service = new MessageBoxService(new Factory<MessageBoxViewModel>(() => new MessageBoxViewModel()));
+
+            var answer = service.ShowConfirmation("Remove", "Remove the folder?");
+            var box = service.MessageBox;
+            Assert.True(box.IsOpen);
+            Assert.Equal(new[] { MessageBoxElement.Yes, MessageBoxElement.No }, box.AvailableCommands);
+            await Assert.ThrowsAsync<NotSupportedException>(() => service.ShowConfirmation("Other", "?"));
+
+            box.CloseMessageBoxCommand.Execute(MessageBoxElement.Yes);
+            Assert.True(await answer);
+            Assert.Null(service.MessageBox);
+        }
+
+        [Fact]
+        public async Task ModuleStatusListsCatalogModulesWithTheirStateAndLoadsTheRest()
+        {
+            var catalog = new ModuleCatalog();
+            foreach (var name in new[] { "First", "Second" })
+            {
+                catalog.AddModule(new ModuleInfo { ModuleName = name, ModuleType = typeof(StatusModule).AssemblyQualifiedName, InitializationMode = InitializationMode.OnDemand });
+            }
+            var manager = new ModuleManager(catalog, new UnityContainer());
+            using var status = new PrismModuleStatusViewModel(manager, catalog, new UiSharedResourceLatch(), null, new AppUpdateManager());
+
+            manager.LoadModule("First");
+            Assert.Equal(new[] { ("First", true), ("Second", false) }, status.Modules.OrderBy(x => x.ModuleName).Select(x => (x.ModuleName, x.IsLoaded)));
+            Assert.False(status.AllModulesLoaded);
+
+            await ((CommandWrapper) status.LoadAllModulesCommand).ExecuteAsync(null);
+            Assert.All(status.Modules, x => Assert.True(x.IsLoaded));
+            Assert.True(status.AllModulesLoaded);
+        }
+
+        [Theory]
+        [InlineData(1, 15)]
+        [InlineData(48, 120)]
+        public void UpdateWatcherExitsAfter15MinutesOrAfterRandomMinutesOnceTheBuildIsADayOld(int buildAgeHours, int exitAfterMinutes)
+        {
+            var lastWrite = File.GetLastWriteTime(typeof(UpdateWatcher).Assembly.Location);
+            var scheduler = new HistoricalScheduler();
+            var accessor = new Accessor();
+            using var watcher = new UpdateWatcher(new FixedClock(lastWrite.AddHours(buildAgeHours)), new FixedRandom(120), accessor, scheduler);
+
+            scheduler.AdvanceBy(TimeSpan.FromMinutes(exitAfterMinutes) - TimeSpan.FromSeconds(1));
+            Assert.Equal(0, accessor.Exits);
+            scheduler.AdvanceBy(TimeSpan.FromSeconds(1));
+            Assert.Equal(1, accessor.Exits);
+        }
+    }
+}
