@@ -7,7 +7,7 @@ namespace LorraLia.Shared;
 /// <summary>
 /// Base of the editors of aura parts; Source is the part being edited.
 /// </summary>
-public abstract class AuraPropertiesEditorBase<T> : DisposableReactiveObject
+public abstract class AuraPropertiesEditorBase<T> : DisposableReactiveObject, IAuraPropertiesEditor
 {
     private T source;
 
@@ -22,5 +22,11 @@ public abstract class AuraPropertiesEditorBase<T> : DisposableReactiveObject
     {
         get => source;
         set => this.RaiseAndSetIfChanged(ref source, value);
+    }
+
+    object IAuraPropertiesEditor.Source
+    {
+        get => Source;
+        set => Source = (T)value;
     }
 }

@@ -45,6 +45,8 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType<IAuraFolderModel, AuraFolderModel>();
         // The main window's extension slots, which modules fill.
         containerRegistry.Container.RegisterSingleton<MainWindowBlocksRepository>(typeof(IMainWindowBlocksRepository), typeof(IMainWindowBlocksRegistrator));
+        // The registry of aura part types; it reads the parts modules record with RegisterAura.
+        containerRegistry.Container.RegisterSingleton<AuraRegistry>(typeof(IAuraRegistrator), typeof(IAuraRepository));
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -9,4 +9,9 @@ public interface IPoeConfigMetadataReplacementService : ISerializationBinder
 {
     /// <param name="sourceTypeName">The stored name, "Type, Assembly".</param>
     void AddMetadataReplacement(string sourceTypeName, Type targetType);
+
+    /// <summary>
+    /// The metadata as it is to be read: its type name replaced when a replacement is known.
+    /// </summary>
+    IObservable<PoeConfigMetadata> Watch(PoeConfigMetadata metadata);
 }

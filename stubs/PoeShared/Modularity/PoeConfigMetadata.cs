@@ -2,7 +2,19 @@
 // with the type and assembly it was written from, so that it can be read back.
 namespace PoeShared.Modularity;
 
-public class PoeConfigMetadata<T>
+/// <summary>
+/// The type and assembly a saved config value was written from.
+/// </summary>
+public class PoeConfigMetadata
+{
+    public string TypeName { get; set; }
+
+    public string AssemblyName { get; set; }
+
+    public int? Version { get; set; }
+}
+
+public class PoeConfigMetadata<T> : PoeConfigMetadata
 {
     public PoeConfigMetadata(T value)
     {
@@ -15,10 +27,4 @@ public class PoeConfigMetadata<T>
     }
 
     public T Value { get; }
-
-    public string TypeName { get; set; }
-
-    public string AssemblyName { get; set; }
-
-    public int? Version { get; set; }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): a dictionary-style
-// lookup on a DynamicData cache.
+// lookup on a DynamicData cache, and the current value of one of its keys.
+using System;
+using System.Reactive.Linq;
 using DynamicData;
 
 namespace PoeShared.Scaffolding;
@@ -11,5 +13,20 @@ public static class ObservableCacheExtensions
         var item = cache.Lookup(key);
         value = item.HasValue ? item.Value : default;
         return item.HasValue;
+    }
+
+    public static bool TryGetValue<TObject, TKey, TValue>(this IObservableCache<TObject, TKey> cache, TKey key, out TValue value, Func<TObject, TValue> selector)
+    {
+        var item = cache.Lookup(key);
+        value = item.HasValue ? selector(item.Value) : default;
+        return item.HasValue;
+    }
+
+    /// <summary>
+    /// The value under the key, now and after each change; default while the key is absent.
+    /// </summary>
+    public static IObservable<TObject> WatchCurrentValue<TObject, TKey>(this IObservableCache<TObject, TKey> cache, TKey key)
+    {
+        return cache.Watch(key).Select(x => x.Reason == ChangeReason.Remove ? default : x.Current);
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): resubscribes to a
-// failed sequence after a delay.
+// failed sequence after a delay; switches to the sequence a value selects.
 using System;
+using System.Collections.Generic;
 using System.Reactive.Linq;
 
 namespace PoeShared.Scaffolding;
@@ -10,5 +11,13 @@ public static class ObservableExtensions
     public static IObservable<T> RetryWithDelay<T>(this IObservable<T> source, TimeSpan delay)
     {
         return source.Catch<T, Exception>(_ => Observable.Timer(delay).SelectMany(_ => source.RetryWithDelay(delay)));
+    }
+
+    /// <summary>
+    /// Follows the sequence selected by the latest value; emits nothing while that value is default.
+    /// </summary>
+    public static IObservable<TOut> SwitchIfNotDefault<TIn, TOut>(this IObservable<TIn> source, Func<TIn, IObservable<TOut>> selector)
+    {
+        return source.Select(x => EqualityComparer<TIn>.Default.Equals(x, default) ? Observable.Empty<TOut>() : selector(x)).Switch();
     }
 }

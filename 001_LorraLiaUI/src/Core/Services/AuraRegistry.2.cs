@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
@@ -17,6 +19,7 @@ using PoeShared.Logging;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
 using Unity;
+using Unity.Extension;
 using Unity.Resolution;
 
 namespace LorraLia.UI.Core.Services
@@ -35,7 +38,99 @@ namespace LorraLia.UI.Core.Services
         private readonly SourceCache<(Type properties, Type model), Type> propertiesTypeToModelTypeCache;
         private readonly IScheduler observationScheduler;
 
+        public AuraRegistry(
+            IUnityContainer container,
+            IPoeConfigMetadataReplacementService poeConfigMetadataReplacementService,
+            [Dependency("BackgroundScheduler")] IScheduler scheduler,
+            [Dependency("UiScheduler")] IScheduler observationScheduler)
+        {
+            this.container = container;
+            this.poeConfigMetadataReplacementService = poeConfigMetadataReplacementService;
+            this.scheduler = scheduler;
+            this.observationScheduler = observationScheduler;
+            knownAuraModalFactories = new SourceCache<(Type, IAuraProperties), Type>(x => x.Item1).AddTo(Anchors);
+            propertiesTypes = new SourceCache<Type, string>(x => x.FullName).AddTo(Anchors);
+            propertiesToEditor = new SourceCache<(Type propertiesType, Type editorType), Type>(x => x.propertiesType).AddTo(Anchors);
+            auraModelTypeToInstanceCache = new SourceCache<(Type model, IAuraModel auraModel), Type>(x => x.model).AddTo(Anchors);
+            propertiesTypeToModelTypeCache = new SourceCache<(Type properties, Type model), Type>(x => x.properties).AddTo(Anchors);
+
+            KnownEntities = auraModelTypeToInstanceCache.Connect().Transform(x => x.auraModel).RemoveKey().AsObservableList().AddTo(Anchors);
+            KnownEntities.Connect().ObserveOn(observationScheduler).Bind(out var knownAuraTypes).Subscribe().AddTo(Anchors);
+            KnownAuraTypes = knownAuraTypes;
+
+            // Modules record each aura part with its editor in the container (RegisterAura); the
+            // pairs recorded so far are read now, later ones as they are recorded.
+            foreach (var registration in container.Registrations.Where(x => x.RegisteredType == typeof(KeyValuePair<Type, Type>)).ToArray())
+            {
+                var pair = container.Resolve<KeyValuePair<Type, Type>>(registration.Name);
+                Register(pair.Key, pair.Value);
+            }
+            container.AddExtension(new AuraRegistrationExtension(this));
+        }
+
         public IObservableList<IAuraModel> KnownEntities { get; }
+
+        public ReadOnlyObservableCollection<IAuraModel> KnownAuraTypes { get; }
+
+        public IAuraProperties ResolveDefaultProperties(IAuraProperties auraProperties)
+        {
+            return knownAuraModalFactories
+                .Lookup(auraProperties.GetType())
+                .ValueOrThrow(() => new InvalidStateException($"Not found registration of default properties for {auraProperties.GetType()}"))
+                .Item2;
+        }
+
+        private void Register(Type modelType, Type editorType)
+        {
+            scheduler.Schedule(() => RegisterImpl(modelType, editorType));
+        }
+
+        private void RegisterImpl<TAuraModel>()
+        {
+            RegisterImpl(typeof(TAuraModel), null);
+        }
+
+        private void RegisterImpl(Type modelType, Type editorType)
+        {
+            var propertiesType = GetDtoTypeForGenericModel(modelType);
+            var auraModel = ResolveModelImpl<IAuraModel>(modelType);
+            knownAuraModalFactories.AddOrUpdate((propertiesType, auraModel.Properties));
+            propertiesTypes.AddOrUpdate(propertiesType);
+            propertiesTypeToModelTypeCache.AddOrUpdate((propertiesType, modelType));
+            if (editorType != null)
+            {
+                propertiesToEditor.AddOrUpdate((modelType, editorType));
+            }
+            auraModelTypeToInstanceCache.AddOrUpdate((modelType, auraModel));
+            Log.WithSuffix(modelType).Debug(() => $"Registered model of type {modelType} for properties {propertiesType}, editor: {editorType}");
+        }
+
+        private TAuraBaseType ResolveModelForProperties<TAuraBaseType>(Type propertiesType, params ResolverOverride[] overrides)
+        {
+            var modelType = propertiesTypeToModelTypeCache.Lookup(propertiesType).Value.model;
+            return ResolveModelImpl<TAuraBaseType>(modelType, overrides);
+        }
+
+        private sealed class AuraRegistrationExtension : UnityContainerExtension
+        {
+            private readonly AuraRegistry owner;
+
+            public AuraRegistrationExtension(AuraRegistry owner)
+            {
+                this.owner = owner;
+            }
+
+            protected override void Initialize()
+            {
+                Context.RegisteringInstance += (_, args) =>
+                {
+                    if (args.Instance is KeyValuePair<Type, Type> pair)
+                    {
+                        owner.Register(pair.Key, pair.Value);
+                    }
+                };
+            }
+        }
         
         public void Register<TAuraModel>()
             where TAuraModel : IAuraModel
