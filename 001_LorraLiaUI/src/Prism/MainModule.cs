@@ -54,6 +54,8 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IMainWindowViewModel, PrismModuleStatusViewModel>();
         containerRegistry.RegisterSingleton<IRandomNumberGenerator, RandomNumberGenerator>();
         containerRegistry.RegisterSingleton<UpdateWatcher, UpdateWatcher>();
+        // The registry of aura part types; it reads the parts modules record with RegisterAura.
+        containerRegistry.Container.RegisterSingleton<AuraRegistry>(typeof(IAuraRegistrator), typeof(IAuraRepository));
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
