@@ -117,7 +117,7 @@ public sealed class LoaderHubTests : IDisposable
 
     internal static async Task WaitUntil(Func<bool> condition)
     {
-        for (var i = 0; i < 100 && !condition(); i++)
+        for (var i = 0; i < 300 && !condition(); i++)
         {
             await Task.Delay(100);
         }

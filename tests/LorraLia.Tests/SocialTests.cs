@@ -26,7 +26,7 @@ public class SocialTests
         using var hub = new HubStandIn();
         hub.Start();
         hub.Relay.PostToFeed("user", "older");
-        await Task.Delay(10);
+        await Task.Delay(100);
         hub.Relay.PostToFeed("user", "newer");
         var config = new PlusLoaderConfig { HubConnection = new HubConnectionInfo { Uri = hub.Uri, GrpcPort = hub.GrpcPort } };
         using var client = new EyeHubClient(new LoaderHubTests.TestConfigProvider<PlusLoaderConfig>(config), Scheduler.Immediate);
