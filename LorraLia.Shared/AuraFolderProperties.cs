@@ -15,7 +15,11 @@ public sealed record AuraFolderProperties : AuraPropertiesBase
 
     public string Name => System.IO.Path.GetFileName(FullPath ?? string.Empty);
 
-    public string Path => System.IO.Path.GetDirectoryName(FullPath ?? string.Empty);
+    public string Path
+    {
+        get => System.IO.Path.GetDirectoryName(FullPath ?? string.Empty);
+        set => FullPath = System.IO.Path.Combine(value ?? string.Empty, Name);
+    }
 
     public bool IsValid => !string.IsNullOrEmpty(Id);
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,6 +11,11 @@ using LorraLia.UI.AuraTree.ViewModels;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.ImportExport;
+using LorraLia.UI.Sharing.Services;
+using LorraLia.UI.Sharing.ViewModels;
+using PoeShared.Dialogs.Services;
+using PoeShared.Dialogs.ViewModels;
+using PoeShared.Modularity;
 using PoeShared;
 using PoeShared.Logging;
 using PoeShared.Prism;
@@ -109,12 +115,28 @@ namespace LorraLia.Tests
             public string Icon => null;
         }
 
-        private static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null)
+        /// <summary>Answers each import conflict with the next of the given choices.</summary>
+        private sealed class ConflictAnswers : IMessageBoxService
+        {
+            private readonly Queue<ConflictResolution> answers;
+
+            public ConflictAnswers(params ConflictResolution[] answers) => this.answers = new Queue<ConflictResolution>(answers);
+
+            public Task<bool> ShowConfirmation(string title, string content) => Task.FromResult(true);
+
+            public Task<(MessageBoxElement DialogResult, string InputContent)> ShowMessageBox(string title, string content, string inputContent, bool isInputEnabled, params MessageBoxElement[] buttons)
+            {
+                var answer = answers.Dequeue();
+                return Task.FromResult((buttons.Single(x => Equals(x.Value, answer)), inputContent));
+            }
+        }
+
+        private static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null, IMessageBoxService messageBoxService = null)
         {
             var idGenerator = new UniqueIdGenerator();
             var folders = new AuraFolderService(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), idGenerator);
             return new AuraSyncService(
-                new AuraImporter(idGenerator, null),
+                new AuraImporter(idGenerator, messageBoxService),
                 null,
                 new AuraTreeConfigSerializer(null),
                 new Factory<IOverlayAuraTabViewModel, OverlayAuraProperties>(x => new Tab(x)),
@@ -223,6 +245,36 @@ namespace LorraLia.Tests
 
             slots[0].Dispose();
             (await eleventh).Dispose();
+        }
+
+        [Fact]
+        public async Task ExportedAurasImportUnderAPrefixAndAClashIsCopiedOrReplacesTheExistingOne()
+        {
+            using var workspace = CreateWorkspace(messageBoxService: new ConflictAnswers(ConflictResolution.Copy, ConflictResolution.Copy, ConflictResolution.Copy, ConflictResolution.Copy, ConflictResolution.Replace));
+            await workspace.CreateAura(Aura("aura", "Folder/Aura"));
+            var serializer = new AuraTreeConfigSerializer(new JsonConfigSerializer(new PoeConfigMetadataReplacementService()));
+            var exported = serializer.Serialize(workspace.TabListById.Lookup("aura").Value);
+
+            using var import = new ImportMessageBoxViewModel(null, workspace, null, serializer, new ShareProviderRegistry());
+            async Task Import(string prefix)
+            {
+                import.Content = exported;
+                await import.DownloadCommand.ExecuteAsync(null);
+                import.ImportPath = prefix;
+                await import.ImportCommand.ExecuteAsync(null);
+                Assert.Null(import.ImportCommand.Error);
+            }
+
+            // The export keeps the aura's id, so each import clashes with the original by id (copied
+            // under a new id) and then with the earlier import by path: copied, then replaced.
+            await Import("Imported");
+            var imported = Assert.Single(workspace.TabListById.Items, x => x.Id != "aura");
+            Assert.Equal(("Imported/Folder/Aura", "Folder/Aura"), (imported.FullPath, workspace.TabListById.Lookup("aura").Value.FullPath));
+            await Import("Imported");
+            Assert.Single(workspace.TabListById.Items, x => x.FullPath == "Imported/Folder/Aura (1)");
+            await Import("Imported");
+            Assert.Equal(3, workspace.TabListById.Count);
+            Assert.NotEqual(imported.Id, Assert.Single(workspace.TabListById.Items, x => x.FullPath == "Imported/Folder/Aura").Id);
         }
     }
 }

@@ -19,6 +19,8 @@ using LorraLia.NetworkAuras.Actions.SendMessage;
 using LorraLia.NetworkAuras.Services;
 using LorraLia.NetworkAuras.Triggers.MessageReceived;
 using LorraLia.Shared;
+using LorraLia.Shared.Sharing.Services;
+using LorraLia.UI.Sharing.Services;
 using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
@@ -59,14 +61,15 @@ public sealed class LoaderHubTests : IDisposable
     }
 
     [Fact]
-    public async Task ShareProviderUploadsAndDownloadsAnAuraThroughTheHub()
+    public async Task ShareRegistryUploadsAndDownloadsAnAuraThroughTheRegisteredHubProvider()
     {
-        var provider = new NativeShareProvider(hubService, licensing);
+        var registry = new ShareProviderRegistry();
+        registry.Register(new NativeShareProvider(hubService, licensing));
 
-        var uri = await provider.UploadProperties(new IAuraProperties[] { new TestAura { Id = "aura-1", Version = 3 } });
-        var auras = await provider.DownloadProperties(uri);
+        var uri = await registry.Update(new ShareInfo { Content = new IAuraProperties[] { new TestAura { Id = "aura-1", Version = 3 } } });
+        var share = await registry.Download(registry.ToUri(uri.ToString()).ToString());
 
-        var aura = Assert.Single(auras);
+        var aura = Assert.Single(share.Content);
         Assert.Equal("aura-1", aura.Id);
         Assert.Equal(3, aura.Version);
     }

@@ -5,6 +5,10 @@ using LorraLia.UI.Core.Services;
 using LorraLia.UI.ImportExport;
 using LorraLia.UI.MainWindow.Models;
 using LorraLia.UI.Prism.Modularity;
+using LorraLia.UI.Sharing.Services;
+using LorraLia.UI.Sharing.ViewModels;
+using LorraLia.Shared.Sharing.Services;
+using PoeShared.Native;
 using PoeShared;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
@@ -45,6 +49,10 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType<IAuraFolderModel, AuraFolderModel>();
         // The main window's extension slots, which modules fill.
         containerRegistry.Container.RegisterSingleton<MainWindowBlocksRepository>(typeof(IMainWindowBlocksRepository), typeof(IMainWindowBlocksRegistrator));
+        // Import, export and sharing: modules register their share providers with the registry.
+        containerRegistry.Container.RegisterSingleton<ShareProviderRegistry>(typeof(ShareProviderRegistry), typeof(IShareProviderRegistrator));
+        containerRegistry.RegisterSingleton<IClipboardManager, ClipboardManager>();
+        containerRegistry.Container.RegisterType<AuraPreviewViewModel2, AuraPreviewViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -12,4 +12,9 @@ public static class DisposableExtensions
         anchors.Add(disposable);
         return disposable;
     }
+
+    public static T RegisterDisposable<T>(this IDisposableReactiveObject owner, T disposable) where T : IDisposable
+    {
+        return disposable.AddTo(owner.Anchors);
+    }
 }

@@ -4,4 +4,5 @@ namespace PoeShared.Scaffolding;
 
 public interface IHasPath
 {
+    string FullPath { get; }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): text dumps of objects
-// for log messages, and a deep copy through JSON.
+// for log messages (null-safe), and a deep copy through JSON.
 using System;
 using System.Collections;
 using System.Linq;
@@ -19,6 +19,11 @@ public static class ObjectExtensions
         {
             return value.ToString();
         }
+    }
+
+    public static string ToStringSafe(this object value)
+    {
+        return value == null ? "null" : value.ToString();
     }
 
     public static string DumpToTextRaw<T>(this T value)

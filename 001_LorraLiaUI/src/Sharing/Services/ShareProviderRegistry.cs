@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Threading.Tasks;
 using LorraLia.Shared.Sharing.Services;
 using LorraLia.UI.Scaffolding;
@@ -10,9 +11,9 @@ namespace LorraLia.UI.Sharing.Services;
 
 /// <summary>
 /// Tries each registered provider in registration order; the first non-null result wins, and a
-/// provider that throws is logged and skipped.
+/// provider that throws is logged and skipped. A share id is the share's link.
 /// </summary>
-internal sealed class ShareProviderRegistry : ShareProviderBase, IShareProvider, IShareProviderRegistrator
+internal sealed class ShareProviderRegistry : IShareProviderRegistrator
 {
     private static readonly IFluentLog Log = typeof(ShareProviderRegistry).PrepareLogger();
 
@@ -32,15 +33,25 @@ internal sealed class ShareProviderRegistry : ShareProviderBase, IShareProvider,
 
     public string Name => name;
 
+    /// <summary>
+    /// Providers are appended in order; nothing stops the same provider being added more than
+    /// once.
+    /// </summary>
+    public void Register(IShareProvider shareProvider)
+    {
+        Log.Info($"Registering storage sharing provider: {shareProvider.Name}");
+        Log.Debug($"Registering storage sharing provider: {shareProvider.Name}, previous providers: {providers.Select(x => x.Name).DumpToString()}");
+        providers.Add(shareProvider);
+    }
+
     public Uri ToUri(string shareId)
     {
         foreach (var provider in Providers)
         {
             try
             {
-                var result = provider.ToUri(shareId);
-                // A null result means this provider cannot handle the id, so the next one is
-                // tried.
+                // The link is the id itself; a provider is still required, as for the other calls.
+                var result = new Uri(shareId);
                 if (result != null)
                 {
                     return result;
@@ -64,7 +75,8 @@ internal sealed class ShareProviderRegistry : ShareProviderBase, IShareProvider,
             {
                 // ConfigureAwait(false) lets the loop resume on any thread, so nothing after it
                 // relies on the caller's context.
-                var result = await provider.Download(shareId).ConfigureAwait(false);
+                var content = await provider.DownloadProperties(new Uri(shareId)).ConfigureAwait(false);
+                var result = content == null ? null : new ShareInfo { ShareId = shareId, Content = content };
                 if (result != null)
                 {
                     return result;
@@ -88,7 +100,7 @@ internal sealed class ShareProviderRegistry : ShareProviderBase, IShareProvider,
         {
             try
             {
-                var result = await provider.Update(shareInfo).ConfigureAwait(false);
+                var result = await provider.UploadProperties(shareInfo.Content).ConfigureAwait(false);
                 if (result != null)
                 {
                     return result;

@@ -1,5 +1,7 @@
+using System;
 using System.ComponentModel;
 using System.Reactive.Linq;
+using DynamicData;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
 using LorraLia.UI.AuraTree.ViewModels;
@@ -23,6 +25,14 @@ internal sealed class AuraPreviewViewModel : DisposableReactiveObject, AuraPrevi
     private readonly SourceListEx<ITreeViewItemViewModel> source;
 
     private AuraTreeConfig content;
+
+    public AuraPreviewViewModel()
+    {
+        source = new SourceListEx<ITreeViewItemViewModel>().AddTo(Anchors);
+        source.Connect().Bind(out var previewData).Subscribe().AddTo(Anchors);
+        PreviewData = previewData;
+    }
+
     public AuraTreeConfig Content => content;
 
     public System.Collections.ObjectModel.ReadOnlyObservableCollection<ITreeViewItemViewModel> PreviewData { get; }

@@ -29,7 +29,7 @@ internal sealed class ImportMessageBoxViewModel : DisposableReactiveObject, IMes
     private readonly IEyeAuraWorkspace workspace;
     private readonly IClipboardManager clipboardManager;
     private readonly IAuraTreeConfigSerializer auraSerializer;
-    private readonly AuraSharingService sharingService;
+    private readonly ShareProviderRegistry sharingService;
     private readonly SharedResourceLatch busyLatch;
     private static readonly Binder<ImportMessageBoxViewModel> Binder = new();
 
@@ -40,7 +40,7 @@ internal sealed class ImportMessageBoxViewModel : DisposableReactiveObject, IMes
     private string? statusText;
     private bool closeOnClickAway;
 
-    public ImportMessageBoxViewModel(AuraPreviewViewModel2 auraPreview, IEyeAuraWorkspace workspace, IClipboardManager clipboardManager, IAuraTreeConfigSerializer auraSerializer, AuraSharingService sharingService)
+    public ImportMessageBoxViewModel(AuraPreviewViewModel2 auraPreview, IEyeAuraWorkspace workspace, IClipboardManager clipboardManager, IAuraTreeConfigSerializer auraSerializer, ShareProviderRegistry sharingService)
     {
         this.workspace = workspace;
         this.clipboardManager = clipboardManager;
@@ -182,12 +182,10 @@ internal sealed class ImportMessageBoxViewModel : DisposableReactiveObject, IMes
         
         try
         {
-            // Any absolute URI counts as a share link. Only its last path segment is passed to the
-            // sharing service as the file name, so host and query are ignored.
+            // Any absolute URI counts as a share link, and the link is the share id.
             if (Uri.TryCreate(data, UriKind.Absolute, out var uri))
             {
-                var fileName = uri.Segments.Last();
-                var share = await sharingService.Download(fileName);
+                var share = await sharingService.Download(uri.ToString());
                 // A share with null content becomes an empty string here, and then fails the
                 // emptiness check below instead of throwing a null reference.
                 AuraTree = new AuraTreeConfig(share.Content.EmptyIfNull());

@@ -2,6 +2,8 @@ namespace LorraLia.Loader.Prism;
 
 using LorraLia.Loader.Services;
 using LorraLia.Loader.Shared.Prism;
+using LorraLia.Loader.Sharing.Services;
+using LorraLia.Shared.Sharing.Services;
 using PoeShared;
 using PoeShared.Logging;
 using PoeShared.Modularity;
@@ -32,5 +34,6 @@ public sealed class PlusLoaderModule : DisposableReactiveObject, IDynamicModule
 
     public void OnInitialized(IContainerProvider containerProvider)
     {
+        container.Resolve<IShareProviderRegistrator>().Register(container.Resolve<NativeShareProvider>());
     }
 }

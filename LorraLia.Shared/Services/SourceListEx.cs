@@ -1,0 +1,15 @@
+// The product's own code (no file of the first commit holds it): a DynamicData source list that a
+// view model owns and binds its read-only collections to.
+using System;
+using DynamicData;
+
+namespace LorraLia.Shared.Services;
+
+public sealed class SourceListEx<T> : IDisposable
+{
+    private readonly SourceList<T> list = new();
+
+    public IObservable<IChangeSet<T>> Connect() => list.Connect();
+
+    public void Dispose() => list.Dispose();
+}
