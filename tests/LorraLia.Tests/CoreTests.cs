@@ -13,6 +13,8 @@ using LorraLia.UI.Core.Services;
 using LorraLia.UI.ImportExport;
 using LorraLia.UI.Sharing.Services;
 using LorraLia.UI.Sharing.ViewModels;
+using LorraLia.UI.Sync.Merge;
+using Newtonsoft.Json.Linq;
 using PoeShared.Dialogs.Services;
 using PoeShared.Dialogs.ViewModels;
 using PoeShared.Modularity;
@@ -275,6 +277,25 @@ namespace LorraLia.Tests
             await Import("Imported");
             Assert.Equal(3, workspace.TabListById.Count);
             Assert.NotEqual(imported.Id, Assert.Single(workspace.TabListById.Items, x => x.FullPath == "Imported/Folder/Aura").Id);
+        }
+
+        [Fact]
+        public void FolderSyncMergerTellsTheChangesOfAnAuraAndMergesLocalAndRemoteChangesOverTheOriginal()
+        {
+            var serializer = new JsonConfigSerializer(new PoeConfigMetadataReplacementService());
+            using var merger = new JsonMerger(serializer, null);
+            var original = Aura("aura", "Folder/Aura");
+            var local = original with { Name = "Renamed" };
+            var remote = original with { IsArchived = true };
+
+            Assert.False(merger.TryGetDifferences(original with { Version = 5 }, original, out var none));
+            Assert.Empty(none);
+            Assert.True(merger.TryGetDifferences(local, original, out var differences));
+            Assert.Contains("Renamed", Assert.Single(differences, x => x.Contains("/Name")));
+
+            var merge = typeof(JsonMerger).GetMethod("MergeJson", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var merged = JToken.Parse((string)(JToken)merge.Invoke(merger, new object[] { serializer.Serialize(remote), serializer.Serialize(local), serializer.Serialize(original) }));
+            Assert.Equal(("Renamed", true), ((string)merged["Name"], (bool)merged["IsArchived"]));
         }
     }
 }

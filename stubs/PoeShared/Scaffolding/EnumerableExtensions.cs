@@ -1,5 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): runs an action on each
-// item of a sequence; reads a null sequence as an empty one; joins, tests and indexes sequences.
+// item of a sequence; reads a null sequence as an empty one; joins, tests and indexes sequences;
+// adds an item to a collection.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,6 +9,12 @@ namespace PoeShared.Scaffolding;
 
 public static class EnumerableExtensions
 {
+    public static T AddTo<T>(this T item, ICollection<T> collection)
+    {
+        collection.Add(item);
+        return item;
+    }
+
     public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
     {
         foreach (var item in items)

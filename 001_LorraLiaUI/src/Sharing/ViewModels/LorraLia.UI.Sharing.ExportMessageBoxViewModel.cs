@@ -5,6 +5,7 @@ using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
 using LorraLia.Loader.Shared.Api;
+using LorraLia.Shared.Sharing.Services;
 using LorraLia.Shared.Services;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
@@ -28,12 +29,25 @@ internal sealed class ExportMessageBoxViewModel : DisposableReactiveObject, IMes
 
     private readonly LoaderApi api;
     private readonly IAuraTreeConfigSerializer configSerializer;
-    private readonly AuraSharingService sharingService;
+    private readonly ShareProviderRegistry sharingService;
     private readonly IEqualityComparer<OverlayAuraProperties> linkedAurasComparer;
     private readonly SharedResourceLatch resourceLatch;
 
     private string? contentUri;
     private bool closeOnClickAway = true;
+
+    public ExportMessageBoxViewModel(AuraPreviewViewModel2 auraPreview, LoaderApi api, IAuraTreeConfigSerializer configSerializer, ShareProviderRegistry sharingService)
+    {
+        AuraPreview = auraPreview;
+        this.api = api;
+        this.configSerializer = configSerializer;
+        this.sharingService = sharingService;
+        linkedAurasComparer = new LambdaComparer<OverlayAuraProperties>(IsSameAura);
+        resourceLatch = new SharedResourceLatch().AddTo(Anchors);
+        CloseCommand = CommandWrapper.Create(() => CloseController?.Close(Content));
+        ShareCommand = CommandWrapper.Create(async () => ContentUri = (await sharingService.Update(new ShareInfo { Content = Content.AllItems.ToArray() })).ToString());
+        FindLinkedAurasCommand = CommandWrapper.Create(SyncLinkedAuras);
+    }
 
     public AuraPreviewViewModel2 AuraPreview { get; }
     public CommandWrapper CloseCommand { get; }

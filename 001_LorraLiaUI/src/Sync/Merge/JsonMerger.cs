@@ -51,6 +51,19 @@ internal sealed partial class JsonMerger : DisposableReactiveObject, IJsonMerger
         return false;
     }
 
+    /// <summary>
+    /// Drops the operations on ignored properties, and the ignored properties inside the values
+    /// that the remaining operations add or replace.
+    /// </summary>
+    private void CleanupPatch(PatchDocument patch)
+    {
+        patch.Operations.RemoveAll(x => ignoredProperties.Contains(x.Path.Split('/').Last()));
+        foreach (var operation in patch.Operations)
+        {
+            this.RemoveIgnoredProperties((operation as AddOperation)?.Value ?? (operation as ReplaceOperation)?.Value);
+        }
+    }
+
     private JToken MergeJson(string remote, string local, string original)
     {
         return this.Merge(JToken.Parse(remote), JToken.Parse(local), JToken.Parse(original)).ToString();
