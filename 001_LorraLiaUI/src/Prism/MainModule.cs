@@ -7,6 +7,10 @@ using LorraLia.UI.MainWindow.Models;
 using LorraLia.UI.MainWindow.Services;
 using LorraLia.UI.MainWindow.ViewModels;
 using LorraLia.UI.Prism.Modularity;
+using LorraLia.UI.Sharing.Services;
+using LorraLia.UI.Sharing.ViewModels;
+using LorraLia.Shared.Sharing.Services;
+using PoeShared.Native;
 using PoeShared;
 using PoeShared.Dialogs.Services;
 using PoeShared.Scaffolding;
@@ -56,6 +60,10 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<UpdateWatcher, UpdateWatcher>();
         // The registry of aura part types; it reads the parts modules record with RegisterAura.
         containerRegistry.Container.RegisterSingleton<AuraRegistry>(typeof(IAuraRegistrator), typeof(IAuraRepository));
+        // Import, export and sharing: modules register their share providers with the registry.
+        containerRegistry.Container.RegisterSingleton<ShareProviderRegistry>(typeof(ShareProviderRegistry), typeof(IShareProviderRegistrator));
+        containerRegistry.RegisterSingleton<IClipboardManager, ClipboardManager>();
+        containerRegistry.Container.RegisterType<AuraPreviewViewModel2, AuraPreviewViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
