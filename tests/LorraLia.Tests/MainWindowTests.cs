@@ -4,14 +4,17 @@ using System.Linq;
 using System.Reactive.Concurrency;
 using System.Threading.Tasks;
 using LorraLia.UI.Core.Services;
+using LorraLia.UI.ErrorReporting;
 using LorraLia.UI.MainWindow.Services;
 using LorraLia.UI.MainWindow.ViewModels;
 using PoeShared;
 using PoeShared.Dialogs.ViewModels;
+using PoeShared.Modularity;
 using PoeShared.Prism;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
 using PoeShared.Squirrel.Update;
+using PoeShared.UI;
 using Prism.Ioc;
 using Prism.Modularity;
 using Unity;
@@ -52,6 +55,40 @@ namespace LorraLia.Tests
             public int Exits { get; private set; }
 
             public void Exit() => Exits++;
+        }
+
+        private sealed class Reports : IExceptionReportingService, IExceptionDialogDisplayer, IExceptionReportHandler
+        {
+            public ExceptionDialogConfig Shown { get; private set; }
+
+            public Task<ExceptionDialogConfig> PrepareConfig() => Task.FromResult(new ExceptionDialogConfig { Title = "prepared", ReportHandler = this });
+
+            public void ShowDialog(ExceptionDialogConfig config) => Shown = config;
+
+            public Task<string> UploadReportAsync(FileInfo exceptionReport) => Task.FromResult("id");
+        }
+
+        private sealed record Arguments(bool IsDebugMode) : IAppArguments
+        {
+            public string AppDataDirectory => null;
+
+            public bool IsLazyMode => false;
+
+            public System.Collections.Generic.IReadOnlyList<string> PrismModules => Array.Empty<string>();
+        }
+
+        [Fact]
+        public async Task ProblemReportKeepsThePreparedHandlerUnderTheAppsTitleAndCrashCommandIsDebugOnly()
+        {
+            var reports = new Reports();
+            using var monitor = new ErrorMonitorViewModel(new Arguments(false), reports, reports, Scheduler.Immediate);
+
+            await monitor.ReportProblemCommand.ExecuteAsync(null);
+            Assert.Equal("LorraLia", reports.Shown.Title);
+            Assert.Same(reports, reports.Shown.ReportHandler);
+            Assert.Null(monitor.ThrowExceptionCommand);
+            using var debugMonitor = new ErrorMonitorViewModel(new Arguments(true), reports, reports, Scheduler.Immediate);
+            Assert.NotNull(debugMonitor.ThrowExceptionCommand);
         }
 
         [Fact]

@@ -12,6 +12,7 @@ using PoeShared.Dialogs.Services;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
+using PoeShared.UI;
 using Prism.Ioc;
 using Prism.Modularity;
 using Unity;
@@ -54,6 +55,9 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IMainWindowViewModel, PrismModuleStatusViewModel>();
         containerRegistry.RegisterSingleton<IRandomNumberGenerator, RandomNumberGenerator>();
         containerRegistry.RegisterSingleton<UpdateWatcher, UpdateWatcher>();
+        // Problem reports, handed to the report handler the loader registers.
+        containerRegistry.RegisterSingleton<IExceptionReportingService, ExceptionReportingService>();
+        containerRegistry.RegisterSingleton<IExceptionDialogDisplayer, ExceptionDialogDisplayer>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
