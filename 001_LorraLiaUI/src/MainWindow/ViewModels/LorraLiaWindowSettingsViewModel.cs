@@ -1,4 +1,5 @@
 using System.Reactive.Disposables;
+using System.Threading.Tasks;
 using DynamicData;
 using Force.DeepCloner;
 using PoeShared.Localization;
@@ -6,7 +7,6 @@ using PoeShared.Logging;
 using PoeShared.Modularity;
 using PoeShared.Prism;
 using PoeShared.Scaffolding;
-using LorraLia.UI.AurasList.ViewModels;
 using LorraLia.UI.Prism.Modularity;
 using PropertyBinder;
 
@@ -34,6 +34,14 @@ internal sealed class LorraLiaWindowSettingsViewModel : DisposableReactiveObject
     public bool PauseAurasWhenWindowIsActive => pauseAurasWhenWindowIsActive;
 
     public string ModuleName => moduleName;
+
+    public Task Load(LorraLiaMainWindowConfig config)
+    {
+        startMinimized = config.StartMinimized;
+        minimizeToTray = config.MinimizeToTray;
+        pauseAurasWhenWindowIsActive = config.PauseAurasWhenWindowIsActive;
+        return Task.CompletedTask;
+    }
 
     /// <summary>
     /// Only builds and returns the updated config. Nothing is written back to configProvider here.
