@@ -58,6 +58,8 @@ internal sealed partial class MainModule : IModule
         // Problem reports, handed to the report handler the loader registers.
         containerRegistry.RegisterSingleton<IExceptionReportingService, ExceptionReportingService>();
         containerRegistry.RegisterSingleton<IExceptionDialogDisplayer, ExceptionDialogDisplayer>();
+        // The main window's background picture, saved for the next start.
+        containerRegistry.RegisterSingleton<IMainWindowImageProvider, MainWindowImageProvider>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

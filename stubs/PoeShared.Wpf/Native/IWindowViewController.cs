@@ -1,5 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): the controller of a
 // WPF window, the members the parts call.
+using System;
 using System.Windows;
 
 namespace PoeShared.Native;
@@ -7,4 +8,9 @@ namespace PoeShared.Native;
 public interface IWindowViewController
 {
     Window Window { get; }
+
+    IntPtr Handle { get; }
+
+    /// <summary>Saves the window's picture as a PNG file.</summary>
+    void TakeScreenshot(string fileName);
 }

@@ -1,6 +1,11 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): the controller made
-// for a given WPF window.
+// for a given WPF window; its screenshot renders the window's content to a PNG.
+using System;
+using System.IO;
 using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using PoeShared.Scaffolding;
 
 namespace PoeShared.Native;
@@ -13,4 +18,17 @@ public sealed class WindowViewController : DisposableReactiveObject, IWindowView
     }
 
     public Window Window { get; }
+
+    public IntPtr Handle => new WindowInteropHelper(Window).Handle;
+
+    public void TakeScreenshot(string fileName)
+    {
+        var dpi = VisualTreeHelper.GetDpi(Window);
+        var bitmap = new RenderTargetBitmap((int) (Window.ActualWidth * dpi.DpiScaleX), (int) (Window.ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
+        bitmap.Render(Window);
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        using var stream = File.Create(fileName);
+        encoder.Save(stream);
+    }
 }

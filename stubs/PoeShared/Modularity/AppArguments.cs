@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace PoeShared.Modularity;
 
-public sealed class AppArguments : IAppArguments
+public sealed class AppArguments : IAppArguments, IAppConfig
 {
     private const string PrismModulePrefix = "--prismModule=";
 
