@@ -7,6 +7,7 @@ using LorraLia.UI.Core.Services;
 using LorraLia.UI.ErrorReporting;
 using LorraLia.UI.MainWindow.Services;
 using LorraLia.UI.MainWindow.ViewModels;
+using LorraLia.UI.Prism;
 using PoeShared;
 using PoeShared.Dialogs.ViewModels;
 using PoeShared.Modularity;
@@ -140,6 +141,23 @@ namespace LorraLia.Tests
             scheduler.AdvanceBy(TimeSpan.FromMinutes(exitAfterMinutes) - TimeSpan.FromSeconds(1));
             Assert.Equal(0, accessor.Exits);
             scheduler.AdvanceBy(TimeSpan.FromSeconds(1));
+            Assert.Equal(1, accessor.Exits);
+        }
+
+        [Fact]
+        public void MainModuleStartsTheForcedPeriodicExitWhenItInitializes()
+        {
+            var container = new UnityContainer();
+            var scheduler = new HistoricalScheduler();
+            var accessor = new Accessor();
+            container.RegisterInstance<IClock>(new FixedClock(File.GetLastWriteTime(typeof(UpdateWatcher).Assembly.Location).AddHours(1)));
+            container.RegisterInstance<IApplicationAccessor>(accessor);
+            container.RegisterInstance<IScheduler>("BackgroundScheduler", scheduler);
+            var catalog = new ModuleCatalog();
+            catalog.AddModule(new ModuleInfo { ModuleName = nameof(MainModule), ModuleType = typeof(MainModule).AssemblyQualifiedName, InitializationMode = InitializationMode.OnDemand });
+
+            new ModuleManager(catalog, container).LoadModule(nameof(MainModule));
+            scheduler.AdvanceBy(TimeSpan.FromMinutes(15));
             Assert.Equal(1, accessor.Exits);
         }
     }
