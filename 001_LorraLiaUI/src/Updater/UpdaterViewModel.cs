@@ -10,7 +10,6 @@ using LorraLia.Loader.Shared.Api;
 using LorraLia.Loader.Shared.Services;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
-using LorraLia.Shared.ViewModels;
 using Humanizer;
 using log4net;
 using Markdig;
@@ -37,6 +36,14 @@ internal sealed class UpdaterViewModel : DisposableReactiveObject, IApplicationU
     private bool isOpen;
     private string changelog;
     private bool isChangelogOpen;
+
+    public UpdaterViewModel(IClock clock, IUpdateNotificationClient updateNotificationClient, IApplicationUpdaterViewModel updater)
+    {
+        this.clock = clock;
+        this.updateNotificationClient = updateNotificationClient;
+        this.updater = updater;
+        Binder.Attach(this).AddTo(Anchors);
+    }
 
     public IApplicationUpdaterViewModel Updater => updater;
 

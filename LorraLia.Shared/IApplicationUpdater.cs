@@ -1,0 +1,9 @@
+// The product's own shared contract (no file of the first commit holds it), written from its callers in 001 (UpdaterViewModel, MainWindowViewModel).
+namespace LorraLia.Shared;
+
+/// <summary>
+/// The main window's update drawer; no caller reads a member.
+/// </summary>
+public interface IApplicationUpdater
+{
+}
