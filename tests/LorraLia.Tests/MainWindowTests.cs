@@ -4,14 +4,18 @@ using System.Linq;
 using System.Reactive.Concurrency;
 using System.Threading.Tasks;
 using LorraLia.UI.Core.Services;
+using LorraLia.UI.ErrorReporting;
 using LorraLia.UI.MainWindow.Services;
 using LorraLia.UI.MainWindow.ViewModels;
+using LorraLia.UI.Prism;
 using PoeShared;
 using PoeShared.Dialogs.ViewModels;
+using PoeShared.Modularity;
 using PoeShared.Prism;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
 using PoeShared.Squirrel.Update;
+using PoeShared.UI;
 using Prism.Ioc;
 using Prism.Modularity;
 using Unity;
@@ -52,6 +56,40 @@ namespace LorraLia.Tests
             public int Exits { get; private set; }
 
             public void Exit() => Exits++;
+        }
+
+        private sealed class Reports : IExceptionReportingService, IExceptionDialogDisplayer, IExceptionReportHandler
+        {
+            public ExceptionDialogConfig Shown { get; private set; }
+
+            public Task<ExceptionDialogConfig> PrepareConfig() => Task.FromResult(new ExceptionDialogConfig { Title = "prepared", ReportHandler = this });
+
+            public void ShowDialog(ExceptionDialogConfig config) => Shown = config;
+
+            public Task<string> UploadReportAsync(FileInfo exceptionReport) => Task.FromResult("id");
+        }
+
+        private sealed record Arguments(bool IsDebugMode) : IAppArguments
+        {
+            public string AppDataDirectory => null;
+
+            public bool IsLazyMode => false;
+
+            public System.Collections.Generic.IReadOnlyList<string> PrismModules => Array.Empty<string>();
+        }
+
+        [Fact]
+        public async Task ProblemReportKeepsThePreparedHandlerUnderTheAppsTitleAndCrashCommandIsDebugOnly()
+        {
+            var reports = new Reports();
+            using var monitor = new ErrorMonitorViewModel(new Arguments(false), reports, reports, Scheduler.Immediate);
+
+            await monitor.ReportProblemCommand.ExecuteAsync(null);
+            Assert.Equal("LorraLia", reports.Shown.Title);
+            Assert.Same(reports, reports.Shown.ReportHandler);
+            Assert.Null(monitor.ThrowExceptionCommand);
+            using var debugMonitor = new ErrorMonitorViewModel(new Arguments(true), reports, reports, Scheduler.Immediate);
+            Assert.NotNull(debugMonitor.ThrowExceptionCommand);
         }
 
         [Fact]
@@ -103,6 +141,23 @@ namespace LorraLia.Tests
             scheduler.AdvanceBy(TimeSpan.FromMinutes(exitAfterMinutes) - TimeSpan.FromSeconds(1));
             Assert.Equal(0, accessor.Exits);
             scheduler.AdvanceBy(TimeSpan.FromSeconds(1));
+            Assert.Equal(1, accessor.Exits);
+        }
+
+        [Fact]
+        public void MainModuleStartsTheForcedPeriodicExitWhenItInitializes()
+        {
+            var container = new UnityContainer();
+            var scheduler = new HistoricalScheduler();
+            var accessor = new Accessor();
+            container.RegisterInstance<IClock>(new FixedClock(File.GetLastWriteTime(typeof(UpdateWatcher).Assembly.Location).AddHours(1)));
+            container.RegisterInstance<IApplicationAccessor>(accessor);
+            container.RegisterInstance<IScheduler>("BackgroundScheduler", scheduler);
+            var catalog = new ModuleCatalog();
+            catalog.AddModule(new ModuleInfo { ModuleName = nameof(MainModule), ModuleType = typeof(MainModule).AssemblyQualifiedName, InitializationMode = InitializationMode.OnDemand });
+
+            new ModuleManager(catalog, container).LoadModule(nameof(MainModule));
+            scheduler.AdvanceBy(TimeSpan.FromMinutes(15));
             Assert.Equal(1, accessor.Exits);
         }
     }

@@ -16,6 +16,7 @@ using PoeShared.Dialogs.Services;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
+using PoeShared.UI;
 using Prism.Ioc;
 using Prism.Modularity;
 using Unity;
@@ -64,6 +65,11 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterSingleton<ShareProviderRegistry>(typeof(ShareProviderRegistry), typeof(IShareProviderRegistrator));
         containerRegistry.RegisterSingleton<IClipboardManager, ClipboardManager>();
         containerRegistry.Container.RegisterType<AuraPreviewViewModel2, AuraPreviewViewModel>();
+        // Problem reports, handed to the report handler the loader registers.
+        containerRegistry.RegisterSingleton<IExceptionReportingService, ExceptionReportingService>();
+        containerRegistry.RegisterSingleton<IExceptionDialogDisplayer, ExceptionDialogDisplayer>();
+        // The main window's background picture, saved for the next start.
+        containerRegistry.RegisterSingleton<IMainWindowImageProvider, MainWindowImageProvider>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
