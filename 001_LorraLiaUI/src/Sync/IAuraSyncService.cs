@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using DynamicData;
 using LorraLia.Shared;
 
@@ -11,5 +12,9 @@ namespace LorraLia.UI.Sync
         IObservableCache<FolderSyncState, IAuraFolderModel> SyncByFolder { get; }
 
         void StopSync(IAuraFolderModel folder);
+
+        void UpdateFolderSync(IAuraFolderModel folder);
+
+        Task DownloadAuraSync(IAuraFolderModel folder);
     }
 }

@@ -11,3 +11,8 @@ public interface IFactory<out T, in TParam>
 {
     T Create(TParam param);
 }
+
+public interface IFactory<out T, in TParam1, in TParam2>
+{
+    T Create(TParam1 param1, TParam2 param2);
+}

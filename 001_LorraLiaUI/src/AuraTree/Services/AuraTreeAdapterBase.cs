@@ -103,7 +103,19 @@ namespace LorraLia.UI.AuraTree.Services
 
         public IAuraFolderModel SelectedFolder => selectedFolder;
 
-        public AuraSortType PrimarySortType => primarySortType;
+        public AuraSortType PrimarySortType
+        {
+            get => primarySortType;
+            set {
+                if (primarySortType == value)
+                {
+                    return;
+                }
+
+                primarySortType = value;
+                RaisePropertyChanged("PrimarySortType");
+            }
+        }
 
         public AuraSortType SecondarySortType
         {
@@ -119,7 +131,19 @@ namespace LorraLia.UI.AuraTree.Services
             }
         }
 
-        public string FilterText => filterText;
+        public string FilterText
+        {
+            get => filterText;
+            set {
+                if (filterText == value)
+                {
+                    return;
+                }
+
+                filterText = value;
+                RaisePropertyChanged("FilterText");
+            }
+        }
 
         public bool FilterMatchCase
         {
@@ -165,15 +189,51 @@ namespace LorraLia.UI.AuraTree.Services
 
         public int VisibleCount => visibleCount;
 
-        public bool KeepSelectionInSync => keepSelectionInSync;
+        public bool KeepSelectionInSync
+        {
+            get => keepSelectionInSync;
+            set {
+                if (keepSelectionInSync == value)
+                {
+                    return;
+                }
+
+                keepSelectionInSync = value;
+                RaisePropertyChanged("KeepSelectionInSync");
+            }
+        }
 
         public IObservableCache<IAuraTreeItemMarker, string> TreeViewItemsById => treeViewItemsById;
 
         public IReadOnlyObservableCollection<IAuraTreeItemMarker> TreeViewItems => treeViewItems;
 
-        public bool ShowArchived => showArchived;
+        public bool ShowArchived
+        {
+            get => showArchived;
+            set {
+                if (showArchived == value)
+                {
+                    return;
+                }
 
-        public bool ShowUnloaded => showUnloaded;
+                showArchived = value;
+                RaisePropertyChanged("ShowArchived");
+            }
+        }
+
+        public bool ShowUnloaded
+        {
+            get => showUnloaded;
+            set {
+                if (showUnloaded == value)
+                {
+                    return;
+                }
+
+                showUnloaded = value;
+                RaisePropertyChanged("ShowUnloaded");
+            }
+        }
 
         public bool FilterIsOpen
         {
@@ -200,6 +260,11 @@ namespace LorraLia.UI.AuraTree.Services
         protected abstract IAuraTreeAuraNode CreateAuraNodeWrapper(ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node);
 
         protected abstract IAuraTreeFolderNode CreateFolderNodeWrapper(ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node);
+
+        public Task<IAuraTreeFolderNode> FindTreeItemAsync(string itemId)
+        {
+            return LoadFolderNodeAsync(itemId);
+        }
 
         public IAuraTreeAuraNode GetTreeNodeFor(IAuraTreeAura aura)
         {

@@ -15,7 +15,7 @@ internal partial class ReactiveFolderTreeItemViewModel : TreeViewItemViewModelBa
 {
     private static readonly Binder<ReactiveFolderTreeItemViewModel> Binder;
 
-    private readonly AuraSyncService syncService;
+    private readonly IAuraSyncService syncService;
     private readonly IReadOnlyObservableCollection<IAuraTreeItemMarker> auraItems;
 
     private bool canSetEditMode;

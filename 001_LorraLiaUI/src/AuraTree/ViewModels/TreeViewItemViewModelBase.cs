@@ -5,6 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using DynamicData;
@@ -89,6 +90,38 @@ internal abstract class TreeViewItemViewModelBase : DisposableReactiveObject, IA
             .To(x => x.IsVisible);
     }
     
+    protected TreeViewItemViewModelBase(ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node)
+    {
+        Node = node;
+        Id = node.Item?.Id;
+        Log = GetType().PrepareLogger().WithSuffix(Id);
+        name = new Fallback<string>(x => !string.IsNullOrEmpty(x));
+
+        ChildrenList = node.Children.Connect().RemoveKey().AsObservableList().AddTo(Anchors);
+        ChildrenList.Connect()
+            .OnItemAdded(x => (x as TreeViewItemViewModelBase)?.OnParentChanged(((TreeViewItemViewModelBase) x).ResolveParent(this)))
+            .Sort(this.WhenAnyValue(x => x.SortComparer), resort: this.WhenAnyValue(x => x.ResortWhen).Select(ResortWhenFun).Switch())
+            .BindToCollection(out var children)
+            .Subscribe()
+            .AddTo(Anchors);
+        Children = children;
+
+        parentIsExpanded = this.WhenAnyValue(x => x.Parent)
+            .Select(x => x is IDirectoryTreeViewItemViewModel parent ? parent.WhenAnyValue(y => y.IsExpanded) : Observable.Return(true))
+            .Switch()
+            .ToProperty(this, x => x.ParentIsExpanded)
+            .AddTo(Anchors);
+        this.WhenAnyValue(x => x.Filter).Select(FilterFun).Switch().Subscribe(SetItemMatchesFilter).AddTo(Anchors);
+
+        RenameCommand = CommandWrapper.Create<string>(Rename);
+        CancelRenameCommand = CommandWrapper.Create(CancelRename);
+        ExpandAllCommand = CommandWrapper.Create(ExpandAll);
+        CollapseAllCommand = CommandWrapper.Create(CollapseAll);
+
+        Binder.Attach(this).AddTo(Anchors);
+        Disposable.Create(LogCleanup).AddTo(Anchors);
+    }
+
     protected IFluentLog Log { get; }
 
     public string DefaultName => name.DefaultValue;
@@ -179,7 +212,7 @@ internal abstract class TreeViewItemViewModelBase : DisposableReactiveObject, IA
     
     public bool AllArchived { get; private set; }
 
-    public IEyeTreeViewAdapter Owner { get; private set; }
+    public IEyeTreeViewAdapter Owner { get; set; }
 
     public Func<ITreeViewItemViewModel, IObservable<bool>> Filter { get; set; } = _ => Observable.Return(true);
 
