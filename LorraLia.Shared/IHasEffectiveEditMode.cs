@@ -5,4 +5,5 @@ namespace LorraLia.Shared;
 /// </summary>
 public interface IHasEffectiveEditMode
 {
+    AuraEditMode EffectiveEditMode { get; }
 }

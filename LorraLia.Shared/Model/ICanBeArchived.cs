@@ -5,4 +5,5 @@ namespace LorraLia.Shared.Model;
 /// </summary>
 public interface ICanBeArchived
 {
+    bool IsArchived { get; }
 }

@@ -1,8 +1,12 @@
+using System;
 using System.ComponentModel;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
 using System.Linq;
 using System.Threading.Tasks;
 using DynamicData;
 using LorraLia.Shared;
+using LorraLia.UI.AuraTree.Services;
 using LorraLia.UI.AuraTree.ViewModels;
 using PoeShared.UI;
 using Xunit;
@@ -66,6 +70,52 @@ namespace LorraLia.Tests
             await b.RenameCommand.ExecuteAsync(" C ");
             Assert.Equal("C", b.Name);
             Assert.False(b.IsFlipped);
+        }
+
+        private sealed class Adapter : AuraTreeAdapterBase
+        {
+            public Adapter() : base(null, ImmediateScheduler.Instance)
+            {
+            }
+
+            public void Apply(Node node)
+            {
+                node.Filter = x => CreateFilterMatchStream((TreeViewItemViewModelBase) x).Select(y => y.Value);
+            }
+
+            protected override IAuraTreeAuraNode CreateAuraNodeWrapper(ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) => throw new NotSupportedException();
+
+            protected override IAuraTreeFolderNode CreateFolderNodeWrapper(ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void FilterKeepsMatchingAurasAndTheirFoldersByTextOrRegexWithMatchCase()
+        {
+            var aura = new Node("Mana Flask");
+            var other = new Node("Life");
+            var folder = new Node("Potions", aura);
+            var adapter = new Adapter();
+            foreach (var node in new[] { aura, other, folder })
+            {
+                adapter.Apply(node);
+            }
+
+            Assert.True(aura.MatchesFilter && other.MatchesFilter && folder.MatchesFilter);
+
+            adapter.FilterText = " flask ";
+            Assert.True(aura.MatchesFilter);
+            Assert.False(other.MatchesFilter);
+            Assert.False(folder.ItemMatchesFilter);
+            Assert.True(folder.MatchesFilter);
+
+            adapter.FilterMatchCase = true;
+            Assert.False(aura.MatchesFilter);
+
+            adapter.FilterText = "^M.*k$";
+            Assert.False(aura.MatchesFilter);
+            adapter.FilterIsRegex = true;
+            Assert.True(aura.MatchesFilter);
+            Assert.False(other.MatchesFilter);
         }
     }
 }

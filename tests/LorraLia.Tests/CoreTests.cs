@@ -92,6 +92,14 @@ namespace LorraLia.Tests
 
             public bool IsInitialized => true;
 
+            public DateTime CreatedAt => default;
+
+            public bool IsLoaded => true;
+
+            public bool IsArchived => false;
+
+            public AuraEditMode EffectiveEditMode => AuraEditMode.None;
+
             public bool? IsReady => true;
 
             public ICommand LoadAuraCommand => null;

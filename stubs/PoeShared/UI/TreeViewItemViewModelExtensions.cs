@@ -24,6 +24,11 @@ public static class TreeViewItemViewModelExtensions
         }
     }
 
+    public static IEnumerable<ITreeViewItemViewModel> FindChildren(this ITreeViewItemViewModel node, System.Func<ITreeViewItemViewModel, bool> predicate)
+    {
+        return node.FindChildrenOfType<ITreeViewItemViewModel>().Where(predicate);
+    }
+
     public static ITreeViewItemViewModel FindRoot(this ITreeViewItemViewModel node)
     {
         var root = node;

@@ -15,6 +15,7 @@ using LorraLia.UI.Core.Services;
 using PoeShared.Evaluators;
 using PoeShared.Logging;
 using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
 using PoeShared.UI;
 using PropertyBinder;
 using ReactiveUI;
@@ -65,7 +66,7 @@ namespace LorraLia.UI.AuraTree.Services
 
         private bool keepSelectionInSync;
 
-        private readonly IReadOnlyObservableCollection<IAuraTreeItemMarker> treeViewItems;
+        private IReadOnlyObservableCollection<IAuraTreeItemMarker> treeViewItems;
 
         private bool showArchived;
 
@@ -80,6 +81,78 @@ namespace LorraLia.UI.AuraTree.Services
         private readonly ICommand toggleFilterMatchCaseCommand;
 
         private readonly ICommand toggleFilterIsRegexCommand;
+
+        protected AuraTreeAdapterBase(IEyeAuraWorkspace workspace, IScheduler uiScheduler)
+        {
+            this.workspace = workspace;
+            this.uiScheduler = uiScheduler;
+            adapterName = $"{GetType().Name}#{System.Threading.Interlocked.Increment(ref instanceCounter)}";
+            log = GetType().PrepareLogger().WithSuffix(adapterName);
+            regexMatcher = new RegexTextMatcher();
+            plainMatcher = new PlainTextMatcher();
+            treeViewItemsById = new SourceCache<IAuraTreeItemMarker, string>(x => x.Id).AddTo(Anchors);
+            keepSelectionInSync = true;
+            primarySortType = AuraSortType.ByItemTypeDesc;
+            secondarySortType = AuraSortType.ByNameAsc;
+
+            clearFilterCommand = CommandWrapper.Create(() => FilterText = null);
+            showFilterCommand = CommandWrapper.Create(ShowFilter);
+            toggleFilterMatchCaseCommand = CommandWrapper.Create(ToggleFilterMatchCase);
+            toggleFilterIsRegexCommand = CommandWrapper.Create(ToggleFilterIsRegex);
+
+            this.WhenAnyValue(x => x.FilterText).Where(string.IsNullOrEmpty).Subscribe(_ => OnFilterReset()).AddTo(Anchors);
+            this.WhenAnyValue(x => x.SelectedItem).Subscribe(x =>
+            {
+                SelectedAura = (x as IAuraTreeAuraNode)?.Value;
+                selectedFolder = (x as IAuraTreeFolderNode)?.Folder;
+                RaisePropertyChanged(nameof(SelectedFolder));
+            }).AddTo(Anchors);
+            this.WhenAnyValue(x => x.PrimarySortType, x => x.SecondarySortType).Skip(1).Subscribe(_ => treeViewItemsById.Items.Append(root).OfType<TreeViewItemViewModelBase>().ForEach(Configure)).AddTo(Anchors);
+        }
+
+        /// <summary>
+        /// Wraps the workspace's tree (built from the paths of auras and folders) below the given
+        /// root folder, which holds the items that have no parent.
+        /// </summary>
+        protected void InitializeRoot(IAuraFolderModel rootFolder)
+        {
+            var rootNode = new HierarchyNode<IAuraItemModel, string, ITreeViewItemViewModel>(
+                rootFolder,
+                workspace.AuraTree.Connect().Filter(x => !x.Parent.HasValue).Transform(Wrap).AsObservableCache().AddTo(Anchors));
+            root = CreateFolderNodeWrapper(rootNode);
+            root.Owner = this;
+            Configure(root as TreeViewItemViewModelBase);
+            root.ChildrenList.Connect().Transform(x => (IAuraTreeItemMarker) x).BindToCollection(out treeViewItems).Subscribe().AddTo(Anchors);
+            RaisePropertyChanged(nameof(Root));
+            RaisePropertyChanged(nameof(TreeViewItems));
+        }
+
+        private ITreeViewItemViewModel Wrap(Node<IAuraItemModel, string> node)
+        {
+            var hierarchyNode = new HierarchyNode<IAuraItemModel, string, ITreeViewItemViewModel>(
+                node.Item,
+                node.Children.Connect().Transform(Wrap).AsObservableCache());
+            IAuraTreeItemMarker item = node.Item is IAuraFolderModel ? CreateFolderNodeWrapper(hierarchyNode) : CreateAuraNodeWrapper(hierarchyNode);
+            item.Owner = this;
+            Configure(item as TreeViewItemViewModelBase);
+            treeViewItemsById.AddOrUpdate(item);
+            return item;
+        }
+
+        private void Configure(TreeViewItemViewModelBase item)
+        {
+            if (item == null)
+            {
+                return;
+            }
+
+            var comparer = new SortExpressionComparer<ITreeViewItemViewModel>();
+            ApplySortOrder(comparer, PrimarySortType);
+            ApplySortOrder(comparer, SecondarySortType);
+            item.Filter = x => CreateFilterMatchStream((TreeViewItemViewModelBase) x).Select(y => y.Value);
+            item.ResortWhen = WhenChildrenNameChanged;
+            item.SortComparer = comparer;
+        }
 
         protected IFluentLog Log => log;
 
@@ -384,6 +457,23 @@ namespace LorraLia.UI.AuraTree.Services
             return new AnnotatedBoolean(false, StringResources.hufltysusq(26486));
         }
 
+        /// <summary>
+        /// Matches the filter against the names of the aura's cores, triggers and actions.
+        /// </summary>
+        private static AnnotatedBoolean MatchesAuraModel(ITextMatcher matcher, string filter, bool matchCase, IAuraContext model)
+        {
+            var name = model == null
+                ? null
+                : model.Cores.Items.Cast<IAuraModel>()
+                    .Concat(model.Triggers.Items)
+                    .Concat(model.OnEnterActions.Items)
+                    .Concat(model.WhileActiveActions.Items)
+                    .Concat(model.OnExitActions.Items)
+                    .Select(GetModelName)
+                    .FirstOrDefault(x => matcher.IsMatch(filter, x, matchCase));
+            return new AnnotatedBoolean(name != null, name ?? nameof(MatchesAuraModel));
+        }
+
         private static string GetModelName(IAuraModel model)
         {
             // Any model that is not an action, trigger or core throws. New model kinds need a case
@@ -512,7 +602,7 @@ namespace LorraLia.UI.AuraTree.Services
         {
             // The change set is moved to uiScheduler before name changes are watched, so the
             // resulting notifications arrive on that scheduler.
-            return parent.ChildrenList.ToObservableChangeSet().Transform(x => (IAuraTreeItemMarker)x).ObserveOn(uiScheduler)
+            return parent.ChildrenList.Connect().Transform(x => (IAuraTreeItemMarker)x).ObserveOn(uiScheduler)
                 .WhenPropertyChanged(x => x.Name)
                 .ToUnit();
         }

@@ -13,9 +13,11 @@ namespace LorraLia.UI.AuraTree.ViewModels
     /// <summary>
     /// Common contract for aura and folder tree nodes, with counts taken over the whole subtree.
     /// </summary>
-    internal interface IAuraTreeItemMarker : ITreeViewItemViewModel, ICanBeSelected, IHasId
+    internal interface IAuraTreeItemMarker : ITreeViewItemViewModel, ICanBeSelected, IHasId, System.ComponentModel.INotifyPropertyChanged
     {
         DateTime CreatedAt { get; set; }
+
+        string FullPath { get; }
         
         CommandWrapper RenameCommand { get; }
 

@@ -1,3 +1,4 @@
+using System;
 using DynamicData;
 using LorraLia.Shared;
 using LorraLia.Shared.Model;
@@ -28,6 +29,8 @@ namespace LorraLia.UI.AuraTree.ViewModels
     internal interface IAuraTreeAura : IAuraViewModel, ICanBeLoaded, ICanBeArchived, ICloseable, IHasEffectiveEditMode, IAuraModel<OverlayAuraProperties>
     {
         bool IsInitialized { get; }
+
+        DateTime CreatedAt { get; }
         
         /// <summary>
         /// Nullable, so there is a third state besides ready and not ready.

@@ -31,7 +31,7 @@ internal class ReactiveAuraTreeItemViewModel : TreeViewItemViewModelBase,
         Binder.Bind(x => x.Value.FullPath).To(x => x.FullPath);
         // Paired with the line above, path changes flow both ways between the node and its aura.
         Binder.Bind(x => x.FullPath).To(x => x.Value.FullPath);
-        Binder.Bind(x => x.Value.EffectiveEditMode == EditMode.None).To(x => x.IsEditable);
+        Binder.Bind(x => x.Value.EffectiveEditMode == AuraEditMode.None).To(x => x.IsEditable);
         Binder.Bind(x => !x.AllArchived && x.IsEditable).To(x => x.CanCreate);
         Binder.Bind(x => x.Value.IsLoaded).To(x => x.IsLoaded);
         Binder.Bind(x => x.Value.CreatedAt).To(x => x.CreatedAt);
@@ -44,6 +44,14 @@ internal class ReactiveAuraTreeItemViewModel : TreeViewItemViewModelBase,
         // Selection syncs in both directions only while the owner's KeepSelectionInSync is true.
         Binder.BindIf(x => x.Owner.KeepSelectionInSync, x => x.Value.IsSelected).To(x => x.IsSelected);
         Binder.BindIf(x => x.Owner.KeepSelectionInSync, x => x.IsSelected).To(x => x.Value.IsSelected);
+    }
+
+    public ReactiveAuraTreeItemViewModel(IEyeTreeViewAdapter owner, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) : base(node)
+    {
+        Value = (IAuraTreeAura) node.Item;
+        Owner = owner;
+        AuraCount = 1;
+        Binder.Attach(this).AddTo(Anchors);
     }
 
     public IAuraTreeAura Value { get; }

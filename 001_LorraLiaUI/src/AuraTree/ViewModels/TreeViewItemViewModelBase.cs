@@ -177,7 +177,7 @@ internal abstract class TreeViewItemViewModelBase : DisposableReactiveObject, IA
 
     public ITreeViewItemViewModel? Parent { get; private set; }
 
-    public IComparer<ITreeViewItemViewModel> SortComparer { get; private set; } = EmptySortComparer;
+    public IComparer<ITreeViewItemViewModel> SortComparer { get; set; } = EmptySortComparer;
     
     public Func<ITreeViewItemViewModel, IObservable<Unit>> ResortWhen { get; set; } = _ => Observable.Return(Unit.Default);
 
