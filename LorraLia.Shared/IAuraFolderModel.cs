@@ -6,7 +6,13 @@ public interface IAuraFolderModel : IAuraModel<AuraFolderProperties>, IAuraItemM
 
     string Path { get; }
 
-    new string FullPath { get; }
+    new string FullPath { get; set; }
+
+    IAuraFolderModel ParentFolder { get; }
+
+    bool IsExpanded { get; set; }
+
+    System.DateTime CreatedAt { get; }
 
     int Depth { get; }
 

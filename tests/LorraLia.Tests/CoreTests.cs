@@ -82,7 +82,7 @@ namespace LorraLia.Tests
 
             public string Path => properties.Path;
 
-            public string FullPath => properties.FullPath;
+            public string FullPath { get => properties.FullPath; set => properties = properties with { FullPath = value }; }
 
             public bool IsSelected { get; set; }
 

@@ -45,6 +45,9 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType<IAuraFolderModel, AuraFolderModel>();
         // The main window's extension slots, which modules fill.
         containerRegistry.Container.RegisterSingleton<MainWindowBlocksRepository>(typeof(IMainWindowBlocksRepository), typeof(IMainWindowBlocksRegistrator));
+        // The aura tree: the filtered, sorted tree of folders and auras, whose nodes the adapter makes.
+        containerRegistry.Container.RegisterType(typeof(PoeShared.Prism.IFactory<,,>), typeof(PoeShared.Prism.Factory<,,>));
+        containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -1,3 +1,5 @@
+using LorraLia.Shared.Services;
+
 namespace LorraLia.UI.Sync
 {
     /// <summary>
@@ -5,5 +7,6 @@ namespace LorraLia.UI.Sync
     /// </summary>
     internal interface FolderSyncState
     {
+        IAuraSubscription Subscription { get; }
     }
 }

@@ -25,6 +25,23 @@ internal sealed class EyeTreeViewDragAndDropBehavior : System.Windows.Interactiv
 
     public bool IsDragging { get; set; }
 
+    protected override void OnAttached()
+    {
+        base.OnAttached();
+        AssociatedObject.AllowDrop = true;
+        AssociatedObject.PreviewMouseMove += DragSourceOnMouseMove;
+        AssociatedObject.DragOver += DragSourceOnDragOver;
+        AssociatedObject.Drop += DragSourceOnDrop;
+    }
+
+    protected override void OnDetaching()
+    {
+        AssociatedObject.PreviewMouseMove -= DragSourceOnMouseMove;
+        AssociatedObject.DragOver -= DragSourceOnDragOver;
+        AssociatedObject.Drop -= DragSourceOnDrop;
+        base.OnDetaching();
+    }
+
     private void DragSourceOnMouseMove(object sender, MouseEventArgs e)
     {
         // While DoDragDrop is running, mouse moves must not start a second drag.

@@ -31,6 +31,8 @@ namespace LorraLia.UI.AuraTree.ViewModels
         bool IsInitialized { get; }
 
         DateTime CreatedAt { get; }
+
+        new string FullPath { get; set; }
         
         /// <summary>
         /// Nullable, so there is a third state besides ready and not ready.

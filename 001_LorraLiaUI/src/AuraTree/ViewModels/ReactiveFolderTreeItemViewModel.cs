@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using DynamicData;
 using LorraLia.Shared;
 using LorraLia.UI.AuraTree.Services;
 using LorraLia.UI.Sync;
@@ -88,6 +89,18 @@ internal partial class ReactiveFolderTreeItemViewModel : TreeViewItemViewModelBa
         Binder.BindIf(x => x.Owner.KeepSelectionInSync, x => x.IsSelected).To(x => x.Folder.IsSelected);
     }
 
+    public ReactiveFolderTreeItemViewModel(IEyeTreeViewAdapter owner, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) : base(node)
+    {
+        Folder = (IAuraFolderModel) node.Item;
+        Owner = owner;
+        ChildrenList.Connect().Transform(x => (IAuraTreeItemMarker) x).BindToCollection(out auraItems).Subscribe().AddTo(Anchors);
+        ArchiveDirectoryCommand = CommandWrapper.Create(ArchiveDirectory);
+        RestoreDirectoryCommand = CommandWrapper.Create(RestoreDirectory);
+        LoadAurasCommand = CommandWrapper.Create(LoadAuras);
+        UnloadAurasCommand = CommandWrapper.Create(UnloadAuras);
+        Binder.Attach(this).AddTo(Anchors);
+    }
+
     public CommandWrapper SetEditModeCommand { get; }
 
     public CommandWrapper ArchiveDirectoryCommand { get; }
@@ -130,6 +143,30 @@ internal partial class ReactiveFolderTreeItemViewModel : TreeViewItemViewModelBa
     /// Returns null for None so no badge is drawn; an unknown mode throws rather than showing a
     /// wrong badge.
     /// </summary>
+    /// <summary>
+    /// A synced folder shows its sync state; otherwise an archived, a not yet ready, an open or a
+    /// closed folder.
+    /// </summary>
+    private static string GetIcon(bool isExpanded, bool allArchived, bool hasNotReady, string editModeIcon, bool? syncIsEditable)
+    {
+        if (syncIsEditable != null)
+        {
+            return syncIsEditable.Value ? "FolderSync" : "FolderLock";
+        }
+
+        if (allArchived)
+        {
+            return "Archive";
+        }
+
+        if (hasNotReady)
+        {
+            return "FolderAlert";
+        }
+
+        return isExpanded ? "FolderOpen" : "Folder";
+    }
+
     private static string? GetEditModeIcon(AuraEditMode value)
     {
         return value switch
