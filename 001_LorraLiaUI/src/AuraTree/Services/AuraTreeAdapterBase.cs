@@ -129,10 +129,8 @@ namespace LorraLia.UI.AuraTree.Services
 
         private ITreeViewItemViewModel Wrap(Node<IAuraItemModel, string> node)
         {
-            var hierarchyNode = new HierarchyNode<IAuraItemModel, string, ITreeViewItemViewModel>(
-                node.Item,
-                node.Children.Connect().Transform(Wrap).AsObservableCache());
-            IAuraTreeItemMarker item = node.Item is IAuraFolderModel ? CreateFolderNodeWrapper(hierarchyNode) : CreateAuraNodeWrapper(hierarchyNode);
+            var treeNode = new TreeNodeViewModel<IAuraItemModel, string, ITreeViewItemViewModel>(node, Wrap, uiScheduler);
+            IAuraTreeItemMarker item = node.Item is IAuraFolderModel ? CreateFolderNodeWrapper(treeNode) : CreateAuraNodeWrapper(treeNode);
             item.Owner = this;
             Configure(item as TreeViewItemViewModelBase);
             treeViewItemsById.AddOrUpdate(item);
