@@ -1,11 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Reflection;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Linq;
 using System.Threading.Tasks;
 using DynamicData;
 using LorraLia.Shared;
+using LorraLia.UI.Core.Services;
+using PoeShared.Prism;
 using LorraLia.UI.AuraTree.Services;
 using LorraLia.UI.AuraTree.ViewModels;
 using PoeShared.UI;
@@ -116,6 +120,75 @@ namespace LorraLia.Tests
             adapter.FilterIsRegex = true;
             Assert.True(aura.MatchesFilter);
             Assert.False(other.MatchesFilter);
+        }
+
+        /// <summary>An interface whose properties keep what is set, and read default otherwise.</summary>
+        public class Fake : DispatchProxy
+        {
+            private readonly Dictionary<string, object> values = new();
+
+            public static T Of<T>(params (string Name, object Value)[] values)
+            {
+                var fake = Create<T, Fake>();
+                foreach (var (name, value) in values)
+                {
+                    ((Fake) (object) fake).values[name] = value;
+                }
+
+                return fake;
+            }
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                if (method.Name.StartsWith("set_"))
+                {
+                    values[method.Name[4..]] = args[0];
+                }
+
+                return method.Name.StartsWith("get_") && values.TryGetValue(method.Name[4..], out var value) ? value
+                    : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+            }
+        }
+
+        private sealed class Factory<T> : IFactory<T, IEyeTreeViewAdapter, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel>>
+        {
+            private readonly Func<IEyeTreeViewAdapter, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel>, T> create;
+
+            public Factory(Func<IEyeTreeViewAdapter, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel>, T> create) => this.create = create;
+
+            public T Create(IEyeTreeViewAdapter owner, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) => create(owner, node);
+        }
+
+        [Fact]
+        public void TreeFollowsTheWorkspacePathsAndItsFilterKeepsTheFolderOfAMatch()
+        {
+            var items = new SourceCache<IAuraItemModel, string>(x => x.FullPath);
+            items.AddOrUpdate(Fake.Of<IAuraFolderModel>(("Id", "f"), ("FullPath", "Potions"), ("EditMode", AuraEditMode.None), ("EffectiveEditMode", AuraEditMode.None)));
+            items.AddOrUpdate(Fake.Of<IAuraTreeAura>(("Id", "a"), ("FullPath", System.IO.Path.Combine("Potions", "Mana"))));
+            items.AddOrUpdate(Fake.Of<IAuraTreeAura>(("Id", "b"), ("FullPath", "Life")));
+            var tree = items.Connect().TransformToTree(x => System.IO.Path.GetDirectoryName(x.FullPath)).AsObservableCache();
+            var workspace = Fake.Of<IEyeAuraWorkspace>(("AuraTree", tree));
+
+            using var adapter = new EyeTreeViewAdapter(
+                Fake.Of<IAuraFolderModel>(("Id", "root"), ("FullPath", ""), ("EditMode", AuraEditMode.None), ("EffectiveEditMode", AuraEditMode.None)),
+                new Factory<ReactiveAuraTreeItemViewModel>((owner, node) => new ReactiveAuraTreeItemViewModel(owner, node)),
+                new Factory<ReactiveFolderTreeItemViewModel>((owner, node) => new ReactiveFolderTreeItemViewModel(owner, node)),
+                workspace,
+                ImmediateScheduler.Instance);
+
+            var folder = adapter.TreeViewItems.OfType<ReactiveFolderTreeItemViewModel>().Single();
+            var life = adapter.TreeViewItems.OfType<ReactiveAuraTreeItemViewModel>().Single();
+            var mana = folder.Children.OfType<ReactiveAuraTreeItemViewModel>().Single();
+            Assert.Equal(("Potions", "Life", "Mana"), (folder.Name, life.Name, mana.Name));
+            Assert.Equal(3, adapter.TreeViewItemsById.Count);
+
+            adapter.FilterText = "mana";
+            Assert.True(mana.MatchesFilter);
+            Assert.True(folder.MatchesFilter);
+            Assert.False(life.MatchesFilter);
+
+            adapter.SelectedItem = mana;
+            Assert.Same(mana.Value, adapter.SelectedAura);
         }
     }
 }
