@@ -90,7 +90,7 @@ namespace LorraLia.Tests
 
             public string Path => properties.Path;
 
-            public string FullPath => properties.FullPath;
+            public string FullPath { get => properties.FullPath; set => properties = properties with { FullPath = value }; }
 
             public bool IsSelected { get; set; }
 
@@ -99,6 +99,14 @@ namespace LorraLia.Tests
             public IAuraContext Model => null;
 
             public bool IsInitialized => true;
+
+            public DateTime CreatedAt => default;
+
+            public bool IsLoaded => true;
+
+            public bool IsArchived => false;
+
+            public AuraEditMode EffectiveEditMode => AuraEditMode.None;
 
             public bool? IsReady => true;
 

@@ -70,6 +70,9 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IExceptionDialogDisplayer, ExceptionDialogDisplayer>();
         // The main window's background picture, saved for the next start.
         containerRegistry.RegisterSingleton<IMainWindowImageProvider, MainWindowImageProvider>();
+        // The aura tree: the filtered, sorted tree of folders and auras, whose nodes the adapter makes.
+        containerRegistry.Container.RegisterType(typeof(PoeShared.Prism.IFactory<,,>), typeof(PoeShared.Prism.Factory<,,>));
+        containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

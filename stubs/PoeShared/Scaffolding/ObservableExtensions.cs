@@ -1,7 +1,9 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): resubscribes to a
-// failed sequence after a delay; switches to the sequence a value selects.
+// failed sequence after a delay; switches to the sequence a value selects; pairs each value with
+// the one before it (default for the first); drops the values of a sequence, keeping only that one came.
 using System;
 using System.Collections.Generic;
+using System.Reactive;
 using System.Reactive.Linq;
 
 namespace PoeShared.Scaffolding;
@@ -19,5 +21,15 @@ public static class ObservableExtensions
     public static IObservable<TOut> SwitchIfNotDefault<TIn, TOut>(this IObservable<TIn> source, Func<TIn, IObservable<TOut>> selector)
     {
         return source.Select(x => EqualityComparer<TIn>.Default.Equals(x, default) ? Observable.Empty<TOut>() : selector(x)).Switch();
+    }
+
+    public static IObservable<(T Previous, T Current)> WithPrevious<T>(this IObservable<T> source)
+    {
+        return source.Scan((Previous: default(T), Current: default(T)), (pair, value) => (pair.Current, value));
+    }
+
+    public static IObservable<Unit> ToUnit<T>(this IObservable<T> source)
+    {
+        return source.Select(_ => Unit.Default);
     }
 }

@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Reflection;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Linq;
+using System.Threading.Tasks;
+using DynamicData;
+using LorraLia.Shared;
+using LorraLia.UI.Core.Services;
+using PoeShared.Prism;
+using LorraLia.UI.AuraTree.Services;
+using LorraLia.UI.AuraTree.ViewModels;
+using PoeShared.UI;
+using Xunit;
+
+namespace LorraLia.Tests
+{
+    public sealed class AuraTreeTests
+    {
+        private sealed class Item : IAuraItemModel
+        {
+            public event PropertyChangedEventHandler PropertyChanged;
+
+            public string Id { get; init; }
+
+            public IAuraProperties Properties { get; set; }
+
+            public string FullPath { get; set; }
+
+            public void Dispose()
+            {
+            }
+        }
+
+        private sealed class Node : TreeViewItemViewModelBase
+        {
+            public Node(string id, params ITreeViewItemViewModel[] children)
+                : base(new HierarchyNode<IAuraItemModel, string, ITreeViewItemViewModel>(new Item { Id = id }, Cache(children)))
+            {
+                Name = id;
+            }
+
+            private static IObservableCache<ITreeViewItemViewModel, string> Cache(ITreeViewItemViewModel[] children)
+            {
+                var cache = new SourceCache<ITreeViewItemViewModel, string>(x => ((Node) x).Id);
+                cache.AddOrUpdate(children);
+                return cache.AsObservableCache();
+            }
+        }
+
+        [Fact]
+        public async Task RenameCommitsOrCancelsAndRefusesASiblingsName()
+        {
+            var a = new Node("A");
+            var b = new Node("B");
+            var root = new Node("Root", a, b);
+            Assert.Same(root, b.Parent);
+
+            await b.RenameCommand.ExecuteAsync(null);
+            Assert.True(b.IsFlipped);
+            await b.CancelRenameCommand.ExecuteAsync(null);
+            Assert.False(b.IsFlipped);
+            Assert.Equal("B", b.Name);
+
+            await a.RenameCommand.ExecuteAsync(null);
+            await b.RenameCommand.ExecuteAsync(null);
+            Assert.False(a.IsFlipped);
+            await b.RenameCommand.ExecuteAsync("A");
+            Assert.NotNull(b.RenameCommand.Error);
+            Assert.Equal("B", b.Name);
+
+            await b.RenameCommand.ExecuteAsync(" C ");
+            Assert.Equal("C", b.Name);
+            Assert.False(b.IsFlipped);
+        }
+
+        private sealed class Adapter : AuraTreeAdapterBase
+        {
+            public Adapter() : base(null, ImmediateScheduler.Instance)
+            {
+            }
+
+            public void Apply(Node node)
+            {
+                node.Filter = x => CreateFilterMatchStream((TreeViewItemViewModelBase) x).Select(y => y.Value);
+            }
+
+            protected override IAuraTreeAuraNode CreateAuraNodeWrapper(ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) => throw new NotSupportedException();
+
+            protected override IAuraTreeFolderNode CreateFolderNodeWrapper(ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void FilterKeepsMatchingAurasAndTheirFoldersByTextOrRegexWithMatchCase()
+        {
+            var aura = new Node("Mana Flask");
+            var other = new Node("Life");
+            var folder = new Node("Potions", aura);
+            var adapter = new Adapter();
+            foreach (var node in new[] { aura, other, folder })
+            {
+                adapter.Apply(node);
+            }
+
+            Assert.True(aura.MatchesFilter && other.MatchesFilter && folder.MatchesFilter);
+
+            adapter.FilterText = " flask ";
+            Assert.True(aura.MatchesFilter);
+            Assert.False(other.MatchesFilter);
+            Assert.False(folder.ItemMatchesFilter);
+            Assert.True(folder.MatchesFilter);
+
+            adapter.FilterMatchCase = true;
+            Assert.False(aura.MatchesFilter);
+
+            adapter.FilterText = "^M.*k$";
+            Assert.False(aura.MatchesFilter);
+            adapter.FilterIsRegex = true;
+            Assert.True(aura.MatchesFilter);
+            Assert.False(other.MatchesFilter);
+        }
+
+        /// <summary>An interface whose properties keep what is set, and read default otherwise.</summary>
+        public class Fake : DispatchProxy
+        {
+            private readonly Dictionary<string, object> values = new();
+
+            public static T Of<T>(params (string Name, object Value)[] values)
+            {
+                var fake = Create<T, Fake>();
+                foreach (var (name, value) in values)
+                {
+                    ((Fake) (object) fake).values[name] = value;
+                }
+
+                return fake;
+            }
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                if (method.Name.StartsWith("set_"))
+                {
+                    values[method.Name[4..]] = args[0];
+                }
+
+                return method.Name.StartsWith("get_") && values.TryGetValue(method.Name[4..], out var value) ? value
+                    : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+            }
+        }
+
+        private sealed class Factory<T> : IFactory<T, IEyeTreeViewAdapter, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel>>
+        {
+            private readonly Func<IEyeTreeViewAdapter, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel>, T> create;
+
+            public Factory(Func<IEyeTreeViewAdapter, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel>, T> create) => this.create = create;
+
+            public T Create(IEyeTreeViewAdapter owner, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) => create(owner, node);
+        }
+
+        [Fact]
+        public void TreeFollowsTheWorkspacePathsAndItsFilterKeepsTheFolderOfAMatch()
+        {
+            var items = new SourceCache<IAuraItemModel, string>(x => x.FullPath);
+            items.AddOrUpdate(Fake.Of<IAuraFolderModel>(("Id", "f"), ("FullPath", "Potions"), ("EditMode", AuraEditMode.None), ("EffectiveEditMode", AuraEditMode.None)));
+            items.AddOrUpdate(Fake.Of<IAuraTreeAura>(("Id", "a"), ("FullPath", System.IO.Path.Combine("Potions", "Mana"))));
+            items.AddOrUpdate(Fake.Of<IAuraTreeAura>(("Id", "b"), ("FullPath", "Life")));
+            var tree = items.Connect().TransformToTree(x => System.IO.Path.GetDirectoryName(x.FullPath)).AsObservableCache();
+            var workspace = Fake.Of<IEyeAuraWorkspace>(("AuraTree", tree));
+
+            using var adapter = new EyeTreeViewAdapter(
+                Fake.Of<IAuraFolderModel>(("Id", "root"), ("FullPath", ""), ("EditMode", AuraEditMode.None), ("EffectiveEditMode", AuraEditMode.None)),
+                new Factory<ReactiveAuraTreeItemViewModel>((owner, node) => new ReactiveAuraTreeItemViewModel(owner, node)),
+                new Factory<ReactiveFolderTreeItemViewModel>((owner, node) => new ReactiveFolderTreeItemViewModel(owner, node)),
+                workspace,
+                ImmediateScheduler.Instance);
+
+            var folder = adapter.TreeViewItems.OfType<ReactiveFolderTreeItemViewModel>().Single();
+            var life = adapter.TreeViewItems.OfType<ReactiveAuraTreeItemViewModel>().Single();
+            var mana = folder.Children.OfType<ReactiveAuraTreeItemViewModel>().Single();
+            Assert.Equal(("Potions", "Life", "Mana"), (folder.Name, life.Name, mana.Name));
+            Assert.Equal(3, adapter.TreeViewItemsById.Count);
+
+            adapter.FilterText = "mana";
+            Assert.True(mana.MatchesFilter);
+            Assert.True(folder.MatchesFilter);
+            Assert.False(life.MatchesFilter);
+
+            adapter.SelectedItem = mana;
+            Assert.Same(mana.Value, adapter.SelectedAura);
+        }
+    }
+}
