@@ -7,8 +7,10 @@ using LorraLia.UI.MainWindow.Models;
 using LorraLia.UI.MainWindow.Services;
 using LorraLia.UI.MainWindow.ViewModels;
 using LorraLia.UI.Prism.Modularity;
+using LorraLia.UI.Triggers.AuraIsActive;
 using PoeShared;
 using PoeShared.Dialogs.Services;
+using PoeShared.Modularity;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
@@ -56,6 +58,7 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<UpdateWatcher, UpdateWatcher>();
         // The registry of aura part types; it reads the parts modules record with RegisterAura.
         containerRegistry.Container.RegisterSingleton<AuraRegistry>(typeof(IAuraRegistrator), typeof(IAuraRepository));
+        containerRegistry.RegisterAura<AuraIsActiveTrigger, AuraIsActiveTriggerEditor>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -75,4 +75,6 @@ internal sealed partial class AuraIsActiveTrigger : AuraTriggerBase<AuraIsActive
             ? TimeSpan.FromMilliseconds(10)
             : base.CalculateTriggerValueChangeDelay();
     }
+
+    private static bool IsAnyMode(AuraIsActiveOperationMode mode) => mode == AuraIsActiveOperationMode.Any;
 }

@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 
 namespace LorraLia.UI.Triggers.AuraIsActive;
 
-internal sealed record AuraIsActiveTriggerProperties : AuraTriggerPropertiesBase, IHasLinkedAuraIds
+internal sealed class AuraIsActiveTriggerProperties : AuraTriggerPropertiesBase, IHasLinkedAuraIds
 {
     /// <summary>
     /// Kept only so old saved data can still be read and converted on load.

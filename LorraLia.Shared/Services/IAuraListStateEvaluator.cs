@@ -1,0 +1,21 @@
+using LorraLia.Shared.Modularity;
+
+namespace LorraLia.Shared.Services;
+
+/// <summary>
+/// A list of linked auras that is active when all (or any) of them have their expected state.
+/// </summary>
+public interface IAuraListStateEvaluator : IAuraModel<AuraEvaluatorProperties>
+{
+    bool IsActive { get; }
+
+    int Count { get; }
+
+    bool HasCyclicReferences { get; }
+
+    bool AllowSelfLink { get; set; }
+
+    bool? DefaultIsActive { get; set; }
+
+    AuraEvaluatorOperationMode OperationMode { get; set; }
+}
