@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using System.Threading;
+using LorraLia.Shared;
+using LorraLia.Shared.Modularity;
+using LorraLia.Shared.Services;
+using LorraLia.UI.Triggers.AuraIsActive;
+using Xunit;
+
+namespace LorraLia.Tests
+{
+#pragma warning disable CS0618 // the obsolete id list is what older saves hold
+    public sealed class AuraIsActiveTests
+    {
+        private sealed class Links : AuraModelBase<AuraEvaluatorProperties>, IAuraListStateEvaluator
+        {
+            private bool isActive;
+            private int count;
+            public AuraEvaluatorProperties Loaded;
+            public bool IsActive { get => isActive; set => RaiseAndSetIfChanged(ref isActive, value); }
+            public int Count { get => count; set => RaiseAndSetIfChanged(ref count, value); }
+            public bool HasCyclicReferences { get; set; }
+            public bool AllowSelfLink { get; set; } = true;
+            public bool? DefaultIsActive { get; set; }
+            public AuraEvaluatorOperationMode OperationMode { get; set; }
+            protected override void VisitLoad(AuraEvaluatorProperties source) => Loaded = source;
+        }
+
+        [Fact]
+        public void FollowsLinkedAurasAndLoadsOldSaves()
+        {
+            var links = new Links { IsActive = true };
+            using var trigger = new AuraIsActiveTrigger(links);
+            Assert.False(links.AllowSelfLink);
+            Assert.False(trigger.IsActive); // nothing linked
+            links.Count = 2;
+            Assert.True(trigger.IsActive);
+            links.IsActive = false;
+            Assert.False(trigger.IsActive);
+
+            trigger.Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "a", "b" }, OperationMode = AuraIsActiveOperationMode.Any };
+            Assert.Equal(AuraEvaluatorOperationMode.Any, links.Loaded.OperationMode);
+            Assert.Equal(new[] { "a", "b" }, links.Loaded.LinkedAuraIds.OrderBy(x => x));
+            trigger.Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "a" } };
+            Assert.Equal(AuraEvaluatorOperationMode.All, links.Loaded.OperationMode);
+
+            // With cyclic links the trigger settles after a short delay instead of at once.
+            links.HasCyclicReferences = true;
+            links.IsActive = true;
+            SpinWait.SpinUntil(() => trigger.IsActive, TimeSpan.FromSeconds(5));
+            Assert.True(trigger.IsActive);
+        }
+    }
+#pragma warning restore CS0618
+}
