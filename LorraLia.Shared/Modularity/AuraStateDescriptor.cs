@@ -1,5 +1,3 @@
-using LorraLia.Shared.Services;
-
 namespace LorraLia.Shared.Modularity;
 
 /// <summary>
@@ -12,10 +10,6 @@ public sealed record AuraStateDescriptor
     public string FolderId { get; set; }
 
     public bool? IsActive { get; set; }
-
-    public bool? IsLoaded { get; set; }
-
-    public AuraEvaluatorConditionType? Condition { get; set; }
 
     public bool IsValid => !string.IsNullOrEmpty(AuraId) || !string.IsNullOrEmpty(FolderId);
 }
