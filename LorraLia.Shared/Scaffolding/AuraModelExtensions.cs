@@ -6,8 +6,8 @@ namespace LorraLia.Shared.Scaffolding;
 public static class AuraModelExtensions
 {
     /// <summary>
-    /// Hands a part held inside another part the context of its holder; parts that read no context
-    /// are returned as they are.
+    /// Hands a part held inside another part the context of its holder. No built part reads a
+    /// context yet, so the part is returned as it is.
     /// </summary>
     public static T InheritContext<T>(this T model, object parent)
     {
