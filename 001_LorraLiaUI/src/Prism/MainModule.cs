@@ -13,6 +13,7 @@ using LorraLia.Shared.Sharing.Services;
 using PoeShared.Native;
 using PoeShared;
 using PoeShared.Dialogs.Services;
+using PoeShared.Modularity;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;

@@ -12,5 +12,7 @@ internal sealed class AuraCoreEditorViewModel : DisposableReactiveObject, IAuraC
 {
     public string Id => Properties?.Id;
 
+    public string Name => Properties == null ? null : $"Core {Properties.GetType().Name} is not available";
+
     public IAuraProperties Properties { get; set; }
 }
