@@ -16,4 +16,6 @@ public interface IAuraViewModel : IAuraItemModel, IDisposableReactiveObject
     IAuraFolderModel ParentFolder { get; }
 
     IAuraContext Model { get; }
+
+    bool IsActive { get; }
 }

@@ -1,3 +1,5 @@
+using DynamicData;
+
 namespace LorraLia.Shared;
 
 /// <summary>
@@ -6,4 +8,5 @@ namespace LorraLia.Shared;
 /// </summary>
 public interface ISharedContext
 {
+    IObservableCache<IAuraViewModel, string> AurasById { get; }
 }

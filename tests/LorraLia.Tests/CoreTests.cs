@@ -98,6 +98,8 @@ namespace LorraLia.Tests
 
             public IAuraContext Model => null;
 
+            public bool IsActive => false;
+
             public bool IsInitialized => true;
 
             public DateTime CreatedAt => default;

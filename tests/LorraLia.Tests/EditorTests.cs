@@ -1,9 +1,12 @@
 using System;
 using System.Linq;
 using System.Reactive.Concurrency;
+using DynamicData;
 using LorraLia.Shared;
+using LorraLia.Shared.Services;
 using LorraLia.UI.AuraEditor.ViewModels;
 using LorraLia.UI.Core.Services;
+using LorraLia.UI.Triggers.AuraIsActive;
 using PoeShared.Modularity;
 using Prism.Ioc;
 using Unity;
@@ -54,6 +57,11 @@ namespace LorraLia.Tests
             public void RegisterSingleton<TFrom, TTo>() where TTo : TFrom => Container.RegisterSingleton<TFrom, TTo>();
         }
 
+        private sealed class Workspace : ISharedContext
+        {
+            public IObservableCache<IAuraViewModel, string> AurasById { get; } = new SourceCache<IAuraViewModel, string>(x => x.Id);
+        }
+
         [Fact]
         public void RegistryReadsModuleRegistrationsAndCreatesPartsFromProperties()
         {
@@ -61,12 +69,15 @@ namespace LorraLia.Tests
             container.RegisterInstance<IScheduler>("BackgroundScheduler", Scheduler.Immediate);
             container.RegisterInstance<IScheduler>("UiScheduler", Scheduler.Immediate);
             container.RegisterInstance<IPoeConfigMetadataReplacementService>(new PoeConfigMetadataReplacementService());
+            container.RegisterInstance<ISharedContext>(new Workspace());
+            container.RegisterType<IAuraListStateEvaluator, AuraListStateEvaluator>();
             var modules = new Registry(container);
             modules.RegisterAura<Part, PartEditor>();
             using var registry = container.Resolve<AuraRegistry>();
             modules.RegisterAura<Other, OtherEditor>();
+            modules.RegisterAura<AuraIsActiveTrigger, AuraIsActiveTriggerEditor>();
 
-            Assert.Equal(new[] { typeof(Other), typeof(Part) }, registry.KnownAuraTypes.Select(x => x.GetType()).OrderBy(x => x.Name));
+            Assert.Equal(new[] { typeof(AuraIsActiveTrigger), typeof(Other), typeof(Part) }, registry.KnownAuraTypes.Select(x => x.GetType()).OrderBy(x => x.Name));
             Assert.Equal(typeof(PartProperties), registry.ResolveDefaultProperties(new PartProperties()).GetType());
 
             var properties = new PartProperties { Id = "saved" };

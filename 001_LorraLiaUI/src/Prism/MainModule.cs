@@ -9,6 +9,7 @@ using LorraLia.UI.MainWindow.ViewModels;
 using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Sharing.Services;
 using LorraLia.UI.Sharing.ViewModels;
+using LorraLia.UI.Triggers.AuraIsActive;
 using LorraLia.Shared.Sharing.Services;
 using PoeShared.Native;
 using PoeShared;
@@ -52,6 +53,7 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IUiSharedResourceLatch, UiSharedResourceLatch>();
         containerRegistry.Container.RegisterType<IEyeAuraModel, ComplexAuraModel>();
         containerRegistry.Container.RegisterType<IAuraFolderModel, AuraFolderModel>();
+        containerRegistry.Container.RegisterType<IAuraListStateEvaluator, AuraListStateEvaluator>();
         // The main window's extension slots, which modules fill.
         containerRegistry.Container.RegisterSingleton<MainWindowBlocksRepository>(typeof(IMainWindowBlocksRepository), typeof(IMainWindowBlocksRegistrator));
         // Dialogs, one at a time.
@@ -74,6 +76,7 @@ internal sealed partial class MainModule : IModule
         // The aura tree: the filtered, sorted tree of folders and auras, whose nodes the adapter makes.
         containerRegistry.Container.RegisterType(typeof(PoeShared.Prism.IFactory<,,>), typeof(PoeShared.Prism.Factory<,,>));
         containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
+        containerRegistry.RegisterAura<AuraIsActiveTrigger, AuraIsActiveTriggerEditor>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -1,6 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): resubscribes to a
 // failed sequence after a delay; switches to the sequence a value selects; pairs each value with
-// the one before it (default for the first); drops the values of a sequence, keeping only that one came.
+// the one before it (default for the first); subscribes for as long as an owner lives; drops the values of a sequence, keeping only that one came.
 using System;
 using System.Collections.Generic;
 using System.Reactive;
@@ -26,6 +26,11 @@ public static class ObservableExtensions
     public static IObservable<(T Previous, T Current)> WithPrevious<T>(this IObservable<T> source)
     {
         return source.Scan((Previous: default(T), Current: default(T)), (pair, value) => (pair.Current, value));
+    }
+
+    public static IDisposable SubscribeToUntilDisposed<T>(this IObservable<T> source, Action<T> onNext, IDisposableReactiveObject owner)
+    {
+        return source.Subscribe(onNext).AddTo(owner.Anchors);
     }
 
     public static IObservable<Unit> ToUnit<T>(this IObservable<T> source)

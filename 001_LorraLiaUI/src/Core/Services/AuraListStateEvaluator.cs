@@ -6,10 +6,11 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
+using DynamicData.Kernel;
 using LorraLia.Shared;
 using LorraLia.Shared.Modularity;
 using LorraLia.Shared.Services;
-using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.Core.Models;
 using PoeShared.Logging;
 using PoeShared.Scaffolding;
 using PropertyBinder;
@@ -24,11 +25,13 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
     private static readonly Binder<AuraListStateEvaluator> Binder = new();
 
     private readonly ISourceCache<IAuraEvaluator, string> evaluatorsCache;
-    private readonly AuraSharedContext sharedContext;
+    private readonly ISharedContext sharedContext;
     private bool isActive;
     private AuraEvaluatorOperationMode operationMode;
     private int count;
     private bool hasCyclicReferences;
+    private bool allowSelfLink = true;
+    private bool? defaultIsActive;
 
     private readonly ReadOnlyObservableCollection<IAuraEvaluator> evaluators;
     private readonly ReadOnlyObservableCollection<IAuraViewModel> auras;
@@ -38,6 +41,41 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
         Binder.Bind(x => x.Evaluators.Count).To(x => x.Count);
         // HasCyclicReferences treats a null IsCyclicReference as not cyclic.
         Binder.Bind(x => x.Evaluators.Any(m => m.IsCyclicReference == true)).To(x => x.HasCyclicReferences);
+    }
+
+    public AuraListStateEvaluator(ISharedContext sharedContext)
+    {
+        this.sharedContext = sharedContext;
+        evaluatorsCache = new SourceCache<IAuraEvaluator, string>(x => x.Id).AddTo(Anchors);
+        evaluatorsCache.Connect().DisposeMany().Bind(out evaluators).Subscribe().AddTo(Anchors);
+        evaluatorsCache.Connect().AutoRefresh(x => x.Aura).Filter(x => x.Aura != null).Transform(x => x.Aura, true).Bind(out auras).Subscribe().AddTo(Anchors);
+
+        // All: every linked aura has its expected state; Any: at least one has.
+        Observable.CombineLatest(
+                evaluatorsCache.Connect().AutoRefresh(x => x.IsActive).ToCollection(),
+                this.WhenAnyValue(x => x.OperationMode),
+                (items, mode) => mode == AuraEvaluatorOperationMode.Any ? items.Any(x => x.IsActive == true) : items.All(x => x.IsActive == true))
+            .Select(actual => (IsActive, actual))
+            .Subscribe(HandleEvaluationChanged)
+            .AddTo(Anchors);
+        Binder.Attach(this).AddTo(Anchors);
+    }
+
+    /// <summary>
+    /// The aura that holds this evaluator; cyclic references are looked for only once it is known.
+    /// </summary>
+    public IAuraContext Context { get; set; }
+
+    public bool AllowSelfLink
+    {
+        get => allowSelfLink;
+        set => RaiseAndSetIfChanged(ref allowSelfLink, value);
+    }
+
+    public bool? DefaultIsActive
+    {
+        get => defaultIsActive;
+        set => RaiseAndSetIfChanged(ref defaultIsActive, value);
     }
 
     public bool IsActive
@@ -240,31 +278,37 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
             return $"Id: {Id}, {(IsActive == true ? "REQUIRED" : IsActive == false ? "!REQUIRED" : " ")} Aura: {Aura?.FullPath ?? "[EMPTY]"} Evaluated: {Aura?.IsActive} Expected: {ExpectedIsActive}";
         }
 
-        private static IAuraViewModel[]? GetCyclicReferences(AuraSharedContext sharedContext, IAuraContext? context, IAuraViewModel? aura)
+        private static IAuraViewModel[]? GetCyclicReferences(ISharedContext sharedContext, IAuraContext? context, IAuraViewModel? aura)
         {
-            // Without a context, or when the element is not a tree item, no cycle check is
-            // possible, so null is returned. IsCyclicReference then becomes false.
-            if (context == null || aura is not AuraTreeItemViewModel auraItem)
+            // Without a context, or without a linked element, no cycle check is possible, so null
+            // is returned. IsCyclicReference then becomes false.
+            if (context == null || aura == null)
             {
                 return null;
             }
 
             // Walks linked element ids outward from this entry's element. A cycle exists only if
             // the walk reaches the element that owns this evaluator (context.Id).
-            var linkedAuras = sharedContext.ykpswugdbh(GetLinkedAuraIds, new[] { auraItem });
+            var linkedAuras = new List<IAuraViewModel> { aura };
+            for (var i = 0; i < linkedAuras.Count; i++)
+            {
+                linkedAuras.AddRange(GetLinkedAuraIds(linkedAuras[i])
+                    .Select(x => sharedContext.AurasById.Lookup(x).ValueOrDefault())
+                    .Where(x => x != null && !linkedAuras.Contains(x)).Distinct().ToArray());
+            }
             if (!linkedAuras.Any(x => x.Id == context.Id))
             {
                 return null;
             }
 
-            return linkedAuras.OfType<IAuraViewModel>().ToArray();
+            return linkedAuras.ToArray();
         }
 
-        private static IEnumerable<string> GetLinkedAuraIds(AuraTreeItemViewModel aura)
+        private static IEnumerable<string> GetLinkedAuraIds(IAuraViewModel aura)
         {
             // Trigger properties may be null, or may contain null entries. Only triggers
             // implementing IHasLinkedAuraIds contribute ids.
-            return aura.Properties.TriggerProperties
+            return (aura.Model?.Properties as AuraModelProperties)?.TriggerProperties
                 .EmptyIfNull()
                 .Where(x => x != null)
                 .Select(x => x.Value)
