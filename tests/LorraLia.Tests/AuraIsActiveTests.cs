@@ -1,9 +1,12 @@
 using System;
 using System.Linq;
 using System.Threading;
+using DynamicData;
 using LorraLia.Shared;
 using LorraLia.Shared.Modularity;
 using LorraLia.Shared.Services;
+using LorraLia.UI.Core.Services;
+using PoeShared.Scaffolding;
 using LorraLia.UI.Triggers.AuraIsActive;
 using Xunit;
 
@@ -24,6 +27,49 @@ namespace LorraLia.Tests
             public bool? DefaultIsActive { get; set; }
             public AuraEvaluatorOperationMode OperationMode { get; set; }
             protected override void VisitLoad(AuraEvaluatorProperties source) => Loaded = source;
+        }
+
+        private sealed class Aura : DisposableReactiveObject, IAuraViewModel
+        {
+            private bool isActive;
+            public Aura(string id) => Id = id;
+            public string Id { get; }
+            public IAuraProperties Properties { get; set; }
+            public string FullPath => Id;
+            public string Name => Id;
+            public string Path => string.Empty;
+            public bool IsSelected { get; set; }
+            public IAuraFolderModel ParentFolder => null;
+            public IAuraContext Model => null;
+            public bool IsActive { get => isActive; set => RaiseAndSetIfChanged(ref isActive, value); }
+        }
+
+        private sealed class Workspace : ISharedContext
+        {
+            public readonly SourceCache<IAuraViewModel, string> Auras = new(x => x.Id);
+            public IObservableCache<IAuraViewModel, string> AurasById => Auras;
+        }
+
+        [Fact]
+        public void CombinesTwoLinkedAurasAsAllOrAny()
+        {
+            var workspace = new Workspace();
+            var a = new Aura("a") { IsActive = true };
+            var b = new Aura("b");
+            workspace.Auras.AddOrUpdate(new[] { a, b });
+            using var trigger = new AuraIsActiveTrigger(new AuraListStateEvaluator(workspace));
+            trigger.Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "a", "b" } };
+            Assert.Equal(2, trigger.LinkedAuras.Count);
+            Assert.False(trigger.IsActive); // all: b is not active
+            b.IsActive = true;
+            Assert.True(trigger.IsActive);
+            a.IsActive = false;
+            Assert.False(trigger.IsActive);
+
+            trigger.Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "a", "b" }, OperationMode = AuraIsActiveOperationMode.Any };
+            Assert.True(trigger.IsActive); // any: b is active
+            b.IsActive = false;
+            Assert.False(trigger.IsActive);
         }
 
         [Fact]

@@ -106,7 +106,7 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
     {
         // Keyed by aura id, so adding an id that is already present replaces the existing entry
         // instead of creating a duplicate.
-        var entry = new Entry(this, auraId, sharedContext.AurasById);
+        var entry = new Entry(this, auraId, sharedContext.AurasById) { ExpectedIsActive = DefaultIsActive };
         evaluatorsCache.AddOrUpdate(entry);
         return entry;
     }
