@@ -308,7 +308,7 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
         {
             // Trigger properties may be null, or may contain null entries. Only triggers
             // implementing IHasLinkedAuraIds contribute ids.
-            return (aura.Model?.Properties as AuraModelProperties)?.TriggerProperties
+            return ((aura.Model?.Properties as AuraModelProperties)?.TriggerProperties)
                 .EmptyIfNull()
                 .Where(x => x != null)
                 .Select(x => x.Value)
