@@ -1,6 +1,7 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): handles an exception
 // caught on a UI thread that nothing else observes, by logging it as an error.
 using System;
+using log4net;
 using PoeShared.Logging;
 
 namespace PoeShared;
@@ -8,6 +9,11 @@ namespace PoeShared;
 public static class LogExtensions
 {
     public static void HandleUiException(this IFluentLog log, Exception exception)
+    {
+        log.Error("Unhandled exception on a UI thread", exception);
+    }
+
+    public static void HandleUiException(this ILog log, Exception exception)
     {
         log.Error("Unhandled exception on a UI thread", exception);
     }

@@ -51,8 +51,10 @@ namespace LorraLia.Tests
             public int Next(int minValue, int maxValue) => value;
         }
 
-        private sealed class Accessor : IApplicationAccessor
+        private sealed class Accessor : PoeShared.Scaffolding.DisposableReactiveObject, IApplicationAccessor
         {
+            public bool IsLoaded => true;
+
             public int Exits { get; private set; }
 
             public void Exit() => Exits++;

@@ -18,12 +18,18 @@ using Standard.Licensing;
 
 namespace LorraLia.UI.Phantom;
 
-internal sealed class PhantomLicenseMonitor : DisposableReactiveObjectWithLogger, CloneTaskRunner {
-    private readonly IFactory<whmaedsnkd> licenseProviderFactory;
-    private readonly CloneInfoProvider cloneInfoProvider;
+internal sealed class PhantomLicenseMonitor : DisposableReactiveObjectWithLogger, IPhantomLauncher {
+    private readonly IFactory<ILoaderApi> licenseProviderFactory;
+    private readonly IPhantomCloneService cloneInfoProvider;
     private readonly IApplicationAccessor applicationAccessor;
 
-    public async Task RunAsync() {
+    public PhantomLicenseMonitor(IFactory<ILoaderApi> licenseProviderFactory, IPhantomCloneService cloneInfoProvider, IApplicationAccessor applicationAccessor) {
+        this.licenseProviderFactory = licenseProviderFactory;
+        this.cloneInfoProvider = cloneInfoProvider;
+        this.applicationAccessor = applicationAccessor;
+    }
+
+    public async Task StartPhantomAsync() {
         Log.Debug(() => "App is starting in Phantom mode");
         // Guard: only a clone may run this monitor, so a primary instance fails fast instead of
         // waiting on a licence forever.
@@ -37,11 +43,12 @@ internal sealed class PhantomLicenseMonitor : DisposableReactiveObjectWithLogger
         Log.Debug(() => "Phantom Starting, App is loaded, waiting for License");
         // WhenAnyValue emits the current value first, so a licence that is already active passes
         // at once; null values are skipped and the first non-null licence ends the wait.
-        await licenseProviderFactory.Create().WhenAnyValue((whmaedsnkd x) => x.ActiveLicense).Where((License x) => x != null).FirstOrDefaultAsync();
+        await licenseProviderFactory.Create().WhenAnyValue((ILoaderApi x) => x.ActiveLicense).Where((License x) => x != null).FirstOrDefaultAsync();
         Log.Debug(() => "License obtained, delaying phantom launch...");
         // Fixed 10-second pause after the licence appears, before any plugin work starts.
         await Task.Delay(TimeSpan.FromSeconds(10.0));
         Log.Debug(() => "Loading plugins in phantom mode...");
+        await LoadPluginsAsync();
     }
 
     private async Task LoadPluginsAsync() {

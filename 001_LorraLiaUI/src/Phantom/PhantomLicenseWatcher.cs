@@ -25,11 +25,18 @@ namespace LorraLia.UI.Phantom
     /// </summary>
     internal sealed class PhantomLicenseWatcher : DisposableReactiveObjectWithLogger, IPhantomLauncher
     {
-        private readonly IFactory<LoaderApi> apiFactory;
+        private readonly IFactory<ILoaderApi> apiFactory;
         private readonly IPhantomCloneService configProvider;
         private readonly IApplicationAccessor applicationAccessor;
 
-        public async Task Initialize()
+        public PhantomLicenseWatcher(IFactory<ILoaderApi> apiFactory, IPhantomCloneService configProvider, IApplicationAccessor applicationAccessor)
+        {
+            this.apiFactory = apiFactory;
+            this.configProvider = configProvider;
+            this.applicationAccessor = applicationAccessor;
+        }
+
+        public async Task StartPhantomAsync()
         {
             Log.Debug("Starting initialization...");
             
@@ -53,6 +60,7 @@ namespace LorraLia.UI.Phantom
             Log.Debug("Starting app");
             // This fixed ten-second pause always runs before Initialize returns.
             await Task.Delay(10000);
+            await LoadAssembly();
             Log.Debug("Start done");
         }
 

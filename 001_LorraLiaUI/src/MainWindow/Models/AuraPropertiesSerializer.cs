@@ -17,7 +17,7 @@ namespace LorraLia.UI.MainWindow.Models
     /// Turns overlay settings into text for copy and paste, and back, always as a list of
     /// properties.
     /// </summary>
-    internal sealed class AuraPropertiesSerializer : IAuraPropertiesSerializer
+    internal sealed class AuraPropertiesSerializer : IAuraSerializer
     {
         private readonly IConfigSerializer configSerializer;
 

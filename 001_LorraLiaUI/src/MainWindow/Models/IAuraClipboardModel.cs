@@ -1,9 +1,6 @@
 using System.Reactive.Disposables;
 using DynamicData;
-using LorraLia.DefaultAuras.Keyboard;
-using LorraLia.OnTopReplica;
 using LorraLia.UI.Core.Models;
-using LorraLia.UI.Core.ViewModels;
 using Newtonsoft.Json;
 using PInvoke;
 using PoeShared;

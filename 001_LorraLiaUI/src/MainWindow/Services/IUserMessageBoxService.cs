@@ -19,6 +19,6 @@ namespace LorraLia.UI.MainWindow.Services
         /// <summary>
         /// Completes with the command the user chose and the text in the text box.
         /// </summary>
-        Task<(CommandViewModel, string)> ShowAsync(string title, string message, string textBoxHint, bool isTextBoxReadOnly, params CommandViewModel[] commands);
+        Task<(MessageBoxCommand, string)> ShowAsync(string title, string message, string textBoxHint, bool isTextBoxReadOnly, params MessageBoxCommand[] commands);
     }
 }

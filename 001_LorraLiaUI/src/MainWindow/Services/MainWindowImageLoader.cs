@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using PoeShared.Logging;
 using PoeShared.Modularity;
+using PoeShared.Native;
 using PoeShared.Scaffolding;
 
 namespace LorraLia.UI.MainWindow.Services;
@@ -25,6 +26,14 @@ internal sealed class MainWindowImageLoader : DisposableReactiveObject, IWindowS
     }
 
     public string MainWindowImagePath => mainWindowImagePath;
+
+    /// <summary>
+    /// Saves the picture of the given window, which CaptureSnapshot loads on the next start.
+    /// </summary>
+    public void AttachWindow(IWindowViewController windowViewController)
+    {
+        windowViewController.TakeScreenshot(MainWindowImagePath);
+    }
 
     public Bitmap? CaptureSnapshot()
     {

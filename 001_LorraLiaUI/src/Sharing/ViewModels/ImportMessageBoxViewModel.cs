@@ -246,7 +246,7 @@ internal sealed class ImportMessageBoxViewModel : DisposableReactiveObject, IMes
                     folder.Path = Path.Combine(ImportPath, folder.Path);
                 }
             }
-            Log.Info(() => Resources.ImportMessageBoxViewModel_ImportFromClipboard);
+            Log.Info(() => Properties.Resources.ImportMessageBoxViewModel_ImportFromClipboard);
             var importResult = await workspace.ResolveConflictAsync(new AuraTreeSnapshot(importConfig), ConflictResolution.None);
         
             // Cleared only after a successful merge. If the merge throws, the config and its

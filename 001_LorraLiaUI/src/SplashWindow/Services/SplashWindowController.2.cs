@@ -95,7 +95,7 @@ internal sealed class SplashWindowController : DisposableReactiveObject
     public void PrepareSplash()
     {
         Log.Debug($"Preparing splash window, main window: {GetMainWindowState()}");
-        splashViewModel.SetOwnerWindow(mainWindow);
+        splashViewModel.SetApplicationWindow(mainWindow);
         // Hiding touches splash window state, so it has to run on the splash dispatcher, not the
         // caller's thread.
         splashDispatcher.BeginInvoke(new Action(HideSplash));

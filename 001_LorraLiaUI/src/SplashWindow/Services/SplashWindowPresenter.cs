@@ -163,11 +163,7 @@ namespace LorraLia.UI.SplashWindow.Services
         {
             return string.Format(
                 "window state: {0}",
-                new ViewStateSnapshot<double, bool, bool, Visibility>(
-                    applicationWindow.Opacity,
-                    applicationWindow.IsVisible,
-                    applicationWindow.IsLoaded,
-                    applicationWindow.Visibility));
+                new { applicationWindow.Opacity, applicationWindow.IsVisible, applicationWindow.IsLoaded, applicationWindow.Visibility });
         }
     }
 }

@@ -128,4 +128,19 @@ internal sealed class SplashWindowViewModel : DisposableReactiveObject
     }
 
     public Size MinSize => minSize;
+
+    /// <summary>
+    /// The splash takes the place, size and state of the window it stands in for.
+    /// </summary>
+    public void SetApplicationWindow(Window window)
+    {
+        Width = window.Width;
+        height = window.Height;
+        left = window.Left;
+        top = window.Top;
+        WindowState = window.WindowState;
+        RaisePropertyChanged(nameof(Height));
+        RaisePropertyChanged(nameof(Left));
+        RaisePropertyChanged(nameof(Top));
+    }
 }
