@@ -12,6 +12,10 @@ using LorraLia.UI.Sharing.ViewModels;
 using LorraLia.UI.Triggers.AuraIsActive;
 using LorraLia.Shared.Sharing.Services;
 using PoeShared.Native;
+using PoeShared.Squirrel.Updater;
+using LorraLia.Loader.Shared.Api;
+using LorraLia.Loader.Shared.Services;
+using LorraLia.UI.Updater;
 using PoeShared;
 using PoeShared.Dialogs.Services;
 using PoeShared.Modularity;
@@ -77,6 +81,16 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType(typeof(PoeShared.Prism.IFactory<,,>), typeof(PoeShared.Prism.Factory<,,>));
         containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
         containerRegistry.RegisterAura<AuraIsActiveTrigger, AuraIsActiveTriggerEditor>();
+        // main window: its window services, the settings host, and the update drawer over the update source setting.
+        containerRegistry.RegisterSingleton<IWindowSnapshotProvider, MainWindowImageLoader>();
+        containerRegistry.RegisterSingleton<IWindowTracker, WindowTracker>();
+        containerRegistry.Container.RegisterType<IHotkeyTracker, HotkeyTracker>();
+        containerRegistry.RegisterSingleton<IHotkeyConverter, HotkeyConverter>();
+        containerRegistry.RegisterSingleton<IGenericSettingsViewModel, GenericSettingsViewModel>();
+        containerRegistry.Container.RegisterInstance<IUpdateSourceProvider>(new UpdateSourceProvider(UpdateSettings.WellKnownUpdateSources));
+        containerRegistry.RegisterSingleton<IApplicationUpdaterViewModel, ApplicationUpdaterViewModel>();
+        containerRegistry.RegisterSingleton<IUpdateNotificationClient, UpdateNotificationClient>();
+        containerRegistry.RegisterSingleton<IApplicationUpdater, UpdaterViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

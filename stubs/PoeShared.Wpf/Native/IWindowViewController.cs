@@ -11,6 +11,15 @@ public interface IWindowViewController
 
     IntPtr Handle { get; }
 
+    /// <summary>Whether the window stays above others.</summary>
+    bool Topmost { get; set; }
+
+    void Show();
+
+    void Hide();
+
+    void Minimize();
+
     /// <summary>Saves the window's picture as a PNG file.</summary>
     void TakeScreenshot(string fileName);
 }

@@ -21,6 +21,19 @@ public sealed class WindowViewController : DisposableReactiveObject, IWindowView
 
     public IntPtr Handle => new WindowInteropHelper(Window).Handle;
 
+    // The window belongs to its dispatcher's thread; callers may be on another.
+    public bool Topmost
+    {
+        get => Window.Dispatcher.Invoke(() => Window.Topmost);
+        set => Window.Dispatcher.Invoke(() => Window.Topmost = value);
+    }
+
+    public void Show() => Window.Dispatcher.Invoke(Window.Show);
+
+    public void Hide() => Window.Dispatcher.Invoke(Window.Hide);
+
+    public void Minimize() => Window.Dispatcher.Invoke(() => Window.WindowState = WindowState.Minimized);
+
     public void TakeScreenshot(string fileName)
     {
         var dpi = VisualTreeHelper.GetDpi(Window);

@@ -7,7 +7,18 @@ namespace PoeShared.Dialogs.Services;
 
 public interface IMessageBoxService
 {
+    /// <summary>The message box shown now, or null.</summary>
+    IMessageBoxHost MessageBox => null;
+
     Task<bool> ShowConfirmation(string title, string content);
+
+    /// <summary>Shows a dialog's content under a title until the dialog is closed; closed from outside, it gives no result.</summary>
+    Task<T> ShowDialog<T>(string title, IMessageBoxViewModel<T> content) => Task.FromResult(default(T));
+
+    /// <summary>Closes the dialog shown now, if any.</summary>
+    void CloseDialog()
+    {
+    }
 
     Task<(MessageBoxElement DialogResult, string InputContent)> ShowMessageBox(string title, string content, string inputContent, bool isInputEnabled, params MessageBoxElement[] buttons);
 }

@@ -1,5 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): the program's start
 // arguments and folders.
+using System;
 using System.Collections.Generic;
 
 namespace PoeShared.Modularity;
@@ -14,4 +15,7 @@ public interface IAppArguments
     bool IsLazyMode { get; }
 
     IReadOnlyList<string> PrismModules { get; }
+
+    /// <summary>Whether the program runs with administrator rights.</summary>
+    bool IsElevated => Environment.IsPrivilegedProcess;
 }

@@ -31,3 +31,12 @@ public sealed class BenchmarkTimer : IDisposable
         log.Debug(() => $"Completed in {stopwatch.ElapsedMilliseconds}ms");
     }
 }
+
+public static class BenchmarkTimerExtensions
+{
+    /// <summary>A timer of the named operation that logs through this log.</summary>
+    public static BenchmarkTimer CreateProfiler(this IFluentLog log, string name)
+    {
+        return new BenchmarkTimer(name, log);
+    }
+}

@@ -28,6 +28,10 @@ namespace LorraLia.UI.Core.Services
     {
         IObservableCache<IAuraTreeAura, string> TabListById { get; }
 
+        IObservableCache<IAuraViewModel, string> AurasByPath { get; }
+
+        IObservableCache<IAuraFolderModel, string> FoldersById { get; }
+
         /// <summary>
         /// Tree of nodes keyed by string id, built from aura items.
         /// </summary>

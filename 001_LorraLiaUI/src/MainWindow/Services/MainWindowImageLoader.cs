@@ -28,11 +28,12 @@ internal sealed class MainWindowImageLoader : DisposableReactiveObject, IWindowS
     public string MainWindowImagePath => mainWindowImagePath;
 
     /// <summary>
-    /// Saves the picture of the given window, which CaptureSnapshot loads on the next start.
+    /// When the given window closes, saves its picture, which CaptureSnapshot loads on the next
+    /// start.
     /// </summary>
     public void AttachWindow(IWindowViewController windowViewController)
     {
-        windowViewController.TakeScreenshot(MainWindowImagePath);
+        windowViewController.Window.Closing += (_, _) => windowViewController.TakeScreenshot(MainWindowImagePath);
     }
 
     public Bitmap? CaptureSnapshot()

@@ -33,6 +33,8 @@ namespace LorraLia.UI.MainWindow.Services
         private readonly IFactory<MessageBoxViewModel> messageBoxFactory;
 
         private IMessageBoxViewModel messageBox;
+        private object dialog;
+        private TaskCompletionSource<object> dialogClosed;
 
         public MessageBoxService(
             IFactory<MessageBoxViewModel> messageBoxFactory)
@@ -44,6 +46,46 @@ namespace LorraLia.UI.MainWindow.Services
         {
             get => messageBox;
             private set => RaiseAndSetIfChanged(ref messageBox, value, nameof(MessageBox));
+        }
+
+        IMessageBoxHost IMessageBoxService.MessageBox => MessageBox;
+
+        /// <summary>
+        /// The content of the dialog shown now (one at a time), or null.
+        /// </summary>
+        public object Dialog
+        {
+            get => dialog;
+            private set => RaiseAndSetIfChanged(ref dialog, value, nameof(Dialog));
+        }
+
+        public string DialogTitle { get; private set; }
+
+        public async Task<T> ShowDialog<T>(string title, IMessageBoxViewModel<T> content)
+        {
+            Log.Debug($"[UI.MessageBox] Showing dialog: {new { title, content }}");
+            if (Dialog != null)
+            {
+                throw new NotSupportedException("Dialog is already shown");
+            }
+
+            dialogClosed = new TaskCompletionSource<object>();
+            try
+            {
+                DialogTitle = title;
+                Dialog = content;
+                await dialogClosed.Task;
+                return default;
+            }
+            finally
+            {
+                Dialog = null;
+            }
+        }
+
+        public void CloseDialog()
+        {
+            dialogClosed?.TrySetResult(null);
         }
 
         public async Task<bool> ShowConfirmation(string title, string message)

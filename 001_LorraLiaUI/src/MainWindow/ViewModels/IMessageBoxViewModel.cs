@@ -10,7 +10,7 @@ namespace LorraLia.UI.MainWindow.ViewModels
     /// <summary>
     /// State of the open message box, bound to the view.
     /// </summary>
-    internal interface IMessageBoxViewModel : IDisposableReactiveObject
+    internal interface IMessageBoxViewModel : IDisposableReactiveObject, IMessageBoxHost
     {
         string Content { get; }
         

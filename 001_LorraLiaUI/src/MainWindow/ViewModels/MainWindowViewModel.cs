@@ -34,6 +34,8 @@ using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
 using PoeShared.UI;
 using PropertyBinder;
+using ReactiveUI;
+using Unity;
 
 namespace LorraLia.UI.MainWindow.ViewModels;
 
@@ -80,6 +82,124 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
     private bool showInTaskbar;
     private Visibility visibility;
     private DpiScale dpi;
+
+    static MainWindowViewModel()
+    {
+        Log = typeof(MainWindowViewModel).PrepareLogger();
+        Binder = new Binder<MainWindowViewModel>();
+        ExplorerExe = "explorer.exe";
+        ConfigThrottlingTimeout = TimeSpan.FromSeconds(1);
+    }
+
+    /// <summary>
+    /// Takes the window's last place and layout, creates the toolbar, tree and tray commands over
+    /// the workspace, keeps the editors on the selected item, pauses the auras while the window is
+    /// active (when set so), saves the workspace when it changes, and starts loading it.
+    /// </summary>
+    public MainWindowViewModel(
+        IAuraListEvaluatorViewModel listTreeViewAdapter,
+        IAppArguments appArguments,
+        IApplicationAccessor application,
+        IEyeAuraWorkspace sharedContext,
+        IAuraTreeConfigSerializer importExportService,
+        [Dependency("UiScheduler")] IScheduler mainScheduler,
+        [Dependency("BackgroundScheduler")] IScheduler backgroundScheduler,
+        IClipboardManager clipboardManager,
+        IConfigProvider<LorraLiaConfig> configProvider,
+        IConfigProvider<LorraLiaMainWindowConfig> mainWindowConfigProvider,
+        IHotkeyConverter hotkeyConverter,
+        IFactory<IHotkeyTracker> hotkeyTrackerFactory,
+        IWindowSnapshotProvider mainWindowStateProvider,
+        IWindowTracker mainWindowTracker,
+        IMessageBoxService messageBoxService,
+        IUiSharedResourceLatch busyLatch,
+        IWindowViewController windowController,
+        IFactory<ExportMessageBoxViewModel> exportBoxFactory,
+        IFactory<ImportMessageBoxViewModel> importMessageBoxViewModelFactory,
+        Models.IMainWindowBlocksRepository blocksRepository,
+        IApplicationUpdater updater,
+        IAuraBindingsEditor bindingsEditor,
+        IMainWindowViewModel moduleStatus,
+        IGenericSettingsViewModel settings,
+        IEyeTreeViewAdapter treeViewAdapter,
+        IFolderEditorViewModel folderEditor,
+        IAuraEditorOwner auraEditor)
+    {
+        this.listTreeViewAdapter = listTreeViewAdapter;
+        this.appArguments = appArguments;
+        this.application = application;
+        this.sharedContext = sharedContext;
+        this.importExportService = importExportService;
+        this.mainScheduler = mainScheduler;
+        this.backgroundScheduler = backgroundScheduler;
+        this.clipboardManager = clipboardManager;
+        this.configProvider = configProvider;
+        this.mainWindowConfigProvider = mainWindowConfigProvider;
+        this.hotkeyConverter = hotkeyConverter;
+        this.hotkeyTrackerFactory = hotkeyTrackerFactory;
+        this.mainWindowStateProvider = mainWindowStateProvider;
+        this.mainWindowTracker = mainWindowTracker;
+        this.messageBoxService = messageBoxService;
+        this.busyLatch = busyLatch;
+        this.windowController = windowController;
+        this.exportBoxFactory = exportBoxFactory;
+        this.importMessageBoxViewModelFactory = importMessageBoxViewModelFactory;
+        this.updater = updater;
+        this.bindingsEditor = bindingsEditor;
+        statusBarItems = blocksRepository.StatusBarItems;
+        titleBarItems = blocksRepository.TitleBarItems;
+        treeHeaderItems = blocksRepository.TreeHeaderItems;
+        ModuleStatus = moduleStatus;
+        Settings = settings;
+        TreeViewAdapter = treeViewAdapter.AddTo(Anchors);
+        FolderEditor = folderEditor;
+        AuraEditor = auraEditor;
+        title = appArguments.IsDebugMode ? "LorraLia [debug]" : "LorraLia";
+        unlockHotkeyTracker = hotkeyTrackerFactory.Create().AddTo(Anchors);
+
+        var bounds = mainWindowConfigProvider.ActualConfig.MainWindowBounds;
+        (left, top, width, height) = (bounds.Left, bounds.Top, bounds.Width, bounds.Height);
+        windowState = mainWindowConfigProvider.ActualConfig.WindowState;
+        mainWindowStateProvider.AttachWindow(windowController);
+
+        CreateNewTabCommand = CommandWrapper.Create<object>(x => CreateNewTab(x, true)).AddTo(Anchors);
+        CreateDirectoryCommand = CommandWrapper.Create<object>(CreateDirectory).AddTo(Anchors);
+        CopyTabToClipboardCommand = CommandWrapper.Create<object>(SetClipboard).AddTo(Anchors);
+        CopyAbsolutePathToClipboard = CommandWrapper.Create<object>(CopyPathToClipboard).AddTo(Anchors);
+        PasteTabCommand = CommandWrapper.Create<object>(ImportTabCommand).AddTo(Anchors);
+        ExportCommand = CommandWrapper.Create<object>(ExportTabCommand).AddTo(Anchors);
+        DuplicateTabCommand = CommandWrapper.Create<object>(sharedContext.ExecuteAsync).AddTo(Anchors);
+        CloseTabCommand = CommandWrapper.Create<object>(sharedContext.ShowAsync).AddTo(Anchors);
+        CloseActiveDialogCommand = CommandWrapper.Create(messageBoxService.CloseDialog).AddTo(Anchors);
+        OpenAppDataDirectoryCommand = CommandWrapper.Create(OpenAppDataDirectory).AddTo(Anchors);
+        ShowAppCommand = CommandWrapper.Create<bool>(ShowApp).AddTo(Anchors);
+        ExitAppCommand = CommandWrapper.Create(ExitApp).AddTo(Anchors);
+
+        TreeViewAdapter.WhenAnyValue(x => x.SelectedAura).Subscribe(UpdateAuraEditor).AddTo(Anchors);
+        TreeViewAdapter.WhenAnyValue(x => x.SelectedFolder).Subscribe(UpdateFolderEditor).AddTo(Anchors);
+        sharedContext.WhenAnyValue(x => x.IsPaused).Subscribe(_ => RaisePropertyChanged(nameof(IsPaused))).AddTo(Anchors);
+        busyLatch.WhenAnyValue(x => x.IsBusy).Subscribe(_ => RaisePropertyChanged(nameof(IsBusy))).AddTo(Anchors);
+        mainWindowConfigProvider.ListenTo(x => x.PauseAurasWhenWindowIsActive)
+            .CombineLatest(mainWindowTracker.WhenAnyValue(x => x.IsActive), (_, _) => true)
+            .Select(GetPauseAuraSettings)
+            .Select(ActiveWindowPauseWatcher)
+            .Switch()
+            .Subscribe()
+            .AddTo(Anchors);
+        this.WhenAnyValue(x => x.WindowState).ToUnit()
+            .Merge(mainWindowConfigProvider.ListenTo(x => x.MinimizeToTray).ToUnit())
+            .Subscribe(UpdateTaskbarVisibility)
+            .AddTo(Anchors);
+        CreateStartMinimizedObservable().ObserveOn(mainScheduler).Subscribe(UpdateStartMinimizedState).AddTo(Anchors);
+        sharedContext.TabListById.Connect().Select(x => (IList<string>) x.Select(y => y.Current.FullPath).ToArray())
+            .Throttle(ConfigThrottlingTimeout, backgroundScheduler)
+            .Select(GetListConfig)
+            .Subscribe(UpdateListConfig, ex => Log.Error("Failed to save the auras", ex))
+            .AddTo(Anchors);
+        Binder.Attach(this).AddTo(Anchors);
+
+        mainScheduler.Schedule(() => Start().ContinueWith(x => Log.Error("Failed to load the auras", x.Exception), TaskContinuationOptions.OnlyOnFaulted)).AddTo(Anchors);
+    }
 
     public IAuraListEvaluatorViewModel AuraListTreeViewAdapter => listTreeViewAdapter;
 
@@ -493,6 +613,25 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         return (GetActiveConfig(), GetActiveMainWindowConfig());
     }
 
+    /// <summary>
+    /// The window's place and the tree's layout now, over the saved window config.
+    /// </summary>
+    private LorraLiaMainWindowConfig GetActiveMainWindowConfig()
+    {
+        return mainWindowConfigProvider.ActualConfig with
+        {
+            MainWindowBounds = new Rect(Left, Top, Width, Height),
+            WindowState = WindowState,
+            ListWidth = ListWidth.IsAbsolute ? ListWidth.Value : 0,
+            ShowArchive = TreeViewAdapter.ShowArchived,
+            TreeFilter = TreeViewAdapter.FilterText,
+            TreeFilterMatchCase = TreeViewAdapter.FilterMatchCase,
+            TreeFilterIsRegex = TreeViewAdapter.FilterIsRegex,
+            Topmost = Topmost,
+            AuraSortRules = new[] { TreeViewAdapter.PrimarySortType, TreeViewAdapter.SecondarySortType },
+        };
+    }
+
     private LorraLiaConfig GetActiveConfig()
     {
         using var timer = Log.CreateProfiler(nameof(GetActiveConfig));
@@ -576,16 +715,16 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         return Observable.Using(sharedContext.Pause, obs => Observable.Never<Unit>());
     }
 
-    private PauseAuraSettings<bool, bool> GetPauseAuraSettings(bool arg)
+    private (bool PauseAurasWhenWindowIsActive, bool MainWindowIsActive) GetPauseAuraSettings(bool arg)
     {
-        return new PauseAuraSettings<bool, bool>(mainWindowConfigProvider.ActualConfig.PauseAurasWhenWindowIsActive, mainWindowTracker.IsActive);
+        return (mainWindowConfigProvider.ActualConfig.PauseAurasWhenWindowIsActive, mainWindowTracker.IsActive);
     }
 
     /// <summary>
     /// Pauses only when the config option is enabled and the main window is active at the same
     /// time. If either is false, the returned empty sequence releases nothing and holds no pause.
     /// </summary>
-    private IObservable<Unit> ActiveWindowPauseWatcher(PauseAuraSettings<bool, bool> settings)
+    private IObservable<Unit> ActiveWindowPauseWatcher((bool PauseAurasWhenWindowIsActive, bool MainWindowIsActive) settings)
     {
         if (!settings.PauseAurasWhenWindowIsActive || !settings.MainWindowIsActive)
         {

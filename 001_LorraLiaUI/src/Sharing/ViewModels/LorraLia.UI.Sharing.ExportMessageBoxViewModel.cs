@@ -59,7 +59,7 @@ internal sealed class ExportMessageBoxViewModel : DisposableReactiveObject, IMes
         set => RaiseAndSetIfChanged(ref contentUri, value);
     }
 
-    public AuraTreeConfig Content { get; private set; } = null!;
+    public AuraTreeConfig Content { get; set; } = null!;
 
     public OverlayAuraProperties[]? MissingLinkedAuras { get; private set; }
     /// <summary>
