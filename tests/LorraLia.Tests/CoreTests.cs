@@ -143,7 +143,7 @@ namespace LorraLia.Tests
             }
         }
 
-        private static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null, IMessageBoxService messageBoxService = null)
+        internal static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null, IMessageBoxService messageBoxService = null)
         {
             var idGenerator = new UniqueIdGenerator();
             var folders = new AuraFolderService(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), idGenerator);

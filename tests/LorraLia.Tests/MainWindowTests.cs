@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Threading.Tasks;
+using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.ErrorReporting;
 using LorraLia.UI.MainWindow.Services;
@@ -12,6 +14,7 @@ using PoeShared;
 using PoeShared.Dialogs.ViewModels;
 using PoeShared.Modularity;
 using PoeShared.Prism;
+using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
 using PoeShared.Squirrel.Update;
@@ -161,6 +164,43 @@ namespace LorraLia.Tests
             new ModuleManager(catalog, container).LoadModule(nameof(MainModule));
             scheduler.AdvanceBy(TimeSpan.FromMinutes(15));
             Assert.Equal(1, accessor.Exits);
+        }
+
+        // MainWindowViewModel holds WPF types (GridLength, WindowState...), so these tests run what
+        // its new-folder, new-aura, close and undo-close commands call, in the same way.
+        [Fact]
+        public async Task NewFolderAndNewAuraCommandsAddToTheWorkspaceUnderTheNextFreeName()
+        {
+            using var workspace = CoreTests.CreateWorkspace();
+
+            // The tree adapter's FindTreeItemAsync loads the folder through the workspace.
+            var folders = new[] { await workspace.LoadFolderAsync("New Folder"), await workspace.LoadFolderAsync("New Folder") };
+            Assert.Equal(new[] { "New Folder", "New Folder (1)" }, folders.Select(x => x.FullPath));
+
+            async Task<IAuraTreeAura> NewAura()
+            {
+                var properties = OverlayAuraProperties.Default with
+                {
+                    Path = "New Folder",
+                    Name = PathUtils.GenerateValidName("Aura", x => !workspace.AurasByPath.Lookup(Path.Combine("New Folder", x)).HasValue)
+                };
+                return (await workspace.FindAurasAsync(new ImportOptions(new[] { properties }) { FixInvalidIds = true })).Single();
+            }
+
+            var auras = new[] { await NewAura(), await NewAura() };
+            Assert.Equal(new[] { "New Folder/Aura", "New Folder/Aura (1)" }, auras.Select(x => x.FullPath));
+        }
+
+        [Fact]
+        public async Task ClosedAuraComesBackOnUndoClose()
+        {
+            using var workspace = CoreTests.CreateWorkspace();
+            var aura = workspace.TabListById.Lookup((await workspace.CreateAura(new OverlayAuraProperties { Id = "aura", FullPath = "Folder/Aura" })).Id).Value;
+
+            await workspace.ShowAsync(aura);
+            Assert.Equal(0, workspace.TabListById.Count);
+            await workspace.UndoCloseTabCommand.ExecuteAsync(null);
+            Assert.Equal("Folder/Aura", workspace.TabListById.Lookup("aura").Value.FullPath);
         }
     }
 }

@@ -11,9 +11,10 @@ public sealed class BenchmarkTimer : IDisposable
     private readonly Stopwatch stopwatch = Stopwatch.StartNew();
     private readonly IFluentLog log;
 
+    /// <summary>Without a log, the timer logs through its own.</summary>
     public BenchmarkTimer(string name, IFluentLog log, string propertyName = null)
     {
-        this.log = log.WithSuffix(propertyName == null ? name : $"{name} {propertyName}");
+        this.log = (log ?? typeof(BenchmarkTimer).PrepareLogger()).WithSuffix(propertyName == null ? name : $"{name} {propertyName}");
     }
 
     public void Step(string message)

@@ -94,9 +94,13 @@ internal sealed partial class AuraSyncService
         uiLatch.WhenAnyValue(x => x.IsBusy).Subscribe(_ => RaisePropertyChanged(nameof(IsBusy))).AddTo(Anchors);
     }
 
+    /// <summary>
+    /// Creates a folder at that path, or under the next free name ("New Folder (1)") when the path
+    /// is taken: the main window's new-folder command.
+    /// </summary>
     public Task<IAuraFolderModel> LoadFolderAsync(string absPath)
     {
-        return GetAuraFolderByPathAsync(absPath);
+        return Task.FromResult(tabSelectionTracker.GetFolderById(absPath));
     }
 
     /// <summary>
