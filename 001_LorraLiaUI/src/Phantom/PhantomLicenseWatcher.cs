@@ -25,18 +25,11 @@ namespace LorraLia.UI.Phantom
     /// </summary>
     internal sealed class PhantomLicenseWatcher : DisposableReactiveObjectWithLogger, IPhantomLauncher
     {
-        private readonly IFactory<ILoaderApi> apiFactory;
+        private readonly IFactory<LoaderApi> apiFactory;
         private readonly IPhantomCloneService configProvider;
         private readonly IApplicationAccessor applicationAccessor;
 
-        public PhantomLicenseWatcher(IFactory<ILoaderApi> apiFactory, IPhantomCloneService configProvider, IApplicationAccessor applicationAccessor)
-        {
-            this.apiFactory = apiFactory;
-            this.configProvider = configProvider;
-            this.applicationAccessor = applicationAccessor;
-        }
-
-        public async Task StartPhantomAsync()
+        public async Task Initialize()
         {
             Log.Debug("Starting initialization...");
             
@@ -60,7 +53,6 @@ namespace LorraLia.UI.Phantom
             Log.Debug("Starting app");
             // This fixed ten-second pause always runs before Initialize returns.
             await Task.Delay(10000);
-            await LoadAssembly();
             Log.Debug("Start done");
         }
 

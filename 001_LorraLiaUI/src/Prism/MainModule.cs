@@ -16,6 +16,7 @@ using PoeShared.Squirrel.Updater;
 using LorraLia.Loader.Shared.Api;
 using LorraLia.Loader.Shared.Services;
 using LorraLia.UI.Updater;
+using LorraLia.UI.Phantom;
 using PoeShared;
 using PoeShared.Dialogs.Services;
 using PoeShared.Modularity;
@@ -85,16 +86,23 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IWindowSnapshotProvider, MainWindowImageLoader>();
         containerRegistry.RegisterSingleton<IWindowTracker, WindowTracker>();
         containerRegistry.Container.RegisterType<IHotkeyTracker, HotkeyTracker>();
-        containerRegistry.RegisterSingleton<IHotkeyConverter, HotkeyConverter>();
+        containerRegistry.RegisterSingleton<IHotkeyConverter, PoeShared.UI.Hotkeys.HotkeyConverter>();
         containerRegistry.RegisterSingleton<IGenericSettingsViewModel, GenericSettingsViewModel>();
         containerRegistry.Container.RegisterInstance<IUpdateSourceProvider>(new UpdateSourceProvider(UpdateSettings.WellKnownUpdateSources));
         containerRegistry.RegisterSingleton<IApplicationUpdaterViewModel, ApplicationUpdaterViewModel>();
         containerRegistry.RegisterSingleton<IUpdateNotificationClient, UpdateNotificationClient>();
         containerRegistry.RegisterSingleton<IApplicationUpdater, UpdaterViewModel>();
+        containerRegistry.RegisterSingleton<IPhantomCloneService, PhantomCloneService>();
+        containerRegistry.RegisterSingleton<IPhantomLauncher, PhantomLicenseMonitor>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
     {
         container.Resolve<UpdateWatcher>();
+        // main window: a phantom clone loads its plugins once the app has loaded and a licence is active.
+        if (container.Resolve<IPhantomCloneService>().IsClone)
+        {
+            container.Resolve<IPhantomLauncher>().StartPhantomAsync();
+        }
     }
 }

@@ -1,11 +1,10 @@
-// Stand-in for the maker's PoeShared library (not served by any registry): turns hotkeys to and from
-// text; no caller converts one yet.
+// Stand-in for the maker's PoeShared library (not served by any registry): reads a hotkey from the
+// text a config keeps.
+using PoeShared.UI.Hotkeys;
+
 namespace PoeShared.Native;
 
 public interface IHotkeyConverter
 {
-}
-
-public sealed class HotkeyConverter : IHotkeyConverter
-{
+    HotkeyGesture ConvertFromString(string text);
 }
