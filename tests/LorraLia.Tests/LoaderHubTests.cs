@@ -7,6 +7,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using EyeHub;
+using Grpc.Core;
 using LorraLia.Loader.Hub;
 using LorraLia.Loader.Prism;
 using LorraLia.Loader.Shared.Api;
@@ -19,11 +20,14 @@ using LorraLia.NetworkAuras.Actions.SendMessage;
 using LorraLia.NetworkAuras.Services;
 using LorraLia.NetworkAuras.Triggers.MessageReceived;
 using LorraLia.Shared;
+using LorraLia.Shared.Services;
 using LorraLia.Shared.Sharing.Services;
 using LorraLia.UI.Sharing.Services;
 using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
+using Unity;
 using Xunit;
 
 namespace LorraLia.Tests;
@@ -110,6 +114,34 @@ public sealed class LoaderHubTests : IDisposable
         report.Delete();
     }
 
+    [Fact]
+    public async Task ConnectionStatusShowsTheRefusedSignIn()
+    {
+        // The hardware id is handed in through the container; the licensing channel insists on TLS,
+        // which the stand-in's port does not answer, so the sign-in is refused there.
+        var config = new TestConfigProvider<PlusLoaderConfig>(new PlusLoaderConfig { DataSource = new ModuleDescriptor { Uri = $"https://127.0.0.1:{hub.GrpcPort}" } });
+        using var container = new UnityContainer();
+        container.RegisterInstance<IConfigProvider<PlusLoaderConfig>>(config);
+        container.RegisterInstance<IConfigProvider<EyeSecurityConfig>>(new TestConfigProvider<EyeSecurityConfig>(new EyeSecurityConfig()));
+        container.RegisterInstance<IScheduler>("BackgroundScheduler", Scheduler.Immediate);
+        container.RegisterInstance<global::Prism.Modularity.IModuleCatalog>(new global::Prism.Modularity.ModuleCatalog());
+        container.RegisterInstance<IAppModuleLoader>(new NoModules());
+        new PlusLoaderModule(container).RegisterTypes(null);
+        container.RegisterInstance<IIdentifiable>(new TestIdentity());
+        using var viewModel = container.Resolve<HubConnectionStatusViewModel>();
+        viewModel.Username = "user";
+        viewModel.Password = "secret".ToSecuredString();
+
+        var login = (CommandWrapper) viewModel.LoginCommand;
+        await login.ExecuteAsync(null);
+
+        Assert.IsType<RpcException>(login.Error);
+        Assert.Equal(config.ActualConfig.DataSource.Uri, viewModel.HubAddress);
+        Assert.Equal(ConnectionState.Connected, viewModel.ConnectionState);
+        Assert.Null(viewModel.LicensedUser);
+        Assert.Null(config.ActualConfig.Username);
+    }
+
     public void Dispose()
     {
         licensing.Dispose();
@@ -132,6 +164,18 @@ public sealed class LoaderHubTests : IDisposable
         public string Id { get; set; }
 
         public int Version { get; set; }
+    }
+
+    private sealed class TestIdentity : IIdentifiable
+    {
+        public string Id => "test-machine";
+    }
+
+    private sealed class NoModules : IAppModuleLoader
+    {
+        public void LoadModulesFromBytes(byte[] data, FileInfo fileInfo) => throw new NotSupportedException();
+
+        public DirectoryInfo UnzipCompressedModule(string assemblyName, byte[] data) => throw new NotSupportedException();
     }
 
     private sealed class TestLoaderConnection : ILoaderConnection
