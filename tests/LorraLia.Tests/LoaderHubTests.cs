@@ -120,15 +120,22 @@ public sealed class LoaderHubTests : IDisposable
         // The hardware id is handed in through the container; the licensing channel insists on TLS,
         // which the stand-in's port does not answer, so the sign-in is refused there.
         var config = new TestConfigProvider<PlusLoaderConfig>(new PlusLoaderConfig { DataSource = new ModuleDescriptor { Uri = $"https://127.0.0.1:{hub.GrpcPort}" } });
+        var titleBar = new TitleBar();
         using var container = new UnityContainer();
         container.RegisterInstance<IConfigProvider<PlusLoaderConfig>>(config);
         container.RegisterInstance<IConfigProvider<EyeSecurityConfig>>(new TestConfigProvider<EyeSecurityConfig>(new EyeSecurityConfig()));
         container.RegisterInstance<IScheduler>("BackgroundScheduler", Scheduler.Immediate);
+        container.RegisterInstance<IScheduler>("UiScheduler", Scheduler.Immediate);
         container.RegisterInstance<global::Prism.Modularity.IModuleCatalog>(new global::Prism.Modularity.ModuleCatalog());
         container.RegisterInstance<IAppModuleLoader>(new NoModules());
-        new PlusLoaderModule(container).RegisterTypes(null);
+        container.RegisterInstance<IShareProviderRegistrator>(new ShareProviderRegistry());
+        container.RegisterInstance<IMainWindowBlocksRegistrator>(titleBar);
+        container.RegisterInstance<IPoeConfigMetadataReplacementService>(new PoeConfigMetadataReplacementService());
+        using var module = new PlusLoaderModule(container);
+        module.RegisterTypes(null);
         container.RegisterInstance<IIdentifiable>(new TestIdentity());
-        using var viewModel = container.Resolve<HubConnectionStatusViewModel>();
+        module.OnInitialized(null);
+        var viewModel = Assert.IsType<HubConnectionStatusViewModel>(titleBar.Item);
         viewModel.Username = "user";
         viewModel.Password = "secret".ToSecuredString();
 
@@ -169,6 +176,17 @@ public sealed class LoaderHubTests : IDisposable
     private sealed class TestIdentity : IIdentifiable
     {
         public string Id => "test-machine";
+    }
+
+    private sealed class TitleBar : IMainWindowBlocksRegistrator
+    {
+        public object Item { get; private set; }
+
+        public IDisposable AddTitleBarItem(object item)
+        {
+            Item = item;
+            return System.Reactive.Disposables.Disposable.Empty;
+        }
     }
 
     private sealed class NoModules : IAppModuleLoader

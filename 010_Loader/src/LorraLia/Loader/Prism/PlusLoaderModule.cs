@@ -1,8 +1,11 @@
 namespace LorraLia.Loader.Prism;
 
+using LorraLia.Loader.Hub;
+using LorraLia.Loader.Security;
 using LorraLia.Loader.Services;
 using LorraLia.Loader.Shared.Prism;
 using LorraLia.Loader.Sharing.Services;
+using LorraLia.Shared.Services;
 using LorraLia.Shared.Sharing.Services;
 using PoeShared;
 using PoeShared.Logging;
@@ -35,5 +38,10 @@ public sealed class PlusLoaderModule : DisposableReactiveObject, IDynamicModule
     public void OnInitialized(IContainerProvider containerProvider)
     {
         container.Resolve<IShareProviderRegistrator>().Register(container.Resolve<NativeShareProvider>());
+        // The module keys a licence brings load their modules; the login panel sits in the title bar.
+        container.Resolve<ILicensedModuleLoader>();
+        container.Resolve<IMainWindowBlocksRegistrator>()
+            .AddTitleBarItem(container.Resolve<HubConnectionStatusViewModel>().AddTo(Anchors))
+            .AddTo(Anchors);
     }
 }
