@@ -1,5 +1,5 @@
 using PoeShared.Scaffolding;
-using LoaderResponse = LorraLia.Loader.Api.whmaedsnit;
+using LoaderResponse = LorraLia.Loader.Api.LoaderResponse;
 
 namespace LorraLia.Loader.Remote
 {
@@ -7,7 +7,7 @@ namespace LorraLia.Loader.Remote
 	/// The loader sets LatestResponse on every loaded script. Assignment raises no change
 	/// notification.
 	/// </summary>
-	public abstract class RemoteScriptBase : DisposableReactiveObject, IRemoteScript
+	public abstract class RemoteScriptBase : DisposableReactiveObject, IRemoteLoaderClient
 	{
 		private LoaderResponse latestResponse;
 
