@@ -11,4 +11,9 @@ public static class LogExtensions
     {
         log.Error("Unhandled exception on a UI thread", exception);
     }
+
+    public static void HandleException(this IFluentLog log, Exception exception)
+    {
+        log.Error("Unhandled exception", exception);
+    }
 }

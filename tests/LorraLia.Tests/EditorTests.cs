@@ -5,9 +5,16 @@ using DynamicData;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
 using LorraLia.UI.AuraEditor.ViewModels;
+using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.Core.Models;
+using LorraLia.UI.Core.ViewModels;
+using LorraLia.UI.Prism;
+using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.Triggers.AuraIsActive;
+using PoeShared;
 using PoeShared.Modularity;
+using PoeShared.Native;
 using Prism.Ioc;
 using Unity;
 using Xunit;
@@ -38,6 +45,26 @@ namespace LorraLia.Tests
             public override string TriggerName => "Other";
 
             public override string TriggerDescription => "Other";
+        }
+
+        public sealed class ActProperties : AuraActionPropertiesBase
+        {
+            public override int Version { get; set; } = 1;
+        }
+
+        public sealed class Act : AuraActionBase<ActProperties>
+        {
+            public override string ActionName => "Act";
+
+            public override string ActionDescription => "Act";
+
+            protected override void ExecuteInternal()
+            {
+            }
+        }
+
+        public sealed class ActEditor : AuraPropertiesEditorBase<Act>
+        {
         }
 
         public sealed class PartEditor : AuraPropertiesEditorBase<Part>
@@ -88,6 +115,43 @@ namespace LorraLia.Tests
             Assert.Equal("saved", part.Id);
             Assert.IsType<PartEditor>(registry.CreateEditor(part));
             Assert.IsType<OtherEditor>(registry.CreateEditor(registry.CreateModel<IAuraTrigger>(new OtherProperties())));
+        }
+
+        [Fact]
+        public void AuraEditorAddsClonesAndRemovesTheSelectedAurasTriggersAndActions()
+        {
+            var container = new UnityContainer();
+            var modules = new Registry(container);
+            new MainModule(container).RegisterTypes(modules);
+            container.RegisterInstance<IScheduler>("BackgroundScheduler", Scheduler.Immediate);
+            container.RegisterInstance<IScheduler>("UiScheduler", Scheduler.Immediate);
+            container.RegisterInstance<IPoeConfigMetadataReplacementService>(new PoeConfigMetadataReplacementService());
+            container.RegisterInstance<ISharedContext>(new Workspace());
+            container.RegisterType(typeof(PoeShared.Prism.IFactory<>), typeof(PoeShared.Prism.Factory<>));
+            container.RegisterInstance(AuraTreeTests.Fake.Of<IClipboardManager>());
+            container.RegisterInstance<IConfigSerializer>(new JsonConfigSerializer(new PoeConfigMetadataReplacementService()));
+            container.RegisterInstance(AuraTreeTests.Fake.Of<IConfigProvider<DefaultPropertiesConfig>>(("ActualConfig", new DefaultPropertiesConfig())));
+            modules.RegisterAura<Part, PartEditor>();
+            modules.RegisterAura<Act, ActEditor>();
+            using var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null);
+            aura.Properties = new AuraModelProperties { Id = "aura", FullPath = "Aura" };
+
+            using var editor = (AuraEditorViewModel) container.Resolve<IAuraEditorOwner>();
+            editor.Source = AuraTreeTests.Fake.Of<IAuraTreeAura>(("Model", aura));
+            editor.AddTriggerCommand.Execute(editor.KnownTriggers.OfType<Part>().Single());
+            editor.AddOnEnterActionCommand.Execute(editor.KnownActions.OfType<Act>().Single());
+            editor.CloneActionCommand.Execute(aura.OnEnterActions.Items.Single());
+
+            Assert.IsType<PartProperties>(Assert.Single(aura.Properties.TriggerProperties).Value);
+            Assert.Equal(2, aura.Properties.OnEnterActionProperties.Count(x => x.Value is ActProperties));
+            Assert.Equal((1, 2), (editor.TriggerEditors.Count, editor.OnEnterActionEditors.Count));
+
+            // Closing an item's editor takes the item out of the aura.
+            editor.TriggerEditors.Single().CloseCommand.Execute(null);
+            editor.OnEnterActionEditors.First().CloseCommand.Execute(null);
+            Assert.Empty(aura.Properties.TriggerProperties);
+            Assert.Single(aura.Properties.OnEnterActionProperties);
+            Assert.Equal((0, 1), (editor.TriggerEditors.Count, editor.OnEnterActionEditors.Count));
         }
     }
 }

@@ -1,7 +1,9 @@
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
+using LorraLia.UI.AuraEditor.ViewModels;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
+using LorraLia.UI.Core.ViewModels;
 using LorraLia.UI.ImportExport;
 using LorraLia.UI.MainWindow.Models;
 using LorraLia.UI.MainWindow.Services;
@@ -22,6 +24,7 @@ using PoeShared.UI;
 using Prism.Ioc;
 using Prism.Modularity;
 using Unity;
+using Unity.Injection;
 
 namespace LorraLia.UI.Prism;
 
@@ -77,6 +80,12 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType(typeof(PoeShared.Prism.IFactory<,,>), typeof(PoeShared.Prism.Factory<,,>));
         containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
         containerRegistry.RegisterAura<AuraIsActiveTrigger, AuraIsActiveTriggerEditor>();
+        // editors: the aura editor (MainWindowViewModel takes an IAuraEditorOwner and sets its Source to
+        // the selected aura) and the editor of each trigger, core and action it lists.
+        containerRegistry.RegisterSingleton<IComparisonService, ComparisonService>();
+        containerRegistry.Container.RegisterType<IPropertyEditorViewModel, PropertyEditorViewModel>(
+            new InjectionConstructor(nameof(PropertyEditorViewModel), new ResolvedParameter<IAuraRepository>()));
+        containerRegistry.Container.RegisterType<IAuraEditorOwner, AuraEditorViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

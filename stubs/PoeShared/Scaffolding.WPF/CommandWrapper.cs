@@ -14,6 +14,7 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
 
     private readonly Func<object, Task> execute;
     private bool isBusy;
+    private bool canExecuteValue = true;
     private Exception error;
 
     private CommandWrapper(Func<object, Task> execute)
@@ -39,11 +40,22 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
 
     public static CommandWrapper Create(Func<Task> execute) => new(_ => execute());
 
+    public static CommandWrapper Create(Action execute, IObservable<bool> canExecute)
+    {
+        var command = Create(execute);
+        canExecute.Subscribe(x =>
+        {
+            command.canExecuteValue = x;
+            command.RaiseCanExecuteChanged();
+        }).AddTo(command.Anchors);
+        return command;
+    }
+
     public static CommandWrapper Create<T>(Action<T> execute) => new(x => { execute((T) x); return Task.CompletedTask; });
 
     public static CommandWrapper Create<T>(Func<T, Task> execute) => new(x => execute((T) x));
 
-    public bool CanExecute(object parameter) => !IsBusy;
+    public bool CanExecute(object parameter) => !IsBusy && canExecuteValue;
 
     public async void Execute(object parameter)
     {

@@ -8,4 +8,6 @@ namespace PoeShared.Scaffolding.WPF;
 public interface IUiSharedResourceLatch : IPauseController, IBusyController, INotifyPropertyChanged
 {
     IDisposable Latch();
+
+    IDisposable Rent();
 }

@@ -27,4 +27,6 @@ public sealed class UiSharedResourceLatch : DisposableReactiveObject, IUiSharedR
     public IDisposable Busy() => busy.Rent();
 
     public IDisposable Latch() => new CompositeDisposable(pause.Rent(), busy.Rent());
+
+    public IDisposable Rent() => busy.Rent();
 }

@@ -13,7 +13,8 @@ public sealed class BenchmarkTimer : IDisposable
 
     public BenchmarkTimer(string name, IFluentLog log, string propertyName = null)
     {
-        this.log = log.WithSuffix(propertyName == null ? name : $"{name} {propertyName}");
+        // Without a log of its own the timer writes to its own logger.
+        this.log = (log ?? typeof(BenchmarkTimer).PrepareLogger()).WithSuffix(propertyName == null ? name : $"{name} {propertyName}");
     }
 
     public void Step(string message)

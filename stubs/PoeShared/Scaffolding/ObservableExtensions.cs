@@ -1,6 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): resubscribes to a
 // failed sequence after a delay; switches to the sequence a value selects; pairs each value with
-// the one before it (default for the first); subscribes for as long as an owner lives; drops the values of a sequence, keeping only that one came.
+// the one before it (default for the first); subscribes for as long as an owner lives; drops the values of a sequence, keeping only that one came; subscribes so that a failing handler reports to onError.
 using System;
 using System.Collections.Generic;
 using System.Reactive;
@@ -36,5 +36,21 @@ public static class ObservableExtensions
     public static IObservable<Unit> ToUnit<T>(this IObservable<T> source)
     {
         return source.Select(_ => Unit.Default);
+    }
+
+    /// <summary>An exception thrown while handling a value goes to onError, and the subscription stays.</summary>
+    public static IDisposable SubscribeSafe<T>(this IObservable<T> observable, Action<T> onNext, Action<Exception> onError)
+    {
+        return observable.Subscribe(x =>
+        {
+            try
+            {
+                onNext(x);
+            }
+            catch (Exception e)
+            {
+                onError(e);
+            }
+        }, onError);
     }
 }

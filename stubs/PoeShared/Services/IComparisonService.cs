@@ -1,7 +1,8 @@
-// Stand-in for the maker's PoeShared library (not served by any registry): compares two objects
-// member by member. Its members come with the code that calls them.
+// Stand-in for the maker's PoeShared library (not served by any registry): tells whether two
+// values hold the same data.
 namespace PoeShared.Services;
 
 public interface IComparisonService
 {
+    ComparisonResult Compare(object first, object second);
 }

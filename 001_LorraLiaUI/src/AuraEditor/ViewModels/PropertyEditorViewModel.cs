@@ -25,9 +25,9 @@ namespace LorraLia.UI.AuraEditor.ViewModels;
 
 /// <summary>
 /// Editor for one keyed property of an aura item; it forwards drag-and-drop to DragDropController
-/// and closes through CloseController, neither of which is set by the code here.
+/// and closes through CloseController; whoever holds the editor sets both.
 /// </summary>
-internal sealed class PropertyEditorViewModel : DisposableReactiveObject, AuraItemEditor, IDragSource, IDropTarget
+internal sealed class PropertyEditorViewModel : DisposableReactiveObject, AuraItemEditor, IPropertyEditorViewModel, IDragSource, IDropTarget
 {
     private readonly string key;
     private readonly IAuraRepository auraRepository;
@@ -50,8 +50,7 @@ internal sealed class PropertyEditorViewModel : DisposableReactiveObject, AuraIt
 
     public PropertyEditorViewModel(
         string key,
-        IAuraRepository auraRepository,
-        IAssemblyLoader assemblyLoader)
+        IAuraRepository auraRepository)
     {
         Guard.ArgumentNotNullOrEmpty(key, nameof(key));
         Guard.ArgumentNotNull(auraRepository, nameof(auraRepository));
@@ -90,6 +89,8 @@ internal sealed class PropertyEditorViewModel : DisposableReactiveObject, AuraIt
                     var newValueType = model.GetType();
                     Log.Debug(() => "Setting value type to " + newValueType);
                     ValueType = newValueType;
+                    valueEditor = auraRepository.CreateEditor(model);
+                    RaisePropertyChanged(nameof(ValueEditor));
                 }
             }, Log.HandleException)
             .AddTo(Anchors);
@@ -123,16 +124,6 @@ internal sealed class PropertyEditorViewModel : DisposableReactiveObject, AuraIt
         // Anchors dispose in order, so this line is logged during teardown along with the
         // subscriptions.
         Disposable.Create(() => Log.Debug(() => "Disposing Value Editor")).AddTo(Anchors);
-
-        // Any profile switch or change in the selected elements makes the close command check its
-        // state again.
-        Observable
-            .CombineLatest(
-                auraRepository.WhenAnyValue(x => x.CurrentProfile),
-                auraRepository.WhenAnyValue(x => x.SelectedElements).ToObservableChangeSet().ToList(),
-                (x, y) => x)
-            .SubscribeSafe(x => closeCommand.RaiseCanExecuteChanged(), Log.HandleException)
-            .AddTo(Anchors);
     }
 
     private IFluentLog Log => log;
@@ -147,17 +138,41 @@ internal sealed class PropertyEditorViewModel : DisposableReactiveObject, AuraIt
         set => this.RaiseAndSetIfChanged(ref isEnabled, value);
     }
 
-    public bool IsReadOnly => isReadOnly;
+    public bool IsReadOnly
+    {
+        get => isReadOnly;
+        set => this.RaiseAndSetIfChanged(ref isReadOnly, value);
+    }
 
-    public bool IsLoaded => isLoaded;
+    public bool IsLoaded
+    {
+        get => isLoaded;
+        set => this.RaiseAndSetIfChanged(ref isLoaded, value);
+    }
 
-    public bool IsVisible => isVisible;
+    public bool IsVisible
+    {
+        get => isVisible;
+        set => this.RaiseAndSetIfChanged(ref isVisible, value);
+    }
 
-    public int Index => index;
+    public int Index
+    {
+        get => index;
+        set => this.RaiseAndSetIfChanged(ref index, value);
+    }
 
-    public DragDropController DragDropController => dragDropController;
+    public DragDropController DragDropController
+    {
+        get => dragDropController;
+        set => this.RaiseAndSetIfChanged(ref dragDropController, value);
+    }
 
-    public ICloseController CloseController => closeController;
+    public ICloseController CloseController
+    {
+        get => closeController;
+        set => this.RaiseAndSetIfChanged(ref closeController, value);
+    }
 
     public IAuraModel Value
     {

@@ -1,21 +1,25 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using System.Windows.Data;
 using DynamicData;
 using DynamicData.Binding;
 using DynamicData.Kernel;
 using LorraLia.Shared;
 using LorraLia.Shared.Model;
+using LorraLia.UI.AuraEditor.ViewModels;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.AuraTree.ViewModels;
 using LorraLia.UI.Prism.Modularity;
 using log4net;
+using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Native;
 using PoeShared.Prism;
@@ -23,10 +27,12 @@ using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
 using PropertyTools;
+using ReactiveUI;
+using Unity;
 
 namespace LorraLia.UI.Core.ViewModels
 {
-    internal sealed partial class AuraEditorViewModel : DisposableReactiveObject, IComplexAuraViewModel
+    internal sealed partial class AuraEditorViewModel : DisposableReactiveObject, IAuraEditorOwner
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(AuraEditorViewModel));
 
@@ -48,8 +54,10 @@ namespace LorraLia.UI.Core.ViewModels
         private readonly SourceList<IPropertyEditorViewModel> onExitActionSource;
         private readonly SourceList<IPropertyEditorViewModel> coreSource;
         
-        private AuraTabViewModel source;
+        private IAuraTreeAura source;
         private bool isLoaded;
+        private bool canModifyItems;
+        private bool canModifyProperties;
 
         public AuraEditorViewModel(
             IAuraRepository auraRepository,
@@ -59,7 +67,7 @@ namespace LorraLia.UI.Core.ViewModels
             IComparisonService comparisonService,
             IFactory<IPropertyEditorViewModel> propertyEditorFactory,
             IUiSharedResourceLatch uiLatch,
-            IScheduler uiScheduler)
+            [Dependency("UiScheduler")] IScheduler uiScheduler)
         {
             this.clipboardManager = clipboardManager;
             this.configSerializer = configSerializer;
@@ -186,14 +194,16 @@ namespace LorraLia.UI.Core.ViewModels
 
             this.WhenAnyValue(x => x.Source)
                 .Where(x => x != null)
-                .Select(aura => aura.Model)
-                .Subscribe(modelHolder =>
+                .Subscribe(aura =>
                 {
+                    // An aura in a read-only folder is shown but neither its items nor their
+                    // properties can be changed.
+                    CanModifyItems = CanModifyProperties = aura.ParentFolder?.EffectiveEditMode != AuraEditMode.ReadOnly;
                     // Holding the latch while editors are rebuilt marks the UI busy, so IsBusy
                     // stays true for the whole swap of models.
                     using (uiLatch.Rent())
                     {
-                        ExtractAndSubscribeProperties(modelHolder.Context);
+                        ExtractAndSubscribeProperties(aura.Model);
                     }
                 })
                 .AddTo(Anchors);
@@ -203,26 +213,27 @@ namespace LorraLia.UI.Core.ViewModels
                 SaveAsDefaultPropertiesCommand = CommandWrapper.Create<object>(SaveAsDefaultProperties).AddTo(Anchors);
                 
                 {
-                    AddTriggerCommand = CommandWrapper.Create<object>(rawModel => AddPropertyEditor<IAuraTrigger>(rawModel, Source?.Model?.Context?.Triggers)).AddTo(Anchors);
-                    AddCoreCommand = CommandWrapper.Create<object>(rawModel =>
-                    {
-                        // A newly added core whose overlay can be unlocked is unlocked at once, so
-                        // the user can place it right away.
-                        var editor = AddPropertyEditor<IAuraCore>(rawModel, Source?.Model?.Context?.Cores);
-                        if (editor.Overlay is IEyeOverlayViewModel overlay && overlay.UnlockWindowCommand.CanExecute(null))
-                        {
-                            overlay.UnlockWindowCommand.Execute(null);
-                        }
-                    }).AddTo(Anchors);
-                    AddOnEnterActionCommand = CommandWrapper.Create<object>(rawModel => AddPropertyEditor<IAuraAction>(rawModel, Source?.Model?.Context?.OnEnterActions)).AddTo(Anchors);
-                    AddWhileActiveActionCommand = CommandWrapper.Create<object>(rawModel => AddPropertyEditor<IAuraAction>(rawModel, Source?.Model?.Context?.WhileActiveActions)).AddTo(Anchors);
-                    AddOnExitActionCommand = CommandWrapper.Create<object>(rawModel => AddPropertyEditor<IAuraAction>(rawModel, Source?.Model?.Context?.OnExitActions)).AddTo(Anchors);
+                    AddTriggerCommand = CommandWrapper.Create<object>(rawModel => AddPropertyEditor<IAuraTrigger>(rawModel, Source?.Model?.Triggers)).AddTo(Anchors);
+                    AddCoreCommand = CommandWrapper.Create<object>(rawModel => AddPropertyEditor<IAuraCore>(rawModel, Source?.Model?.Cores)).AddTo(Anchors);
+                    AddOnEnterActionCommand = CommandWrapper.Create<object>(rawModel => AddPropertyEditor<IAuraAction>(rawModel, Source?.Model?.OnEnterActions)).AddTo(Anchors);
+                    AddWhileActiveActionCommand = CommandWrapper.Create<object>(rawModel => AddPropertyEditor<IAuraAction>(rawModel, Source?.Model?.WhileActiveActions)).AddTo(Anchors);
+                    AddOnExitActionCommand = CommandWrapper.Create<object>(rawModel => AddPropertyEditor<IAuraAction>(rawModel, Source?.Model?.OnExitActions)).AddTo(Anchors);
+                    CloneActionCommand = CommandWrapper.Create<object>(CloneAction).AddTo(Anchors);
                 }
 
                 {
-                    ExecuteOnEnterActionsCommand = CommandWrapper.Create(() => ExecuteActions(Source?.Model?.Context?.OnEnterActions)).AddTo(Anchors);
-                    ExecuteWhileActiveActionsCommand = CommandWrapper.Create(() => ExecuteActions(Source?.Model?.Context?.WhileActiveActions)).AddTo(Anchors);
-                    ExecuteOnExitActionsCommand = CommandWrapper.Create(() => ExecuteActions(Source?.Model?.Context?.OnExitActions)).AddTo(Anchors);
+                    ExecuteOnEnterActionsCommand = CommandWrapper.Create(() => ExecuteActions(Source?.Model?.OnEnterActions)).AddTo(Anchors);
+                    ExecuteWhileActiveActionsCommand = CommandWrapper.Create(() => ExecuteActions(Source?.Model?.WhileActiveActions)).AddTo(Anchors);
+                    ExecuteOnExitActionsCommand = CommandWrapper.Create(() => ExecuteActions(Source?.Model?.OnExitActions)).AddTo(Anchors);
+                }
+
+                {
+                    MoveItemUp = CommandWrapper.Create<object>(x => MoveItem(x, (index, count) => index - 1)).AddTo(Anchors);
+                    MoveItemDown = CommandWrapper.Create<object>(x => MoveItem(x, (index, count) => index + 1)).AddTo(Anchors);
+                    MoveItemToTop = CommandWrapper.Create<object>(x => MoveItem(x, (index, count) => 0)).AddTo(Anchors);
+                    MoveItemToBottom = CommandWrapper.Create<object>(x => MoveItem(x, (index, count) => count - 1)).AddTo(Anchors);
+                    LoadAll = CommandWrapper.Create(() => SetIsLoaded(true)).AddTo(Anchors);
+                    UnloadAll = CommandWrapper.Create(() => SetIsLoaded(false)).AddTo(Anchors);
                 }
 
                 // Source is dereferenced without a null check, so this command throws if invoked
@@ -254,6 +265,88 @@ namespace LorraLia.UI.Core.ViewModels
         public CommandWrapper ExecuteOnExitActionsCommand { get; }
         public CommandWrapper CopyIdToClipboard { get; }
         public CommandWrapper CopyPropertiesToClipboard { get; }
+        public CommandWrapper CloneActionCommand { get; }
+        public CommandWrapper MoveItemUp { get; }
+        public CommandWrapper MoveItemDown { get; }
+        public CommandWrapper MoveItemToTop { get; }
+        public CommandWrapper MoveItemToBottom { get; }
+        public CommandWrapper LoadAll { get; }
+        public CommandWrapper UnloadAll { get; }
+
+        // The views are made on first use by the window, so nothing here touches WPF before that.
+        public ICollectionView TriggerEditorsView => CollectionViewSource.GetDefaultView(TriggerEditors);
+        public ICollectionView OnEnterActionEditorsView => CollectionViewSource.GetDefaultView(OnEnterActionEditors);
+        ICollectionView IAuraEditorOwner.WhileActiveActionEditors => CollectionViewSource.GetDefaultView(WhileActiveActionEditors);
+        public ICollectionView OnExitActionEditorsView => CollectionViewSource.GetDefaultView(OnExitActionEditors);
+        public ICollectionView CoreEditorsView => CollectionViewSource.GetDefaultView(CoreEditors);
+
+        public bool CanModifyItems
+        {
+            get => canModifyItems;
+            private set => RaiseAndSetIfChanged(ref canModifyItems, value);
+        }
+
+        public bool CanModifyProperties
+        {
+            get => canModifyProperties;
+            private set => RaiseAndSetIfChanged(ref canModifyProperties, value);
+        }
+
+        /// <summary>
+        /// A copy of the action, with the same properties, is put right after it in its own list.
+        /// </summary>
+        private void CloneAction(object rawModel)
+        {
+            Guard.ArgumentMustBeOfType<IAuraAction>(rawModel, nameof(rawModel));
+            var action = (IAuraAction)rawModel;
+            var context = Source.Model;
+            var list = new[] { context.OnEnterActions, context.WhileActiveActions, context.OnExitActions }.First(x => x.Items.Contains(action));
+            using (uiLatch.Rent())
+            {
+                var clone = CreateModel<IAuraAction>(action.GetType());
+                list.Insert(list.Items.IndexOf(action) + 1, clone);
+                clone.Properties = action.Properties;
+            }
+        }
+
+        /// <summary>
+        /// Moves the item within the list of the aura that holds it; the place is kept inside the list.
+        /// </summary>
+        private void MoveItem(object arg, Func<int, int, int> destination)
+        {
+            Guard.ArgumentMustBeOfType<IAuraModel>(arg, nameof(arg));
+            var context = Source.Model;
+            switch (arg)
+            {
+                case IAuraCore core:
+                    Move(context.Cores, core);
+                    break;
+                case IAuraTrigger trigger:
+                    Move(context.Triggers, trigger);
+                    break;
+                case IAuraAction action:
+                    Move(context.OnEnterActions, action);
+                    Move(context.WhileActiveActions, action);
+                    Move(context.OnExitActions, action);
+                    break;
+            }
+
+            void Move<T>(ISourceList<T> list, T item)
+            {
+                var index = list.Items.IndexOf(item);
+                if (index >= 0)
+                {
+                    list.Move(index, Math.Min(list.Count - 1, Math.Max(0, destination(index, list.Count))));
+                }
+            }
+        }
+
+        private void SetIsLoaded(bool value)
+        {
+            new[] { TriggerEditors, OnEnterActionEditors, WhileActiveActionEditors, OnExitActionEditors, CoreEditors }
+                .SelectMany(x => x)
+                .ForEach(x => x.IsLoaded = value);
+        }
 
         private void CopyPropertiesToClipboardImpl(object rawModel)
         {
@@ -281,7 +374,7 @@ namespace LorraLia.UI.Core.ViewModels
             set => RaiseAndSetIfChanged(ref isLoaded, value);
         }
 
-        public AuraTabViewModel Source
+        public IAuraTreeAura Source
         {
             get => source;
             set
@@ -472,6 +565,52 @@ namespace LorraLia.UI.Core.ViewModels
             monitorChange(uiLatch, holder.OnEnterActions, propertyEditorFactory, onEnterActionSource).AddTo(d);
             monitorChange(uiLatch, holder.WhileActiveActions, propertyEditorFactory, whileActiveActionSource).AddTo(d);
             monitorChange(uiLatch, holder.OnExitActions, propertyEditorFactory, onExitActionSource).AddTo(d);
+        }
+
+        /// <summary>
+        /// Keeps one editor per model of the list, in the list's order: an editor comes and goes with
+        /// its model, is dragged within the list, and closing it removes the model from the aura.
+        /// </summary>
+        private static IDisposable monitorChange<TAuraModel>(
+            IUiSharedResourceLatch latch,
+            ISourceList<TAuraModel> models,
+            IFactory<IPropertyEditorViewModel> factory,
+            ISourceList<IPropertyEditorViewModel> editors)
+            where TAuraModel : IAuraModel
+        {
+            var anchors = new CompositeDisposable();
+            models.Connect()
+                .Transform(model =>
+                {
+                    var editor = factory.Create();
+                    editor.Value = model;
+                    editor.DragDropController = new ListDragDropController<TAuraModel, IPropertyEditorViewModel>(models, editor, model, x => (TAuraModel)x.Value).AddTo(anchors);
+                    if (editor is PropertyEditorViewModel propertyEditor)
+                    {
+                        propertyEditor.CloseController = new CloseController(() => models.Remove(model));
+                    }
+                    return editor;
+                })
+                .DisposeMany()
+                .Subscribe(changes =>
+                {
+                    using (latch.Rent())
+                    {
+                        editors.Edit(list => list.Clone(changes));
+                    }
+                })
+                .AddTo(anchors);
+            Disposable.Create(editors.Clear).AddTo(anchors);
+            return anchors;
+        }
+
+        private sealed class CloseController : ICloseController
+        {
+            private readonly Action close;
+
+            public CloseController(Action close) => this.close = close;
+
+            public void Close() => close();
         }
 
         /// <summary>
