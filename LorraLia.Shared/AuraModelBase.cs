@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Reactive.Linq;
+using PoeShared.Bindings;
 using PoeShared.Logging;
 using PoeShared.Scaffolding;
 using ReactiveUI;
@@ -10,9 +11,9 @@ namespace LorraLia.Shared;
 /// <summary>
 /// Base of every aura part. Reading Properties saves the model into new settings through
 /// VisitSave; setting Properties loads the model through VisitLoad. The id travels with the
-/// settings.
+/// settings. Its properties can be bound to other models' properties (Bindings).
 /// </summary>
-public abstract class AuraModelBase<TProperties> : DisposableReactiveObject, IAuraModel<TProperties>
+public abstract class AuraModelBase<TProperties> : BindableReactiveObject, IAuraModel<TProperties>
     where TProperties : class, IAuraProperties, new()
 {
     private string id;

@@ -11,5 +11,7 @@ public sealed class SourceListEx<T> : IDisposable
 
     public IObservable<IChangeSet<T>> Connect() => list.Connect();
 
+    public void Add(T item) => list.Add(item);
+
     public void Dispose() => list.Dispose();
 }

@@ -5,7 +5,13 @@ using DynamicData;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
 using LorraLia.UI.AuraEditor.ViewModels;
+using LorraLia.UI.AuraTree.Services;
 using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.Bindings.Models;
+using LorraLia.UI.Bindings.ViewModels;
+using LorraLia.Shared.Bindings;
+using PoeShared.UI;
+using System.Reactive.Linq;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.ViewModels;
 using LorraLia.UI.Prism;
@@ -35,6 +41,14 @@ namespace LorraLia.Tests
 
         public sealed class Part : AuraTriggerBase<PartProperties>
         {
+            private string text;
+
+            public string Text
+            {
+                get => text;
+                set => RaiseAndSetIfChanged(ref text, value);
+            }
+
             public override string TriggerName => "Part";
 
             public override string TriggerDescription => "Part";
@@ -84,6 +98,15 @@ namespace LorraLia.Tests
             public void RegisterSingleton<TFrom, TTo>() where TTo : TFrom => Container.RegisterSingleton<TFrom, TTo>();
         }
 
+        private sealed class Config<T> : IConfigProvider<T> where T : IPoeEyeConfig, new()
+        {
+            public T ActualConfig { get; } = new();
+
+            public IObservable<TValue> ListenTo<TValue>(System.Linq.Expressions.Expression<Func<T, TValue>> fieldToMonitor) => Observable.Return(fieldToMonitor.Compile()(ActualConfig));
+
+            public void Save(T config) => throw new NotSupportedException();
+        }
+
         private sealed class Workspace : ISharedContext
         {
             public IObservableCache<IAuraViewModel, string> AurasById { get; } = new SourceCache<IAuraViewModel, string>(x => x.Id);
@@ -130,7 +153,7 @@ namespace LorraLia.Tests
             container.RegisterType(typeof(PoeShared.Prism.IFactory<>), typeof(PoeShared.Prism.Factory<>));
             container.RegisterInstance(AuraTreeTests.Fake.Of<IClipboardManager>());
             container.RegisterInstance<IConfigSerializer>(new JsonConfigSerializer(new PoeConfigMetadataReplacementService()));
-            container.RegisterInstance(AuraTreeTests.Fake.Of<IConfigProvider<DefaultPropertiesConfig>>(("ActualConfig", new DefaultPropertiesConfig())));
+            container.RegisterInstance<IConfigProvider<DefaultPropertiesConfig>>(new Config<DefaultPropertiesConfig>());
             modules.RegisterAura<Part, PartEditor>();
             modules.RegisterAura<Act, ActEditor>();
             using var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null);
@@ -152,6 +175,36 @@ namespace LorraLia.Tests
             Assert.Empty(aura.Properties.TriggerProperties);
             Assert.Single(aura.Properties.OnEnterActionProperties);
             Assert.Equal((0, 1), (editor.TriggerEditors.Count, editor.OnEnterActionEditors.Count));
+        }
+
+        [Fact]
+        public void BindingsEditorBindsAPropertyToAnotherAurasPropertyUntilTheBindingIsRemoved()
+        {
+            var container = new UnityContainer();
+            new MainModule(container).RegisterTypes(new Registry(container));
+            container.RegisterInstance<ISharedContext>(new Workspace());
+            container.RegisterInstance<IConfigProvider<BindingsEditorConfig>>(new Config<BindingsEditorConfig>());
+            using var source = new Part { Text = "a" };
+            using var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null);
+            aura.Triggers.Add(source);
+            container.RegisterInstance(AuraTreeTests.Fake.Of<IEyeTreeViewAdapter>(("SelectedAura", AuraTreeTests.Fake.Of<IAuraTreeAura>(("Model", aura)))));
+            using var target = new Part();
+
+            var editor = (AuraBindingsEditor) container.Resolve<IAuraBindingsEditor>();
+            editor.Value = target;
+            editor.PropertyPath = nameof(Part.Text);
+            var offered = editor.BindablePropertiesTree
+                .SelectMany(x => x.FindChildrenOfType<BindablePropertyTreeItemViewModel>())
+                .Single(x => x.Wrapper.Source == source && x.Wrapper.BindablePropertyInfo.PropertyPath == nameof(Part.Text));
+            editor.AddBindingCommand.Execute(offered);
+
+            Assert.Equal("a", target.Text);
+            source.Text = "b";
+            Assert.Equal("b", target.Text);
+
+            editor.RemoveBindingCommand.Execute(null);
+            source.Text = "c";
+            Assert.Equal("b", target.Text);
         }
     }
 }

@@ -1,6 +1,9 @@
 using LorraLia.Shared;
+using LorraLia.Shared.Bindings;
 using LorraLia.Shared.Services;
 using LorraLia.UI.AuraEditor.ViewModels;
+using LorraLia.UI.Bindings.Models;
+using LorraLia.UI.Bindings.ViewModels;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.Core.ViewModels;
@@ -86,6 +89,9 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType<IPropertyEditorViewModel, PropertyEditorViewModel>(
             new InjectionConstructor(nameof(PropertyEditorViewModel), new ResolvedParameter<IAuraRepository>()));
         containerRegistry.Container.RegisterType<IAuraEditorOwner, AuraEditorViewModel>();
+        // The bindings editor (one popup, handed to the main window and to each aura model).
+        containerRegistry.RegisterSingleton<BindablePropertyRepository, BindablePropertyRepository>();
+        containerRegistry.RegisterSingleton<IAuraBindingsEditor, AuraBindingsEditor>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

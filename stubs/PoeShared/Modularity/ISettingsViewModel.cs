@@ -4,9 +4,13 @@ using System.Threading.Tasks;
 
 namespace PoeShared.Modularity;
 
-public interface ISettingsViewModel<TConfig>
+public interface ISettingsViewModel
 {
     string ModuleName { get; }
+}
+
+public interface ISettingsViewModel<TConfig> : ISettingsViewModel
+{
 
     Task Load(TConfig config);
 

@@ -11,6 +11,7 @@ using DynamicData.Binding;
 using LorraLia.Shared;
 using LorraLia.Shared.Bindings;
 using LorraLia.Shared.Model;
+using LorraLia.Shared.Services;
 using LorraLia.UI.AuraTree.Services;
 using LorraLia.UI.AuraTree.ViewModels;
 using LorraLia.UI.Bindings.Models;
@@ -18,15 +19,17 @@ using log4net;
 using PoeShared.Bindings;
 using PoeShared.Modularity;
 using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
 using PoeShared.UI;
 using PropertyBinder;
+using ReactiveUI;
 using Unity;
 
 namespace LorraLia.UI.Bindings.ViewModels;
 
 internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsEditor
 {
-    private static readonly Binder<AuraBindingsEditor> Binder;
+    private static readonly Binder<AuraBindingsEditor> Binder = new();
 
     private readonly ISharedContext context;
 
@@ -53,6 +56,58 @@ internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsE
     private bool isOpen;
     private bool showBindings;
 
+    public AuraBindingsEditor(
+        ISharedContext context,
+        IConfigProvider<BindingsEditorConfig> configProvider,
+        BindablePropertyRepository bindablePropertiesProvider,
+        IEyeTreeViewAdapter auraTree)
+    {
+        this.context = context;
+        this.configProvider = configProvider;
+        this.bindablePropertiesProvider = bindablePropertiesProvider;
+        this.auraTree = auraTree;
+
+        coreTreeItem = new BindablePropertyGroupTreeItemViewModel(typeof(IAuraContext));
+        coresTreeItem = new BindablePropertyGroupTreeItemViewModel(typeof(IAuraCore)) { Name = "Cores" };
+        triggersTreeItem = new BindablePropertyGroupTreeItemViewModel(typeof(IAuraTrigger)) { Name = "Triggers" };
+        onEnterActionsTreeItem = new BindablePropertyGroupTreeItemViewModel(typeof(IAuraAction)) { Name = "On enter" };
+        whileActiveActionsTreeItem = new BindablePropertyGroupTreeItemViewModel(typeof(IAuraAction)) { Name = "While active" };
+        onExitActionsTreeItem = new BindablePropertyGroupTreeItemViewModel(typeof(IAuraAction)) { Name = "On exit" };
+        new[] { coreTreeItem, coresTreeItem, triggersTreeItem, onEnterActionsTreeItem, whileActiveActionsTreeItem, onExitActionsTreeItem }
+            .ForEach(x => nodes.Add(x.AddTo(Anchors)));
+        nodes.AddTo(Anchors);
+        nodes.Connect().Bind(out bindablePropertiesTree).Subscribe().AddTo(Anchors);
+
+        addBindingCommand = CommandWrapper.Create<object>(AddBinding).AddTo(Anchors);
+        removeBindingCommand = CommandWrapper.Create<object>(ApplyBinding).AddTo(Anchors);
+
+        configProvider.ListenTo(x => x.ShowBindings)
+            .Subscribe(x =>
+            {
+                showBindings = x;
+                RaisePropertyChanged(nameof(ShowBindings));
+            })
+            .AddTo(Anchors);
+
+        // The property being bound is the one at PropertyPath on Value; the tree offers the
+        // properties of the selected aura and its parts that have the same type.
+        this.WhenAnyValue(x => x.Value, x => x.PropertyPath)
+            .Subscribe(_ =>
+            {
+                LoadedPropertyInfo = Value == null || PropertyPath == null ? null : ResolveByPath(Value.GetType(), PropertyPath);
+                loadedBindableProperty = LoadedPropertyInfo == null ? null : new BindablePropertyWrapperViewModel(this, LoadedPropertyInfo) { Source = Value }.AddTo(Anchors);
+                RaisePropertyChanged(nameof(LoadedBindableProperty));
+            })
+            .AddTo(Anchors);
+        Observable.Merge(
+                this.WhenAnyValue(x => x.LoadedBindableProperty).Select(_ => Unit.Default),
+                auraTree.WhenAnyValue(x => x.SelectedAura).Select(_ => Unit.Default))
+            .Where(_ => LoadedBindableProperty != null)
+            .Select(GetSelectedAura)
+            .Subscribe(RebuildNodesTree)
+            .AddTo(Anchors);
+    }
+
     public IEyeTreeViewAdapter AuraTree => auraTree;
 
     public BindablePropertyWrapperViewModel LoadedBindableProperty => loadedBindableProperty;
@@ -69,9 +124,17 @@ internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsE
 
     public ReadOnlyObservableCollection<ITreeViewItemViewModel> BindablePropertiesTree => bindablePropertiesTree;
 
-    public IAuraModel Value => value;
+    public IAuraModel Value
+    {
+        get => value;
+        set => this.RaiseAndSetIfChanged(ref this.value, value);
+    }
 
-    public string PropertyPath => propertyPath;
+    public string PropertyPath
+    {
+        get => propertyPath;
+        set => this.RaiseAndSetIfChanged(ref propertyPath, value);
+    }
 
     public bool IsOpen
     {
@@ -107,6 +170,37 @@ internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsE
         Value.RemoveBinding(PropertyPath);
 
         IsOpen = false;
+    }
+
+    /// <summary>
+    /// Binds the property at PropertyPath on Value to the chosen property (a tree item or its
+    /// wrapper) of another model; the editor then closes.
+    /// </summary>
+    private void AddBinding(object obj)
+    {
+        var source = obj as BindablePropertyWrapperViewModel ?? (obj as BindablePropertyTreeItemViewModel)?.Wrapper;
+        if (source?.Source == null)
+        {
+            throw new ArgumentException($"Not a bound property: {obj}");
+        }
+
+        Value.AddOrUpdateBinding(PropertyPath, source.Source, source.BindablePropertyInfo.PropertyPath);
+
+        IsOpen = false;
+    }
+
+    /// <summary>
+    /// Each model of a group gets a node of its own, filled with the model's top-level properties.
+    /// </summary>
+    private void FillReadOnly(BindablePropertyDirectoryTreeItemViewModel root, IEnumerable<IAuraModel> models)
+    {
+        foreach (var model in models)
+        {
+            var group = root.FindChildrenOfType<BindablePropertyGroupTreeItemViewModel>().FirstOrDefault(x => x.Source == model)
+                        ?? new BindablePropertyGroupTreeItemViewModel(model.GetType()) { Parent = root, Source = model };
+            group.Name = model.ToString();
+            FillMultiple(group, model, bindablePropertiesProvider.GetProperties(model.GetType()).Where(x => x.Depth == 0));
+        }
     }
 
     /// <summary>
@@ -188,7 +282,7 @@ internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsE
 
 internal class BindablePropertyDirectoryTreeItemViewModel : TreeViewItemViewModel, IDirectoryTreeViewItemViewModel
 {
-    private static readonly Binder<BindablePropertyDirectoryTreeItemViewModel> Binder;
+    private static readonly Binder<BindablePropertyDirectoryTreeItemViewModel> Binder = new();
 
     public BindablePropertyDirectoryTreeItemViewModel(Type sourceType)
     {

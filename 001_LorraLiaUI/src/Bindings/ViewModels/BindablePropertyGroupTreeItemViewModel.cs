@@ -1,3 +1,4 @@
+using System;
 using LorraLia.Shared.Bindings;
 using PropertyBinder;
 using PoeShared.UI;

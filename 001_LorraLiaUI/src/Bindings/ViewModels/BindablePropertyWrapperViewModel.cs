@@ -1,11 +1,14 @@
+using System;
+using System.Reactive.Linq;
+using DynamicData;
 using LorraLia.Shared;
+using ReactiveUI;
 using LorraLia.Shared.Bindings;
 using log4net;
 using PoeShared.Scaffolding;
 using PoeShared.Bindings;
 using Unity;
 using PropertyBinder;
-using PropertyTools.DataAnnotations;
 using PoeShared.Native;
 using PoeShared.Modularity;
 using PoeShared.Services;
@@ -32,9 +35,46 @@ internal sealed class BindablePropertyWrapperViewModel : DisposableReactiveObjec
     private object value;
     private bool hasValue;
 
+    public BindablePropertyWrapperViewModel(AuraBindingsEditor owner, BindablePropertyInfo bindablePropertyInfo)
+    {
+        this.owner = owner;
+        this.bindablePropertyInfo = bindablePropertyInfo;
+        name = bindablePropertyInfo.Name;
+        resolveBinding = true;
+        watcher = new PropertyPathWatcher { PropertyPath = bindablePropertyInfo.PropertyPath }.AddTo(Anchors);
+
+        // The value shown is the one at the property's path on Source, and the binding shown is the
+        // one that writes that property, if any.
+        this.WhenAnyValue(x => x.Source).Subscribe(x => watcher.Source = x).AddTo(Anchors);
+        watcher.WhenAnyValue(x => x.Value, x => x.HasValue)
+            .Subscribe(x =>
+            {
+                value = x.Item1;
+                RaisePropertyChanged(nameof(Value));
+                ValueAsString = x.Item1?.ToString();
+                HasValue = x.Item2;
+            })
+            .AddTo(Anchors);
+        this.WhenAnyValue(x => x.Source)
+            .Select(x => x is IBindableReactiveObject bindable
+                ? bindable.Bindings.Watch(bindablePropertyInfo.PropertyPath).Select(change => change.Reason == ChangeReason.Remove ? null : change.Current)
+                : Observable.Return(default(IReactiveBinding)))
+            .Switch()
+            .Subscribe(x =>
+            {
+                resolvedBinding = x;
+                RaisePropertyChanged(nameof(ResolvedBinding));
+            })
+            .AddTo(Anchors);
+    }
+
     public string Name => name;
 
-    public IAuraModel Source => source;
+    public IAuraModel Source
+    {
+        get => source;
+        set => this.RaiseAndSetIfChanged(ref source, value);
+    }
 
     public AuraBindingsEditor Owner => owner;
 
