@@ -5,9 +5,22 @@ using DynamicData;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
 using LorraLia.UI.AuraEditor.ViewModels;
+using LorraLia.UI.AuraTree.Services;
+using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.Bindings.Models;
+using LorraLia.UI.Bindings.ViewModels;
+using LorraLia.Shared.Bindings;
+using PoeShared.UI;
+using System.Reactive.Linq;
+using LorraLia.UI.Core.Models;
+using LorraLia.UI.Core.ViewModels;
+using LorraLia.UI.Prism;
+using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.Triggers.AuraIsActive;
+using PoeShared;
 using PoeShared.Modularity;
+using PoeShared.Native;
 using Prism.Ioc;
 using Unity;
 using Xunit;
@@ -28,6 +41,14 @@ namespace LorraLia.Tests
 
         public sealed class Part : AuraTriggerBase<PartProperties>
         {
+            private string text;
+
+            public string Text
+            {
+                get => text;
+                set => RaiseAndSetIfChanged(ref text, value);
+            }
+
             public override string TriggerName => "Part";
 
             public override string TriggerDescription => "Part";
@@ -38,6 +59,26 @@ namespace LorraLia.Tests
             public override string TriggerName => "Other";
 
             public override string TriggerDescription => "Other";
+        }
+
+        public sealed class ActProperties : AuraActionPropertiesBase
+        {
+            public override int Version { get; set; } = 1;
+        }
+
+        public sealed class Act : AuraActionBase<ActProperties>
+        {
+            public override string ActionName => "Act";
+
+            public override string ActionDescription => "Act";
+
+            protected override void ExecuteInternal()
+            {
+            }
+        }
+
+        public sealed class ActEditor : AuraPropertiesEditorBase<Act>
+        {
         }
 
         public sealed class PartEditor : AuraPropertiesEditorBase<Part>
@@ -55,6 +96,15 @@ namespace LorraLia.Tests
             public IUnityContainer Container { get; }
 
             public void RegisterSingleton<TFrom, TTo>() where TTo : TFrom => Container.RegisterSingleton<TFrom, TTo>();
+        }
+
+        private sealed class Config<T> : IConfigProvider<T> where T : IPoeEyeConfig, new()
+        {
+            public T ActualConfig { get; } = new();
+
+            public IObservable<TValue> ListenTo<TValue>(System.Linq.Expressions.Expression<Func<T, TValue>> fieldToMonitor) => Observable.Return(fieldToMonitor.Compile()(ActualConfig));
+
+            public void Save(T config) => throw new NotSupportedException();
         }
 
         private sealed class Workspace : ISharedContext
@@ -88,6 +138,73 @@ namespace LorraLia.Tests
             Assert.Equal("saved", part.Id);
             Assert.IsType<PartEditor>(registry.CreateEditor(part));
             Assert.IsType<OtherEditor>(registry.CreateEditor(registry.CreateModel<IAuraTrigger>(new OtherProperties())));
+        }
+
+        [Fact]
+        public void AuraEditorAddsClonesAndRemovesTheSelectedAurasTriggersAndActions()
+        {
+            var container = new UnityContainer();
+            var modules = new Registry(container);
+            new MainModule(container).RegisterTypes(modules);
+            container.RegisterInstance<IScheduler>("BackgroundScheduler", Scheduler.Immediate);
+            container.RegisterInstance<IScheduler>("UiScheduler", Scheduler.Immediate);
+            container.RegisterInstance<IPoeConfigMetadataReplacementService>(new PoeConfigMetadataReplacementService());
+            container.RegisterInstance<ISharedContext>(new Workspace());
+            container.RegisterType(typeof(PoeShared.Prism.IFactory<>), typeof(PoeShared.Prism.Factory<>));
+            container.RegisterInstance(AuraTreeTests.Fake.Of<IClipboardManager>());
+            container.RegisterInstance<IConfigSerializer>(new JsonConfigSerializer(new PoeConfigMetadataReplacementService()));
+            container.RegisterInstance<IConfigProvider<DefaultPropertiesConfig>>(new Config<DefaultPropertiesConfig>());
+            modules.RegisterAura<Part, PartEditor>();
+            modules.RegisterAura<Act, ActEditor>();
+            using var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null);
+            aura.Properties = new AuraModelProperties { Id = "aura", FullPath = "Aura" };
+
+            using var editor = (AuraEditorViewModel) container.Resolve<IAuraEditorOwner>();
+            editor.Source = AuraTreeTests.Fake.Of<IAuraTreeAura>(("Model", aura));
+            editor.AddTriggerCommand.Execute(editor.KnownTriggers.OfType<Part>().Single());
+            editor.AddOnEnterActionCommand.Execute(editor.KnownActions.OfType<Act>().Single());
+            editor.CloneActionCommand.Execute(aura.OnEnterActions.Items.Single());
+
+            Assert.IsType<PartProperties>(Assert.Single(aura.Properties.TriggerProperties).Value);
+            Assert.Equal(2, aura.Properties.OnEnterActionProperties.Count(x => x.Value is ActProperties));
+            Assert.Equal((1, 2), (editor.TriggerEditors.Count, editor.OnEnterActionEditors.Count));
+
+            // Closing an item's editor takes the item out of the aura.
+            editor.TriggerEditors.Single().CloseCommand.Execute(null);
+            editor.OnEnterActionEditors.First().CloseCommand.Execute(null);
+            Assert.Empty(aura.Properties.TriggerProperties);
+            Assert.Single(aura.Properties.OnEnterActionProperties);
+            Assert.Equal((0, 1), (editor.TriggerEditors.Count, editor.OnEnterActionEditors.Count));
+        }
+
+        [Fact]
+        public void BindingsEditorBindsAPropertyToAnotherAurasPropertyUntilTheBindingIsRemoved()
+        {
+            var container = new UnityContainer();
+            new MainModule(container).RegisterTypes(new Registry(container));
+            container.RegisterInstance<ISharedContext>(new Workspace());
+            container.RegisterInstance<IConfigProvider<BindingsEditorConfig>>(new Config<BindingsEditorConfig>());
+            using var source = new Part { Text = "a" };
+            using var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null);
+            aura.Triggers.Add(source);
+            container.RegisterInstance(AuraTreeTests.Fake.Of<IEyeTreeViewAdapter>(("SelectedAura", AuraTreeTests.Fake.Of<IAuraTreeAura>(("Model", aura)))));
+            using var target = new Part();
+
+            var editor = (AuraBindingsEditor) container.Resolve<IAuraBindingsEditor>();
+            editor.Value = target;
+            editor.PropertyPath = nameof(Part.Text);
+            var offered = editor.BindablePropertiesTree
+                .SelectMany(x => x.FindChildrenOfType<BindablePropertyTreeItemViewModel>())
+                .Single(x => x.Wrapper.Source == source && x.Wrapper.BindablePropertyInfo.PropertyPath == nameof(Part.Text));
+            editor.AddBindingCommand.Execute(offered);
+
+            Assert.Equal("a", target.Text);
+            source.Text = "b";
+            Assert.Equal("b", target.Text);
+
+            editor.RemoveBindingCommand.Execute(null);
+            source.Text = "c";
+            Assert.Equal("b", target.Text);
         }
     }
 }
