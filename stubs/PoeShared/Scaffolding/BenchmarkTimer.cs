@@ -11,9 +11,9 @@ public sealed class BenchmarkTimer : IDisposable
     private readonly Stopwatch stopwatch = Stopwatch.StartNew();
     private readonly IFluentLog log;
 
-    /// <summary>Without a log, the timer logs through its own.</summary>
     public BenchmarkTimer(string name, IFluentLog log, string propertyName = null)
     {
+        // Without a log of its own the timer writes to its own logger.
         this.log = (log ?? typeof(BenchmarkTimer).PrepareLogger()).WithSuffix(propertyName == null ? name : $"{name} {propertyName}");
     }
 
