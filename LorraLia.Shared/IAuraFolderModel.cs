@@ -20,7 +20,7 @@ public interface IAuraFolderModel : IAuraModel<AuraFolderProperties>, IAuraItemM
 
     bool IsLocked { get; }
 
-    AuraEditMode EditMode { get; }
+    AuraEditMode EditMode { get; set; }
 
     AuraEditMode EffectiveEditMode { get; }
 }

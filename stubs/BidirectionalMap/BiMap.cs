@@ -11,6 +11,8 @@ public class BiMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, TValue>>
     private readonly Dictionary<TKey, TValue> forward = new();
     private readonly Dictionary<TValue, TKey> reverse = new();
 
+    public IReadOnlyDictionary<TKey, TValue> Forward => forward;
+
     public IReadOnlyDictionary<TValue, TKey> Reverse => reverse;
 
     public void Add(TKey key, TValue value)

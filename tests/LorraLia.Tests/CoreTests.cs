@@ -143,7 +143,7 @@ namespace LorraLia.Tests
             }
         }
 
-        private static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null, IMessageBoxService messageBoxService = null)
+        internal static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null, IMessageBoxService messageBoxService = null)
         {
             var idGenerator = new UniqueIdGenerator();
             var folders = new AuraFolderService(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), idGenerator);
@@ -160,7 +160,7 @@ namespace LorraLia.Tests
                 licenseSession ?? new TokenLicenseStore(typeof(CoreTests).PrepareLogger()));
         }
 
-        private static OverlayAuraProperties Aura(string id, string fullPath) => new() { Id = id, FullPath = fullPath };
+        internal static OverlayAuraProperties Aura(string id, string fullPath) => new() { Id = id, FullPath = fullPath };
 
         private static void WaitFor(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(5)));
 

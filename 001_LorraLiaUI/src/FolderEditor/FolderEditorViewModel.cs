@@ -1,3 +1,4 @@
+using System;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
@@ -11,13 +12,11 @@ using LorraLia.UI.Sync;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
 using PoeShared;
-using PoeShared.Bindables;
 using PoeShared.Dialogs;
 using PoeShared.Logging;
 using PoeShared.Services;
 using PropertyBinder;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using Unity;
 
 namespace LorraLia.UI.FolderEditor;
@@ -35,9 +34,26 @@ internal sealed class FolderEditorViewModel : DisposableReactiveObject, IFolderE
     private IAuraFolderModel folder;
     private FolderSyncState folderSync;
 
+    static FolderEditorViewModel()
+    {
+        // The sync editor always edits the sync of the folder being shown, or nothing.
+        Binder.Bind(x => x.FolderSync).To(x => x.AuraSyncEditor.Source);
+    }
+
+    public FolderEditorViewModel(AuraSyncService auraSyncService, AuraFolderSyncEditor auraSyncEditor)
+    {
+        this.auraSyncService = auraSyncService;
+        this.auraSyncEditor = auraSyncEditor.AddTo(Anchors);
+        auraSyncService.WatchFolderSyncs(this.WhenAnyValue(x => x.Folder))
+            .Subscribe(SetFolderSync)
+            .AddTo(Anchors);
+        Binder.Attach(this).AddTo(Anchors);
+    }
+
     public IAuraFolderModel Folder
     {
         get => folder;
+        set => this.RaiseAndSetIfChanged(ref folder, value);
     }
 
     public FolderSyncState FolderSync

@@ -77,6 +77,14 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType(typeof(PoeShared.Prism.IFactory<,,>), typeof(PoeShared.Prism.Factory<,,>));
         containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
         containerRegistry.RegisterAura<AuraIsActiveTrigger, AuraIsActiveTriggerEditor>();
+        // folder sync: one synchronizer per synced folder, the subscription it follows (a local folder, a
+        // share or a stored tree), the plan of changes, and the folder editor that hosts the sync editor.
+        containerRegistry.Container.RegisterSingleton<Sync.AuraSyncService>(typeof(Sync.IAuraSyncService));
+        containerRegistry.RegisterSingleton<IComparisonService, ComparisonService>();
+        containerRegistry.RegisterSingleton<Sync.Merge.IJsonMerger, Sync.Merge.JsonMerger>();
+        containerRegistry.RegisterSingleton<Sync.ISyncChangesCalculator, Sync.SyncChangesCalculator>();
+        containerRegistry.RegisterSingleton<PoeShared.Prism.IFactory<Sync.Subscriptions.IFolderSubscription, Sync.Subscriptions.AuraFolderSubscriptionConfig>, Sync.Subscriptions.FolderSubscriptionFactory>();
+        containerRegistry.Container.RegisterType<FolderEditor.IFolderEditorViewModel, FolderEditor.FolderEditorViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

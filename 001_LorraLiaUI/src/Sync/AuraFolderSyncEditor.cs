@@ -9,6 +9,8 @@ using LorraLia.UI.Sharing.Services;
 using LorraLia.UI.Sync.Subscriptions;
 using PoeShared.Dialogs.Services;
 using PoeShared.Native;
+using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
 using PropertyBinder;
 using ReactiveUI;
 
@@ -21,7 +23,7 @@ internal sealed class AuraFolderSyncEditor : AuraPropertiesEditorBase<FolderSync
     private readonly IEyeAuraWorkspace workspace;
     private readonly IAuraTreeConfigSerializer treeConfigSerializer;
 
-    private readonly AuraSharingService shareUriProvider;
+    private readonly ShareProviderRegistry shareUriProvider;
     private readonly IMessageBoxService messageBoxService;
     private readonly IClipboardManager clipboardManager;
 
@@ -43,6 +45,42 @@ internal sealed class AuraFolderSyncEditor : AuraPropertiesEditorBase<FolderSync
     public ICommand DownloadCommand { get; }
     public ICSharpCode.AvalonEdit.Document.TextDocument SynchronizationLogText { get; }
 
+    public AuraFolderSyncEditor(
+        AuraSyncService auraFolderSyncService,
+        IEyeAuraWorkspace workspace,
+        IAuraTreeConfigSerializer treeConfigSerializer,
+        ShareProviderRegistry shareUriProvider,
+        IMessageBoxService messageBoxService,
+        IClipboardManager clipboardManager)
+    {
+        this.auraFolderSyncService = auraFolderSyncService;
+        this.workspace = workspace;
+        this.treeConfigSerializer = treeConfigSerializer;
+        this.shareUriProvider = shareUriProvider;
+        this.messageBoxService = messageBoxService;
+        this.clipboardManager = clipboardManager;
+        SynchronizationLogText = new ICSharpCode.AvalonEdit.Document.TextDocument();
+
+        // Only a source that takes changes back can be uploaded to.
+        this.WhenAnyValue(x => x.Source)
+            .Subscribe(x =>
+            {
+                canUpload = x?.Subscription.IsEditable == true;
+                RaisePropertyChanged(nameof(CanUpload));
+            })
+            .AddTo(Anchors);
+        this.WhenAnyValue(x => x.Source.PendingChanges)
+            .Subscribe(x => SetPatch(x?.ToFormattedString()))
+            .AddTo(Anchors);
+
+        CopyIdToClipboardCommand = CommandWrapper.Create(CopyIdToClipboardExecuted).AddTo(Anchors);
+        ApplyCommand = CommandWrapper.Create(ApplyExecuted).AddTo(Anchors);
+        UnsyncCommand = CommandWrapper.Create(UnsyncExecuted).AddTo(Anchors);
+        ResetCommand = CommandWrapper.Create(ResetExecuted).AddTo(Anchors);
+        UploadCommand = CommandWrapper.Create(UploadExecuted, this.WhenAnyValue(x => x.CanUpload)).AddTo(Anchors);
+        DownloadCommand = CommandWrapper.Create(DownloadExecuted).AddTo(Anchors);
+    }
+
     private void SetPatch(string patchText)
     {
         PendingChangesPreview = patchText;
@@ -50,7 +88,7 @@ internal sealed class AuraFolderSyncEditor : AuraPropertiesEditorBase<FolderSync
 
     private async Task ApplyExecuted()
     {
-        await Source.Sync();
+        await Source.ApplyPendingChanges();
     }
 
     private async Task CopyIdToClipboardExecuted()
@@ -63,7 +101,7 @@ internal sealed class AuraFolderSyncEditor : AuraPropertiesEditorBase<FolderSync
             AuraFolderValueSubscription valueSubscription => treeConfigSerializer.Serialize(valueSubscription.Properties.AuraTree),
             ShareAuraSubscription shareSubscription => shareUriProvider.ToUri(shareSubscription.Properties.ShareId).ToString(),
             LocalFolderSubscription localSubscription => localSubscription.Properties.FolderPath,
-            _ => throw new ArgumentOutOfRangeException(TextResources.GetString(2222), $"{TextResources.GetString(2209)}{Source.Subscription}")
+            _ => throw new ArgumentOutOfRangeException(StringTable.GetString(2222), $"{StringTable.GetString(2209)}{Source.Subscription}")
         };
         clipboardManager.SetText(text);
     }
@@ -72,33 +110,33 @@ internal sealed class AuraFolderSyncEditor : AuraPropertiesEditorBase<FolderSync
     {
         // Refresh pulls the latest remote state into the subscription first, so the following Sync
         // applies the downloaded content rather than the cached one.
-        await Source.Subscription.Refresh();
-        await Source.Sync();
+        await Source.Subscription.RefreshTree();
+        await Source.ApplyPendingChanges();
     }
 
     private async Task UploadExecuted()
     {
         // Sync runs after the upload so the folder and pending changes reflect what was just sent.
-        await Source.Upload();
-        await Source.Sync();
+        await Source.PublishChanges();
+        await Source.ApplyPendingChanges();
     }
 
     private async Task UnsyncExecuted()
     {
         // Unsync acts on the target folder itself, detaching it from its source without any
         // confirmation.
-        auraFolderSyncService.Unsync(Source.TargetFolder);
+        auraFolderSyncService.StopSync(Source.TargetFolder);
     }
 
     private async Task ResetExecuted()
     {
         // Reset discards local changes, so it only proceeds when the user confirms; declining
         // returns without touching the folder.
-        if (!await messageBoxService.ShowConfirmation(TextResources.GetString(2113), TextResources.GetString(2170)))
+        if (!await messageBoxService.ShowConfirmation(StringTable.GetString(2113), StringTable.GetString(2170)))
         {
             return;
         }
 
-        await Source.Reset();
+        await Source.RecalculateActualTreeConfig();
     }
 }

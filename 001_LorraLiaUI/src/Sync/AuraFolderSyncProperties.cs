@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using DynamicData;
-using LorraLia.Shared.Sync;
 using LorraLia.UI.Sync.Subscriptions;
 using Newtonsoft.Json;
 using PoeShared;

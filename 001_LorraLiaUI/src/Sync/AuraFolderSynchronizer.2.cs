@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BidirectionalMap;
 using DynamicData;
+using DynamicData.Kernel;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
 using LorraLia.UI.Core.Models;
@@ -20,6 +21,7 @@ using JetBrains.Annotations;
 using PoeShared;
 using PoeShared.Logging;
 using PoeShared.Modularity;
+using PoeShared.Prism;
 using PoeShared.Scaffolding;
 using PoeShared.Services;
 using PropertyBinder;
@@ -31,15 +33,15 @@ namespace LorraLia.UI.Sync
     {
         private static readonly Binder<AuraFolderSynchronizer> Binder = new Binder<AuraFolderSynchronizer>();
 
-        private readonly SharedContextService appContext;
+        private readonly IEyeAuraWorkspace appContext;
         private readonly BiMap<string, string> clonedFromMap;
         private readonly ISubject<AuraTreeConfig> parsedTreeSubject;
         private readonly ISubject<AuraTreeSnapshot> pendingChangesSubject;
-        private readonly ISharedResourceLatch ioLatch;
-        private readonly CircularSourceList<string> synchronizationLog;
+        private readonly SharedResourceLatch ioLatch;
+        private readonly SourceList<string> synchronizationLog;
         private readonly IFluentLog log;
         private readonly IAuraFolderModel targetFolder;
-        private readonly IAuraSubscription subscription;
+        private readonly IFolderSubscription subscription;
         private AuraTreeSnapshot pendingChanges;
         private bool isBusy;
 
@@ -49,20 +51,21 @@ namespace LorraLia.UI.Sync
             IAuraRepository auraRepository,
             IConfigSerializer configSerializer,
             IUniqueIdGenerator idGenerator,
-            PendingChangesCalculator changesCalculator,
-            SharedContextService appContext) 
+            ISyncChangesCalculator changesCalculator,
+            IEyeAuraWorkspace appContext,
+            IFactory<IFolderSubscription, AuraFolderSubscriptionConfig> subscriptionFactory) 
             : base(syncProperties)
         {
             this.appContext = appContext;
-            targetFolder = appContext.GetFolder(InitialProperties.TargetFolderPath) ?? throw new ArgumentException($"Cannot find target folder model with path {syncProperties.TargetFolderPath}");
+            targetFolder = appContext.FoldersByPath.Lookup(InitialProperties.TargetFolderPath).ValueOrDefault() ?? throw new ArgumentException($"Cannot find target folder model with path {syncProperties.TargetFolderPath}");
             // The folder stays read-only for the synchronizer's lifetime so user edits cannot
             // diverge from the source.
             targetFolder.EditMode = AuraEditMode.ReadOnly;
-            subscription = new AuraSubscription(syncProperties, appContext, auraRepository, configSerializer);
+            subscription = subscriptionFactory.Create(syncProperties.SubscriptionConfig).AddTo(Anchors);
             log = typeof(AuraFolderSynchronizer).PrepareLogger().WithSuffix(() => TargetFolder != null ? TargetFolder.ToString() : syncProperties.TargetFolderPath);
             
-            synchronizationLog = new CircularSourceList<string>(1000);
-            ioLatch = new TaskSharedResourseLatch();
+            synchronizationLog = new SourceList<string>().AddTo(Anchors);
+            ioLatch = new SharedResourceLatch();
             Anchors.Add(ioLatch);
             parsedTreeSubject = new Subject<AuraTreeConfig>();
             pendingChangesSubject = new Subject<AuraTreeSnapshot>();
@@ -70,9 +73,9 @@ namespace LorraLia.UI.Sync
             Log.Info($"Initialized successfully, properties: {InitialProperties}, clone: {InitialProperties.IsLocalClone}");
             
             clonedFromMap = new BiMap<string, string>();
-            // Keys are local ids and values are the source ids they were cloned from; duplicate
-            // keys or values are not accepted by a bidirectional map.
-            InitialProperties.LinkedAurasCollection.ForEach(x => clonedFromMap.Add(x.Key, x.Value));
+            // Keys are the source ids and values the local ids cloned from them; duplicate keys or
+            // values are not accepted by a bidirectional map.
+            InitialProperties.MappingById.EmptyIfNull().ForEach(x => clonedFromMap.Add(x.Key, x.Value));
 
             // On dispose the folder is unlocked again, undoing the read-only lock set in the
             // constructor.
@@ -102,7 +105,7 @@ namespace LorraLia.UI.Sync
                         }
 
                         var currentTreeConfig = GetCurrentConfig();
-                        var resolvedChanges = changesCalculator.Calculate(currentTreeConfig, actualTreeConfig);
+                        var resolvedChanges = changesCalculator.CalculateChanges(currentTreeConfig, actualTreeConfig);
                         Log.Info(() => "Planned changes: " + resolvedChanges.ToFormattedString("\t"));
                         return resolvedChanges;
                     }
@@ -178,7 +181,7 @@ namespace LorraLia.UI.Sync
 
         public IAuraFolderModel TargetFolder => targetFolder;
 
-        public IAuraSubscription Subscription => subscription;
+        public IFolderSubscription Subscription => subscription;
 
         public AuraTreeSnapshot PendingChanges
         {
@@ -228,8 +231,48 @@ namespace LorraLia.UI.Sync
             Log.Info("Trying to apply changes of " + TargetFolder.FullPath);
             var treeConfig = CloneTreeConfig(Subscription.ActualTreeConfig);
             Log.Info($"Cloned tree config: {treeConfig}");
-            await Subscription.PublishTreeConfig(treeConfig);
+            await Subscription.SaveTree(treeConfig);
             Log.Info("Changes are applied");
+        }
+
+        protected override void VisitSave(AuraFolderSyncProperties target)
+        {
+            target.TargetFolderPath = TargetFolder.FullPath;
+            target.IsLocalClone = IsLocalClone;
+            target.SubscriptionConfig = Subscription.Properties;
+            target.MappingById = clonedFromMap.ToDictionary(x => x.Key, x => x.Value);
+        }
+
+        /// <summary>
+        /// Moves the source's tree under the target folder, so the calculated changes compare items
+        /// at the paths they take there.
+        /// </summary>
+        private static AuraTreeConfig PumpNeededProperties(IFluentLog log, AuraTreeConfig treeConfig, IAuraFolderModel targetFolder)
+        {
+            if (!treeConfig.IsEmpty)
+            {
+                AuraTreePathUpdater.RebaseAuraTreePaths(treeConfig.CalculateRootPath(), targetFolder.FullPath, treeConfig);
+            }
+
+            return treeConfig;
+        }
+
+        /// <summary>
+        /// Gives each source item its local id: the one recorded for its source id, or a new one that
+        /// is then recorded, so a clone keeps the same ids from one pull to the next.
+        /// </summary>
+        private static void UpdateClonedFrom(IFluentLog log, AuraTreeConfig treeConfig, IUniqueIdGenerator idGenerator, BiMap<string, string> clonedFromMap)
+        {
+            foreach (var sourceId in treeConfig.AllItems.Select(x => x.Id).ToArray())
+            {
+                if (!clonedFromMap.Forward.TryGetValue(sourceId, out var localId))
+                {
+                    localId = idGenerator.Next();
+                    clonedFromMap.Add(sourceId, localId);
+                }
+
+                AuraTreePathUpdater.RebaseAuraTreePathsQuietly(sourceId, localId, treeConfig);
+            }
         }
 
         private AuraTreeConfig GetCurrentConfig()
@@ -345,7 +388,7 @@ namespace LorraLia.UI.Sync
         /// Reuses a folder only when both path and id match; a folder at the same path with another
         /// id is removed and recreated with the new id.
         /// </summary>
-        private static async Task<IAuraFolderModel> SynchronizeFolderProperties([NotNull] IFluentLog log, [NotNull] SharedContextService appContext, [NotNull] AuraFolderProperties folderProperties)
+        private static async Task<IAuraFolderModel> SynchronizeFolderProperties([NotNull] IFluentLog log, [NotNull] IEyeAuraWorkspace appContext, [NotNull] AuraFolderProperties folderProperties)
         {
             log = log.WithSuffix($"Folder {folderProperties.FullPath} ({folderProperties.Id})");
             var folderModel = appContext.FoldersByPath.Lookup(folderProperties.FullPath);
@@ -358,18 +401,18 @@ namespace LorraLia.UI.Sync
             if (folderModel.HasValue)
             {
                 log.Debug("Found existing folder model, removing " + folderModel.Value.Id);
-                await appContext.RemoveFolder(folderModel.Value.Id);
+                await appContext.CloseTabAsync(folderModel.Value.Id);
             }
             
             log.Debug("Creating new aura folder");
-            return await appContext.CreateFolder(folderProperties);
+            return await appContext.CreateFolderAsync(folderProperties);
         }
         
         /// <summary>
         /// Same rule as folders: an aura at the path with a different id is removed before the new
         /// one is created.
         /// </summary>
-        private static async Task<IAuraViewModel> SynchronizeAuraProperties([NotNull] IFluentLog log, [NotNull] SharedContextService appContext, [NotNull] OverlayAuraProperties auraProperties)
+        private static async Task<IAuraViewModel> SynchronizeAuraProperties([NotNull] IFluentLog log, [NotNull] IEyeAuraWorkspace appContext, [NotNull] OverlayAuraProperties auraProperties)
         {
             log = log.WithSuffix($"Aura {auraProperties.FullPath} ({auraProperties.Id})");
             var auraModel = appContext.AurasByPath.Lookup(auraProperties.FullPath);
@@ -382,7 +425,7 @@ namespace LorraLia.UI.Sync
             if (auraModel.HasValue)
             {
                 log.Debug("Found existing aura model, removing");
-                await appContext.RemoveAura(auraModel.Value.Id);
+                await appContext.CloseTabAsync(auraModel.Value.Id);
             }
             
             log.Debug("Creating new aura in the target folder");
@@ -391,7 +434,7 @@ namespace LorraLia.UI.Sync
 
         private static async Task PerformUpdates(
             [NotNull] IFluentLog log,
-            [NotNull] SharedContextService appContext,
+            [NotNull] IEyeAuraWorkspace appContext,
             [NotNull] AuraTreeSnapshot importExportData)
         {
             log.Debug(() => $"Explicitly updating changes not detected by ObservableCollection: {importExportData}");
@@ -413,7 +456,7 @@ namespace LorraLia.UI.Sync
                         continue;
                     }
                     log.WithSuffix(idToDelete).Info("Obsoleted by TargetFolder is detected");
-                    await appContext.RemoveFolder(idToDelete);
+                    await appContext.CloseTabAsync(idToDelete);
                     log.WithSuffix(idToDelete).Info("Obsoleted by TargetFolder is removed");
                 }
             }
@@ -429,14 +472,14 @@ namespace LorraLia.UI.Sync
                         continue;
                     }
                     log.WithSuffix(itemToDelete).Info("Obsoleted by TargetFolder is detected");
-                    await appContext.RemoveAura(itemToDelete);
+                    await appContext.CloseTabAsync(itemToDelete);
                     log.WithSuffix(itemToDelete).Info("Obsoleted by TargetFolder is removed");
                 }
             }
 
             // Folders are processed shallowest first so every parent exists before its children
             // are created; a depth-1 folder comes before a depth-2 one.
-            foreach (var folderProperties in importExportData.Folders.OrderBy(x => x.FullPath.GetDepth()))
+            foreach (var folderProperties in importExportData.Folders.OrderBy(x => PathUtils.GetDepth(x.FullPath)))
             {
                 var folderModel = await SynchronizeFolderProperties(log, appContext, folderProperties);
                 log.WithSuffix(folderProperties.FullPath).Info("_UPDATING_ FolderModel");

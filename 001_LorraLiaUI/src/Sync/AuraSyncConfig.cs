@@ -4,7 +4,6 @@ using System.Reactive.Linq;
 using DynamicData;
 using Newtonsoft.Json;
 using PoeShared.Serializing;
-using LorraLia.Shared.Sync;
 using LorraLia.UI.Sync.Subscriptions;
 using PoeShared;
 using PoeShared.Modularity;

@@ -70,7 +70,7 @@ namespace LorraLia.UI.Sync
                 if (syncService.SyncByFolder.TryGetValue(Folder, out var sync))
                 {
                     Log.Info(() => $"Previous sync {sync} Will be updated");
-                    syncService.RemoveSync(Folder);
+                    syncService.StopSync(Folder);
                 }
 
                 // A path known to the workspace is always cloned locally, whatever
@@ -92,11 +92,11 @@ namespace LorraLia.UI.Sync
                     // The short delay runs between AddSync and the first load, and the same order
                     // is kept in all three branches.
                     await Task.Delay(UiConstants.ArtificialVeryShortDelay);
-                    await result.Subscription.LoadAura();
+                    await result.Subscription.RefreshTree();
                     // Remote copies are refreshed only when the added sync is not a local clone.
                     if (!result.IsLocalClone)
                     {
-                        await result.RefreshAura();
+                        await result.RecalculateActualTreeConfig();
                     }
                     
                     CloseController?.Close(Folder);
@@ -121,10 +121,10 @@ namespace LorraLia.UI.Sync
                     var result = syncService.AddSync(properties);
                     Log.Debug($"Sync was added to folder {result.TargetFolder}");
                     await Task.Delay(UiConstants.ArtificialVeryShortDelay);
-                    await result.Subscription.LoadAura();
+                    await result.Subscription.RefreshTree();
                     if (!result.IsLocalClone)
                     {
-                        await result.RefreshAura();
+                        await result.RecalculateActualTreeConfig();
                     }
                     
                     CloseController?.Close(Folder);
@@ -147,10 +147,10 @@ namespace LorraLia.UI.Sync
                 var add = syncService.AddSync(properties1);
                 Log.Debug($"Sync was added to folder {add.TargetFolder}");
                 await Task.Delay(UiConstants.ArtificialVeryShortDelay);
-                await add.Subscription.LoadAura();
+                await add.Subscription.RefreshTree();
                 if (!add.IsLocalClone)
                 {
-                    await add.RefreshAura();
+                    await add.RecalculateActualTreeConfig();
                 }
                 
                 CloseController?.Close(Folder);
@@ -192,9 +192,9 @@ namespace LorraLia.UI.Sync
 
         public ICloseController<IAuraFolderModel> CloseController { get; }
 
-        public string Content { get; }
+        public string Content { get; set; }
 
-        public bool CreateLocalClone { get; }
+        public bool CreateLocalClone { get; set; }
 
         public ICommand CloseCommand { get; }
 

@@ -7,6 +7,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using DynamicData;
 using DynamicData.Binding;
+using DynamicData.Kernel;
 using LorraLia.Shared;
 using LorraLia.UI.Core.Services;
 using PoeShared.Dialogs.Services;
@@ -24,17 +25,17 @@ namespace LorraLia.UI.Sync
 
         private readonly IFactory<AuraSyncMessageBoxViewModel> messageBoxFactory;
         private readonly IMessageBoxService messageBoxService;
-        private readonly AuraFolderService2 folderService;
-        private readonly IFactory<AuraFolderSyncViewModel, AuraFolderSyncProperties> aurasyncviewmodelFactory;
+        private readonly IAuraFolderService folderService;
+        private readonly IFactory<AuraFolderSynchronizer, AuraFolderSyncProperties> aurasyncviewmodelFactory;
         private readonly IConfigProvider<AuraSyncConfig> configProvider;
         private readonly IWindowViewController windowViewController;
-        private readonly SourceCache<AuraFolderSyncViewModel, IAuraFolderModel> aurafoldersyncviewmodels;
+        private readonly SourceCache<AuraFolderSynchronizer, IAuraFolderModel> aurafoldersyncviewmodels;
 
         public AuraSyncService(
             IFactory<AuraSyncMessageBoxViewModel> messageBoxFactory,
             IMessageBoxService messageBoxService,
-            AuraFolderService2 folderService,
-            IFactory<AuraFolderSyncViewModel, AuraFolderSyncProperties> aurasyncviewmodelFactory,
+            IAuraFolderService folderService,
+            IFactory<AuraFolderSynchronizer, AuraFolderSyncProperties> aurasyncviewmodelFactory,
             IConfigProvider<AuraSyncConfig> configProvider,
             IWindowViewController windowViewController)
         {
@@ -46,20 +47,81 @@ namespace LorraLia.UI.Sync
             this.windowViewController = windowViewController;
             // Entries are keyed by their TargetFolder, so adding a view model for a folder already
             // present replaces the earlier one rather than duplicating it.
-            aurafoldersyncviewmodels = new SourceCache<AuraFolderSyncViewModel, IAuraFolderModel>(x => x.TargetFolder).DisposeWith(this);
+            aurafoldersyncviewmodels = new SourceCache<AuraFolderSynchronizer, IAuraFolderModel>(x => x.TargetFolder).AddTo(Anchors);
             // Read-only projection of the cache; each view model is cast to FolderSyncState, so
             // consumers never get the mutable view model type.
-            SyncByFolder = aurafoldersyncviewmodels.Connect().Transform(x => (FolderSyncState)x).AsObservableCache().DisposeWith(this);
+            SyncByFolder = aurafoldersyncviewmodels.Connect().Transform(x => (FolderSyncState)x).AsObservableCache().AddTo(Anchors);
 
             // Registered after the cache so that, when this object is disposed, the config is
             // saved from the live cache; DisposeWith order decides whether the items are still
             // readable at save time.
             Disposable
                 .Create(SaveConfig)
-                .DisposeWith(this);
+                .AddTo(Anchors);
         }
 
         public IObservableCache<FolderSyncState, IAuraFolderModel> SyncByFolder { get; }
+
+        /// <summary>
+        /// Makes the synchronizer of a folder from its settings; the folder must exist and must not be
+        /// synced yet.
+        /// </summary>
+        public FolderSyncState AddSync(AuraFolderSyncProperties properties)
+        {
+            if (!folderService.FoldersByPath.TryGetValue(properties.TargetFolderPath, out var folder))
+            {
+                throw new ApplicationException($"Could not find folder with a path '{properties.TargetFolderPath}'");
+            }
+
+            if (aurafoldersyncviewmodels.TryGetValue(folder, out var existingSync))
+            {
+                throw new InvalidOperationException($"Sync already exists for {folder.FullPath}: {existingSync}");
+            }
+
+            log.Info($"Creating new folder sync for {properties.TargetFolderPath}");
+            var result = aurasyncviewmodelFactory.Create(properties);
+            aurafoldersyncviewmodels.AddOrUpdate(result);
+            return result;
+        }
+
+        /// <summary>
+        /// Detaches the folder from its source; the synchronizer is disposed after it leaves the
+        /// cache, so watchers see the removal first.
+        /// </summary>
+        public void StopSync(IAuraFolderModel folder)
+        {
+            log.Info($"Removing sync folder {folder}");
+            var data = aurafoldersyncviewmodels.Lookup(folder).ValueOrThrow(() => new ArgumentException("Failed to find sync subscription for " + folder.FullPath));
+            aurafoldersyncviewmodels.Remove(folder);
+            data.Dispose();
+            log.Info("Removed folder sync after disposal");
+        }
+
+        /// <summary>
+        /// Asks for the source of the folder (a folder path, a share link or a tree's text) and links
+        /// the folder to it.
+        /// </summary>
+        public void UpdateFolderSync(IAuraFolderModel folder)
+        {
+            ShowSyncDialog(folder).ContinueWith(x => log.Error($"Failed to show the sync dialog of {folder}", x.Exception), TaskContinuationOptions.OnlyOnFaulted);
+        }
+
+        /// <summary>
+        /// Loads the source's latest tree and applies what it changes in the folder.
+        /// </summary>
+        public async Task DownloadAuraSync(IAuraFolderModel folder)
+        {
+            var sync = aurafoldersyncviewmodels.Lookup(folder).ValueOrThrow(() => new ArgumentException("Failed to find sync subscription for " + folder.FullPath));
+            await sync.Subscription.RefreshTree();
+            await sync.ApplyPendingChanges();
+        }
+
+        private async Task ShowSyncDialog(IAuraFolderModel folder)
+        {
+            using var messageBox = messageBoxFactory.Create();
+            messageBox.Folder = folder;
+            await messageBoxService.ShowDialog("Synchronize folder " + folder.FullPath, messageBox);
+        }
 
         public IObservable<FolderSyncState> WatchFolderSyncs(IObservable<IAuraFolderModel> folderObs)
         {

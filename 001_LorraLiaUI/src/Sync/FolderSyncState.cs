@@ -1,4 +1,8 @@
-using LorraLia.Shared.Services;
+using System.Threading.Tasks;
+using DynamicData;
+using LorraLia.Shared;
+using LorraLia.UI.Core.Services;
+using LorraLia.UI.Sync.Subscriptions;
 
 namespace LorraLia.UI.Sync
 {
@@ -7,6 +11,20 @@ namespace LorraLia.UI.Sync
     /// </summary>
     internal interface FolderSyncState
     {
-        IAuraSubscription Subscription { get; }
+        IFolderSubscription Subscription { get; }
+
+        IAuraFolderModel TargetFolder { get; }
+
+        bool IsLocalClone { get; }
+
+        AuraTreeSnapshot PendingChanges { get; }
+
+        IObservableList<string> SynchronizationLog { get; }
+
+        Task ApplyPendingChanges();
+
+        Task RecalculateActualTreeConfig();
+
+        Task PublishChanges();
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): an ICommand around an
-// action or a task; a failure of the task is logged and kept in Error.
+// action or a task, enabled while a given sequence last said so; a failure of the task is logged and
+// kept in Error.
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -15,6 +16,7 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
     private readonly Func<object, Task> execute;
     private bool isBusy;
     private Exception error;
+    private bool isEnabled = true;
 
     private CommandWrapper(Func<object, Task> execute)
     {
@@ -43,7 +45,21 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
 
     public static CommandWrapper Create<T>(Func<T, Task> execute) => new(x => execute((T) x));
 
-    public bool CanExecute(object parameter) => !IsBusy;
+    public static CommandWrapper Create(Action execute, IObservable<bool> canExecute) => Create(execute).EnabledBy(canExecute);
+
+    public static CommandWrapper Create(Func<Task> execute, IObservable<bool> canExecute) => Create(execute).EnabledBy(canExecute);
+
+    public bool CanExecute(object parameter) => !IsBusy && isEnabled;
+
+    private CommandWrapper EnabledBy(IObservable<bool> canExecute)
+    {
+        canExecute.Subscribe(x =>
+        {
+            isEnabled = x;
+            RaiseCanExecuteChanged();
+        }).AddTo(Anchors);
+        return this;
+    }
 
     public async void Execute(object parameter)
     {

@@ -36,6 +36,10 @@ public static class ObservableCacheExtensions
     /// </summary>
     public static IObservable<TObject> WatchCurrentValue<TObject, TKey>(this IObservableCache<TObject, TKey> cache, TKey key)
     {
-        return cache.Watch(key).Select(x => x.Reason == ChangeReason.Remove ? default : x.Current);
+        return Observable.Defer(() =>
+        {
+            var changes = cache.Watch(key).Select(x => x.Reason == ChangeReason.Remove ? default : x.Current);
+            return cache.Lookup(key).HasValue ? changes : changes.StartWith(default(TObject));
+        });
     }
 }

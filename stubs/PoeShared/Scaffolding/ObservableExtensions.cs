@@ -1,5 +1,5 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): resubscribes to a
-// failed sequence after a delay; switches to the sequence a value selects; pairs each value with
+// failed sequence after a delay; switches to the sequence a value selects (or one of two); pairs each value with
 // the one before it (default for the first); subscribes for as long as an owner lives; drops the values of a sequence, keeping only that one came.
 using System;
 using System.Collections.Generic;
@@ -21,6 +21,14 @@ public static class ObservableExtensions
     public static IObservable<TOut> SwitchIfNotDefault<TIn, TOut>(this IObservable<TIn> source, Func<TIn, IObservable<TOut>> selector)
     {
         return source.Select(x => EqualityComparer<TIn>.Default.Equals(x, default) ? Observable.Empty<TOut>() : selector(x)).Switch();
+    }
+
+    /// <summary>
+    /// Follows the sequence that one selector or the other picks for the latest value.
+    /// </summary>
+    public static IObservable<TOut> SwitchIf<TIn, TOut>(this IObservable<TIn> source, Func<TIn, bool> condition, Func<TIn, IObservable<TOut>> trueSelector, Func<TIn, IObservable<TOut>> falseSelector)
+    {
+        return source.Select(x => condition(x) ? trueSelector(x) : falseSelector(x)).Switch();
     }
 
     public static IObservable<(T Previous, T Current)> WithPrevious<T>(this IObservable<T> source)

@@ -94,7 +94,11 @@ namespace LorraLia.UI.Core.Models
 
         public bool DisableEditMode => disableEditMode;
 
-        public AuraEditMode EditMode => editMode;
+        public AuraEditMode EditMode
+        {
+            get => editMode;
+            set => RaiseAndSetIfChanged(ref editMode, value);
+        }
 
         protected override void VisitLoad(AuraFolderProperties source)
         {

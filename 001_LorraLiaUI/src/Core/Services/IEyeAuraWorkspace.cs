@@ -28,6 +28,21 @@ namespace LorraLia.UI.Core.Services
     {
         IObservableCache<IAuraTreeAura, string> TabListById { get; }
 
+        IObservableCache<IAuraViewModel, string> AurasByPath { get; }
+
+        IObservableCache<IAuraFolderModel, string> FoldersById { get; }
+
+        IObservableCache<IAuraFolderModel, string> FoldersByPath { get; }
+
+        /// <summary>
+        /// The folders, the auras and both, that lie directly in the folder at that path.
+        /// </summary>
+        IReadOnlyList<IAuraFolderModel> GetDirectories(string folderPath);
+
+        IReadOnlyList<IAuraViewModel> GetAuras(string folderPath);
+
+        IReadOnlyList<IAuraItemModel> GetTreeItems(string folderPath);
+
         /// <summary>
         /// Tree of nodes keyed by string id, built from aura items.
         /// </summary>

@@ -34,13 +34,13 @@ namespace LorraLia.UI.Sync.Subscriptions
                 ;
         }
 
-        private async Task<AuraTreeConfig> CloneTreeConfig()
+        public override async Task<AuraTreeConfig> QueryTree()
         {
             // A deep copy is returned, so changes the caller makes never reach ActualTreeConfig.
             return ActualTreeConfig.DeepClone();
         }
 
-        private async Task CompleteEmpty()
+        public override async Task Update(AuraTreeConfig auraTree)
         {
         }
     }

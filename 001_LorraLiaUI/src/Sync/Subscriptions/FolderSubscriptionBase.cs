@@ -4,14 +4,15 @@ using System.Threading.Tasks;
 using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Scaffolding;
 using JetBrains.Annotations;
+using PoeShared;
 using PoeShared.Scaffolding;
 using PoeShared.Services;
 
 namespace LorraLia.UI.Sync.Subscriptions
 {
     /// <summary>
-    /// Base for subscriptions that keep a folder tree in step: derived types supply SaveAuraTree
-    /// and LoadAuraTree, this class serializes them through one latch.
+    /// Base for subscriptions that keep a folder tree in step: derived types supply Update
+    /// and QueryTree, this class serializes them through one latch.
     /// </summary>
     internal abstract class FolderSubscriptionBase<TConfig> : ConfigurableReactiveObjectWithProperties<TConfig>, ISubscription<TConfig>, IFolderSubscription where TConfig : AuraFolderSubscriptionConfig, new()
     {
@@ -30,6 +31,12 @@ namespace LorraLia.UI.Sync.Subscriptions
         private string description;
 
         private bool isEditable;
+
+        protected FolderSubscriptionBase(TConfig config, IClock clock) : base(config)
+        {
+            createdAt = clock.Now;
+            ActualTreeConfig = config.AuraTree;
+        }
 
         public bool IsBusy => latch.IsBusy;
 
@@ -95,7 +102,11 @@ namespace LorraLia.UI.Sync.Subscriptions
             }
         }
 
-        public string Description => description;
+        public string Description
+        {
+            get => description;
+            protected set => RaiseAndSetIfChanged(ref description, value);
+        }
 
         public bool IsEditable => isEditable;
 
@@ -112,7 +123,7 @@ namespace LorraLia.UI.Sync.Subscriptions
             // expect this exception.
             if (IsBusy)
             {
-                throw new InvalidOperationException(TextLookup.hufltysusq(826));
+                throw new InvalidOperationException(StringResources.hufltysusq(826));
             }
 
             // The latch is held across the await and released on dispose, even when saving throws.
@@ -121,7 +132,7 @@ namespace LorraLia.UI.Sync.Subscriptions
                 // Checked inside the latch so a rejected empty tree still releases it; the tree is
                 // saved exactly as passed and ActualTreeConfig is left unchanged.
                 AuraPropertiesExtensions.EnsureNotEmpty(treeConfig.AllItems);
-                await SaveAuraTree(treeConfig);
+                await Update(treeConfig);
             }
         }
 
@@ -129,14 +140,14 @@ namespace LorraLia.UI.Sync.Subscriptions
         {
             if (IsBusy)
             {
-                throw new InvalidOperationException(TextLookup.hufltysusq(783));
+                throw new InvalidOperationException(StringResources.hufltysusq(783));
             }
 
             using (latch.Rent())
             {
                 // ActualTreeConfig is replaced only after a load completes; a failed load leaves
                 // the previous tree in place.
-                AuraTreeConfig treeConfig = await LoadAuraTree();
+                AuraTreeConfig treeConfig = await QueryTree();
                 ApplyTreeConfig(treeConfig);
             }
         }
@@ -148,8 +159,8 @@ namespace LorraLia.UI.Sync.Subscriptions
             props.AuraTree = ActualTreeConfig;
         }
 
-        protected abstract Task SaveAuraTree(AuraTreeConfig treeConfig);
+        public abstract Task Update(AuraTreeConfig auraTree);
 
-        protected abstract Task<AuraTreeConfig> LoadAuraTree();
+        public abstract Task<AuraTreeConfig> QueryTree();
     }
 }

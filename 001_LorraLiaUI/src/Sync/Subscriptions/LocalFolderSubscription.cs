@@ -2,6 +2,7 @@ using System.Linq;
 using LorraLia.Shared;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.Prism.Modularity;
+using PoeShared;
 using PoeShared.Scaffolding;
 using PropertyBinder;
 
@@ -23,6 +24,18 @@ internal sealed class LocalFolderSubscription : FolderSubscriptionBase<LocalFold
         // Description follows the folder's full path and is recomputed by the binder when that
         // path changes.
         LocalFolderSubscription.Binder.Bind(x => string.Format(StringResources.hufltysusq(803), x.Folder.FullPath)).To(x => x.Description);
+    }
+
+    public LocalFolderSubscription(
+        LocalFolderAuraSubscriptionConfig config,
+        IAuraFolderModel folder,
+        IEyeAuraWorkspace workspace,
+        IClock clock) : base(config, clock)
+    {
+        this.workspace = workspace;
+        this.folder = folder;
+        // The binding is tied to Anchors so it is released together with the subscription.
+        Binder.Attach(this).AddTo(Anchors);
     }
 
     public IAuraFolderModel Folder => folder;

@@ -21,12 +21,12 @@ namespace LorraLia.UI.Sync.Subscriptions;
 internal sealed class ShareAuraSubscription : FolderSubscriptionBase<ShareAuraSubscriptionConfig>
 {
     private readonly LoaderApi loaderApi;
-    private readonly AuraSharingService sharingService;
-    private static readonly Binder<ShareAuraSubscription> Binder;
+    private readonly ShareProviderRegistry sharingService;
+    private static readonly Binder<ShareAuraSubscription> Binder = new();
     private readonly IFluentLog log;
     private ShareInfo latest;
 
-    public ShareAuraSubscription(ShareAuraSubscriptionConfig config, IClock clock, LoaderApi shareAuraManager, AuraSharingService auraManagerWithSharing)
+    public ShareAuraSubscription(ShareAuraSubscriptionConfig config, IClock clock, LoaderApi shareAuraManager, ShareProviderRegistry auraManagerWithSharing)
         : base(config, clock)
     {
         loaderApi = shareAuraManager;

@@ -1,6 +1,6 @@
 using System;
 using System.Security;
-using DynamicData.Annotations;
+using JetBrains.Annotations;
 using Newtonsoft.Json;
 using PoeShared.Converters;
 

@@ -1,0 +1,99 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using DynamicData;
+using LorraLia.Shared;
+using LorraLia.UI.Core.Models;
+using LorraLia.UI.Core.Services;
+using LorraLia.UI.Prism.Modularity;
+using LorraLia.UI.Sync;
+using LorraLia.UI.Sync.Merge;
+using LorraLia.UI.Sync.Subscriptions;
+using PoeShared;
+using PoeShared.Modularity;
+using PoeShared.Prism;
+using Xunit;
+using static LorraLia.Tests.CoreTests;
+using AuraSyncService = LorraLia.UI.Core.Services.AuraSyncService;
+
+namespace LorraLia.Tests
+{
+    public sealed class SyncTests
+    {
+        private sealed class Factory(Func<AuraFolderSubscriptionConfig, IFolderSubscription> create) : IFactory<IFolderSubscription, AuraFolderSubscriptionConfig>
+        {
+            public IFolderSubscription Create(AuraFolderSubscriptionConfig param) => create(param);
+        }
+
+        /// <summary>A source that keeps what is uploaded to it.</summary>
+        private sealed class UploadTarget(AuraFolderValueSubscriptionConfig config) : FolderSubscriptionBase<AuraFolderValueSubscriptionConfig>(config, new Clock())
+        {
+            public AuraTreeConfig Uploaded { get; private set; }
+
+            public override Task<AuraTreeConfig> QueryTree() => Task.FromResult(ActualTreeConfig);
+
+            public override Task Update(AuraTreeConfig auraTree) => Task.FromResult(Uploaded = auraTree);
+        }
+
+        private static void WaitFor(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(5)));
+
+        private static AuraFolderSynchronizer Sync(AuraSyncService workspace, AuraFolderSubscriptionConfig source, IFactory<IFolderSubscription, AuraFolderSubscriptionConfig> subscriptions)
+        {
+            var serializer = new JsonConfigSerializer(new PoeConfigMetadataReplacementService());
+            var properties = new AuraFolderSyncProperties { TargetFolderPath = "Target", IsLocalClone = true, SubscriptionConfig = source };
+            return new AuraFolderSynchronizer(properties, new Clock(), null, serializer, new UniqueIdGenerator(), new SyncChangesCalculator(new JsonMerger(serializer, null), workspace), workspace, subscriptions);
+        }
+
+        private static async Task ApplyWhenPlanned(AuraFolderSynchronizer sync, string auraPath)
+        {
+            WaitFor(() => sync.PendingChanges != null && sync.PendingChanges.Auras.Any(x => x.FullPath == auraPath));
+            await sync.ApplyPendingChanges();
+        }
+
+        private static OverlayAuraProperties AuraAt(AuraSyncService workspace, string fullPath) => workspace.TabListById.Items.Single(x => x.FullPath == fullPath).Properties;
+
+        [Fact]
+        public async Task FolderSyncedToALocalFolderPicksUpAChangeMadeInThatFolder()
+        {
+            using var workspace = CreateWorkspace();
+            await workspace.CreateFolderAsync(new AuraFolderProperties { Id = "source", FullPath = "Source" });
+            await workspace.CreateFolderAsync(new AuraFolderProperties { Id = "target", FullPath = "Target" });
+            await workspace.CreateAura(Aura("a", "Source/A"));
+            using var sync = Sync(workspace, new LocalFolderAuraSubscriptionConfig { FolderPath = "Source" }, new FolderSubscriptionFactory(new Clock(), workspace, null, null));
+
+            await sync.Subscription.RefreshTree();
+            await ApplyWhenPlanned(sync, "Target/A");
+            WaitFor(() => workspace.TabListById.Items.Any(x => x.FullPath == "Target/A"));
+            var cloneId = AuraAt(workspace, "Target/A").Id;
+            Assert.NotEqual("a", cloneId);
+
+            // The change: an aura edited and one added in the source folder.
+            var source = workspace.TabListById.Lookup("a").Value;
+            source.Properties = source.Properties with { IsArchived = true };
+            await workspace.CreateAura(Aura("b", "Source/B"));
+            await sync.Subscription.RefreshTree();
+            await ApplyWhenPlanned(sync, "Target/B");
+            WaitFor(() => workspace.TabListById.Items.Any(x => x.FullPath == "Target/B") && AuraAt(workspace, "Target/A").IsArchived);
+            Assert.Equal(cloneId, AuraAt(workspace, "Target/A").Id);
+        }
+
+        [Fact]
+        public async Task UploadFromASyncedCloneKeepsTheLocalEditUnderTheSourceIdsAndPaths()
+        {
+            using var workspace = CreateWorkspace();
+            await workspace.CreateFolderAsync(new AuraFolderProperties { Id = "target", FullPath = "Target" });
+            var config = new AuraFolderValueSubscriptionConfig { AuraTree = new AuraTreeConfig(Aura("a", "Shared/A")) };
+            using var sync = Sync(workspace, config, new Factory(x => new UploadTarget((AuraFolderValueSubscriptionConfig)x)));
+            await ApplyWhenPlanned(sync, "Target/A");
+            WaitFor(() => workspace.TabListById.Items.Any(x => x.FullPath == "Target/A"));
+
+            var clone = workspace.TabListById.Items.Single(x => x.FullPath == "Target/A");
+            clone.Properties = clone.Properties with { IsArchived = true };
+            await sync.PublishChanges();
+
+            var uploaded = Assert.Single(((UploadTarget)sync.Subscription).Uploaded.Auras);
+            Assert.Equal(("a", "Shared/A", true), (uploaded.Id, uploaded.FullPath, uploaded.IsArchived));
+        }
+    }
+}
