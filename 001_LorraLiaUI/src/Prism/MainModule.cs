@@ -65,7 +65,7 @@ internal sealed partial class MainModule : IModule
         // The registry of aura part types; it reads the parts modules record with RegisterAura.
         containerRegistry.Container.RegisterSingleton<AuraRegistry>(typeof(IAuraRegistrator), typeof(IAuraRepository));
         // Import, export and sharing: modules register their share providers with the registry.
-        containerRegistry.Container.RegisterSingleton<ShareProviderRegistry>(typeof(ShareProviderRegistry), typeof(IShareProviderRegistrator));
+        containerRegistry.Container.RegisterSingleton<ShareProviderRegistry>(typeof(IShareProviderRegistrator));
         containerRegistry.RegisterSingleton<IClipboardManager, ClipboardManager>();
         containerRegistry.Container.RegisterType<AuraPreviewViewModel2, AuraPreviewViewModel>();
         // Problem reports, handed to the report handler the loader registers.
