@@ -16,6 +16,7 @@ using PoeShared.Native;
 using PoeShared.Prism;
 using PoeShared.Logging;
 using PoeShared.Scaffolding;
+using Unity;
 
 namespace LorraLia.UI.Sync
 {
@@ -37,7 +38,8 @@ namespace LorraLia.UI.Sync
             IAuraFolderService folderService,
             IFactory<AuraFolderSynchronizer, AuraFolderSyncProperties> aurasyncviewmodelFactory,
             IConfigProvider<AuraSyncConfig> configProvider,
-            IWindowViewController windowViewController)
+            IWindowViewController windowViewController,
+            [Dependency("UiScheduler")] IScheduler uiScheduler)
         {
             this.messageBoxFactory = messageBoxFactory;
             this.messageBoxService = messageBoxService;
@@ -58,6 +60,10 @@ namespace LorraLia.UI.Sync
             Disposable
                 .Create(SaveConfig)
                 .AddTo(Anchors);
+
+            // The saved syncs are restored once the services that build a synchronizer (the
+            // workspace among them) are made, so not from within this constructor.
+            uiScheduler.Schedule(LoadSyncs).AddTo(Anchors);
         }
 
         public IObservableCache<FolderSyncState, IAuraFolderModel> SyncByFolder { get; }
@@ -114,6 +120,17 @@ namespace LorraLia.UI.Sync
             var sync = aurafoldersyncviewmodels.Lookup(folder).ValueOrThrow(() => new ArgumentException("Failed to find sync subscription for " + folder.FullPath));
             await sync.Subscription.RefreshTree();
             await sync.ApplyPendingChanges();
+        }
+
+        /// <summary>
+        /// Restores the saved syncs whose settings are complete and whose folders still exist.
+        /// </summary>
+        private void LoadSyncs()
+        {
+            foreach (var properties in configProvider.ActualConfig.SyncData.EmptyIfNull().Where(x => x.IsValid && folderService.FoldersByPath.Lookup(x.TargetFolderPath).HasValue))
+            {
+                AddSync(properties);
+            }
         }
 
         private async Task ShowSyncDialog(IAuraFolderModel folder)
