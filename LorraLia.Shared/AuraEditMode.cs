@@ -10,8 +10,11 @@ public enum AuraEditMode
     Normal,
     Edit,
     Full,
-    AllowAll,
     ReadOnly,
     Disabled,
-    Hidden
+    Hidden,
+    /// <summary>
+    /// No lock: the folder sync sets it to undo its read-only lock, so it is the default.
+    /// </summary>
+    AllowAll = Default,
 }
