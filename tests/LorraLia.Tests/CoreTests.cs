@@ -143,10 +143,12 @@ namespace LorraLia.Tests
             }
         }
 
-        internal static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null, IMessageBoxService messageBoxService = null)
+        internal static AuraFolderService CreateFolders() => new(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), new UniqueIdGenerator());
+
+        internal static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null, IMessageBoxService messageBoxService = null, AuraFolderService folders = null)
         {
             var idGenerator = new UniqueIdGenerator();
-            var folders = new AuraFolderService(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), idGenerator);
+            folders ??= CreateFolders();
             return new AuraSyncService(
                 new AuraImporter(idGenerator, messageBoxService),
                 null,

@@ -1,11 +1,14 @@
 using System;
 using System.Linq;
+using System.Linq.Expressions;
+using System.Reactive.Concurrency;
 using System.Threading;
 using System.Threading.Tasks;
 using DynamicData;
 using LorraLia.Shared;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
+using LorraLia.UI.FolderEditor;
 using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Sync;
 using LorraLia.UI.Sync.Merge;
@@ -21,9 +24,20 @@ namespace LorraLia.Tests
 {
     public sealed class SyncTests
     {
-        private sealed class Factory(Func<AuraFolderSubscriptionConfig, IFolderSubscription> create) : IFactory<IFolderSubscription, AuraFolderSubscriptionConfig>
+        private sealed class Factory<T, TParam>(Func<TParam, T> create) : IFactory<T, TParam>
         {
-            public IFolderSubscription Create(AuraFolderSubscriptionConfig param) => create(param);
+            public T Create(TParam param) => create(param);
+        }
+
+        private sealed class NoSavedSyncs : IConfigProvider<AuraSyncConfig>
+        {
+            public AuraSyncConfig ActualConfig { get; } = new();
+
+            public IObservable<T> ListenTo<T>(Expression<Func<AuraSyncConfig, T>> fieldToMonitor) => throw new NotSupportedException();
+
+            public void Save(AuraSyncConfig config)
+            {
+            }
         }
 
         /// <summary>A source that keeps what is uploaded to it.</summary>
@@ -38,10 +52,11 @@ namespace LorraLia.Tests
 
         private static void WaitFor(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(5)));
 
-        private static AuraFolderSynchronizer Sync(AuraSyncService workspace, AuraFolderSubscriptionConfig source, IFactory<IFolderSubscription, AuraFolderSubscriptionConfig> subscriptions)
+        private static AuraFolderSyncProperties CloneOf(AuraFolderSubscriptionConfig source) => new() { TargetFolderPath = "Target", IsLocalClone = true, SubscriptionConfig = source };
+
+        private static AuraFolderSynchronizer Sync(AuraSyncService workspace, AuraFolderSyncProperties properties, IFactory<IFolderSubscription, AuraFolderSubscriptionConfig> subscriptions)
         {
             var serializer = new JsonConfigSerializer(new PoeConfigMetadataReplacementService());
-            var properties = new AuraFolderSyncProperties { TargetFolderPath = "Target", IsLocalClone = true, SubscriptionConfig = source };
             return new AuraFolderSynchronizer(properties, new Clock(), null, serializer, new UniqueIdGenerator(), new SyncChangesCalculator(new JsonMerger(serializer, null), workspace), workspace, subscriptions);
         }
 
@@ -60,7 +75,7 @@ namespace LorraLia.Tests
             await workspace.CreateFolderAsync(new AuraFolderProperties { Id = "source", FullPath = "Source" });
             await workspace.CreateFolderAsync(new AuraFolderProperties { Id = "target", FullPath = "Target" });
             await workspace.CreateAura(Aura("a", "Source/A"));
-            using var sync = Sync(workspace, new LocalFolderAuraSubscriptionConfig { FolderPath = "Source" }, new FolderSubscriptionFactory(new Clock(), workspace, null, null));
+            using var sync = Sync(workspace, CloneOf(new LocalFolderAuraSubscriptionConfig { FolderPath = "Source" }), new FolderSubscriptionFactory(new Clock(), workspace, null, null));
 
             await sync.Subscription.RefreshTree();
             await ApplyWhenPlanned(sync, "Target/A");
@@ -84,7 +99,7 @@ namespace LorraLia.Tests
             using var workspace = CreateWorkspace();
             await workspace.CreateFolderAsync(new AuraFolderProperties { Id = "target", FullPath = "Target" });
             var config = new AuraFolderValueSubscriptionConfig { AuraTree = new AuraTreeConfig(Aura("a", "Shared/A")) };
-            using var sync = Sync(workspace, config, new Factory(x => new UploadTarget((AuraFolderValueSubscriptionConfig)x)));
+            using var sync = Sync(workspace, CloneOf(config), new Factory<IFolderSubscription, AuraFolderSubscriptionConfig>(x => new UploadTarget((AuraFolderValueSubscriptionConfig)x)));
             await ApplyWhenPlanned(sync, "Target/A");
             WaitFor(() => workspace.TabListById.Items.Any(x => x.FullPath == "Target/A"));
 
@@ -94,6 +109,28 @@ namespace LorraLia.Tests
 
             var uploaded = Assert.Single(((UploadTarget)sync.Subscription).Uploaded.Auras);
             Assert.Equal(("a", "Shared/A", true), (uploaded.Id, uploaded.FullPath, uploaded.IsArchived));
+        }
+
+        [Fact]
+        public async Task FolderEditorShowsTheSyncOfTheSelectedFolder()
+        {
+            var folders = CreateFolders();
+            using var workspace = CreateWorkspace(folders: folders);
+            var source = await workspace.CreateFolderAsync(new AuraFolderProperties { Id = "source", FullPath = "Source" });
+            var target = await workspace.CreateFolderAsync(new AuraFolderProperties { Id = "target", FullPath = "Target" });
+            var subscriptions = new FolderSubscriptionFactory(new Clock(), workspace, null, null);
+            var synchronizers = new Factory<AuraFolderSynchronizer, AuraFolderSyncProperties>(x => Sync(workspace, x, subscriptions));
+            using var syncService = new LorraLia.UI.Sync.AuraSyncService(null, null, folders, synchronizers, new NoSavedSyncs(), null, Scheduler.Immediate);
+            using var editor = new FolderEditorViewModel(syncService, new AuraFolderSyncEditor(syncService, workspace, null, null, null, null));
+            var sync = syncService.AddSync(CloneOf(new LocalFolderAuraSubscriptionConfig { FolderPath = "Source" }));
+
+            editor.Folder = target;
+            Assert.Same(sync, editor.AuraSyncEditor.Source);
+            editor.Folder = source;
+            Assert.Null(editor.AuraSyncEditor.Source);
+            editor.Folder = target;
+            syncService.StopSync(target);
+            Assert.Null(editor.FolderSync);
         }
     }
 }
