@@ -55,7 +55,7 @@ namespace LorraLia.UI.Sync
             SyncByFolder = aurafoldersyncviewmodels.Connect().Transform(x => (FolderSyncState)x).AsObservableCache().AddTo(Anchors);
 
             // Registered after the cache so that, when this object is disposed, the config is
-            // saved from the live cache; DisposeWith order decides whether the items are still
+            // saved from the live cache; the order of Anchors decides whether the items are still
             // readable at save time.
             Disposable
                 .Create(SaveConfig)
@@ -123,13 +123,21 @@ namespace LorraLia.UI.Sync
         }
 
         /// <summary>
-        /// Restores the saved syncs whose settings are complete and whose folders still exist.
+        /// Restores the saved syncs whose settings are complete; one whose folder or source is gone
+        /// is logged and left out.
         /// </summary>
         private void LoadSyncs()
         {
-            foreach (var properties in configProvider.ActualConfig.SyncData.EmptyIfNull().Where(x => x.IsValid && folderService.FoldersByPath.Lookup(x.TargetFolderPath).HasValue))
+            foreach (var properties in configProvider.ActualConfig.SyncData.EmptyIfNull().Where(x => x.IsValid))
             {
-                AddSync(properties);
+                try
+                {
+                    AddSync(properties);
+                }
+                catch (Exception e)
+                {
+                    log.Warn($"Failed to restore the sync of {properties.TargetFolderPath}", e);
+                }
             }
         }
 
