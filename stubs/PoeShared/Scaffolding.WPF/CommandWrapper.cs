@@ -1,5 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): an ICommand around an
-// action or a task; a failure of the task is logged and kept in Error.
+// action or a task, enabled while a given sequence last said so; a failure of the task is logged and
+// kept in Error.
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -54,6 +55,17 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
     public static CommandWrapper Create<T>(Action<T> execute) => new(x => { execute((T) x); return Task.CompletedTask; });
 
     public static CommandWrapper Create<T>(Func<T, Task> execute) => new(x => execute((T) x));
+
+    public static CommandWrapper Create(Func<Task> execute, IObservable<bool> canExecute)
+    {
+        var command = Create(execute);
+        canExecute.Subscribe(x =>
+        {
+            command.canExecuteValue = x;
+            command.RaiseCanExecuteChanged();
+        }).AddTo(command.Anchors);
+        return command;
+    }
 
     public bool CanExecute(object parameter) => !IsBusy && canExecuteValue;
 
