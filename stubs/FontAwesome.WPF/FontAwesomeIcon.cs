@@ -17,3 +17,9 @@ public enum FontAwesomeIcon
     Archive = 0xF187,
     Hourglass = 0xF254
 }
+
+public static class FontAwesomeIconExtensions
+{
+    /// <summary>The icon's glyph, as text shown in the Font Awesome font.</summary>
+    public static string ToIcon(this FontAwesomeIcon icon) => ((char) icon).ToString();
+}

@@ -205,6 +205,31 @@ namespace LorraLia.Tests
         }
 
         [Fact]
+        public void AuraItemLoadAndUnloadCommandsStartAndStopTheAurasRuntime()
+        {
+            using var workspace = CreateWorkspace();
+            var folders = new AuraFolderService(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), new UniqueIdGenerator());
+            using var item = new AuraItemViewModel(
+                new OverlayAuraProperties { Id = "aura", FullPath = "Folder/Aura", IsLoaded = false },
+                folders,
+                new Clock(),
+                new Factory<IEyeAuraModel, LorraLia.Shared.Model.IAuraModelController>(x => new ComplexAuraModel(x, new Clock(), workspace, null, null)),
+                new UiSharedResourceLatch(),
+                System.Reactive.Concurrency.Scheduler.Immediate,
+                System.Reactive.Concurrency.Scheduler.Immediate);
+            Assert.Null(item.Model);
+
+            item.LoadAuraCommand.Execute(null);
+            var model = Assert.IsType<ComplexAuraModel>(item.Model);
+            Assert.Equal(("Folder/Aura", true), (model.FullPath, item.IsLoaded));
+
+            item.UnloadAuraCommand.Execute(null);
+            Assert.Null(item.Model);
+            Assert.False(item.IsLoaded);
+            Assert.True(model.Anchors.IsDisposed);
+        }
+
+        [Fact]
         public async Task WorkspaceAddsDuplicatesClosesAndUndoesTheClose()
         {
             using var workspace = CreateWorkspace();

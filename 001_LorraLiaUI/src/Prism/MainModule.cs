@@ -77,6 +77,8 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType(typeof(PoeShared.Prism.IFactory<,,>), typeof(PoeShared.Prism.Factory<,,>));
         containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
         containerRegistry.RegisterAura<AuraIsActiveTrigger, AuraIsActiveTriggerEditor>();
+        // tree and overlays
+        containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.ViewModels.IOverlayAuraTabViewModel, LorraLia.UI.AuraTree.ViewModels.AuraItemViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -4,4 +4,5 @@ namespace PoeShared.Native;
 
 public interface IHasAttachedWindow
 {
+    IWindowHandle AttachedWindow { get; }
 }

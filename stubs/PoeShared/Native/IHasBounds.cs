@@ -4,4 +4,5 @@ namespace PoeShared.Native;
 
 public interface IHasBounds
 {
+    System.Drawing.Rectangle? Bounds { get; }
 }

@@ -45,4 +45,13 @@ public static class ObjectExtensions
     {
         return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value));
     }
+
+    /// <summary>Copies the settable public properties of a value onto a value of the same or a derived type.</summary>
+    public static void TransferPropertiesTo<TSource, TTarget>(this TSource source, TTarget target) where TTarget : TSource
+    {
+        foreach (var property in typeof(TSource).GetProperties().Where(x => x.CanRead && x.CanWrite && x.GetIndexParameters().Length == 0))
+        {
+            property.SetValue(target, property.GetValue(source));
+        }
+    }
 }

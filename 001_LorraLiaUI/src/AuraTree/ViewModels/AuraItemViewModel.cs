@@ -1,3 +1,5 @@
+using System;
+using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Windows.Input;
 using LorraLia.Shared;
@@ -7,11 +9,16 @@ using JetBrains.Annotations;
 using PoeShared;
 using PoeShared.Prism;
 using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
+using PoeShared.Services;
+using LorraLia.UI.Core.Services;
 using PropertyBinder;
+using ReactiveUI;
+using Unity;
 
 namespace LorraLia.UI.AuraTree.ViewModels;
 
-internal sealed partial class AuraItemViewModel : OverlayAuraViewModelBase
+internal sealed partial class AuraItemViewModel : OverlayAuraViewModelBase, IAuraModelController
 {
     private static readonly Binder<AuraItemViewModel> Binder = new();
 
@@ -19,7 +26,36 @@ internal sealed partial class AuraItemViewModel : OverlayAuraViewModelBase
     private readonly IFactory<IEyeAuraModel, IAuraModelController> auraModelControllerFactory;
     private readonly ICommand loadCommand;
     private readonly ICommand unloadCommand;
+    private readonly IUiSharedResourceLatch modelLatch;
     private AuraModelProperties modelProperties;
+
+    static AuraItemViewModel()
+    {
+        // IsActive becomes null when there is no model or the item is not initialized, so the view
+        // can tell "unknown" apart from "inactive".
+        Binder.BindIf(x => x.Model != null, x => x.IsInitialized ? x.Model.IsActive : default(bool?)).Else(_ => default(bool?)).To(x => x.IsActive);
+    }
+
+    public AuraItemViewModel(
+        OverlayAuraProperties properties,
+        IAuraFolderService folderContext,
+        IClock clock,
+        IFactory<IEyeAuraModel, IAuraModelController> auraModelControllerFactory,
+        IUiSharedResourceLatch modelLatch,
+        [Dependency("BackgroundScheduler")] IScheduler bgScheduler,
+        [Dependency("UiScheduler")] IScheduler uiScheduler) : base(properties, folderContext, clock, bgScheduler, uiScheduler)
+    {
+        this.auraModelControllerFactory = auraModelControllerFactory;
+        this.modelLatch = modelLatch;
+        trackingDisposable.AddTo(Anchors);
+        loadCommand = CommandWrapper.Create(MarkLoaded);
+        unloadCommand = CommandWrapper.Create(MarkUnloaded);
+        // The aura runs (has a model) only while it is loaded and not archived.
+        this.WhenAnyValue(x => x.IsLoaded, x => x.IsArchived)
+            .Subscribe(x => ApplyLoadArchiveState(x))
+            .AddTo(Anchors);
+        Binder.Attach(this).AddTo(Anchors);
+    }
 
     public override ICommand LoadAuraCommand => loadCommand;
 
@@ -95,9 +131,30 @@ internal sealed partial class AuraItemViewModel : OverlayAuraViewModelBase
         IsLoaded = false;
     }
 
-    private void ApplyLoadArchiveState(LoadArchiveState<bool, bool> state)
+    private void ApplyLoadArchiveState((bool isLoaded, bool isArchived) state)
     {
         UpdateLoadState(state.isLoaded, state.isArchived);
+    }
+
+    /// <summary>
+    /// Drops the running model, then builds a new one from the saved settings when the aura is
+    /// loaded and not archived; the latch is held for the swap.
+    /// </summary>
+    private void UpdateLoadState(bool isLoaded, bool isArchived)
+    {
+        using var token = modelLatch.Busy();
+        trackingDisposable.Disposable = null;
+        Model = null;
+        if (!isLoaded || isArchived)
+        {
+            return;
+        }
+
+        var anchors = new CompositeDisposable();
+        var auraModel = auraModelControllerFactory.Create(this).AddTo(anchors);
+        auraModel.Properties = ModelProperties;
+        Model = auraModel;
+        trackingDisposable.Disposable = anchors;
     }
 
     private void RaiseIsLoadedChanged()

@@ -24,7 +24,7 @@ namespace LorraLia.UI.AuraTree.ViewModels
         IOverlayAuraTabViewModel
     {
         private static readonly Binder<OverlayAuraViewModelBase> Binder = new();
-        private readonly AuraFolderContext auraFolderContext;
+        private readonly IAuraFolderService auraFolderContext;
         private readonly ObservableAsPropertyHelper<bool> hasOnlyActions;
         private readonly ObservableAsPropertyHelper<bool> hasOnlyTriggers;
         private readonly ObservableAsPropertyHelper<bool> hasOverlay;
@@ -57,7 +57,7 @@ namespace LorraLia.UI.AuraTree.ViewModels
             Binder.Bind(x => System.IO.Path.GetDirectoryName(x.FullPath ?? string.Empty) ?? string.Empty).To(x => x.Path);
             // While a Model is attached, its FullPath follows this view model's FullPath.
             Binder.BindIf(x => x.Model != null, x => x.FullPath).To(x => x.Model!.FullPath);
-            Binder.Bind(x => x.auraFolderContext.ckbdptmdve(x.Path)).To(x => x.ParentFolder);
+            Binder.Bind(x => x.auraFolderContext.GetFolderByPath(x.Path)).To(x => x.ParentFolder);
             // This closes a loop: FullPath feeds Path, Path picks ParentFolder, and ParentFolder
             // plus Name rebuild FullPath. RaiseAndSetIfChanged stops the loop once the rebuilt
             // value equals the current one.
@@ -85,7 +85,7 @@ namespace LorraLia.UI.AuraTree.ViewModels
         public bool IsArchived
         {
             get => isArchived;
-            private set => this.RaiseAndSetIfChanged(ref isArchived, value, nameof(IsArchived));
+            protected set => this.RaiseAndSetIfChanged(ref isArchived, value, nameof(IsArchived));
         }
 
         public bool IsInitialized
@@ -116,7 +116,7 @@ namespace LorraLia.UI.AuraTree.ViewModels
         /// This is null unless the Model can carry a context and that context exposes an attached
         /// window.
         /// </summary>
-        public IWindowHandle? AttachedWindow => (Model as ICanSetContext)?.Context is IHasAttachedWindow context ? context.AttachedWindow : null;
+        public IWindowHandle? AttachedWindow => Model?.AttachedWindow;
 
         public ICloseController CloseController => closeController;
 
@@ -151,12 +151,28 @@ namespace LorraLia.UI.AuraTree.ViewModels
             set => this.RaiseAndSetIfChanged(ref fullPath, value, nameof(FullPath));
         }
 
-        public bool? IsActive => isActive;
+        public bool? IsActive
+        {
+            get => isActive;
+            protected set => this.RaiseAndSetIfChanged(ref isActive, value, nameof(IsActive));
+        }
 
         [AuraProperty]
-        public bool IsLoaded => isLoaded;
+        public bool IsLoaded
+        {
+            get => isLoaded;
+            protected set => this.RaiseAndSetIfChanged(ref isLoaded, value, nameof(IsLoaded));
+        }
 
-        public IEyeAuraModel? Model => model;
+        public IEyeAuraModel? Model
+        {
+            get => model;
+            protected set => this.RaiseAndSetIfChanged(ref model, value, nameof(Model));
+        }
+
+        IAuraContext IAuraViewModel.Model => Model;
+
+        bool IAuraViewModel.IsActive => IsActive == true;
 
         public ICommand RestoreDirectoryCommand => restoreDirectoryCommand;
 
@@ -180,7 +196,7 @@ namespace LorraLia.UI.AuraTree.ViewModels
     
         protected OverlayAuraViewModelBase(
             OverlayAuraProperties properties, 
-            AuraFolderContext folderContext, 
+            IAuraFolderService folderContext, 
             IClock clock, 
             [Dependency("BackgroundScheduler")] IScheduler bgScheduler, 
             [Dependency("UiScheduler")] IScheduler uiScheduler) {
@@ -227,11 +243,11 @@ namespace LorraLia.UI.AuraTree.ViewModels
             // HasOnlyActions are both false.
             hasOnlyTriggers = counts
                 .Select(x => x.Item1 > 0 && x.Item2 <= 0)
-                .ToProperty(this, x => x.HasOnlyTriggers, uiScheduler)
+                .ToProperty(this, x => x.HasOnlyTriggers, scheduler: uiScheduler)
                 .AddTo(Anchors);
             hasOnlyActions = counts
                 .Select(x => x.Item2 > 0 && x.Item1 <= 0)
-                .ToProperty(this, x => x.HasOnlyActions, uiScheduler)
+                .ToProperty(this, x => x.HasOnlyActions, scheduler: uiScheduler)
                 .AddTo(Anchors);
             hasOverlay = this.WhenAnyValue(x => x.Model!.Context)
                 .Select(
@@ -240,7 +256,7 @@ namespace LorraLia.UI.AuraTree.ViewModels
                         : context.Cores.CountChanged.Throttle(UiConstants.UiThrottlingDelay, bgScheduler))
                 .Switch()
                 .Select(count => Model is { Context: { Cores: { Count: > 0 } } })
-                .ToProperty(this, x => x.HasOverlay, uiScheduler)
+                .ToProperty(this, x => x.HasOverlay, scheduler: uiScheduler)
                 .AddTo(Anchors);
             archiveDirectoryCommand = CommandWrapper.Create(() => IsArchived = true);
             restoreDirectoryCommand = CommandWrapper.Create(() => IsArchived = false);

@@ -22,5 +22,16 @@ namespace LorraLia.UI.Core.Models
         /// True once the aura has finished initializing.
         /// </summary>
         bool IsInitialized { get; }
+
+        new string FullPath { get; set; }
+
+        bool IsReady { get; }
+
+        bool IsActive { get; }
+
+        /// <summary>
+        /// The context the aura's parts see: the aura itself.
+        /// </summary>
+        IEyeAuraModel Context => this;
     }
 }
