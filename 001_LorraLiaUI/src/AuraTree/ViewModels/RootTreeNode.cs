@@ -4,7 +4,7 @@ using DynamicData.Kernel;
 
 namespace LorraLia.UI.AuraTree.ViewModels;
 
-internal sealed class RootTreeNode<TField, TKey, TChild> : ITreeNode<TField, TKey, TChild>, IDisposable, IEquatable<ITreeNode<TField, TKey, TChild>>
+internal sealed class RootTreeNode<TField, TKey, TChild> : ITreeNodeWithChildren<TField, TKey, TChild>, IDisposable, IEquatable<ITreeNodeWithChildren<TField, TKey, TChild>>
     where TField : class
     where TChild : class
 {
@@ -25,7 +25,7 @@ internal sealed class RootTreeNode<TField, TKey, TChild> : ITreeNode<TField, TKe
     {
     }
 
-    public bool Equals(ITreeNode<TField, TKey, TChild> other)
+    public bool Equals(ITreeNodeWithChildren<TField, TKey, TChild> other)
     {
         // Returns false when this node's item is null, even if the other item is also null;
         // otherwise defers to the item's own Equals, so equality never depends on children.
