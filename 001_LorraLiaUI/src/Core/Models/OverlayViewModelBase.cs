@@ -22,7 +22,7 @@ namespace LorraLia.UI.Core.Models
     /// Base for overlay auras whose view model is TViewModel; keeps the overlay window state and
     /// the IOverlayCoreProperties record in step in both directions.
     /// </summary>
-    internal abstract class OverlayViewModelBase<T, TViewModel> : OverlayAuraModel<T>
+    internal abstract class OverlayViewModelBase<T, TViewModel> : AuraCoreModelBase<T>
         where T : class, IOverlayCoreProperties, new()
         where TViewModel : class, IEyeOverlayViewModel
     {

@@ -1,0 +1,8 @@
+namespace LorraLia.Shared.ViewModels;
+
+/// <summary>
+/// The settings of an aura core.
+/// </summary>
+public interface IAuraCoreProperties : IAuraProperties
+{
+}
