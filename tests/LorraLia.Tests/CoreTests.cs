@@ -229,6 +229,28 @@ namespace LorraLia.Tests
             Assert.True(model.Anchors.IsDisposed);
         }
 
+        private sealed record Window(IntPtr Handle, string Title, string ProcessName) : PoeShared.Native.IWindowHandle
+        {
+            public int ProcessId => 0;
+
+            public DateTime CreatedAt => default;
+
+            public bool IsVisibleAndValid() => true;
+        }
+
+        [Fact]
+        public void WindowMatchFindsByTitleOrProcessNarrowsAfterAnArrowAndFallsBackOnlyWhenNothingMatched()
+        {
+            var (notepad, game) = (new Window(1, "Notes - Notepad", "notepad"), new Window(2, "Game", "game"));
+            var windows = new[] { notepad, game };
+            var matcher = new WindowMatcher();
+
+            Assert.Equal(new[] { notepad }, matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("NOTEPAD")));
+            Assert.Empty(matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("notepad -> game")));
+            Assert.Equal(new[] { game }, matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("missing <- game")));
+            Assert.Equal(new[] { notepad }, matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("notepad <- game")));
+        }
+
         [Fact]
         public async Task WorkspaceAddsDuplicatesClosesAndUndoesTheClose()
         {

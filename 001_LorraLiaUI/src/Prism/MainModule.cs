@@ -79,6 +79,12 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterAura<AuraIsActiveTrigger, AuraIsActiveTriggerEditor>();
         // tree and overlays
         containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.ViewModels.IOverlayAuraTabViewModel, LorraLia.UI.AuraTree.ViewModels.AuraItemViewModel>();
+        containerRegistry.Container.RegisterSingleton<PoeShared.WindowSeekers.WindowSeeker>(typeof(PoeShared.WindowSeekers.IWindowSeeker), typeof(PoeShared.WindowSeekers.IWindowHandleProvider));
+        containerRegistry.RegisterSingleton<IWindowListProvider, WindowListProvider>();
+        containerRegistry.RegisterSingleton<IWindowMatcher, WindowMatcher>();
+        containerRegistry.Container.RegisterType<IWindowSelector, WindowSelector>();
+        containerRegistry.Container.RegisterType<IWindowSelectorService, WindowSelector>();
+        containerRegistry.Container.RegisterType<IComplexWindowHandleMatcher, CompositeWindowHandleMatcher>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

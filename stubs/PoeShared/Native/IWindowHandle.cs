@@ -7,4 +7,14 @@ namespace PoeShared.Native;
 public interface IWindowHandle
 {
     IntPtr Handle { get; }
+
+    string Title { get; }
+
+    string ProcessName { get; }
+
+    int ProcessId { get; }
+
+    DateTime CreatedAt { get; }
+
+    bool IsVisibleAndValid();
 }

@@ -28,6 +28,11 @@ public static class ObservableExtensions
         return source.Scan((Previous: default(T), Current: default(T)), (pair, value) => (pair.Current, value));
     }
 
+    public static IObservable<TResult> WithPrevious<T, TResult>(this IObservable<T> source, Func<T, T, TResult> selector)
+    {
+        return source.WithPrevious().Select(x => selector(x.Previous, x.Current));
+    }
+
     public static IDisposable SubscribeToUntilDisposed<T>(this IObservable<T> source, Action<T> onNext, IDisposableReactiveObject owner)
     {
         return source.Subscribe(onNext).AddTo(owner.Anchors);

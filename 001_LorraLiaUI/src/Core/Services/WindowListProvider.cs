@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
 using LorraLia.Shared.Services;
@@ -43,6 +44,50 @@ internal sealed class WindowListProvider : DisposableReactiveObject, IWindowList
     private readonly ReadOnlyObservableCollection<IWindowHandle> visibleWindows;
     private readonly ReadOnlyObservableCollection<IWindowHandle> blacklistedWindows;
     private readonly IObservableCache<IWindowHandle, IntPtr> ignoredWindows;
+
+    public WindowListProvider(IWindowHandleProvider windowProvider, IWindowSeeker windowSeeker)
+    {
+        this.windowProvider = windowProvider;
+        this.windowSeeker = windowSeeker;
+        ignoredWindows = ignoredWindowsCache.AsObservableCache().AddTo(Anchors);
+        allWindowsCache.Connect()
+            .Sort(SortByTitle)
+            .Bind(out allWindows)
+            .Subscribe()
+            .AddTo(Anchors);
+        // Windows without a title are not offered to the user.
+        allWindowsCache.Connect()
+            .Filter(x => !LambdaMatcher.IsMatch(x))
+            .Sort(SortByTitle)
+            .Bind(out visibleWindows)
+            .Subscribe()
+            .AddTo(Anchors);
+        ignoredWindowsCache.Connect()
+            .Sort(SortByTitle)
+            .Bind(out blacklistedWindows)
+            .Subscribe()
+            .AddTo(Anchors);
+        // The list follows the desktop's windows.
+        Observable.Timer(TimeSpan.Zero, TimeSpan.FromSeconds(1))
+            .Subscribe(_ => RefreshWindows())
+            .AddTo(Anchors);
+    }
+
+    public ReadOnlyObservableCollection<IWindowHandle> UserWindows => WindowList;
+
+    public ReadOnlyObservableCollection<IWindowHandle> UserBlacklistedWindows => BlacklistedWindows;
+
+    public void AddToUserBlacklist(IWindowHandle window)
+    {
+        ignoredWindowsCache.AddOrUpdate(window);
+        allWindowsCache.Remove(window);
+    }
+
+    public void RemoveFromUserBlacklist(IWindowHandle window)
+    {
+        ignoredWindowsCache.Remove(window);
+        RefreshWindows();
+    }
 
     public IWindowHandle ResolveByHandle(IntPtr handle)
     {

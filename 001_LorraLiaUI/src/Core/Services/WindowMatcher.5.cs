@@ -75,7 +75,7 @@ namespace LorraLia.UI.Core.Services
         private WindowMatchParams GetExpression(string inputString)
         {
             // Null or empty input gives the default params instead of a cache entry.
-            return string.IsNullOrEmpty(inputString) ? default : Cache.GetOrAdd(inputString, WindowMatchParams.FromExpression);
+            return string.IsNullOrEmpty(inputString) ? new WindowMatchParams() : Cache.GetOrAdd(inputString, WindowMatchParams.FromExpression);
         }
 
         private static IWindowHandle[] FindMatchesInternal(IEnumerable<IWindowHandle> windowHandles, WindowMatchParams windowMatchParams)
@@ -97,6 +97,23 @@ namespace LorraLia.UI.Core.Services
             }
             // An index past the end gives an empty array, not the last match.
             return Array.Empty<IWindowHandle>();
+        }
+
+        /// <summary>
+        /// A window matches an expression that is its title, part of its title, its process name
+        /// or its handle in hexadecimal (ignoring case); an empty expression matches no window.
+        /// </summary>
+        private static bool IsMatchInternal(IWindowHandle window, WindowMatchParams windowMatchParams)
+        {
+            var expression = windowMatchParams?.Title;
+            if (string.IsNullOrEmpty(expression))
+            {
+                return false;
+            }
+
+            return window.Title?.Contains(expression, StringComparison.OrdinalIgnoreCase) == true ||
+                   string.Equals(window.ProcessName, expression, StringComparison.OrdinalIgnoreCase) ||
+                   string.Equals(window.Handle.ToHexadecimal(), expression, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -82,7 +82,7 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
         public WindowMatchParams TargetWindow { get; set; } = new()
         {
             ClassName = new StringMatch(),
-            Title = new StringMatch()
+            Title = string.Empty
         };
 
         public IWindowHandle AttachedWindow { get; private set; }
