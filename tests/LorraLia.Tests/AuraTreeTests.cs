@@ -190,5 +190,41 @@ namespace LorraLia.Tests
             adapter.SelectedItem = mana;
             Assert.Same(mana.Value, adapter.SelectedAura);
         }
+
+        private sealed class Clock : PoeShared.IClock
+        {
+            public DateTime UtcNow => DateTime.UtcNow;
+
+            public DateTime Now => DateTime.Now;
+        }
+
+        [Fact]
+        public void AuraFollowsItsFolderWhenTheFolderMovesIntoAnotherFolder()
+        {
+            var folders = new AuraFolderService(new Clock(), new CoreFactory<IAuraFolderModel, AuraFolderProperties>(x => new LorraLia.UI.Core.Models.AuraFolderModel(x, null, null)), new UniqueIdGenerator());
+            var potions = folders.GetFolderByPath("Potions");
+            using var aura = new AuraItemViewModel(
+                new LorraLia.UI.Core.Models.OverlayAuraProperties { Id = "mana", FullPath = System.IO.Path.Combine("Potions", "Mana"), IsLoaded = false },
+                folders,
+                new Clock(),
+                null,
+                new PoeShared.Scaffolding.WPF.UiSharedResourceLatch(),
+                ImmediateScheduler.Instance,
+                ImmediateScheduler.Instance);
+            Assert.Same(potions, aura.ParentFolder);
+
+            potions.FullPath = System.IO.Path.Combine("Flasks", "Potions");
+
+            Assert.Equal((System.IO.Path.Combine("Flasks", "Potions", "Mana"), "Mana"), (aura.FullPath, aura.Name));
+        }
+
+        private sealed class CoreFactory<T, TParam> : IFactory<T, TParam>
+        {
+            private readonly Func<TParam, T> create;
+
+            public CoreFactory(Func<TParam, T> create) => this.create = create;
+
+            public T Create(TParam param) => create(param);
+        }
     }
 }
