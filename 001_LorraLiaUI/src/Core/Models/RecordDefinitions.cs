@@ -47,6 +47,8 @@ namespace LorraLia.UI.Core.Models
             get => EvaluatorProperties.LinkedAuraIds;
             set => EvaluatorProperties.LinkedAuraIds = value;
         }
+
+        public void ReplaceId(string previousId, string newId) => EvaluatorProperties.ReplaceId(previousId, newId);
     }
 }
 
