@@ -207,6 +207,53 @@ namespace LorraLia.Tests
         }
 
         [Fact]
+        public void AuraItemLoadAndUnloadCommandsStartAndStopTheAurasRuntime()
+        {
+            using var workspace = CreateWorkspace();
+            var folders = new AuraFolderService(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), new UniqueIdGenerator());
+            using var item = new AuraItemViewModel(
+                new OverlayAuraProperties { Id = "aura", FullPath = "Folder/Aura", IsLoaded = false },
+                folders,
+                new Clock(),
+                new Factory<IEyeAuraModel, LorraLia.Shared.Model.IAuraModelController>(x => new ComplexAuraModel(x, new Clock(), workspace, null, null)),
+                new UiSharedResourceLatch(),
+                System.Reactive.Concurrency.Scheduler.Immediate,
+                System.Reactive.Concurrency.Scheduler.Immediate);
+            Assert.Null(item.Model);
+
+            item.LoadAuraCommand.Execute(null);
+            var model = Assert.IsType<ComplexAuraModel>(item.Model);
+            Assert.Equal(("Folder/Aura", true), (model.FullPath, item.IsLoaded));
+
+            item.UnloadAuraCommand.Execute(null);
+            Assert.Null(item.Model);
+            Assert.False(item.IsLoaded);
+            Assert.True(model.Anchors.IsDisposed);
+        }
+
+        private sealed record Window(IntPtr Handle, string Title, string ProcessName) : PoeShared.Native.IWindowHandle
+        {
+            public int ProcessId => 0;
+
+            public DateTime CreatedAt => default;
+
+            public bool IsVisibleAndValid() => true;
+        }
+
+        [Fact]
+        public void WindowMatchFindsByTitleOrProcessNarrowsAfterAnArrowAndFallsBackOnlyWhenNothingMatched()
+        {
+            var (notepad, game) = (new Window(1, "Notes - Notepad", "notepad"), new Window(2, "Game", "game"));
+            var windows = new[] { notepad, game };
+            var matcher = new WindowMatcher();
+
+            Assert.Equal(new[] { notepad }, matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("NOTEPAD")));
+            Assert.Empty(matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("notepad -> game")));
+            Assert.Equal(new[] { game }, matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("missing <- game")));
+            Assert.Equal(new[] { notepad }, matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("notepad <- game")));
+        }
+
+        [Fact]
         public async Task WorkspaceAddsDuplicatesClosesAndUndoesTheClose()
         {
             using var workspace = CreateWorkspace();

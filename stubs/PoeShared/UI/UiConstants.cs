@@ -1,5 +1,5 @@
-// Stand-in for the maker's PoeShared library (not served by any registry): the short pause a
-// dialog makes between steps, so the user sees each one happen.
+// Stand-in for the maker's PoeShared library (not served by any registry): the short pause a dialog
+// makes between steps, and the delay the UI throttles its updates by.
 using System;
 
 namespace PoeShared.UI;
@@ -7,4 +7,5 @@ namespace PoeShared.UI;
 public static class UiConstants
 {
     public static readonly TimeSpan ArtificialVeryShortDelay = TimeSpan.FromMilliseconds(100);
+    public static readonly TimeSpan UiThrottlingDelay = TimeSpan.FromMilliseconds(250);
 }
