@@ -77,7 +77,7 @@ internal sealed class AuraFolderSyncEditor : AuraPropertiesEditorBase<FolderSync
         ApplyCommand = CommandWrapper.Create(ApplyExecuted).AddTo(Anchors);
         UnsyncCommand = CommandWrapper.Create(UnsyncExecuted).AddTo(Anchors);
         ResetCommand = CommandWrapper.Create(ResetExecuted).AddTo(Anchors);
-        UploadCommand = CommandWrapper.Create(UploadExecuted, this.WhenAnyValue(x => x.CanUpload)).AddTo(Anchors);
+        UploadCommand = CommandWrapper.Create(UploadExecuted).AddTo(Anchors);
         DownloadCommand = CommandWrapper.Create(DownloadExecuted).AddTo(Anchors);
     }
 
