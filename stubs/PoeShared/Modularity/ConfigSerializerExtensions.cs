@@ -1,6 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): reads text that holds
-// either one serialized item or a list of them; reads settings whose type may be unknown, falling
-// back to what the caller makes from their metadata.
+// either one serialized item or a list of them; reads a saved value back, or makes a stand-in for it
+// when it can't be read.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -16,8 +16,8 @@ public static class ConfigSerializerExtensions
             : new[] { serializer.Deserialize<T>(serializedData) };
     }
 
-    public static T DeserializeOrDefault<T>(this IConfigSerializer serializer, PoeConfigMetadata<T> metadata, Func<PoeConfigMetadata<T>, T> defaultFactory)
+    public static T DeserializeOrDefault<T>(this IConfigSerializer serializer, PoeConfigMetadata<T> metadata, Func<PoeConfigMetadata<T>, T> fallback)
     {
-        return metadata.Value != null ? metadata.Value : defaultFactory(metadata);
+        return metadata.Value is { } value ? value : fallback(metadata);
     }
 }

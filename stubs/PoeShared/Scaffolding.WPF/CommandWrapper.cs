@@ -15,8 +15,8 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
 
     private readonly Func<object, Task> execute;
     private bool isBusy;
+    private bool canExecuteValue = true;
     private Exception error;
-    private bool isEnabled = true;
 
     private CommandWrapper(Func<object, Task> execute)
     {
@@ -41,25 +41,33 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
 
     public static CommandWrapper Create(Func<Task> execute) => new(_ => execute());
 
+    public static CommandWrapper Create(Action execute, IObservable<bool> canExecute)
+    {
+        var command = Create(execute);
+        canExecute.Subscribe(x =>
+        {
+            command.canExecuteValue = x;
+            command.RaiseCanExecuteChanged();
+        }).AddTo(command.Anchors);
+        return command;
+    }
+
     public static CommandWrapper Create<T>(Action<T> execute) => new(x => { execute((T) x); return Task.CompletedTask; });
 
     public static CommandWrapper Create<T>(Func<T, Task> execute) => new(x => execute((T) x));
 
-    public static CommandWrapper Create(Action execute, IObservable<bool> canExecute) => Create(execute).EnabledBy(canExecute);
-
-    public static CommandWrapper Create(Func<Task> execute, IObservable<bool> canExecute) => Create(execute).EnabledBy(canExecute);
-
-    public bool CanExecute(object parameter) => !IsBusy && isEnabled;
-
-    private CommandWrapper EnabledBy(IObservable<bool> canExecute)
+    public static CommandWrapper Create(Func<Task> execute, IObservable<bool> canExecute)
     {
+        var command = Create(execute);
         canExecute.Subscribe(x =>
         {
-            isEnabled = x;
-            RaiseCanExecuteChanged();
-        }).AddTo(Anchors);
-        return this;
+            command.canExecuteValue = x;
+            command.RaiseCanExecuteChanged();
+        }).AddTo(command.Anchors);
+        return command;
     }
+
+    public bool CanExecute(object parameter) => !IsBusy && canExecuteValue;
 
     public async void Execute(object parameter)
     {
