@@ -1,10 +1,13 @@
 // Stand-in for the PropertyBinder library (not served by any registry): a set of rules, each
 // "target member = source expression", declared once per type and attached to each instance.
 // A rule is re-evaluated whenever a property along any member chain of its expressions raises
-// INotifyPropertyChanged; a null met along a chain skips the rule, unless PropagateNullValues
-// asks for the default value to be assigned.
+// INotifyPropertyChanged, or a chain that ends at a collection sees the collection or one of its
+// items change; a null met along a chain skips the rule, unless PropagateNullValues asks for the
+// default value to be assigned.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Linq.Expressions;
@@ -162,6 +165,8 @@ public class Binder<TTarget> where TTarget : class
         private readonly MemberInfo[][] chains;
         private readonly Action apply;
         private readonly List<INotifyPropertyChanged> listened = new();
+        private readonly List<INotifyCollectionChanged> collections = new();
+        private readonly List<INotifyPropertyChanged> items = new();
         private bool disposed;
 
         public Subscription(object root, MemberInfo[][] chains, Action apply)
@@ -206,6 +211,19 @@ public class Binder<TTarget> where TTarget : class
 
                         current = ValueOf(member, current);
                     }
+
+                    // A chain that ends at a collection is read again when the collection or any
+                    // of its items changes (x.Items.Any(i => i.Flag)).
+                    if (current is INotifyCollectionChanged collection && current is IEnumerable enumerable)
+                    {
+                        collection.CollectionChanged += OnCollectionChanged;
+                        collections.Add(collection);
+                        foreach (var item in enumerable.OfType<INotifyPropertyChanged>())
+                        {
+                            item.PropertyChanged += OnItemPropertyChanged;
+                            items.Add(item);
+                        }
+                    }
                 }
             }
 
@@ -232,10 +250,18 @@ public class Binder<TTarget> where TTarget : class
             }
         }
 
+        private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) => Refresh();
+
+        private void OnItemPropertyChanged(object sender, PropertyChangedEventArgs e) => Refresh();
+
         private void Unlisten()
         {
             listened.ForEach(x => x.PropertyChanged -= OnPropertyChanged);
             listened.Clear();
+            collections.ForEach(x => x.CollectionChanged -= OnCollectionChanged);
+            collections.Clear();
+            items.ForEach(x => x.PropertyChanged -= OnItemPropertyChanged);
+            items.Clear();
         }
 
         public void Dispose()

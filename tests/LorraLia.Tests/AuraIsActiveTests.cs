@@ -5,7 +5,9 @@ using DynamicData;
 using LorraLia.Shared;
 using LorraLia.Shared.Modularity;
 using LorraLia.Shared.Services;
+using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
+using PoeShared;
 using PoeShared.Scaffolding;
 using LorraLia.UI.Triggers.AuraIsActive;
 using Xunit;
@@ -40,7 +42,7 @@ namespace LorraLia.Tests
             public string Path => string.Empty;
             public bool IsSelected { get; set; }
             public IAuraFolderModel ParentFolder => null;
-            public IAuraContext Model => null;
+            public IAuraContext Model { get; init; }
             public bool IsActive { get => isActive; set => RaiseAndSetIfChanged(ref isActive, value); }
         }
 
@@ -95,6 +97,26 @@ namespace LorraLia.Tests
             links.IsActive = true;
             SpinWait.SpinUntil(() => trigger.IsActive, TimeSpan.FromSeconds(5));
             Assert.True(trigger.IsActive);
+        }
+
+        [Fact]
+        public void ReportsACyclicLinkBetweenTwoAurasThatFollowEachOther()
+        {
+            var workspace = new Workspace();
+            var triggers = new[] { "a", "b" }.Select(id =>
+            {
+                var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null) { Properties = new AuraModelProperties { Id = id, FullPath = id } };
+                var trigger = new AuraIsActiveTrigger(new AuraListStateEvaluator(workspace));
+                aura.Triggers.Add(trigger);
+                workspace.Auras.AddOrUpdate(new Aura(id) { Model = aura });
+                return trigger;
+            }).ToArray();
+
+            triggers[0].Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "b" } };
+            Assert.False(triggers[0].LinkedAuras.HasCyclicReferences);
+            triggers[1].Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "a" } };
+            Assert.True(triggers[0].LinkedAuras.HasCyclicReferences);
+            Assert.True(triggers[1].LinkedAuras.HasCyclicReferences);
         }
     }
 #pragma warning restore CS0618

@@ -146,6 +146,19 @@ namespace LorraLia.UI.Core.Models
                 .AddKey(x => x.Id)
                 .PopulateInto(mutableChildrenById)
                 .AddTo(Anchors);
+            // A trigger that follows other auras looks for cyclic links from the aura that holds it;
+            // a change of a trigger's settings is a change of the aura's settings.
+            triggers.Connect()
+                .OnItemAdded(x =>
+                {
+                    if (x is IHasLinkedAuras { LinkedAuras: AuraListStateEvaluator evaluator })
+                    {
+                        evaluator.Context = this;
+                    }
+                })
+                .WhenPropertyChanged(x => x.Properties, notifyOnInitialValue: false)
+                .Subscribe(_ => this.RaisePropertyChanged(nameof(Properties)))
+                .AddTo(Anchors);
             overlay = new AuraActivityTracker(clock).AddTo(Anchors);
             // Initialized once it is first ready: its settings are applied and every part is loaded.
             isInitialized = this.WhenAnyValue(x => x.IsReady).Where(x => x).Take(1).ToProperty(this, x => x.IsInitialized, scheduler: Scheduler.Immediate).AddTo(Anchors);

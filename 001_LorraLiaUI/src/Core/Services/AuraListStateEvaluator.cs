@@ -239,6 +239,7 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
 
             Disposable.Create(() => { IsActive = default; })
                 .AddTo(Anchors);
+            Binder.Attach(this).AddTo(Anchors);
         }
 
         public string Id { get; }
