@@ -76,7 +76,7 @@ internal sealed partial class MainModule : IModule
         // The registry of aura part types; it reads the parts modules record with RegisterAura.
         containerRegistry.Container.RegisterSingleton<AuraRegistry>(typeof(IAuraRegistrator), typeof(IAuraRepository));
         // Import, export and sharing: modules register their share providers with the registry.
-        containerRegistry.Container.RegisterSingleton<ShareProviderRegistry>(typeof(ShareProviderRegistry), typeof(IShareProviderRegistrator));
+        containerRegistry.Container.RegisterSingleton<ShareProviderRegistry>(typeof(IShareProviderRegistrator));
         containerRegistry.RegisterSingleton<IClipboardManager, ClipboardManager>();
         containerRegistry.Container.RegisterType<AuraPreviewViewModel2, AuraPreviewViewModel>();
         // Problem reports, handed to the report handler the loader registers.
@@ -97,6 +97,22 @@ internal sealed partial class MainModule : IModule
         // The bindings editor (one popup, handed to the main window and to each aura model).
         containerRegistry.RegisterSingleton<BindablePropertyRepository, BindablePropertyRepository>();
         containerRegistry.RegisterSingleton<IAuraBindingsEditor, AuraBindingsEditor>();
+        // folder sync: one synchronizer per synced folder, the subscription it follows (a local folder, a
+        // share or a stored tree), the plan of changes, and the folder editor that hosts the sync editor.
+        containerRegistry.Container.RegisterSingleton<Sync.AuraSyncService>(typeof(Sync.IAuraSyncService));
+        containerRegistry.RegisterSingleton<Sync.Merge.IJsonMerger, Sync.Merge.JsonMerger>();
+        containerRegistry.RegisterSingleton<Sync.ISyncChangesCalculator, Sync.SyncChangesCalculator>();
+        containerRegistry.RegisterSingleton<PoeShared.Prism.IFactory<Sync.Subscriptions.IFolderSubscription, Sync.Subscriptions.AuraFolderSubscriptionConfig>, Sync.Subscriptions.FolderSubscriptionFactory>();
+        containerRegistry.Container.RegisterType<FolderEditor.IFolderEditorViewModel, FolderEditor.FolderEditorViewModel>();
+        // tree and overlays
+        containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.ViewModels.IOverlayAuraTabViewModel, LorraLia.UI.AuraTree.ViewModels.AuraItemViewModel>();
+        containerRegistry.Container.RegisterSingleton<PoeShared.WindowSeekers.WindowSeeker>(typeof(PoeShared.WindowSeekers.IWindowSeeker), typeof(PoeShared.WindowSeekers.IWindowHandleProvider));
+        containerRegistry.RegisterSingleton<IWindowListProvider, WindowListProvider>();
+        containerRegistry.RegisterSingleton<IWindowMatcher, WindowMatcher>();
+        containerRegistry.Container.RegisterType<IWindowSelector, WindowSelector>();
+        containerRegistry.Container.RegisterType<IWindowSelectorService, WindowSelector>();
+        containerRegistry.Container.RegisterType<IComplexWindowHandleMatcher, CompositeWindowHandleMatcher>();
+
         // main window: its window services, the settings host, and the update drawer over the update source setting.
         containerRegistry.RegisterSingleton<IWindowSnapshotProvider, MainWindowImageLoader>();
         containerRegistry.RegisterSingleton<IWindowTracker, WindowTracker>();

@@ -1,5 +1,5 @@
-// Stand-in for the maker's PoeShared library (not served by any registry): closes the thing that
-// holds it.
+// Stand-in for the maker's PoeShared library (not served by any registry): closes the window or
+// tab that owns it.
 namespace PoeShared.Scaffolding;
 
 public interface ICloseController
