@@ -203,5 +203,18 @@ namespace LorraLia.Tests
             await workspace.UndoCloseTabCommand.ExecuteAsync(null);
             Assert.Equal("Folder/Aura", workspace.TabListById.Lookup("aura").Value.FullPath);
         }
+
+        [Fact]
+        public void ModuleTitleBarItemShowsUntilItsHandleIsDisposed()
+        {
+            using var blocks = new LorraLia.UI.MainWindow.Models.MainWindowBlocksRepository();
+            LorraLia.Shared.Services.IMainWindowBlocksRegistrator registrator = blocks;
+
+            var handle = registrator.AddTitleBarItem("chat");
+            Assert.Equal(new object[] { "chat" }, blocks.TitleBarItems);
+            Assert.Empty(blocks.StatusBarItems);
+            handle.Dispose();
+            Assert.Empty(blocks.TitleBarItems);
+        }
     }
 }
