@@ -18,4 +18,10 @@ public interface IAuraListStateEvaluator : IAuraModel<AuraEvaluatorProperties>
     bool? DefaultIsActive { get; set; }
 
     AuraEvaluatorOperationMode OperationMode { get; set; }
+
+    IAuraEvaluator Add(string auraId);
+
+    void Remove(string auraId);
+
+    bool Contains(string auraId);
 }

@@ -7,6 +7,7 @@ using LorraLia.Shared.Modularity;
 using LorraLia.Shared.Services;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
+using LorraLia.UI.Core.ViewModels;
 using PoeShared;
 using PoeShared.Scaffolding;
 using LorraLia.UI.Triggers.AuraIsActive;
@@ -29,6 +30,9 @@ namespace LorraLia.Tests
             public bool? DefaultIsActive { get; set; }
             public AuraEvaluatorOperationMode OperationMode { get; set; }
             protected override void VisitLoad(AuraEvaluatorProperties source) => Loaded = source;
+            public IAuraEvaluator Add(string auraId) => throw new NotSupportedException();
+            public void Remove(string auraId) => throw new NotSupportedException();
+            public bool Contains(string auraId) => throw new NotSupportedException();
         }
 
         private sealed class Aura : DisposableReactiveObject, IAuraViewModel
@@ -117,6 +121,34 @@ namespace LorraLia.Tests
             triggers[1].Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "a" } };
             Assert.True(triggers[0].LinkedAuras.HasCyclicReferences);
             Assert.True(triggers[1].LinkedAuras.HasCyclicReferences);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TriggerEditorLinksAndUnlinksAurasButRefusesACyclicLink()
+        {
+            var workspace = new Workspace();
+            var triggers = new[] { "a", "b" }.Select(id =>
+            {
+                var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null) { Properties = new AuraModelProperties { Id = id, FullPath = id } };
+                var trigger = new AuraIsActiveTrigger(new AuraListStateEvaluator(workspace));
+                aura.Triggers.Add(trigger);
+                workspace.Auras.AddOrUpdate(new Aura(id) { Model = aura });
+                return trigger;
+            }).ToArray();
+            triggers[1].Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "a" } };
+            using var editor = new AuraIsActiveTriggerEditor(new AuraListSelectorViewModel(workspace)) { Source = triggers[0] };
+            var selector = (AuraListSelectorViewModel) editor.AuraListSelector;
+            Assert.Equal(new[] { "b" }, selector.AllAuraList.Select(x => x.Id));
+
+            await selector.AddAuraCommand.ExecuteAsync("b");
+            Assert.IsType<InvalidOperationException>(selector.AddAuraCommand.Error);
+            Assert.False(triggers[0].LinkedAuras.Contains("b"));
+
+            triggers[1].Properties = new AuraIsActiveTriggerProperties();
+            await selector.AddAuraCommand.ExecuteAsync("b");
+            Assert.Equal(new[] { "b" }, triggers[0].Properties.LinkedAuraIds);
+            await selector.RemoveAuraCommand.ExecuteAsync("b");
+            Assert.Empty(triggers[0].Properties.LinkedAuraIds);
         }
     }
 #pragma warning restore CS0618

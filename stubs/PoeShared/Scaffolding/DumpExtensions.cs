@@ -18,5 +18,5 @@ public static class DumpExtensions
         return string.Join("\n", new[] { header }.Concat(items.Select(x => $"\t{x}")));
     }
 
-    public static string ToStringTable<T>(this IEnumerable<T> items, string header) => DumpToTable(items, header);
+    public static string ToStringTable<T>(this IEnumerable<T> items, string header = "") => DumpToTable(items, header);
 }

@@ -9,10 +9,13 @@ using System.Windows;
 using System.Windows.Controls;
 using DynamicData;
 using DynamicData.Binding;
+using DynamicData.Kernel;
 using LorraLia.Shared;
+using LorraLia.Shared.Model;
 using LorraLia.Shared.Services;
 using LorraLia.Shared.ViewModels;
 using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using log4net;
 using PoeShared;
@@ -25,7 +28,7 @@ using ReactiveUI;
 
 namespace LorraLia.UI.Core.ViewModels
 {
-    internal sealed partial class AuraListSelectorViewModel : DisposableReactiveObject, IAuraListSelectorViewModel
+    internal sealed partial class AuraListSelectorViewModel : DisposableReactiveObject, IAuraListStateEvaluatorEditor
     {
         private static readonly IFluentLog Logger = typeof(AuraListSelectorViewModel).PrepareLogger();
         /// <summary>
@@ -33,7 +36,7 @@ namespace LorraLia.UI.Core.ViewModels
         /// </summary>
         private static readonly IComparer<IAuraViewModel> viewModelStaticComparer = SortExpressionComparer<IAuraViewModel>.Ascending(x => x.FullPath);
         
-        private readonly AuraSharedContext lorraLiaService;
+        private readonly ISharedContext lorraLiaService;
         private IAuraListStateEvaluator itemsSource;
         private string addAuraButtonText;
         private IAuraContext context;
@@ -62,10 +65,38 @@ namespace LorraLia.UI.Core.ViewModels
         /// changes, or when this selector's flags or context Id change, so the picker never shows a
         /// stale enabled state.
         /// </summary>
+        public AuraListSelectorViewModel(ISharedContext lorraLiaService)
+        {
+            this.lorraLiaService = lorraLiaService;
+            // The auras offered are those that may be linked now, ordered with the context's own
+            // root folder first.
+            lorraLiaService.AurasById.Connect()
+                .FilterOnObservable(WhenIsAuraEnabledChanged)
+                .RemoveKey()
+                .Sort(this.WhenAnyValue(x => x.Context).Select(GetComparerForContext))
+                .Bind(out allAuraList)
+                .Subscribe()
+                .AddTo(Anchors);
+            addAuraCommand = CommandWrapper.Create<object>(AddAuraExecuted).AddTo(Anchors);
+            removeAuraCommand = CommandWrapper.Create<object>(RemoveAuraExecuted).AddTo(Anchors);
+            toggleAuraConditionCommand = CommandWrapper.Create<object>(ToggleAuraConditionExecuted).AddTo(Anchors);
+        }
+
+        /// <summary>
+        /// An aura may be linked when it has an id and a name, is loaded (unless disabled auras are
+        /// allowed) and is not the aura being edited (unless it may link itself).
+        /// </summary>
+        private static bool IsAuraEnabled(IAuraViewModel aura, IAuraContext context, bool allowDisabledAuras, bool allowSelfLink)
+        {
+            return !string.IsNullOrEmpty(aura.Id) && !string.IsNullOrEmpty(aura.Name)
+                   && (allowDisabledAuras || (aura as ICanBeLoaded)?.IsLoaded != false && aura.Model != null)
+                   && (allowSelfLink || string.IsNullOrEmpty(context?.Id) || aura.Id != context.Id);
+        }
+
         private IObservable<bool> WhenIsAuraEnabledChanged(IAuraViewModel aura)
         {
             return aura
-                .WhenAnyValue(x => x.IsLoaded, x => x.Id, x => x.Name)
+                .WhenAnyValue(x => x.Model, x => x.Id, x => x.Name)
                 .ToUnit()
                 .Merge(
                     this.WhenAnyValue(x => x.AllowDisabledAuras, x => x.AllowSelfLink, x => x.Context.Id)
@@ -171,7 +202,7 @@ namespace LorraLia.UI.Core.ViewModels
             // Model, block the add.
             if (!AllowDisabledAuras)
             {
-                if (!auraViewModel.Value.IsLoaded || auraViewModel.Value.Model == null)
+                if ((auraViewModel.Value as ICanBeLoaded)?.IsLoaded == false || auraViewModel.Value.Model == null)
                 {
                     throw new InvalidOperationException($"Aura with Id {auraId} is currently disabled");
                 }
@@ -179,20 +210,13 @@ namespace LorraLia.UI.Core.ViewModels
 
             // Cycle checking needs tree data; other view model types are added without that check
             // and only logged.
-            if (auraViewModel.Value is AuraTreeItemViewModel)
-            {
-                CheckCyclicReference((AuraTreeItemViewModel)auraViewModel.Value);
-            }
-            else
-            {
-                Logger.Warn($"Aura is not aura tree, can't verify cyclic refefences: {auraViewModel.Value}");
-            }
+            CheckCyclicReference(auraViewModel.Value);
             
             // Adding happens last so that any failed check leaves itemsSource unchanged.
             itemsSource.Add(auraId);
         }
 
-        private void CheckCyclicReference(AuraTreeItemViewModel auraTreeViewModel)
+        private void CheckCyclicReference(IAuraViewModel auraTreeViewModel)
         {
             // Without a context there is nothing to compare against, so the link is allowed and
             // only a warning is logged.
@@ -204,9 +228,8 @@ namespace LorraLia.UI.Core.ViewModels
             
             // Collects the auras reachable through linked Ids in trigger properties; null trigger
             // entries and null Id lists are skipped.
-            var allOverlaysRelatedToContext = lorraLiaService
-                .GetNextLevelDescendants(
-                    x => x.Properties.TriggerProperties
+            var allOverlaysRelatedToContext = GetNextLevelDescendants(lorraLiaService,
+                    x => ((x.Model?.Properties as AuraModelProperties)?.TriggerProperties)
                              .EmptyIfNull()
                              .Where(aura => aura != null)
                              .Select(aura => aura.Value)
@@ -229,6 +252,25 @@ namespace LorraLia.UI.Core.ViewModels
         /// compares as equal, so the final order within a group is left to the comparer chained
         /// after it.
         /// </summary>
+        /// <summary>
+        /// The auras reachable from the start through the links the extractor reads, the start
+        /// included.
+        /// </summary>
+        private static IReadOnlyList<IAuraViewModel> GetNextLevelDescendants(ISharedContext context, Func<IAuraViewModel, IEnumerable<string>> linksExtractor, IAuraViewModel start)
+        {
+            var result = new List<IAuraViewModel> { start };
+            for (var i = 0; i < result.Count; i++)
+            {
+                result.AddRange(linksExtractor(result[i])
+                    .Select(x => context.AurasById.Lookup(x).ValueOrDefault())
+                    .Where(x => x != null && !result.Contains(x))
+                    .Distinct()
+                    .ToArray());
+            }
+
+            return result;
+        }
+
         private sealed class AuraPathComparer : IComparer<IAuraViewModel>
         {
             private readonly IAuraContext context;
