@@ -1,6 +1,8 @@
 // The product's own code (no file of the first commit holds it): a DynamicData source list that a
 // view model owns and binds its read-only collections to.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using DynamicData;
 
 namespace LorraLia.Shared.Services;
@@ -12,6 +14,8 @@ public sealed class SourceListEx<T> : IDisposable
     public IObservable<IChangeSet<T>> Connect() => list.Connect();
 
     public void Add(T item) => list.Add(item);
+
+    public IReadOnlyList<T> Collection => list.Items.ToArray();
 
     public void Dispose() => list.Dispose();
 }

@@ -143,10 +143,12 @@ namespace LorraLia.Tests
             }
         }
 
-        private static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null, IMessageBoxService messageBoxService = null)
+        internal static AuraFolderService CreateFolders() => new(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), new UniqueIdGenerator());
+
+        internal static AuraSyncService CreateWorkspace(ILicenseSession licenseSession = null, IMessageBoxService messageBoxService = null, AuraFolderService folders = null)
         {
             var idGenerator = new UniqueIdGenerator();
-            var folders = new AuraFolderService(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), idGenerator);
+            folders ??= CreateFolders();
             return new AuraSyncService(
                 new AuraImporter(idGenerator, messageBoxService),
                 null,
@@ -160,7 +162,7 @@ namespace LorraLia.Tests
                 licenseSession ?? new TokenLicenseStore(typeof(CoreTests).PrepareLogger()));
         }
 
-        private static OverlayAuraProperties Aura(string id, string fullPath) => new() { Id = id, FullPath = fullPath };
+        internal static OverlayAuraProperties Aura(string id, string fullPath) => new() { Id = id, FullPath = fullPath };
 
         private static void WaitFor(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(5)));
 
@@ -202,6 +204,53 @@ namespace LorraLia.Tests
             }
 
             Assert.Equal((1, 1), (onEnter.Count, onExit.Count));
+        }
+
+        [Fact]
+        public void AuraItemLoadAndUnloadCommandsStartAndStopTheAurasRuntime()
+        {
+            using var workspace = CreateWorkspace();
+            var folders = new AuraFolderService(new Clock(), new Factory<IAuraFolderModel, AuraFolderProperties>(x => new AuraFolderModel(x, null, null)), new UniqueIdGenerator());
+            using var item = new AuraItemViewModel(
+                new OverlayAuraProperties { Id = "aura", FullPath = "Folder/Aura", IsLoaded = false },
+                folders,
+                new Clock(),
+                new Factory<IEyeAuraModel, LorraLia.Shared.Model.IAuraModelController>(x => new ComplexAuraModel(x, new Clock(), workspace, null, null)),
+                new UiSharedResourceLatch(),
+                System.Reactive.Concurrency.Scheduler.Immediate,
+                System.Reactive.Concurrency.Scheduler.Immediate);
+            Assert.Null(item.Model);
+
+            item.LoadAuraCommand.Execute(null);
+            var model = Assert.IsType<ComplexAuraModel>(item.Model);
+            Assert.Equal(("Folder/Aura", true), (model.FullPath, item.IsLoaded));
+
+            item.UnloadAuraCommand.Execute(null);
+            Assert.Null(item.Model);
+            Assert.False(item.IsLoaded);
+            Assert.True(model.Anchors.IsDisposed);
+        }
+
+        private sealed record Window(IntPtr Handle, string Title, string ProcessName) : PoeShared.Native.IWindowHandle
+        {
+            public int ProcessId => 0;
+
+            public DateTime CreatedAt => default;
+
+            public bool IsVisibleAndValid() => true;
+        }
+
+        [Fact]
+        public void WindowMatchFindsByTitleOrProcessNarrowsAfterAnArrowAndFallsBackOnlyWhenNothingMatched()
+        {
+            var (notepad, game) = (new Window(1, "Notes - Notepad", "notepad"), new Window(2, "Game", "game"));
+            var windows = new[] { notepad, game };
+            var matcher = new WindowMatcher();
+
+            Assert.Equal(new[] { notepad }, matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("NOTEPAD")));
+            Assert.Empty(matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("notepad -> game")));
+            Assert.Equal(new[] { game }, matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("missing <- game")));
+            Assert.Equal(new[] { notepad }, matcher.FindMatches(windows, new LorraLia.Shared.Services.WindowMatchParams("notepad <- game")));
         }
 
         [Fact]
