@@ -11,8 +11,6 @@ using PoeShared.Logging;
 using PoeShared.Native;
 using PoeShared.Scaffolding;
 using PropertyTools;
-using EditorNames = LorraLia.DefaultAuras.Auras.AuraEditorPropertyNames;
-using OverlayNames = LorraLia.Resources.Aura.OverlayNames;
 
 namespace LorraLia.UI.AuraEditor.ViewModels
 {
