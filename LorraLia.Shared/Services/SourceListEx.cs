@@ -15,5 +15,7 @@ public sealed class SourceListEx<T> : IDisposable
 
     public IReadOnlyList<T> Collection => list.Items.ToArray();
 
+    public void Add(T item) => list.Add(item);
+
     public void Dispose() => list.Dispose();
 }

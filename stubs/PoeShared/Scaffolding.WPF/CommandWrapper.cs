@@ -1,5 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): an ICommand around an
-// action or a task; a failure of the task is logged and kept in Error.
+// action or a task, enabled while a given sequence last said so; a failure of the task is logged and
+// kept in Error.
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -14,6 +15,7 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
 
     private readonly Func<object, Task> execute;
     private bool isBusy;
+    private bool canExecuteValue = true;
     private Exception error;
 
     private CommandWrapper(Func<object, Task> execute)
@@ -39,11 +41,33 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
 
     public static CommandWrapper Create(Func<Task> execute) => new(_ => execute());
 
+    public static CommandWrapper Create(Action execute, IObservable<bool> canExecute)
+    {
+        var command = Create(execute);
+        canExecute.Subscribe(x =>
+        {
+            command.canExecuteValue = x;
+            command.RaiseCanExecuteChanged();
+        }).AddTo(command.Anchors);
+        return command;
+    }
+
     public static CommandWrapper Create<T>(Action<T> execute) => new(x => { execute((T) x); return Task.CompletedTask; });
 
     public static CommandWrapper Create<T>(Func<T, Task> execute) => new(x => execute((T) x));
 
-    public bool CanExecute(object parameter) => !IsBusy;
+    public static CommandWrapper Create(Func<Task> execute, IObservable<bool> canExecute)
+    {
+        var command = Create(execute);
+        canExecute.Subscribe(x =>
+        {
+            command.canExecuteValue = x;
+            command.RaiseCanExecuteChanged();
+        }).AddTo(command.Anchors);
+        return command;
+    }
+
+    public bool CanExecute(object parameter) => !IsBusy && canExecuteValue;
 
     public async void Execute(object parameter)
     {

@@ -1,6 +1,6 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): resubscribes to a
-// failed sequence after a delay; switches to the sequence a value selects; pairs each value with
-// the one before it (default for the first); subscribes for as long as an owner lives; drops the values of a sequence, keeping only that one came.
+// failed sequence after a delay; switches to the sequence a value selects (or one of two); pairs each value with
+// the one before it (default for the first); subscribes for as long as an owner lives; drops the values of a sequence, keeping only that one came; subscribes so that a failing handler reports to onError.
 using System;
 using System.Collections.Generic;
 using System.Reactive;
@@ -23,6 +23,14 @@ public static class ObservableExtensions
         return source.Select(x => EqualityComparer<TIn>.Default.Equals(x, default) ? Observable.Empty<TOut>() : selector(x)).Switch();
     }
 
+    /// <summary>
+    /// Follows the sequence that one selector or the other picks for the latest value.
+    /// </summary>
+    public static IObservable<TOut> SwitchIf<TIn, TOut>(this IObservable<TIn> source, Func<TIn, bool> condition, Func<TIn, IObservable<TOut>> trueSelector, Func<TIn, IObservable<TOut>> falseSelector)
+    {
+        return source.Select(x => condition(x) ? trueSelector(x) : falseSelector(x)).Switch();
+    }
+
     public static IObservable<(T Previous, T Current)> WithPrevious<T>(this IObservable<T> source)
     {
         return source.Scan((Previous: default(T), Current: default(T)), (pair, value) => (pair.Current, value));
@@ -41,5 +49,21 @@ public static class ObservableExtensions
     public static IObservable<Unit> ToUnit<T>(this IObservable<T> source)
     {
         return source.Select(_ => Unit.Default);
+    }
+
+    /// <summary>An exception thrown while handling a value goes to onError, and the subscription stays.</summary>
+    public static IDisposable SubscribeSafe<T>(this IObservable<T> observable, Action<T> onNext, Action<Exception> onError)
+    {
+        return observable.Subscribe(x =>
+        {
+            try
+            {
+                onNext(x);
+            }
+            catch (Exception e)
+            {
+                onError(e);
+            }
+        }, onError);
     }
 }
