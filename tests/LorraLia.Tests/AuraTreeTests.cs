@@ -172,7 +172,7 @@ namespace LorraLia.Tests
             using var adapter = new EyeTreeViewAdapter(
                 Fake.Of<IAuraFolderModel>(("Id", "root"), ("FullPath", ""), ("EditMode", AuraEditMode.None), ("EffectiveEditMode", AuraEditMode.None)),
                 new Factory<ReactiveAuraTreeItemViewModel>((owner, node) => new ReactiveAuraTreeItemViewModel(owner, node)),
-                new Factory<ReactiveFolderTreeItemViewModel>((owner, node) => new ReactiveFolderTreeItemViewModel(owner, node)),
+                new Factory<ReactiveFolderTreeItemViewModel>((owner, node) => new ReactiveFolderTreeItemViewModel(owner, node, Fake.Of<LorraLia.UI.Sync.IAuraSyncService>(("SyncByFolder", new SourceCache<LorraLia.UI.Sync.FolderSyncState, IAuraFolderModel>(x => x.TargetFolder).AsObservableCache())))),
                 workspace,
                 ImmediateScheduler.Instance);
 

@@ -89,10 +89,12 @@ internal partial class ReactiveFolderTreeItemViewModel : TreeViewItemViewModelBa
         Binder.BindIf(x => x.Owner.KeepSelectionInSync, x => x.IsSelected).To(x => x.Folder.IsSelected);
     }
 
-    public ReactiveFolderTreeItemViewModel(IEyeTreeViewAdapter owner, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) : base(node)
+    public ReactiveFolderTreeItemViewModel(IEyeTreeViewAdapter owner, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node, IAuraSyncService syncService) : base(node)
     {
         Folder = (IAuraFolderModel) node.Item;
         Owner = owner;
+        this.syncService = syncService;
+        syncService.SyncByFolder.WatchCurrentValue(Folder).Subscribe(SetFolderSync).AddTo(Anchors);
         ChildrenList.Connect().Transform(x => (IAuraTreeItemMarker) x).BindToCollection(out auraItems).Subscribe().AddTo(Anchors);
         ArchiveDirectoryCommand = CommandWrapper.Create(ArchiveDirectory);
         RestoreDirectoryCommand = CommandWrapper.Create(RestoreDirectory);
