@@ -216,5 +216,25 @@ namespace LorraLia.Tests
             handle.Dispose();
             Assert.Empty(blocks.TitleBarItems);
         }
+
+        private sealed class DialogContent : PoeShared.Scaffolding.DisposableReactiveObject, IMessageBoxViewModel<string>
+        {
+            public ICloseController<string> CloseController => null;
+        }
+
+        [Fact]
+        public async Task DialogShowsOneContentAtATimeUntilTheActiveDialogIsClosed()
+        {
+            var service = new MessageBoxService(new Factory<MessageBoxViewModel>(() => new MessageBoxViewModel()));
+            using var content = new DialogContent();
+
+            var shown = service.ShowDialog("Export", content);
+            Assert.Same(content, service.Dialog);
+            await Assert.ThrowsAsync<NotSupportedException>(() => service.ShowDialog("Import", new DialogContent()));
+
+            service.CloseDialog();
+            await shown;
+            Assert.Null(service.Dialog);
+        }
     }
 }
