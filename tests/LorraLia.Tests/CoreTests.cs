@@ -237,6 +237,8 @@ namespace LorraLia.Tests
 
             public DateTime CreatedAt => default;
 
+            public System.Drawing.Rectangle WindowBounds => default;
+
             public bool IsVisibleAndValid() => true;
         }
 

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using LorraLia.Shared;
 using LorraLia.Shared.Bindings;
 using LorraLia.Shared.Services;
@@ -107,6 +110,28 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType<IWindowSelector, WindowSelector>();
         containerRegistry.Container.RegisterType<IWindowSelectorService, WindowSelector>();
         containerRegistry.Container.RegisterType<IComplexWindowHandleMatcher, CompositeWindowHandleMatcher>();
+        // overlays: an aura's cores (text, image, window replica, dependencies viewer) each show an
+        // overlay window at their position while the aura is active. The registry builds each recorded
+        // part at once and overlay settings are WPF values, so they are recorded where the WPF desktop
+        // runs (not in a test host without it).
+        if (AppDomain.CurrentDomain.GetAssemblies().Any(x => x.GetName().Name == "PresentationFramework"))
+        {
+            RegisterOverlays(containerRegistry);
+        }
+    }
+
+    private static void RegisterOverlays(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.Container.RegisterType<LorraLia.Controls.Models.IComplexPositionModel, ComplexPositionModel>();
+        containerRegistry.Container.RegisterType<Overlay.ViewModels.IOverlayWindowController, Overlay.ViewModels.OverlayWindowController>();
+        containerRegistry.Container.RegisterType<Overlay.ViewModels.ITextOverlayViewModel, Overlay.ViewModels.TextOverlayViewModel>();
+        containerRegistry.Container.RegisterType<Overlay.ViewModels.IImageOverlayViewModel, Overlay.ViewModels.ImageOverlayViewModel>();
+        containerRegistry.Container.RegisterType<Overlay.ViewModels.IReplicaOverlayViewModel, Overlay.ViewModels.ReplicaOverlayViewModel>();
+        containerRegistry.RegisterAura<TextOverlayPropertiesVisitor, OverlayTextCoreEditorViewModel>();
+        containerRegistry.RegisterAura<OverlayImageAuraCore, OverlayImageCoreEditorViewModel>();
+        containerRegistry.RegisterAura<OverlayReplicaCoreModel, OverlayReplicaCoreEditorViewModel>();
+        // The dependencies viewer has no editor yet (its editor needs the aura list selector).
+        containerRegistry.Container.RegisterInstance(typeof(OverlayDependenciesViewer).FullName, new KeyValuePair<Type, Type>(typeof(OverlayDependenciesViewer), null));
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -16,5 +16,7 @@ public interface IWindowHandle
 
     DateTime CreatedAt { get; }
 
+    System.Drawing.Rectangle WindowBounds { get; }
+
     bool IsVisibleAndValid();
 }

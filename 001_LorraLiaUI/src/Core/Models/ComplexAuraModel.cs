@@ -17,6 +17,7 @@ using LorraLia.Shared.Model;
 using LorraLia.Shared.Services;
 using LorraLia.UI.Core.Proxies;
 using LorraLia.UI.Core.Services;
+using LorraLia.UI.Overlay.ViewModels;
 using LorraLia.UI.Triggers.AuraIsActive;
 using PoeShared;
 using PoeShared.Logging;
@@ -158,6 +159,20 @@ namespace LorraLia.UI.Core.Models
                 })
                 .WhenPropertyChanged(x => x.Properties, notifyOnInitialValue: false)
                 .Subscribe(_ => this.RaisePropertyChanged(nameof(Properties)))
+                .AddTo(Anchors);
+            // overlays: the overlay of each core is on the screen while the aura is active; a core that
+            // follows other auras gives its evaluator this aura as context, as a trigger does.
+            auracore.Connect()
+                .OnItemAdded(x =>
+                {
+                    if (x is IHasLinkedAuras { LinkedAuras: AuraListStateEvaluator evaluator })
+                    {
+                        evaluator.Context = this;
+                    }
+                })
+                .Filter(x => x is IOverlayAuraCore)
+                .SubscribeMany(x => this.WhenAnyValue(y => y.IsActive).Subscribe(active => ((IOverlayAuraCore) x).IsActive = active))
+                .Subscribe()
                 .AddTo(Anchors);
             overlay = new AuraActivityTracker(clock).AddTo(Anchors);
             // Initialized once it is first ready: its settings are applied and every part is loaded.

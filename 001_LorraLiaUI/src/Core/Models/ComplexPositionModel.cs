@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Reactive.Linq;
 using System.Windows.Input;
 using LorraLia.Controls.Models;
@@ -5,9 +7,12 @@ using LorraLia.Controls.Services.Regions;
 using PoeShared.Bindings;
 using LorraLia.OnTopReplica;
 using LorraLia.Shared;
+using LorraLia.Shared.Modularity;
 using LorraLia.Shared.Services;
 using PoeShared.Native;
 using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
+using ReactiveUI;
 
 namespace LorraLia.UI.Core.Models
 {
@@ -29,6 +34,33 @@ namespace LorraLia.UI.Core.Models
         private readonly ICommand resetOffsetCommand;
         private readonly ICommand resetOffsetLocationCommand;
         private readonly ICommand resetOffsetSizeCommand;
+
+        public ComplexPositionModel(IAuraListStateEvaluator linkedAuras)
+        {
+            this.linkedAuras = linkedAuras.AddTo(Anchors);
+            bounds = new ReactiveRectangle().AddTo(Anchors);
+            sourceBounds = new ReactiveRectangle().AddTo(Anchors);
+            boundsOffset = new ReactiveRectangle().AddTo(Anchors);
+            sourceAdapter = new SourceRegionAdapter(sourceBounds).AddTo(Anchors);
+            anchorAdapter = new AnchorRegionAdapter().AddTo(Anchors);
+            offsetAdapter = new OffsetRegionAdapter(sourceAdapter, anchorAdapter, boundsOffset).AddTo(Anchors);
+            // The overlay's bounds: the source region with the offset laid on it as the anchor says.
+            offsetAdapter.WhenAnyValue(x => x.Region).Subscribe(bounds.SetValue).AddTo(Anchors);
+            linkedAuras.WhenAnyValue(x => x.Count).Subscribe(UpdateLinkedState).AddTo(Anchors);
+            resetAnchorCommand = CommandWrapper.Create(ResetAnchorCommandHandler);
+            resetOffsetCommand = CommandWrapper.Create(ResetOffsetCommandHandler);
+            resetOffsetLocationCommand = CommandWrapper.Create(ResetOffsetLocationCommandHandler);
+            resetOffsetSizeCommand = CommandWrapper.Create(ResetOffsetSizeCommandHandler);
+            // Any change of the source, the offset, the anchor or the linked auras is a change of the
+            // saved position.
+            Observable.Merge(
+                    sourceBounds.WhenAnyValue(x => x.Bounds).Skip(1).Select(_ => 0),
+                    boundsOffset.WhenAnyValue(x => x.Bounds).Skip(1).Select(_ => 0),
+                    anchorAdapter.WhenAnyValue(x => x.AnchorType).Skip(1).Select(_ => 0))
+                .Subscribe(_ => RaisePropertyChanged(nameof(Properties)))
+                .AddTo(Anchors);
+            RaisePropertiesWhen(linkedAuras);
+        }
 
         public IAuraListStateEvaluator LinkedAuras => linkedAuras;
         public ReactiveRectangle Bounds => bounds;
@@ -78,6 +110,25 @@ namespace LorraLia.UI.Core.Models
         public ICommand ResetOffsetSizeCommand => resetOffsetSizeCommand;
 
         public IWindowHandle AttachedWindow => sourceAdapter.AttachedWindow;
+
+        protected override void VisitSave(ComplexPositionProperties properties)
+        {
+            properties.Bounds = SourceBounds.Bounds;
+            properties.Offset = BoundsOffset.Bounds;
+            properties.AnchorType = AnchorType;
+            // Only the linked aura ids are saved, so any other evaluator setting is not persisted here.
+            properties.AnchorAuraIds = LinkedAuras.Properties.LinkedAuraIds.ToArray();
+        }
+
+        protected override void VisitLoad(ComplexPositionProperties properties)
+        {
+            // Source region is restored before the offset and anchor, the same values VisitSave
+            // writes back.
+            SourceBounds.SetValue(properties.Bounds);
+            BoundsOffset.SetValue(properties.Offset);
+            LinkedAuras.Properties = AuraEvaluatorProperties.FromObsoleteAuraIds(properties.AnchorAuraIds, AuraEvaluatorOperationMode.Any);
+            AnchorType = properties.AnchorType;
+        }
 
         /// <summary>
         /// Linked whenever at least one aura evaluates; zero or fewer means unlinked.

@@ -12,7 +12,7 @@ using PropertyBinder;
 
 namespace LorraLia.UI.Core.Models
 {
-    internal sealed class OverlayDependenciesViewer : OverlayViewModelBase<OverlayDependenciesViewerProperties, OverlayDependenciesViewerViewModel>
+    internal sealed class OverlayDependenciesViewer : OverlayViewModelBase<OverlayDependenciesViewerProperties, OverlayDependenciesViewerViewModel>, IHasLinkedAuras
     {
         /// <summary>
         /// One static binder for all instances; each instance attaches in its constructor.
@@ -27,15 +27,15 @@ namespace LorraLia.UI.Core.Models
 
         public OverlayDependenciesViewer(
             IAuraListStateEvaluator linkedAuras,
-            AuraSharedContext sharedContext,
+            ISharedContext sharedContext,
             IFactory<OverlayDependenciesViewerViewModel, IOverlayWindowController> overlayWindowControllerFactory,
             IFactory<IOverlayWindowController, IWindowTracker> windowTrackerFactory,
             IFactory<WindowTracker, IStringMatcher> stringMatcherFactory,
             IComplexPositionModel overlayPosition) : base(overlayWindowControllerFactory, windowTrackerFactory, stringMatcherFactory, overlayPosition)
         {
-            // The evaluator is given this aura as context and added to Anchors, so it is disposed
-            // with the aura.
-            LinkedAuras = linkedAuras.WithContext(this).AddTo(Anchors);
+            // The aura that holds this core gives the evaluator its context; added to Anchors, it is
+            // disposed with the core.
+            LinkedAuras = linkedAuras.AddTo(Anchors);
             // Raises property changes when the evaluator's properties change, so edits to the
             // dependency list are noticed and saved.
             RaisePropertiesWhen<AuraEvaluatorProperties>(linkedAuras);

@@ -1,9 +1,10 @@
+using System;
+using System.Reactive.Linq;
 using Newtonsoft.Json;
 using LorraLia.Controls.Models;
 using LorraLia.Shared;
 using LorraLia.Shared.Modularity;
 using LorraLia.Shared.Services;
-using LorraLia.UI.Core.Models.Modularity;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.Core.ViewModels;
 using LorraLia.UI.Overlay.ViewModels;
@@ -15,6 +16,7 @@ using PoeShared.Native;
 using PoeShared.Prism;
 using PoeShared.Scaffolding;
 using PropertyBinder;
+using ReactiveUI;
 
 namespace LorraLia.UI.Core.Models
 {
@@ -22,7 +24,7 @@ namespace LorraLia.UI.Core.Models
     /// Base for overlay auras whose view model is TViewModel; keeps the overlay window state and
     /// the IOverlayCoreProperties record in step in both directions.
     /// </summary>
-    internal abstract class OverlayViewModelBase<T, TViewModel> : AuraCoreModelBase<T>
+    internal abstract class OverlayViewModelBase<T, TViewModel> : AuraCoreModelBase<T>, IOverlayAuraCore
         where T : class, IOverlayCoreProperties, new()
         where TViewModel : class, IEyeOverlayViewModel
     {
@@ -31,17 +33,36 @@ namespace LorraLia.UI.Core.Models
         private readonly IFactory<TViewModel, IOverlayWindowController> overlayWindowControllerFactory;
         private readonly IFactory<IOverlayWindowController, IWindowTracker> windowTrackerFactory;
         private readonly IFactory<WindowTracker, IStringMatcher> stringMatcherFactory;
+        private readonly IOverlayWindowController overlayWindowController;
 
         public OverlayViewModelBase(
             [NotNull] IFactory<TViewModel, IOverlayWindowController> overlayWindowControllerFactory,
             [NotNull] IFactory<IOverlayWindowController, IWindowTracker> windowTrackerFactory,
             [NotNull] IFactory<WindowTracker, IStringMatcher> stringMatcherFactory,
-            [NotNull] IComplexPositionModel overlayPosition) : base(overlayWindowControllerFactory)
+            [NotNull] IComplexPositionModel overlayPosition)
         {
             this.overlayWindowControllerFactory = overlayWindowControllerFactory;
             this.windowTrackerFactory = windowTrackerFactory;
             this.stringMatcherFactory = stringMatcherFactory;
-            OverlayPosition = overlayPosition;
+            OverlayPosition = overlayPosition.AddTo(Anchors);
+            // The overlay's window follows the window the position is attached to (any window while
+            // it is attached to none), and stands where the position puts it.
+            var windowTracker = stringMatcherFactory.Create(new StringMatcher(title => overlayPosition.AttachedWindow == null || overlayPosition.AttachedWindow.Title == title));
+            overlayWindowController = windowTrackerFactory.Create(windowTracker).AddTo(Anchors);
+            base.Overlay = overlayWindowControllerFactory.Create(overlayWindowController).AddTo(Anchors);
+            overlayPosition.Bounds.WhenAnyValue(x => x.Bounds).Subscribe(x => Overlay.Bounds = x).AddTo(Anchors);
+            // A change of the position is a change of this core's settings.
+            RaisePropertiesWhen(overlayPosition);
+        }
+
+        /// <summary>
+        /// Set by the aura that holds this core: the overlay's window is on the screen while the
+        /// aura is active.
+        /// </summary>
+        public bool IsActive
+        {
+            get => overlayWindowController.IsEnabled;
+            set => overlayWindowController.IsEnabled = value;
         }
         
         /// <summary>

@@ -1,4 +1,5 @@
 using LorraLia.Controls.Models;
+using LorraLia.Shared;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.Overlay.ViewModels;
 using PoeShared.Native;
@@ -15,7 +16,7 @@ namespace LorraLia.UI.Core.Models
         private readonly string descriptionLoc = "$Overlays_Text_Description";
 
         public TextOverlayPropertiesVisitor(
-            AuraSharedContext sharedContext,
+            ISharedContext sharedContext,
             IFactory<ITextOverlayViewModel, IOverlayWindowController> overlayTextControllerFactory,
             IFactory<IOverlayWindowController, IWindowTracker> windowTrackerFactory,
             IFactory<WindowTracker, IStringMatcher> windowMatcherFactory,
