@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using LorraLia.Shared;
 using LorraLia.Shared.Bindings;
@@ -130,8 +129,7 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterAura<TextOverlayPropertiesVisitor, OverlayTextCoreEditorViewModel>();
         containerRegistry.RegisterAura<OverlayImageAuraCore, OverlayImageCoreEditorViewModel>();
         containerRegistry.RegisterAura<OverlayReplicaCoreModel, OverlayReplicaCoreEditorViewModel>();
-        // The dependencies viewer has no editor yet (its editor needs the aura list selector).
-        containerRegistry.Container.RegisterInstance(typeof(OverlayDependenciesViewer).FullName, new KeyValuePair<Type, Type>(typeof(OverlayDependenciesViewer), null));
+        containerRegistry.RegisterAura<OverlayDependenciesViewer, OverlayDependenciesViewerEditorViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -1,3 +1,4 @@
+using System;
 using System.Reactive;
 using System.Reactive.Linq;
 using DynamicData;
@@ -8,7 +9,6 @@ using LorraLia.Shared.ViewModels;
 using LorraLia.UI.AuraTree.ViewModels;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
-using LorraLia.UI.Core.Utils;
 using log4net;
 using Newtonsoft.Json;
 using PoeShared;
@@ -28,8 +28,22 @@ namespace LorraLia.UI.Core.ViewModels
     internal sealed class OverlayDependenciesViewerEditorViewModel : AuraPropertiesEditorBase<OverlayDependenciesViewer>
     {
         private static readonly IFluentLog Logger = typeof(OverlayDependenciesViewerEditorViewModel).PrepareLogger();
-        private readonly IAuraListSelectorViewModel auraListSelector;
+        private readonly IAuraListStateEvaluatorEditor auraListSelector;
 
-        public IAuraListSelectorViewModel AuraListSelector => auraListSelector;
+        public OverlayDependenciesViewerEditorViewModel(AuraListSelectorViewModel auraListSelector)
+        {
+            this.auraListSelector = auraListSelector.AddTo(Anchors);
+            // The selector edits the auras the edited viewer lists, seen from the aura that holds it.
+            this.WhenAnyValue(x => x.Source)
+                .Subscribe(x =>
+                {
+                    auraListSelector.Context = (x?.LinkedAuras as AuraListStateEvaluator)?.Context;
+                    auraListSelector.AllowSelfLink = x?.LinkedAuras.AllowSelfLink ?? false;
+                    auraListSelector.ItemsSource = x?.LinkedAuras;
+                })
+                .AddTo(Anchors);
+        }
+
+        public IAuraListStateEvaluatorEditor AuraListSelector => auraListSelector;
     }
 }
