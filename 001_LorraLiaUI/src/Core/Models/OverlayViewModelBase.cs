@@ -45,8 +45,8 @@ namespace LorraLia.UI.Core.Models
             this.windowTrackerFactory = windowTrackerFactory;
             this.stringMatcherFactory = stringMatcherFactory;
             OverlayPosition = overlayPosition.AddTo(Anchors);
-            // The overlay's window follows the window the position is attached to (any window while
-            // it is attached to none), and stands where the position puts it.
+            // The window tracker follows the window the position is attached to (any window while it
+            // is attached to none); the overlay stands where the position puts it.
             var windowTracker = stringMatcherFactory.Create(new StringMatcher(title => overlayPosition.AttachedWindow == null || overlayPosition.AttachedWindow.Title == title));
             overlayWindowController = windowTrackerFactory.Create(windowTracker).AddTo(Anchors);
             base.Overlay = overlayWindowControllerFactory.Create(overlayWindowController).AddTo(Anchors);
