@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using LorraLia.Shared;
 using LorraLia.Shared.Bindings;
 using LorraLia.Shared.Services;
@@ -115,7 +117,7 @@ internal sealed partial class MainModule : IModule
 
         // main window: its window services, the settings host, and the update drawer over the update source setting.
         containerRegistry.RegisterSingleton<IWindowSnapshotProvider, MainWindowImageLoader>();
-        containerRegistry.RegisterSingleton<IWindowTracker, WindowTracker>();
+        containerRegistry.RegisterSingleton<IWindowTracker, WindowActivityTracker>();
         containerRegistry.Container.RegisterType<IHotkeyTracker, HotkeyTracker>();
         containerRegistry.RegisterSingleton<IHotkeyConverter, PoeShared.UI.Hotkeys.HotkeyConverter>();
         containerRegistry.RegisterSingleton<IGenericSettingsViewModel, GenericSettingsViewModel>();
@@ -125,6 +127,27 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IApplicationUpdater, UpdaterViewModel>();
         containerRegistry.RegisterSingleton<IPhantomCloneService, PhantomCloneService>();
         containerRegistry.RegisterSingleton<IPhantomLauncher, PhantomLicenseMonitor>();
+        // overlays: an aura's cores (text, image, window replica, dependencies viewer) each show an
+        // overlay window at their position while the aura is active. The registry builds each recorded
+        // part at once and overlay settings are WPF values, so they are recorded where the WPF desktop
+        // runs (not in a test host without it).
+        if (AppDomain.CurrentDomain.GetAssemblies().Any(x => x.GetName().Name == "PresentationFramework"))
+        {
+            RegisterOverlays(containerRegistry);
+        }
+    }
+
+    private static void RegisterOverlays(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.Container.RegisterType<LorraLia.Controls.Models.IComplexPositionModel, ComplexPositionModel>();
+        containerRegistry.Container.RegisterType<Overlay.ViewModels.IOverlayWindowController, Overlay.ViewModels.OverlayWindowController>();
+        containerRegistry.Container.RegisterType<Overlay.ViewModels.ITextOverlayViewModel, Overlay.ViewModels.TextOverlayViewModel>();
+        containerRegistry.Container.RegisterType<Overlay.ViewModels.IImageOverlayViewModel, Overlay.ViewModels.ImageOverlayViewModel>();
+        containerRegistry.Container.RegisterType<Overlay.ViewModels.IReplicaOverlayViewModel, Overlay.ViewModels.ReplicaOverlayViewModel>();
+        containerRegistry.RegisterAura<TextOverlayPropertiesVisitor, OverlayTextCoreEditorViewModel>();
+        containerRegistry.RegisterAura<OverlayImageAuraCore, OverlayImageCoreEditorViewModel>();
+        containerRegistry.RegisterAura<OverlayReplicaCoreModel, OverlayReplicaCoreEditorViewModel>();
+        containerRegistry.RegisterAura<OverlayDependenciesViewer, OverlayDependenciesViewerEditorViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -4,11 +4,11 @@ using PoeShared.Scaffolding;
 
 namespace PoeShared.Native;
 
-public sealed class WindowTracker : DisposableReactiveObject, IWindowTracker
+public sealed class WindowActivityTracker : DisposableReactiveObject, IWindowTracker
 {
     private bool isActive;
 
-    public WindowTracker(IWindowViewController windowController)
+    public WindowActivityTracker(IWindowViewController windowController)
     {
         var window = windowController.Window;
         isActive = window.IsActive;
