@@ -127,6 +127,7 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IApplicationUpdater, UpdaterViewModel>();
         containerRegistry.RegisterSingleton<IPhantomCloneService, PhantomCloneService>();
         containerRegistry.RegisterSingleton<IPhantomLauncher, PhantomLicenseMonitor>();
+
         // overlays: an aura's cores (text, image, window replica, dependencies viewer) each show an
         // overlay window at their position while the aura is active. The registry builds each recorded
         // part at once and overlay settings are WPF values, so they are recorded where the WPF desktop
