@@ -6,7 +6,10 @@ namespace LorraLia.Shared;
 public enum AuraEditMode
 {
     Default,
-    None,
+    /// <summary>
+    /// No lock, as the tree's items read it: the same value as Default.
+    /// </summary>
+    None = Default,
     Normal,
     Edit,
     Full,

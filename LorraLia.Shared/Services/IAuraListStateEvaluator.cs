@@ -7,6 +7,8 @@ namespace LorraLia.Shared.Services;
 /// </summary>
 public interface IAuraListStateEvaluator : IAuraModel<AuraEvaluatorProperties>
 {
+    IAuraContext Context { get; }
+
     bool IsActive { get; }
 
     int Count { get; }

@@ -25,6 +25,7 @@ namespace LorraLia.Tests
             public AuraEvaluatorProperties Loaded;
             public bool IsActive { get => isActive; set => RaiseAndSetIfChanged(ref isActive, value); }
             public int Count { get => count; set => RaiseAndSetIfChanged(ref count, value); }
+            public IAuraContext Context => null;
             public bool HasCyclicReferences { get; set; }
             public bool AllowSelfLink { get; set; } = true;
             public bool? DefaultIsActive { get; set; }

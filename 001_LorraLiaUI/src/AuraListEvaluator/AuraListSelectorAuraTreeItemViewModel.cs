@@ -1,3 +1,6 @@
+using System;
+using LorraLia.Shared;
+using PoeShared.Scaffolding.WPF;
 using System.Linq.Expressions;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -40,6 +43,20 @@ internal sealed class AuraListSelectorAuraTreeItemViewModel : ReactiveAuraTreeIt
             .Else(_ => false).To(x => x.ParentIsLinked);
     }
 
+    public AuraListSelectorAuraTreeItemViewModel(IAuraListEvaluatorViewModel parentViewModel, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node) : base(parentViewModel, node)
+    {
+        this.parentViewModel = parentViewModel;
+        auraAddLinkCommand = CommandWrapper.Create(() => parentViewModel.ItemsSource?.Add(Id));
+        auraRemoveLinkCommand = CommandWrapper.Create(() => parentViewModel.ItemsSource?.Remove(Id));
+        // Linked while the shown evaluator holds this aura's id.
+        parentViewModel.WhenAnyValue(x => x.ItemsSource)
+            .Select(x => x == null ? Observable.Return(false) : x.WhenAnyValue(y => y.Count).Select(_ => x.Contains(Id)))
+            .Switch()
+            .Subscribe(x => IsLinked = x)
+            .AddTo(Anchors);
+        Binder.Attach(this).AddTo(Anchors);
+    }
+
     public ICommand AddLinkCommand => auraAddLinkCommand;
 
     public ICommand RemoveLinkCommand => auraRemoveLinkCommand;
@@ -54,5 +71,6 @@ internal sealed class AuraListSelectorAuraTreeItemViewModel : ReactiveAuraTreeIt
     public bool ParentIsLinked
     {
         get => parentIsLinked;
+        private set => RaiseAndSetIfChanged(ref parentIsLinked, value);
     }
 }

@@ -1,3 +1,7 @@
+using System;
+using System.Linq;
+using LorraLia.UI.Sync;
+using PoeShared.Scaffolding.WPF;
 using System.Linq.Expressions;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -43,6 +47,21 @@ internal sealed class AuraListSelectorFolderTreeItemViewModel : ReactiveFolderTr
             .Else(_ => false).To(x => x.ParentIsLinked);
     }
 
+    public AuraListSelectorFolderTreeItemViewModel(IAuraListEvaluatorViewModel parentViewModel, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node, IAuraSyncService syncService) : base(parentViewModel, node, syncService)
+    {
+        this.parentViewModel = parentViewModel;
+        // The evaluator links auras, so a folder links and unlinks the auras below it.
+        folderAddLinkCommand = CommandWrapper.Create(() => LinkedAuraCommands(x => x.AddLinkCommand));
+        folderRemoveLinkCommand = CommandWrapper.Create(() => LinkedAuraCommands(x => x.RemoveLinkCommand));
+        // Linked while every aura below it is linked.
+        parentViewModel.WhenAnyValue(x => x.ItemsSource)
+            .Select(x => x == null ? Observable.Return(false) : x.WhenAnyValue(y => y.Count).Select(_ => AurasBelow().Any() && AurasBelow().All(y => x.Contains(y.Id))))
+            .Switch()
+            .Subscribe(x => IsLinked = x)
+            .AddTo(Anchors);
+        Binder.Attach(this).AddTo(Anchors);
+    }
+
     public ICommand AddLinkCommand => folderAddLinkCommand;
 
     public ICommand RemoveLinkCommand => folderRemoveLinkCommand;
@@ -50,7 +69,25 @@ internal sealed class AuraListSelectorFolderTreeItemViewModel : ReactiveFolderTr
     /// <summary>
     /// Read-only outside the class; the value lives in the backing field.
     /// </summary>
-    public bool IsLinked => isLinked;
+    public bool IsLinked
+    {
+        get => isLinked;
+        private set => RaiseAndSetIfChanged(ref isLinked, value);
+    }
 
-    public bool ParentIsLinked => parentIsLinked;
+    public bool ParentIsLinked
+    {
+        get => parentIsLinked;
+        private set => RaiseAndSetIfChanged(ref parentIsLinked, value);
+    }
+
+    private AuraListSelectorAuraTreeItemViewModel[] AurasBelow()
+    {
+        return this.FindChildrenOfType<IAuraTreeAuraNode>().Select(x => x.Value).OfType<AuraListSelectorAuraTreeItemViewModel>().ToArray();
+    }
+
+    private void LinkedAuraCommands(Func<AuraListSelectorAuraTreeItemViewModel, ICommand> command)
+    {
+        AurasBelow().Select(command).Where(x => x.CanExecute(null)).ForEach(x => x.Execute(null));
+    }
 }

@@ -36,7 +36,7 @@ namespace LorraLia.UI.AuraListEvaluator
             this.auraFolderTreeItemViewModelFactory = auraFolderTreeItemViewModelFactory;
 
             // The root folder is tied to Anchors so it is released together with this adapter.
-            SetRootFolder(rootFolder.AddTo(Anchors));
+            InitializeRoot(rootFolder.AddTo(Anchors));
 
             // Archived overlays are hidden from this picker.
             this.ShowArchived = false;
@@ -44,7 +44,7 @@ namespace LorraLia.UI.AuraListEvaluator
             // Logs evaluator swaps only; WithPrevious supplies null as the first previous value.
             this.WhenAnyValue(x => x.ItemsSource)
                 .WithPrevious()
-                .Where(x => x.previous != x.current)
+                .Where(x => x.Previous != x.Current)
                 .Subscribe(HandleItemsSourceChange)
                 .AddTo(Anchors);
             
@@ -147,25 +147,25 @@ namespace LorraLia.UI.AuraListEvaluator
                         .Select(x => "Context changed"))
                 .Select(x => new FilterReason<string, AnnotatedBoolean>(x, GetForSelectedNode(ItemsSource, treeItemModel)))
                 .WithPrevious()
-                .Where(x => x.previous?.filter.Value != x.current?.filter.Value)
+                .Where(x => x.Previous?.filter.Value != x.Current?.filter.Value)
                 .Select(data =>
                 {
                     // Checked up front so the suffixed loggers and messages are not built when
                     // debug logging is off.
                     if (Log.IsDebugEnabled)
                     {
-                        var result = data.current.filter;
+                        var result = data.Current.filter;
                         if (result.Value)
                         {
-                            Log.WithSuffix(treeItemModel).Debug(() => $"Node is valid [{result.Annotation}], {data.current.reason}");
+                            Log.WithSuffix(treeItemModel).Debug(() => $"Node is valid [{result.Annotation}], {data.Current.reason}");
                         }
                         else
                         {
-                            Log.WithSuffix(treeItemModel).Debug(() => $"Node is NOT valid [{result.Annotation}], {data.current.reason}");
+                            Log.WithSuffix(treeItemModel).Debug(() => $"Node is NOT valid [{result.Annotation}], {data.Current.reason}");
                         }
                     }
 
-                    return data.current.filter;
+                    return data.Current.filter;
                 });
         }
 

@@ -136,8 +136,6 @@ namespace LorraLia.UI.Prism
             context.AddContentRenderedHandler(onContentRendered);
             Disposable.Create(() => context.RemoveContentRenderedHandler(onContentRendered)).AddTo(context.subscriptions);
 
-            // MainWindowViewModel is not in the build yet (no constructor; it needs most of 001):
-            // once it is, it becomes context.window.DataContext here.
             Log.Info(@"Showing MainWindow");
             Application.Current.MainWindow = context.window;
             context.window.Show();
@@ -165,6 +163,8 @@ namespace LorraLia.UI.Prism
             Disposable.Create(() => subscription.RemoveLoadModuleCompletedHandler(onLoadModuleCompleted)).AddTo(anchors);
 
             base.InitializeModules();
+            // The window's view model takes the services the modules register.
+            ((Window)Shell).DataContext = Container.Resolve<MainWindow.ViewModels.MainWindowViewModel>();
 
             subscription.moduleCatalog = (PrismModuleLoader)Container.Resolve<IAppModuleLoader>();
             subscription.moduleCatalog.AddTo(anchors);

@@ -127,6 +127,7 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IApplicationUpdater, UpdaterViewModel>();
         containerRegistry.RegisterSingleton<IPhantomCloneService, PhantomCloneService>();
         containerRegistry.RegisterSingleton<IPhantomLauncher, PhantomLicenseMonitor>();
+        containerRegistry.Container.RegisterType<AuraListEvaluator.IAuraListEvaluatorViewModel, AuraListEvaluator.AuraListTreeViewAdapter>();
 
         // overlays: an aura's cores (text, image, window replica, dependencies viewer) each show an
         // overlay window at their position while the aura is active. The registry builds each recorded
