@@ -104,11 +104,9 @@ namespace LorraLia.Tests
             Assert.True(trigger.IsActive);
         }
 
-        [Fact]
-        public void ReportsACyclicLinkBetweenTwoAurasThatFollowEachOther()
+        private static AuraIsActiveTrigger[] TwoAurasWithTriggers(Workspace workspace)
         {
-            var workspace = new Workspace();
-            var triggers = new[] { "a", "b" }.Select(id =>
+            return new[] { "a", "b" }.Select(id =>
             {
                 var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null) { Properties = new AuraModelProperties { Id = id, FullPath = id } };
                 var trigger = new AuraIsActiveTrigger(new AuraListStateEvaluator(workspace));
@@ -116,6 +114,13 @@ namespace LorraLia.Tests
                 workspace.Auras.AddOrUpdate(new Aura(id) { Model = aura });
                 return trigger;
             }).ToArray();
+        }
+
+        [Fact]
+        public void ReportsACyclicLinkBetweenTwoAurasThatFollowEachOther()
+        {
+            var workspace = new Workspace();
+            var triggers = TwoAurasWithTriggers(workspace);
 
             triggers[0].Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "b" } };
             Assert.False(triggers[0].LinkedAuras.HasCyclicReferences);
@@ -128,14 +133,7 @@ namespace LorraLia.Tests
         public async System.Threading.Tasks.Task TriggerEditorLinksAndUnlinksAurasButRefusesACyclicLink()
         {
             var workspace = new Workspace();
-            var triggers = new[] { "a", "b" }.Select(id =>
-            {
-                var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null) { Properties = new AuraModelProperties { Id = id, FullPath = id } };
-                var trigger = new AuraIsActiveTrigger(new AuraListStateEvaluator(workspace));
-                aura.Triggers.Add(trigger);
-                workspace.Auras.AddOrUpdate(new Aura(id) { Model = aura });
-                return trigger;
-            }).ToArray();
+            var triggers = TwoAurasWithTriggers(workspace);
             triggers[1].Properties = new AuraIsActiveTriggerProperties { AuraIds = new[] { "a" } };
             using var editor = new AuraIsActiveTriggerEditor(new AuraListSelectorViewModel(workspace)) { Source = triggers[0] };
             var selector = (AuraListSelectorViewModel) editor.AuraListSelector;

@@ -41,30 +41,22 @@ public sealed class CommandWrapper : DisposableReactiveObject, ICommand
 
     public static CommandWrapper Create(Func<Task> execute) => new(_ => execute());
 
-    public static CommandWrapper Create(Action execute, IObservable<bool> canExecute)
-    {
-        var command = Create(execute);
-        canExecute.Subscribe(x =>
-        {
-            command.canExecuteValue = x;
-            command.RaiseCanExecuteChanged();
-        }).AddTo(command.Anchors);
-        return command;
-    }
+    public static CommandWrapper Create(Action execute, IObservable<bool> canExecute) => Create(execute).EnabledBy(canExecute);
 
     public static CommandWrapper Create<T>(Action<T> execute) => new(x => { execute((T) x); return Task.CompletedTask; });
 
     public static CommandWrapper Create<T>(Func<T, Task> execute) => new(x => execute((T) x));
 
-    public static CommandWrapper Create(Func<Task> execute, IObservable<bool> canExecute)
+    public static CommandWrapper Create(Func<Task> execute, IObservable<bool> canExecute) => Create(execute).EnabledBy(canExecute);
+
+    private CommandWrapper EnabledBy(IObservable<bool> canExecute)
     {
-        var command = Create(execute);
         canExecute.Subscribe(x =>
         {
-            command.canExecuteValue = x;
-            command.RaiseCanExecuteChanged();
-        }).AddTo(command.Anchors);
-        return command;
+            canExecuteValue = x;
+            RaiseCanExecuteChanged();
+        }).AddTo(Anchors);
+        return this;
     }
 
     public bool CanExecute(object parameter) => !IsBusy && canExecuteValue;
