@@ -158,7 +158,7 @@ namespace LorraLia.Tests
             container.RegisterInstance<IClock>(new FixedClock(File.GetLastWriteTime(typeof(UpdateWatcher).Assembly.Location).AddHours(1)));
             container.RegisterInstance<IApplicationAccessor>(accessor);
             container.RegisterInstance<IScheduler>("BackgroundScheduler", scheduler);
-            container.RegisterInstance(AuraTreeTests.Fake.Of<IConfigProvider<LorraLia.UI.Phantom.PhantomConfig>>(("ActualConfig", new LorraLia.UI.Phantom.PhantomConfig())));
+            container.RegisterInstance<IConfigProvider<LorraLia.UI.Phantom.PhantomConfig>>(new LoaderHubTests.TestConfigProvider<LorraLia.UI.Phantom.PhantomConfig>(new LorraLia.UI.Phantom.PhantomConfig()));
             var catalog = new ModuleCatalog();
             catalog.AddModule(new ModuleInfo { ModuleName = nameof(MainModule), ModuleType = typeof(MainModule).AssemblyQualifiedName, InitializationMode = InitializationMode.OnDemand });
 
