@@ -239,6 +239,10 @@ namespace LorraLia.Tests
 
             public System.Drawing.Rectangle WindowBounds => default;
 
+            public System.Drawing.Rectangle ClientBounds => default;
+
+            public int ZOrder => 0;
+
             public bool IsVisibleAndValid() => true;
         }
 

@@ -127,6 +127,14 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IApplicationUpdater, UpdaterViewModel>();
         containerRegistry.RegisterSingleton<IPhantomCloneService, PhantomCloneService>();
         containerRegistry.RegisterSingleton<IPhantomLauncher, PhantomLicenseMonitor>();
+        // region selector: the auras pause while the screen region selector shows RegionSelectorWindow (made
+        // by the IFactory<> the app registers). The window, its view model and adorner are WPF types, so they
+        // are recorded where the WPF desktop runs.
+        containerRegistry.RegisterSingleton<LorraLia.Controls.Services.IRegionSelectorService, RegionSelectorService>();
+        if (AppDomain.CurrentDomain.GetAssemblies().Any(x => x.GetName().Name == "PresentationFramework"))
+        {
+            RegisterRegionSelector(containerRegistry);
+        }
         containerRegistry.Container.RegisterType<AuraListEvaluator.IAuraListEvaluatorViewModel, AuraListEvaluator.AuraListTreeViewAdapter>();
 
         // overlays: an aura's cores (text, image, window replica, dependencies viewer) each show an
@@ -150,6 +158,13 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterAura<OverlayImageAuraCore, OverlayImageCoreEditorViewModel>();
         containerRegistry.RegisterAura<OverlayReplicaCoreModel, OverlayReplicaCoreEditorViewModel>();
         containerRegistry.RegisterAura<OverlayDependenciesViewer, OverlayDependenciesViewerEditorViewModel>();
+    }
+
+    private static void RegisterRegionSelector(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.RegisterSingleton<PoeShared.RegionSelector.Services.IScreenRegionSelectorService, RegionSelector.Services.ScreenRegionSelectorService>();
+        containerRegistry.Container.RegisterType<RegionSelector.ViewModels.IRegionSelectorViewModel, RegionSelector.ViewModels.RegionSelectorViewModel>();
+        containerRegistry.Container.RegisterType<LorraLia.Controls.ViewModels.ISelectionAdornerViewModel, RegionSelector.ViewModels.SelectionAdornerViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)

@@ -1,10 +1,18 @@
+using System;
+using System.Windows;
+using PoeShared.Scaffolding;
+
 namespace LorraLia.Controls.ViewModels;
 
 /// <summary>
-/// The overlay on which the user draws a region with the mouse. Its members work on WPF elements
-/// and coordinates, which this project does not reference; the window-capture editors only hold
-/// one.
+/// The overlay on which the user draws a region with the mouse over its owner element; the
+/// rectangle is in the owner's coordinates.
 /// </summary>
-public interface ISelectionAdornerViewModel
+public interface ISelectionAdornerViewModel : IDisposableReactiveObject
 {
+    UIElement Owner { get; set; }
+
+    Point MousePosition { get; }
+
+    IObservable<Rect> StartSelection();
 }

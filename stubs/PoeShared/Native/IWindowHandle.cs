@@ -18,5 +18,9 @@ public interface IWindowHandle
 
     System.Drawing.Rectangle WindowBounds { get; }
 
+    System.Drawing.Rectangle ClientBounds { get; }
+
+    int ZOrder { get; }
+
     bool IsVisibleAndValid();
 }

@@ -3,15 +3,19 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Windows;
 using LorraLia.Controls.ViewModels;
 using LorraLia.OnTopReplica;
-using LorraLia.OnTopReplica.WindowSeekers;
+using PoeShared.WindowSeekers;
 using LorraLia.Shared.Services;
 using log4net;
 using PoeShared.Native;
+using PoeShared.RegionSelector;
 using PoeShared.Scaffolding;
+using ReactiveUI;
+using Unity;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Drawing.Size;
@@ -30,6 +34,29 @@ namespace LorraLia.UI.RegionSelector.ViewModels
 
         private readonly IWindowSeeker windowSeeker;
         private readonly ISelectionAdornerViewModel selectionAdorner;
+
+        public RegionSelectorViewModel(
+            IWindowSeeker windowSeeker,
+            ISelectionAdornerViewModel selectionAdorner,
+            [Dependency("UiScheduler")] IScheduler uiScheduler)
+        {
+            this.windowSeeker = windowSeeker;
+            this.selectionAdorner = selectionAdorner.AddTo(Anchors);
+            OnDebug();
+
+            // The candidate is the window under the mouse: a probe of the minimum size at the mouse
+            // position, taken once the mouse rests for the scan period.
+            selectionAdorner.WhenAnyValue(x => x.MousePosition, x => x.Owner)
+                .Where(x => x.Item2 != null)
+                .Throttle(ScanFrequency)
+                .ToUnit()
+                .ObserveOn(uiScheduler)
+                .Select(AdornerMousePosition)
+                .Select(x => new Rect(x.Owner.PointToScreen(x.MousePosition), new System.Windows.Size(MinimumAllowedRegionSize, MinimumAllowedRegionSize)).ToWinRectangle())
+                .Select(SelectWindowInternal)
+                .Subscribe(OnSelectionCandidate)
+                .AddTo(Anchors);
+        }
 
         public ISelectionAdornerViewModel SelectionAdorner => selectionAdorner;
 

@@ -2,15 +2,19 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using LorraLia.Shared.Services;
 using LorraLia.UI.RegionSelector.ViewModels;
+using PoeShared.Dialogs.ViewModels;
 using PoeShared.Native;
 using PoeShared.Prism;
+using PoeShared.RegionSelector;
 using PoeShared.Scaffolding;
 using PoeShared.UI;
+using ReactiveUI;
 using log4net;
 
 namespace LorraLia.UI.RegionSelector.Views;
@@ -53,6 +57,11 @@ public partial class RegionSelectorWindow : TransparentWindow, IDisposable
 
     public ICloseController<RegionSelectorResult> CloseController => closeController;
 
+    /// <summary>
+    /// The smallest selection (width and height) that is matched to a window.
+    /// </summary>
+    public System.Drawing.Size MinSelection { get; set; }
+
     public void Dispose()
     {
         anchors?.Dispose();
@@ -74,6 +83,26 @@ public partial class RegionSelectorWindow : TransparentWindow, IDisposable
         {
             Log.Debug($"Ignoring Close process for handle #{hwnd.ToHexadecimal()}, visiblity: {windowState}");
         }
+    }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        Log.Debug($"Region selector is loaded, min selection: {MinSelection}");
+        viewModel.SelectionAdorner.Owner = RegionSelectorRoot;
+        Observable.FromEventPattern<KeyEventHandler, KeyEventArgs>(OnPreviewKeyDown, OffPreviewKeyDown)
+            .Where(x => x.EventArgs.Key == Key.Escape)
+            .Subscribe(_ => EscapePressed())
+            .AddTo(anchors);
+        Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(OnLostFocus, OffLostFocus)
+            .Subscribe(_ => WhenClearComamndReceived())
+            .AddTo(anchors);
+        Observable.FromEventPattern<EventHandler, EventArgs>(OnDeactivated, OffDeactivated)
+            .Subscribe(_ => WhenClearComamndReceived())
+            .AddTo(anchors);
+        clearCommands.Subscribe(OnClearCommand).AddTo(anchors);
+        viewModel.WhenAnyValue(x => x.SelectionCandidate).Subscribe(WhenResultChanged).AddTo(anchors);
+        viewModel.SelectWindow(MinSelection).Take(1).Subscribe(OnResultSubmited).AddTo(anchors);
+        Activate();
     }
 
     private void EscapePressed()
