@@ -1,5 +1,5 @@
-using System.Drawing;
 using System.Threading.Tasks;
+using System.Windows;
 using LorraLia.UI.RegionSelector.Views;
 using PoeShared.Prism;
 using PoeShared.RegionSelector;
@@ -8,7 +8,8 @@ using PoeShared.RegionSelector.Services;
 namespace LorraLia.UI.RegionSelector.Services;
 
 /// <summary>
-/// Shows the region selector window over the desktop and gives its result once it closes.
+/// Shows the region selector window over the desktop and gives its result once it closes (the
+/// result of an Escape or of the window losing focus holds only the reason).
 /// </summary>
 internal sealed class ScreenRegionSelectorService : IScreenRegionSelectorService
 {
@@ -19,10 +20,15 @@ internal sealed class ScreenRegionSelectorService : IScreenRegionSelectorService
         this.windowFactory = windowFactory;
     }
 
-    public Task<RegionSelectorResult> SelectRegion(Size minSelection)
+    public Task<RegionSelectorResult> SelectRegion(System.Drawing.Size minSelection)
     {
         var window = windowFactory.Create();
         window.MinSelection = minSelection;
+        // The window covers every screen, so the selection can start anywhere on the desktop.
+        window.Left = SystemParameters.VirtualScreenLeft;
+        window.Top = SystemParameters.VirtualScreenTop;
+        window.Width = SystemParameters.VirtualScreenWidth;
+        window.Height = SystemParameters.VirtualScreenHeight;
         window.ShowDialog();
         return Task.FromResult(window.Result);
     }

@@ -88,7 +88,7 @@ public partial class RegionSelectorWindow : TransparentWindow, IDisposable
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         Log.Debug($"Region selector is loaded, min selection: {MinSelection}");
-        viewModel.SelectionAdorner.Owner = RegionSelectorRoot;
+        viewModel.SelectionAdorner.Owner = this;
         Observable.FromEventPattern<KeyEventHandler, KeyEventArgs>(OnPreviewKeyDown, OffPreviewKeyDown)
             .Where(x => x.EventArgs.Key == Key.Escape)
             .Subscribe(_ => EscapePressed())
