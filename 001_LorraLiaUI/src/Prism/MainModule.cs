@@ -128,21 +128,17 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IPhantomCloneService, PhantomCloneService>();
         containerRegistry.RegisterSingleton<IPhantomLauncher, PhantomLicenseMonitor>();
         // region selector: the auras pause while the screen region selector shows RegionSelectorWindow (made
-        // by the IFactory<> the app registers). The window, its view model and adorner are WPF types, so they
-        // are recorded where the WPF desktop runs.
+        // by the IFactory<> the app registers); its WPF parts are recorded with the overlays below.
         containerRegistry.RegisterSingleton<LorraLia.Controls.Services.IRegionSelectorService, RegionSelectorService>();
-        if (AppDomain.CurrentDomain.GetAssemblies().Any(x => x.GetName().Name == "PresentationFramework"))
-        {
-            RegisterRegionSelector(containerRegistry);
-        }
         containerRegistry.Container.RegisterType<AuraListEvaluator.IAuraListEvaluatorViewModel, AuraListEvaluator.AuraListTreeViewAdapter>();
 
         // overlays: an aura's cores (text, image, window replica, dependencies viewer) each show an
         // overlay window at their position while the aura is active. The registry builds each recorded
-        // part at once and overlay settings are WPF values, so they are recorded where the WPF desktop
-        // runs (not in a test host without it).
+        // part at once, and overlay settings and the region selector's window, view model and adorner are
+        // WPF types, so they are recorded where the WPF desktop runs (not in a test host without it).
         if (AppDomain.CurrentDomain.GetAssemblies().Any(x => x.GetName().Name == "PresentationFramework"))
         {
+            RegisterRegionSelector(containerRegistry);
             RegisterOverlays(containerRegistry);
         }
     }
