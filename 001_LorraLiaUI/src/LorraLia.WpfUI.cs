@@ -17,7 +17,9 @@ namespace LorraLia.UI {
             PoeShared.Modularity.SchedulerProvider schedulerProvider = new PoeShared.Modularity.SchedulerProvider();
             Unity.UnityContainerExtensions.RegisterInstance<PoeShared.Modularity.IAppArguments>(base.Container, appArguments);
             Unity.UnityContainerExtensions.RegisterInstance<PoeShared.Modularity.ISchedulerProvider>(base.Container, schedulerProvider);
-            Unity.UnityContainerExtensions.RegisterInstance<System.Reactive.Concurrency.IScheduler>(base.Container, "UiScheduler", new System.Reactive.Concurrency.DispatcherScheduler(base.Dispatcher));
+            System.Reactive.Concurrency.DispatcherScheduler uiScheduler = new System.Reactive.Concurrency.DispatcherScheduler(base.Dispatcher);
+            Unity.UnityContainerExtensions.RegisterInstance<System.Reactive.Concurrency.IScheduler>(base.Container, "UiScheduler", uiScheduler);
+            Unity.UnityContainerExtensions.RegisterInstance<System.Reactive.Concurrency.IScheduler>(base.Container, "UISchedulerIfNotOnUIThread", new PoeShared.Scaffolding.WPF.DispatcherSchedulerIfNotOnUiThread(base.Dispatcher, uiScheduler));
             Unity.UnityContainerExtensions.RegisterInstance<System.Reactive.Concurrency.IScheduler>(base.Container, "BackgroundScheduler", schedulerProvider.GetOrAdd("BackgroundScheduler"));
             Unity.UnityContainerExtensions.RegisterSingleton<PoeShared.Services.IApplicationAccessor, PoeShared.Services.ApplicationAccessor>(base.Container);
             Unity.UnityContainerExtensions.RegisterSingleton<PoeShared.Modularity.IPoeConfigMetadataReplacementService, PoeShared.Modularity.PoeConfigMetadataReplacementService>(base.Container);

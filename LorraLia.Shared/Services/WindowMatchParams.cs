@@ -7,7 +7,7 @@ namespace LorraLia.Shared.Services;
 /// (a title, a process name or a window handle) and, when several windows match, which one (1 for
 /// the first; 0 for all).
 /// </summary>
-public sealed class WindowMatchParams
+public struct WindowMatchParams
 {
     public WindowMatchParams()
     {

@@ -1,7 +1,7 @@
 // Stand-in for the PropertyBinder library (not served by any registry): a set of rules, each
 // "target member = source expression", declared once per type and attached to each instance.
-// A rule is re-evaluated whenever a property along any member chain of its expressions raises
-// INotifyPropertyChanged, or a chain that ends at a collection sees the collection or one of its
+// A rule is re-evaluated whenever an object along any member chain of its expressions raises
+// INotifyPropertyChanged for the member that the chain reads from it, or a chain that ends at a collection sees the collection or one of its
 // items change; a null met along a chain skips the rule, unless PropagateNullValues asks for the
 // default value to be assigned.
 using System;
@@ -165,6 +165,7 @@ public class Binder<TTarget> where TTarget : class
         private readonly MemberInfo[][] chains;
         private readonly Action apply;
         private readonly List<INotifyPropertyChanged> listened = new();
+        private readonly List<(INotifyPropertyChanged Source, string Member)> watched = new();
         private readonly List<INotifyCollectionChanged> collections = new();
         private readonly List<INotifyPropertyChanged> items = new();
         private bool disposed;
@@ -203,10 +204,15 @@ public class Binder<TTarget> where TTarget : class
                             break;
                         }
 
-                        if (current is INotifyPropertyChanged notifying && !listened.Contains(notifying))
+                        if (current is INotifyPropertyChanged notifying)
                         {
-                            notifying.PropertyChanged += OnPropertyChanged;
-                            listened.Add(notifying);
+                            if (!listened.Contains(notifying))
+                            {
+                                notifying.PropertyChanged += OnPropertyChanged;
+                                listened.Add(notifying);
+                            }
+
+                            watched.Add((notifying, member.Name));
                         }
 
                         current = ValueOf(member, current);
@@ -244,7 +250,15 @@ public class Binder<TTarget> where TTarget : class
 
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (string.IsNullOrEmpty(e.PropertyName) || chains.Any(x => x.Any(m => m.Name == e.PropertyName)))
+            // Only the member that the chain reads from the sender counts: x.Folder.FullPath follows
+            // the folder's FullPath, not x's own.
+            bool isWatched;
+            lock (listened)
+            {
+                isWatched = watched.Any(x => ReferenceEquals(x.Source, sender) && x.Member == e.PropertyName);
+            }
+
+            if (string.IsNullOrEmpty(e.PropertyName) || isWatched)
             {
                 Refresh();
             }
@@ -258,6 +272,7 @@ public class Binder<TTarget> where TTarget : class
         {
             listened.ForEach(x => x.PropertyChanged -= OnPropertyChanged);
             listened.Clear();
+            watched.Clear();
             collections.ForEach(x => x.CollectionChanged -= OnCollectionChanged);
             collections.Clear();
             items.ForEach(x => x.PropertyChanged -= OnItemPropertyChanged);

@@ -8,11 +8,13 @@ using System.Linq;
 using System.Threading.Tasks;
 using DynamicData;
 using LorraLia.Shared;
+using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using PoeShared.Prism;
 using LorraLia.UI.AuraTree.Services;
 using LorraLia.UI.AuraTree.ViewModels;
 using PoeShared.UI;
+using Unity;
 using Xunit;
 
 namespace LorraLia.Tests
@@ -160,21 +162,15 @@ namespace LorraLia.Tests
         }
 
         [Fact]
-        public void TreeFollowsTheWorkspacePathsAndItsFilterKeepsTheFolderOfAMatch()
+        public async Task TreeFollowsTheFoldersAndAurasTheWorkspaceCreatesAndItsFilterKeepsTheFolderOfAMatch()
         {
-            var items = new SourceCache<IAuraItemModel, string>(x => x.FullPath);
-            items.AddOrUpdate(Fake.Of<IAuraFolderModel>(("Id", "f"), ("FullPath", "Potions"), ("EditMode", AuraEditMode.None), ("EffectiveEditMode", AuraEditMode.None)));
-            items.AddOrUpdate(Fake.Of<IAuraTreeAura>(("Id", "a"), ("FullPath", System.IO.Path.Combine("Potions", "Mana"))));
-            items.AddOrUpdate(Fake.Of<IAuraTreeAura>(("Id", "b"), ("FullPath", "Life")));
-            var tree = items.Connect().TransformToTree(x => System.IO.Path.GetDirectoryName(x.FullPath)).AsObservableCache();
-            var workspace = Fake.Of<IEyeAuraWorkspace>(("AuraTree", tree));
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            using var adapter = start.Container.Resolve<IEyeTreeViewAdapter>();
 
-            using var adapter = new EyeTreeViewAdapter(
-                Fake.Of<IAuraFolderModel>(("Id", "root"), ("FullPath", ""), ("EditMode", AuraEditMode.None), ("EffectiveEditMode", AuraEditMode.None)),
-                new Factory<ReactiveAuraTreeItemViewModel>((owner, node) => new ReactiveAuraTreeItemViewModel(owner, node)),
-                new Factory<ReactiveFolderTreeItemViewModel>((owner, node) => new ReactiveFolderTreeItemViewModel(owner, node, Fake.Of<LorraLia.UI.Sync.IAuraSyncService>(("SyncByFolder", new SourceCache<LorraLia.UI.Sync.FolderSyncState, IAuraFolderModel>(x => x.TargetFolder).AsObservableCache())))),
-                workspace,
-                ImmediateScheduler.Instance);
+            await workspace.CreateFolderAsync(new AuraFolderProperties { FullPath = "Potions" });
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "mana", FullPath = System.IO.Path.Combine("Potions", "Mana") });
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "life", FullPath = "Life" });
 
             var folder = adapter.TreeViewItems.OfType<ReactiveFolderTreeItemViewModel>().Single();
             var life = adapter.TreeViewItems.OfType<ReactiveAuraTreeItemViewModel>().Single();

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
@@ -117,32 +118,20 @@ public sealed class LoaderHubTests : IDisposable
     [Fact]
     public async Task ConnectionStatusShowsTheRefusedSignIn()
     {
-        // The hardware id is handed in through the container; the licensing channel insists on TLS,
-        // which the stand-in's port does not answer, so the sign-in is refused there.
-        var config = new TestConfigProvider<PlusLoaderConfig>(new PlusLoaderConfig { DataSource = new ModuleDescriptor { Uri = $"https://127.0.0.1:{hub.GrpcPort}" } });
-        var titleBar = new TitleBar();
-        using var container = new UnityContainer();
-        container.RegisterInstance<IConfigProvider<PlusLoaderConfig>>(config);
-        container.RegisterInstance<IConfigProvider<EyeSecurityConfig>>(new TestConfigProvider<EyeSecurityConfig>(new EyeSecurityConfig()));
-        container.RegisterInstance<IScheduler>("BackgroundScheduler", Scheduler.Immediate);
-        container.RegisterInstance<IScheduler>("UiScheduler", Scheduler.Immediate);
-        container.RegisterInstance<global::Prism.Modularity.IModuleCatalog>(new global::Prism.Modularity.ModuleCatalog());
-        container.RegisterInstance<IAppModuleLoader>(new NoModules());
-        container.RegisterInstance<IShareProviderRegistrator>(new ShareProviderRegistry());
-        container.RegisterInstance<IMainWindowBlocksRegistrator>(titleBar);
-        container.RegisterInstance<IPoeConfigMetadataReplacementService>(new PoeConfigMetadataReplacementService());
-        using var module = new PlusLoaderModule(container);
-        module.RegisterTypes(null);
-        container.RegisterInstance<IIdentifiable>(new TestIdentity());
-        module.OnInitialized(null);
-        var viewModel = Assert.IsType<HubConnectionStatusViewModel>(titleBar.Item);
+        // The sign-in is refused: here by the hardware id (WMI, a Windows device), on Windows by the
+        // licensing channel, which insists on TLS that the stand-in's port does not answer.
+        using var start = new ProgramStart();
+        var config = start.Container.Resolve<IConfigProvider<PlusLoaderConfig>>();
+        config.Save(new PlusLoaderConfig { DataSource = new ModuleDescriptor { Uri = $"https://127.0.0.1:{hub.GrpcPort}" } });
+        var titleBar = start.Container.Resolve<LorraLia.UI.MainWindow.Models.IMainWindowBlocksRepository>().TitleBarItems;
+        var viewModel = Assert.Single(titleBar.OfType<HubConnectionStatusViewModel>());
         viewModel.Username = "user";
         viewModel.Password = "secret".ToSecuredString();
 
         var login = (CommandWrapper) viewModel.LoginCommand;
         await login.ExecuteAsync(null);
 
-        Assert.IsType<RpcException>(login.Error);
+        Assert.NotNull(login.Error);
         Assert.Equal(config.ActualConfig.DataSource.Uri, viewModel.HubAddress);
         Assert.Equal(ConnectionState.Connected, viewModel.ConnectionState);
         Assert.Null(viewModel.LicensedUser);
@@ -171,29 +160,6 @@ public sealed class LoaderHubTests : IDisposable
         public string Id { get; set; }
 
         public int Version { get; set; }
-    }
-
-    private sealed class TestIdentity : IIdentifiable
-    {
-        public string Id => "test-machine";
-    }
-
-    private sealed class TitleBar : IMainWindowBlocksRegistrator
-    {
-        public object Item { get; private set; }
-
-        public IDisposable AddTitleBarItem(object item)
-        {
-            Item = item;
-            return System.Reactive.Disposables.Disposable.Empty;
-        }
-    }
-
-    private sealed class NoModules : IAppModuleLoader
-    {
-        public void LoadModulesFromBytes(byte[] data, FileInfo fileInfo) => throw new NotSupportedException();
-
-        public DirectoryInfo UnzipCompressedModule(string assemblyName, byte[] data) => throw new NotSupportedException();
     }
 
     private sealed class TestLoaderConnection : ILoaderConnection

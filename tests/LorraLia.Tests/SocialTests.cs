@@ -41,23 +41,6 @@ public class SocialTests
         Assert.False(viewModel.HasNewMessages);
     }
 
-    [Fact]
-    public void ModuleAddsPanelFedByTheLoaderModuleToTitleBarOnInitialize()
-    {
-        var registrator = new FakeRegistrator();
-        var container = new UnityContainer();
-        container.RegisterInstance<IMainWindowBlocksRegistrator>(registrator);
-        container.RegisterInstance<IScheduler>("UiScheduler", Scheduler.Immediate);
-        container.RegisterInstance<IConfigProvider<PlusLoaderConfig>>(new LoaderHubTests.TestConfigProvider<PlusLoaderConfig>(new PlusLoaderConfig()));
-        new PlusLoaderModule(container).RegisterTypes(null);
-        container.RegisterInstance<IConfigProvider<SocialDiscordConfig>>(new FakeConfig());
-
-        using var module = new SocialModule(container);
-        module.OnInitialized(null);
-
-        Assert.IsType<DiscordIntegrationViewModel>(Assert.Single(registrator.Items));
-    }
-
     private sealed class FakeConfig : IConfigProvider<SocialDiscordConfig>
     {
         public SocialDiscordConfig ActualConfig { get; } = new();
@@ -65,16 +48,5 @@ public class SocialTests
         public IObservable<T> ListenTo<T>(System.Linq.Expressions.Expression<Func<SocialDiscordConfig, T>> fieldToMonitor) => Observable.Return(fieldToMonitor.Compile()(ActualConfig));
 
         public void Save(SocialDiscordConfig config) => throw new NotSupportedException();
-    }
-
-    private sealed class FakeRegistrator : IMainWindowBlocksRegistrator
-    {
-        public List<object> Items { get; } = new();
-
-        public IDisposable AddTitleBarItem(object item)
-        {
-            Items.Add(item);
-            return Disposable.Create(() => Items.Remove(item));
-        }
     }
 }

@@ -11,6 +11,16 @@ using PoeShared.Services;
 using Prism.Ioc;
 using Prism.Modularity;
 using Unity;
+using System.Threading.Tasks;
+using LorraLia.NetworkAuras.Prism;
+using LorraLia.Shared.Services;
+using LorraLia.Social.Prism;
+using LorraLia.UI.AuraListEvaluator;
+using LorraLia.UI.AuraTree.Services;
+using LorraLia.UI.Prism;
+using LorraLia.Loader.Prism;
+using LorraLia.Loader.Hub;
+using LorraLia.Social.ViewModels;
 using Xunit;
 
 namespace LorraLia.Tests
@@ -53,6 +63,23 @@ namespace LorraLia.Tests
                 Assert.Equal(typeof(DiscoveredModule).Assembly.Location, module.Ref);
                 Assert.Equal(ModuleState.Initialized, module.State);
             }
+        }
+
+        [Fact]
+        public async Task ProgramStartInitializesTheCatalogAndTheDiscoveredPluginModules()
+        {
+            var plugins = new[] { nameof(SocialModule), nameof(NetworkAurasModule) };
+            using var start = new ProgramStart(plugins);
+
+            Assert.All(start.Catalog.Modules.Where(x => x.ModuleName is nameof(MainModule) or nameof(PlusLoaderModule)), x => Assert.Equal(ModuleState.Initialized, x.State));
+            Assert.NotNull(start.Container.Resolve<IEyeTreeViewAdapter>());
+            Assert.NotNull(start.Container.Resolve<IAuraListEvaluatorViewModel>());
+            Assert.NotNull(start.Container.Resolve<IEyeAuraWorkspace>());
+            Assert.NotNull(start.Container.Resolve<IWindowSelectorService>());
+            await LoaderHubTests.WaitUntil(() => plugins.All(x => start.Catalog.Modules.Any(y => y.ModuleName == x && y.State == ModuleState.Initialized)));
+            // The loader's login panel and the social panel sit in the title bar.
+            var titleBar = start.Container.Resolve<LorraLia.UI.MainWindow.Models.IMainWindowBlocksRepository>().TitleBarItems;
+            Assert.Equal(new[] { typeof(HubConnectionStatusViewModel), typeof(DiscordIntegrationViewModel) }, titleBar.Select(x => x.GetType()));
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace LorraLia.UI.AuraListEvaluator
 {
     internal sealed class AuraListTreeViewAdapter : AuraTreeAdapterBase, IAuraListEvaluatorViewModel
     {
-        private static readonly PropertyBinder.Binder<AuraListTreeViewAdapter> Binder;
+        private static readonly PropertyBinder.Binder<AuraListTreeViewAdapter> Binder = new();
         private readonly IFactory<AuraListSelectorAuraTreeItemViewModel, IAuraListEvaluatorViewModel, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel>>
             auraTreeItemViewModelFactory;
         private readonly IFactory<AuraListSelectorFolderTreeItemViewModel, IAuraListEvaluatorViewModel, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel>>

@@ -68,6 +68,20 @@ namespace LorraLia.UI.Prism
             return container;
         }
 
+        /// <summary>
+        /// PlusLoaderModule initializes before MainModule and hands the module loader its modules,
+        /// the share registry its provider and the main window's slots its title-bar item, so these
+        /// are registered before any module runs.
+        /// </summary>
+        protected override void ConfigureContainer()
+        {
+            base.ConfigureContainer();
+            Container.RegisterSingleton<PoeShared.Services.ISevenZipWrapper, PoeShared.Services.SevenZipWrapper>();
+            Container.RegisterSingleton<IAppModuleLoader, PrismModuleLoader>();
+            Container.RegisterSingleton<Sharing.Services.ShareProviderRegistry>(typeof(LorraLia.Shared.Sharing.Services.IShareProviderRegistrator));
+            Container.RegisterSingleton<MainWindow.Models.MainWindowBlocksRepository>(typeof(MainWindow.Models.IMainWindowBlocksRepository), typeof(IMainWindowBlocksRegistrator));
+        }
+
         protected override IModuleCatalog CreateModuleCatalog()
         {
             // Every module catalog request is wrapped in LockedModuleCatalog around the default

@@ -54,8 +54,6 @@ internal sealed partial class MainModule : IModule
 
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
-        containerRegistry.RegisterSingleton<ISevenZipWrapper, SevenZipWrapper>();
-        containerRegistry.RegisterSingleton<IAppModuleLoader, PrismModuleLoader>();
         // The workspace of auras and folders, and the aura model.
         containerRegistry.Container.RegisterSingleton<AuraSyncService>(typeof(IEyeAuraWorkspace), typeof(ISharedContext));
         containerRegistry.Container.RegisterSingleton<AuraFolderService>(typeof(IAuraCatalog), typeof(IAuraFolderService));
@@ -67,8 +65,6 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType<IEyeAuraModel, ComplexAuraModel>();
         containerRegistry.Container.RegisterType<IAuraFolderModel, AuraFolderModel>();
         containerRegistry.Container.RegisterType<IAuraListStateEvaluator, AuraListStateEvaluator>();
-        // The main window's extension slots, which modules fill.
-        containerRegistry.Container.RegisterSingleton<MainWindowBlocksRepository>(typeof(IMainWindowBlocksRepository), typeof(IMainWindowBlocksRegistrator));
         // Dialogs, one at a time.
         containerRegistry.RegisterSingleton<IMessageBoxService, MessageBoxService>();
         // The module status panel (debug mode) and the forced periodic exit that picks up an updated build.
@@ -77,8 +73,7 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<UpdateWatcher, UpdateWatcher>();
         // The registry of aura part types; it reads the parts modules record with RegisterAura.
         containerRegistry.Container.RegisterSingleton<AuraRegistry>(typeof(IAuraRegistrator), typeof(IAuraRepository));
-        // Import, export and sharing: modules register their share providers with the registry.
-        containerRegistry.Container.RegisterSingleton<ShareProviderRegistry>(typeof(IShareProviderRegistrator));
+        // Import, export and sharing (modules register their share providers with the registry the bootstrapper holds).
         containerRegistry.RegisterSingleton<IClipboardManager, ClipboardManager>();
         containerRegistry.Container.RegisterType<AuraPreviewViewModel2, AuraPreviewViewModel>();
         // Problem reports, handed to the report handler the loader registers.

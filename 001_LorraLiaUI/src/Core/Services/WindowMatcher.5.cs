@@ -105,7 +105,7 @@ namespace LorraLia.UI.Core.Services
         /// </summary>
         private static bool IsMatchInternal(IWindowHandle window, WindowMatchParams windowMatchParams)
         {
-            var expression = windowMatchParams?.Title;
+            var expression = windowMatchParams.Title;
             if (string.IsNullOrEmpty(expression))
             {
                 return false;
