@@ -19,7 +19,7 @@ namespace Emgu.CV
         private readonly Mat data;
         private Rectangle roi;
 
-        internal Image(Size size)
+        public Image(Size size)
         {
             var depth = typeof(TDepth) == typeof(byte) ? DepthType.Cv8U
                 : typeof(TDepth) == typeof(float) ? DepthType.Cv32F
@@ -39,6 +39,13 @@ namespace Emgu.CV
         public int Height => ROI.Height;
 
         public Size Size => ROI.Size;
+
+        /// <summary>The whole image's pixels as bytes, row by row with interleaved channels.</summary>
+        public byte[] Bytes
+        {
+            get => Array.ConvertAll(data.Data, x => (byte)x);
+            set => Array.Copy(Array.ConvertAll(value, x => (float)x), data.Data, data.Data.Length);
+        }
 
         internal View View => new(data, ROI);
 

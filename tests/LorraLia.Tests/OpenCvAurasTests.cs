@@ -67,6 +67,23 @@ public class OpenCvAurasTests
         Assert.False(trigger.IsActive);
     }
 
+    [Fact]
+    public void ImageSearchFindsTemplateAgainAfterSaveAndLoad()
+    {
+        var spot = new Rectangle(31, 12, 12, 9);
+        using var frame = Frame(60, 40, Background);
+        frame.Draw(spot, new Bgr(250, 250, 250), -1);
+        frame.Draw(new Rectangle(34, 14, 4, 5), new Bgr(0, 0, 200), -1);
+        var saved = new ImageSearch { Properties = null };
+        saved.ImageFile = new TransparentImageHolder(frame.GetSubRect(spot), Frame(spot.Width, spot.Height, new Bgr(255, 255, 255)));
+
+        var trigger = new ImageSearch { Properties = saved.Properties };
+
+        trigger.Process(frame);
+        Assert.True(trigger.IsActive);
+        Assert.Equal(spot, trigger.LastSeenImageLocation);
+    }
+
     private sealed class ImageSearch : ImageSearchTrigger
     {
         public ImageSearch() : base(new NoWindowSelector(), new CaptureSourceProvider(), new CachingWindowCaptureSource())

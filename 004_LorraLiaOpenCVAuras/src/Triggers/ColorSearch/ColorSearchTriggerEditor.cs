@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using LorraLia.OpenCVAuras.Native;
 using LorraLia.OpenCVAuras.Scaffolding;
+using LorraLia.Controls.Services;
 using LorraLia.OpenCVAuras.Services;
 using LorraLia.OpenCVAuras.Triggers.WindowCapture;
 using Emgu.CV;
@@ -22,7 +23,7 @@ namespace LorraLia.OpenCVAuras.Triggers.ColorSearch
 {
     internal sealed class ColorSearchTriggerEditor : WindowCaptureTriggerEditorBase<ColorSearchTrigger, ColorSearchTriggerProperties>
     {
-        public ColorSearchTriggerEditor(ICaptureController captureController) : base(captureController)
+        public ColorSearchTriggerEditor(ICaptureController captureController, IRegionSelectorService regionSelector) : base(captureController, regionSelector)
         {
             CopySourceToTargetCommand = CommandWrapper.Create(() => Source.TargetColor = Source.SourceColor ?? Source.TargetColor);
         }

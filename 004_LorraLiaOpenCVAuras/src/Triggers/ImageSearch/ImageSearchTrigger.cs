@@ -1,3 +1,6 @@
+using System.Linq;
+using Emgu.CV;
+using Emgu.CV.Structure;
 using LorraLia.Shared;
 using LorraLia.OpenCVAuras.Triggers.WindowCapture;
 using JetBrains.Annotations;
@@ -31,6 +34,10 @@ namespace LorraLia.OpenCVAuras.Triggers.ImageSearch
             else
             {
                 SimilarityThreshold = source.SimilarityThreshold;
+                ImageFilePath = source.ImageFilePath;
+                ImageFile = source.ImageData == null ? null : new TransparentImageHolder(
+                    new Image<Bgr, byte>(source.ImageSize) { Bytes = source.ImageData[..(source.ImageData.Length / 2)] },
+                    new Image<Bgr, byte>(source.ImageSize) { Bytes = source.ImageData[(source.ImageData.Length / 2)..] });
             }
         }
 
@@ -38,6 +45,12 @@ namespace LorraLia.OpenCVAuras.Triggers.ImageSearch
         {
             base.VisitSave(source);
             source.SimilarityThreshold = SimilarityThreshold;
+            source.ImageFilePath = ImageFilePath;
+            // The template's pixels followed by its mask's, both of ImageSize.
+            using var image = ImageFile?.Image;
+            using var mask = ImageFile?.Mask;
+            source.ImageSize = image?.Size ?? default;
+            source.ImageData = image?.Bytes.Concat(mask.Bytes).ToArray();
         }
     }
 }

@@ -21,6 +21,9 @@ namespace LorraLia.OpenCVAuras.Triggers.ImageSearch
         [AuraProperty]
         public ITransparentImageHolder? ImageFile { get; set; }
 
+        [AuraProperty]
+        public string ImageFilePath { get; set; }
+
         public Rectangle LastSeenImageLocation { get; set; }
 
         public IImageHolder? TemplateImageFileMask { get; private set; }

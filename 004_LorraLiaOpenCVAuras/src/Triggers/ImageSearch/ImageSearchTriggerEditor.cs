@@ -7,6 +7,7 @@ using LorraLia.Shared.Services;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
+using LorraLia.Controls.Services;
 using LorraLia.OpenCVAuras.Services;
 using LorraLia.OpenCVAuras.Native;
 using Microsoft.Win32;
@@ -21,7 +22,7 @@ namespace LorraLia.OpenCVAuras.Triggers.ImageSearch
 {
     internal sealed class ImageSearchTriggerEditor : ImageSearchTriggerEditorBase<ImageSearchTriggerProperties>
     {
-        public ImageSearchTriggerEditor(ICaptureController captureController) : base(captureController)
+        public ImageSearchTriggerEditor(ICaptureController captureController, IRegionSelectorService regionSelector) : base(captureController, regionSelector)
         {
             OpenImageFileSelectorCommand = CommandWrapper.Create(OpenImageFileSelector);
             ResetImageCommand = CommandWrapper.Create(() => Source.ImageFile = null);
@@ -63,6 +64,7 @@ namespace LorraLia.OpenCVAuras.Triggers.ImageSearch
             }
 
             Source.ImageFile = new TransparentImageHolder(bitmap.ToImage<Bgr, byte>(), mask);
+            Source.ImageFilePath = dialog.FileName;
         }
 
         private void SaveImage()

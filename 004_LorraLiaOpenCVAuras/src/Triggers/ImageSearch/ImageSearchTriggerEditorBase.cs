@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using Emgu.CV;
+using LorraLia.Controls.Services;
 using LorraLia.OpenCVAuras.Services;
 using PoeShared.Scaffolding;
 using ReactiveUI;
@@ -17,7 +18,7 @@ namespace LorraLia.OpenCVAuras.Triggers.ImageSearch
         : WindowCaptureTriggerEditorBase<ImageSearchTriggerBase<TAuraProperties>, TAuraProperties>
         where TAuraProperties : ImageSearchTriggerProperties, new()
     {
-        protected ImageSearchTriggerEditorBase(ICaptureController captureController) : base(captureController)
+        protected ImageSearchTriggerEditorBase(ICaptureController captureController, IRegionSelectorService regionSelector) : base(captureController, regionSelector)
         {
             this.WhenAnyValue(x => x.Source.ImageFile)
                 .Subscribe(x =>

@@ -1,3 +1,4 @@
+using LorraLia.Controls.Services;
 using LorraLia.OpenCVAuras.Services;
 using LorraLia.OpenCVAuras.Triggers.WindowCapture;
 
@@ -5,7 +6,7 @@ namespace LorraLia.OpenCVAuras.Triggers.TextSearch
 {
     internal sealed class TextSearchTriggerEditor : WindowCaptureTriggerEditorBase<TextSearchTrigger, TextSearchTriggerProperties>
     {
-        public TextSearchTriggerEditor(ICaptureController captureController) : base(captureController)
+        public TextSearchTriggerEditor(ICaptureController captureController, IRegionSelectorService regionSelector) : base(captureController, regionSelector)
         {
         }
     }

@@ -49,6 +49,9 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
             this.WhenAnyValue(x => x.TargetWindow)
                 .Subscribe(x => windowSelector.TargetWindow = x)
                 .AddTo(Anchors);
+            windowSelector.WhenAnyValue(x => x.TargetWindow)
+                .Subscribe(x => TargetWindow = x)
+                .AddTo(Anchors);
             windowSelector.WhenAnyValue(x => x.ActiveWindow)
                 .Subscribe(x => AttachedWindow = x)
                 .AddTo(Anchors);

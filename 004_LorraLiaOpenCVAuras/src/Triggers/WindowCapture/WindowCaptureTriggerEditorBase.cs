@@ -6,6 +6,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using DynamicData.Kernel;
+using LorraLia.Controls.Services;
 using LorraLia.Controls.ViewModels;
 using LorraLia.OpenCVAuras.Services;
 using LorraLia.Shared;
@@ -33,11 +34,19 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
         /// <summary>
         /// The preview is refreshed TargetFramesPerSecond times a second while the editor is
         /// visible and not paused; the freeze-preview request pauses or resumes it.
-        /// WindowRegionSelectionAdorner and ToggleRegionSelectionCommand stay unset: the selection
-        /// overlay is 001's, and no part of this build implements it.
+        /// WindowRegionSelectionAdorner stays unset: the region is selected in 001's region
+        /// selector window, and a valid selection becomes the window region.
         /// </summary>
-        protected WindowCaptureTriggerEditorBase(ICaptureController captureController)
+        protected WindowCaptureTriggerEditorBase(ICaptureController captureController, IRegionSelectorService regionSelector)
         {
+            ToggleRegionSelectionCommand = CommandWrapper.Create(async () =>
+            {
+                var result = await regionSelector.SelectRegion(Size.Empty);
+                if (result.IsValid)
+                {
+                    Source.WindowRegion.Reset(result.Selection);
+                }
+            });
             ResetRegionCommand = CommandWrapper.Create(() => Source.WindowRegion.Reset());
             SavePreviewToFileCommand = CommandWrapper.Create(SavePreviewToFile);
 
