@@ -2,8 +2,6 @@ using LorraLia.Shared;
 using LorraLia.UI.Core.Models;
 using PoeShared.Scaffolding;
 using PropertyTools;
-using AuraEditorNames = LorraLia.Resources.UI.Windows.AuraEditorNames;
-using EditorNames = LorraLia.DefaultAuras.Auras.AuraEditorPropertyNames;
 
 namespace LorraLia.UI.Sharing.ViewModels;
 
