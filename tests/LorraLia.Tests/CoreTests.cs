@@ -299,19 +299,31 @@ namespace LorraLia.Tests
         }
 
         [Fact]
-        public async Task UnlicensedWorkspaceRunsAtMostTenAurasAtOnceEvenWithAnUnsignedLicence()
+        public void UnlicensedWorkspaceRunsAtMostTenAurasAtOnceEvenWithAnUnsignedLicence()
         {
             var licenseSession = new TokenLicenseStore(typeof(CoreTests).PrepareLogger());
             licenseSession.SetLicense("<License><Customer><Name>user</Name></Customer><Signature>x</Signature></License>");
             using var workspace = CreateWorkspace(licenseSession);
+            var auras = Enumerable.Range(0, 11).Select(_ =>
+            {
+                var aura = (Model: new ComplexAuraModel(null, new Clock(), workspace, null, null), Trigger: new TestTrigger(), Action: new CountingAction());
+                aura.Model.Triggers.Add(aura.Trigger);
+                aura.Model.OnEnterActions.Add(aura.Action);
+                return aura;
+            }).ToArray();
 
-            var slots = await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => workspace.BeginOperationAsync(CancellationToken.None)));
-            var eleventh = workspace.BeginOperationAsync(CancellationToken.None);
-            await Task.Delay(200);
-            Assert.False(eleventh.IsCompleted);
+            foreach (var aura in auras.Take(10))
+            {
+                aura.Trigger.TriggerValue = true;
+                WaitFor(() => aura.Action.Count == 1);
+            }
+            auras[10].Trigger.TriggerValue = true;
+            Thread.Sleep(200);
+            Assert.Equal(0, auras[10].Action.Count);
 
-            slots[0].Dispose();
-            (await eleventh).Dispose();
+            auras[0].Trigger.TriggerValue = false;
+            WaitFor(() => auras[10].Action.Count == 1);
+            Array.ForEach(auras, x => x.Model.Dispose());
         }
 
         [Fact]

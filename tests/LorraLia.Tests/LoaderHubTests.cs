@@ -103,16 +103,16 @@ public sealed class LoaderHubTests : IDisposable
     }
 
     [Fact]
-    public async Task CrashReportUploadReachesTheHub()
+    public async Task ReportProblemCommandInTheStatusBarUploadsAReportThatTheHubKeeps()
     {
-        var report = new FileInfo(Path.GetTempFileName());
-        File.WriteAllText(report.FullName, "crash");
-        using var connection = new LoaderCacheService(new Clock(), new TestLoaderConnection { Address = hub.Uri }, null, null);
+        using var start = new ProgramStart();
+        var config = start.Container.Resolve<IConfigProvider<PlusLoaderConfig>>();
+        config.Save(config.ActualConfig with { HubConnection = new HubConnectionInfo { Uri = hub.Uri, GrpcPort = hub.GrpcPort } });
+        var statusBar = start.Container.Resolve<LorraLia.UI.MainWindow.Models.IMainWindowBlocksRepository>().StatusBarItems;
 
-        var id = await new ExceptionReportHandler(connection).UploadReportAsync(report);
+        await statusBar.OfType<LorraLia.UI.ErrorReporting.ErrorMonitorViewModel>().Single().ReportProblemCommand.ExecuteAsync(null);
 
-        Assert.Equal("crash", hub.Reports[id]);
-        report.Delete();
+        await WaitUntil(() => hub.Reports.Count == 1);
     }
 
     [Fact]
@@ -160,15 +160,6 @@ public sealed class LoaderHubTests : IDisposable
         public string Id { get; set; }
 
         public int Version { get; set; }
-    }
-
-    private sealed class TestLoaderConnection : ILoaderConnection
-    {
-        public string Address { get; init; }
-
-        public ConnectionState State => ConnectionState.Disconnected;
-
-        public event PropertyChangedEventHandler PropertyChanged;
     }
 
     internal sealed class TestConfigProvider<T> : IConfigProvider<T> where T : IPoeEyeConfig

@@ -159,6 +159,10 @@ namespace LorraLia.Tests
             container.RegisterInstance<IApplicationAccessor>(accessor);
             container.RegisterInstance<IScheduler>("BackgroundScheduler", scheduler);
             container.RegisterInstance<IConfigProvider<LorraLia.UI.Phantom.PhantomConfig>>(new LoaderHubTests.TestConfigProvider<LorraLia.UI.Phantom.PhantomConfig>(new LorraLia.UI.Phantom.PhantomConfig()));
+            // What App and the loader module, which this test leaves out, hand MainModule's status bar item.
+            container.RegisterInstance<IAppArguments>(new Arguments(false));
+            container.RegisterInstance<IExceptionReportHandler>(new Reports());
+            container.RegisterInstance<IScheduler>("UiScheduler", scheduler);
             var catalog = new ModuleCatalog();
             catalog.AddModule(new ModuleInfo { ModuleName = nameof(MainModule), ModuleType = typeof(MainModule).AssemblyQualifiedName, InitializationMode = InitializationMode.OnDemand });
 

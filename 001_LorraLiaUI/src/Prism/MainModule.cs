@@ -161,6 +161,8 @@ internal sealed partial class MainModule : IModule
     public void OnInitialized(IContainerProvider containerProvider)
     {
         container.Resolve<UpdateWatcher>();
+        // main window: the problem report sits in the status bar.
+        container.Resolve<MainWindowBlocksRepository>().AddStatusBarItem(container.Resolve<ErrorReporting.ErrorMonitorViewModel>());
         // main window: a phantom clone loads its plugins once the app has loaded and a licence is active.
         if (container.Resolve<IPhantomCloneService>().IsClone)
         {

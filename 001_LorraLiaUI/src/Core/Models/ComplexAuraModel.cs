@@ -184,7 +184,15 @@ namespace LorraLia.UI.Core.Models
             // inactive, the OnExit actions.
             triggers.WhenAnyValue(x => x.IsActive).Subscribe(x => IsActive = x).AddTo(Anchors);
             this.WhenAnyValue(x => x.IsPaused).Subscribe(x => overlay.IsPaused = x).AddTo(Anchors);
-            this.WhenAnyValue(x => x.IsActive).Subscribe(x => overlay.IsActive = x).AddTo(Anchors);
+            // It runs only while it holds one of the workspace's operation slots, whose count the
+            // licence sets: it takes one when it turns active and gives it back when it turns inactive.
+            this.WhenAnyValue(x => x.IsActive)
+                .Select(x => x
+                    ? Observable.Using(() => new SingleAssignmentDisposable(), quotaAnchors => Observable.FromAsync(token => ReloadQuotas(token, quotaAnchors)).Concat(Observable.Never<bool>()))
+                    : Observable.Return(false))
+                .Switch()
+                .Subscribe(x => overlay.IsActive = x)
+                .AddTo(Anchors);
             overlay.WhenActivated.Subscribe(ExecuteOnEnterActions).AddTo(Anchors);
             overlay.WhileActive.Subscribe(ExecuteWhileActiveActions).AddTo(Anchors);
             overlay.WhenDeactivated.Subscribe(ExecuteOnExitActions).AddTo(Anchors);

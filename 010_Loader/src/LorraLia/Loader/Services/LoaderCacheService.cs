@@ -25,6 +25,7 @@ namespace LorraLia.Loader.Services
         private readonly IIdentifiable identity;
         private readonly LorraLia.Loader.Shared.Security.ISecurityProvider securityProvider;
         private readonly LorraLia.Loader.Shared.Api.MetadataKey metadataKey;
+        private readonly PoeShared.Modularity.IConfigProvider<LorraLia.Loader.Prism.PlusLoaderConfig> configProvider;
         private static readonly Binder<LoaderCacheService> Binder;
 
         private string hubAddress;
@@ -33,12 +34,14 @@ namespace LorraLia.Loader.Services
             IClock clock,
             LorraLia.Loader.Shared.Services.ILoaderConnection loaderConnection,
             ILicenseService licenseService,
-            IIdentifiable identity)
+            IIdentifiable identity,
+            PoeShared.Modularity.IConfigProvider<LorraLia.Loader.Prism.PlusLoaderConfig> configProvider)
         {
             this.clock = clock;
             this.loaderConnection = loaderConnection;
             this.licenseService = licenseService;
             this.identity = identity;
+            this.configProvider = configProvider;
 
             loaderConnection.WhenAnyValue(x => x.Address)
                 .Subscribe(x => RaiseAndSetIfChanged(ref hubAddress, x, nameof(HubAddress)))
@@ -82,11 +85,11 @@ namespace LorraLia.Loader.Services
 
         /// <summary>
         /// The crash report file goes to the hub's REST API, at the scheme and authority of the hub
-        /// address.
+        /// connection's address (as EyeHubService reaches the hub), not the licensing channel's.
         /// </summary>
         public async Task<ReportUploadResponse> SendException(System.IO.FileInfo file)
         {
-            var hubUri = new Uri(HubAddress);
+            var hubUri = new Uri(configProvider.ActualConfig.HubConnection.Uri);
             await using var report = file.OpenRead();
             return await RestEase.RestClient.For<IEyeServerApi>(hubUri.Scheme + "://" + hubUri.Authority).UploadReport(report);
         }
