@@ -4,7 +4,7 @@ using System;
 
 namespace System.Windows.Interactivity;
 
-public abstract class Behavior<T> : DependencyObject where T : DependencyObject
+public abstract class Behavior<T> : DependencyObject, IAttachedObject where T : DependencyObject
 {
     public T AssociatedObject { get; private set; }
 
@@ -29,6 +29,8 @@ public abstract class Behavior<T> : DependencyObject where T : DependencyObject
         OnDetaching();
         AssociatedObject = null;
     }
+
+    void IAttachedObject.Attach(DependencyObject dependencyObject) => Attach((T) dependencyObject);
 
     protected virtual void OnAttached()
     {

@@ -11,6 +11,12 @@ public interface IMessageBoxService
     /// <summary>The message box shown now, or null.</summary>
     IMessageBoxHost MessageBox => null;
 
+    /// <summary>The content of the dialog shown now, or null.</summary>
+    object Dialog => null;
+
+    /// <summary>The title of the dialog shown now.</summary>
+    string DialogTitle => null;
+
     Task<bool> ShowConfirmation(string title, string content);
 
     /// <summary>Closes the dialog shown now, if any.</summary>

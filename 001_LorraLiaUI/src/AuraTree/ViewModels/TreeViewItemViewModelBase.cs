@@ -24,7 +24,7 @@ using SharpCompress.Common;
 
 namespace LorraLia.UI.AuraTree.ViewModels;
 
-internal abstract class TreeViewItemViewModelBase : DisposableReactiveObject, IAuraTreeItemMarker
+internal abstract class TreeViewItemViewModelBase : DisposableReactiveObject, IAuraTreeItemMarker, IHasPath
 {
     private static readonly Binder<TreeViewItemViewModelBase> Binder = new();
 

@@ -9,6 +9,8 @@ using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using DynamicData.Kernel;
 using LorraLia.Shared;
 using LorraLia.Shared.Bindings;
@@ -161,6 +163,7 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         (left, top, width, height) = (bounds.Left, bounds.Top, bounds.Width, bounds.Height);
         windowState = mainWindowConfigProvider.ActualConfig.WindowState;
         mainWindowStateProvider.AttachWindow(windowController);
+        BackgroundImage = ToImageSource(mainWindowStateProvider.CaptureSnapshot());
 
         CreateNewTabCommand = CommandWrapper.Create<object>(x => CreateNewTab(x, true)).AddTo(Anchors);
         CreateDirectoryCommand = CommandWrapper.Create<object>(CreateDirectory).AddTo(Anchors);
@@ -179,6 +182,9 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         TreeViewAdapter.WhenAnyValue(x => x.SelectedFolder).Subscribe(UpdateFolderEditor).AddTo(Anchors);
         sharedContext.WhenAnyValue(x => x.IsPaused).Subscribe(_ => RaisePropertyChanged(nameof(IsPaused))).AddTo(Anchors);
         busyLatch.WhenAnyValue(x => x.IsBusy).Subscribe(_ => RaisePropertyChanged(nameof(IsBusy))).AddTo(Anchors);
+        messageBoxService.WhenAnyValue(x => x.MessageBox).Subscribe(_ => RaisePropertyChanged(nameof(MessageBox))).AddTo(Anchors);
+        messageBoxService.WhenAnyValue(x => x.Dialog).Subscribe(_ => RaisePropertyChanged(nameof(Dialog))).AddTo(Anchors);
+        messageBoxService.WhenAnyValue(x => x.DialogTitle).Subscribe(_ => RaisePropertyChanged(nameof(DialogTitle))).AddTo(Anchors);
         mainWindowConfigProvider.ListenTo(x => x.PauseAurasWhenWindowIsActive)
             .CombineLatest(mainWindowTracker.WhenAnyValue(x => x.IsActive), (_, _) => true)
             .Select(GetPauseAuraSettings)
@@ -222,6 +228,15 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
     public IApplicationUpdater ApplicationUpdater => updater;
 
     public IMessageBoxHost MessageBox => messageBoxService.MessageBox;
+
+    public object Dialog => messageBoxService.Dialog;
+
+    public string DialogTitle => messageBoxService.DialogTitle;
+
+    /// <summary>
+    /// The window's picture saved when it last closed, or null.
+    /// </summary>
+    public ImageSource BackgroundImage { get; }
 
     public IAuraBindingsEditor BindingsEditor => bindingsEditor;
 
@@ -685,6 +700,24 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
 
             TreeViewAdapter.PrimarySortType = activeConfig.AuraSortRules[0];
             TreeViewAdapter.SecondarySortType = activeConfig.AuraSortRules[1];
+        }
+    }
+
+    private static ImageSource ToImageSource(System.Drawing.Bitmap snapshot)
+    {
+        if (snapshot == null)
+        {
+            return null;
+        }
+
+        using (snapshot)
+        {
+            using var stream = new MemoryStream();
+            snapshot.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+            stream.Position = 0;
+            var result = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            result.Freeze();
+            return result;
         }
     }
 

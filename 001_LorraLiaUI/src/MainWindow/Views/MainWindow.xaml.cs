@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.MainWindow.ViewModels;
 using log4net;
 using PoeShared.UI;
 
@@ -13,6 +15,15 @@ namespace LorraLia.UI.MainWindow.Views
         public MainWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// A tree view's selected item can't be bound, so the item the user selects is handed to the
+        /// tree adapter here.
+        /// </summary>
+        private void OnTreeSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            ((MainWindowViewModel) DataContext).TreeViewAdapter.SelectedItem = e.NewValue as IAuraTreeItemMarker;
         }
     }
 }
