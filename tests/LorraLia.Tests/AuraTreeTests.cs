@@ -185,6 +185,7 @@ namespace LorraLia.Tests
 
             adapter.SelectedItem = mana;
             Assert.Same(mana.Value, adapter.SelectedAura);
+            Assert.True(mana.IsSelected);
         }
 
         private sealed class Clock : PoeShared.IClock

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reactive.Concurrency;
@@ -21,6 +22,7 @@ using PoeShared.Squirrel.Update;
 using PoeShared.UI;
 using Prism.Ioc;
 using Prism.Modularity;
+using ReactiveUI;
 using Unity;
 using Xunit;
 
@@ -235,6 +237,30 @@ namespace LorraLia.Tests
             service.CloseDialog();
             await shown;
             Assert.Null(service.Dialog);
+        }
+
+        // MainWindowViewModel forwards the box and the dialog as the service it is handed raises them.
+        [Fact]
+        public async Task WindowSeesTheMessageBoxAndTheDialogOfTheRegisteredServiceComeAndGo()
+        {
+            using var start = new ProgramStart();
+            var service = start.Container.Resolve<PoeShared.Dialogs.Services.IMessageBoxService>();
+            var boxes = new List<IMessageBoxHost>();
+            var dialogs = new List<(object Dialog, string Title)>();
+            using var boxChanges = service.WhenAnyValue(x => x.MessageBox).Subscribe(boxes.Add);
+            using var dialogChanges = service.WhenAnyValue(x => x.Dialog, x => x.DialogTitle).Subscribe(dialogs.Add);
+
+            var answer = service.ShowConfirmation("Remove", "Remove the folder?");
+            ((MessageBoxViewModel) boxes.Last()).CloseMessageBoxCommand.Execute(MessageBoxElement.No);
+            Assert.False(await answer);
+            using var content = new DialogContent();
+            var shown = service.ShowDialog("Export", content);
+            Assert.Equal((content, "Export"), dialogs.Last());
+            service.CloseDialog();
+            await shown;
+
+            Assert.Equal(new[] { false, true, false }, boxes.Select(x => x != null));
+            Assert.Null(dialogs.Last().Dialog);
         }
     }
 }

@@ -106,6 +106,11 @@ namespace LorraLia.UI.AuraTree.Services
                 SelectedAura = (x as IAuraTreeAuraNode)?.Value;
                 selectedFolder = (x as IAuraTreeFolderNode)?.Folder;
                 RaisePropertyChanged(nameof(SelectedFolder));
+                // The tree view selects an item through its IsSelected, and tells the adapter back.
+                if (x is TreeViewItemViewModelBase item)
+                {
+                    item.IsSelected = true;
+                }
             }).AddTo(Anchors);
             this.WhenAnyValue(x => x.PrimarySortType, x => x.SecondarySortType).Skip(1).Subscribe(_ => treeViewItemsById.Items.Append(root).OfType<TreeViewItemViewModelBase>().ForEach(Configure)).AddTo(Anchors);
         }
