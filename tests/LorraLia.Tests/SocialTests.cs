@@ -33,9 +33,9 @@ public class SocialTests
         using var feed = new RemoteChatService(client);
         using var viewModel = new DiscordIntegrationViewModel(new FakeConfig(), feed);
 
-        await LoaderHubTests.WaitUntil(() => viewModel.Messages.Count == 2);
+        // The feed takes the posts before it takes the member count.
+        await LoaderHubTests.WaitUntil(() => viewModel.Messages.Count == 2 && viewModel.MemberCount == 1);
         Assert.Equal(new[] { "newer", "older" }, viewModel.Messages.Select(x => x.Content));
-        Assert.Equal(1, viewModel.MemberCount);
         Assert.True(viewModel.HasNewMessages);
         viewModel.IsPopupOpen = true;
         Assert.False(viewModel.HasNewMessages);
