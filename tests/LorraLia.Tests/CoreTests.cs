@@ -322,7 +322,7 @@ namespace LorraLia.Tests
             var serializer = new AuraTreeConfigSerializer(new JsonConfigSerializer(new PoeConfigMetadataReplacementService()));
             var exported = serializer.Serialize(workspace.TabListById.Lookup("aura").Value);
 
-            using var import = new ImportMessageBoxViewModel(null, workspace, null, serializer, new ShareProviderRegistry());
+            using var import = new ImportMessageBoxViewModel(null, workspace, null, serializer, new ShareProviderRegistry(), new ConflictAnswers());
             async Task Import(string prefix)
             {
                 import.Content = exported;

@@ -11,6 +11,7 @@ using LorraLia.UI.Core.Services;
 using PoeShared.Logging;
 using PoeShared.Prism;
 using PoeShared.Scaffolding;
+using PoeShared.Scaffolding.WPF;
 using PoeShared.UI;
 using ReactiveUI;
 
@@ -48,9 +49,18 @@ namespace LorraLia.UI.AuraListEvaluator
                 .Subscribe(HandleItemsSourceChange)
                 .AddTo(Anchors);
             
+            // The editors' views open the selector on the linked auras of a trigger.
+            OpenCommand = CommandWrapper.Create<IAuraListStateEvaluator>(x =>
+            {
+                ItemsSource = x;
+                IsOpen = true;
+            }).AddTo(Anchors);
+
             // Attached last so bindings see the factories and root folder already set.
             Binder.Attach(this).AddTo(Anchors);
         }
+
+        public CommandWrapper OpenCommand { get; }
 
         private bool isOpen;
 

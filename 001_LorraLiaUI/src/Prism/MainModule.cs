@@ -99,6 +99,7 @@ internal sealed partial class MainModule : IModule
         // The bindings editor (one popup, handed to the main window and to each aura model).
         containerRegistry.RegisterSingleton<BindablePropertyRepository, BindablePropertyRepository>();
         containerRegistry.RegisterSingleton<IAuraBindingsEditor, AuraBindingsEditor>();
+        containerRegistry.Container.RegisterSingleton<ISettingsViewModel, BindingsEditorSettingsViewModel>(nameof(BindingsEditorSettingsViewModel));
         // folder sync: one synchronizer per synced folder, the subscription it follows (a local folder, a
         // share or a stored tree), the plan of changes, and the folder editor that hosts the sync editor.
         containerRegistry.Container.RegisterSingleton<Sync.AuraSyncService>(typeof(Sync.IAuraSyncService));
@@ -135,11 +136,13 @@ internal sealed partial class MainModule : IModule
         // overlays: an aura's cores (text, image, window replica, dependencies viewer) each show an
         // overlay window at their position while the aura is active. The registry builds each recorded
         // part at once, and overlay settings and the region selector's window, view model and adorner are
-        // WPF types, so they are recorded where the WPF desktop runs (not in a test host without it).
+        // WPF types, so they are recorded where the WPF desktop runs (not in a test host without it); so
+        // is the main window's settings page, whose config holds the window's WPF place and state.
         if (AppDomain.CurrentDomain.GetAssemblies().Any(x => x.GetName().Name == "PresentationFramework"))
         {
             RegisterRegionSelector(containerRegistry);
             RegisterOverlays(containerRegistry);
+            RegisterMainWindowSettings(containerRegistry);
         }
     }
 
@@ -154,6 +157,11 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterAura<OverlayImageAuraCore, OverlayImageCoreEditorViewModel>();
         containerRegistry.RegisterAura<OverlayReplicaCoreModel, OverlayReplicaCoreEditorViewModel>();
         containerRegistry.RegisterAura<OverlayDependenciesViewer, OverlayDependenciesViewerEditorViewModel>();
+    }
+
+    private static void RegisterMainWindowSettings(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.Container.RegisterSingleton<ISettingsViewModel, LorraLiaWindowSettingsViewModel>(nameof(LorraLiaWindowSettingsViewModel));
     }
 
     private static void RegisterRegionSelector(IContainerRegistry containerRegistry)

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using DynamicData;
 using LorraLia.Shared;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.Sharing.Services;
@@ -71,6 +73,16 @@ internal sealed class AuraFolderSyncEditor : AuraPropertiesEditorBase<FolderSync
             .AddTo(Anchors);
         this.WhenAnyValue(x => x.Source.PendingChanges)
             .Subscribe(x => SetPatch(x?.ToFormattedString()))
+            .AddTo(Anchors);
+        // The log of the shown sync, as the text the view shows.
+        this.WhenAnyValue(x => x.Source)
+            .Select(x => x == null ? Observable.Return<IReadOnlyCollection<string>>(Array.Empty<string>()) : x.SynchronizationLog.Connect().ToCollection())
+            .Switch()
+            .Subscribe(x =>
+            {
+                SynchronizationLogText.Text = string.Join(Environment.NewLine, x);
+                RaisePropertyChanged(nameof(SynchronizationLogText));
+            })
             .AddTo(Anchors);
 
         CopyIdToClipboardCommand = CommandWrapper.Create(CopyIdToClipboardExecuted).AddTo(Anchors);

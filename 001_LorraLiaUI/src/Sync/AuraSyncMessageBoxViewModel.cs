@@ -9,6 +9,7 @@ using DynamicData;
 using DynamicData.Kernel;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.Sync.Subscriptions;
+using PoeShared.Dialogs.Services;
 using PoeShared.Dialogs.ViewModels;
 using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
@@ -41,11 +42,13 @@ namespace LorraLia.UI.Sync
         public AuraSyncMessageBoxViewModel(
             AuraSyncService syncService, 
             IEyeAuraWorkspace sharedContext,
-            IAuraTreeConfigSerializer auraSerializer)
+            IAuraTreeConfigSerializer auraSerializer,
+            IMessageBoxService messageBoxService)
         {
             this.syncService = syncService;
             this.sharedContext = sharedContext;
             this.auraSerializer = auraSerializer;
+            CloseController = new ParameterizedCloseController<IMessageBoxService, IAuraFolderModel>(messageBoxService, _ => messageBoxService.CloseDialog());
 
             Binder.Attach(this).AddTo(Anchors);
 

@@ -28,6 +28,7 @@ namespace LorraLia.OpenCVAuras.Prism
             containerRegistry.RegisterAura<ColorSearchTrigger, ColorSearchTriggerEditor>();
             containerRegistry.RegisterAura<ImageSearchTrigger, ImageSearchTriggerEditor>();
             containerRegistry.RegisterAura<TextSearchTrigger, TextSearchTriggerEditor>();
+            containerRegistry.Container.RegisterSingleton<ISettingsViewModel, OpenCvSettingsViewModel>(nameof(OpenCvSettingsViewModel));
         }
 
         public void OnInitialized(IContainerProvider containerProvider)

@@ -50,6 +50,7 @@ internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsE
 
     private readonly ICommand addBindingCommand;
     private readonly ICommand removeBindingCommand;
+    private readonly ICommand editBindingCommand;
     private readonly ReadOnlyObservableCollection<ITreeViewItemViewModel> bindablePropertiesTree;
     private IAuraModel value;
     private string propertyPath;
@@ -80,6 +81,12 @@ internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsE
 
         addBindingCommand = CommandWrapper.Create<object>(AddBinding).AddTo(Anchors);
         removeBindingCommand = CommandWrapper.Create<object>(ApplyBinding).AddTo(Anchors);
+        // The editors' views open the editor on a part; the property to bind is then picked from ValueProperties.
+        editBindingCommand = CommandWrapper.Create<IAuraModel>(x =>
+        {
+            Value = x;
+            IsOpen = true;
+        }).AddTo(Anchors);
 
         configProvider.ListenTo(x => x.ShowBindings)
             .Subscribe(x =>
@@ -97,6 +104,7 @@ internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsE
                 LoadedPropertyInfo = Value == null || PropertyPath == null ? null : ResolveByPath(Value.GetType(), PropertyPath);
                 loadedBindableProperty = LoadedPropertyInfo == null ? null : new BindablePropertyWrapperViewModel(this, LoadedPropertyInfo) { Source = Value }.AddTo(Anchors);
                 RaisePropertyChanged(nameof(LoadedBindableProperty));
+                RaisePropertyChanged(nameof(ValueProperties));
             })
             .AddTo(Anchors);
         Observable.Merge(
@@ -121,6 +129,10 @@ internal sealed partial class AuraBindingsEditor : AuraModelBase, IAuraBindingsE
     public ICommand AddBindingCommand => addBindingCommand;
 
     public ICommand RemoveBindingCommand => removeBindingCommand;
+
+    public ICommand EditBindingCommand => editBindingCommand;
+
+    public IReadOnlyList<BindablePropertyInfo> ValueProperties => Value == null ? Array.Empty<BindablePropertyInfo>() : bindablePropertiesProvider.GetProperties(Value.GetType());
 
     public ReadOnlyObservableCollection<ITreeViewItemViewModel> BindablePropertiesTree => bindablePropertiesTree;
 

@@ -51,6 +51,16 @@ namespace LorraLia.UI.Core.Models
             overlayWindowController = windowTrackerFactory.Create(windowTracker).AddTo(Anchors);
             base.Overlay = overlayWindowControllerFactory.Create(overlayWindowController).AddTo(Anchors);
             overlayPosition.Bounds.WhenAnyValue(x => x.Bounds).Subscribe(x => Overlay.Bounds = x).AddTo(Anchors);
+            // Bounds the user gave the overlay (moved or resized on the screen) move and size the source
+            // region by as much, so the position keeps them.
+            Overlay.WhenAnyValue(x => x.Bounds)
+                .Where(x => x != overlayPosition.Bounds.Bounds)
+                .Subscribe(x =>
+                {
+                    var (current, source) = (overlayPosition.Bounds.Bounds, overlayPosition.SourceBounds.Bounds);
+                    overlayPosition.SourceBounds.Bounds = new System.Drawing.Rectangle(source.X + x.X - current.X, source.Y + x.Y - current.Y, source.Width + x.Width - current.Width, source.Height + x.Height - current.Height);
+                })
+                .AddTo(Anchors);
             // A change of the position is a change of this core's settings.
             RaisePropertiesWhen(overlayPosition);
         }

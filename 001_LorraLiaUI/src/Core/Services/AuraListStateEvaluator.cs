@@ -111,6 +111,19 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
         return entry;
     }
 
+    /// <summary>
+    /// Links a folder: the condition holds while an aura below the folder (the aura that holds this
+    /// evaluator left out) has the expected state. The auras below it are followed through the
+    /// folder, so their own conditions are dropped.
+    /// </summary>
+    public IAuraEvaluator AddFolderById(string folderId)
+    {
+        evaluatorsCache.Remove(evaluatorsCache.Items.Where(x => x.Aura != null && IsBelow(x.Aura, folderId)).ToArray());
+        var entry = new Entry(this, folderId, sharedContext.AurasById, folderId) { ExpectedIsActive = DefaultIsActive };
+        evaluatorsCache.AddOrUpdate(entry);
+        return entry;
+    }
+
     public void Remove(string auraId)
     {
         evaluatorsCache.RemoveKey(auraId);
@@ -131,14 +144,16 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
 
     protected override void VisitSave(AuraEvaluatorProperties rhs)
     {
-        // Conditions whose element is not currently resolved are left out of the saved list, so a
-        // save while an element is missing drops that condition.
+        // Aura conditions whose element is not currently resolved are left out of the saved list, so
+        // a save while an element is missing drops that condition; folder conditions are kept.
         rhs.Conditions = evaluatorsCache.Items
-            .Where(x => x.Aura != null)
+            .OfType<Entry>()
+            .Where(x => x.Aura != null || x.FolderId != null)
             .Select(
                 x => new AuraStateDescriptor
                 {
-                    AuraId = x.Id,
+                    AuraId = x.FolderId == null ? x.Id : null,
+                    FolderId = x.FolderId,
                     IsActive = x.ExpectedIsActive,
                 }).ToArray();
         rhs.OperationMode = operationMode;
@@ -174,7 +189,20 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
 
     private void HandleAura(AuraStateDescriptor x)
     {
-        Add(x.AuraId).ExpectedIsActive = x.IsActive;
+        (string.IsNullOrEmpty(x.FolderId) ? Add(x.AuraId) : AddFolderById(x.FolderId)).ExpectedIsActive = x.IsActive;
+    }
+
+    private static bool IsBelow(IAuraViewModel aura, string folderId)
+    {
+        for (var folder = aura.ParentFolder; folder != null; folder = folder.ParentFolder)
+        {
+            if (folder.Id == folderId)
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
     private sealed class Entry : DisposableReactiveObject, IAuraEvaluator
@@ -207,11 +235,13 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
         public Entry(
             AuraListStateEvaluator auraListStateEvaluator,
             string id,
-            IObservableCache<IAuraViewModel, string> aurasCache)
+            IObservableCache<IAuraViewModel, string> aurasCache,
+            string folderId = null)
         {
             this.auraListStateEvaluator = auraListStateEvaluator;
 
             Id = id;
+            FolderId = folderId;
             
             // Watching by id means a condition can name an element that does not exist yet. Aura
             // stays null until an element with that id appears, and it follows later replacement
@@ -227,12 +257,20 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
 
             // Entry.IsActive is true only when the expected state equals the linked element's live
             // IsActive. With no linked element the live side is null, so an expected value of null
-            // gives true and a set expected value gives false.
+            // gives true and a set expected value gives false. A folder is live as one element: active
+            // while an aura below it is, null while it holds none.
             Observable.CombineLatest(
                     this.WhenAnyValue(x => x.ExpectedIsActive),
-                    this.WhenAnyValue(x => x.Aura)
-                        .Select(x => x?.WhenAnyValue(y => y.IsActive).Select(y => (bool?)y) ?? Observable.Return<bool?>(null))
-                        .Switch(),
+                    folderId == null
+                        ? this.WhenAnyValue(x => x.Aura)
+                            .Select(x => x?.WhenAnyValue(y => y.IsActive).Select(y => (bool?)y) ?? Observable.Return<bool?>(null))
+                            .Switch()
+                        : aurasCache.Connect()
+                            .AutoRefresh(x => x.FullPath)
+                            .AutoRefresh(x => x.IsActive)
+                            .Filter(x => x.Id != auraListStateEvaluator.Context?.Id && IsBelow(x, folderId))
+                            .ToCollection()
+                            .Select(x => x.Count == 0 ? (bool?)null : x.Any(y => y.IsActive)),
                 (expectedIsActive, auraIsActive) => (expectedIsActive: expectedIsActive, auraIsActive: auraIsActive))
                 .Subscribe(x => IsActive = x.expectedIsActive == x.auraIsActive)
                 .AddTo(Anchors);
@@ -243,6 +281,11 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
         }
 
         public string Id { get; }
+
+        /// <summary>
+        /// The linked folder (its id is the entry's id), or null when the entry links an aura.
+        /// </summary>
+        public string FolderId { get; }
 
         public IAuraViewModel? Aura
         {

@@ -27,11 +27,23 @@ internal sealed class LorraLiaWindowSettingsViewModel : DisposableReactiveObject
         this.configProvider = configProvider;
     }
 
-    public bool StartMinimized => startMinimized;
+    public bool StartMinimized
+    {
+        get => startMinimized;
+        set => RaiseAndSetIfChanged(ref startMinimized, value);
+    }
 
-    public bool MinimizeToTray => minimizeToTray;
+    public bool MinimizeToTray
+    {
+        get => minimizeToTray;
+        set => RaiseAndSetIfChanged(ref minimizeToTray, value);
+    }
 
-    public bool PauseAurasWhenWindowIsActive => pauseAurasWhenWindowIsActive;
+    public bool PauseAurasWhenWindowIsActive
+    {
+        get => pauseAurasWhenWindowIsActive;
+        set => RaiseAndSetIfChanged(ref pauseAurasWhenWindowIsActive, value);
+    }
 
     public string ModuleName => moduleName;
 

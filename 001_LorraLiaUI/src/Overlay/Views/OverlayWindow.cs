@@ -4,6 +4,7 @@ using System.Reactive.Disposables;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Interop;
 using System.Windows.Media;
 using LorraLia.UI.Overlay.ViewModels;
 
@@ -12,7 +13,8 @@ namespace LorraLia.UI.Overlay.Views;
 /// <summary>
 /// The product's own code (no file of the first commit holds it): the overlay window, a topmost,
 /// borderless, transparent window at the overlay's bounds that draws the overlay's text, picture or
-/// list of linked auras inside its border. The window replica's picture is a DWM thumbnail of
+/// list of linked auras inside its border; unlocked, the user moves and resizes it and its bounds
+/// follow. The window replica's picture is a DWM thumbnail of
 /// another window, a Windows renderer: here its window draws only the border (plain stand-in).
 /// </summary>
 internal sealed class OverlayWindow : Window
@@ -23,7 +25,6 @@ internal sealed class OverlayWindow : Window
     {
         DataContext = overlay;
         WindowStyle = WindowStyle.None;
-        ResizeMode = ResizeMode.NoResize;
         AllowsTransparency = true;
         Topmost = true;
         ShowInTaskbar = false;
@@ -34,7 +35,21 @@ internal sealed class OverlayWindow : Window
         SetBinding(WidthProperty, "Bounds.Width");
         SetBinding(HeightProperty, "Bounds.Height");
         SetBinding(OpacityProperty, nameof(IEyeOverlayViewModel.ThumbnailOpacity));
-        SetBinding(IsHitTestVisibleProperty, new Binding(nameof(IEyeOverlayViewModel.IsClickThrough)) { Converter = new InvertConverter() });
+        // Unlocked, the overlay takes the mouse (even when click-through) and is moved and resized by
+        // the user; where the user leaves it becomes its bounds.
+        var hitTest = new MultiBinding { Converter = new HitTestConverter() };
+        hitTest.Bindings.Add(new Binding(nameof(IEyeOverlayViewModel.IsClickThrough)));
+        hitTest.Bindings.Add(new Binding(nameof(IEyeOverlayViewModel.IsLocked)));
+        SetBinding(IsHitTestVisibleProperty, hitTest);
+        SetBinding(ResizeModeProperty, new Binding(nameof(IEyeOverlayViewModel.IsLocked)) { Converter = new ResizeModeConverter() });
+        MouseLeftButtonDown += (_, _) =>
+        {
+            if (!overlay.IsLocked)
+            {
+                DragMove();
+            }
+        };
+        SourceInitialized += (_, _) => HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)!.AddHook(KeepBoundsAfterMoveOrResize);
 
         var border = new Border();
         border.SetBinding(Border.BorderBrushProperty, new Binding(nameof(IEyeOverlayViewModel.BorderColor)) { Converter = ToBrush });
@@ -49,6 +64,17 @@ internal sealed class OverlayWindow : Window
         var window = new OverlayWindow(overlay);
         window.Show();
         return Disposable.Create(() => window.Dispatcher.BeginInvoke(window.Close));
+    }
+
+    private IntPtr KeepBoundsAfterMoveOrResize(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        const int WmExitSizeMove = 0x0232;
+        if (message == WmExitSizeMove && DataContext is IEyeOverlayViewModel { IsLocked: false } overlay)
+        {
+            overlay.Bounds = new System.Drawing.Rectangle((int) Left, (int) Top, (int) ActualWidth, (int) ActualHeight);
+        }
+
+        return IntPtr.Zero;
     }
 
     private static UIElement CreateContent(IEyeOverlayViewModel overlay)
@@ -82,9 +108,16 @@ internal sealed class OverlayWindow : Window
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
     }
 
-    private sealed class InvertConverter : IValueConverter
+    private sealed class HitTestConverter : IMultiValueConverter
     {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value is not true;
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture) => values[0] is not true || values[1] is not true;
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) => null;
+    }
+
+    private sealed class ResizeModeConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value is true ? ResizeMode.NoResize : ResizeMode.CanResizeWithGrip;
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
     }

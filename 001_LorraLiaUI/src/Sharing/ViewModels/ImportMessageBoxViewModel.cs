@@ -9,6 +9,7 @@ using LorraLia.UI.Properties;
 using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Sharing.Services;
 using Humanizer;
+using PoeShared.Dialogs.Services;
 using PoeShared.Dialogs.ViewModels;
 using PoeShared.Logging;
 using PoeShared.Native;
@@ -16,6 +17,7 @@ using PoeShared.Scaffolding;
 using PoeShared.Scaffolding.WPF;
 using PoeShared.Services;
 using PropertyBinder;
+using ReactiveUI;
 
 namespace LorraLia.UI.Sharing.ViewModels;
 
@@ -40,7 +42,7 @@ internal sealed class ImportMessageBoxViewModel : DisposableReactiveObject, IMes
     private string? statusText;
     private bool closeOnClickAway;
 
-    public ImportMessageBoxViewModel(AuraPreviewViewModel2 auraPreview, IEyeAuraWorkspace workspace, IClipboardManager clipboardManager, IAuraTreeConfigSerializer auraSerializer, ShareProviderRegistry sharingService)
+    public ImportMessageBoxViewModel(AuraPreviewViewModel2 auraPreview, IEyeAuraWorkspace workspace, IClipboardManager clipboardManager, IAuraTreeConfigSerializer auraSerializer, ShareProviderRegistry sharingService, IMessageBoxService messageBoxService)
     {
         this.workspace = workspace;
         this.clipboardManager = clipboardManager;
@@ -51,6 +53,10 @@ internal sealed class ImportMessageBoxViewModel : DisposableReactiveObject, IMes
         CloseCommand = CommandWrapper.Create(Close);
         ImportCommand = CommandWrapper.Create(Import);
         DownloadCommand = CommandWrapper.Create(Download);
+        CloseController = new ParameterizedCloseController<IMessageBoxService, string>(messageBoxService, _ => messageBoxService.CloseDialog());
+        busyLatch.WhenAnyValue(x => x.IsBusy).Subscribe(x => IsBusy = x).AddTo(Anchors);
+        // Pasted content (a share link or the text of auras) starts the download at once.
+        this.WhenAnyValue(x => x.Content).Subscribe(OnContentChanged).AddTo(Anchors);
     }
     
     public AuraPreviewViewModel2 AuraPreview { get; }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -5,12 +6,14 @@ using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
 using LorraLia.Loader.Shared.Api;
+using LorraLia.Shared;
 using LorraLia.Shared.Sharing.Services;
 using LorraLia.Shared.Services;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Sharing.Services;
+using PoeShared.Dialogs.Services;
 using PoeShared.Dialogs.ViewModels;
 using PoeShared.Logging;
 using PoeShared.Scaffolding;
@@ -32,21 +35,25 @@ internal sealed class ExportMessageBoxViewModel : DisposableReactiveObject, IMes
     private readonly ShareProviderRegistry sharingService;
     private readonly IEqualityComparer<OverlayAuraProperties> linkedAurasComparer;
     private readonly SharedResourceLatch resourceLatch;
+    private readonly IEyeAuraWorkspace workspace;
 
     private string? contentUri;
     private bool closeOnClickAway = true;
 
-    public ExportMessageBoxViewModel(AuraPreviewViewModel2 auraPreview, LoaderApi api, IAuraTreeConfigSerializer configSerializer, ShareProviderRegistry sharingService)
+    public ExportMessageBoxViewModel(AuraPreviewViewModel2 auraPreview, LoaderApi api, IAuraTreeConfigSerializer configSerializer, ShareProviderRegistry sharingService, IEyeAuraWorkspace workspace, IMessageBoxService messageBoxService)
     {
         AuraPreview = auraPreview;
         this.api = api;
         this.configSerializer = configSerializer;
         this.sharingService = sharingService;
+        this.workspace = workspace;
+        CloseController = new ParameterizedCloseController<IMessageBoxService, AuraTreeConfig>(messageBoxService, _ => messageBoxService.CloseDialog());
         linkedAurasComparer = new LambdaComparer<OverlayAuraProperties>(IsSameAura);
         resourceLatch = new SharedResourceLatch().AddTo(Anchors);
         CloseCommand = CommandWrapper.Create(() => CloseController?.Close(Content));
         ShareCommand = CommandWrapper.Create(async () => ContentUri = (await sharingService.Update(new ShareInfo { Content = Content.AllItems.ToArray() })).ToString());
         FindLinkedAurasCommand = CommandWrapper.Create(SyncLinkedAuras);
+        this.WhenAnyValue(x => x.Content).Subscribe(x => MissingLinkedAuras = FindMissingLinkedAuras(x)).AddTo(Anchors);
     }
 
     public AuraPreviewViewModel2 AuraPreview { get; }
@@ -95,6 +102,25 @@ internal sealed class ExportMessageBoxViewModel : DisposableReactiveObject, IMes
                 .Distinct(linkedAurasComparer)
                 .ToArray()
         };
+    }
+
+    /// <summary>
+    /// The auras of the workspace that the exported auras link through their triggers and cores, and
+    /// that the export does not hold.
+    /// </summary>
+    private OverlayAuraProperties[]? FindMissingLinkedAuras(AuraTreeConfig? content)
+    {
+        return content?.Auras
+            .SelectMany(x => x.TriggerProperties.EmptyIfNull().Concat(x.CoresProperties.EmptyIfNull()))
+            .Select(x => x?.Value)
+            .OfType<IHasLinkedAuraIds>()
+            .SelectMany(x => x.LinkedAuraIds.EmptyIfNull())
+            .Where(id => content.Auras.All(x => x.Id != id))
+            .Select(id => workspace.TabListById.Lookup(id))
+            .Where(x => x.HasValue)
+            .Select(x => x.Value.Properties)
+            .Distinct(linkedAurasComparer)
+            .ToArray();
     }
 
     /// <summary>
