@@ -3,7 +3,7 @@ using LorraLia.Shared.Modularity;
 namespace LorraLia.Shared.Services;
 
 /// <summary>
-/// A list of linked auras that is active when all (or any) of them have their expected state.
+/// A list of linked auras (and folders) that is active when all (or any) of them have their expected state.
 /// </summary>
 public interface IAuraListStateEvaluator : IAuraModel<AuraEvaluatorProperties>
 {
@@ -22,6 +22,8 @@ public interface IAuraListStateEvaluator : IAuraModel<AuraEvaluatorProperties>
     AuraEvaluatorOperationMode OperationMode { get; set; }
 
     IAuraEvaluator Add(string auraId);
+
+    IAuraEvaluator AddFolderById(string folderId);
 
     void Remove(string auraId);
 

@@ -32,6 +32,7 @@ namespace LorraLia.Tests
             public AuraEvaluatorOperationMode OperationMode { get; set; }
             protected override void VisitLoad(AuraEvaluatorProperties source) => Loaded = source;
             public IAuraEvaluator Add(string auraId) => throw new NotSupportedException();
+            public IAuraEvaluator AddFolderById(string folderId) => throw new NotSupportedException();
             public void Remove(string auraId) => throw new NotSupportedException();
             public bool Contains(string auraId) => throw new NotSupportedException();
         }

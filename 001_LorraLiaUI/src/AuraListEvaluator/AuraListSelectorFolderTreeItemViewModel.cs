@@ -50,12 +50,12 @@ internal sealed class AuraListSelectorFolderTreeItemViewModel : ReactiveFolderTr
     public AuraListSelectorFolderTreeItemViewModel(IAuraListEvaluatorViewModel parentViewModel, ITreeNodeWithChildren<IAuraItemModel, string, ITreeViewItemViewModel> node, IAuraSyncService syncService) : base(parentViewModel, node, syncService)
     {
         this.parentViewModel = parentViewModel;
-        // The evaluator links auras, so a folder links and unlinks the auras below it.
-        folderAddLinkCommand = CommandWrapper.Create(() => LinkedAuraCommands(x => x.AddLinkCommand));
-        folderRemoveLinkCommand = CommandWrapper.Create(() => LinkedAuraCommands(x => x.RemoveLinkCommand));
-        // Linked while every aura below it is linked.
+        // A linked folder links the auras below it, those it holds later included.
+        folderAddLinkCommand = CommandWrapper.Create(() => parentViewModel.ItemsSource?.AddFolderById(Id));
+        folderRemoveLinkCommand = CommandWrapper.Create(() => parentViewModel.ItemsSource?.Remove(Id));
+        // Linked while the shown evaluator holds this folder's id.
         parentViewModel.WhenAnyValue(x => x.ItemsSource)
-            .Select(x => x == null ? Observable.Return(false) : x.WhenAnyValue(y => y.Count).Select(_ => AurasBelow().Any() && AurasBelow().All(y => x.Contains(y.Id))))
+            .Select(x => x == null ? Observable.Return(false) : x.WhenAnyValue(y => y.Count).Select(_ => x.Contains(Id)))
             .Switch()
             .Subscribe(x => IsLinked = x)
             .AddTo(Anchors);
@@ -79,15 +79,5 @@ internal sealed class AuraListSelectorFolderTreeItemViewModel : ReactiveFolderTr
     {
         get => parentIsLinked;
         private set => RaiseAndSetIfChanged(ref parentIsLinked, value);
-    }
-
-    private AuraListSelectorAuraTreeItemViewModel[] AurasBelow()
-    {
-        return this.FindChildrenOfType<IAuraTreeAuraNode>().Select(x => x.Value).OfType<AuraListSelectorAuraTreeItemViewModel>().ToArray();
-    }
-
-    private void LinkedAuraCommands(Func<AuraListSelectorAuraTreeItemViewModel, ICommand> command)
-    {
-        AurasBelow().Select(command).Where(x => x.CanExecute(null)).ForEach(x => x.Execute(null));
     }
 }
