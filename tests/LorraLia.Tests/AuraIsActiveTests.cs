@@ -47,7 +47,7 @@ namespace LorraLia.Tests
             public string Name => Id;
             public string Path => string.Empty;
             public bool IsSelected { get; set; }
-            public IAuraFolderModel ParentFolder => null;
+            public IAuraFolderModel ParentFolder { get; init; }
             public IAuraContext Model { get; init; }
             public bool IsActive { get => isActive; set => RaiseAndSetIfChanged(ref isActive, value); }
         }
@@ -102,6 +102,22 @@ namespace LorraLia.Tests
             links.HasCyclicReferences = true;
             links.IsActive = true;
             SpinWait.SpinUntil(() => trigger.IsActive, TimeSpan.FromSeconds(5));
+            Assert.True(trigger.IsActive);
+        }
+
+        [Fact]
+        public void AnAuraBelowALinkedFolderTurnsTheTriggerActive()
+        {
+            var workspace = new Workspace();
+            var folder = AuraTreeTests.Fake.Of<IAuraFolderModel>(("Id", "folder"));
+            var below = new Aura("b") { ParentFolder = AuraTreeTests.Fake.Of<IAuraFolderModel>(("Id", "subfolder"), ("ParentFolder", folder)) };
+            workspace.Auras.AddOrUpdate(new[] { below, new Aura("elsewhere") { IsActive = true } });
+            using var trigger = new AuraIsActiveTrigger(new AuraListStateEvaluator(workspace));
+            trigger.Properties = new AuraIsActiveTriggerProperties { EvaluatorProperties = new AuraEvaluatorProperties { Conditions = new[] { new AuraStateDescriptor { FolderId = "folder", IsActive = true } } } };
+
+            Assert.Equal(new[] { "folder" }, trigger.Properties.LinkedFolderIds);
+            Assert.False(trigger.IsActive);
+            below.IsActive = true;
             Assert.True(trigger.IsActive);
         }
 
