@@ -1,16 +1,24 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Threading.Tasks;
+using LorraLia.Shared;
 using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.Bindings.Models;
+using LorraLia.UI.Bindings.ViewModels;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
 using LorraLia.UI.ErrorReporting;
 using LorraLia.UI.MainWindow.Services;
 using LorraLia.UI.MainWindow.ViewModels;
 using LorraLia.UI.Prism;
+using LorraLia.UI.Prism.Modularity;
+using LorraLia.UI.Sharing.ViewModels;
+using LorraLia.UI.Triggers.AuraIsActive;
 using PoeShared;
+using PoeShared.Dialogs.Services;
 using PoeShared.Dialogs.ViewModels;
 using PoeShared.Modularity;
 using PoeShared.Prism;
@@ -235,6 +243,60 @@ namespace LorraLia.Tests
             service.CloseDialog();
             await shown;
             Assert.Null(service.Dialog);
+        }
+
+        [Fact]
+        public async Task SettingsHostSavesAPagesChangeToItsConfigAndLoadsItBackOnOpen()
+        {
+            using var start = new ProgramStart();
+            var settings = start.Container.Resolve<IGenericSettingsViewModel>();
+
+            await settings.OpenCommand.ExecuteAsync(null);
+            var page = Assert.Single(settings.ModulesSettings.OfType<BindingsEditorSettingsViewModel>());
+            page.ShowBindings = true;
+            await settings.SaveConfigCommand.ExecuteAsync(null);
+            var store = start.Container.Resolve<IConfigProvider>();
+            store.Reload();
+            Assert.True(((BindingsEditorConfig) store.Configs[typeof(BindingsEditorConfig).FullName]).ShowBindings);
+
+            page.ShowBindings = false;
+            await settings.OpenCommand.ExecuteAsync(null);
+            Assert.True(page.ShowBindings);
+        }
+
+        [Fact]
+        public async Task ExportOffersTheAurasItsAurasLinkAndAddsThem()
+        {
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            var serializer = start.Container.Resolve<IAuraTreeConfigSerializer>();
+            var link = new AuraIsActiveTriggerProperties { EvaluatorProperties = new() { LinkedAuraIds = new HashSet<string> { "linked" } } };
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "exported", FullPath = "Exported", TriggerProperties = new[] { new PoeConfigMetadata<IAuraProperties>(link) } });
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "linked", FullPath = "Linked" });
+
+            // As the export command hands it the selected aura.
+            using var export = start.Container.Resolve<IFactory<ExportMessageBoxViewModel>>().Create();
+            export.Content = serializer.DeserializeFromText(serializer.Serialize(workspace.TabListById.Lookup("exported").Value));
+            Assert.Equal(new[] { "linked" }, export.MissingLinkedAuras.Select(x => x.Id));
+            await export.FindLinkedAurasCommand.ExecuteAsync(null);
+            Assert.Equal(new[] { "exported", "linked" }, export.Content.Auras.Select(x => x.Id));
+            Assert.False(export.HasMissingLinkedAuras);
+        }
+
+        [Fact]
+        public async Task PastedAurasDownloadAtOnceAndTheirImportClosesTheDialog()
+        {
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            var serializer = start.Container.Resolve<IAuraTreeConfigSerializer>();
+            using var import = start.Container.Resolve<IFactory<ImportMessageBoxViewModel>>().Create();
+            var shown = start.Container.Resolve<IMessageBoxService>().ShowDialog("Import Tabs", import);
+
+            import.Content = serializer.Serialize(new AuraTreeConfig(new OverlayAuraProperties { Id = "pasted", FullPath = "Pasted" }));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => import.AuraTree != null, TimeSpan.FromSeconds(5)));
+            await import.ImportCommand.ExecuteAsync(null);
+            Assert.True(shown.IsCompleted);
+            Assert.Equal("Pasted", workspace.TabListById.Lookup("pasted").Value.FullPath);
         }
     }
 }

@@ -31,7 +31,7 @@ using ReactiveUI;
 
 namespace LorraLia.UI.Core.Models
 {
-    internal sealed class ComplexAuraModel : AuraModelBase<AuraModelProperties>, IEyeAuraModel, ICanSetPath, ICanSetContext
+    internal sealed class ComplexAuraModel : AuraModelBase<AuraModelProperties>, IEyeAuraModel, ICanSetPath, ICanSetContext, IHasId
     {
         static ComplexAuraModel()
         {
