@@ -32,6 +32,7 @@ namespace LorraLia.Tests
             public AuraEvaluatorOperationMode OperationMode { get; set; }
             protected override void VisitLoad(AuraEvaluatorProperties source) => Loaded = source;
             public IAuraEvaluator Add(string auraId) => throw new NotSupportedException();
+            public IAuraEvaluator AddFolderById(string folderId) => throw new NotSupportedException();
             public void Remove(string auraId) => throw new NotSupportedException();
             public bool Contains(string auraId) => throw new NotSupportedException();
         }
@@ -46,7 +47,7 @@ namespace LorraLia.Tests
             public string Name => Id;
             public string Path => string.Empty;
             public bool IsSelected { get; set; }
-            public IAuraFolderModel ParentFolder => null;
+            public IAuraFolderModel ParentFolder { get; init; }
             public IAuraContext Model { get; init; }
             public bool IsActive { get => isActive; set => RaiseAndSetIfChanged(ref isActive, value); }
         }
@@ -101,6 +102,22 @@ namespace LorraLia.Tests
             links.HasCyclicReferences = true;
             links.IsActive = true;
             SpinWait.SpinUntil(() => trigger.IsActive, TimeSpan.FromSeconds(5));
+            Assert.True(trigger.IsActive);
+        }
+
+        [Fact]
+        public void AnAuraBelowALinkedFolderTurnsTheTriggerActive()
+        {
+            var workspace = new Workspace();
+            var folder = AuraTreeTests.Fake.Of<IAuraFolderModel>(("Id", "folder"));
+            var below = new Aura("b") { ParentFolder = AuraTreeTests.Fake.Of<IAuraFolderModel>(("Id", "subfolder"), ("ParentFolder", folder)) };
+            workspace.Auras.AddOrUpdate(new[] { below, new Aura("elsewhere") { IsActive = true } });
+            using var trigger = new AuraIsActiveTrigger(new AuraListStateEvaluator(workspace));
+            trigger.Properties = new AuraIsActiveTriggerProperties { EvaluatorProperties = new AuraEvaluatorProperties { Conditions = new[] { new AuraStateDescriptor { FolderId = "folder", IsActive = true } } } };
+
+            Assert.Equal(new[] { "folder" }, trigger.Properties.LinkedFolderIds);
+            Assert.False(trigger.IsActive);
+            below.IsActive = true;
             Assert.True(trigger.IsActive);
         }
 
