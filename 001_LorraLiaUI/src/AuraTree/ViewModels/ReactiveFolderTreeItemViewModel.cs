@@ -100,6 +100,8 @@ internal partial class ReactiveFolderTreeItemViewModel : TreeViewItemViewModelBa
         RestoreDirectoryCommand = CommandWrapper.Create(RestoreDirectory);
         LoadAurasCommand = CommandWrapper.Create(LoadAuras);
         UnloadAurasCommand = CommandWrapper.Create(UnloadAuras);
+        SetEditModeCommand = CommandWrapper.Create<AuraEditMode>(x => Folder.EditMode = x);
+        ShowSyncEditorCommand = CommandWrapper.Create(SaveFolderSync);
         Binder.Attach(this).AddTo(Anchors);
     }
 
