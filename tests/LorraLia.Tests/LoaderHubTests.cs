@@ -118,8 +118,8 @@ public sealed class LoaderHubTests : IDisposable
     [Fact]
     public async Task ConnectionStatusShowsTheRefusedSignIn()
     {
-        // The sign-in is refused: here by the hardware id (WMI, a Windows device), on Windows by the
-        // licensing channel, which insists on TLS that the stand-in's port does not answer.
+        // The sign-in is refused before it reaches the licensing stand-in: the hardware id is read
+        // through WMI (a Windows device) by names that are hidden strings, which decode nothing.
         using var start = new ProgramStart();
         var config = start.Container.Resolve<IConfigProvider<PlusLoaderConfig>>();
         config.Save(new PlusLoaderConfig { DataSource = new ModuleDescriptor { Uri = $"https://127.0.0.1:{hub.GrpcPort}" } });
