@@ -80,7 +80,7 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IExceptionReportingService, ExceptionReportingService>();
         containerRegistry.RegisterSingleton<IExceptionDialogDisplayer, ExceptionDialogDisplayer>();
         // The main window's background picture, saved for the next start.
-        containerRegistry.RegisterSingleton<IMainWindowImageProvider, MainWindowImageProvider>();
+        containerRegistry.Container.RegisterSingleton<MainWindowImageProvider>(typeof(IMainWindowImageProvider), typeof(IWindowSnapshotProvider));
         // The aura tree: the filtered, sorted tree of folders and auras, whose nodes the adapter makes.
         containerRegistry.Container.RegisterType(typeof(PoeShared.Prism.IFactory<,,>), typeof(PoeShared.Prism.Factory<,,>));
         containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
@@ -112,7 +112,6 @@ internal sealed partial class MainModule : IModule
         containerRegistry.Container.RegisterType<IComplexWindowHandleMatcher, CompositeWindowHandleMatcher>();
 
         // main window: its window services, the settings host, and the update drawer over the update source setting.
-        containerRegistry.RegisterSingleton<IWindowSnapshotProvider, MainWindowImageLoader>();
         containerRegistry.RegisterSingleton<IWindowTracker, WindowActivityTracker>();
         containerRegistry.Container.RegisterType<IHotkeyTracker, HotkeyTracker>();
         containerRegistry.RegisterSingleton<IHotkeyConverter, PoeShared.UI.Hotkeys.HotkeyConverter>();

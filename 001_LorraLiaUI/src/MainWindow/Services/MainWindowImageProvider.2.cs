@@ -14,7 +14,7 @@ namespace LorraLia.UI.MainWindow.Services
     /// Stores and restores a screenshot of the main window as a PNG in the app data directory, so a
     /// later start can show it.
     /// </summary>
-    internal sealed class MainWindowImageProvider : DisposableReactiveObject, IMainWindowImageProvider
+    internal sealed class MainWindowImageProvider : DisposableReactiveObject, IMainWindowImageProvider, IWindowSnapshotProvider
     {
         private static readonly IFluentLog Log = typeof(MainWindowImageProvider).PrepareLogger();
         private static readonly Process CurrentProcess = System.Diagnostics.Process.GetCurrentProcess();
@@ -56,6 +56,16 @@ namespace LorraLia.UI.MainWindow.Services
             }
             return null;
         }
+
+        /// <summary>
+        /// The main window's picture is saved when it closes and shown on the next start.
+        /// </summary>
+        public void AttachWindow(IWindowViewController windowViewController)
+        {
+            windowViewController.Window.Closing += (_, _) => TakeMainWindowScreenshot(windowViewController);
+        }
+
+        public Bitmap CaptureSnapshot() => LoadMainWindowImage();
 
         public void TakeMainWindowScreenshot(IWindowViewController windowController)
         {
