@@ -220,7 +220,7 @@ namespace LorraLia.Tests
         [Fact]
         public void ModuleTitleBarItemShowsUntilItsHandleIsDisposed()
         {
-            using var blocks = new LorraLia.UI.MainWindow.Models.MainWindowBlocksRepository();
+            using var blocks = new LorraLia.UI.MainWindow.Models.MainWindowBlocksRepository(Scheduler.Immediate);
             LorraLia.Shared.Services.IMainWindowBlocksRegistrator registrator = blocks;
 
             var handle = registrator.AddTitleBarItem("chat");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using DynamicData;
 using LorraLia.Shared.Services;
 using PoeShared.Logging;
@@ -32,14 +33,18 @@ internal sealed class MainWindowBlocksRepository : DisposableReactiveObject,
 
     public ReadOnlyObservableCollection<object> TreeHeaderItems => treeHeaderItemsDto;
 
-    public MainWindowBlocksRepository()
+    /// <summary>
+    /// Modules add their items from the thread they initialize on (the plugin modules on the
+    /// background scheduler); the window's lists change on the UI scheduler.
+    /// </summary>
+    public MainWindowBlocksRepository([Unity.Dependency("UiScheduler")] System.Reactive.Concurrency.IScheduler uiScheduler)
     {
         statusBarControls = new SourceList<object>().AddTo(Anchors);
         titleBarItems = new SourceList<object>().AddTo(Anchors);
         treeHeaderItems = new SourceList<object>().AddTo(Anchors);
-        statusBarControls.Connect().Bind(out statusBarItems).Subscribe().AddTo(Anchors);
-        titleBarItems.Connect().Bind(out titleBarItemsDto).Subscribe().AddTo(Anchors);
-        treeHeaderItems.Connect().Bind(out treeHeaderItemsDto).Subscribe().AddTo(Anchors);
+        statusBarControls.Connect().ObserveOn(uiScheduler).Bind(out statusBarItems).Subscribe().AddTo(Anchors);
+        titleBarItems.Connect().ObserveOn(uiScheduler).Bind(out titleBarItemsDto).Subscribe().AddTo(Anchors);
+        treeHeaderItems.Connect().ObserveOn(uiScheduler).Bind(out treeHeaderItemsDto).Subscribe().AddTo(Anchors);
     }
 
     /// <summary>
