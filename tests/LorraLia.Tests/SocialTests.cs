@@ -1,19 +1,15 @@
 using System;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
-using System.Collections.Generic;
 using System.Linq;
-using System.Reactive.Disposables;
 using System.Threading.Tasks;
 using EyeHub;
 using LorraLia.Loader.Hub;
 using LorraLia.Loader.Prism;
-using LorraLia.Shared.Services;
 using LorraLia.Social.Prism;
 using LorraLia.Social.Services;
 using LorraLia.Social.ViewModels;
 using PoeShared.Modularity;
-using Unity;
 using Xunit;
 
 namespace LorraLia.Tests;
