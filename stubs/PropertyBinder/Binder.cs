@@ -3,7 +3,9 @@
 // A rule is re-evaluated whenever an object along any member chain of its expressions raises
 // INotifyPropertyChanged for the member that the chain reads from it, or a chain that ends at a collection sees the collection or one of its
 // items change; a null met along a chain skips the rule, unless PropagateNullValues asks for the
-// default value to be assigned.
+// default value to be assigned. A change raised while a rule is applied queues the rules it
+// triggers behind those already queued, so every rule that one change triggers sees it before the
+// rules that their own writes trigger.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,10 +35,7 @@ public class Binder<TTarget> where TTarget : class
     public IDisposable Attach(TTarget target)
     {
         var anchors = new List<IDisposable>();
-        foreach (var rule in rules)
-        {
-            rule(target, anchors);
-        }
+        RuleQueue.Run(() => rules.ForEach(rule => rule(target, anchors)));
 
         return new Anchor(() => anchors.ForEach(x => x.Dispose()));
     }
@@ -168,6 +167,7 @@ public class Binder<TTarget> where TTarget : class
         private readonly List<(INotifyPropertyChanged Source, string Member)> watched = new();
         private readonly List<INotifyCollectionChanged> collections = new();
         private readonly List<INotifyPropertyChanged> items = new();
+        private readonly Action refresh;
         private bool disposed;
 
         public Subscription(object root, MemberInfo[][] chains, Action apply)
@@ -175,6 +175,7 @@ public class Binder<TTarget> where TTarget : class
             this.root = root;
             this.chains = chains;
             this.apply = apply;
+            refresh = Refresh;
             Refresh();
         }
 
@@ -260,13 +261,13 @@ public class Binder<TTarget> where TTarget : class
 
             if (string.IsNullOrEmpty(e.PropertyName) || isWatched)
             {
-                Refresh();
+                RuleQueue.Enqueue(refresh);
             }
         }
 
-        private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) => Refresh();
+        private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) => RuleQueue.Enqueue(refresh);
 
-        private void OnItemPropertyChanged(object sender, PropertyChangedEventArgs e) => Refresh();
+        private void OnItemPropertyChanged(object sender, PropertyChangedEventArgs e) => RuleQueue.Enqueue(refresh);
 
         private void Unlisten()
         {
@@ -299,5 +300,50 @@ public class Binder<TTarget> where TTarget : class
         }
 
         public void Dispose() => dispose();
+    }
+}
+
+/// <summary>The rules of every binder that wait on this thread, in the order their changes came.</summary>
+internal static class RuleQueue
+{
+    [ThreadStatic] private static Queue<Action> queued;
+    [ThreadStatic] private static bool running;
+
+    /// <summary>Runs the action now; the rules its changes trigger run after it, in turn.</summary>
+    public static void Run(Action action)
+    {
+        if (running)
+        {
+            action();
+            return;
+        }
+
+        running = true;
+        queued ??= new Queue<Action>();
+        try
+        {
+            action();
+            while (queued.Count > 0)
+            {
+                queued.Dequeue()();
+            }
+        }
+        finally
+        {
+            queued.Clear();
+            running = false;
+        }
+    }
+
+    public static void Enqueue(Action refresh)
+    {
+        if (!running)
+        {
+            Run(refresh);
+        }
+        else if (!queued.Contains(refresh))
+        {
+            queued.Enqueue(refresh);
+        }
     }
 }

@@ -188,6 +188,68 @@ namespace LorraLia.Tests
             Assert.True(mana.IsSelected);
         }
 
+        [Fact]
+        public async Task ItemsMadeInAFolderKeepItsPathAndARenameMovesThemAlsoUnderTheSelectorsTree()
+        {
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            var adapter = start.Container.Resolve<IEyeTreeViewAdapter>();
+            await workspace.CreateFolderAsync(new AuraFolderProperties { FullPath = "Alpha" });
+
+            // The main window's new folder command in "Alpha", twice, and its new aura command in the first.
+            var folder = await adapter.FindTreeItemAsync(System.IO.Path.Combine("Alpha", "New Folder"));
+            var other = await adapter.FindTreeItemAsync(System.IO.Path.Combine("Alpha", "New Folder"));
+            var aura = (await workspace.FindAurasAsync(new ImportOptions(new[] { OverlayAuraProperties.Default with { Path = folder.FullPath, Name = "Boss" } }) { FixInvalidIds = true })).Single();
+            Assert.Equal((System.IO.Path.Combine("Alpha", "New Folder"), System.IO.Path.Combine("Alpha", "New Folder (1)")), (folder.Folder.FullPath, other.Folder.FullPath));
+            Assert.Equal(System.IO.Path.Combine("Alpha", "New Folder", "Boss"), aura.FullPath);
+
+            using var selector = start.Container.Resolve<LorraLia.UI.AuraListEvaluator.IAuraListEvaluatorViewModel>();
+            Assert.Equal(System.IO.Path.Combine("Alpha", "New Folder", "Boss"), aura.FullPath);
+
+            folder.RenameCommand.Execute(null);
+            folder.RenameCommand.Execute("Raid");
+            var raid = System.IO.Path.Combine("Alpha", "Raid");
+            Assert.Equal((raid, raid, System.IO.Path.Combine(raid, "Boss")), (folder.FullPath, folder.Folder.FullPath, aura.FullPath));
+            Assert.Same(aura, workspace.AurasByPath.Lookup(System.IO.Path.Combine(raid, "Boss")).Value);
+            Assert.Same(folder.Folder, workspace.FoldersByPath.Lookup(raid).Value);
+            Assert.False(workspace.FoldersByPath.Lookup(System.IO.Path.Combine("Alpha", "New Folder")).HasValue);
+        }
+
+        [Fact]
+        public async Task DropMovesAnAuraAndAFolderWithItsAuraInTheTreeAndItsPathLookUpsAtOnce()
+        {
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            var adapter = start.Container.Resolve<IEyeTreeViewAdapter>();
+            foreach (var path in new[] { "Potions", "Source", "Target" })
+            {
+                await workspace.CreateFolderAsync(new AuraFolderProperties { FullPath = path });
+            }
+
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "mana", FullPath = "Mana" });
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "boss", FullPath = System.IO.Path.Combine("Target", "Boss") });
+            ReactiveFolderTreeItemViewModel Node(string name) => adapter.TreeViewItems.OfType<ReactiveFolderTreeItemViewModel>().Single(x => x.Name == name);
+
+            // The drop handler's statements: aura "Mana" onto "Potions", then folder "Target" onto "Source".
+            var mana = adapter.TreeViewItems.OfType<ReactiveAuraTreeItemViewModel>().Single();
+            mana.Value.FullPath = System.IO.Path.Combine(Node("Potions").Folder.FullPath, mana.Value.Name);
+            var target = Node("Target");
+            target.Folder.FullPath = System.IO.Path.Combine(Node("Source").Folder.FullPath, target.Folder.Name);
+
+            Assert.Equal(new[] { "Potions", "Source" }, adapter.TreeViewItems.Select(x => x.Name).OrderBy(x => x));
+            Assert.Equal("Mana", Node("Potions").Children.Single().Name);
+            var moved = (ReactiveFolderTreeItemViewModel) Node("Source").Children.Single();
+            Assert.Equal(("Target", "Boss"), (moved.Name, moved.Children.Single().Name));
+            var boss = System.IO.Path.Combine("Source", "Target", "Boss");
+            Assert.True(workspace.AurasByPath.Lookup(System.IO.Path.Combine("Potions", "Mana")).HasValue && workspace.AurasByPath.Lookup(boss).HasValue);
+            Assert.False(workspace.AurasByPath.Lookup("Mana").HasValue || workspace.FoldersByPath.Lookup("Target").HasValue);
+            Assert.Same(target.Folder, workspace.FoldersByPath.Lookup(System.IO.Path.Combine("Source", "Target")).Value);
+            Assert.Equal(3, workspace.FoldersById.Count);
+
+            await workspace.CloseTabAsync("mana");
+            Assert.Empty(Node("Potions").Children);
+        }
+
         private sealed class Clock : PoeShared.IClock
         {
             public DateTime UtcNow => DateTime.UtcNow;

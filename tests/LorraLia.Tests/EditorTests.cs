@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Reactive.Concurrency;
 using DynamicData;
 using LorraLia.Shared;
@@ -178,33 +179,30 @@ namespace LorraLia.Tests
         }
 
         [Fact]
-        public void BindingsEditorBindsAPropertyToAnotherAurasPropertyUntilTheBindingIsRemoved()
+        public async Task BindingsEditorBindsAPropertyToThatOfTheAuraSelectedInTheMainTreeUntilTheBindingIsRemoved()
         {
-            var container = new UnityContainer();
-            new MainModule(container).RegisterTypes(new Registry(container));
-            container.RegisterInstance<ISharedContext>(new Workspace());
-            container.RegisterInstance<IConfigProvider<BindingsEditorConfig>>(new Config<BindingsEditorConfig>());
-            using var source = new Part { Text = "a" };
-            using var aura = new ComplexAuraModel(null, new Clock(), AuraTreeTests.Fake.Of<IEyeAuraWorkspace>(), null, null);
-            aura.Triggers.Add(source);
-            container.RegisterInstance(AuraTreeTests.Fake.Of<IEyeTreeViewAdapter>(("SelectedAura", AuraTreeTests.Fake.Of<IAuraTreeAura>(("Model", aura)))));
-            using var target = new Part();
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            var source = await workspace.CreateAura(new OverlayAuraProperties { Id = "source", FullPath = "Source" });
+            var target = await workspace.CreateAura(new OverlayAuraProperties { Id = "target", FullPath = "Target" });
+            var tree = start.Container.Resolve<IEyeTreeViewAdapter>();
+            tree.SelectedItem = tree.TreeViewItems.OfType<ReactiveAuraTreeItemViewModel>().Single(x => x.Value == source);
 
-            var editor = (AuraBindingsEditor) container.Resolve<IAuraBindingsEditor>();
-            editor.Value = target;
-            editor.PropertyPath = nameof(Part.Text);
+            var editor = (AuraBindingsEditor) start.Container.Resolve<IAuraBindingsEditor>();
+            editor.EditBindingCommand.Execute(target.Model);
+            editor.PropertyPath = nameof(ComplexAuraModel.WhileActiveActionsCanBeInterrupted);
             var offered = editor.BindablePropertiesTree
                 .SelectMany(x => x.FindChildrenOfType<BindablePropertyTreeItemViewModel>())
-                .Single(x => x.Wrapper.Source == source && x.Wrapper.BindablePropertyInfo.PropertyPath == nameof(Part.Text));
+                .Single(x => x.Wrapper.Source == source.Model && x.Wrapper.BindablePropertyInfo.PropertyPath == editor.PropertyPath);
             editor.AddBindingCommand.Execute(offered);
 
-            Assert.Equal("a", target.Text);
-            source.Text = "b";
-            Assert.Equal("b", target.Text);
+            var model = (ComplexAuraModel) source.Model;
+            model.WhileActiveActionsCanBeInterrupted = !model.WhileActiveActionsCanBeInterrupted;
+            Assert.Equal(model.WhileActiveActionsCanBeInterrupted, ((ComplexAuraModel) target.Model).WhileActiveActionsCanBeInterrupted);
 
             editor.RemoveBindingCommand.Execute(null);
-            source.Text = "c";
-            Assert.Equal("b", target.Text);
+            model.WhileActiveActionsCanBeInterrupted = !model.WhileActiveActionsCanBeInterrupted;
+            Assert.NotEqual(model.WhileActiveActionsCanBeInterrupted, ((ComplexAuraModel) target.Model).WhileActiveActionsCanBeInterrupted);
         }
     }
 }

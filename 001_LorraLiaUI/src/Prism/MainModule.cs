@@ -81,9 +81,10 @@ internal sealed partial class MainModule : IModule
         containerRegistry.RegisterSingleton<IExceptionDialogDisplayer, ExceptionDialogDisplayer>();
         // The main window's background picture, saved for the next start.
         containerRegistry.Container.RegisterSingleton<MainWindowImageProvider>(typeof(IMainWindowImageProvider), typeof(IWindowSnapshotProvider));
-        // The aura tree: the filtered, sorted tree of folders and auras, whose nodes the adapter makes.
+        // The aura tree: the filtered, sorted tree of folders and auras, whose nodes the adapter makes;
+        // the main window and the bindings editor share the one tree.
         containerRegistry.Container.RegisterType(typeof(PoeShared.Prism.IFactory<,,>), typeof(PoeShared.Prism.Factory<,,>));
-        containerRegistry.Container.RegisterType<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
+        containerRegistry.Container.RegisterSingleton<LorraLia.UI.AuraTree.Services.IEyeTreeViewAdapter, LorraLia.UI.AuraTree.Services.EyeTreeViewAdapter>();
         containerRegistry.RegisterAura<AuraIsActiveTrigger, AuraIsActiveTriggerEditor>();
         // editors: the aura editor (MainWindowViewModel takes an IAuraEditorOwner and sets its Source to
         // the selected aura) and the editor of each trigger, core and action it lists.

@@ -123,7 +123,7 @@ namespace LorraLia.UI.AuraTree.Services
         {
             var rootNode = new HierarchyNode<IAuraItemModel, string, ITreeViewItemViewModel>(
                 rootFolder,
-                workspace.AuraTree.Connect().Filter(x => !x.Parent.HasValue).Transform(Wrap).AsObservableCache().AddTo(Anchors));
+                workspace.AuraTree.Connect().Filter(x => !x.Parent.HasValue).ObserveOn(uiScheduler).Transform(Wrap).AsObservableCache().AddTo(Anchors));
             root = CreateFolderNodeWrapper(rootNode);
             root.Owner = this;
             Configure(root as TreeViewItemViewModelBase);

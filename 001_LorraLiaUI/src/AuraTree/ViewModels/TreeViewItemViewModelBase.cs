@@ -297,8 +297,7 @@ internal abstract class TreeViewItemViewModelBase : DisposableReactiveObject, IA
                 throw new InvalidOperationException($"New name can't contain path separator characters {PathSeparatorChars.Select(x => x.ToString()).JoinStrings(" or ")}");
             }
 
-            // The name is written through the Fallback rather than the Name setter, so no property
-            // change is raised here.
+            // The name is written through the Fallback, and the node raises Name so that FullPath follows.
             UpdateName(proposedName);
         }
         else
@@ -322,6 +321,7 @@ internal abstract class TreeViewItemViewModelBase : DisposableReactiveObject, IA
         }
         var previousName = name.Value;
         name.SetValue(proposedName);
+        RaisePropertyChanged(nameof(Name));
         Log.Debug(() => $"Changing name automatically according to new rules, previous: {previousName}, current {name.Value}");
     }
 

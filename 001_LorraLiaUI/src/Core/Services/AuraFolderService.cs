@@ -15,6 +15,7 @@ using PoeShared.Logging;
 using PoeShared.Prism;
 using PoeShared.Scaffolding;
 using PoeShared.Services;
+using LorraLia.UI.Scaffolding;
 using PropertyBinder;
 
 namespace LorraLia.UI.Core.Services;
@@ -44,9 +45,9 @@ internal sealed partial class AuraFolderService : DisposableReactiveObject, IAur
         // A removed folder is disposed, and so is every folder left when the service goes away.
         folderSource.Connect().DisposeMany().Subscribe().AddTo(Anchors);
         foldersById = folderSource.AsObservableCache().AddTo(Anchors);
-        foldersByPath = folderSource.Connect().ChangeKey(x => x.FullPath).AsObservableCache().AddTo(Anchors);
+        foldersByPath = folderSource.Connect().ChangeKeyOnChange(x => x.FullPath).AsObservableCache().AddTo(Anchors);
         // The tree of the folders; each folder's parent is the folder at its Path.
-        auraTree = folderSource.Connect().Transform(x => (IAuraItemModel) x).ChangeKey(x => x.FullPath)
+        auraTree = folderSource.Connect().Transform(x => (IAuraItemModel) x).ChangeKeyOnChange(x => x.FullPath)
             .TransformToTree(x => Path.GetDirectoryName(x.FullPath))
             .AsObservableCache()
             .AddTo(Anchors);

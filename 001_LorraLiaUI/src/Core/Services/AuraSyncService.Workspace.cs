@@ -11,6 +11,7 @@ using LorraLia.Shared;
 using LorraLia.UI.AuraTree.ViewModels;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.ImportExport;
+using LorraLia.UI.Scaffolding;
 using LorraLia.UI.Sync;
 using PoeShared.Dialogs.Services;
 using PoeShared.Logging;
@@ -72,9 +73,9 @@ internal sealed partial class AuraSyncService
         // A removed tab is disposed, and so is every tab left when the workspace goes away.
         tabs.Connect().DisposeMany().Subscribe().AddTo(Anchors);
         tabListByIdCache = tabs.AsObservableCache().AddTo(Anchors);
-        tabListByPathCache = tabs.Connect().ChangeKey(x => x.FullPath).AsObservableCache().AddTo(Anchors);
+        tabListByPathCache = tabs.Connect().ChangeKeyOnChange(x => x.FullPath).AsObservableCache().AddTo(Anchors);
         aurasByIdCache = tabs.Connect().Transform(x => (IAuraViewModel) x).AsObservableCache().AddTo(Anchors);
-        aurasByPathCache = aurasByIdCache.Connect().ChangeKey(x => x.FullPath).AsObservableCache().AddTo(Anchors);
+        aurasByPathCache = aurasByIdCache.Connect().ChangeKeyOnChange(x => x.FullPath).AsObservableCache().AddTo(Anchors);
         modelsByIdCache = tabs.Connect().Filter(x => x.Model != null).Transform(x => (IAuraModel) x.Model).ChangeKey(x => x.Id).AsObservableCache().AddTo(Anchors);
         auraList = aurasByIdCache.Connect().RemoveKey().AsObservableList().AddTo(Anchors);
         auraModelList = modelsByIdCache.Connect().RemoveKey().AsObservableList().AddTo(Anchors);
@@ -83,7 +84,7 @@ internal sealed partial class AuraSyncService
         folderList = foldersByIdCache.Connect().RemoveKey().AsObservableList().AddTo(Anchors);
         auraTreeCache = foldersByIdCache.Connect().Transform(x => (IAuraItemModel) x)
             .Merge(aurasByIdCache.Connect().Transform(x => (IAuraItemModel) x))
-            .ChangeKey(x => x.FullPath)
+            .ChangeKeyOnChange(x => x.FullPath)
             .TransformToTree(x => System.IO.Path.GetDirectoryName(x.FullPath))
             .AsObservableCache()
             .AddTo(Anchors);
