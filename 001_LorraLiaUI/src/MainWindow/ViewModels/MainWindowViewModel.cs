@@ -289,9 +289,35 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         }
     }
 
-    public double Height => height;
+    public double Height
+    {
+        get => height;
+        set
+        {
+            if (height == value)
+            {
+                return;
+            }
 
-    public double Left => left;
+            height = value;
+            RaisePropertyChanged(nameof(Height));
+        }
+    }
+
+    public double Left
+    {
+        get => left;
+        set
+        {
+            if (left == value)
+            {
+                return;
+            }
+
+            left = value;
+            RaisePropertyChanged(nameof(Left));
+        }
+    }
 
     public double Top
     {
@@ -308,7 +334,20 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         }
     }
 
-    public WindowState WindowState => windowState;
+    public WindowState WindowState
+    {
+        get => windowState;
+        set
+        {
+            if (windowState == value)
+            {
+                return;
+            }
+
+            windowState = value;
+            RaisePropertyChanged(nameof(WindowState));
+        }
+    }
 
     public bool ShowInTaskbar
     {
