@@ -406,6 +406,8 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         if (shouldShow)
         {
             windowController.Show();
+            // A window minimized to the tray comes back in its normal state.
+            WindowState = WindowState == WindowState.Minimized ? WindowState.Normal : WindowState;
         }
         else
         {
