@@ -744,7 +744,7 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         }
     }
 
-    private static ImageSource ToImageSource(System.Drawing.Bitmap snapshot)
+    internal static ImageSource ToImageSource(System.Drawing.Bitmap snapshot)
     {
         if (snapshot == null)
         {

@@ -103,6 +103,8 @@ namespace LorraLia.UI.SplashWindow.Services
             window = new Views.SplashWindow();
             var windowController = viewFactory.Create(window).AddTo(Anchors);
             var result = viewModelFactory.Create(windowController).AddTo(Anchors);
+            // The splash takes the main window's place, read on the main window's thread.
+            controller.Window.Dispatcher.BeginInvoke(() => result.SetApplicationWindow(controller.Window));
             window.DataContext = result;
             window.Show();
             return result;

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Media;
 using LorraLia.UI.MainWindow.Services;
+using LorraLia.UI.MainWindow.ViewModels;
 using LorraLia.UI.Prism.Modularity;
 using PoeShared.Logging;
 using PoeShared.Modularity;
@@ -31,11 +32,16 @@ internal sealed class SplashWindowViewModel : DisposableReactiveObject
     private readonly Size minSize;
 
     /// <summary>
-    /// The splash takes the main window's last saved place, size and state.
+    /// The splash takes the main window's title, its last saved place, size and state, and its last
+    /// picture. The picture provider is taken by its class: the splash is made before MainModule
+    /// registers it.
     /// </summary>
-    public SplashWindowViewModel(IConfigProvider<LorraLiaMainWindowConfig> configProvider)
+    public SplashWindowViewModel(IConfigProvider<LorraLiaMainWindowConfig> configProvider, IAppArguments appArguments, MainWindowImageProvider windowSnapshotProvider)
     {
         this.configProvider = configProvider;
+        this.windowSnapshotProvider = windowSnapshotProvider;
+        appTitle = appArguments.IsDebugMode ? "LorraLia [debug]" : "LorraLia";
+        windowImage = MainWindowViewModel.ToImageSource(windowSnapshotProvider.CaptureSnapshot());
         var config = configProvider.ActualConfig;
         width = config.MainWindowBounds.Width;
         height = config.MainWindowBounds.Height;
