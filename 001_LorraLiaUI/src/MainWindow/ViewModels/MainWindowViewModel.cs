@@ -289,9 +289,35 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         }
     }
 
-    public double Height => height;
+    public double Height
+    {
+        get => height;
+        set
+        {
+            if (height == value)
+            {
+                return;
+            }
 
-    public double Left => left;
+            height = value;
+            RaisePropertyChanged(nameof(Height));
+        }
+    }
+
+    public double Left
+    {
+        get => left;
+        set
+        {
+            if (left == value)
+            {
+                return;
+            }
+
+            left = value;
+            RaisePropertyChanged(nameof(Left));
+        }
+    }
 
     public double Top
     {
@@ -308,7 +334,20 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         }
     }
 
-    public WindowState WindowState => windowState;
+    public WindowState WindowState
+    {
+        get => windowState;
+        set
+        {
+            if (windowState == value)
+            {
+                return;
+            }
+
+            windowState = value;
+            RaisePropertyChanged(nameof(WindowState));
+        }
+    }
 
     public bool ShowInTaskbar
     {
@@ -367,6 +406,8 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         if (shouldShow)
         {
             windowController.Show();
+            // A window minimized to the tray comes back in its normal state.
+            WindowState = WindowState == WindowState.Minimized ? WindowState.Normal : WindowState;
         }
         else
         {
@@ -703,7 +744,7 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         }
     }
 
-    private static ImageSource ToImageSource(System.Drawing.Bitmap snapshot)
+    internal static ImageSource ToImageSource(System.Drawing.Bitmap snapshot)
     {
         if (snapshot == null)
         {
