@@ -275,7 +275,7 @@ namespace LorraLia.Tests
         }
 
         [Fact]
-        public async Task SettingsHostSavesAPagesChangeToItsConfigAndLoadsItBackOnOpen()
+        public async Task SettingsHostSavesAPagesChangeToItsConfigWithABackupAndLoadsItBackOnOpen()
         {
             using var start = new ProgramStart();
             var settings = start.Container.Resolve<IGenericSettingsViewModel>();
@@ -287,6 +287,8 @@ namespace LorraLia.Tests
             var store = start.Container.Resolve<IConfigProvider>();
             store.Reload();
             Assert.True(((BindingsEditorConfig) store.Configs[typeof(BindingsEditorConfig).FullName]).ShowBindings);
+            var configFile = Path.Combine(start.Arguments.AppDataDirectory, "config.json");
+            Assert.Equal(File.ReadAllText(configFile), File.ReadAllText(Path.Combine(start.Arguments.AppDataDirectory, "backup", "config.json")));
 
             page.ShowBindings = false;
             await settings.OpenCommand.ExecuteAsync(null);

@@ -38,6 +38,7 @@ namespace LorraLia.UI.Core.Services
 
         public void HandleConfigSave(FileInfo fileInfo)
         {
+            configProviderBackupStrategy.HandleConfigSave(fileInfo);
         }
 
         /// <summary>
