@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Reactive.Concurrency;
+using System.Threading;
+using System.Threading.Tasks;
 using DynamicData;
 using LorraLia.Shared;
 using LorraLia.Shared.Services;
@@ -10,6 +12,7 @@ using LorraLia.UI.AuraTree.ViewModels;
 using LorraLia.UI.Bindings.Models;
 using LorraLia.UI.Bindings.ViewModels;
 using LorraLia.Shared.Bindings;
+using LorraLia.Shared.Modularity;
 using PoeShared.UI;
 using System.Reactive.Linq;
 using LorraLia.UI.Core.Models;
@@ -175,6 +178,33 @@ namespace LorraLia.Tests
             Assert.Empty(aura.Properties.TriggerProperties);
             Assert.Single(aura.Properties.OnEnterActionProperties);
             Assert.Equal((0, 1), (editor.TriggerEditors.Count, editor.OnEnterActionEditors.Count));
+        }
+
+        [Fact]
+        public async Task DefaultsSavedByOneEditorAreReadBackByTheNextWhileItsViewShows()
+        {
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "aura", FullPath = "Aura" });
+            var aura = workspace.TabListById.Lookup("aura").Value;
+            AuraEditorViewModel Shown()
+            {
+                var editor = (AuraEditorViewModel) start.Container.Resolve<IAuraEditorOwner>();
+                editor.IsLoaded = true; // as the editor's view does while it shows
+                editor.Source = aura;
+                return editor;
+            }
+
+            using var first = Shown();
+            Assert.True(SpinWait.SpinUntil(() => aura.Model != null && first.KnownTriggers.Any(), TimeSpan.FromSeconds(5)));
+            first.AddTriggerCommand.Execute(first.KnownTriggers.OfType<AuraIsActiveTrigger>().Single());
+            var trigger = aura.Model.Triggers.Items.Single();
+            trigger.Properties = new AuraIsActiveTriggerProperties { EvaluatorProperties = new() { OperationMode = AuraEvaluatorOperationMode.Any } };
+            first.SaveAsDefaultPropertiesCommand.Execute(trigger);
+
+            using var next = Shown();
+            next.AddTriggerCommand.Execute(next.KnownTriggers.OfType<AuraIsActiveTrigger>().Single());
+            Assert.Equal(AuraEvaluatorOperationMode.Any, ((AuraIsActiveTriggerProperties) aura.Model.Triggers.Items.Last().Properties).EvaluatorProperties.OperationMode);
         }
 
         [Fact]
