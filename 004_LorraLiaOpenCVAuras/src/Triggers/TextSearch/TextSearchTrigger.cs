@@ -94,8 +94,8 @@ namespace LorraLia.OpenCVAuras.Triggers.TextSearch
                 : null;
             var regex = TargetTextRegex;
             // A failed recognition returns default (Text null), which is read here as an empty
-            // string.
-            var isMatch = recognitionResult.HasValue && regex.IsMatch(recognitionResult?.Text ?? "");
+            // string; with no regex (an invalid pattern) nothing matches.
+            var isMatch = recognitionResult.HasValue && regex?.IsMatch(recognitionResult?.Text ?? "") == true;
 
             var matchColor = isMatch ? SuccessColor : FailureColor;
             var matchResultImage = recognitionResult?.Image?.ToImage<Bgr, byte>()
