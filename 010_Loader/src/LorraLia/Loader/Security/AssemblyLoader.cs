@@ -121,7 +121,7 @@ internal sealed class AssemblyLoader : DisposableReactiveObject, IAssemblyKeySto
         // different subfolders.
         return LocalScanDir
             .GetFiles($"*{CompressedFileFilter}", SearchOption.AllDirectories)
-            .ToDictionary(x => x.Name.Replace(CompressedFileFilter, string.Empty), x => x);
+            .ToDictionary(x => x.Name.Replace(RuntimeConstants.CompressedModuleExt, string.Empty), x => x);
     }
     
     private static IDictionary<string, FileInfo> InitializeInitiallyAvailableLazy()
@@ -134,7 +134,7 @@ internal sealed class AssemblyLoader : DisposableReactiveObject, IAssemblyKeySto
         // Only the top folder is searched for lazy modules.
         return LocalScanDirLazy
             .GetFiles($"*{LazyFileFilter}", SearchOption.TopDirectoryOnly)
-            .ToDictionary(x => x.Name.Replace(LazyFileFilter, string.Empty), x => x);
+            .ToDictionary(x => x.Name.Replace(RuntimeConstants.LazyModuleExt, string.Empty), x => x);
     }
     
     private bool HandleClientReadyToStart(string assemblyName)
