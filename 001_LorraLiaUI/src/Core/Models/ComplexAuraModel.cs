@@ -160,8 +160,10 @@ namespace LorraLia.UI.Core.Models
                 .WhenPropertyChanged(x => x.Properties, notifyOnInitialValue: false)
                 .Subscribe(_ => this.RaisePropertyChanged(nameof(Properties)))
                 .AddTo(Anchors);
-            // overlays: the overlay of each core is on the screen while the aura is active; a core that
-            // follows other auras gives its evaluator this aura as context, as a trigger does.
+            // overlays: the overlay of each core is on the screen while the aura holds an operation slot
+            // (its activity tracker is active); a core that follows other auras gives its evaluator this
+            // aura as context, as a trigger does.
+            overlay = new AuraActivityTracker(clock).AddTo(Anchors);
             auracore.Connect()
                 .OnItemAdded(x =>
                 {
@@ -171,10 +173,9 @@ namespace LorraLia.UI.Core.Models
                     }
                 })
                 .Filter(x => x is IOverlayAuraCore)
-                .SubscribeMany(x => this.WhenAnyValue(y => y.IsActive).Subscribe(active => ((IOverlayAuraCore) x).IsActive = active))
+                .SubscribeMany(x => overlay.WhenAnyValue(y => y.IsActive).Subscribe(active => ((IOverlayAuraCore) x).IsActive = active))
                 .Subscribe()
                 .AddTo(Anchors);
-            overlay = new AuraActivityTracker(clock).AddTo(Anchors);
             // Initialized once it is first ready: its settings are applied and every part is loaded.
             isInitialized = this.WhenAnyValue(x => x.IsReady).Where(x => x).Take(1).ToProperty(this, x => x.IsInitialized, scheduler: Scheduler.Immediate).AddTo(Anchors);
             Binder.Attach(this).AddTo(Anchors);
