@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reactive.Concurrency;
@@ -8,6 +9,10 @@ using DynamicData;
 using LorraLia.Shared;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
+using LorraLia.UI.Core.ViewModels;
+using LorraLia.UI.AuraTree.Services;
+using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.AuraEditor.ViewModels;
 using LorraLia.UI.FolderEditor;
 using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Sync;
@@ -16,6 +21,9 @@ using LorraLia.UI.Sync.Subscriptions;
 using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Prism;
+using PoeShared.Dialogs.Services;
+using PoeShared.Scaffolding.WPF;
+using Unity;
 using Xunit;
 using static LorraLia.Tests.CoreTests;
 using AuraSyncService = LorraLia.UI.Core.Services.AuraSyncService;
@@ -109,6 +117,44 @@ namespace LorraLia.Tests
 
             var uploaded = Assert.Single(((UploadTarget)sync.Subscription).Uploaded.Auras);
             Assert.Equal(("a", "Shared/A", true), (uploaded.Id, uploaded.FullPath, uploaded.IsArchived));
+        }
+
+        /// <summary>The folder node's Sync button, then the sync dialog that it shows with the given source.</summary>
+        private static async Task<ReactiveFolderTreeItemViewModel> SyncThroughTheFolderNode(ProgramStart start, string folderPath, string source)
+        {
+            var node = start.Container.Resolve<IEyeTreeViewAdapter>().TreeViewItems.OfType<ReactiveFolderTreeItemViewModel>().Single(x => x.Folder.FullPath == folderPath);
+            node.ShowSyncEditorCommand.Execute(null);
+            var dialog = (AuraSyncMessageBoxViewModel) start.Container.Resolve<IMessageBoxService>().Dialog;
+            dialog.Content = source;
+            await ((CommandWrapper) dialog.SyncCommand).ExecuteAsync(null);
+            Assert.Null(start.Container.Resolve<IMessageBoxService>().Dialog);
+            return node;
+        }
+
+        [Fact]
+        public async Task FolderSyncedToALocalFolderThroughItsNodeGetsItsAurasLockedUntilTheSyncIsRemoved()
+        {
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            await workspace.CreateFolderAsync(new AuraFolderProperties { FullPath = "Mirror" });
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "pull", FullPath = Path.Combine("Raid", "Pull") });
+
+            var mirror = await SyncThroughTheFolderNode(start, "Mirror", "Raid");
+            using var folderEditor = (FolderEditorViewModel) start.Container.Resolve<IFolderEditorViewModel>();
+            folderEditor.Folder = mirror.Folder;
+            WaitFor(() => folderEditor.FolderSync?.PendingChanges?.IsEmpty == false);
+            await ((CommandWrapper) folderEditor.AuraSyncEditor.ApplyCommand).ExecuteAsync(null);
+            var pullPath = Path.Combine("Mirror", "Pull");
+            WaitFor(() => workspace.TabListById.Items.Any(x => x.FullPath == pullPath));
+
+            // The aura editor refuses an edit in the synced folder.
+            using var editor = (AuraEditorViewModel) start.Container.Resolve<IAuraEditorOwner>();
+            editor.Source = workspace.TabListById.Items.Single(x => x.FullPath == pullPath);
+            Assert.False(editor.CanModifyItems);
+
+            await ((CommandWrapper) folderEditor.AuraSyncEditor.UnsyncCommand).ExecuteAsync(null);
+            Assert.Null(folderEditor.FolderSync);
+            Assert.Equal(AuraEditMode.None, mirror.Folder.EditMode);
         }
 
         [Fact]

@@ -11,8 +11,8 @@ using PoeShared.Logging;
 namespace LorraLia.UI.Core.Models
 {
     /// <summary>
-    /// Groups overlay items in a tree; most state here is read-only from outside, and Name, Path and
-    /// Depth follow FullPath.
+    /// Groups overlay items in a tree; most state here is read-only from outside: Name, Path and
+    /// Depth follow FullPath, ParentFolder and EffectiveEditMode the folder above.
     /// </summary>
     internal sealed class AuraFolderModel : AuraModelBase<AuraFolderProperties>, IAuraFolderModel
     {
@@ -28,6 +28,11 @@ namespace LorraLia.UI.Core.Models
             Binder.Bind(x => System.IO.Path.GetFileName(x.FullPath ?? string.Empty)).To((x, v) => x.RaiseAndSetIfChanged(ref x.name, v, nameof(Name)));
             Binder.Bind(x => System.IO.Path.GetDirectoryName(x.FullPath ?? string.Empty) ?? string.Empty).To((x, v) => x.RaiseAndSetIfChanged(ref x.path, v, nameof(Path)));
             Binder.Bind(x => PathUtils.GetDepth(x.FullPath)).To((x, v) => x.RaiseAndSetIfChanged(ref x.depth, v, nameof(Depth)));
+            // The parent is the folder at Path, as an aura's; the effective mode is the stricter of the
+            // folder's own and its parent's effective mode, so a lock reaches the folder's auras and every
+            // folder below it.
+            Binder.Bind(x => x.folderService.GetFolderByName(x.Path)).To((x, v) => x.RaiseAndSetIfChanged(ref x.parentFolder, v, nameof(ParentFolder)));
+            Binder.Bind(x => x.ParentFolder != null && x.ParentFolder.EffectiveEditMode > x.EditMode ? x.ParentFolder.EffectiveEditMode : x.EditMode).To(x => x.EffectiveEditMode);
         }
 
         private readonly IEyeAuraWorkspace workspace;
