@@ -29,7 +29,12 @@ internal sealed class ProgramStart : IDisposable
 {
     private readonly SchedulerProvider schedulerProvider = new();
 
-    public ProgramStart(params string[] prismModules)
+    public ProgramStart(params string[] prismModules) : this(Array.Empty<IPoeEyeConfig>(), prismModules)
+    {
+    }
+
+    /// <summary>A start with the given settings already in the settings file, as a user leaves them.</summary>
+    public ProgramStart(IPoeEyeConfig[] settings, params string[] prismModules)
     {
         Arguments = new StartArguments(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), prismModules);
         // App.OnStartup
@@ -48,6 +53,7 @@ internal sealed class ProgramStart : IDisposable
         var metadataReplacementService = Container.Resolve<IPoeConfigMetadataReplacementService>();
         Container.RegisterInstance<IConfigProviderStrategy>(new ConfigLoadRecoveryStrategy(new Clock(), new JsonConfigSerializer(metadataReplacementService), new ConfigProviderBackupStrategy(), new UseDefaultIfFailureConfigProviderStrategy()));
         Container.RegisterSingleton<IConfigProvider, ConfigProviderFromFile>();
+        Array.ForEach(settings, Container.Resolve<IConfigProvider>().Save);
 
         // AppBootstrapper: its catalog, the bootstrapper's registrations, then InitializeModules.
         Catalog.AddModule(new ModuleInfo { ModuleName = nameof(UpdaterModule), ModuleType = typeof(UpdaterModule).AssemblyQualifiedName });

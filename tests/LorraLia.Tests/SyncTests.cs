@@ -18,6 +18,9 @@ using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Sync;
 using LorraLia.UI.Sync.Merge;
 using LorraLia.UI.Sync.Subscriptions;
+using LorraLia.UI.Sharing.ViewModels;
+using LorraLia.Loader.Prism;
+using LorraLia.Loader.Shared.Api;
 using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Prism;
@@ -155,6 +158,32 @@ namespace LorraLia.Tests
             await ((CommandWrapper) folderEditor.AuraSyncEditor.UnsyncCommand).ExecuteAsync(null);
             Assert.Null(folderEditor.FolderSync);
             Assert.Equal(AuraEditMode.None, mirror.Folder.EditMode);
+        }
+
+        [Fact]
+        public async Task FolderSyncedToAShareLinkThroughItsNodeGetsTheSharedAuras()
+        {
+            using var hub = new EyeHub.HubStandIn();
+            hub.Start();
+            using var start = new ProgramStart(new IPoeEyeConfig[] { new PlusLoaderConfig { HubConnection = new HubConnectionInfo { Uri = hub.Uri, GrpcPort = hub.GrpcPort } } });
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            await workspace.CreateFolderAsync(new AuraFolderProperties { FullPath = "FromShare" });
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "pull", FullPath = Path.Combine("Raid", "Pull") });
+            // Folder "Raid" shared as the export command hands it the folder's node, then removed here.
+            var serializer = start.Container.Resolve<IAuraTreeConfigSerializer>();
+            using var export = start.Container.Resolve<IFactory<ExportMessageBoxViewModel>>().Create();
+            export.Content = serializer.DeserializeFromText(serializer.Serialize(start.Container.Resolve<IEyeTreeViewAdapter>().TreeViewItems.OfType<ReactiveFolderTreeItemViewModel>().Single(x => x.Name == "Raid")));
+            await export.ShareCommand.ExecuteAsync(null);
+            await workspace.CloseTabAsync(workspace.FoldersByPath.Lookup("Raid").Value.Id);
+
+            var fromShare = await SyncThroughTheFolderNode(start, "FromShare", export.ContentUri);
+            using var folderEditor = (FolderEditorViewModel) start.Container.Resolve<IFolderEditorViewModel>();
+            folderEditor.Folder = fromShare.Folder;
+            WaitFor(() => folderEditor.FolderSync?.PendingChanges?.IsEmpty == false);
+            await ((CommandWrapper) folderEditor.AuraSyncEditor.ApplyCommand).ExecuteAsync(null);
+            WaitFor(() => workspace.TabListById.Items.Any(x => x.FullPath == Path.Combine("FromShare", "Pull")));
+            // In the folder that was synced: the share's own folder entry did not replace it.
+            Assert.Same(fromShare.Folder, workspace.TabListById.Items.Single(x => x.FullPath == Path.Combine("FromShare", "Pull")).ParentFolder);
         }
 
         [Fact]

@@ -245,7 +245,8 @@ namespace LorraLia.UI.Sync
 
         /// <summary>
         /// Moves the source's tree under the target folder, so the calculated changes compare items
-        /// at the paths they take there.
+        /// at the paths they take there. A shared folder's own entry lands on the target folder,
+        /// which stands for it, so it is left out.
         /// </summary>
         private static AuraTreeConfig PumpNeededProperties(IFluentLog log, AuraTreeConfig treeConfig, IAuraFolderModel targetFolder)
         {
@@ -254,7 +255,7 @@ namespace LorraLia.UI.Sync
                 AuraTreePathUpdater.RebaseAuraTreePaths(treeConfig.CalculateRootPath(), targetFolder.FullPath, treeConfig);
             }
 
-            return treeConfig;
+            return treeConfig with { Folders = treeConfig.Folders.EmptyIfNull().Where(x => x.FullPath != targetFolder.FullPath).ToArray() };
         }
 
         /// <summary>

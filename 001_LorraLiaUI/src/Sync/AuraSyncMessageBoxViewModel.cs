@@ -109,9 +109,8 @@ namespace LorraLia.UI.Sync
                 // Any absolute URI is taken as a share link; no check is made on host or scheme.
                 if (Uri.TryCreate(Content, UriKind.Absolute, out var uri))
                 {
-                    // The last path segment becomes the share id, so a link ending in "/abc/"
-                    // yields "abc/" and a bare host yields "/".
-                    var guid = uri.Segments.Last();
+                    // The link itself is the share id, as the share registry reads it.
+                    var guid = uri.ToString();
                     var properties = new AuraFolderSyncProperties
                     {
                         IsLocalClone = CreateLocalClone,
