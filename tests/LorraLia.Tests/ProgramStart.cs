@@ -88,6 +88,13 @@ internal sealed class ProgramStart : IDisposable
 
     public void Dispose()
     {
+        // What the modules queued on the background scheduler (the aura registry's registrations)
+        // runs before the container goes, as it does while the program runs.
+        using (var drained = new System.Threading.ManualResetEventSlim())
+        {
+            schedulerProvider.GetOrAdd("BackgroundScheduler").Schedule(drained.Set);
+            drained.Wait(TimeSpan.FromSeconds(10));
+        }
         ModuleLoader.Dispose();
         Container.Dispose();
         if (Directory.Exists(Arguments.AppDataDirectory))
