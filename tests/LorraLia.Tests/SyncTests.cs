@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reactive.Concurrency;
@@ -8,14 +9,24 @@ using DynamicData;
 using LorraLia.Shared;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
+using LorraLia.UI.Core.ViewModels;
+using LorraLia.UI.AuraTree.Services;
+using LorraLia.UI.AuraTree.ViewModels;
+using LorraLia.UI.AuraEditor.ViewModels;
 using LorraLia.UI.FolderEditor;
 using LorraLia.UI.Prism.Modularity;
 using LorraLia.UI.Sync;
 using LorraLia.UI.Sync.Merge;
 using LorraLia.UI.Sync.Subscriptions;
+using LorraLia.UI.Sharing.ViewModels;
+using LorraLia.Loader.Prism;
+using LorraLia.Loader.Shared.Api;
 using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Prism;
+using PoeShared.Dialogs.Services;
+using PoeShared.Scaffolding.WPF;
+using Unity;
 using Xunit;
 using static LorraLia.Tests.CoreTests;
 using AuraSyncService = LorraLia.UI.Core.Services.AuraSyncService;
@@ -109,6 +120,70 @@ namespace LorraLia.Tests
 
             var uploaded = Assert.Single(((UploadTarget)sync.Subscription).Uploaded.Auras);
             Assert.Equal(("a", "Shared/A", true), (uploaded.Id, uploaded.FullPath, uploaded.IsArchived));
+        }
+
+        /// <summary>The folder node's Sync button, then the sync dialog that it shows with the given source.</summary>
+        private static async Task<ReactiveFolderTreeItemViewModel> SyncThroughTheFolderNode(ProgramStart start, string folderPath, string source)
+        {
+            var node = start.Container.Resolve<IEyeTreeViewAdapter>().TreeViewItems.OfType<ReactiveFolderTreeItemViewModel>().Single(x => x.Folder.FullPath == folderPath);
+            node.ShowSyncEditorCommand.Execute(null);
+            var dialog = (AuraSyncMessageBoxViewModel) start.Container.Resolve<IMessageBoxService>().Dialog;
+            dialog.Content = source;
+            await ((CommandWrapper) dialog.SyncCommand).ExecuteAsync(null);
+            Assert.Null(start.Container.Resolve<IMessageBoxService>().Dialog);
+            return node;
+        }
+
+        [Fact]
+        public async Task FolderSyncedToALocalFolderThroughItsNodeGetsItsAurasLockedUntilTheSyncIsRemoved()
+        {
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            await workspace.CreateFolderAsync(new AuraFolderProperties { FullPath = "Mirror" });
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "pull", FullPath = Path.Combine("Raid", "Pull") });
+
+            var mirror = await SyncThroughTheFolderNode(start, "Mirror", "Raid");
+            using var folderEditor = (FolderEditorViewModel) start.Container.Resolve<IFolderEditorViewModel>();
+            folderEditor.Folder = mirror.Folder;
+            WaitFor(() => folderEditor.FolderSync?.PendingChanges?.IsEmpty == false);
+            await ((CommandWrapper) folderEditor.AuraSyncEditor.ApplyCommand).ExecuteAsync(null);
+            var pullPath = Path.Combine("Mirror", "Pull");
+            WaitFor(() => workspace.TabListById.Items.Any(x => x.FullPath == pullPath));
+
+            // The aura editor refuses an edit in the synced folder.
+            using var editor = (AuraEditorViewModel) start.Container.Resolve<IAuraEditorOwner>();
+            editor.Source = workspace.TabListById.Items.Single(x => x.FullPath == pullPath);
+            Assert.False(editor.CanModifyItems);
+
+            await ((CommandWrapper) folderEditor.AuraSyncEditor.UnsyncCommand).ExecuteAsync(null);
+            Assert.Null(folderEditor.FolderSync);
+            Assert.Equal(AuraEditMode.None, mirror.Folder.EditMode);
+        }
+
+        [Fact]
+        public async Task FolderSyncedToAShareLinkThroughItsNodeGetsTheSharedAuras()
+        {
+            using var hub = new EyeHub.HubStandIn();
+            hub.Start();
+            using var start = new ProgramStart(new IPoeEyeConfig[] { new PlusLoaderConfig { HubConnection = new HubConnectionInfo { Uri = hub.Uri, GrpcPort = hub.GrpcPort } } });
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            await workspace.CreateFolderAsync(new AuraFolderProperties { FullPath = "FromShare" });
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "pull", FullPath = Path.Combine("Raid", "Pull") });
+            // Folder "Raid" shared as the export command hands it the folder's node, then removed here.
+            var serializer = start.Container.Resolve<IAuraTreeConfigSerializer>();
+            using var export = start.Container.Resolve<IFactory<ExportMessageBoxViewModel>>().Create();
+            export.Content = serializer.DeserializeFromText(serializer.Serialize(start.Container.Resolve<IEyeTreeViewAdapter>().TreeViewItems.OfType<ReactiveFolderTreeItemViewModel>().Single(x => x.Name == "Raid")));
+            await export.ShareCommand.ExecuteAsync(null);
+            await workspace.CloseTabAsync(workspace.FoldersByPath.Lookup("Raid").Value.Id);
+
+            var fromShare = await SyncThroughTheFolderNode(start, "FromShare", export.ContentUri);
+            using var folderEditor = (FolderEditorViewModel) start.Container.Resolve<IFolderEditorViewModel>();
+            folderEditor.Folder = fromShare.Folder;
+            WaitFor(() => folderEditor.FolderSync?.PendingChanges?.IsEmpty == false);
+            await ((CommandWrapper) folderEditor.AuraSyncEditor.ApplyCommand).ExecuteAsync(null);
+            WaitFor(() => workspace.TabListById.Items.Any(x => x.FullPath == Path.Combine("FromShare", "Pull")));
+            // In the folder that was synced: the share's own folder entry did not replace it.
+            Assert.Same(fromShare.Folder, workspace.TabListById.Items.Single(x => x.FullPath == Path.Combine("FromShare", "Pull")).ParentFolder);
         }
 
         [Fact]
