@@ -200,6 +200,7 @@ namespace LorraLia.Tests
             var folder = await adapter.FindTreeItemAsync(System.IO.Path.Combine("Alpha", "New Folder"));
             var other = await adapter.FindTreeItemAsync(System.IO.Path.Combine("Alpha", "New Folder"));
             var aura = (await workspace.FindAurasAsync(new ImportOptions(new[] { OverlayAuraProperties.Default with { Path = folder.FullPath, Name = "Boss" } }) { FixInvalidIds = true })).Single();
+            var inner = await workspace.CreateFolderAsync(new AuraFolderProperties { FullPath = System.IO.Path.Combine(folder.FullPath, "Inner") });
             Assert.Equal((System.IO.Path.Combine("Alpha", "New Folder"), System.IO.Path.Combine("Alpha", "New Folder (1)")), (folder.Folder.FullPath, other.Folder.FullPath));
             Assert.Equal(System.IO.Path.Combine("Alpha", "New Folder", "Boss"), aura.FullPath);
 
@@ -212,6 +213,7 @@ namespace LorraLia.Tests
             Assert.Equal((raid, raid, System.IO.Path.Combine(raid, "Boss")), (folder.FullPath, folder.Folder.FullPath, aura.FullPath));
             Assert.Same(aura, workspace.AurasByPath.Lookup(System.IO.Path.Combine(raid, "Boss")).Value);
             Assert.Same(folder.Folder, workspace.FoldersByPath.Lookup(raid).Value);
+            Assert.Same(inner, workspace.FoldersByPath.Lookup(System.IO.Path.Combine(raid, "Inner")).Value);
             Assert.False(workspace.FoldersByPath.Lookup(System.IO.Path.Combine("Alpha", "New Folder")).HasValue);
         }
 

@@ -32,6 +32,8 @@ namespace LorraLia.UI.Core.Models
             // folder's own and its parent's effective mode, so a lock reaches the folder's auras and every
             // folder below it.
             Binder.Bind(x => x.folderService.GetFolderByName(x.Path)).To((x, v) => x.RaiseAndSetIfChanged(ref x.parentFolder, v, nameof(ParentFolder)));
+            // As an aura's, the path follows the parent's, so a renamed or moved folder takes the folders below it along.
+            Binder.BindIf(x => x.ParentFolder != null, x => System.IO.Path.Combine(x.ParentFolder.FullPath, x.Name)).To(x => x.FullPath);
             Binder.Bind(x => x.ParentFolder != null && x.ParentFolder.EffectiveEditMode > x.EditMode ? x.ParentFolder.EffectiveEditMode : x.EditMode).To(x => x.EffectiveEditMode);
         }
 
