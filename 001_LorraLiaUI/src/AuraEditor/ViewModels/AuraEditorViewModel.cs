@@ -713,10 +713,10 @@ namespace LorraLia.UI.AuraEditor.ViewModels
                     }
 
                     // Within one list the target index is read before the source is taken out, so
-                    // one is subtracted to make up for the row the moved item leaves behind.
+                    // when moving down one is subtracted to make up for the row the moved item leaves behind.
                     // Example: moving row 1 after row 3 gives 3 + 1 - 1 = 3. The result is clamped
                     // to 0 and the list count.
-                    var newIndex = Math.Max(0, Math.Min(targetCollection.Count, targetIndex + offset - 1));
+                    var newIndex = Math.Max(0, Math.Min(targetCollection.Count, targetIndex + offset - (sourceIndex < targetIndex + offset ? 1 : 0)));
                     owner.Log.Debug(() => $"Moving {sourceItem} from index {sourceIndex} to {newIndex}");
                     targetCollection.Move(sourceIndex, newIndex);
                     return;
