@@ -87,6 +87,10 @@ namespace LorraLia.UI.AuraEditor.ViewModels
                 {
                     throw new ArgumentOutOfRangeException(nameof(position), position, @"Direction is expected to be either Before or After");
                 }
+                if (list.Items.IndexOf(sourceNode) < newIndex)
+                {
+                    newIndex--;
+                }
                 // Keeps the index in range: dropping After the last of 4 entries gives 4, clamped
                 // to 3.
                 newIndex = Math.Min(list.Count - 1, Math.Max(0, newIndex));
