@@ -79,6 +79,11 @@ namespace LorraLia.UI.AuraEditor.ViewModels
                         throw new ArgumentOutOfRangeException(nameof(position), position, @"Unexpected drop position");
                 }
 
+                if (sourceList.Items.IndexOf(newItem) >= 0 && sourceList.Items.IndexOf(newItem) < newIndex)
+                {
+                    newIndex--;
+                }
+
                 newIndex = Math.Min(sourceList.Count - 1, Math.Max(0, newIndex));
 
                 var itemIndex = sourceList.Items.IndexOf(newItem);
