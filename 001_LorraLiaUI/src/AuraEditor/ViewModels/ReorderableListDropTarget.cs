@@ -85,6 +85,11 @@ internal sealed class ReorderableListDropTarget<TItem, TDragSource> : Disposable
             {
                 throw new InvalidOperationException($"Element {element} is not present in collection {items.Items.DumpToString()}");
             }
+            if (elementIndex < index)
+            {
+                // Move removes the element first, so entries before the owner land one slot earlier.
+                targetIndex = position == DropPosition.Before ? index - 1 : index;
+            }
             items.Move(elementIndex, targetIndex);
         }
     }
