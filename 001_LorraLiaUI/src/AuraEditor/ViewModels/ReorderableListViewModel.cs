@@ -47,7 +47,7 @@ internal sealed class ReorderableListViewModel<T, TDragSource> : DisposableReact
 
     public bool CanDrop(IDragSource dragSource, DropPosition dropPosition, DragDropEffect dragDropEffect)
     {
-        if (dropPosition == DropPosition.Undefined)
+        if (dropPosition != DropPosition.Before && dropPosition != DropPosition.After)
         {
             return false;
         }
@@ -108,6 +108,11 @@ internal sealed class ReorderableListViewModel<T, TDragSource> : DisposableReact
                     actualValue: dropPosition,
                     message: "Invalid drop position")
             };
+            // Removing an entry that sits above the target shifts the target up by one.
+            if (sourceList.Items.IndexOf(dragSource) < notFoundElementIndex)
+            {
+                wantedElementIndex--;
+            }
             // Keeps the index within the list bounds for Move. For example, with 3 entries and the
             // target at index 2, After gives 3, which is clamped to 2.
             wantedElementIndex = Math.Min(sourceList.Count - 1, Math.Max(0, wantedElementIndex));
