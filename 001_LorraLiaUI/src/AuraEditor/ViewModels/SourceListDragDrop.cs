@@ -32,7 +32,7 @@ namespace LorraLia.UI.AuraEditor.ViewModels
         /// </summary>
         public bool CanDrop(IDragSource obj, DropPosition dropPosition, DragDropEffect actualDotEffect)
         {
-            if (dropPosition == DropPosition.None)
+            if (dropPosition != DropPosition.Before && dropPosition != DropPosition.After)
             {
                 return false;
             }
@@ -95,11 +95,17 @@ namespace LorraLia.UI.AuraEditor.ViewModels
                         throw new ArgumentOutOfRangeException(nameof(dropPosition), dropPosition, "Drop position not supported");
                 }
 
-                // Dropping After the last item gives Count, which is one past the end, so it is
+                var droppingItemIndex = source.Items.IndexOf(droppingItem);
+                // Removing an item that sits above the target shifts the target up by one slot.
+                if (droppingItemIndex >= 0 && droppingItemIndex < targetIndex)
+                {
+                    dstIndex--;
+                }
+
+                // Dropping After the last item can give Count, which is one past the end, so it is
                 // clamped to the last slot. For example, with three items and the target at 2,
                 // After gives 3, which becomes 2.
                 dstIndex = Math.Min(source.Count - 1, Math.Max(0, dstIndex));
-                var droppingItemIndex = source.Items.IndexOf(droppingItem);
                 // Unlike CanDrop, this throws when the dropped item is not in the list instead of
                 // ignoring it.
                 if (droppingItemIndex < 0)
