@@ -112,7 +112,8 @@ internal sealed class AuraListEvaluatorImpl : BaseAuraListEvaluator
         // they do not outlive their overlay.
         evaluatorsSource = evaluatorsChangeSet
             .DisposeMany()
-            .ToSourceListEx();
+            .ToSourceListEx()
+            .AddTo(Anchors);
         
         // The binder reads this local copy, which is kept in step with Evaluators.
         Evaluators.Connect()
