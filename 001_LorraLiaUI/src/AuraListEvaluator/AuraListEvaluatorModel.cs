@@ -143,7 +143,7 @@ namespace LorraLia.UI.AuraListEvaluator
                 // Before a folder watcher is added, any single-aura watcher whose aura lies in
                 // that folder or below it is dropped, so one aura is not watched twice. Watchers
                 // whose aura is not resolved (Aura is null) are kept, since their path is unknown.
-                var existingEvaluatorsOfFolder = listEvaluators.Items.OfType<AuraListEvaluator2>().Where(x => x.Evaluator.Aura != null && PathUtils.IsDirOrSubDir(x.Evaluator.Aura.Path, folder.FullPath)).ToArray();
+                var existingEvaluatorsOfFolder = listEvaluators.Items.OfType<AuraListEvaluator2>().Where(x => x.Evaluator.Aura != null && PathUtils.IsDirOrSubDir(folder.FullPath, x.Evaluator.Aura.Path)).ToArray();
                 if (existingEvaluatorsOfFolder.Any())
                 {
                     Log.Info($"Found existing child evaluators of {folder.FullPath}:\n{existingEvaluatorsOfFolder.Select(x => new {x.Evaluator.AuraId, FullPath = x.Evaluator.Aura?.FullPath}).DumpToTable("  ")}");
