@@ -102,7 +102,8 @@ internal sealed class FolderEvaluatorList : AuraListEvaluatorBase
             .Filter(filter)
             .Transform(WrapIntoEvaluator)
             .DisposeMany()
-            .ToSourceListEx();
+            .ToSourceListEx()
+            .AddTo(Anchors);
         Evaluators = infoProviders;
 
         Evaluators.Connect().BindToCollection(out evaluators).Subscribe().AddTo(Anchors);
@@ -140,7 +141,7 @@ internal sealed class FolderEvaluatorList : AuraListEvaluatorBase
             return false;
         }
 
-        var isRelevantFolder = auraViewModel.Id == context?.Id;
+        var isRelevantFolder = auraViewModel.Id != context?.Id;
         if (!isRelevantFolder)
         {
             return false;
