@@ -252,7 +252,7 @@ namespace LorraLia.UI.AuraTree.Services
             // type. Other items with this prefix fall through to the no-match result.
             if (text.StartsWith(@"Type:") && eyeAura is ReactiveAuraTreeItemViewModel gui)
             {
-                return IsAuraModelMatches(matcher, text.Substring(1, text.Length - 1), isCaseSensitive, gui.Value.Model);
+                return IsAuraModelMatches(matcher, text.Substring(@"Type:".Length), isCaseSensitive, gui.Value.Model);
             }
 
             return new AnnotatedBoolean(false, @"Nothing matches filter");
