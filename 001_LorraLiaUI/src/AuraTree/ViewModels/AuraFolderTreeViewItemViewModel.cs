@@ -372,8 +372,8 @@ internal abstract partial class AuraFolderTreeViewItemViewModel : DisposableReac
     }
 
     /// <summary>
-    /// This sets the value without raising PropertyChanged itself. Observers of Name rely on the
-    /// fallback or the binder to notice the change.
+    /// This sets the value and raises PropertyChanged for Name, so observers of Name, including
+    /// the binder, notice the change.
     /// </summary>
     private void ChangeNameInternal(string newName)
     {
@@ -384,6 +384,7 @@ internal abstract partial class AuraFolderTreeViewItemViewModel : DisposableReac
 
         var currentName = nameFallback.Value;
         nameFallback.SetValue(newName);
+        RaisePropertyChanged(nameof(Name));
         Log.Debug(() => $"Name changed: {currentName} => {Name}");
     }
     
