@@ -227,6 +227,7 @@ internal abstract class OverlayAuraTabViewModel : AuraModelBase<OverlayAuraPrope
     public bool IsLoaded
     {
         get => isLoaded;
+        protected set => RaiseAndSetIfChanged(ref isLoaded, value);
     }
 
     public IEyeAuraModel Model
