@@ -78,10 +78,15 @@ internal sealed class AuraBindingViewModel : AuraModelBase<ComplexPositionProper
 
     private void OnLinkedAuraStateChanged(int linkedAurasCount)
     {
-        // The flag is only stored here, with no PropertyChanged raised, so bindings on
-        // IsLinkedToSource see the new value only after they re-read it; a count of zero or less
-        // means not linked.
-        isLinkedToSource = linkedAurasCount > 0;
+        // The flag is stored here and PropertyChanged is raised when it changes; a count of zero
+        // or less means not linked.
+        var isLinked = linkedAurasCount > 0;
+        if (isLinkedToSource == isLinked)
+        {
+            return;
+        }
+        isLinkedToSource = isLinked;
+        this.RaisePropertyChanged(nameof(IsLinkedToSource));
     }
 
     private void ResetAnchor()
