@@ -62,7 +62,20 @@ namespace LorraLia.UI.Core.Models
             }
         }
 
-        public bool IsLoading => isLoading;
+        public bool IsLoading
+        {
+            get => isLoading;
+            private set
+            {
+                if (isLoading == value)
+                {
+                    return;
+                }
+
+                isLoading = value;
+                RaisePropertyChanged(nameof(IsLoading));
+            }
+        }
 
         private void HandleProxyEvalCompleted(int proxyCount)
         {
