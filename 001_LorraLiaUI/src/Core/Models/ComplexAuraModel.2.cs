@@ -218,6 +218,7 @@ namespace LorraLia.UI.Core.Models
         {
             Name = properties.Name;
             Path = properties.Path;
+            CreatedAt = properties.CreatedAt;
             WhileActiveActionsCanBeInterrupted = properties.WhileActiveActionsCanBeInterrupted;
 
             // The cores list may be absent in loaded properties. An empty list lets the setup
