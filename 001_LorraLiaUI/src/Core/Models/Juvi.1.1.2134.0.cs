@@ -14,7 +14,7 @@ namespace LorraLia.UI.Core.Models
         private readonly System.Reactive.Subjects.ISubject<ActivationTracker.IActivityState> whenDeactivated;
         private readonly System.Reactive.Subjects.ISubject<ActivationTracker.IActivityState> whileActive;
         /// <summary>
-        /// Producers push on the left and the worker pops from the left; duplicate suppression in
+        /// Producers push on the right and the worker pops from the left; duplicate suppression in
         /// Enqueue compares against the right end.
         /// </summary>
         private readonly DequeNet.ConcurrentDeque<ActivationTracker.ActivityEvent> queue;
@@ -93,7 +93,7 @@ namespace LorraLia.UI.Core.Models
                     return;
                 }
 
-                queue.PushLeft(activityEvent);
+                queue.PushRight(activityEvent);
                 if (Log.IsDebugEnabled)
                 {
                     Log.Debug(string.Format(StringConstants.pewuwtofjy(12974), activityEvent, queue.Count));
@@ -134,7 +134,7 @@ namespace LorraLia.UI.Core.Models
                         // could sleep with work pending.
                         lock (queue)
                         {
-                            if (queue.IsEmpty)
+                            if (queue.IsEmpty && !cancellationToken.IsCancellationRequested)
                             {
                                 if (Log.IsDebugEnabled)
                                 {
