@@ -70,7 +70,8 @@ namespace LorraLia.UI.Core.Services
             
             if (!defaultProperties.TryGetValue(data.GetType(), out var result))
             {
-                throw new ApplicationException($"Not registered default properties for data {data}");
+                result = (IAuraProperties)container.Resolve(data.GetType());
+                defaultProperties[data.GetType()] = result;
             }
             return result;
         }
