@@ -275,9 +275,8 @@ namespace LorraLia.UI.Core.Services
                         importedAura.Id = newId;
                         importedAura.Name = renamed;
                         // Links in the imported batch that pointed at the old id are moved to the
-                        // new id. Only TriggerProperties are scanned here, although GetLinkedAuras
-                        // also reads the action and core lists.
-                        var dependantData = unprocessedAuras.SelectMany(x => x.TriggerProperties).Select(x => x.Value).OfType<IHasLinkedAuraIds>().Where(x => x.LinkedAuraIds.Contains(id)).ToArray();
+                        // new id. The trigger, action and core lists are scanned, as in GetLinkedAuras.
+                        var dependantData = unprocessedAuras.SelectMany(x => x.TriggerProperties.Concat(x.OnEnterActionProperties).Concat(x.WhileActiveActionProperties).Concat(x.OnExitActionProperties).Concat(x.CoresProperties)).Select(x => x.Value).OfType<IHasLinkedAuraIds>().Where(x => x.LinkedAuraIds.Contains(id)).ToArray();
                         for (var index = 0; index < dependantData.Length; index++)
                         {
                             var config = dependantData[index];
@@ -495,7 +494,13 @@ namespace LorraLia.UI.Core.Services
                         maximumCount = value;
                         if (delta > 0)
                         {
-                            semaphore.Release(delta);
+                            var offset = Math.Min(delta, pendingReductions);
+                            pendingReductions -= offset;
+                            delta -= offset;
+                            if (delta > 0)
+                            {
+                                semaphore.Release(delta);
+                            }
                         }
                         else
                         {
@@ -510,12 +515,25 @@ namespace LorraLia.UI.Core.Services
 
             public int Release()
             {
-                return semaphore.Release();
+                return ReleaseMany(1);
             }
 
             public int ReleaseMany(int count)
             {
-                return semaphore.Release(count);
+                lock (semaphore)
+                {
+                    if (count > 0 && pendingReductions > 0)
+                    {
+                        var absorbed = Math.Min(count, pendingReductions);
+                        pendingReductions -= absorbed;
+                        count -= absorbed;
+                        if (count == 0)
+                        {
+                            return semaphore.CurrentCount;
+                        }
+                    }
+                    return semaphore.Release(count);
+                }
             }
 
             public void WaitForSlot()
