@@ -437,7 +437,10 @@ internal sealed partial class AuraTabManager : CloseableReactiveObject, IAuraTab
         // updated trigger links.
         var fixedAuras = await ResolveConflictsFor(auras, ConflictResolution.CreateOrUpdate);
         var newTabs = OpenAuras(false, fixedAuras);
-        auraTreeService.SelectedValue = newTabs.First();
+        if (newTabs.Length > 0)
+        {
+            auraTreeService.SelectedValue = newTabs.First();
+        }
     }
 
     private async Task CloseTab(object item)
@@ -510,15 +513,21 @@ internal sealed partial class AuraTabManager : CloseableReactiveObject, IAuraTab
             {
                 lock (semaphore)
                 {
-                    // Raising the limit hands out the extra permits at once, for example 2 to 5
-                    // releases 3. Lowering it cannot take back permits already held, so the
+                    // Raising the limit first cancels pending reclaims and hands out the rest of
+                    // the extra permits at once, for example 2 to 5 releases 3. Lowering it cannot take back permits already held, so the
                     // shortfall is added to pendingReclaimCount instead, for example 4 to 2 adds
                     // 2.
                     var diff = value - maximumCount;
                     maximumCount = value;
                     if (diff > 0)
                     {
-                        semaphore.Release(diff);
+                        var reclaimed = Math.Min(diff, pendingReclaimCount);
+                        pendingReclaimCount -= reclaimed;
+                        diff -= reclaimed;
+                        if (diff > 0)
+                        {
+                            semaphore.Release(diff);
+                        }
                     }
                     else
                     {
@@ -533,7 +542,16 @@ internal sealed partial class AuraTabManager : CloseableReactiveObject, IAuraTab
 
         public int Release()
         {
-            return semaphore.Release();
+            lock (semaphore)
+            {
+                if (pendingReclaimCount > 0)
+                {
+                    pendingReclaimCount--;
+                    return semaphore.CurrentCount;
+                }
+
+                return semaphore.Release();
+            }
         }
 
         public int ReleaseCount(int count)
