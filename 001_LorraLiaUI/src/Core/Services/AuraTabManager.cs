@@ -324,7 +324,7 @@ namespace LorraLia.UI.Core.Services
                 }
 
                 // Untracking an id that was never tracked throws instead of passing silently.
-                if (tabDisposables.TryRemove(aura.Id, out var disposable) == false)
+                if (tabDisposables.Remove(aura.Id, out var disposable) == false)
                 {
                     throw new ArgumentException(string.Format(StringTable.dcftodgxsh(3616), aura));
                 }
