@@ -435,7 +435,10 @@ internal sealed partial class AuraTabsContext : CloseableReactiveObject, IAuraTa
         var insertedAuras = await InsertAuras(auras, ConflictResolution.KeepBothForAll);
         var tabs = AddAuras(false, insertedAuras);
         // The first inserted tab becomes the selection.
-        auraTreeService.SelectedValue = tabs.First();
+        if (tabs.Length > 0)
+        {
+            auraTreeService.SelectedValue = tabs.First();
+        }
     }
 
     private async Task CloseTreeItem(object item)
