@@ -419,8 +419,11 @@ namespace LorraLia.UI.Core.Services
             // never replaces the originals.
             var preparedAuras = await PrepareAurasForImport(auras, ConflictResolution.RenameAll);
             var tabs = AddOrUpdateAuras(false, preparedAuras);
-            // First throws if the import ended up with no tabs.
-            auraTreeService.SelectedValue = tabs.First();
+            // Nothing is selected if the import ended up with no tabs, as for an empty folder.
+            if (tabs.Any())
+            {
+                auraTreeService.SelectedValue = tabs.First();
+            }
         }
 
         private async Task CloseTab(object item)
