@@ -493,7 +493,7 @@ internal sealed partial class AuraTabsService : CloseableReactiveObject, SharedC
         // The match covers the directory and its subdirectories, so nested tabs are removed too.
         var tabs = GetTabsByPath(folder.FullPath);
         Log.Debug(() => $"Removing {tabs.Count} tabs of folder {folder}");
-        await RemoveTabs(tabs);
+        await RemoveTabs(tabs, folder.EffectiveEditMode != AuraEditMode.Default);
         folderService.RemoveFolder(folder.FullPath);
         Log.Debug(() => $"Removed folder {folder}");
     }
@@ -505,14 +505,19 @@ internal sealed partial class AuraTabsService : CloseableReactiveObject, SharedC
         await RemoveFolder(folder);
     }
 
-    private async Task RemoveTab(AuraItemViewModel tab)
+    private Task RemoveTab(AuraItemViewModel tab)
+    {
+        return RemoveTab(tab, false);
+    }
+
+    private async Task RemoveTab(AuraItemViewModel tab, bool ignorePermissionChecks)
     {
         Guard.ArgumentNotNull(tab, nameof(tab));
         using var timer = new BenchmarkTimer($"Removing tab {tab}", Log);
         using var busy = Busy();
         
         Log.Debug(() => $"Removing tab {tab}");
-        if (tab.ParentFolder != null)
+        if (!ignorePermissionChecks && tab.ParentFolder != null)
         {
             // A folder blocks removal when either its own edit mode or the inherited one is not
             // Default. Import checks the same pair of modes.
@@ -574,13 +579,18 @@ internal sealed partial class AuraTabsService : CloseableReactiveObject, SharedC
         closedTabList.PushBack(tab.Properties);
     }
 
-    private async Task RemoveTabs(IReadOnlyList<AuraItemViewModel> tabs)
+    private Task RemoveTabs(IReadOnlyList<AuraItemViewModel> tabs)
+    {
+        return RemoveTabs(tabs, false);
+    }
+
+    private async Task RemoveTabs(IReadOnlyList<AuraItemViewModel> tabs, bool ignorePermissionChecks)
     {
         using var busy = Busy();
         Log.Debug(() => $"Removing {tabs.Count} tabs");
         foreach (var tab in tabs)
         {
-            await RemoveTab(tab);
+            await RemoveTab(tab, ignorePermissionChecks);
         }
     }
 
