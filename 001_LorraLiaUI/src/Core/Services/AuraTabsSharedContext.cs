@@ -438,8 +438,11 @@ namespace LorraLia.UI.Core.Services
 
             var importedAuras = await ImportAuras(auraProperties, ConflictResolution.RenameAll);
             var auras = AddAuras(false, importedAuras);
-            // First() throws if every aura was dropped, for example an empty folder.
-            auraTreeController.SelectedValue = auras.First();
+            // Selection is changed only if at least one aura was added; an empty folder adds none.
+            if (auras.Any())
+            {
+                auraTreeController.SelectedValue = auras.First();
+            }
         }
 
         private async Task DeleteItem(object item)
@@ -510,7 +513,7 @@ namespace LorraLia.UI.Core.Services
                 // release loop hands out permits.
                 semaphore = new SemaphoreSlim(0, int.MaxValue);
                 Task.Run(RunReleaseLoop).AddTo(Anchors);
-                // On dispose, pulses every thread waiting on the semaphore's monitor so they stop
+                // On dispose, cancels every pending wait on the semaphore so waiters stop
                 // blocking.
                 Disposable.Create(NotifyWaiters).AddTo(Anchors);
             }
@@ -535,16 +538,18 @@ namespace LorraLia.UI.Core.Services
 
             public void Wait()
             {
-                semaphore.Wait();
+                semaphore.Wait(cancellationTokenSource.Token);
             }
 
             public void WaitWithToken(CancellationToken cancellationToken)
             {
-                semaphore.Wait(cancellationToken);
+                using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, cancellationTokenSource.Token);
+                semaphore.Wait(linkedSource.Token);
             }
 
             private void NotifyWaiters()
             {
+                cancellationTokenSource.Cancel();
                 lock (semaphore)
                 {
                     Monitor.PulseAll(semaphore);
