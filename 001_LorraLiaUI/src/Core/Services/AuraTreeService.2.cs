@@ -129,10 +129,10 @@ namespace LorraLia.UI.Core.Services
                 }
 
                 {
-                    // This runs after ids are assigned, so it only finds auras that still have no
-                    // valid id.
+                    // This runs after ids are assigned, so it finds auras that still have no
+                    // valid id and auras that share an id with another new aura.
                     var duplicatedIds = auras
-                        .Where(HasInvalidId)
+                        .Where(x => HasInvalidId(x) || auras.Count(y => y.Id == x.Id) > 1)
                         .ToArray();
                     if (duplicatedIds.Any())
                     {
@@ -331,10 +331,18 @@ namespace LorraLia.UI.Core.Services
                         auraProperties.Id = newId;
                         // Links that point at the old id in the other incoming auras are moved to
                         // the new id, so a set of auras imported together stays linked to each
-                        // other and not to the existing aura. Only trigger properties are searched
-                        // here.
+                        // other and not to the existing aura. Triggers, actions and cores are
+                        // searched here.
                         var allAuras = auras
-                            .SelectMany(x => x.TriggerProperties)
+                            .SelectMany(x => new[]
+                                {
+                                    x.TriggerProperties,
+                                    x.OnEnterActionProperties,
+                                    x.WhileActiveActionProperties,
+                                    x.OnExitActionProperties,
+                                    x.CoresProperties
+                                }
+                                .SelectMany(y => y))
                             .Select(x => x.Value)
                             .OfType<IHasLinkedAuraIds>()
                             .Where(x => x.LinkedAuraIds.Contains(oldAuraId))
@@ -421,8 +429,11 @@ namespace LorraLia.UI.Core.Services
             // copies, as they clash with their originals.
             var duplicatedAuras = await PrepareAurasAsync(aurasToDuplicate, ConflictResolution.keepBothAndAsk);
             var addedAuras = AddAuras(false, duplicatedAuras);
-            // First() throws when nothing was added, for example for an empty folder.
-            treeSelector.SelectedValue = addedAuras.First();
+            // Selection is changed only when something was added, which is not the case for an empty folder.
+            if (addedAuras.Any())
+            {
+                treeSelector.SelectedValue = addedAuras.First();
+            }
         }
 
         private async Task CloseItem(object item)
