@@ -38,7 +38,7 @@ namespace LorraLia.UI.Core.Services
         {
             // Title splits into steps on "&&", ignoring surrounding spaces; a null title gives one
             // empty step that matches with default params.
-            var splitExpressions = Regex.Split(matchParams.Title ?? string.Empty, @"\s*&&&\s*");
+            var splitExpressions = Regex.Split(matchParams.Title ?? string.Empty, @"\s*&&\s*");
             var matchResult = Array.Empty<IWindowHandle>();
             var matchSet = windows;
             foreach (var windowFilterExpression in splitExpressions)
