@@ -523,7 +523,13 @@ namespace LorraLia.UI.Core.Services
                         maximumCount = value;
                         if (delta > 0)
                         {
-                            semaphore.Release(delta);
+                            var absorbed = Math.Min(delta, pendingReduction);
+                            pendingReduction -= absorbed;
+                            delta -= absorbed;
+                            if (delta > 0)
+                            {
+                                semaphore.Release(delta);
+                            }
                         }
                         else
                         {
@@ -538,7 +544,15 @@ namespace LorraLia.UI.Core.Services
 
             public int ReleaseOne()
             {
-                return semaphore.Release();
+                lock (semaphore)
+                {
+                    if (pendingReduction > 0)
+                    {
+                        pendingReduction--;
+                        return semaphore.CurrentCount;
+                    }
+                    return semaphore.Release();
+                }
             }
 
             public int ReleaseCount(int releaseCount)
