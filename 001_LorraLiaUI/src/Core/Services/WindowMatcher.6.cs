@@ -39,10 +39,10 @@ namespace LorraLia.UI.Core.Services
 
         public IWindowHandle[] FindMatches(IEnumerable<IWindowHandle> windows, WindowMatchParams matchParams)
         {
-            // The split keeps '>' as its own token and drops '|'. So "a>b" gives "a", ">", "b",
-            // and "b" is then searched only among the matches for "a". "a|b" gives "a", "b", and
-            // "b" replaces the result for "a" over all windows.
-            var tokens = Regex.Split(matchParams.Title ?? string.Empty, @"(?<=[>])|[|]");
+            // The split keeps '>' and '|' as their own tokens. So "a>b" gives "a", ">", "b",
+            // and "b" is then searched only among the matches for "a". "a|b" gives "a", "|", "b",
+            // and "b" is searched over all windows only if "a" found nothing.
+            var tokens = Regex.Split(matchParams.Title ?? string.Empty, @"([>|])");
 
             var current = Array.Empty<IWindowHandle>();
             var currentHandles = windows;
