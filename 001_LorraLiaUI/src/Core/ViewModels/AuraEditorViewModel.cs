@@ -648,7 +648,7 @@ namespace LorraLia.UI.Core.ViewModels
 
             public bool CanDrop(IDragSource dragSource, DropPosition position, DragDropEffect effect)
             {
-                if (position == DropPosition.None)
+                if (position != DropPosition.Before && position != DropPosition.After)
                 {
                     return false;
                 }
@@ -717,12 +717,16 @@ namespace LorraLia.UI.Core.ViewModels
                             throw new ArgumentOutOfRangeException(nameof(position), position, $"Drop position {position} is not supported");
                     }
 
-                    indexDelta = Math.Min(source.Count - 1, Math.Max(0, indexDelta));
                     var indexOfTarget = source.Items.IndexOf(target);
                     if (indexOfTarget < 0)
                     {
                         throw new InvalidOperationException($"Failed to drop - item is not in the source list\nItem:{target}, Source:[{source.Items.DumpToString()}]");
                     }
+                    if (indexOfTarget < indexDelta)
+                    {
+                        indexDelta--;
+                    }
+                    indexDelta = Math.Min(source.Count - 1, Math.Max(0, indexDelta));
                     source.Move(indexOfTarget, indexDelta);
                 }
             }
