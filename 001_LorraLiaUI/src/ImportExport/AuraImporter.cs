@@ -241,7 +241,7 @@ internal sealed partial class AuraImporter : DisposableReactiveObjectWithLogger,
                             // The new name must not match any existing aura or folder path, or the
                             // same conflict would come back on the next pass. For example, a clash
                             // on "A/B" leads to a free name built from "A" and "B".
-                            var newPath = PathUtils.GenerateValidName(System.IO.Path.Combine(currentImportConflict.Aura.Path ?? string.Empty, currentImportConflict.Aura.Name), x => !tabs.ContainsKey(x) && !folders.ContainsKey(x));
+                            var newPath = PathUtils.GenerateValidName(System.IO.Path.Combine(currentImportConflict.Aura.Path ?? string.Empty, currentImportConflict.Aura.Name), x => !tabs.Keys.Contains(x, StringComparer.OrdinalIgnoreCase) && !folders.Keys.Contains(x, StringComparer.OrdinalIgnoreCase));
                             Log.Debug(() => $"Changing path to: {newPath}");
                             // An aura has no children, so only its own FullPath is changed, while
                             // a folder path change is rebased across the tree.
@@ -259,7 +259,7 @@ internal sealed partial class AuraImporter : DisposableReactiveObjectWithLogger,
                         }
                         else if (folderConflict.ConflictType == ImportConflictType.ByPath)
                         {
-                            var newPath = PathUtils.GenerateValidName(System.IO.Path.Combine(folderConflict.Folder.Path ?? string.Empty, folderConflict.Folder.Name), x => !tabs.ContainsKey(x) && !folders.ContainsKey(x));
+                            var newPath = PathUtils.GenerateValidName(System.IO.Path.Combine(folderConflict.Folder.Path ?? string.Empty, folderConflict.Folder.Name), x => !tabs.Keys.Contains(x, StringComparer.OrdinalIgnoreCase) && !folders.Keys.Contains(x, StringComparer.OrdinalIgnoreCase));
                             Log.Debug(() => $"Changing path to: {newPath}");
                             // Rebasing the folder path also moves every imported item below it,
                             // which keeps them under the renamed folder.
