@@ -550,7 +550,7 @@ internal sealed partial class MainWindowViewModel : DisposableReactiveObject, IM
         string content;
         if (fromFilePath != null && !string.IsNullOrEmpty(fromFilePath))
         {
-            content = importExportService.Serialize(arg);
+            content = File.ReadAllText(fromFilePath);
         }
         else
         {
