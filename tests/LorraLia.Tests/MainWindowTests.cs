@@ -131,7 +131,7 @@ namespace LorraLia.Tests
                 catalog.AddModule(new ModuleInfo { ModuleName = name, ModuleType = typeof(StatusModule).AssemblyQualifiedName, InitializationMode = InitializationMode.OnDemand });
             }
             var manager = new ModuleManager(catalog, new UnityContainer());
-            using var status = new PrismModuleStatusViewModel(manager, catalog, new UiSharedResourceLatch(), null, new AppUpdateManager());
+            using var status = new PrismModuleStatusViewModel(manager, catalog, new UiSharedResourceLatch(), null, new AppUpdateManager(), Scheduler.Immediate);
 
             manager.LoadModule("First");
             Assert.Equal(new[] { ("First", true), ("Second", false) }, status.Modules.OrderBy(x => x.ModuleName).Select(x => (x.ModuleName, x.IsLoaded)));

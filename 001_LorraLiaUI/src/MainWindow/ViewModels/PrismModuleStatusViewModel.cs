@@ -15,6 +15,7 @@ using PoeShared.Squirrel.Update;
 using Prism.Commands;
 using Prism.Modularity;
 using ReactiveUI;
+using Unity;
 
 namespace LorraLia.UI.MainWindow.ViewModels;
 
@@ -41,7 +42,8 @@ internal sealed class PrismModuleStatusViewModel : DisposableReactiveObject, IMa
         IModuleCatalog moduleCatalog,
         IUiSharedResourceLatch sharedResourceLatch,
         IAppArguments appArguments,
-        IAppUpdateManager appUpdateManager)
+        IAppUpdateManager appUpdateManager,
+        [Dependency("UiScheduler")] IScheduler uiScheduler)
     {
         this.moduleManager = moduleManager;
         this.sharedResourceLatch = sharedResourceLatch;
@@ -60,6 +62,7 @@ internal sealed class PrismModuleStatusViewModel : DisposableReactiveObject, IMa
         // changed entries, keyed by module name.
         Observable.FromEventPattern<LoadModuleCompletedEventArgs>(x => moduleManager.LoadModuleCompleted += x, x => moduleManager.LoadModuleCompleted -= x)
             .Select(_ => moduleCatalog.Modules.Select(x => new PrismModuleStatus(x)).ToArray())
+            .ObserveOn(uiScheduler)
             .Subscribe(x => statuses.EditDiff(x))
             .AddTo(Anchors);
 
