@@ -66,7 +66,7 @@ namespace LorraLia.UI.Prism.Modularity
             {
                 Log.Debug(string.Format(StringConstants.Get(39338), StringConstants.Get(39310), ModulesDirectory));
                 // The resolver reads moduleCatalog, which is assigned only in InnerLoad, so a
-                // resolve failure raised before InnerLoad runs would hit a null catalog.
+                // resolve failure raised before InnerLoad runs finds no catalog and returns null.
                 AssemblyLoadContext.Default.Resolving += HandleAssemblyResolve;
                 // Unsubscribing on Dispose keeps the default load context from calling back into a
                 // disposed catalog.
@@ -190,6 +190,11 @@ namespace LorraLia.UI.Prism.Modularity
             // sitting next to a plugin dll resolves even when that plugin is registered only on
             // demand. Entries with an empty Ref or a missing folder are dropped, and Distinct
             // avoids probing a shared folder twice.
+            if (moduleCatalog == null)
+            {
+                return null;
+            }
+
             var moduleFolders = moduleCatalog.Modules.Select(x => x.Ref).Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => Path.GetDirectoryName(x)).Where(x => !string.IsNullOrEmpty(x) && Directory.Exists(x)).Distinct().ToArray();
             foreach (var moduleFolder in moduleFolders)
