@@ -178,8 +178,8 @@ namespace LorraLia.UI.Prism.Modularity
 
             var dllFiles = new IEnumerable<FileInfo>[]
             {
-                AppDomainDirectory.GetFiles(ArchiveFilePattern, SearchOption.TopDirectoryOnly),
-                !ModulesDirectory.Exists ? Enumerable.Empty<FileInfo>() : ModulesDirectory.GetFiles(ArchiveFilePattern, SearchOption.AllDirectories)
+                AppDomainDirectory.GetFiles("*.dll", SearchOption.TopDirectoryOnly),
+                !ModulesDirectory.Exists ? Enumerable.Empty<FileInfo>() : ModulesDirectory.GetFiles("*.dll", SearchOption.AllDirectories)
             };
 
             var modules = (
@@ -269,7 +269,7 @@ namespace LorraLia.UI.Prism.Modularity
 
             Log.Info("Looking for archived module packages");
             Log.Debug($"Looking for archived module packages inside the '{ModulesDirectory.Name}/' directory...");
-            var files = ModulesDirectory.GetFiles(ArchiveFilePattern, SearchOption.TopDirectoryOnly);
+            var files = ModulesDirectory.GetFiles("*", SearchOption.TopDirectoryOnly);
             var validFiles = files
                 .Where(x => ValidArchiveExtensions.Contains(x.Extension))
                 .ToArray();
