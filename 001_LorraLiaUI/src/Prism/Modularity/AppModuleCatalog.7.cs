@@ -132,6 +132,11 @@ namespace LorraLia.UI.Prism.Modularity
             // InnerLoad assigns moduleCatalog, this handler has no catalog to read from. Refs that
             // are empty, have no directory part or point at a missing folder are dropped, and each
             // folder is probed once.
+            if (moduleCatalog == null)
+            {
+                return null;
+            }
+
             var directories = moduleCatalog.Modules
                 .Select(x => x.Ref)
                 .Where(x => string.IsNullOrEmpty(x) == false)
