@@ -110,7 +110,7 @@ namespace LorraLia.UI.Prism.Modularity
             var isResolvableRequest = string.IsNullOrEmpty(assemblyName.CultureName) ||
                                       string.Equals(assemblyName.CultureName, SatellitePlatformCode, StringComparison.OrdinalIgnoreCase);
 
-            if (!isResolvableRequest)
+            if (!isResolvableRequest || moduleCatalog == null)
             {
                 return null;
             }
