@@ -77,7 +77,7 @@ internal sealed partial class AppModuleLoader : DisposableReactiveObject, IAppMo
                 continue;
             }
             
-            var getPath = Path.Combine(dllDir, $"{assemblyName.Name}{dllExtension}");
+            var getPath = Path.Combine(dllDir, $"{assemblyName.Name}.dll");
             if (File.Exists(getPath))
             {
                 return loadContext.LoadFromAssemblyPath(getPath);
