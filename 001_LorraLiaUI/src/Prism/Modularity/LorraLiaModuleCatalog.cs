@@ -152,9 +152,9 @@ namespace LorraLia.UI.Prism.Modularity
 
             Log.Info($"Extracting module archives");
             Log.Debug($"Looking for module archives in [{ModulesDirectory.Name}]");
-            // GetFiles takes ".7z" as a search pattern, so only files named exactly ".7z" match,
+            // GetFiles takes "*.7z" as a search pattern, so every file with that extension matches,
             // and the extension filter below can only narrow that set further.
-            var archives = ModulesDirectory.GetFiles(ArchiveFormat, SearchOption.TopDirectoryOnly)
+            var archives = ModulesDirectory.GetFiles($"*{ArchiveFormat}", SearchOption.TopDirectoryOnly)
                 .Where(x => SupportedExtensions.Contains(x.Extension))
                 .ToArray();
             Log.Debug($"Found {archives.Length} module archive(s) in {ModulesDirectory}: {archives.Select(x => x.Name).DumpToString()}");
