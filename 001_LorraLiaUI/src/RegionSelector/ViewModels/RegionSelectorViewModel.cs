@@ -62,10 +62,10 @@ namespace LorraLia.UI.RegionSelector.ViewModels
 
         public IObservable<RegionSelectorResult> SelectWindow(Size minAllowedSize)
         {
-            // The adorner gives a rectangle in the owner's coordinates; only its location is
-            // turned into screen coordinates, and the size is kept as it is.
+            // The adorner gives a rectangle in the owner's coordinates; both of its corners are
+            // turned into screen coordinates.
             return selectionAdorner.StartSelection()
-                .Select(x => new Rect(selectionAdorner.Owner.PointToScreen(x.Location), x.Size).ToWinRectangle())
+                .Select(x => new Rect(selectionAdorner.Owner.PointToScreen(x.TopLeft), selectionAdorner.Owner.PointToScreen(x.BottomRight)).ToWinRectangle())
                 .Do(x => Log.Debug($"Scaling from {x}"))
                 .Select(FilterTooSmallSelection(minAllowedSize))
                 .Select(SelectWindowInternal)
