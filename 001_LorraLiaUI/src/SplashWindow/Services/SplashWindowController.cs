@@ -27,8 +27,8 @@ internal sealed partial class SplashWindowController : DisposableReactiveObject
         IFactory<SplashWindowViewModel, IWindowViewController> viewControllerFactory,
         IWindowViewController viewController)
     {
-        Log.Debug(() => $"[UI.Performance] Starting splash screen initialization, {SplashWindowDebugInfo}");
         this.viewController = viewController;
+        Log.Debug(() => $"[UI.Performance] Starting splash screen initialization, {SplashWindowDebugInfo}");
         // The splash window lives on its own thread with its own dispatcher, so it keeps rendering
         // while the main UI thread is busy loading.
         var startupThread = new Thread(
@@ -61,8 +61,11 @@ internal sealed partial class SplashWindowController : DisposableReactiveObject
                             CommandManager.InvalidateRequerySuggested();
                             // Exits any nested frames first so that Dispatcher.Run below can
                             // return and the thread can end.
-                            Dispatcher.ExitAllFrames();
-                            Dispatcher.CurrentDispatcher.InvokeShutdown();
+                            this.dispatcher.BeginInvoke(() =>
+                            {
+                                Dispatcher.ExitAllFrames();
+                                Dispatcher.CurrentDispatcher.InvokeShutdown();
+                            });
                         }
                         catch (Exception ex)
                         {
