@@ -21,6 +21,7 @@ internal sealed class SplashWindowService : DisposableReactiveObject
     private System.Windows.Window uiWindow;
     private System.Windows.Threading.Dispatcher uiDispatcher;
     private SplashWindowViewModel splashModel;
+    private readonly ManualResetEventSlim viewReady = new ManualResetEventSlim(false);
 
     public SplashWindowService(
         [NotNull] IFactory<WindowViewController, System.Windows.Window> viewControllerFactory,
@@ -67,6 +68,7 @@ internal sealed class SplashWindowService : DisposableReactiveObject
             }
             finally
             {
+                viewReady.Set();
                 Log.Debug($"Ending the trail of blood on Splash window thread");
             }
         }
@@ -84,6 +86,7 @@ internal sealed class SplashWindowService : DisposableReactiveObject
             uiWindow = new Views.SplashWindow();
             var mascotControler = viewControllerFactory.Create(uiWindow).AddTo(Anchors);
             splashModel = viewModelFactory.Create(mascotControler).AddTo(Anchors);
+            viewReady.Set();
             splashModel.IsVisible = true;
             uiWindow.DataContext = splashModel;
             uiWindow.Closing += OnMascotClosing;
@@ -129,6 +132,7 @@ internal sealed class SplashWindowService : DisposableReactiveObject
     {
         Log.Debug($"Executing mascot already initialized onto {GetPositionString()}");
         // Runs on the caller's thread, before the hide is queued on the splash thread.
+        viewReady.Wait();
         splashModel.SetWindowController(baseWindow);
         uiDispatcher.BeginInvoke(UiExecute);
     }
