@@ -25,6 +25,7 @@ namespace LorraLia.UI.SplashWindow.Services
         private Window window;
         private Dispatcher dispatcher;
         private SplashWindowViewModel viewModel;
+        private readonly ManualResetEventSlim initialized = new ManualResetEventSlim(false);
 
         public SplashWindowService(IFactory<WindowViewController, Window> windowControllerFactory, IFactory<SplashWindowViewModel, IWindowViewController> viewModelFactory, Window windowOwner)
         {
@@ -49,7 +50,7 @@ namespace LorraLia.UI.SplashWindow.Services
                     Log.Debug("Starting dispatch thread");
 
                     // The dispatcher and window fields are set on the splash thread, so Show
-                    // called before that thread runs will meet null fields.
+                    // waits until that thread has created them.
                     dispatcher = Dispatcher.CurrentDispatcher;
                     
                     // Disposing the service shuts the splash dispatcher down, which ends
@@ -72,6 +73,7 @@ namespace LorraLia.UI.SplashWindow.Services
                             viewModel.IsVisible = true;
                             window.DataContext = viewModel;
                             window.Closing += WindowOnClosing;
+                            initialized.Set();
                             Log.Debug("Showing window...");
                             // ShowDialog blocks this callback until the splash window closes; the
                             // dispatcher keeps pumping meanwhile.
@@ -89,6 +91,7 @@ namespace LorraLia.UI.SplashWindow.Services
                 }
                 finally
                 {
+                    initialized.Set();
                     Log.Debug("SplashWindow main thread finished");
                 }
             } 
@@ -97,6 +100,7 @@ namespace LorraLia.UI.SplashWindow.Services
         public void Show()
         {
             Log.Debug($"Showing splash window...{DumpState()}");
+            initialized.Wait();
             
             // The owner is placed over the splash bounds and kept almost invisible while it takes
             // the taskbar entry.
