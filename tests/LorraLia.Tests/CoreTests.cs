@@ -371,7 +371,7 @@ namespace LorraLia.Tests
             Assert.Contains("Renamed", Assert.Single(differences, x => x.Contains("/Name")));
 
             var merge = typeof(JsonMerger).GetMethod("MergeJson", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            var merged = JToken.Parse((string)(JToken)merge.Invoke(merger, new object[] { serializer.Serialize(remote), serializer.Serialize(local), serializer.Serialize(original) }));
+            var merged = (JToken)merge.Invoke(merger, new object[] { serializer.Serialize(remote), serializer.Serialize(local), serializer.Serialize(original) });
             Assert.Equal(("Renamed", true), ((string)merged["Name"], (bool)merged["IsArchived"]));
         }
     }

@@ -66,7 +66,7 @@ internal sealed partial class JsonMerger : DisposableReactiveObject, IJsonMerger
 
     private JToken MergeJson(string remote, string local, string original)
     {
-        return this.Merge(JToken.Parse(remote), JToken.Parse(local), JToken.Parse(original)).ToString();
+        return this.Merge(JToken.Parse(remote), JToken.Parse(local), JToken.Parse(original));
     }
 
     private JToken Merge(JToken remote, JToken local, JToken original)
@@ -85,9 +85,9 @@ internal sealed partial class JsonMerger : DisposableReactiveObject, IJsonMerger
             .ToArray();
         // Local changes are applied first and remote changes second, so where both touch the same
         // path the remote operation runs last.
-        patcher.Patch(ref remote, localPatch);
-        patcher.Patch(ref remote, remotePatch);
-        return remote;
+        patcher.Patch(ref original, localPatch);
+        patcher.Patch(ref original, remotePatch);
+        return original;
     }
 
     private void RemoveIgnoredProperties(JToken token)
