@@ -19,7 +19,7 @@ namespace LorraLia.UI.Sync.Subscriptions;
 internal abstract class FolderSubscriptionBase<TProperties> : ConfigurableReactiveObjectWithProperties<TProperties>, IFolderSubscription<TProperties>, IFolderSubscriptionSettings
     where TProperties : AuraFolderSubscriptionConfig, new()
 {
-    private readonly SharedResourceLatch busyLatch;
+    private readonly SharedResourceLatch busyLatch = new SharedResourceLatch();
 
     private AuraTreeConfig actualTreeConfig;
     private AuraTreeConfig previousTreeConfig;
