@@ -93,7 +93,10 @@ namespace LorraLia.OpenCVAuras.Triggers.WindowCapture
 
             // The rent is matched by the Dispose in finally, so the holder's count is the same
             // after this method as before.
-            holder.TryRent();
+            if (!holder.TryRent())
+            {
+                return null;
+            }
             try
             {
                 return holder.Image.ToBitmap();
