@@ -20,6 +20,6 @@ internal sealed class NamespaceStripper : CSharpSyntaxRewriter
     {
         namespaceDeclaration.Parent.RemoveNode(namespaceDeclaration, SyntaxRemoveOptions.KeepNoTrivia);
 
-        return namespaceDeclaration;
+        return null;
     }
 }
