@@ -236,6 +236,7 @@ internal sealed partial class LoaderConnectionService : DisposableReactiveObject
             // rather than an exception.
             var token = await tokenManager.WhenAnyValue(x => x.Token)
                 .Where(x => x != null)
+                .Take(1)
                 .Timeout(TokenRefreshTimeout)
                 .Catch(Observable.Return<JwtSecurityToken>(null))
                 .ToTask();
