@@ -446,7 +446,7 @@ namespace LorraLia.UI.AuraTree.Services
                 return new AnnotatedBoolean(true, StringResources.hufltysusq(26443));
             }
 
-            // For aura items with this prefix, the first character is dropped and the rest is
+            // For aura items with this prefix, the prefix is dropped and the rest is
             // matched against the aura model. That result is returned as is, and no later check
             // runs.
             if (filter.StartsWith(StringResources.hufltysusq(26488)) && item is ReactiveAuraTreeItemViewModel aura)
@@ -454,7 +454,7 @@ namespace LorraLia.UI.AuraTree.Services
                 ITextMatcher auraMatcher = matcher;
                 string txt = filter;
                 IAuraViewModel value = aura.Value;
-                return MatchesAuraModel(auraMatcher, txt.Substring(1, txt.Length - 1), matchCase, value.Model);
+                return MatchesAuraModel(auraMatcher, txt.Substring(StringResources.hufltysusq(26488).Length), matchCase, value.Model);
             }
 
             return new AnnotatedBoolean(false, StringResources.hufltysusq(26486));
