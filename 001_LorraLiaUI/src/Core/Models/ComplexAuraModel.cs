@@ -325,6 +325,7 @@ namespace LorraLia.UI.Core.Models
             using var pause = paused.Rent();
             FullPath = auraProperties.FullPath;
             ModifiedAt = auraProperties.ModifiedAt;
+            createdAt = auraProperties.CreatedAt;
             WhileActiveActionsCanBeInterrupted = auraProperties.WhileActiveActionsCanBeInterrupted;
 
             // Null property lists are applied as empty, which clears the matching group rather
