@@ -130,7 +130,7 @@ namespace LorraLia.UI.AuraListEvaluator
                 // in that folder or one of its subfolders is removed. Auras with a null Aura are
                 // kept, because their path cannot be checked.
                 var trash = this.ListEvaluators.Items.OfType<AuraListEvaluator2>()
-                    .Where(x => x.Evaluator.Aura != null && PathUtils.IsDirOrSubDir(x.Evaluator.Aura.Path, folder.FullPath))
+                    .Where(x => x.Evaluator.Aura != null && PathUtils.IsDirOrSubDir(folder.FullPath, x.Evaluator.Aura.Path))
                     .ToArray();
                 if (trash.Any())
                 {

@@ -173,7 +173,7 @@ internal sealed class AuraListStateEvaluator : AuraModelBase<AuraEvaluatorProper
             var duplicitFolders = innerCollection
                 .Items
                 .OfType<DefaultAuraListEvaluator>()
-                .Where(x => x.Evaluator.Aura != null && x.Evaluator.Aura.Path.IsDirOrSubDir(((ICanSetPath)folder).FullPath))
+                .Where(x => x.Evaluator.Aura != null && ((ICanSetPath)folder).FullPath.IsDirOrSubDir(x.Evaluator.Aura.Path))
                 .ToArray();
             // This runs before the folder evaluator is built and added, so the removed entries are
             // already gone when the folder joins the collection.

@@ -101,7 +101,8 @@ namespace LorraLia.UI.AuraListEvaluator
                 .Filter(filter)
                 .Transform(viewModel => CreateEvaluatorForAuraContainerForAuraViewModel(viewModel))
                 .DisposeMany()
-                .ToSourceListEx();
+                .ToSourceListEx()
+                .AddTo(Anchors);
 
             // Mirrors the evaluator list into a collection that the binder rules enumerate.
             Evaluators.Connect()
