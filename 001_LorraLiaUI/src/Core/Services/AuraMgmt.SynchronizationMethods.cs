@@ -46,7 +46,8 @@ internal sealed partial class AuraSyncService
 
         var tabs = GetTabsByPath(folder.FullPath);
         log.Debug(() => $"[ResolveFolderDeletion] Removing tabs of folder {folder}");
-        await CloseTabsAsync(tabs);
+        // A confirmed removal of a locked folder removes its tabs despite the lock.
+        await CloseTabsAsync(tabs, folder.EffectiveEditMode != default(AuraEditMode));
 
         // The folder is dropped only after its tabs are closed, so each tab removal can still fall
         // back to selecting this folder.
@@ -67,7 +68,7 @@ internal sealed partial class AuraSyncService
 
     #region TabManagement
 
-    public async Task RemoveTab(IAuraTreeAura tab)
+    public async Task RemoveTab(IAuraTreeAura tab, bool ignorePermissionChecks = false)
     {
         Guard.ArgumentNotNull(tab, nameof(tab));
         using var timer = new BenchmarkTimer($"Removing tab {tab}", log, "RemoveTabMethod");
@@ -76,7 +77,7 @@ internal sealed partial class AuraSyncService
         log.Debug(() => $"[RemoveTabCommand] Request to remove tab {tab}");
         // Both the effective and the folder's own edit mode are checked, so a tab under a locked
         // folder cannot be removed even when only one of them is set.
-        if (tab.ParentFolder != null && (tab.ParentFolder.EffectiveEditMode != default(AuraEditMode) || tab.ParentFolder.EditMode != default(AuraEditMode)))
+        if (!ignorePermissionChecks && tab.ParentFolder != null && (tab.ParentFolder.EffectiveEditMode != default(AuraEditMode) || tab.ParentFolder.EditMode != default(AuraEditMode)))
         {
             log.Warn(() => $"[RemoveTabCommand] Parent folder {tab.ParentFolder} is locked, cannot remove tab {tab}");
             throw new InvalidOperationException($"Parent folder {tab.ParentFolder} is locked");

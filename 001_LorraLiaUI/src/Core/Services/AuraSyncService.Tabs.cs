@@ -11,7 +11,7 @@ namespace LorraLia.UI.Core.Services;
 
 internal sealed partial class AuraSyncService
 {
-    private async Task CloseTabsAsync(IReadOnlyList<IAuraTreeAura> tabs)
+    private async Task CloseTabsAsync(IReadOnlyList<IAuraTreeAura> tabs, bool ignorePermissionChecks)
     {
         // The busy scope spans every awaited close, so the UI stays busy until the last tab
         // finishes or one throws.
@@ -20,7 +20,7 @@ internal sealed partial class AuraSyncService
         foreach (var tab in tabs)
         {
             // Tabs close one at a time in list order; an empty list only logs.
-            await RemoveTab(tab);
+            await RemoveTab(tab, ignorePermissionChecks);
         }
     }
 
