@@ -29,7 +29,9 @@ internal sealed partial class AuraTreePathRebaser
     }
 
     /// <summary>
-    /// Gives the new id to every folder and aura of the tree that holds the old one.
+    /// Gives the new id to every folder and aura of the tree that holds the old one, and moves the
+    /// links to the old id in the triggers, actions and cores of the tree's auras to the new one,
+    /// so items imported together stay linked to each other.
     /// </summary>
     private static void RebasePathsWithLog(IFluentLog log, string sourceId, string targetId, AuraTreeConfig config)
     {
@@ -37,6 +39,15 @@ internal sealed partial class AuraTreePathRebaser
         {
             log.Debug(() => $"Changing id of {item}: {sourceId} -> {targetId}");
             item.Id = targetId;
+        }
+
+        foreach (var links in config.Auras.EmptyIfNull()
+                     .SelectMany(x => new[] { x.TriggerProperties, x.OnEnterActionProperties, x.WhileActiveActionProperties, x.OnExitActionProperties, x.CoresProperties })
+                     .SelectMany(x => x.EmptyIfNull())
+                     .Select(x => x.Value)
+                     .OfType<IHasLinkedAuraIds>())
+        {
+            links.ReplaceId(sourceId, targetId);
         }
     }
 
