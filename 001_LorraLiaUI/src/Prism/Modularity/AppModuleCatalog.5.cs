@@ -246,9 +246,9 @@ namespace LorraLia.UI.Prism.Modularity
         /// </summary>
         private Assembly AssemblyResolve(AssemblyLoadContext context, AssemblyName assemblyName)
         {
-            // ModuleCatalog is set only in InnerLoad. A resolve raised before that would
-            // dereference null.
-            if (string.IsNullOrEmpty(assemblyName.CultureName) || string.Equals(assemblyName.CultureName, ReferenceAssemblyCultureId, StringComparison.InvariantCultureIgnoreCase))
+            // ModuleCatalog is set only in InnerLoad. A resolve raised before that finds no
+            // catalog and returns null.
+            if (ModuleCatalog != null && (string.IsNullOrEmpty(assemblyName.CultureName) || string.Equals(assemblyName.CultureName, ReferenceAssemblyCultureId, StringComparison.InvariantCultureIgnoreCase)))
             {
                 var availableReferenceModules = ModuleCatalog.Modules
                     .Select(module => module.Ref)

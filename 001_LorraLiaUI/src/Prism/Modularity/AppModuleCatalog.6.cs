@@ -112,8 +112,8 @@ namespace LorraLia.UI.Prism.Modularity
         {
             // Requests for a specific culture, such as satellite resource assemblies, return null
             // so the runtime's normal probing handles them. Only culture-less or "neutral" names
-            // are looked up in module folders.
-            if (!string.IsNullOrEmpty(args.CultureName) && !string.Equals(args.CultureName, ResourceAllSpecifiedCultures, StringComparison.OrdinalIgnoreCase))
+            // are looked up in module folders, once InnerLoad has set the catalog.
+            if (moduleCatalog == null || !string.IsNullOrEmpty(args.CultureName) && !string.Equals(args.CultureName, ResourceAllSpecifiedCultures, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }

@@ -59,8 +59,8 @@ namespace LorraLia.UI.Prism.Modularity
 
             SevenZipExtractor.SetLibraryPath(libraryPath);
             Log.Debug($"{nameof(ModulesDirectory)}: {ModulesDirectory}");
-            // The handler reads moduleCatalog, which is only assigned in InnerLoad. A resolve that
-            // reaches the culture-neutral branch before InnerLoad runs would throw.
+            // The handler reads moduleCatalog, which is only assigned in InnerLoad. A resolve
+            // before InnerLoad runs finds no catalog and returns null.
             AssemblyLoadContext.Default.Resolving += ResolveAssembly;
 
             // The unsubscribe is tied to Dispose so the static Default context stops calling back
@@ -101,7 +101,7 @@ namespace LorraLia.UI.Prism.Modularity
         {
             // Only culture-neutral requests are handled here. Satellite resource assemblies with a
             // specific culture fall through to null, leaving the default probing result in place.
-            if (string.IsNullOrEmpty(assemblyName.CultureName) || (string.Equals(assemblyName.CultureName, NeutralCultureName, StringComparison.InvariantCultureIgnoreCase)))
+            if (moduleCatalog != null && (string.IsNullOrEmpty(assemblyName.CultureName) || (string.Equals(assemblyName.CultureName, NeutralCultureName, StringComparison.InvariantCultureIgnoreCase))))
             {
                 // Only directories of catalogued modules whose Ref is a non-empty path that still
                 // exists are searched. The list is rebuilt on every resolve call, so modules added

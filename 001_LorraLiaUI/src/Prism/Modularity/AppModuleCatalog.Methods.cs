@@ -79,8 +79,9 @@ namespace LorraLia.UI.Prism.Modularity
         private Assembly ResolveAssembliesFromAppSubfolders(AssemblyLoadContext appLoadContext, AssemblyName requestedAssembly)
         {
             // Satellite assemblies for other cultures return null here; probing module folders for
-            // them would find nothing or the wrong resource.
-            if (!string.IsNullOrEmpty(requestedAssembly.CultureName) && !string.Equals(requestedAssembly.CultureName, SatelliteResourceLanguage, StringComparison.Ordinal))
+            // them would find nothing or the wrong resource. So does a resolve before InnerLoad sets
+            // the catalog.
+            if (moduleCatalog == null || !string.IsNullOrEmpty(requestedAssembly.CultureName) && !string.Equals(requestedAssembly.CultureName, SatelliteResourceLanguage, StringComparison.Ordinal))
             {
                 return null;
             }

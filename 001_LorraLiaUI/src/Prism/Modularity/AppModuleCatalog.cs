@@ -108,8 +108,9 @@ namespace LorraLia.UI.Prism.Modularity
         private Assembly ResolveAssembly(AssemblyLoadContext context, AssemblyName assemblyName)
         {
             // An empty culture name or one equal to NeutralCultureName counts as neutral; any
-            // other culture falls through to null.
-            if (!string.IsNullOrEmpty(assemblyName.CultureName) && !string.Equals(assemblyName.CultureName, NeutralCultureName, StringComparison.OrdinalIgnoreCase))
+            // other culture falls through to null, as does a resolve before InnerLoad sets the
+            // catalog.
+            if (catalog == null || !string.IsNullOrEmpty(assemblyName.CultureName) && !string.Equals(assemblyName.CultureName, NeutralCultureName, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }

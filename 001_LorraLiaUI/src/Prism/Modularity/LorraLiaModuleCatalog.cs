@@ -105,8 +105,9 @@ namespace LorraLia.UI.Prism.Modularity
         private Assembly OnResolving(AssemblyLoadContext context, AssemblyName args)
         {
             // Satellite resource requests are declined unless the culture is empty or "wpf", so
-            // only neutral assemblies and the "wpf" culture are searched in module folders.
-            if (!string.IsNullOrEmpty(args.CultureName) && !string.Equals(args.CultureName, WpfCultureName, StringComparison.OrdinalIgnoreCase))
+            // only neutral assemblies and the "wpf" culture are searched in module folders, once
+            // InnerLoad has set the catalog.
+            if (moduleCatalog == null || !string.IsNullOrEmpty(args.CultureName) && !string.Equals(args.CultureName, WpfCultureName, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
