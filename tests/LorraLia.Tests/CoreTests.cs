@@ -7,6 +7,7 @@ using System.Windows.Input;
 using DynamicData;
 using LorraLia.Loader.Services;
 using LorraLia.Shared;
+using LorraLia.Shared.Modularity;
 using LorraLia.UI.AuraTree.ViewModels;
 using LorraLia.UI.Core.Models;
 using LorraLia.UI.Core.Services;
@@ -14,6 +15,7 @@ using LorraLia.UI.ImportExport;
 using LorraLia.UI.Sharing.Services;
 using LorraLia.UI.Sharing.ViewModels;
 using LorraLia.UI.Sync.Merge;
+using LorraLia.UI.Triggers.AuraIsActive;
 using Newtonsoft.Json.Linq;
 using PoeShared.Dialogs.Services;
 using PoeShared.Dialogs.ViewModels;
@@ -296,6 +298,16 @@ namespace LorraLia.Tests
             await workspace.Import(new ImportOptions(Aura("aura", "Renamed")) { ConflictResolutionStrategy = ConflictResolution.ReplaceAll });
             Assert.Equal("Renamed", workspace.TabListById.Lookup("aura").Value.FullPath);
             Assert.Equal(2, workspace.TabListById.Count);
+
+            // A clash by name in another letter case is copied under a free name too.
+            Assert.True(Task.Run(() => workspace.Import(new ImportOptions(Aura("lower", "renamed")) { ConflictResolutionStrategy = ConflictResolution.CopyAll })).Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal("renamed (1)", workspace.TabListById.Lookup("lower").Value.FullPath);
+
+            // An aura copied under a new id takes along the links of the auras imported with it.
+            var link = new AuraIsActiveTriggerProperties { EvaluatorProperties = new AuraEvaluatorProperties { LinkedAuraIds = new HashSet<string> { "aura" } } };
+            await workspace.Import(new ImportOptions(Aura("aura", "Copy"), Aura("linked", "Linked") with { TriggerProperties = new[] { new PoeConfigMetadata<IAuraProperties>(link) } }) { ConflictResolutionStrategy = ConflictResolution.CopyAll });
+            var copy = Assert.Single(workspace.TabListById.Items, x => x.FullPath == "Copy");
+            Assert.Equal(new[] { copy.Id }, ((AuraIsActiveTriggerProperties)((Tab)workspace.TabListById.Lookup("linked").Value).Properties.TriggerProperties.Single().Value).LinkedAuraIds);
         }
 
         [Fact]
@@ -373,6 +385,9 @@ namespace LorraLia.Tests
             var merge = typeof(JsonMerger).GetMethod("MergeJson", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             var merged = (JToken)merge.Invoke(merger, new object[] { serializer.Serialize(remote), serializer.Serialize(local), serializer.Serialize(original) });
             Assert.Equal(("Renamed", true), ((string)merged["Name"], (bool)merged["IsArchived"]));
+            // A property the remote side removed is gone from the merge, beside the local change.
+            var removed = (JToken)merge.Invoke(merger, new object[] { "{\"A\":1}", "{\"A\":2,\"B\":2}", "{\"A\":1,\"B\":2}" });
+            Assert.Equal("{\"A\":2}", removed.ToString(Newtonsoft.Json.Formatting.None));
         }
     }
 }
