@@ -25,6 +25,7 @@ using PoeShared;
 using PoeShared.Modularity;
 using PoeShared.Native;
 using Prism.Ioc;
+using PropertyTools;
 using Unity;
 using Xunit;
 
@@ -171,6 +172,14 @@ namespace LorraLia.Tests
             Assert.IsType<PartProperties>(Assert.Single(aura.Properties.TriggerProperties).Value);
             Assert.Equal(2, aura.Properties.OnEnterActionProperties.Count(x => x.Value is ActProperties));
             Assert.Equal((1, 2), (editor.TriggerEditors.Count, editor.OnEnterActionEditors.Count));
+
+            // An editor dropped before the one just below it stays; dropped after it, it goes below.
+            var actions = aura.OnEnterActions.Items.ToArray();
+            Assert.False(editor.OnEnterActionEditors[1].DragDropController.CanDrop(editor.OnEnterActionEditors[0], DropPosition.Inside, default));
+            editor.OnEnterActionEditors[1].DragDropController.Drop(new[] { editor.OnEnterActionEditors[0] }, DropPosition.Before, default, default);
+            Assert.Equal(actions, aura.OnEnterActions.Items);
+            editor.OnEnterActionEditors[1].DragDropController.Drop(new[] { editor.OnEnterActionEditors[0] }, DropPosition.After, default, default);
+            Assert.Equal(actions.Reverse(), aura.OnEnterActions.Items);
 
             // Closing an item's editor takes the item out of the aura.
             editor.TriggerEditors.Single().CloseCommand.Execute(null);
