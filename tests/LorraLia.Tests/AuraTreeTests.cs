@@ -252,6 +252,23 @@ namespace LorraLia.Tests
             Assert.Empty(Node("Potions").Children);
         }
 
+        [Fact]
+        public async Task LockedFolderIsRemovedWithItsAurasOnceTheUserConfirms()
+        {
+            using var start = new ProgramStart();
+            var workspace = start.Container.Resolve<IEyeAuraWorkspace>();
+            var folder = await workspace.CreateFolderAsync(new AuraFolderProperties { FullPath = "Raid" });
+            await workspace.CreateAura(new OverlayAuraProperties { Id = "boss", FullPath = System.IO.Path.Combine("Raid", "Boss") });
+            folder.EditMode = AuraEditMode.ReadOnly;
+
+            var messages = (LorraLia.UI.MainWindow.Services.MessageBoxService) start.Container.Resolve<PoeShared.Dialogs.Services.IMessageBoxService>();
+            var removal = workspace.CloseTabAsync(folder.Id);
+            messages.MessageBox.CloseMessageBoxCommand.Execute(PoeShared.Dialogs.ViewModels.MessageBoxElement.Yes);
+            await removal;
+            Assert.Empty(workspace.TabListById.Items);
+            Assert.False(workspace.FoldersByPath.Lookup("Raid").HasValue);
+        }
+
         private sealed class Clock : PoeShared.IClock
         {
             public DateTime UtcNow => DateTime.UtcNow;
