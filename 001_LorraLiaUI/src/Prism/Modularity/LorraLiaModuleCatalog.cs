@@ -105,8 +105,9 @@ namespace LorraLia.UI.Prism.Modularity
         private Assembly OnResolving(AssemblyLoadContext context, AssemblyName args)
         {
             // Satellite resource requests are declined unless the culture is empty or "wpf", so
-            // only neutral assemblies and the "wpf" culture are searched in module folders.
-            if (!string.IsNullOrEmpty(args.CultureName) && !string.Equals(args.CultureName, WpfCultureName, StringComparison.OrdinalIgnoreCase))
+            // only neutral assemblies and the "wpf" culture are searched in module folders, once
+            // InnerLoad has set the catalog.
+            if (moduleCatalog == null || !string.IsNullOrEmpty(args.CultureName) && !string.Equals(args.CultureName, WpfCultureName, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
@@ -152,9 +153,9 @@ namespace LorraLia.UI.Prism.Modularity
 
             Log.Info($"Extracting module archives");
             Log.Debug($"Looking for module archives in [{ModulesDirectory.Name}]");
-            // GetFiles takes ".7z" as a search pattern, so only files named exactly ".7z" match,
+            // GetFiles takes "*.7z" as a search pattern, so every file with that extension matches,
             // and the extension filter below can only narrow that set further.
-            var archives = ModulesDirectory.GetFiles(ArchiveFormat, SearchOption.TopDirectoryOnly)
+            var archives = ModulesDirectory.GetFiles($"*{ArchiveFormat}", SearchOption.TopDirectoryOnly)
                 .Where(x => SupportedExtensions.Contains(x.Extension))
                 .ToArray();
             Log.Debug($"Found {archives.Length} module archive(s) in {ModulesDirectory}: {archives.Select(x => x.Name).DumpToString()}");
