@@ -1,4 +1,4 @@
-// The product's own shared contract (no file of the first commit holds it), written from its callers in 001 (UpdaterViewModel, MainWindowViewModel).
+// The product's own shared contract (no file of the first commit holds it), written from its callers in LorraLia.UI (UpdaterViewModel, MainWindowViewModel).
 namespace LorraLia.Shared;
 
 /// <summary>

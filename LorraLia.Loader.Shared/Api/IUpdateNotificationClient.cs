@@ -1,4 +1,4 @@
-// The loader's own shared contract (no file of the first commit holds it), written from its caller in 001 (UpdaterViewModel).
+// The loader's own shared contract (no file of the first commit holds it), written from its caller in LorraLia.UI (UpdaterViewModel).
 using System.Threading.Tasks;
 
 namespace LorraLia.Loader.Shared.Api;

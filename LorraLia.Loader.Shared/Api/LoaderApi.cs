@@ -1,5 +1,5 @@
 // The loader's own shared contract (no file of the first commit holds it): the loader's hub API as
-// 001's export dialog and share subscriptions hold it; its members come with the code that calls
+// LorraLia.UI's export dialog and share subscriptions hold it; its members come with the code that calls
 // them.
 namespace LorraLia.Loader.Shared.Api;
 

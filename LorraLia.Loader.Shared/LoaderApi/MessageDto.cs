@@ -1,4 +1,4 @@
-// The loader's own shared contract (no file of the first commit holds it), written from its callers in 002.
+// The loader's own shared contract (no file of the first commit holds it), written from its callers in LorraLia.Social.
 using Google.Protobuf.WellKnownTypes;
 
 namespace LorraLia.Loader.Api;

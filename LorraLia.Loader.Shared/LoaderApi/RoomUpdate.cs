@@ -1,4 +1,4 @@
-// The loader's own shared contract (no file of the first commit holds it), written from its callers in 002.
+// The loader's own shared contract (no file of the first commit holds it), written from its callers in LorraLia.Social.
 namespace LorraLia.Loader.Api;
 
 /// <summary>

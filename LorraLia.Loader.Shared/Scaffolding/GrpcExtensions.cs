@@ -1,4 +1,4 @@
-// The loader's own shared contract (no file of the first commit holds it), written from its callers in 010.
+// The loader's own shared contract (no file of the first commit holds it), written from its callers in LorraLia.Loader.
 using System;
 using System.Reactive.Linq;
 using Grpc.Core;

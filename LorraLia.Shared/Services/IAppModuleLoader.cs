@@ -1,5 +1,5 @@
 // The product's own shared contract (no file of the first commit holds it): the module catalog's
-// loader of module assemblies from bytes, as 010's module loaders call it.
+// loader of module assemblies from bytes, as LorraLia.Loader's module loaders call it.
 using System.IO;
 
 namespace LorraLia.Shared.Services;

@@ -1,4 +1,4 @@
-// Stand-in for Emgu.CV (not served by any registry): the enum values that 004 names, with
+// Stand-in for Emgu.CV (not served by any registry): the enum values that LorraLia.OpenCVAuras names, with
 // OpenCV's numbers.
 namespace Emgu.CV.CvEnum
 {

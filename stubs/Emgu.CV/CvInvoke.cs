@@ -1,4 +1,4 @@
-// Stand-in for Emgu.CV (not served by any registry): the CvInvoke functions 004 calls, computed
+// Stand-in for Emgu.CV (not served by any registry): the CvInvoke functions LorraLia.OpenCVAuras calls, computed
 // in managed code (template matching, min/max search, contours, lines, a text marker).
 using System;
 using System.Collections.Generic;

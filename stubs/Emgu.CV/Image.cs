@@ -1,5 +1,5 @@
 // Stand-in for Emgu.CV (not served by any registry): Image<TColor, TDepth>, a managed pixel
-// buffer (byte or float channels) with a region of interest, and the image operations 004 calls.
+// buffer (byte or float channels) with a region of interest, and the image operations LorraLia.OpenCVAuras calls.
 using System;
 using System.Drawing;
 using Emgu.CV.CvEnum;

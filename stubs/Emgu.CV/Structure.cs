@@ -1,4 +1,4 @@
-// Stand-in for Emgu.CV (not served by any registry): the colour and shape structures that 004
+// Stand-in for Emgu.CV (not served by any registry): the colour and shape structures that LorraLia.OpenCVAuras
 // uses (IColor, Bgr, MCvScalar, CircleF).
 using System.Drawing;
 using Emgu.CV.Structure;

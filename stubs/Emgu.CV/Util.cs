@@ -6,7 +6,7 @@ using System.Drawing;
 namespace Emgu
 {
     /// <summary>
-    /// 004's WindowCaptureTriggerProperties.cs imports the namespace `Emgu` and uses nothing from
+    /// LorraLia.OpenCVAuras's WindowCaptureTriggerProperties.cs imports the namespace `Emgu` and uses nothing from
     /// it; this empty type only lets that import resolve.
     /// </summary>
     public static class NamespaceAnchor

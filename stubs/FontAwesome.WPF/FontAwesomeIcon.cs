@@ -1,4 +1,4 @@
-// Stand-in for FontAwesome.WPF (not served by any registry): the icons 001 names. Each value is
+// Stand-in for FontAwesome.WPF (not served by any registry): the icons LorraLia.UI names. Each value is
 // the icon's code point in the Font Awesome 4 font, so (char)icon is its glyph.
 namespace FontAwesome.WPF;
 

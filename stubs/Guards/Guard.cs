@@ -1,4 +1,4 @@
-// Stand-in for Guards (not served by any registry): the argument check that 001's files importing
+// Stand-in for Guards (not served by any registry): the argument check that LorraLia.UI's files importing
 // `Guards` call.
 using System;
 

@@ -1,4 +1,4 @@
-// Stand-in for PInvoke.Gdi32 (not served by any registry): the gdi32.dll function that 004's
+// Stand-in for PInvoke.Gdi32 (not served by any registry): the gdi32.dll function that LorraLia.OpenCVAuras's
 // window capture calls. Windows only.
 using System;
 using System.Runtime.InteropServices;

@@ -1,5 +1,5 @@
 // Stand-in for PInvoke.User32 (not served by any registry): the user32.dll functions, structures
-// and flags that 004's window capture calls. Windows only.
+// and flags that LorraLia.OpenCVAuras's window capture calls. Windows only.
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;

@@ -1,5 +1,5 @@
 // Stand-in for PropertyTools.Wpf (not served by any registry): the drag source and drop target
-// contracts that 001's editor lists implement, and the enums their signatures name.
+// contracts that LorraLia.UI's editor lists implement, and the enums their signatures name.
 using System.Collections.Generic;
 
 namespace PropertyTools;

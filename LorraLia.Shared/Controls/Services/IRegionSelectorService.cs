@@ -1,5 +1,5 @@
 // The product's own shared contract (no file of the first commit holds it), written from its
-// implementer in 001 (RegionSelectorService).
+// implementer in LorraLia.UI (RegionSelectorService).
 using System.Drawing;
 using System.Threading.Tasks;
 using PoeShared.RegionSelector;

@@ -1,5 +1,5 @@
 // The product's own shared contract (no file of the first commit holds it): a place auras are
-// shared to and downloaded from, as 010's share providers implement it.
+// shared to and downloaded from, as LorraLia.Loader's share providers implement it.
 using System;
 using System.Threading.Tasks;
 

@@ -1,5 +1,5 @@
 // The product's own shared contract (no file of the first commit holds it): where a module adds
-// its share provider, as 001's ShareProviderRegistry implements it.
+// its share provider, as LorraLia.UI's ShareProviderRegistry implements it.
 namespace LorraLia.Shared.Sharing.Services;
 
 public interface IShareProviderRegistrator

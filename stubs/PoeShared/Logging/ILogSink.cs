@@ -1,5 +1,5 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): the sink that a
-// fluent logger writes its entries to. 003's Log4NetLogger and DelegateLogger implement it.
+// fluent logger writes its entries to. PoeShared's Log4NetLogger and DelegateLogger implement it.
 namespace PoeShared.Logging;
 
 internal interface ILogSink

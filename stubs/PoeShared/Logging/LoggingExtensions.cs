@@ -1,5 +1,5 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): PrepareLogger makes a
-// type's fluent logger, written through 003's Log4NetLogger into log4net.
+// type's fluent logger, written through PoeShared's Log4NetLogger into log4net.
 using System;
 using log4net;
 using PoeShared.Logging;

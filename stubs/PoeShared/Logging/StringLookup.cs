@@ -1,6 +1,6 @@
 // Stand-in for the maker's hidden-string table (PoeShared). The real table hides its strings
 // from a reader; this one decodes nothing: it answers an empty string for every id. The log
-// messages, gauge names, thread labels and file names of 003's ApplicationMetrics and
+// messages, gauge names, thread labels and file names of PoeShared's ApplicationMetrics and
 // Log4NetLogger rest on it.
 namespace PoeShared.Logging;
 

@@ -1,5 +1,5 @@
 // Stand-in for the maker's PoeShared library (not served by any registry): the read side of the
-// scheduler provider; 001's SchedulerProviderExtension registers it, no caller reads a member.
+// scheduler provider; LorraLia.UI's SchedulerProviderExtension registers it, no caller reads a member.
 namespace PoeShared.Modularity;
 
 public interface IReadOnlySchedulerProvider

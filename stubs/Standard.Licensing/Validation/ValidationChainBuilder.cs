@@ -1,5 +1,5 @@
 // Stand-in for the Standard.Licensing library (not served by any registry): collects the checks
-// of one licence and runs them all, through the rule validator of the licence library (007).
+// of one licence and runs them all, through the rule validator of the licence library (LorraLia.Loader.Security).
 using System;
 using System.Collections.Generic;
 using System.Linq;
