@@ -706,8 +706,8 @@ namespace LorraLia.UI.Core.ViewModels
                     {
                         case DropPosition.Before:
                             // The destination is this item's own slot for Before, or the slot
-                            // after it for After. It is then clamped to the last valid index; for
-                            // example with 3 items, dropping after index 2 gives 3, clamped to 2.
+                            // after it for After, one less when the dragged item sits above it
+                            // (Move takes it out first), then clamped to the last valid index.
                             indexDelta = indexOfMe;
                             break;
                         case DropPosition.After:
