@@ -155,6 +155,13 @@ namespace LorraLia.Tests
             editor.Source = workspace.TabListById.Items.Single(x => x.FullPath == pullPath);
             Assert.False(editor.CanModifyItems);
 
+            // Declining the removal of the locked, synced folder keeps its sync.
+            var messages = (LorraLia.UI.MainWindow.Services.MessageBoxService) start.Container.Resolve<IMessageBoxService>();
+            var removal = workspace.CloseTabAsync(mirror.Folder.Id);
+            messages.MessageBox.CloseMessageBoxCommand.Execute(PoeShared.Dialogs.ViewModels.MessageBoxElement.No);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => removal);
+            Assert.NotNull(folderEditor.FolderSync);
+
             await ((CommandWrapper) folderEditor.AuraSyncEditor.UnsyncCommand).ExecuteAsync(null);
             Assert.Null(folderEditor.FolderSync);
             Assert.Equal(AuraEditMode.None, mirror.Folder.EditMode);

@@ -42,9 +42,9 @@ namespace LorraLia.UI.AuraListEvaluator {
                 .AddTo(Anchors);
             Binder.Attach(this).AddTo(Anchors);
             evaluators.Add(Evaluator);
-            // IsActive changes are raised whenever the evaluator's ExpectedIsActive changes, so
-            // bound views re-read IsActive.
-            Evaluator.WhenAnyProperty(x => x.ExpectedIsActive).Subscribe(_ => RaisePropertyChanged(nameof(IsActive))).AddTo(Anchors);
+            // Properties is derived from the evaluator's ExpectedIsActive, so its change is raised
+            // whenever ExpectedIsActive changes and bound views re-read the snapshot.
+            Evaluator.WhenAnyProperty(x => x.ExpectedIsActive).Subscribe(_ => RaisePropertyChanged(nameof(Properties))).AddTo(Anchors);
         }
         private IFluentLog Log { get; }
         public AuraEvaluator Evaluator { get; }

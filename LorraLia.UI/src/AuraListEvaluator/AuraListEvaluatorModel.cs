@@ -101,8 +101,8 @@ namespace LorraLia.UI.AuraListEvaluator
                 Condition = DefaultIsActive switch
                 {
                     null => null,
-                    true => AuraEvaluatorConditionType.AlwaysOn,
-                    false => AuraEvaluatorConditionType.AlwaysOff,
+                    true => AuraEvaluatorConditionType.Any,
+                    false => AuraEvaluatorConditionType.None,
                 },
                 IsLoaded = AllowDisabledAuras ? (bool?) null : true,
             })

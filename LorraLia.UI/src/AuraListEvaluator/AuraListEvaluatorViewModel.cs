@@ -93,7 +93,7 @@ namespace LorraLia.UI.AuraListEvaluator
                 {
                     null => null,
                     true => AuraEvaluatorConditionType.Any,
-                    false => AuraEvaluatorConditionType.Single
+                    false => AuraEvaluatorConditionType.None
                 },
                 IsLoaded = AllowDisabledAuras ? null : true,
             }).AddTo(conditions);

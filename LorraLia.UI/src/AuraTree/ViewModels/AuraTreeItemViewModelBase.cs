@@ -42,7 +42,15 @@ internal abstract class AuraTreeItemViewModelBase : DisposableReactiveObject, Au
 
     public bool IsFlipped { get; set; }
 
-    public string Name => defaultName.Value;
+    public string Name
+    {
+        get => defaultName.Value;
+        set
+        {
+            defaultName.SetValue(value);
+            RaisePropertyChanged();
+        }
+    }
 
     public string FullPath { get; [UsedImplicitly] private set; }
 
@@ -275,7 +283,7 @@ internal abstract class AuraTreeItemViewModelBase : DisposableReactiveObject, Au
 
         var oldName = defaultName.Value;
         Log.Debug(() => $"Renaming {this}, old name: {oldName}");
-        defaultName.SetValue(name);
+        Name = name;
     }
 
     private IObservable<Unit> GetResortSignal(Func<ITreeViewItemViewModel, IObservable<Unit>> resortWhen)

@@ -75,6 +75,9 @@ internal abstract class OverlayAuraTabViewModel : AuraModelBase<OverlayAuraPrope
         Binder.Bind(x => (bool?)x.Model.Context.IsReady).PropagateNullValues().To((x, v) => x.IsReady = v);
         // A missing model counts as not initialized.
         Binder.Bind(x => (bool?)x.Model.IsInitialized).PropagateNullValues().To((x, v) => x.IsInitialized = v.GetValueOrDefault());
+        // IsActive is null while there is no model or it is not initialized, so the icon shows no
+        // state marker then.
+        Binder.BindIf(x => x.Model != null, x => x.IsInitialized ? x.Model.IsActive : default(bool?)).Else(_ => default(bool?)).To(x => x.IsActive);
     }
 
     protected OverlayAuraTabViewModel(
@@ -221,6 +224,7 @@ internal abstract class OverlayAuraTabViewModel : AuraModelBase<OverlayAuraPrope
     public bool? IsActive
     {
         get => isActive;
+        private set => RaiseAndSetIfChanged(ref isActive, value);
     }
 
     [AuraProperty]

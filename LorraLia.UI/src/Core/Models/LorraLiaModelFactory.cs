@@ -85,9 +85,8 @@ internal sealed partial class AuraModelFactory : DisposableReactiveObject, IAura
         IAuraProperties properties)
     {
         var hasId = youdukxutb(log, model, properties.Id);
-        // When the check's value is false the properties pass through unchanged and no id is
-        // generated.
-        if (!hasId.Value)
+        // Properties that already carry an id pass through unchanged and no id is generated.
+        if (hasId.Value)
         {
             return properties;
         }

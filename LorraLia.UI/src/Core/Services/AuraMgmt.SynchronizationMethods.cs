@@ -16,20 +16,12 @@ namespace LorraLia.UI.Core.Services;
 internal sealed partial class AuraSyncService
 {
     /// <summary>
-    /// Sync is stopped before the lock check, so a cancelled confirmation still leaves the folder
-    /// unsynchronized.
+    /// Sync is stopped after the lock check, so a cancelled confirmation leaves the folder
+    /// synchronized.
     /// </summary>
     public async Task ResolveFolderDeletion(IAuraFolderModel folder)
     {
         log.Debug(() => $"[ResolveFolderDeletion] Folder: {folder}");
-        var sync = syncService.SyncByFolder.Lookup(folder);
-        if (sync.HasValue)
-        {
-            log.Debug(() => $"[ResolveFolderDeletion] Folder {folder} is synchronized, stopping synchronization");
-            syncService.StopSync(folder);
-            log.Debug(() => $"[ResolveFolderDeletion] Stopped synchronization of folder {folder}");
-        }
-
         // Any edit mode other than the default counts as locked and needs user confirmation;
         // unlocked folders are removed without asking.
         if (folder.EffectiveEditMode != default(AuraEditMode))
@@ -39,9 +31,17 @@ internal sealed partial class AuraSyncService
             {
                 log.Warn(() => $"[ResolveFolderDeletion] User cancelled the removal of folder {folder}");
                 // Cancellation is reported by throwing, so callers must treat the exception as
-                // "folder kept"; no tabs have been removed at this point.
+                // "folder kept"; no tabs have been removed and its sync is kept at this point.
                 throw new InvalidOperationException($"User cancelled the removal of folder {folder}");
             }
+        }
+
+        var sync = syncService.SyncByFolder.Lookup(folder);
+        if (sync.HasValue)
+        {
+            log.Debug(() => $"[ResolveFolderDeletion] Folder {folder} is synchronized, stopping synchronization");
+            syncService.StopSync(folder);
+            log.Debug(() => $"[ResolveFolderDeletion] Stopped synchronization of folder {folder}");
         }
 
         var tabs = GetTabsByPath(folder.FullPath);

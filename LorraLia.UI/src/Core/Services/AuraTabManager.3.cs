@@ -296,10 +296,10 @@ internal sealed partial class AuraTabManager : CloseableReactiveObject, IAuraTab
                     Log.Debug($"Fixing Id conflict, original aura {aura.Name} X-{oldId}, new aura {newName} X-{newId}");
                     aura.Name = newName;
                     aura.Id = newId;
-                    // Only trigger links among auras in this batch are rewritten, so links between
-                    // the incoming auras keep pointing at the renamed copy.
+                    // Trigger, action and core links among auras in this batch are rewritten, so
+                    // links between the incoming auras keep pointing at the renamed copy.
                     var fixedLinkedAuras = auras
-                        .SelectMany(x => x.TriggerProperties)
+                        .SelectMany(x => x.TriggerProperties.Concat(x.OnEnterActionProperties).Concat(x.WhileActiveActionProperties).Concat(x.OnExitActionProperties).Concat(x.CoresProperties))
                         .Select(x => x.Value)
                         .OfType<IHasLinkedAuraIds>()
                         .Where(x => x.LinkedAuraIds.Contains(oldId))
@@ -434,7 +434,7 @@ internal sealed partial class AuraTabManager : CloseableReactiveObject, IAuraTab
         }
 
         // CreateOrUpdate never prompts; every id clash becomes a renamed copy with a new id and
-        // updated trigger links.
+        // updated links.
         var fixedAuras = await ResolveConflictsFor(auras, ConflictResolution.CreateOrUpdate);
         var newTabs = OpenAuras(false, fixedAuras);
         if (newTabs.Length > 0)

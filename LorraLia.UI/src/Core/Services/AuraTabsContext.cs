@@ -354,7 +354,7 @@ internal sealed partial class AuraTabsContext : CloseableReactiveObject, IAuraTa
                     // keeps triggers in the batch aimed at the renamed copy and not at the
                     // existing tab.
                     var linkedAuras = auras
-                        .SelectMany(x => x.TriggerProperties)
+                        .SelectMany(x => x.TriggerProperties.Concat(x.OnEnterActionProperties).Concat(x.WhileActiveActionProperties).Concat(x.OnExitActionProperties).Concat(x.CoresProperties))
                         .Select(x => x.Value)
                         .OfType<IHasLinkedAuras>()
                         .Where(x => x.LinkedAuraIds.Contains(oldId))

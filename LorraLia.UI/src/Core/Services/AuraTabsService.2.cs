@@ -322,9 +322,9 @@ namespace LorraLia.UI.Core.Services
                         loadedAura.Name = replacedAuraName;
 
                         // Links are updated across the whole incoming batch, so that sibling items
-                        // pointing at the renamed item follow it to its new id. Only trigger
-                        // properties are searched here; action and core properties are left alone.
-                        var allChildProperties = auraList.SelectMany(x => x.TriggerProperties)
+                        // pointing at the renamed item follow it to its new id, in triggers, the
+                        // three action lists and cores.
+                        var allChildProperties = auraList.SelectMany(x => x.TriggerProperties.Concat(x.OnEnterActionProperties).Concat(x.WhileActiveActionProperties).Concat(x.OnExitActionProperties).Concat(x.CoresProperties))
                             .Select(x => x.Value)
                             .OfType<IHasLinkedAuraIds>()
                             .Where(x => x.LinkedAuraIds.Contains(renameCache.OldId))
@@ -406,8 +406,11 @@ namespace LorraLia.UI.Core.Services
             // filled them in.
             var loadedProperties = await PrepareAuras(auraProperties, ConflictResolution.Rename);
             var targetAuras = CreateAuras(false, loadedProperties);
-            // First() throws if every item was dropped or the folder was empty.
-            auraTree.SelectedValue = targetAuras.First();
+            // The selection stays as it was when every item was dropped or the folder was empty.
+            if (targetAuras.Length > 0)
+            {
+                auraTree.SelectedValue = targetAuras.First();
+            }
         }
 
         private async Task CloseTabCommandExecuted(object item)

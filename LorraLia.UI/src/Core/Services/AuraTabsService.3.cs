@@ -341,7 +341,7 @@ namespace LorraLia.UI.Core.Services
                         // id are pointed at the new id, so links inside the batch stay whole.
                         // Auras already in the cache are not touched.
                         newAuras
-                            .SelectMany(x => x.TriggerProperties)
+                            .SelectMany(x => x.TriggerProperties.Concat(x.OnEnterActionProperties).Concat(x.WhileActiveActionProperties).Concat(x.OnExitActionProperties).Concat(x.CoresProperties))
                             .Select(x => x.Value)
                             .OfType<IHasLinkedAuras>()
                             .Where(x => x.LinkedAuraIds.Contains(oldId))

@@ -468,16 +468,6 @@ internal sealed partial class AuraTabsService : CloseableReactiveObject, SharedC
     private async Task RemoveFolder(IAuraFolderModel folder)
     {
         Log.Debug(() => $"Removing folder {folder}");
-        // Synchronization is stopped before the protection prompt. A refusal still throws with
-        // sync already stopped.
-        var syncContext = syncService.SyncByFolder.Lookup(folder);
-        if (syncContext.HasValue)
-        {
-            Log.Debug(() => $"Folder {folder} is synchronized, stopping synchronization");
-            syncService.StopSync(folder);
-            Log.Debug(() => $"Stopped synchronization of folder {folder}");
-        }
-
         if (folder.EffectiveEditMode != AuraEditMode.Default)
         {
             var confirmation = await messageBox.ShowConfirmation("Remove folder", "Folder " + folder.FullPath + " is protected, do you want to remove it anyway?");
@@ -488,6 +478,15 @@ internal sealed partial class AuraTabsService : CloseableReactiveObject, SharedC
                 // than continue.
                 throw new InvalidOperationException($"Folder removal {folder} was cancelled");
             }
+        }
+
+        // Synchronization is stopped after the protection prompt, so a refusal keeps it.
+        var syncContext = syncService.SyncByFolder.Lookup(folder);
+        if (syncContext.HasValue)
+        {
+            Log.Debug(() => $"Folder {folder} is synchronized, stopping synchronization");
+            syncService.StopSync(folder);
+            Log.Debug(() => $"Stopped synchronization of folder {folder}");
         }
 
         // The match covers the directory and its subdirectories, so nested tabs are removed too.

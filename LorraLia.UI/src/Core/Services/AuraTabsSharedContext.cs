@@ -321,11 +321,11 @@ namespace LorraLia.UI.Core.Services
                         Log.Debug($"Renaming conflicting node {auraProps.Name} (Id {oldId}) to name {newName} (Id {newId})");
                         auraProps.Id = newId;
                         auraProps.Name = newName;
-                        // Only trigger properties of the auras in this batch are rewritten to the
-                        // new id. Action and core links, and auras already loaded, keep pointing
-                        // at the old id.
+                        // Trigger, action and core properties of the auras in this batch are
+                        // rewritten to the new id. Auras already loaded keep pointing at the old
+                        // id.
                         var linkedAuras = auraProperties
-                            .SelectMany(x => x.TriggerProperties)
+                            .SelectMany(x => x.TriggerProperties.Concat(x.OnEnterActionProperties).Concat(x.WhileActiveActionProperties).Concat(x.OnExitActionProperties).Concat(x.CoresProperties))
                             .Select(x => x.Value)
                             .OfType<IHasLinkedAuraIds>()
                             .Where(x => x.LinkedAuraIds.Contains(oldId))

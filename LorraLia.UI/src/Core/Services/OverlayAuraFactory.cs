@@ -331,7 +331,7 @@ namespace LorraLia.UI.Core.Services
                         // the new id, so the batch stays linked to its own member and not to the
                         // loaded aura.
                         foreach (var hasLinkedAura in auraList
-                            .SelectMany(x => x.TriggerProperties)
+                            .SelectMany(x => x.TriggerProperties.Concat(x.OnEnterActionProperties).Concat(x.WhileActiveActionProperties).Concat(x.OnExitActionProperties).Concat(x.CoresProperties))
                             .Select(x => x.Value)
                             .OfType<IHasLinkedAuras>()
                             .Where(x => x.LinkedAuraIds.Contains(auraId))
@@ -409,8 +409,11 @@ namespace LorraLia.UI.Core.Services
             // gets a new id without asking.
             var preparedAuras = await PrepareAuraList(auraList, ConflictResolution.KeepBoth);
             var newTabs = AddOrUpdateAuraList(false, preparedAuras);
-            // First throws if nothing was added.
-            auraTreeManager.SelectedValue = newTabs.First();
+            // The selection stays as it was when nothing was added, as for an empty folder.
+            if (newTabs.Length > 0)
+            {
+                auraTreeManager.SelectedValue = newTabs.First();
+            }
         }
 
         private async Task CloseItem(object item)

@@ -325,7 +325,7 @@ namespace LorraLia.UI.Core.Services
                         // Links inside the same import batch that pointed at the old id are
                         // rewritten to the new id, so linked auras stay connected after renaming.
                         // Links held by open tabs are not touched.
-                        var linkedAuras = toAddOrUpdate.SelectMany(x => x.TriggerProperties).Select(x => x.Value).OfType<IHasLinkedAuras>().Where(x => x.LinkedAuraIds.Contains(oldId)).ToArray();
+                        var linkedAuras = toAddOrUpdate.SelectMany(x => x.TriggerProperties.Concat(x.OnEnterActionProperties).Concat(x.WhileActiveActionProperties).Concat(x.OnExitActionProperties).Concat(x.CoresProperties)).Select(x => x.Value).OfType<IHasLinkedAuras>().Where(x => x.LinkedAuraIds.Contains(oldId)).ToArray();
                         for (var i = 0; i < linkedAuras.Length; i++)
                         {
                             linkedAuras[i].LinkedAuraIds.Replace(oldId, newId);

@@ -25,6 +25,7 @@ internal sealed class SplashWindowController : DisposableReactiveObject
     private Window splashWindow;
     private Dispatcher splashDispatcher;
     private SplashWindowViewModel splashViewModel;
+    private readonly ManualResetEventSlim splashReady = new ManualResetEventSlim(false);
 
     public SplashWindowController(
         IFactory<WindowViewController, Window> windowViewFactory,
@@ -41,7 +42,7 @@ internal sealed class SplashWindowController : DisposableReactiveObject
             {
                 Log.Debug("Splash thread started");
                 // Captured before anything else so PrepareSplash and disposal can post work to
-                // this thread; calling PrepareSplash before this runs would hit a null dispatcher.
+                // this thread; PrepareSplash waits until the view model below is set.
                 splashDispatcher = Dispatcher.CurrentDispatcher;
                 // Disposing the controller shuts this dispatcher down, which ends Dispatcher.Run
                 // below and lets the thread finish.
@@ -58,9 +59,10 @@ internal sealed class SplashWindowController : DisposableReactiveObject
                     Log.Debug("Creating splash window");
                     splashWindow = new Views.SplashWindow();
                     var windowController = windowViewFactory.Create(splashWindow).AddTo(Anchors);
-                    // PrepareSplash relies on splashViewModel, which is only set after this runs
+                    // PrepareSplash waits for splashViewModel, which is only set after this runs
                     // on the splash thread.
                     splashViewModel = viewModelFactory.Create(windowController).AddTo(Anchors);
+                    splashReady.Set();
                     splashViewModel.IsVisible = true;
                     splashWindow.DataContext = splashViewModel;
                     splashWindow.Closing += OnSplashWindowClosing;
@@ -79,6 +81,7 @@ internal sealed class SplashWindowController : DisposableReactiveObject
             }
             finally
             {
+                splashReady.Set();
                 Log.Debug("Splash thread has completed");
             }
         })
@@ -95,6 +98,7 @@ internal sealed class SplashWindowController : DisposableReactiveObject
     public void PrepareSplash()
     {
         Log.Debug($"Preparing splash window, main window: {GetMainWindowState()}");
+        splashReady.Wait();
         splashViewModel.SetApplicationWindow(mainWindow);
         // Hiding touches splash window state, so it has to run on the splash dispatcher, not the
         // caller's thread.

@@ -25,6 +25,14 @@ internal sealed class RemoteMessageFeed :DisposableReactiveObject
     public RemoteMessageFeed(IRemoteTransport transport)
     {
         this.transport = transport;
+        messagesCache = new SourceCache<mincamhlxw, ulong>(x => x.Id).AddTo(Anchors);
+        messagesCache
+            .Connect()
+            .Transform(x => new RemoteTextMessage {Content = x.Content, Username = x.Username, Timestamp = x.Timestamp.ToDateTime()})
+            .SortAndBind(out messages, SortExpressionComparer<RemoteTextMessage>.Ascending(x => x.Timestamp))
+            .Subscribe()
+            .AddTo(Anchors);
+        transport.SubscribeToDiscordMessages().Subscribe(HandleSnapshot).AddTo(Anchors);
     }
 
     public ReadOnlyObservableCollection<RemoteTextMessage> Messages => messages;
