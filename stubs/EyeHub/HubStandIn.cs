@@ -77,6 +77,8 @@ public sealed class HubStandIn : IDisposable
                 return;
             }
             using var response = context.Response;
+            // Each answer closes its connection, so a client never sends on one that this listener has let go.
+            response.KeepAlive = false;
             var request = context.Request;
             var path = request.Url!.AbsolutePath.TrimEnd('/');
             // The body is read whole before any answer, so the connection stays usable for the next call.

@@ -326,7 +326,8 @@ namespace LorraLia.Tests
             import.Content = serializer.Serialize(new AuraTreeConfig(new OverlayAuraProperties { Id = "pasted", FullPath = "Pasted" }));
             Assert.True(System.Threading.SpinWait.SpinUntil(() => import.AuraTree != null, TimeSpan.FromSeconds(5)));
             await import.ImportCommand.ExecuteAsync(null);
-            Assert.True(shown.IsCompleted);
+            // The dialog's end resumes on the test's context, a moment after the close.
+            await shown.WaitAsync(TimeSpan.FromSeconds(5));
             Assert.Equal("Pasted", workspace.TabListById.Lookup("pasted").Value.FullPath);
         }
     }

@@ -130,7 +130,8 @@ namespace LorraLia.Tests
             var dialog = (AuraSyncMessageBoxViewModel) start.Container.Resolve<IMessageBoxService>().Dialog;
             dialog.Content = source;
             await ((CommandWrapper) dialog.SyncCommand).ExecuteAsync(null);
-            Assert.Null(start.Container.Resolve<IMessageBoxService>().Dialog);
+            // The dialog's end resumes on the test's context, a moment after the close.
+            WaitFor(() => start.Container.Resolve<IMessageBoxService>().Dialog == null);
             return node;
         }
 
