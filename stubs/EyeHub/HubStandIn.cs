@@ -77,11 +77,11 @@ public sealed class HubStandIn : IDisposable
                 return;
             }
             using var response = context.Response;
-            // Each answer closes its connection, so a client never sends on one that this listener has let go.
+            // Each answer closes its connection, so a client never sends on one this listener let go.
             response.KeepAlive = false;
             var request = context.Request;
             var path = request.Url!.AbsolutePath.TrimEnd('/');
-            // The body is read whole before any answer, so the connection stays usable for the next call.
+            // The body is read whole before any answer.
             using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
             var body = await reader.ReadToEndAsync();
             if (request.HttpMethod == "POST" && path == "/api/auth/login")
