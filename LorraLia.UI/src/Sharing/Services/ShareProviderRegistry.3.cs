@@ -86,7 +86,7 @@ namespace LorraLia.UI.Sharing.Services
         public async Task<Uri> Update(string shareId, IAuraProperties[] data)
         {
             // The data is checked once up front, before any provider sees it.
-            AuraPropertyExtensions.ValidateNotNull(data);
+            AuraPropertyExtensions.ThrowIfContainsMarkedAuras(data);
             
             foreach (var provider in Providers)
             {
