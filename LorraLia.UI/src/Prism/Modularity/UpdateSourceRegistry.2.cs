@@ -17,12 +17,12 @@ namespace LorraLia.UI.Prism.Modularity
         {
             new UpdateSourceInfo()
             {
-                Uri = new Uri(@"https://gitlab.com/RalbeDor/LorraLia-Public-Raw/-/raw/master/lorralia/releases"),
+                Uri = @"https://gitlab.com/RalbeDor/LorraLia-Public-Raw/-/raw/master/lorralia/releases",
                 Description = $"LorraLia Release"
             },
             new UpdateSourceInfo()
             {
-                Uri = new Uri(@"https://gitlab.com/RalbeDor/LorraLia-Public-Raw/-/raw/master/blocks/NightlyReleases"),
+                Uri = @"https://gitlab.com/RalbeDor/LorraLia-Public-Raw/-/raw/master/blocks/NightlyReleases",
                 Description = $"LorraLia Beta"
             }
         };

@@ -44,12 +44,12 @@ internal sealed class AuraIsActiveTrigger : AuraTriggerBase<AuraIsActiveTriggerP
     /// <summary>
     /// Any mode other than Any or All throws, which aborts loading the model.
     /// </summary>
-    private static AuraEvaluatorOperationMode ConvertMode(TriggerOperationMode mode)
+    private static AuraEvaluatorOperationMode ConvertMode(AuraIsActiveOperationMode mode)
     {
         return mode switch
         {
-            TriggerOperationMode.Any => AuraEvaluatorOperationMode.Any,
-            TriggerOperationMode.All => AuraEvaluatorOperationMode.All,
+            AuraIsActiveOperationMode.Any => AuraEvaluatorOperationMode.Any,
+            AuraIsActiveOperationMode.All => AuraEvaluatorOperationMode.All,
             _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, null)
         };
     }

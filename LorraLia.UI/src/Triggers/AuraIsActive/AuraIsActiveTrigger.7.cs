@@ -43,15 +43,15 @@ namespace LorraLia.UI.Triggers.AuraIsActive
             model.EvaluatorProperties = LinkedAuras.Properties;
         }
 
-        private static AuraEvaluatorOperationMode ConvertOperationMode(AuraIsActiveTriggerOperationMode convertFrom)
+        private static AuraEvaluatorOperationMode ConvertOperationMode(AuraIsActiveOperationMode convertFrom)
         {
             // Every mode value must map explicitly; a value added to the trigger enum without a
             // case here throws on load.
             return convertFrom switch
             {
-                AuraIsActiveTriggerOperationMode.ActiveOnly => AuraEvaluatorOperationMode.ActiveOnly,
-                AuraIsActiveTriggerOperationMode.InactiveOnly => AuraEvaluatorOperationMode.InactiveOnly,
-                _ => throw new ArgumentOutOfRangeException(nameof(convertFrom), convertFrom, "Cannot convert AuraIsActiveTriggerOperationMode value")
+                AuraIsActiveOperationMode.All => AuraEvaluatorOperationMode.All,
+                AuraIsActiveOperationMode.Any => AuraEvaluatorOperationMode.Any,
+                _ => throw new ArgumentOutOfRangeException(nameof(convertFrom), convertFrom, "Cannot convert AuraIsActiveOperationMode value")
             };
         }
 
